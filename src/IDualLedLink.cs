@@ -1,0 +1,11 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Channels;
+
+namespace DeviceBattery;
+
+internal interface IDualLedLink
+{
+    (double Dx, double Dy)? DualDy { get; }
+    byte[] AltFrame { get; set; }
+}
