@@ -11,9 +11,3 @@ internal interface ISonixFeatureTransport : IDisposable
     byte[]? Get();
     void Cancel();
 }
-internal interface IHpGt06Transport : IDisposable
-{
-    void Write(byte[] packet);
-    int Read(byte[] buffer, int timeoutMs);
-    void Cancel();
-}

@@ -6,8 +6,6 @@ namespace DeviceBattery;
 
 public sealed partial class ReactiveEffect {
 
-    public sealed partial record EffectOpt;
-
     /// <summary>
     /// Scoped opt overlay: swaps in a set of scene options together with the
     /// scope they belong to, and restores the previous pair on dispose.

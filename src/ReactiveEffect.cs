@@ -268,7 +268,6 @@ public sealed partial class ReactiveEffect
     private static readonly ReactiveEffect.EffectOpt OMeteorGap;
     private static readonly ReactiveEffect.EffectOpt OMeteorLen;
     private const string DiagFlashName = "斜光闪落";
-    private const double DiagSweep = 0.16;
     private const double DiagHold = 0.1;
     private const double DiagFade = 0.4;
     private static ReactiveEffect.EffectOpt _oDiagFlashColor;
