@@ -167,8 +167,8 @@ public sealed partial class ReactiveEffect
         => new(name, (now, _, _, _, L) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, Transform.Identity)))) { Ambient = true, Music = true,
             RenderT = (now, sp, L, tr) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, tr))) };
     private static ReactiveEffect IpiAmb(string name, Func<double, KeySlot, double, double, RGB> f)
-        => new(name, (now, _, _, _, L) => Fit(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
-            RenderT = (now, sp, L, tr) => Fit(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
+        => new(name, (now, _, _, _, L) => Pack(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
+            RenderT = (now, sp, L, tr) => Pack(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
     private static IEnumerable<ReactiveEffect> IpiAll()
     {
         yield return IpiAmbFx("侧向扫动", IpiCore.Sweep);
@@ -179,8 +179,8 @@ public sealed partial class ReactiveEffect
         yield return IpiAmb("极光涟漪", (t, k, px, py) => IpiCore.AuroraRipple(t, k.Slot, px, py, RippleWidth));
     }
     private static ReactiveEffect JwAmb(string name, Func<double, KeySlot, double, double, RGB> f)
-        => new(name, (now, _, _, _, L) => Fit(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
-            RenderT = (now, sp, L, tr) => Fit(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
+        => new(name, (now, _, _, _, L) => Pack(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
+            RenderT = (now, sp, L, tr) => Pack(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
     /// <summary>六个环境模式——不随输入</summary>
     private static IEnumerable<ReactiveEffect> JiangwanAll()
     {
@@ -211,7 +211,7 @@ public sealed partial class ReactiveEffect
             return rgb;
         })
     { Ambient = true,
-        RenderT = (now, sp, L, tr) => Fit(L, k =>
+        RenderT = (now, sp, L, tr) => Pack(L, k =>
         {
             var (px, py) = Tx(k, tr);
             return fx switch
