@@ -222,6 +222,8 @@ internal static class LampArrayProto
         public string Describe() => $"属性 0x{Attr?.Id:X2} 请求 0x{Req?.Id:X2} 回应 0x{Resp?.Id:X2} 多灯 0x{Multi?.Id:X2}(每包 {PerMulti} 颗) 区段 {(Range == null ? "无" : $"0x{Range.Id:X2}")} 控制 0x{Control?.Id:X2},feature 缓冲 {FeatureLen} 字节";
     }
 
+    /// <summary>LampArrayKind 的取值里用到的:1 = 一整块键盘。</summary>
+    public enum Spec { Single = 1 }
     public sealed record Attributes(int Count, int W, int H, int D, int Kind, int MinIntervalUs);
     public sealed record Lamp(int Id, int X, int Y, int Z, int Purposes, int LatencyUs, int RedLv, int GreenLv, int BlueLv, int IntensityLv, bool Programmable, int Binding)
     {
