@@ -109,22 +109,23 @@ internal static class G813
     }
 
     /// <summary>按 KeyMap.K99 的边界把 Layout 缩放成画面键位</summary>
-    static KeySlot[] BuildKeys()
+    public static KeySlot[] BuildKeys(Key[]? layout = null)
     {
+        layout ??= Layout;
         var keys = KeyMap.K99;
         float bx0 = keys.Min(k => k.Rect.Left), by0 = keys.Min(k => k.Rect.Top);
         float bx1 = keys.Max(k => k.Rect.Right), by1 = keys.Max(k => k.Rect.Bottom);
         // 纵向范围只算主键区（Y≥1），Logo 不计入
-        var main = Layout.Where(k => k.Y >= 1).ToArray();
+        var main = layout.Where(k => k.Y >= 1).ToArray();
         // Layout must already be built here; static fields initialise in declaration order, so
         // Layout stays declared above Keys.
-        double maxX = Layout.Max(k => k.X + k.W);
+        double maxX = layout.Max(k => k.X + k.W);
         double minMainY = main.Min(k => k.Y), maxMainY = main.Max(k => k.Y + k.H);
         // Horizontal scale covers the full width including the G column; vertical scale covers
         // only the main rows.
         double sx = (bx1 - bx0) / maxX, sy = (by1 - by0) / (maxMainY - minMainY);
         double gap = 0.08; // 键间隙(单位)
-        return Layout.Select((k, i) =>
+        return layout.Select((k, i) =>
         {
             // Half the gap is taken from each side, so a 1u key is 0.92×sx wide.
             float x = (float)(bx0 + (k.X + gap / 2) * sx), w = (float)((k.W - gap) * sx);
