@@ -301,7 +301,7 @@ internal sealed class G813Link : IFrameLink
         {
             // The one-second timeout only wakes the loop; with nothing pending it does no work.
             wake.WaitOne(1000);
-            GameEco.Apply(ThreadPriority.AboveNormal, false);
+            GameEco.Apply(ThreadPriority.AboveNormal);
             byte[] rgb; bool release;
             lock (q) { rgb = pending; release = wantRelease; pending = null; wantRelease = false; }
             try

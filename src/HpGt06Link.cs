@@ -176,7 +176,7 @@ internal sealed class HpGt06Link : IFrameLink, IFrameGapLink
             foreach (var kv in parsed) table[kv.Key] = kv.Value;
         }
         {
-            var extra = HpGt06Protocol.ExtraSlots.Select(e => e.hub).ToArray();
+            var extra = HpGt06Protocol.ExtraSlots.Select(e => e.Id).ToArray();
             transport!.Write(HpGt06Protocol.Pack(0xa1, 0, extra.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0]);
             double extraUntil = now() + 0.5;
             var extraBuf = new byte[64];
@@ -199,7 +199,7 @@ internal sealed class HpGt06Link : IFrameLink, IFrameGapLink
             if (extraParsed is not null)
             {
                 foreach (var e in HpGt06Protocol.ExtraSlots)
-                    table[e.slot] = extraParsed.TryGetValue(e.hub, out var v) ? v : Array.Empty<byte>();
+                    table[e.Section] = extraParsed.TryGetValue(e.Id, out var v) ? v : Array.Empty<byte>();
                 log($"A1右上角特殊键灯珠：Calculator(3584)=[{string.Join(",", table[105])}]、Mute(2304)=[{string.Join(",", table[106])}]；槽105/106");
             }
             else log("A1右上角特殊键(3584/2304)无有效回包，这两颗不亮；104键照常");
@@ -210,7 +210,7 @@ internal sealed class HpGt06Link : IFrameLink, IFrameGapLink
         return table;
     }
     /// <summary>右上角两颗有灯珠时,纯色也不走 08 02。</summary>
-    private static bool ExtrasLit(byte[][] t) => HpGt06Protocol.ExtraSlots.Any(e => t[e.slot].Length != 0);
+    private static bool ExtrasLit(byte[][] t) => HpGt06Protocol.ExtraSlots.Any(e => t[e.Section].Length != 0);
 
     /// <summary>有线也插着时接收器这边停发;每 0.25 秒(或 refresh 时)查一次,状态变了就关接口重来。</summary>
     private bool YieldForWired(double n, bool refresh = false)

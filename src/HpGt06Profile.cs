@@ -36,4 +36,9 @@ internal sealed class HpGt06Profile
     /// Matches the clock's default rate.
     /// </summary>
     public double Fps = 30;
+    /// <summary>
+    /// Receiver profiles: true while the wired keyboard is plugged in, so the receiver stops sending.
+    /// Null never yields.
+    /// </summary>
+    public System.Func<bool>? YieldToWired;
 }

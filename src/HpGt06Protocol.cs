@@ -77,6 +77,17 @@ internal static class HpGt06Protocol
             // records.
             if (seen.Count < 104) throw new System.ArgumentException("GT06 08 04 must carry the whole bead table");
         }
+        return EncodeValidatedPacket(cmd, param, data);
+    }
+
+    /// <summary>
+    /// Splits data into 56-byte sections, one checksummed 64-byte packet each, for any command:
+    /// [Rid][cmd][param][0][sections][index][count][data...][checksum]. Pack adds the GT06 whitelist
+    /// on top; this keeps only the 255-byte budget.
+    /// </summary>
+    public static List<byte[]> EncodeValidatedPacket(byte cmd, byte param, IReadOnlyList<byte> data)
+    {
+        if (data.Count > 0xff) throw new System.ArgumentException("GT06 dynamic payload exceeds official 255B budget");
         // Ceiling of length/56 with at least one section: 57 bytes give sections of 56 and 1.
         int sections = System.Math.Max(1, (data.Count + 55) / 56);
         var packets = new List<byte[]>();

@@ -221,12 +221,12 @@ sealed class HpGt06RxLink : IFrameLink
             if (records == null) return null!;
             foreach (var kv in records) table[kv.Key] = kv.Value;
         }
-        var extras = HpGt06Protocol.ExtraSlots.Select(e => e.requestId).ToArray();
+        var extras = HpGt06Protocol.ExtraSlots.Select(e => e.Id).ToArray();
         var extraResponse = Request(HpGt06Protocol.Pack((byte)0xA1, (byte)0, extras.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0], true);
         var extraRecords = extraResponse == null ? null : HpGt06Protocol.BeadRecords(HpGt06Protocol.ReadReply(extraResponse, extraResponse.Length, 0xA1, 0), extras);
         // Extra slots are optional. A failed read leaves them empty, and BeadTableOK makes the
         // final decision.
-        if (extraRecords != null) foreach (var e in HpGt06Protocol.ExtraSlots) table[e.board] = extraRecords.TryGetValue(e.requestId, out var v) ? v : Array.Empty<byte>();
+        if (extraRecords != null) foreach (var e in HpGt06Protocol.ExtraSlots) table[e.Section] = extraRecords.TryGetValue(e.Id, out var v) ? v : Array.Empty<byte>();
         return HpGt06Protocol.BeadTableOK(table) ? table : null!;
     }
     void Stats()

@@ -24,6 +24,14 @@ static class HpGt06RxProtocol
         if (wired == null || wired.Length != 64 || wired[0] != 9 ||
             (wired[1] != 0x82 || wired[2] != 1 && wired[2] != 2 && wired[2] != FrameData && wired[2] != 0x0F) &&
             (wired[1] != 0xA1 || wired[2] != 0)) return null;
+        return Pieces(wired, ref sync);
+    }
+
+    /// <summary>
+    /// The framing itself, for any 64-byte wired report: callers check what may go out.
+    /// </summary>
+    public static List<byte[]> Pieces(byte[] wired, ref int sync)
+    {
         int total = (wired.Length + FrameData - 1) / FrameData; var direct = new List<byte[]>();
         for (int current = 0; current < total; current++)
         {
