@@ -13,6 +13,8 @@ internal sealed class HpGt06Transport : IHpGt06Transport, IDisposable
     private readonly HidStream stream;
     private readonly string path;
     private readonly string tag;
+    public string Name => path;
+    public bool Ready => !disposed;
     public HpGt06Transport(HidDevice d, string tag = null)
     {
         this.tag = tag ?? "hp-gt06"; path = d.DevicePath ?? ""; stream = d.Open();

@@ -100,6 +100,40 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // devices-0-f / devices-g-l
+        public static IEnumerable<(TFirst First, TSecond Second)> Zip<TFirst, TSecond>(this IEnumerable<TFirst> first, IEnumerable<TSecond> second)
+            => first.Zip(second, (a, b) => (a, b));
+
+        extension(string s)
+        {
+            /// <summary>The string's code points, each as a string (a surrogate pair stays together).</summary>
+            public IEnumerable<string> EnumerateRunes()
+            {
+                for (int i = 0; i < s.Length; i++)
+                    yield return char.IsHighSurrogate(s[i]) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]) ? s.Substring(i++, 2) : s[i].ToString();
+            }
+        }
+
+        extension(System.Net.Http.HttpClient http)
+        {
+            public System.Net.Http.HttpResponseMessage Send(System.Net.Http.HttpRequestMessage req) => http.SendAsync(req).GetAwaiter().GetResult();
+        }
+
+        extension(System.Net.Http.HttpContent content)
+        {
+            public Stream ReadAsStream() => content.ReadAsStreamAsync().GetAwaiter().GetResult();
+        }
+    }
+}
+
+namespace System.Runtime.Versioning
+{
+    // devices-0-f
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
+    sealed class SupportedOSPlatformAttribute(string platformName) : Attribute
+    {
+        public string PlatformName { get; } = platformName;
     }
 }
 
