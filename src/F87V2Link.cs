@@ -3,6 +3,7 @@ namespace DeviceBattery;
 using System;
 using System.IO;
 using System.Linq;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using HidSharp;
 using Microsoft.Win32.SafeHandles;
@@ -65,7 +66,7 @@ internal sealed class F87V2Link : IFrameLink {
   /// <summary>
   /// A null extra keeps the empty array, so extra is never null.
   /// </summary>
-  public F87V2Link(string tag, System.Func<HidDevice> find, int packets, bool alwaysFull, int readTimeout, byte amp = 0, (int Start, int Count)[] extra = null) { this.tag = tag; this.find = find; this.Packets = packets; this.alwaysFull = alwaysFull; this.readTimeout = readTimeout; this.amp = amp; if (extra != null) this.extra = extra; }
+  public F87V2Link(string tag, System.Func<HidDevice> find, int packets = 8, bool alwaysFull = false, int readTimeout = 20, byte amp = 0, (int Start, int Count)[] extra = null) { this.tag = tag; this.find = find; this.Packets = packets; this.alwaysFull = alwaysFull; this.readTimeout = readTimeout; this.amp = amp; if (extra != null) this.extra = extra; }
   void Log(string s) { try { var d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera"); Directory.CreateDirectory(d); File.AppendAllText(Path.Combine(d, "lights.log"), $"[{DateTime.Now:MM-dd HH:mm:ss}] [{tag}] {s}\n"); } catch { } }
   static string Hex(byte[] b, int off, int n) => string.Join(" ", b.Skip(off).Take(n).Select(x => x.ToString("X2")));
   bool EnsureOpen() {
@@ -106,6 +107,91 @@ internal sealed class F87V2Link : IFrameLink {
   /// write-timeout count restarts at zero.
   /// </summary>
   void Backoff() { var s = pauses switch { 0 => 5, 1 => 10, 2 => 20, _ => 60 }; pauses++; wto = 0; pauseUntil = DateTime.UtcNow.AddSeconds(s); Drop(); Log($"灯光写入一直超时(USB 带宽被别的设备占着,比如手柄接收器),停发 {s} 秒,键盘先回自己的灯效"); }
+
+  /// <summary>Strip zones drawn into the frame before it is sent (boards with light strips).</summary>
+  public HiveStripRender Strips;
+  /// <summary>Calibration scan: frames go out as given, strips not drawn.</summary>
+  public bool Calibrating;
+
+  /// <summary>
+  /// The lights one frame carries: Packets × 14 key lights, the extra ranges, the Peldera strip
+  /// firmware's 128~179 on NOVA98, less the dk108 slots that are never sent.
+  /// </summary>
+  int[] Lights() {
+    var l = Enumerable.Range(0, Packets * PerPacket).Concat(extra.SelectMany(e => Enumerable.Range(e.Item1, e.Item2)));
+    if (nova98Strip) l = l.Concat(Enumerable.Range(128, 52));
+    if (tag == "dk108") { var skip = DK108.SkipSlots(); l = l.Where(i => !skip.Contains(i)); }
+    return l.Where(i => i is >= 0 and < 256).Distinct().ToArray();
+  }
+
+  /// <summary>
+  /// Colour packets, 65 bytes with report id 0: AA 23, the count, then up to 14 entries of
+  /// {light, r, g, b}. A light past the end of the frame is sent black.
+  /// </summary>
+  public static List<byte[]> Pack(int[] lights, byte[] rgb) {
+    var res = new List<byte[]>();
+    for (int i = 0; i < lights.Length; i += PerPacket) {
+      int n = Math.Min(PerPacket, lights.Length - i);
+      var p = new byte[65]; p[1] = 0xAA; p[2] = 0x23; p[3] = (byte)n;
+      for (int k = 0; k < n; k++) {
+        int l = lights[i + k], o = 4 + k * 4;
+        p[o] = (byte)l;
+        if (l * 3 + 2 < rgb.Length) { p[o + 1] = rgb[l * 3]; p[o + 2] = rgb[l * 3 + 1]; p[o + 3] = rgb[l * 3 + 2]; }
+      }
+      res.Add(p);
+    }
+    return res;
+  }
+
+  /// <summary>NOVA98 brightness compensation: 1.5x per light, scaled back together when a channel passes 255.</summary>
+  static void Boost(byte[] f) {
+    for (int i = 0; i + 2 < f.Length; i += 3) {
+      double r = f[i] * 1.5, g = f[i + 1] * 1.5, b = f[i + 2] * 1.5, m = Math.Max(r, Math.Max(g, b));
+      double s = m > 255 ? 255 / m : 1;
+      f[i] = (byte)Math.Round(r * s); f[i + 1] = (byte)Math.Round(g * s); f[i + 2] = (byte)Math.Round(b * s);
+    }
+  }
+
+  /// <summary>Waits up to readTimeout for the AA 23 echo; after 3 misses with no echo ever seen, stops waiting.</summary>
+  void Echo() {
+    if (noReply || ctrl) return;
+    try { var n = stream.Read(rbuf); if (n >= 3 && rbuf[1] == 0xAA && rbuf[2] == 0x23) { sawReply = true; timeouts = 0; } }
+    catch (TimeoutException) { if (!sawReply && ++timeouts >= 3) { noReply = true; Log("键盘不回 AA 23,之后不等回包"); } }
+  }
+
+  public bool Send(byte[] rgb) {
+    if (DateTime.UtcNow < pauseUntil) return false;
+    if (!EnsureOpen()) return false;
+    if (SelfPaced) dk108Pacer.Pace(40);
+    // Back to the interrupt path once the control stint is over, unless the control path broke.
+    if (ctrl && DateTime.UtcNow > ctrlUntil) { ctrl = false; prev = null; Log($"控制通道发了 {ctrlFrames} 帧,改回中断通道"); ctrlFrames = 0; }
+    var lights = Lights();
+    var f = new byte[Math.Max(rgb.Length, (lights.Length == 0 ? 0 : lights.Max() + 1) * 3)];
+    Array.Copy(rgb, f, rgb.Length);
+    if (!Calibrating) Strips?.Apply(f, Environment.TickCount64 / 1000.0);
+    if (tag == "dk108") DK108.FillTwins(f);
+    if (nova98Strip || tag == "welnora-nova98") Boost(f);
+    var pk = Pack(lights, f);
+    bool full = alwaysFull || prev == null || prev.Length != f.Length || (DateTime.UtcNow - lastFull).TotalSeconds > 1;
+    try {
+      foreach (var p in pk) {
+        // A packet whose lights all kept their colours is skipped unless the frame goes out in full.
+        if (!full && Enumerable.Range(0, p[3]).All(k => { int l = p[4 + k * 4] * 3; return f[l] == prev[l] && f[l + 1] == prev[l + 1] && f[l + 2] == prev[l + 2]; })) continue;
+        try { Out(p); wto = 0; ctrlFails = 0; }
+        catch (Exception e) when (e is TimeoutException || e is IOException) {
+          if (ctrl) { if (++ctrlFails >= 3) { ctrlBroken = true; ctrl = false; Backoff(); } return false; }
+          if (++wto >= 3) { if (ctrlBroken || !CtrlOn()) Backoff(); }
+          return false;
+        }
+        Echo();
+      }
+    }
+    catch (Exception e) { Log("发送失败:" + e.Message + ",断开重连"); Drop(); return false; }
+    if (ctrl) ctrlFrames++;
+    prev = f;
+    if (full) lastFull = DateTime.UtcNow;
+    return true;
+  }
 
   public bool Connected => stream != null;
   /// <summary>
