@@ -42,7 +42,7 @@ internal static class AsusKb
         try
         {
             return HidFind.Find(Vid, OmniPid, usage: usage, reportId: rid,
-                pred: d => d.GetMaxOutputReportLength() >= 64);
+                where: d => d.GetMaxOutputReportLength() >= 64);
         }
         catch { return null; }
     }
@@ -85,15 +85,16 @@ internal static class AsusKb
     /// 现在的接收器后面挂的是不是 AZOTH。
     /// 辨认不出（接收器没回包）返回 false 但不写缓存、隔 5 秒再试。
     /// </summary>
-    public static bool OmniIsAzoth(bool fresh = false)
+    public static bool OmniIsAzoth(bool fresh = false, bool x = false, bool fal = false, bool s96 = false, Action<int>? seen = null)
     {
+        var want = x ? OmniXPids : fal ? OmniFalPids : s96 ? S96Pids : OmniKbPids;
         var d = OmniFind(0xFF02_0001, 0x01);
         if (d == null) return false;
         lock (omniLock)
         {
             // Each receiver path is queried once and then served from the cache. Only fresh=true
             // asks again.
-            if (!fresh && omniSeen.TryGetValue(d.DevicePath, out int was)) return OmniKbPids.Contains(was);
+            if (!fresh && omniSeen.TryGetValue(d.DevicePath, out int was)) { seen?.Invoke(was); return want.Contains(was); }
             // 上次没读到回包：5 秒内不再问
             if (!fresh && DateTime.UtcNow < omniRetryAt) return false;
             int? pid = OmniQueryPid(d);
@@ -109,17 +110,19 @@ internal static class AsusKb
             if (!omniSeen.TryGetValue(d.DevicePath, out int old) || old != pid.Value)
                 AsusKbLink.LogTo(OmniId, $"Omni 接收器后面连的是 0B05:{pid.Value:X4}" + (OmniKbPids.Contains(pid.Value) ? pid.Value == 0x1DA2 ? "(ROG 夜魔 Extreme 20 周年版)" : "(ROG AZOTH)" : ",不是 AZOTH,不推"));
             omniSeen[d.DevicePath] = pid.Value;
-            return OmniKbPids.Contains(pid.Value);
+            seen?.Invoke(pid.Value);
+            return want.Contains(pid.Value);
         }
     }
 
     /// <summary>2.4G 帧的白名单：只放 C0 81、数目在 1..14、槽位都在 AzLeds 里、其余字节为 0 的包。</summary>
-    public static bool OmniAllowed(byte[] p)
+    public static bool OmniAllowed(byte[] p, bool x = false, bool fal = false, bool s96 = false)
     {
+        var allowed = x ? azXSet : fal ? falSet : s96 ? s96Set : azSet;
         if (p.Length != OmniLen || p[0] != 0xC0 || p[1] != 0x81 || p[3] != 0 || p[2] < 1 || p[2] > OmniPerPacket) return false;
         // Only the LED byte of each 4-byte entry is checked against azSet. Colour bytes can hold
         // any value.
-        for (int i = 0; i < p[2]; i++) if (!azSet.Contains(p[4 + i * 4])) return false;
+        for (int i = 0; i < p[2]; i++) if (!allowed.Contains(p[4 + i * 4])) return false;
         // Every byte after the used entries must be zero. With 14 entries the data ends at byte
         // 60, so bytes 60..62 must be 0.
         for (int i = 4 + p[2] * 4; i < OmniLen; i++) if (p[i] != 0) return false;
@@ -132,7 +135,7 @@ internal static class AsusKb
         try
         {
             return HidFind.Find(Vid, pid, usage: Usage,
-                pred: d => d.GetMaxOutputReportLength() >= 65);
+                where: d => d.GetMaxOutputReportLength() >= 65);
         }
         catch { return null; }
     }
@@ -288,6 +291,64 @@ internal static class AsusKb
         5, 13, 21, 53, 85, 93, 101, 109, 117, 125];
 
     private static readonly HashSet<int> azSet = [.. AzLeds];
+
+    // The receiver lines below (夜魔 X, 魔导士 RX 矮光轴, 游侠2 98 无线) have no model in Models yet: their
+    // PID sets are empty, so the receiver never counts as one of them, and their LED whitelists
+    // start from the AZOTH set.
+    public static readonly HashSet<int> OmniXPids = [], OmniFalPids = [], S96Pids = [];
+    public static readonly int[] AzXLeds = AzLeds, FalLeds = AzLeds, S96Slots = AzLeds;
+    private static readonly HashSet<int> azXSet = [.. AzXLeds], falSet = [.. FalLeds], s96Set = [.. S96Slots];
+
+    /// <summary>插线时要先进软件控灯模式(74 01)的 PID;EX20 由 AsusEx20Gate 自己管,不在这里。</summary>
+    public static readonly HashSet<int> SwModePids = [];
+
+    /// <summary>插线时要先发 41 01 / 41 03 允许软件控灯的 PID。</summary>
+    public static readonly HashSet<int> RemotePids = [];
+
+    /// <summary>41 cl:允许软件控灯(64 字节,其余为 0)。</summary>
+    public static byte[] Remote(byte cl) { var p = new byte[64]; p[0] = 0x41; p[1] = cl; return p; }
+
+    public static bool RemoteAllowed(byte[] p)
+        => p.Length == 64 && p[0] == 0x41 && p[1] is 1 or 3 && p.Skip(2).All(b => b == 0);
+
+    /// <summary>2.4G 的 74 01 / 74 00:进 / 出软件控灯模式(63 字节,其余为 0)。</summary>
+    public static byte[] OmniMode(bool on) { var p = new byte[OmniLen]; p[0] = 0x74; p[1] = (byte)(on ? 1 : 0); return p; }
+
+    public static bool OmniModeAllowed(byte[] p)
+        => p.Length == OmniLen && p[0] == 0x74 && p[1] <= 1 && p.Skip(2).All(b => b == 0);
+
+    /// <summary>游侠2 98 无线:id 前缀。</summary>
+    public const string S96Id = "asus-scope2-96";
+    public static bool IsS96(string id) => id.StartsWith(S96Id);
+
+    /// <summary>S96 空格下的几颗灯(校准时量成 44 的那些)。</summary>
+    public static readonly int[] S96SpaceLeds = [];
+
+    /// <summary>接收器后面连的是不是 S96(p 是接收器报的 PID,null = 还没读到)。</summary>
+    public static bool S96Rx(bool omni, bool omniS96, int pid, int? p) => omni && omniS96 && p is int k && S96Pids.Contains(k);
+
+    /// <summary>Enter 那几个地址都取 src 槽的颜色。</summary>
+    public static readonly int[] S96EnterLeds = [10, 12, 16];
+    public static byte[] S96EnterColors(byte[] rgb, int src) => CopyTo(rgb, src, S96EnterLeds);
+
+    /// <summary>RX98 的 Z 只有 1 颗:接收器后面是 S96 且不是校准扫描时,地址 4 和 20 都取 src 槽的颜色。</summary>
+    public static byte[] S96ZColors(byte[] rgb, int src, bool rxS96, bool raw) => rxS96 && !raw ? CopyTo(rgb, src, [4, 20]) : rgb;
+
+    private static byte[] CopyTo(byte[] rgb, int src, int[] to)
+    {
+        if ((src + 1) * 3 > rgb.Length) return rgb;
+        var q = new byte[Math.Max(rgb.Length, (to.Max() + 1) * 3)];
+        Array.Copy(rgb, q, rgb.Length);
+        foreach (var d in to) Array.Copy(rgb, src * 3, q, d * 3, 3);
+        return q;
+    }
+
+    /// <summary>校准的额外复制里去掉空格那几颗(空格按段画)。</summary>
+    public static (int Led, int Input)[] S96FilterExtras((int Led, int Input)[] extras)
+        => [.. extras.Where(e => Array.IndexOf(S96SpaceLeds, e.Led) < 0)];
+
+    /// <summary>画面上把空格拆成 S96SpaceLeds 那几段。</summary>
+    public static KeySlot[] S96RenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, S96SpaceLeds)];
     private static readonly object omniLock = new();
     private static readonly Dictionary<string, int> omniSeen = new(); // 接收器路径 → 读到的 PID，免得每次都发 A0
     /// <summary>
