@@ -28,7 +28,7 @@ static class CMK87
     /// <summary>Key slots and the extra (dst, src) slot copies from the bundled map.</summary>
     public static readonly (KeySlot[] keys, (int dst, int src)[] extra) Map = Load();
 
-    public static (KeySlot[] keys, (int dst, int src)[] extra) Load(string resource = "cmk87_map.json")
+    public static (KeySlot[] Keys, (int dst, int src)[] extra) Load(string resource = "cmk87_map.json")
     {
         using var s = KeyMap.Resource(resource);
         if (s == null) return ([], []);

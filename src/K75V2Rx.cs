@@ -14,7 +14,7 @@ internal static class K75V2Rx
     public const string Tag = "kzzi-k75v2-24g";
     public const string Hint = "测试接入，未实机验证；普通 K75 V2 2.4G 完整 PSD 0300000003a2 才接入。无线帧率较低，适合慢变化灯效；先退出 KZZI HUB，停止后等待回板载，灯位或颜色不对可校准。";
     public static readonly byte[] Psd = [3, 0, 0, 0, 3, 162];
-    public static readonly KeySlot[] Keys = CMK87.Load("kzzi_k75v2_map.json").k;
+    public static readonly KeySlot[] Keys = CMK87.Load("kzzi_k75v2_map.json").Keys;
     public static readonly Board Board = new()
     {
         Id = Tag, Title = "珂芝 K75 V2 · 2.4G · 测试", P = "lights.kzzi-k75v2-24g.", DeviceTag = "VID_3554&PID_FA09", Keys = Keys, Leds = 96,

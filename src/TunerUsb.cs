@@ -102,7 +102,7 @@ static class TunerUsb {
  /// "VID_258A&amp;PID_0049". Settings keys are prefixed "lights.&lt;Id&gt;.".
  /// </summary>
  public static readonly Board[] Boards = Profiles.Select(p => new Board { Id = p.Id, Title = p.Title, P = "lights." + p.Id + ".", DeviceTag = $"VID_{p.Vid:X4}&PID_{p.Pid:X4}",
-  Keys = CMK87.Load(p.Map + ".json").keys, Leds = p.Keys, InputProduct = p.Products == null ? null : p.MatchesProduct,
+  Keys = CMK87.Load(p.Map + ".json").Keys, Leds = p.Keys, InputProduct = p.Products == null ? null : p.MatchesProduct,
   FeedbackDevice = () => Find(p), MakeLink = () => new TunerUsbLink(p), Present = () => Find(p) != null }).ToArray();
  public static HidDevice? Find(Profile p, bool refresh=false) 
  {
