@@ -40,7 +40,7 @@ namespace DeviceBattery
             }
         }
 
-        public static HidDevice Find() => HidFind.Find(Vid, Pid, 0xFF600061, 64, nameOk: NameOk);
+        public static HidDevice Find() => HidFind.Find(Vid, Pid, 0xFF600061, 64, where: NameOk);
         public static bool Present() { try { return Find() is not null; } catch { return false; } }
 
         // 产品名判型的缓存:键 DevicePath

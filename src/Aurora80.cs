@@ -41,7 +41,7 @@ internal static class Aurora80
     {
         Id = "aurora80", Title = "极光80", P = "lights.aurora80.",
         DeviceTag = "VID_36B0", Keys = Map.keys, Leds = Map.leds,
-        MakeLink = () => new Aurora80Link(),
+        MakeLink = () => new Aurora80Link("aurora80", Find, Map.leds, Blend),
         Present = Present
     };
 }

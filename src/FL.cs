@@ -234,7 +234,7 @@ internal static class FlAlpha
     /// <summary>Search by exact usage, then by report length 65.</summary>
     public static HidSharp.HidDevice Find(int pid, int vid = Vid)
         => HidFind.Find(vid, pid, usage: 0x10000)
-        ?? HidFind.Find(vid, pid, maxInput: 65);
+        ?? HidFind.Find(vid, pid, where: d => d.GetMaxInputReportLength() == 65);
 }
 
 /// <summary>赤暴 HW108 — 128 LEDs driven through the FlAlpha link, found by usage 0x10000 and 64-byte

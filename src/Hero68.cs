@@ -39,7 +39,7 @@ namespace DeviceBattery
             }
         }
 
-        public static HidDevice Find() => HidFind.Find(Vid, Pid, 0xFF600061, 64, nameOk: NameOk);
+        public static HidDevice Find() => HidFind.Find(Vid, Pid, 0xFF600061, 64, where: NameOk);
         public static bool Present() { try { return Find() is not null; } catch { return false; } }
 
         static readonly Dictionary<string, bool> names = new();

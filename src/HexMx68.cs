@@ -42,7 +42,7 @@ namespace DeviceBattery {
                 return names[d.DevicePath] = NameOk(n);
             }
         }
-        public static HidDevice? Find() => HidFind.Find(Vid, Pid, Usage, 65, accept: NameOk);
+        public static HidDevice? Find() => HidFind.Find(Vid, Pid, Usage, 65, where: NameOk);
         /// <summary>
         /// Any exception while probing is reported as not present.
         /// </summary>

@@ -99,7 +99,7 @@ static class Ite8291
   }
   public static HidSharp.HidDevice? Find()
   {
-    try { return HidFind.Find(Vid, Pid, isLighting: IsLightIface); }
+    try { return HidFind.Find(Vid, Pid, where: IsLightIface); }
     catch { return null; }
   }
   public static bool Present() => Find() != null;
