@@ -114,4 +114,79 @@ static class Ite8291
       Present = Present,
     };
   }
+
+  // ===== 灯带 / Logo(048D:7001 / 7000 / 6010,同一 FF03 口,8 字节 feature)=====
+  public static readonly int[] Pids = { Pid };
+  public static readonly int[] LbPids = { 0x7001, 0x7000, 0x6010 };
+  /// <summary>Logo 在 A2 分区字节里的位。</summary>
+  public const int LbLogoBit = 2;
+  public static readonly byte[] LbVerQ = { 0x80, 0, 0, 0, 0, 0, 0, 0 };    // 回包第 1 字节回 80,2..5 是固件版本
+  public static readonly byte[] LbZoneQ = { 0xA2, 0, 0, 0, 0, 0, 0, 0 };   // 回包第 1 字节回 A2,第 2 字节是分区
+  /// <summary>最近一次连上灯带时的探测结果(诊断用)。</summary>
+  public static string LbInfo = "还没连过灯带";
+
+  public static (HidSharp.HidDevice? d, int pid) FindLightbar()
+  {
+    foreach (var pid in LbPids)
+    {
+      try
+      {
+        var d = HidFind.Find(Vid, pid, where: x => x.GetMaxFeatureReportLength() >= 9
+          && x.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Any(u => (u >> 16) == UsagePage)));
+        if (d != null) return (d, pid);
+      }
+      catch { }
+    }
+    return (null, 0);
+  }
+
+  /// <summary>整条灯带单色:14 02 01 调色板第 1 格 = 颜色,08 22 常亮取第 1 格,save = 0。</summary>
+  public static (byte[], byte[]) LbMono(int pid, byte r, byte g, byte b)
+    => (new byte[] { 0x14, 0x02, 0x01, r, g, b, 0, 0 }, new byte[] { 0x08, 0x22, 0x01, 0x00, Brightness, 0x01, 0, 0 });
+
+  /// <summary>Logo 单色:14 03 01 + 08 23;只有 7001 有分区,其余给 null。</summary>
+  public static (byte[], byte[])? LbLogo(int pid, byte r, byte g, byte b)
+    => pid != 0x7001 ? null : (new byte[] { 0x14, 0x03, 0x01, r, g, b, 0, 0 }, new byte[] { 0x08, 0x23, 0x01, 0x00, Brightness, 0x01, 0, 0 });
+
+  /// <summary>要不要发 Logo:这台有分区,且 A2 说有 Logo 区;A2 读不到时 7001 按有 Logo 试发。</summary>
+  public static bool LogoWanted(int pid, int? zone) => LbLogo(pid, 0, 0, 0) != null && (zone is int z ? (z & LbLogoBit) != 0 : pid == 0x7001);
+
+  public static string LbZoneNames(int zone)
+  {
+    var n = new List<string>();
+    if ((zone & 1) != 0) n.Add("灯带");
+    if ((zone & LbLogoBit) != 0) n.Add("Logo");
+    return n.Count == 0 ? $"无分区(0x{zone:X2})" : string.Join(" + ", n);
+  }
+
+  /// <summary>白名单:只放 80 / A2 查询,和本台 LbMono / LbLogo 形状的包(颜色、亮度不超过 Brightness 之外全同)。</summary>
+  public static bool LbAllowed(int pid, byte[]? p)
+  {
+    if (p is not { Length: 8 }) return false;
+    if (p.AsSpan().SequenceEqual(LbVerQ) || p.AsSpan().SequenceEqual(LbZoneQ)) return true;
+    bool Like((byte[], byte[])? t)
+    {
+      if (t is not (byte[] cmd, byte[] data)) return false;
+      if (p[0] == 0x14) return p[1] == cmd[1] && p[2] == cmd[2] && p[6] == 0 && p[7] == 0;
+      return p.AsSpan().SequenceEqual(data);
+    }
+    return Like(LbMono(pid, 0, 0, 0)) || Like(LbLogo(pid, 0, 0, 0));
+  }
+
+  const string LbP = "lights.ite8291-600b.";
+  public static string LightbarMode => IteLightbarCore.CleanMode(Settings.String(LbP + "lightbarMode"));
+  public static string LightbarHex => IteLightbarCore.CleanHex(Settings.String(LbP + "lightbarColor"));
+  public static int LightbarBrightness => Math.Clamp(Settings.Int(LbP + "lightbarBrightness", 100), 0, 100);
+  public static double LightbarSpeed => IteLightbarCore.CleanSpeed(Settings.Double(LbP + "lightbarSpeed", 1));
+  public static string CleanLightbarHex(string? hex) => IteLightbarCore.CleanHex(hex);
+
+  /// <summary>灯带这一帧的单色:follow 模式跟键盘这一帧的平均色,其余按模式算。</summary>
+  public static (byte r, byte g, byte b) LightbarColor(byte[] rgb, string mode, string hex, int brightness, double master, double seconds, double speed)
+  {
+    long r = 0, g = 0, b = 0; int n = rgb.Length / 3;
+    for (int i = 0; i < n * 3; i += 3) { r += rgb[i]; g += rgb[i + 1]; b += rgb[i + 2]; }
+    var avg = n == 0 ? ((byte)0, (byte)0, (byte)0) : ((byte)(r / n), (byte)(g / n), (byte)(b / n));
+    var c = IteLightbarCore.Color(avg, mode, hex, brightness, master, seconds, speed);
+    return (c.R, c.G, c.B);
+  }
 }
