@@ -364,12 +364,12 @@ internal static class CustomFxStore
                 {
                     // The "fam:" prefix keeps family keys apart from plain effect names in the
                     // same set.
-                    if (!seen.Add("fam:" + fm.Fam)) continue;
-                    var vs = ReactiveEffect.Variants(fm.Fam).Where(v => ZoneKnown(v.Name))
-                        .Select(v => new { n = v.Name, p = ReactiveEffect.Family(v.Name)?.Var ?? v.Name }).ToList();
+                    if (!seen.Add("fam:" + fm.Item2)) continue;
+                    var vs = ReactiveEffect.Variants(fm.Item2).Where(v => ZoneKnown(v.Name))
+                        .Select(v => new { n = v.Name, p = ReactiveEffect.Family(v.Name)?.Item3 ?? v.Name }).ToList();
                     // A family whose variants are all unusable in zones is dropped. Otherwise the
                     // listed name falls back to the first usable variant.
-                    if (vs.Count > 0) items.Add(new { t = fm.Label, n = ZoneKnown(n) ? n : vs[0].n, fam = fm.Fam, vs });
+                    if (vs.Count > 0) items.Add(new { t = fm.Item1, n = ZoneKnown(n) ? n : vs[0].n, fam = fm.Item2, vs });
                 }
                 else if (ZoneKnown(n) && seen.Add(n))
                     items.Add(new { t = AgentFxStore.Get(n)?.Name ?? n, n, fam = (string)null, vs = (object)null });
@@ -411,7 +411,7 @@ internal static class CustomFxStore
                 var z = new CustomDef.Zone { Effect = eff, Name = PresetCodec.CleanName(e.TryGetProperty("name", out var zn) && zn.ValueKind == JsonValueKind.String ? zn.GetString() : "") };
                 // Default names number by kept zones, so skipped zones leave no gap.
                 if (z.Name.Length == 0) z.Name = $"第 {d.Zones.Count + 1} 块";
-                if (e.TryGetProperty("speed", out var s) && s.ValueKind == JsonValueKind.Number) z.Speed = Math.Clamp(s.GetDouble(), PresetCodec.SpeedR.min, PresetCodec.SpeedR.max);
+                if (e.TryGetProperty("speed", out var s) && s.ValueKind == JsonValueKind.Number) z.Speed = Math.Clamp(s.GetDouble(), PresetCodec.SpeedR.lo, PresetCodec.SpeedR.hi);
                 // Show zones take no tint.
                 if (e.TryGetProperty("tint", out var h) && h.ValueKind == JsonValueKind.String && ZoneShows.Ref(eff) == null) z.Tint = PresetCodec.NormHex(h.GetString());
                 z.ReadPalette(e);
@@ -464,7 +464,7 @@ internal static class CustomFxStore
             def = DefObj(EditorDef(def ?? NewDef(l.Keys), l.Id, editorKeys)),
             keys = editorKeys.Select(k => new { s = k.Slot, n = k.Name, x = k.Rect.X, y = k.Rect.Y, w = k.Rect.Width, h = k.Rect.Height }),
             ids = zk.Select(k => new { s = k.Slot, id = ZoneCore.Id(k).Text }),
-            quick = ZoneCore.QuickKinds.Select(q => new { id = q.Tag, title = q.Label, keys = ZoneCore.Quick(q.Tag, zk).Select(x => x.Text) }),
+            quick = ZoneCore.QuickKinds.Select(q => new { id = q.Kind, title = q.Label, keys = ZoneCore.Quick(q.Kind, zk).Select(x => x.Text) }),
             dual = l.Player.IsDualLed,
             // 双层预设的上/下两层百分比初值
             dualPresets = ReactiveEffect.DualPresets.Select(p => { var d = ZoneDualDefault(p.Name); return new { n = p.Name, g = p.Group, top = d?.Top ?? 100, bot = d?.Bot ?? 100 }; }),

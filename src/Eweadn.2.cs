@@ -264,4 +264,27 @@ internal static class Eweadn
             };
         }).ToArray();
     }
+
+    // ===== 设置页、校准和画面要问的几项 =====
+
+    /// <summary>直连型号:厂商 HUB / 网页驱动也会写这把键盘,可以选择让给它。</summary>
+    public static bool HubYieldable(string id) => Models.Any(m => m.Id == id && m.Direct);
+
+    /// <summary>「厂商驱动在写时让出来」开关,默认开。</summary>
+    public static bool AutoYield(string prefix) => Settings.Bool(prefix + "hubYield", true);
+
+    public static string? HubHint(string id)
+        => HubYieldable(id) ? "先关掉厂商驱动 / HUB 和网页驱动;它们也在写键盘时,Peldera 会先让出来,安静一阵再接管" : null;
+
+    /// <summary>有上、下两路氛围灯开关的型号(现有型号都没有)。</summary>
+    public static readonly HashSet<string> DualLampIds = [];
+
+    /// <summary>校准时按键码表跳过的没灯槽位(按板;现有型号都没有)。</summary>
+    public static readonly Dictionary<string, HashSet<int>> CalibBlank = [];
+
+    /// <summary>IPI Flash75 空格下的分段灯(型号表里还没有这块板)。</summary>
+    public static readonly int[] Flash75Space = [];
+    public static string Flash75ZoneId(int slot) => $"IPI_FLASH75_LED_{slot}";
+    public static KeySlot[] Flash75RenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, Flash75Space)];
+    public static KeySlot[] Ultra63XRenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, Ultra63XCore.SpaceLeds)];
 }
