@@ -564,8 +564,8 @@ internal static class WootingProto
         int qmax = Math.Max(qr, Math.Max(qg, qb));
         if (qmax == 0) return 0;
 
-        ReadOnlySpan<int> quant = stackalloc int[] { qr, qg, qb };
-        ReadOnlySpan<int> src = stackalloc int[] { r, g, b };
+        Span<int> quant = stackalloc int[] { qr, qg, qb };
+        Span<int> src = stackalloc int[] { r, g, b };
         for (int i = 0; i < 3; i++)
         {
             double k = (double)src[i] / max;
@@ -580,7 +580,7 @@ internal static class WootingProto
         return (ushort)(qr << 11 | qg * 2 << 5 | qb);
     }
 
-    public static byte[] Body(bool v3, ReadOnlySpan<byte> rgb)
+    public static byte[] Body(bool v3, Span<byte> rgb)
     {
         byte[] a = new byte[V2Len];
         a[0] = (byte)(v3 ? 0xD1 : 0xD0);
@@ -598,7 +598,7 @@ internal static class WootingProto
         return a;
     }
 
-    public static byte[][] Packets(bool v3, bool small, int rid, int outLen, ReadOnlySpan<byte> rgb)
+    public static byte[][] Packets(bool v3, bool small, int rid, int outLen, Span<byte> rgb)
     {
         byte[] body = Body(v3, rgb);
         byte[][] packets;
@@ -655,7 +655,7 @@ internal static class WootingProto
         return five;
     }
 
-    public static int ReplyAt(ReadOnlySpan<byte> r, byte cmd)
+    public static int ReplyAt(Span<byte> r, byte cmd)
     {
         // The header may sit at offset 0 or 1, depending on whether the read buffer includes the
         // report ID byte.
@@ -667,13 +667,13 @@ internal static class WootingProto
         return -1;
     }
 
-    public static string Version(ReadOnlySpan<byte> r, int at)
+    public static string Version(Span<byte> r, int at)
     {
         if (r.Length <= at + 8) return "?";
         return $"{r[at + 6]}.{r[at + 7]}.{r[at + 8]}";
     }
 
-    public static int Layout(ReadOnlySpan<byte> r, int at)
+    public static int Layout(Span<byte> r, int at)
     {
         if (r.Length <= at + 9) return -1;
         return r[at + 9];
