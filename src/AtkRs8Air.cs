@@ -128,7 +128,7 @@ internal static class AtkRs8Air
             throw new Exception("RS8 interactive Space identity/count");
         var wave = ReactiveEffect.All.First(e => e.Name.StartsWith("波浪"));
         var colors = wave.RenderT(2, 1, render, new Transform(false, false, false));
-        if (SpaceLeds.Select(i => Convert.ToHexString(colors.AsSpan(i * 3, 3))).Distinct().Count() != SpaceLeds.Length)
+        if (SpaceLeds.Select(i => Convert.ToHexString(colors, i * 3, 3)).Distinct().Count() != SpaceLeds.Length)
             throw new Exception("RS8 spatial wave collapsed");
         // LED 79 starts at byte 79 × 3 = 237. After the 5-byte header it lands at 242–244 in the
         // frame.

@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using HidSharp;
 using DateTime = System.DateTime;
-using Delay = DeviceBattery.Time;
 
 /// <summary>Lighting channel of a Hive-protocol keyboard over HID.
 /// Each frame is written in packets of up to 17 LEDs (0F 86). The start packets 0F 85 01 and

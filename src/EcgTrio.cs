@@ -58,7 +58,7 @@ internal static class EcgTrio
     public static (int code, double at, int row)[] Leds()
     {
         if (leds != null) return leds;
-        var L = LoveShow.Pos().Where(kv => kv.Key != 44).Select(kv => (kv.Key, kv.Value.x, kv.Value.row)).ToList();
+        var L = LoveShow.Pos().Where(kv => kv.Key != 44).Select(kv => (code: kv.Key, at: kv.Value.Cy, row: kv.Value.Row)).ToList();
         // Five extra LEDs split row 4 from 3.783 to 9.834 into fifths and sit at each centre, e.g.
         // the first at 4.388.
         for (int i = 0; i < 5; i++) L.Add((1000 + i, 3.783 + 6.051 * (i + .5) / 5, 4));

@@ -25,7 +25,7 @@ internal sealed class Edge63Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, 
     public byte[] PreviewLEDFrame { get; private set; }
     public SpaceSegments Space { get; set; }
     public bool RawSpace { get; set; }
-    public (double A, double B)? DualDy =>
+    public (double Dx, double Dy)? DualDy =>
         M.Tag == "fuzzy60v2" || M.Tag == "atk-fuzzy63v2" || M.Tag == "atk-rs6v2" ? (-0.25, 0.25) : null;
     public byte[] AltFrame { get; set; }
     public bool Connected => stream != null;

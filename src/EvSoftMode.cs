@@ -80,7 +80,7 @@ sealed class EvSoftMode
         {
             // The guard runs before Drain and Write, so a blocked request never reaches the
             // device. It returns null like a timeout, so callers treat it as a failed request.
-            var why = Lio87Proto.Crush80Block(req, OrigRec, L);
+            var why = Lio87Proto.Crush80Block(req, OrigRec);
             if (why is not null) { Log($"拦下没发({why}):{what} {Lio87Proto.Hex(req, 8 + req[4])}"); return null; }
         }
         Drain(s);

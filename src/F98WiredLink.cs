@@ -6,7 +6,6 @@
 //   · 每包前面垫 1 字节 00(共 65 字节)
 
 using System.Buffers.Binary;
-using DeviceBattery.Hid;
 using HidSharp;
 
 namespace DeviceBattery;

@@ -8,7 +8,7 @@ namespace DeviceBattery;
 sealed class GTS68Link : IFrameLink, IDualLedLink
 {
     const double MinGapMs = 33.333333333333336, FullEverySec = 3;  // 帧间距下限;每 3 秒整帧重发一次
-    public (double Main, double Alt)? DualDy => (0.25, -0.25);
+    public (double Dx, double Dy)? DualDy => (0.25, -0.25);
     public byte[] AltFrame { get; set; }
     readonly int pid;
     readonly string tag;

@@ -83,7 +83,7 @@ internal static class HiveStrip
         });
 
     /// (zones, ledCount, sendLeds) from the board's strip map json; empty on failure.
-    public static (HiveZone[] zones, int count, int? sendLeds) Load(string res)
+    public static (HiveZone[] Zones, int count, int? sendLeds) Load(string res)
     {
         try
         {
