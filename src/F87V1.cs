@@ -417,14 +417,14 @@ internal static class F87V1
             if (owner is null) DevGate.Touch(path, who ?? "其他代码");   // 读型号的那条 Dev 也算在占
             // Share mode 3 lets other handles keep reading and writing; disposition 3 opens an
             // existing device only.
-            h = CreateFile(d.DevicePath!, 0, 0x3, 0, 3, FILE_FLAG_OVERLAPPED, 0);
+            h = CreateFile(d.DevicePath!, 0, 0x3, IntPtr.Zero, 3, FILE_FLAG_OVERLAPPED, IntPtr.Zero);
             if (h.IsInvalid) throw new Exception("打不开键盘接口,错误 " + Marshal.GetLastWin32Error());
             // Allocate at least one byte, even if the interface reports a zero-length feature
             // report.
             buf = Marshal.AllocHGlobal(Math.Max(len, 1));
             // OVERLAPPED 留 64 字节
             ov = Marshal.AllocHGlobal(64);
-            evt = CreateEvent(0, true, false, 0);
+            evt = CreateEvent(IntPtr.Zero, true, false, IntPtr.Zero);
             // The claim is taken only after the handle and buffers exist, so a failed open leaves
             // nothing to release.
             if (owner is not null) DevGate.Claim(path, owner);
@@ -444,7 +444,7 @@ internal static class F87V1
             Marshal.WriteIntPtr(ov, IntPtr.Size == 8 ? 24 : 16, evt);   // hEvent:x64 偏移 24,x86 偏移 16
             // Immediate completion counts as success. For reads, the same buffer serves as input
             // and output.
-            if (DeviceIoControl(h, code, buf, len, output ? buf : 0, output ? len : 0, out _, ov)) return 0;
+            if (DeviceIoControl(h, code, buf, len, output ? buf : IntPtr.Zero, output ? len : 0, out _, ov)) return 0;
             int err = Marshal.GetLastWin32Error();
             if (err != ERROR_IO_PENDING) return err;
             // A return of 0 means the event fired. The request is already done, so
@@ -469,7 +469,7 @@ internal static class F87V1
         public byte[] Get(byte rid = 0x06) { lock (io) { if (disposed) throw new ObjectDisposedException("键盘接口已关闭"); var tmp = new byte[len];  tmp[0] = rid; Marshal.Copy(tmp, 0, buf, len); int err = Io(IOCTL_HID_GET_FEATURE, true, Dev.GetTimeoutMs); if (err != 0) throw new Exception($"读失败,错误 {err}"); Marshal.Copy(buf, tmp, 0, len); return tmp; } }
 
         /// <summary>取消这个句柄上所有未完成的 I/O</summary>
-        public void Cancel() { try { if (!h.IsClosed) CancelIoEx(h, 0); } catch { } }
+        public void Cancel() { try { if (!h.IsClosed) CancelIoEx(h, IntPtr.Zero); } catch { } }
 
         /// <summary>关句柄;I/O 泄漏过就不释放 buf/ov/evt,留给驱动</summary>
         public void Dispose()

@@ -40,6 +40,9 @@ namespace DeviceBattery
         private int softFails;                       // 连续瞬态失败计数(到 2 次才真断开)
         private DateTime retryAt = DateTime.MinValue;
         private DateTime readyAt = DateTime.MinValue;
+        private readonly string opts;                // 板表多给的五项设置(只记日志)
+        private readonly byte[] finalRestore;        // 停止时最后写一条,把键盘交回板载灯效;null = 不写
+        private readonly double periodMs;            // 两次写之间至少隔这么久(毫秒);0 = 不限
         private readonly double tickS;               // 固件节拍周期(秒);0=无
         private long tickRef;                        // 上一次卡住的时刻(Stopwatch ticks)
         private int tickSkips;                       // 本段因避开节拍而跳过的帧数(只记统计)
@@ -63,8 +66,14 @@ namespace DeviceBattery
             byte[] head = null, int minGapMs = 40, double keepAlive = 3,
             (int[] lights, int nOutputs, int maxSkip, int flushNth)? used = null,
             Func<HidDevice, byte> ridOf = null, int[] order = null, bool startGap = false,
-            double failPauseS = 0, double tickS = 0)
+            double failPauseS = 0, double tickS = 0, bool opt1 = false, bool opt2 = false, int opt3 = 0, int opt4 = 0, int opt5 = 0,
+            byte[] finalRestore = null, double periodMs = 0)
         {
+            // The board table passes five more per-board settings after tickS. This copy of the
+            // link has no use for them; they are kept for the connect log only.
+            opts = $"{opt1} {opt2} {opt3} {opt4} {opt5}";
+            this.finalRestore = finalRestore;
+            this.periodMs = periodMs;
             this.find = find ?? F87V1.Find;
             this.tag = tag;
             // Copied because EnsureOpen writes the report id into head[0]. The caller's array is
@@ -330,7 +339,7 @@ namespace DeviceBattery
                 logged = true;
                 Log("灯光接口已连上");
             }
-            Log($"跳帧:相同 / 差 ≤{NearDiff} 不发,静止 {keepAlive:0.###} 秒补一帧");
+            Log($"跳帧:相同 / 差 ≤{NearDiff} 不发,静止 {keepAlive:0.###} 秒补一帧;板表另给 {opts}");
             // Only Fail sets failedBefore. A drop from RecheckModel or Release reopens without the
             // quiet second.
             if (failedBefore)
@@ -458,6 +467,7 @@ namespace DeviceBattery
                     // Stamped before Set, so the gap is start-to-start however long Set blocks.
                     sendAt = t0;
                 }
+                if (periodMs > 0) { var w = periodMs - (DateTime.UtcNow - lastSent).TotalMilliseconds; if (w > 0) Delay.Ms(w); }
                 dev.Set(msg);
                 // prev and lastSent change only after Set returns, so a failed frame never counts
                 // as sent.
@@ -561,6 +571,8 @@ namespace DeviceBattery
 
         public void Release()
         {
+            if (dev != null && finalRestore != null)
+                try { dev.Set(finalRestore); Log("已写交回板载灯效的命令 " + BitConverter.ToString(finalRestore)); } catch (Exception e) { Log("交回板载灯效的命令没写成:" + e.Message); }
             Drop();
         }
     }
