@@ -279,7 +279,7 @@ internal sealed class Gk6xLink : IFrameLink
                 // missRun.
                 if (r < 0) { stPingMiss++; if (stPingMiss <= 3) Log("0C 保活没回包"); }
             }
-            var p = Gk6xProto.Frame(rgb, model.Leds, model.Map.lateral);
+            var p = Gk6xProto.Frame(rgb, model.Leds, model.Map.Edges);
             // A full frame goes out on the first frame after entering, after each FullSec (1
             // second), or on every frame when FullFrames is set.
             bool full = needFull || model.FullFrames || (now - lastFull).TotalSeconds >= FullSec;

@@ -12,6 +12,9 @@ namespace DeviceBattery
         public static readonly (KeySlot[] Keys, int RgbRows, (int Row, int Spare)[] Phantoms) Map =
             UnitMap.Load("k98pro_map.json");
 
+        /// <summary>侧灯条的分区(灯号接在按键之后),从灯条表载入;没有表时为空。</summary>
+        public static readonly HiveZone[] SideZones = HiveStrip.Load("k98pro_extra.json").Zones;
+
         public static HidDevice Find() => HidFind.Find(Vid, Pid, 0xFF600061, 64);
         public static bool Present() { try { return Find() is not null; } catch { return false; } }
 

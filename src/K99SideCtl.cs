@@ -198,7 +198,7 @@ static class K99SideCtl
         var saved = Saved;
         // Streaming counts as off while AmbientControl.Native("lights.") is true.
         var act = K99Side.Plan(streaming && !AmbientControl.Native("lights."), OffWhilePlaying, saved);
-        if (act == K99Side.Action.Keep) return;
+        if (act == K99Side.Action.None) return;
         if (!WiredPresent()) {
             // 等下一次推灯效或开关改动时再试
             Log(why + ":要" + (act == K99Side.Action.TurnOff ? "关灯条" : "恢复灯条") + ",但键盘没插线,下次再做");
