@@ -21,6 +21,8 @@ sealed class Air108Link : IFrameLink
     int featLen = 65;
     readonly HiResWait gap = new();
     (int caps, int num) lockLeds = (-2, -2); DateTime lockAt;
+    /// <summary>Strip zones the board hands in; drawn into the frame's spare LEDs before it goes out.</summary>
+    public HiveStripRender Strips;
     public Air108Link(RyGen2Target t = null) { this.t = t ?? Air108.Target; }
     public bool Connected => stream != null;
     public int FrameMs => 30;
@@ -150,6 +152,7 @@ sealed class Air108Link : IFrameLink
         // own buffer.
         var ct = new byte[378];
         Array.Copy(rgb, ct, Math.Min(378, rgb.Length));
+        Strips?.Apply(ct, Environment.TickCount64 / 1000.0);
         if (t.Tag.StartsWith("valkyrie-"))                    // 锁定灯亮时对应键画成白色
         {
             var (caps, num) = LockLeds();

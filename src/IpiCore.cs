@@ -157,6 +157,36 @@ namespace DeviceBattery
             return o;
         }
 
+        // -------- embers：硫火余烬，暗红底火闪烁，火星从底边往上飘、边走边暗 --------
+        const int EmSparks = 7;                 // 同时在飘的火星数
+        const double EmLife = 1.6, EmRadius = 0.22;
+        static readonly RGB EmBase = new RGB(0.35, 0.04, 0), EmHot = new RGB(1, 0.55, 0.08);
+
+        public static RGB[] Embers(double t, Pts p)
+        {
+            var outp = new RGB[p.X.Length];
+            for (int i = 0; i < outp.Length; i++)
+            {
+                // Base fire: each key flickers on its own slow phase, brighter towards the bottom edge.
+                double flick = 0.55 + 0.45 * Math.Sin(t * (1.3 + Hash(i, 31)) + Hash(i, 32) * 6.28);
+                double low = Clamp01((p.Y[i] + p.Hy) / (2 * p.Hy));
+                var c = EmBase.Scale(flick * (0.4 + 0.6 * low));
+                // Sparks: spark k starts every EmLife at its own x, rises from y = Hy to -Hy and fades.
+                for (int k = 0; k < EmSparks; k++)
+                {
+                    double ph = t / EmLife + k / (double)EmSparks;
+                    int gen = (int)Math.Floor(ph);
+                    double age = ph - gen;
+                    double sx = Hash(gen * EmSparks + k, 33) * 2 - 1, sy = p.Hy - age * 2 * p.Hy;
+                    double d = Math.Sqrt(Math.Pow(p.X[i] - sx, 2) + Math.Pow(p.Y[i] - sy, 2));
+                    double heat = Smooth(EmRadius, 0, d) * (1 - age);
+                    if (heat > 0) c = Mix(c, EmHot, Clamp01(heat));
+                }
+                outp[i] = c;
+            }
+            return outp;
+        }
+
         // -------- starry：随机星闪背景 --------
         public static RGB Starry(double t, int slot)
         {

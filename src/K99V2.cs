@@ -9,6 +9,8 @@ internal static class K99V2 {
   /// </summary>
   public static bool IsK99V2(int? m) => m == 0x1DF;
   public static bool Present() { var d = F87V1.Find(); return d != null && IsK99V2(F87V1.Model(d)); }
+  /// <summary>The F87 interface, only when it reports this model.</summary>
+  public static HidDevice? Find() { var d = F87V1.Find(); return d != null && IsK99V2(F87V1.Model(d)) ? d : null; }
   public static readonly KeySlot[] Keys = CMK87.Load("k99v2_map.json").Keys;
 }
 

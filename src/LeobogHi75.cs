@@ -10,5 +10,7 @@ internal static class LeobogHi75 {
   /// All three codes select the same key map, so variants are not told apart.
   /// </summary>
   public static bool Present() { var d = F87V1.Find(); return d != null && IsHi75(F87V1.Model(d)); }
+  /// <summary>The F87 interface, only when it reports this model.</summary>
+  public static HidDevice? Find() { var d = F87V1.Find(); return d != null && IsHi75(F87V1.Model(d)) ? d : null; }
   public static readonly KeySlot[] Keys = CMK87.Load("leobog_hi75_map.json").Keys;
 }
