@@ -56,6 +56,24 @@ namespace DeviceBattery
         /// </summary>
         public static readonly int[] Mad75DualPids = { 0x3292, 0x32F3 };
         public static readonly int[] Mad75SinglePids = { 0x3293, 0x32BC };
+        /// <summary>空格那几颗灯也按邻近键位摊色(Mad60QBlend.Spread)。现有型号都不用。</summary>
+        public bool Spread;
+        public static readonly Fgg2Model Nano68V2 = new Fgg2Model { Tag = "nano68v2", Pid = 0x32C4, LayoutN = 72, Blend = Mad60Q.LoadBlend("nano68v2_map.json"), Tuned = false, PaceMs = 33, KeepAlive = 0.2, FullFrames = true };
+        /// <summary>
+        /// The 32B7 batch: same layout and blend as Nano68V2.
+        /// </summary>
+        public static readonly Fgg2Model Nano68V2B = new Fgg2Model { Tag = "nano68v2-32b7", Pid = 0x32B7, LayoutN = 72, Blend = Nano68V2.Blend, Tuned = false, PaceMs = 33, KeepAlive = 0.2, FullFrames = true };
+        /// <summary>空格的五段,取自空格分段表。</summary>
+        public static readonly int[] Nano68V2SpaceSlots = SpaceSegments.For("nano68v2")?.Slots ?? Array.Empty<int>();
+        public static readonly int[] Titan75TurboPids = { 0x3242, 0x32C0 };
+        private static readonly (int, double)[][] Titan75TurboBlend = Mad60Q.LoadBlend("titan75turbo_map.json");
+        /// <summary>
+        /// The first PID keeps the bare tag, like its board id.
+        /// </summary>
+        public static Fgg2Model Titan75Turbo(int pid) => new Fgg2Model { Tag = pid == Titan75TurboPids[0] ? "titan75turbo" : $"titan75turbo-{pid:x4}", Pid = pid, LayoutN = 86, Blend = Titan75TurboBlend, Tuned = false, PaceMs = 33, KeepAlive = 0.2, FullFrames = true };
+        public static readonly int[] Titan75TurboSpaceSlots = SpaceSegments.For("titan75turbo")?.Slots ?? Array.Empty<int>();
+        /// <summary>上下两层:每键一颗上灯、一颗下灯,Lower 标出下层。</summary>
+        public static readonly Fgg2Model Titan75TurboDual = new Fgg2Model { Tag = "titan75turbo-dual", Pid = 0x327F, LayoutN = 172, Blend = Mad60Q.LoadBlend("titan75turbodual_map.json"), Tuned = false, PaceMs = 33, KeepAlive = 0.2, FullFrames = true, Lower = Mad60Q.LoadLower("titan75turbodual_map.json") };
         private static readonly (int, double)[][] Mad75SingleBlend = Mad60Q.LoadBlend("mad75single_map.json");
     }
 }

@@ -157,36 +157,6 @@ namespace DeviceBattery
             return o;
         }
 
-        // -------- embers：硫火余烬，暗红底火闪烁，火星从底边往上飘、边走边暗 --------
-        const int EmSparks = 7;                 // 同时在飘的火星数
-        const double EmLife = 1.6, EmRadius = 0.22;
-        static readonly RGB EmBase = new RGB(0.35, 0.04, 0), EmHot = new RGB(1, 0.55, 0.08);
-
-        public static RGB[] Embers(double t, Pts p)
-        {
-            var outp = new RGB[p.X.Length];
-            for (int i = 0; i < outp.Length; i++)
-            {
-                // Base fire: each key flickers on its own slow phase, brighter towards the bottom edge.
-                double flick = 0.55 + 0.45 * Math.Sin(t * (1.3 + Hash(i, 31)) + Hash(i, 32) * 6.28);
-                double low = Clamp01((p.Y[i] + p.Hy) / (2 * p.Hy));
-                var c = EmBase.Scale(flick * (0.4 + 0.6 * low));
-                // Sparks: spark k starts every EmLife at its own x, rises from y = Hy to -Hy and fades.
-                for (int k = 0; k < EmSparks; k++)
-                {
-                    double ph = t / EmLife + k / (double)EmSparks;
-                    int gen = (int)Math.Floor(ph);
-                    double age = ph - gen;
-                    double sx = Hash(gen * EmSparks + k, 33) * 2 - 1, sy = p.Hy - age * 2 * p.Hy;
-                    double d = Math.Sqrt(Math.Pow(p.X[i] - sx, 2) + Math.Pow(p.Y[i] - sy, 2));
-                    double heat = Smooth(EmRadius, 0, d) * (1 - age);
-                    if (heat > 0) c = Mix(c, EmHot, Clamp01(heat));
-                }
-                outp[i] = c;
-            }
-            return outp;
-        }
-
         // -------- starry：随机星闪背景 --------
         public static RGB Starry(double t, int slot)
         {
@@ -270,5 +240,31 @@ namespace DeviceBattery
             new RGB(0.96, 0.18, 0), new RGB(0.96, 0.55, 0),
         };
         const int EmN = 38;                            // 放电槽数
+        const double EmDur = 0.5, EmRadius = 0.2;      // 一次放电亮多久(周期的比例)、多大
+
+        // 暖橙基底上,EmN 个放电槽各按自己的周期在随机位置亮起一团橙火,sin² 起落
+        public static RGB[] Embers(double t, Pts p)
+        {
+            var outp = new RGB[p.X.Length];
+            for (int i = 0; i < outp.Length; i++) outp[i] = EmBase;
+            for (int k = 0; k < EmN; k++)
+            {
+                double ph = t / (1.2 + 1.6 * Hash(k, 51)) + Hash(k, 52) * 9;
+                int cyc = (int)Math.Floor(ph);
+                double frac = ph - cyc;
+                if (frac >= EmDur) continue;
+                double env = Math.Pow(Math.Sin(Math.PI * frac / EmDur), 2);
+                // Each cycle lights at a new spot within the key shell: x in [-1, 1], y in [-Hy, Hy].
+                double sx = Hash(k, cyc * 2 + 53) * 2 - 1, sy = (Hash(k, cyc * 2 + 54) * 2 - 1) * p.Hy;
+                RGB c = EmCols[Math.Min(EmCols.Length - 1, (int)(Hash(k, cyc + 55) * EmCols.Length))];
+                for (int i = 0; i < outp.Length; i++)
+                {
+                    double d = Math.Sqrt(Math.Pow(p.X[i] - sx, 2) + Math.Pow(p.Y[i] - sy, 2));
+                    double u = env * Smooth(EmRadius, 0, d);
+                    if (u > 0) outp[i] = Mix(outp[i], c, u);
+                }
+            }
+            return outp;
+        }
     }
 }
