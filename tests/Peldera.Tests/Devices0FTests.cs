@@ -1,0 +1,110 @@
+using DeviceBattery;
+using Xunit;
+
+namespace Peldera.Tests;
+
+/// <summary>Drivers 0-9 / A-F: links turn frames into the device's reports; no device here, so the
+/// tests hand the links frames and a port of their own.</summary>
+public class Devices0FTests
+{
+    /// <summary>Echoes every packet back, or answers one command byte with FF, and keeps what it was sent.</summary>
+    sealed class EchoPort(byte rejectCmd = 0) : IAge80Port
+    {
+        public readonly List<byte[]> Sent = new();
+        public bool Open() => true;
+        public byte[] Xfer(byte[] p, int waitMs)
+        {
+            Sent.Add((byte[])p.Clone());
+            var r = new byte[32];
+            r[0] = p[0] == rejectCmd ? (byte)0xFF : p[0];
+            return r;
+        }
+        public void Close() { }
+    }
+
+    static byte[] Frame(int leds, Func<int, (byte, byte, byte)> col)
+    {
+        var f = new byte[leds * 3];
+        for (int i = 0; i < leds; i++) (f[i * 3], f[i * 3 + 1], f[i * 3 + 2]) = col(i);
+        return f;
+    }
+
+    [Fact]
+    public void Age80_start_sends_whole_frame_then_6A_and_release_hands_back_with_6B()
+    {
+        var port = new EchoPort();
+        var link = new Age80Link(false, port, quitHook: false);
+        Assert.True(link.Send(Frame(Age80.Leds, i => ((byte)i, 0, 0))));
+        Assert.True(link.Started);
+        link.Release();
+        Assert.Equal(12, port.Sent.Count);
+        Assert.All(port.Sent.Take(10), p => Assert.Equal(Age80.Hsv, p[0]));
+        Assert.Equal(Enumerable.Range(0, 10), port.Sent.Take(10).Select(p => (int)p[1]));
+        Assert.Equal(Age80.Start, port.Sent[10][0]);
+        Assert.Equal(Age80.Stop, port.Sent[11][0]);
+        Assert.All(port.Sent, p => Assert.True(Age80.Allowed(p)));
+    }
+
+    [Fact]
+    public void Age80_rejected_6A_leaves_control_with_the_keyboard()
+    {
+        var port = new EchoPort(rejectCmd: Age80.Start);
+        var link = new Age80Link(false, port, quitHook: false);
+        Assert.False(link.Send(new byte[Age80.Leds * 3]));
+        Assert.False(link.Started);
+        link.Release();
+        Assert.DoesNotContain(port.Sent, p => p[0] == Age80.Stop);
+    }
+
+    [Fact]
+    public void Age80_whitelist_and_replies()
+    {
+        Assert.False(Age80.Allowed(new byte[] { 0x6A, 1 }.Concat(new byte[30]).ToArray()));   // 6A with a payload
+        var bad = Age80.Packets(new byte[0])[0]; bad[1] = 10;                                  // packet index past 9
+        Assert.False(Age80.Allowed(bad));
+        var p = Age80.Cmd(Age80.Start);
+        Assert.Equal(Age80.Reply.Timeout, Age80.Check(p, null));
+        Assert.Equal(Age80.Reply.Rejected, Age80.Check(p, new byte[] { 0xFF }));
+        Assert.Equal(Age80.Reply.Ok, Age80.Check(p, new byte[] { 0x6A }));
+    }
+
+    [Fact]
+    public void Asus_wired_packets_carry_15_slots_each_with_the_slot_colour()
+    {
+        int[] lights = Enumerable.Range(0, 20).ToArray();
+        var pk = AsusKb.Packets(lights, Frame(20, i => ((byte)(i + 1), 0, 0)));
+        Assert.Equal(2, pk.Count);
+        Assert.Equal(15, pk[0][2]);
+        Assert.Equal(5, pk[1][2]);
+        Assert.Equal(16, pk[1][4 + 1]);                 // second packet starts at slot 15, red = 16
+        Assert.All(pk, p => Assert.True(AsusKb.Allowed(p)));
+        pk[1][63] = 1;                                   // a stray byte in the unused tail
+        Assert.False(AsusKb.Allowed(pk[1]));
+    }
+
+    [Fact]
+    public void F87V2_packets_list_each_light_once_and_send_missing_lights_black()
+    {
+        int[] lights = Enumerable.Range(0, 20).ToArray();
+        var pk = F87V2Link.Pack(lights, Frame(10, _ => (9, 8, 7)));
+        Assert.Equal(2, pk.Count);
+        Assert.Equal(14, pk[0][3]);
+        Assert.Equal(6, pk[1][3]);
+        Assert.Equal(new byte[] { 5, 9, 8, 7 }, pk[0].Skip(4 + 5 * 4).Take(4));
+        Assert.Equal(new byte[] { 15, 0, 0, 0 }, pk[1].Skip(4 + 1 * 4).Take(4));     // light 15 is past the frame
+    }
+
+    [Fact]
+    public void Typing_gate_yields_after_a_key_and_while_held_only_when_on()
+    {
+        var gate = new TypingLightGate();
+        Assert.True(gate.Allow(10, 5, false, 0, true, 0));
+        Assert.False(gate.Allow(10.05, 0.1, false, 0, true, 0));        // key 100 ms ago
+        Assert.False(gate.Allow(10.10, 5, true, 0, true, 0));           // held, < 0.5 s since the last frame
+        Assert.True(gate.Allow(10.6, 5, true, 0, true, 0));             // held, 2 fps
+        Assert.Equal(2, gate.Yielded);
+        Assert.True(gate.Allow(10.61, 0.0, true, 0, false, 0));         // switch off: every frame passes
+        Assert.False(gate.Allow(10.62, 5, false, 0.1, true, 0));        // on and idle: paced to frameSec
+        Assert.Equal(2, gate.Yielded);
+    }
+}
