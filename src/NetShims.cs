@@ -107,11 +107,12 @@ namespace DeviceBattery
 
         extension(string s)
         {
-            /// <summary>The string's code points, each as a string (a surrogate pair stays together).</summary>
-            public IEnumerable<string> EnumerateRunes()
+            /// <summary>The string's code points; a lone surrogate comes out as U+FFFD.</summary>
+            public IEnumerable<System.Text.Rune> EnumerateRunes()
             {
                 for (int i = 0; i < s.Length; i++)
-                    yield return char.IsHighSurrogate(s[i]) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]) ? s.Substring(i++, 2) : s[i].ToString();
+                    yield return new System.Text.Rune(char.IsHighSurrogate(s[i]) && i + 1 < s.Length && char.IsLowSurrogate(s[i + 1]) ? char.ConvertToUtf32(s[i], s[++i])
+                        : char.IsSurrogate(s[i]) ? 0xFFFD : s[i]);
             }
         }
 
@@ -124,6 +125,16 @@ namespace DeviceBattery
         {
             public Stream ReadAsStream() => content.ReadAsStreamAsync().GetAwaiter().GetResult();
         }
+    }
+}
+
+namespace System.Text
+{
+    // devices-0-f: the code point EnumerateRunes yields
+    readonly struct Rune(int value)
+    {
+        public int Value { get; } = value;
+        public override string ToString() => char.ConvertFromUtf32(Value);
     }
 }
 
