@@ -286,4 +286,7 @@ public sealed class Press
     public int Slot;
     public double X, Y, T, Hue;
     public double? Up;
+    public Press() { }
+    /// <summary>A press at a canvas point at time t, with no key slot.</summary>
+    public Press(double x, double y, double t) { X = x; Y = y; T = t; }
 }
