@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Linq;
 
 namespace DeviceBattery;
 
@@ -57,5 +58,67 @@ internal static class ProToken
         // Only the first 32 hex chars of the code hash are compared. A missing field reads as null
         // and fails against non-null arguments.
         return a != null && Str(a, "p") == platform && Str(a, "d") == device && Str(a, "h") == CodeHash(code)[..32] ? a : null;
+    }
+
+    // 账号承载的授权令牌:同 Activation,只是拿口令哈希 h(CodeHash 的全长或前 32 位)来对。
+    public static JsonElement? AccountActivation(string token, string h, string platform, string device, string pub)
+    {
+        var a = Verify(token, "LUMOA1", pub);
+        return a != null && h is { Length: >= 32 } && Str(a, "p") == platform && Str(a, "d") == device && Str(a, "h") == h[..32] ? a : null;
+    }
+
+    // 令牌的短标签:宽限、保持记录按它归属。
+    public static string TokenTag(string token) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token ?? ""))).ToLowerInvariant()[..16];
+
+    // 令牌里服务端签的签发时间(Unix 秒),旧令牌没有。
+    public static double? SignedTime(JsonElement? payload) =>
+        payload is { ValueKind: JsonValueKind.Object } el && el.TryGetProperty("iat", out var v) && v.TryGetDouble(out var t)
+        && double.IsFinite(t) && t > 0 ? t : null;
+
+    // 本机宽限 / 保持记录的签名:绑设备指纹,改了数字或挪到别的机器都对不上。
+    public static string GraceSig(string text, double at, string device)
+    {
+        using var m = new HMACSHA256(Encoding.UTF8.GetBytes("peldera-grace|" + device));
+        byte[] h = m.ComputeHash(Encoding.UTF8.GetBytes($"{text}|{(long)Math.Floor(at)}"));
+        return Convert.ToHexString(h, 0, 12).ToLowerInvariant();
+    }
+
+    // 离线宽限剩余秒数:从签发时间、本次运行联网成功、本机记录里最晚的一个起算 window 秒。
+    // 旧令牌(没签发时间、本次也没联网)只靠本机记录,过了 cutoff 就不再给。
+    public static double OfflineLeft(double? signed, double? session, double? local, double now, double window, double cutoff)
+    {
+        if (signed is null && session is null && now >= cutoff) return 0;
+        double? start = new[] { signed, session, local }.Where(x => x is { } v && double.IsFinite(v)).Max();
+        if (start is not { } s) return 0;
+        return Math.Max(0, Math.Min(window, s + window - now));
+    }
+
+    // 宽限过后的一次性保持:记录有效且还没用过 → 现在开始保持并记下(write);
+    // 已用过 → 起点之后 holdSeconds 秒内照给,过了就不给。记录无效不给。
+    public static (bool Deliver, bool Write) HoldDecision(bool valid, double? heldSince, double now, double holdSeconds)
+    {
+        if (!valid) return (false, false);
+        if (heldSince is not { } at) return (true, true);
+        return (now >= at && now - at < holdSeconds, false);
+    }
+
+    // 联网确认的重试时刻(从开始算的秒数),都在 600 秒保持期内。
+    public static readonly double[] VerifyRetryDelays = [0, 30, 120, 300];
+
+    // 距上次联网确认超过 interval(剩余少于 window - interval)就要确认。
+    public static bool NeedsVerify(double left, double window, double interval) => left < window - interval;
+
+    // 复查节流:5 分钟内试过就不发;强制的不等一天,否则上次成功复查满一天才发。
+    public static bool RecheckDue(long now, double lastChecked, long lastTry, bool force) =>
+        now - lastTry > 300 && (force || now - lastChecked >= 86400);
+
+    // 可信的现在:本次运行的记录按单调时钟往前推,往回拨系统时间超过 tolerance 秒就不认;
+    // 上次运行留下的高水位同理。往前拨只会让宽限 / 试用早到期,照用。
+    public static double TrustedNow(double wall, double mono, string boot, double? high, double? stateMono, string stateBoot, double tolerance)
+    {
+        if (high is not { } h || !double.IsFinite(h)) return wall;
+        double floor = stateBoot == boot && stateMono is { } sm && sm >= 0 ? h + Math.Max(0, mono - sm) : h;
+        return wall >= floor - tolerance ? wall : floor;
     }
 }

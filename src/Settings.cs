@@ -290,7 +290,7 @@ internal static class Settings
     }
 
     // ---- typed accessors used across the app ----
-    public static double Double(string k, double def)
+    public static double Double(string k, double def = 0)
     {
         lock (Lock)
         {
@@ -300,7 +300,7 @@ internal static class Settings
         }
     }
 
-    public static bool Bool(string k, bool def)
+    public static bool Bool(string k, bool def = false)
     {
         lock (Lock)
         {
@@ -308,7 +308,7 @@ internal static class Settings
         }
     }
 
-    public static int Int(string k, int def)
+    public static int Int(string k, int def = 0)
     {
         lock (Lock)
         {
