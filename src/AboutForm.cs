@@ -101,7 +101,7 @@ internal sealed class AboutForm : Form
         // 窗口成型后量一次；DPI 变了再量。
         Load += (_, _) => FitScreen();
         // Deferred so the measurement runs after the form has rescaled to the new DPI.
-        DpiChanged += (_, _) => BeginInvoke(FitScreen);
+        this.DpiChanged += (_, _) => BeginInvoke(FitScreen);
     }
 
     /// <summary>量一次全文高度；窗口比工作区高时，简介区改成内嵌滚动，窗口收进工作区。</summary>

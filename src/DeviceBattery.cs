@@ -17,7 +17,7 @@ internal sealed class FbPill : Button
     /// <summary>True paints the accent.</summary>
     public bool Selected { get => selected; set { if (selected == value) return; selected = value; Invalidate(); } }
 
-    private float S => DeviceDpi / 96f;   // CSS pixels → device pixels at this DPI
+    private float S => this.DeviceDpi / 96f;   // CSS pixels → device pixels at this DPI
 
     public FbPill(Kinds k, string text)
     {
@@ -158,7 +158,7 @@ internal sealed class FbField : Panel
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics g = e.Graphics;
-        float s = DeviceDpi / 96f;
+        float s = this.DeviceDpi / 96f;
         g.Clear(Parent?.BackColor ?? FbColors.Bg);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         bool focused = Box.Focused;

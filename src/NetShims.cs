@@ -100,6 +100,35 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // ---- shell / licence ----
+        extension<T>(IEnumerable<T> src)
+        {
+            public T? Max(IComparer<T> comparer) { T? best = default; bool any = false; foreach (var x in src) if (!any || comparer.Compare(x, best!) > 0) { best = x; any = true; } return best; }
+        }
+
+        // Mono's WinForms draws at 96 DPI and never moves a window to another DPI.
+        extension(System.Windows.Forms.Control c)
+        {
+            public int DeviceDpi => 96;
+        }
+
+        extension(System.Windows.Forms.Form f)
+        {
+            public EventHandler? DpiChanged { get => null; set { } }
+        }
+
+        // Mono's TextBox draws no placeholder: the text is kept and not shown.
+        extension(System.Windows.Forms.TextBox t)
+        {
+            public string PlaceholderText { get => t.AccessibleDescription ?? ""; set => t.AccessibleDescription = value; }
+        }
+
+        // .NET Framework's ECDsa signs and verifies in IEEE P1363 form already.
+        extension(ECDsa ec)
+        {
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) => ec.VerifyData(data, signature, hash);
+        }
     }
 }
 
@@ -111,6 +140,11 @@ namespace System
         public static bool IsWindowsVersionAtLeast(int major, int minor = 0, int build = 0, int revision = 0)
             => IsWindows() && Environment.OSVersion.Version >= new Version(major, minor, build, revision);
     }
+}
+
+namespace System.Security.Cryptography
+{
+    enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }   // shell / licence
 }
 
 namespace System.Numerics

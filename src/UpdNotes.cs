@@ -17,7 +17,7 @@ internal sealed class UpdNotes:Panel
     private static extern int SetWindowTheme(nint h,string app,string id);
     // 滚动区滚动条走资源管理器深色配色。
     private UpdateCore.LogItem item=null!;
-    private float S=>DeviceDpi/96f;
+    private float S=>this.DeviceDpi/96f;
     private const TextFormatFlags Flags=TextFormatFlags.NoPadding|TextFormatFlags.SingleLine;
     private const TextFormatFlags TWrap=TextFormatFlags.NoPadding|TextFormatFlags.WordBreak;
     // 换行布局缓存。
