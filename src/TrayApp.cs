@@ -28,7 +28,7 @@ internal sealed class TrayApp : ApplicationContext
         {
             // The NotifyIcon's private _window and _id fields are read by reflection. If either
             // field is missing or the window has no handle, the icon is reported as not shown.
-            if (trayWindowF?.GetValue(tray) is not NativeWindow win || win.Handle == 0
+            if (trayWindowF?.GetValue(tray) is not NativeWindow win || win.Handle == IntPtr.Zero
                 || trayIdF?.GetValue(tray) is not int id) return null;
             // cbSize must be the marshalled size of the struct. Item stays empty, so the icon is
             // identified by window handle plus id.
@@ -191,7 +191,7 @@ internal sealed class TrayApp : ApplicationContext
         System.Threading.Tasks.Task.Run(() =>
         {
             try { Lights.PruneUnusedDefaults(); }
-            catch (Exception ex) { CrashGuard.Report("清理设置出错(接着跑)", ex, throwNow: false); }
+            catch (Exception ex) { CrashGuard.Report("清理设置出错(接着跑)", ex, fatal: false); }
         });   // 启动时顺手清掉用不到的默认设置 —— 放后台,别堵 UI 线程
         KeyDebounce.Start(ui);
         KeymapHud.Ui = ui;
@@ -509,13 +509,13 @@ internal sealed class TrayApp : ApplicationContext
         /// monitor power setting. Flags 0 sends notifications to this window's handle. A failed
         /// registration is only logged, so display-off pausing simply never fires.
         /// </summary>
-        public PowerWin(TrayApp a) { app = a; try { CreateHandle(new CreateParams { Caption = "DeviceBattery.Power" }); var id = Environment.OSVersion.Version >= new Version(6, 2) ? ConsoleDisplayState : MonitorPowerOn; var tag = id == ConsoleDisplayState ? "CONSOLE_DISPLAY_STATE" : "MONITOR_POWER_ON"; if (RegisterPowerSettingNotification(Handle, ref id, 0) == IntPtr.Zero) KMLog.Write($"注册显示器状态通知失败({tag},错误 {System.Runtime.InteropServices.Marshal.GetLastWin32Error()})", "[睡眠]"); else KMLog.Write("已注册显示器状态通知(" + tag + ")", "[睡眠]"); } catch (Exception ex) { CrashGuard.Report("注册显示器状态通知出错(接着跑)", ex, throwNow: false); } }
+        public PowerWin(TrayApp a) { app = a; try { CreateHandle(new CreateParams { Caption = "DeviceBattery.Power" }); var id = Environment.OSVersion.Version >= new Version(6, 2) ? ConsoleDisplayState : MonitorPowerOn; var tag = id == ConsoleDisplayState ? "CONSOLE_DISPLAY_STATE" : "MONITOR_POWER_ON"; if (RegisterPowerSettingNotification(Handle, ref id, 0) == IntPtr.Zero) KMLog.Write($"注册显示器状态通知失败({tag},错误 {System.Runtime.InteropServices.Marshal.GetLastWin32Error()})", "[睡眠]"); else KMLog.Write("已注册显示器状态通知(" + tag + ")", "[睡眠]"); } catch (Exception ex) { CrashGuard.Report("注册显示器状态通知出错(接着跑)", ex, fatal: false); } }
         // 消息回调里抛出的异常会把消息泵带走、托盘 UI 停止响应:整体兜住
         protected override void WndProc(ref Message m)
         {
             // LParam points to a POWERBROADCAST_SETTING: the GUID at offset 0, DataLength at 16
             // and the DWORD value at 20, which is what ReadInt32(…, 20) reads.
-            if (m.Msg == WM_POWERBROADCAST && (int)m.WParam == PBT_POWERSETTINGCHANGE && m.LParam != 0)
+            if (m.Msg == WM_POWERBROADCAST && (int)m.WParam == PBT_POWERSETTINGCHANGE && m.LParam != IntPtr.Zero)
             {
                 try
                 {
@@ -598,7 +598,7 @@ internal sealed class TrayApp : ApplicationContext
                 }
                 List<ValueTuple<string, string>> un;
                 try { un = Unsupported.Present().ToList(); }
-                catch (Exception ex) { CrashGuard.Report("查不支持的键盘出错(接着跑)", ex, throwNow: false); un = new(); }
+                catch (Exception ex) { CrashGuard.Report("查不支持的键盘出错(接着跑)", ex, fatal: false); un = new(); }
                 bool mch = false, fl = false, f87 = false, g87 = false;
                 try { mch = MCHOSE.Present(); } catch { }
                 // 只读诊断 / 测试台的在线状态:菜单项和打开灯效窗口时要用
@@ -614,7 +614,7 @@ internal sealed class TrayApp : ApplicationContext
                     cMchose = mch; cFlTest = fl; cF87 = f87; cIsG87 = g87; cUnsupported = un;
                     BuiltinKeyboard.Warm();
                     // 设备拼图按最新在线设备重建
-                    try { DeviceCanvas.Refresh(); } catch (Exception ex) { CrashGuard.Report("设备拼图重建出错(接着跑)", ex, throwNow: false); }
+                    try { DeviceCanvas.Refresh(); } catch (Exception ex) { CrashGuard.Report("设备拼图重建出错(接着跑)", ex, fatal: false); }
                     if (!firstScanLogged)
                     {
                         firstScanLogged = true; BootTrace.Mark("第一次查键盘完成:" + (here.Count == 0 ? "一块都没认到" : string.Join("、", here.Select(l => l.Id))));
@@ -650,8 +650,8 @@ internal sealed class TrayApp : ApplicationContext
         {
             var fresh = new List<BatteryReading>();
             var gone = new HashSet<string>();
-            try { fresh.AddRange(LogiBattery.Scan()); } catch (Exception ex) { CrashGuard.Report("读罗技电量出错(接着跑)", ex, throwNow: false); }
-            try { fresh.AddRange(BatterySources.ReadAll()); } catch (Exception ex) { CrashGuard.Report("读电量出错(接着跑)", ex, throwNow: false); }
+            try { fresh.AddRange(LogiBattery.Scan()); } catch (Exception ex) { CrashGuard.Report("读罗技电量出错(接着跑)", ex, fatal: false); }
+            try { fresh.AddRange(BatterySources.ReadAll()); } catch (Exception ex) { CrashGuard.Report("读电量出错(接着跑)", ex, fatal: false); }
             foreach (var t in BatterySources.Table.Where(t => t.Poll != null))
                 try { if (!t.Present()) gone.Add(t.Spec.Id); } catch { gone.Add(t.Spec.Id); }
             ui.Post(_ =>
@@ -770,7 +770,7 @@ internal sealed class TrayApp : ApplicationContext
         if (speaker.IsPresent)
             m.Items.Add(Status(L10n.L("K20 GT 音箱…"), Short(speaker.MenuStatus), (_, _) => OpenSpeaker()));
 
-        m.Items.Add(new ToolStripMenuItem(L10n.L("改键…"), null, (_, _) => KeymapForm.Open()));   // 键盘单键改键
+        m.Items.Add(new ToolStripMenuItem(L10n.L("改键…"), null, (_, _) => KeymapForm.Open(null)));   // 键盘单键改键
         // sep1 is the item count before the first separator. The second separator is added only if
         // something followed that separator.
         if (m.Items.Count > sep1 + 1)   // 设备那一段和下面的管理菜单用一条水平分隔线隔开(没设备就不要多一条)
@@ -792,7 +792,7 @@ internal sealed class TrayApp : ApplicationContext
         m.Items.Add(new ToolStripMenuItem(L10n.L("以管理员身份运行（游戏里也响应按键）"), null, (_, _) => ToggleAdmin()) { Checked = Admin.Wanted && Admin.IsElevated });
         m.Items.Add(LangMenu());
         var backup = new ToolStripMenuItem(L10n.L("配置备份"));
-        backup.DropDownItems.Add(new ToolStripMenuItem(L10n.L("导出配置…"), null, (_, _) => ConfigBackup.Export()));
+        backup.DropDownItems.Add(new ToolStripMenuItem(L10n.L("导出配置…"), null, (_, _) => ConfigBackup.Export(null)));
         backup.DropDownItems.Add(new ToolStripMenuItem(L10n.L("导入配置…"), null, (_, _) => ConfigBackup.Import(null, Restart)));
         m.Items.Add(backup);
         m.Items.Add(new ToolStripMenuItem(L10n.L("账号…"), null, (_, _) => Account.Show()));
@@ -1088,6 +1088,32 @@ internal sealed class TrayApp : ApplicationContext
     {
         var l = boards.FirstOrDefault(b => b.Id == id);
         if (l != null) OpenLights(l);
+    }
+
+    // 灯效窗口页面上的入口(静态:窗口里只拿得到类名)
+    public static void OpenKeymap() => KeymapForm.Open(Instance?.boards.FirstOrDefault(l => l.Id == Settings.String("peldera.defaultBoard"))?.Board);
+
+    /// <summary>打开这块键盘的灯效窗口(page 是页面要切到的那一页,页面自己切)。</summary>
+    public static void OpenLight(string id, string page) => Instance?.OpenBoard(id);
+
+    /// <summary>Agent 灯效文件夹:外部写灯效的工具(如 Codex)把 JSON / 脚本放进这里,Peldera 读进来。</summary>
+    public static void OpenCodexFxFolder()
+    {
+        try
+        {
+            Directory.CreateDirectory(AgentFxStore.DirectoryPath);
+            Process.Start(new ProcessStartInfo(AgentFxStore.DirectoryPath) { UseShellExecute = true });
+        }
+        catch (Exception e) { KMLog.Write("打开 Agent 灯效文件夹失败:" + e.Message, "[托盘]"); }
+    }
+
+    /// <summary>从当前灯效窗口打开 Agent 灯效编辑框,存好后刷新那个窗口的灯效列表。</summary>
+    public static void AgentFxQuick()
+    {
+        var app = Instance; if (app == null) return;
+        var (l, wf) = app.webForms.FirstOrDefault(p => p.Value == Form.ActiveForm || p.Value.Visible) is { Key: { } k, Value: { } v } ? (k, v) : (null, null);
+        if (l == null) { app.OpenLights(); return; }
+        AgentFxDialog.Open(wf, l.Keys, () => { if (!wf!.IsDisposed) wf.SendGroups(); }, null, null, l.Board);
     }
 
     List<(string, string)> cUnsupported = new();
