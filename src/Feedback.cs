@@ -153,7 +153,7 @@ namespace DeviceBattery
                                     var rd = d.GetReportDescriptor();
                                     all = rd.DeviceItems.SelectMany(i => i.Usages.GetAllValues()).Distinct().Take(16).ToArray();
                                     rids = rd.InputReports.Concat(rd.OutputReports).Concat(rd.FeatureReports)
-                                             .Select(r => r.ReportID).Distinct().Take(32).ToArray();
+                                             .Select(r => (int)r.ReportID).Distinct().Take(32).ToArray();
                                 } catch { }
                             }
                             return (d, all, rids);

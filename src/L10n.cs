@@ -122,7 +122,7 @@ static class L10n
 
     /// <summary>按 {n} 填参数。一遍替换完,值里带的「{2}」不会再被当成占位符;
     /// 没有对应参数的占位符原样保留。</summary>
-    public static string Fill(string s, object[] args) => Ph.Replace(s, m =>
+    public static string Fill(string s, params object[] args) => Ph.Replace(s, m =>
         int.TryParse(m.Groups[1].Value, out var i) && i < args.Length
             ? Convert.ToString(args[i], CultureInfo.CurrentCulture) ?? ""
             : m.Value);

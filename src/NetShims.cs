@@ -107,6 +107,17 @@ namespace DeviceBattery
             public T? Max(IComparer<T> comparer) { T? best = default; bool any = false; foreach (var x in src) if (!any || comparer.Compare(x, best!) > 0) { best = x; any = true; } return best; }
         }
 
+        extension(Stopwatch)
+        {
+            public static TimeSpan GetElapsedTime(long start, long end) => TimeSpan.FromTicks((long)((end - start) * (TimeSpan.TicksPerSecond / (double)Stopwatch.Frequency)));
+        }
+
+        extension(System.Net.Http.HttpContent c)
+        {
+            public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+            public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
+        }
+
         // Mono's WinForms draws at 96 DPI and never moves a window to another DPI.
         extension(System.Windows.Forms.Control c)
         {
@@ -140,6 +151,18 @@ namespace System
         public static bool IsWindowsVersionAtLeast(int major, int minor = 0, int build = 0, int revision = 0)
             => IsWindows() && Environment.OSVersion.Version >= new Version(major, minor, build, revision);
     }
+}
+
+namespace System.Runtime.Loader
+{
+    /// <summary>.NET Framework has no load contexts; the type stands so the startup preload names it (shell).</summary>
+    static class AssemblyLoadContext { }
+}
+
+namespace System.Runtime.Versioning
+{
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method | AttributeTargets.Field, AllowMultiple = true)]
+    sealed class SupportedOSPlatformGuardAttribute(string platformName) : Attribute { public string PlatformName { get; } = platformName; }   // shell
 }
 
 namespace System.Security.Cryptography

@@ -557,8 +557,8 @@ internal static class RamTest
                 // whatever the failed block write left behind.
                 if (!bus.WriteWordData(e.Addr, 0x00, Swap(target))) throw new Exception($"ENE 0x{e.Addr:X2} 没应答");
             }
-            foreach (var b in data)
-                if (!bus.WriteByteData(e.Addr, 0x01, b)) throw new Exception($"ENE 0x{e.Addr:X2} 写颜色没应答");
+            foreach (var v in data)
+                if (!bus.WriteByteData(e.Addr, 0x01, v)) throw new Exception($"ENE 0x{e.Addr:X2} 写颜色没应答");
         }
     }
 

@@ -34,7 +34,7 @@ internal static class ShareCore
         public string Kind = "";
         public string Name = "";
         public string Ref;
-        public JsonNode Data;
+        public JsonObject Data;
     }
 
     static readonly JsonSerializerOptions Indented = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -57,10 +57,10 @@ internal static class ShareCore
         return RefRx.IsMatch(s) ? s : null;
     }
 
-    /// <summary>导出文件(JSON)做成分享内容;不是 JSON 返回 null。</summary>
-    public static JsonNode DataFromFile(byte[] file)
+    /// <summary>导出文件(JSON 对象)做成分享内容;不是 JSON 对象返回 null。</summary>
+    public static JsonObject DataFromFile(byte[] file)
     {
-        try { return file == null ? null : JsonNode.Parse(Encoding.UTF8.GetString(file).TrimStart('\uFEFF')); }
+        try { return file == null ? null : JsonNode.Parse(Encoding.UTF8.GetString(file).TrimStart('\uFEFF')) as JsonObject; }
         catch { return null; }
     }
 
@@ -126,6 +126,6 @@ internal static class ShareCore
         if (!Kinds.Contains(kind)) throw new ShareException(Err.UnknownKind);
         string name = o["n"] is JsonValue nv && nv.TryGetValue<string>(out var s) ? s : "";
         string r = o["r"] is JsonValue rv && rv.TryGetValue<string>(out var rs) ? CleanRef(rs) : null;
-        return new Payload { V = v, Kind = kind, Name = name, Ref = r, Data = o["d"]?.DeepClone() };
+        return new Payload { V = v, Kind = kind, Name = name, Ref = r, Data = o["d"]?.DeepClone() as JsonObject };
     }
 }

@@ -6,7 +6,7 @@ namespace DeviceBattery;
 internal static class WinShape
 {
     [StructLayout(LayoutKind.Sequential)]
-    public struct RECT { public int Left, Top, Right, Bottom; }
+    public struct RECT { public int L, T, R, B; }
 
     /// <summary>这个窗口现在是自己切的外形(有 Region)。</summary>
     public static bool Active(Form f) => !f.IsDisposed && f.Region != null;
