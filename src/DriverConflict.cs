@@ -62,6 +62,9 @@ internal static class DriverConflict
         v is null || (v.Vids.Length == 0 && v.Ids.Length == 0 && v.Extra is null) ||
         v.Vids.Contains(VidOf(l)) || v.Ids.Any(p => l.Id.StartsWith(p, StringComparison.OrdinalIgnoreCase)) || (v.Extra?.Invoke(l) ?? false);
 
+    /// <summary>冲突进程所在的宿主程序(提示里用);退出尝试结束后清空,下次检测重新认。</summary>
+    public static string? HostedByApp;
+
     /// <summary>持久化"不再提示"的进程名列表。</summary>
     public static HashSet<string> Ignored
     {

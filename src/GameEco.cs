@@ -25,6 +25,13 @@ static class GameEco
         set { Settings.Set("lights.gameEco", value); Log("游戏时降低灯效占用 → " + (value ? "开" : "关")); Poll(); }
     }
 
+    /// <summary>灯效窗口里「游戏时也降帧率」那一项(设置 lights.gameEcoFps,默认关)。</summary>
+    public static bool FpsEnabled
+    {
+        get => Settings.Bool("lights.gameEcoFps");
+        set { Settings.Set("lights.gameEcoFps", value); Log("游戏时降低帧率 → " + (value ? "开" : "关")); }
+    }
+
     /// <summary>兼容保留:降载时把时长加倍,不超过上限。</summary>
     public static double Stretch(double s, double max) => active ? Math.Min(max, s * 2) : s;
     /// <summary>兼容保留:不再在写入点整体拉长。</summary>

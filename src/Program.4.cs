@@ -42,6 +42,8 @@ internal sealed class EweadnLink : IFrameLink
         direct = Eweadn.ModelOf(pid)?.Direct ?? false;
         nexusPacer = new(null, wait.Ms);
     }
+    /// <summary>校准期间置上:不把键盘让给官方驱动(Eweadn 的自动让出)。</summary>
+    public bool NoYield;
     public bool Connected => stream != null;
     /// <summary>此型号一整轮要走这么久:Nexus 40ms;慢回传机型 16ms;其他直驱 8ms;接管模式 32ms</summary>
     public int FrameMs => pid == PidNexus ? 40 : SlowRx ? 16 : direct ? 8 : 32;

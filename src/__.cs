@@ -31,6 +31,13 @@ public readonly record struct RGB(double R, double G, double B)
 
 internal static class ColorMath
 {
+    /// <summary>
+    /// Colour at position u of a cyclic palette: the user's HSV stops (ReactiveEffect.LineGrad) or, with
+    /// none, the rainbow. u wraps into [0, 1).
+    /// </summary>
+    public static RGB Sample((double, double, double)[] stops, double u) =>
+        stops is { Length: >= 2 } ? ReactiveEffect.LineGrad(stops, FmodP(u, 1)) : Hsv(u, 1, 1);
+
     public static RGB Hsv(double h, double s, double v)
     {
         // h wraps into [0, 1): 1.25 becomes 0.25 and -0.25 becomes 0.75.
