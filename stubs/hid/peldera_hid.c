@@ -1,0 +1,270 @@
+/*
+ * STAND-IN KEYBOARD: virtual HID devices for HidSharp under Mono. No keyboard exists on this machine; this small
+ * library stands in for one or more, so that the program's own device code (Present, MakeLink, its links) runs.
+ *
+ * HidSharp.dll.config (beside HidSharp.dll) sends HidSharp's libudev.so.1 calls here, and renames its libc calls
+ * open/close/read/write/poll/ioctl/eventfd to phid_*; nothing else in the process is touched.
+ *
+ * PELDERA_HID_DEVICES names a plain file, one device a line:   VID PID DESCRIPTOR_HEX PRODUCT NAME ...
+ *   (VID and PID in hex, the HID report descriptor in hex, the rest of the line is the product name; # starts a comment)
+ * With the variable unset, every udev call goes on to the real libudev.so.1 and every libc call to libc: the run is
+ * an ordinary one.
+ * PELDERA_HID_LOG names the log file (default: the devices file + ".log"). Every output and feature report the
+ * program sends is appended to it: "<devnode> <vid>:<pid> output|feature <hex bytes>".
+ * A feature read returns the last feature report written with that report id, else zeros; input reads get nothing.
+ */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <fcntl.h>
+#include <poll.h>
+#include <stdarg.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/eventfd.h>
+#include <sys/ioctl.h>
+#include <unistd.h>
+#include <linux/hidraw.h>
+#include <pthread.h>
+
+#define MAX_DEVICES 32
+#define MAX_OPEN 64
+
+typedef struct dev {
+    int kind;                     /* 1 = hidraw node, 2 = its usb_device parent */
+    struct dev *parent;
+    int index, vid, pid;
+    char product[128], serial[32], syspath[96], devnode[64], vidhex[8], pidhex[8];
+    unsigned char desc[HID_MAX_DESCRIPTOR_SIZE];
+    int desclen;
+    unsigned char feature[256][256]; /* last feature report written, by report id */
+    int featurelen[256];
+} dev;
+
+typedef struct entry { const char *name; struct entry *next; } entry;
+
+static dev devices[MAX_DEVICES], parents[MAX_DEVICES];
+static entry entries[MAX_DEVICES];
+static int ndevices = -1;         /* -1: not read yet, -2: variable unset (pass through) */
+static struct { int fd; dev *d; } opened[MAX_OPEN];
+static char logpath[512];
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
+static int fake_udev;             /* handles we give out when standing in */
+
+static int hexval(int c) { return c >= '0' && c <= '9' ? c - '0' : c >= 'a' && c <= 'f' ? c - 'a' + 10 : c >= 'A' && c <= 'F' ? c - 'A' + 10 : -1; }
+
+static void load(void)
+{
+    if (ndevices != -1) return;
+    const char *path = getenv("PELDERA_HID_DEVICES");
+    if (!path || !*path) { ndevices = -2; return; }
+    const char *lp = getenv("PELDERA_HID_LOG");
+    snprintf(logpath, sizeof logpath, "%s", lp && *lp ? lp : path);
+    if (!(lp && *lp)) strncat(logpath, ".log", sizeof logpath - strlen(logpath) - 1);
+    ndevices = 0;
+    FILE *f = fopen(path, "r");
+    if (!f) return;
+    char line[4096];
+    while (ndevices < MAX_DEVICES && fgets(line, sizeof line, f)) {
+        char *p = line; while (*p == ' ' || *p == '\t') p++;
+        if (*p == '#' || *p == '\n' || !*p) continue;
+        unsigned vid, pid; int used = 0;
+        char hex[2 * HID_MAX_DESCRIPTOR_SIZE + 1];
+        if (sscanf(p, "%x %x %8192s %n", &vid, &pid, hex, &used) < 3) continue;
+        dev *d = &devices[ndevices], *u = &parents[ndevices];
+        memset(d, 0, sizeof *d); memset(u, 0, sizeof *u);
+        d->kind = 1; u->kind = 2; d->parent = u; d->index = u->index = ndevices;
+        d->vid = u->vid = (int)vid; d->pid = u->pid = (int)pid;
+        for (int i = 0; hex[i] && hex[i + 1] && d->desclen < HID_MAX_DESCRIPTOR_SIZE; i += 2)
+            d->desc[d->desclen++] = (unsigned char)(hexval(hex[i]) * 16 + hexval(hex[i + 1]));
+        char *name = p + used; name[strcspn(name, "\r\n")] = 0;
+        snprintf(u->product, sizeof u->product, "%s", *name ? name : "Stand-in keyboard");
+        snprintf(u->serial, sizeof u->serial, "STANDIN%04d", ndevices);
+        snprintf(u->vidhex, sizeof u->vidhex, "%04x", vid); snprintf(u->pidhex, sizeof u->pidhex, "%04x", pid);
+        snprintf(d->syspath, sizeof d->syspath, "/sys/devices/peldera-standin/usb%d/hidraw/hidraw%d", ndevices, ndevices);
+        snprintf(u->syspath, sizeof u->syspath, "/sys/devices/peldera-standin/usb%d", ndevices);
+        snprintf(d->devnode, sizeof d->devnode, "/dev/peldera-standin-hidraw%d", ndevices);
+        entries[ndevices].name = d->syspath;
+        if (ndevices > 0) entries[ndevices - 1].next = &entries[ndevices];
+        ndevices++;
+    }
+    fclose(f);
+}
+
+static int standing_in(void) { load(); return ndevices >= 0; }
+
+/* ---------- the real libudev, for an ordinary run ---------- */
+static void *real(const char *name)
+{
+    static void *h;
+    if (!h) h = dlopen("libudev.so.1", RTLD_NOW | RTLD_LOCAL);
+    return h ? dlsym(h, name) : NULL;
+}
+#define PASS(ret, name, ...) do { ret (*fn)() = (ret (*)())real(#name); return fn ? fn(__VA_ARGS__) : (ret)0; } while (0)
+#define PASSV(name, ...) do { void (*fn)() = (void (*)())real(#name); if (fn) fn(__VA_ARGS__); return; } while (0)
+
+static dev *bysyspath(const char *p)
+{
+    for (int i = 0; i < ndevices; i++) {
+        if (!strcmp(devices[i].syspath, p)) return &devices[i];
+        if (!strcmp(parents[i].syspath, p)) return &parents[i];
+    }
+    return NULL;
+}
+
+void *udev_new(void) { if (standing_in()) return &fake_udev; PASS(void *, udev_new); }
+void *udev_ref(void *u) { if (standing_in()) return u; PASS(void *, udev_ref, u); }
+void udev_unref(void *u) { if (standing_in()) return; PASSV(udev_unref, u); }
+
+/* hot-plug: the stand-in's devices never come or go, so the monitor's fd never becomes readable */
+void *udev_monitor_new_from_netlink(void *u, const char *name) { if (standing_in()) return &fake_udev; PASS(void *, udev_monitor_new_from_netlink, u, name); }
+void udev_monitor_unref(void *m) { if (standing_in()) return; PASSV(udev_monitor_unref, m); }
+int udev_monitor_filter_add_match_subsystem_devtype(void *m, const char *s, const char *t) { if (standing_in()) return 0; PASS(int, udev_monitor_filter_add_match_subsystem_devtype, m, s, t); }
+int udev_monitor_enable_receiving(void *m) { if (standing_in()) return 0; PASS(int, udev_monitor_enable_receiving, m); }
+int udev_monitor_get_fd(void *m) { static int fd = -1; if (standing_in()) { if (fd < 0) fd = eventfd(0, EFD_NONBLOCK); return fd; } PASS(int, udev_monitor_get_fd, m); }
+void *udev_monitor_receive_device(void *m) { if (standing_in()) return NULL; PASS(void *, udev_monitor_receive_device, m); }
+
+void *udev_enumerate_new(void *u) { if (standing_in()) return &entries; PASS(void *, udev_enumerate_new, u); }
+void *udev_enumerate_ref(void *e) { if (standing_in()) return e; PASS(void *, udev_enumerate_ref, e); }
+void udev_enumerate_unref(void *e) { if (standing_in()) return; PASSV(udev_enumerate_unref, e); }
+int udev_enumerate_add_match_parent(void *e, void *d) { if (standing_in()) return 0; PASS(int, udev_enumerate_add_match_parent, e, d); }
+int udev_enumerate_add_match_subsystem(void *e, const char *s) { if (standing_in()) return 0; PASS(int, udev_enumerate_add_match_subsystem, e, s); }
+int udev_enumerate_scan_devices(void *e) { if (standing_in()) return 0; PASS(int, udev_enumerate_scan_devices, e); }
+void *udev_enumerate_get_list_entry(void *e) { if (standing_in()) return ndevices > 0 ? &entries[0] : NULL; PASS(void *, udev_enumerate_get_list_entry, e); }
+void *udev_list_entry_get_next(void *e) { if (standing_in()) return ((entry *)e)->next; PASS(void *, udev_list_entry_get_next, e); }
+const char *udev_list_entry_get_name(void *e) { if (standing_in()) return ((entry *)e)->name; PASS(const char *, udev_list_entry_get_name, e); }
+
+void *udev_device_new_from_syspath(void *u, const char *p) { if (standing_in()) return bysyspath(p); PASS(void *, udev_device_new_from_syspath, u, p); }
+void *udev_device_new_from_subsystem_sysname(void *u, const char *s, const char *n)
+{
+    if (standing_in()) { for (int i = 0; i < ndevices; i++) if (!strcmp(strrchr(devices[i].syspath, '/') + 1, n)) return &devices[i]; return NULL; }
+    PASS(void *, udev_device_new_from_subsystem_sysname, u, s, n);
+}
+void *udev_device_ref(void *d) { if (standing_in()) return d; PASS(void *, udev_device_ref, d); }
+void udev_device_unref(void *d) { if (standing_in()) return; PASSV(udev_device_unref, d); }
+const char *udev_device_get_devnode(void *d) { if (standing_in()) return ((dev *)d)->kind == 1 ? ((dev *)d)->devnode : NULL; PASS(const char *, udev_device_get_devnode, d); }
+const char *udev_device_get_syspath(void *d) { if (standing_in()) return ((dev *)d)->syspath; PASS(const char *, udev_device_get_syspath, d); }
+void *udev_device_get_parent(void *d) { if (standing_in()) return ((dev *)d)->parent; PASS(void *, udev_device_get_parent, d); }
+void *udev_device_get_parent_with_subsystem_devtype(void *d, const char *s, const char *t)
+{
+    if (standing_in()) return s && !strcmp(s, "usb") && (!t || !strcmp(t, "usb_device")) ? ((dev *)d)->parent : NULL;
+    PASS(void *, udev_device_get_parent_with_subsystem_devtype, d, s, t);
+}
+const char *udev_device_get_sysattr_value(void *d, const char *a)
+{
+    if (!standing_in()) PASS(const char *, udev_device_get_sysattr_value, d, a);
+    dev *u = (dev *)d; if (u->kind != 2) return NULL;
+    if (!strcmp(a, "idVendor")) return u->vidhex;
+    if (!strcmp(a, "idProduct")) return u->pidhex;
+    if (!strcmp(a, "version")) return " 2.00";
+    if (!strcmp(a, "bcdDevice")) return "0100";
+    if (!strcmp(a, "manufacturer")) return "Peldera stand-in";
+    if (!strcmp(a, "product")) return u->product;
+    if (!strcmp(a, "serial")) return u->serial;
+    return NULL;
+}
+int udev_device_get_is_initialized(void *d) { if (standing_in()) return 1; PASS(int, udev_device_get_is_initialized, d); }
+
+/* ---------- libc entries for the stand-in's own device nodes; everything else goes on to libc ---------- */
+static dev *byfd(int fd)
+{
+    dev *d = NULL;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_OPEN; i++) if (opened[i].d && opened[i].fd == fd) { d = opened[i].d; break; }
+    pthread_mutex_unlock(&lock);
+    return d;
+}
+
+static void logreport(dev *d, const char *type, const unsigned char *b, size_t n)
+{
+    FILE *f = fopen(logpath, "a");
+    if (!f) return;
+    fprintf(f, "%s %04x:%04x %s", d->devnode, d->vid, d->pid, type);
+    for (size_t i = 0; i < n; i++) fprintf(f, " %02x", b[i]);
+    fputc('\n', f);
+    fclose(f);
+}
+
+int phid_open(const char *path, int flags, ...)
+{
+    mode_t mode = 0;
+    if (flags & O_CREAT) { va_list ap; va_start(ap, flags); mode = (mode_t)va_arg(ap, int); va_end(ap); }
+    if (standing_in())
+        for (int i = 0; i < ndevices; i++)
+            if (!strcmp(path, devices[i].devnode)) {
+                /* a real descriptor that never becomes readable: poll sees no input, as from an idle keyboard */
+                int fd = eventfd(0, EFD_NONBLOCK | EFD_CLOEXEC);
+                if (fd < 0) return -1;
+                pthread_mutex_lock(&lock);
+                for (int k = 0; k < MAX_OPEN; k++) if (!opened[k].d) { opened[k].fd = fd; opened[k].d = &devices[i]; break; }
+                pthread_mutex_unlock(&lock);
+                return fd;
+            }
+    return open(path, flags, mode);
+}
+
+int phid_close(int fd)
+{
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_OPEN; i++) if (opened[i].d && opened[i].fd == fd) opened[i].d = NULL;
+    pthread_mutex_unlock(&lock);
+    return close(fd);
+}
+
+ssize_t phid_read(int fd, void *buf, size_t n)
+{
+    if (byfd(fd)) { errno = EAGAIN; return -1; }
+    return read(fd, buf, n);
+}
+
+ssize_t phid_write(int fd, const void *buf, size_t n)
+{
+    dev *d = byfd(fd);
+    if (!d) return write(fd, buf, n);
+    logreport(d, "output", buf, n);
+    return (ssize_t)n;
+}
+
+int phid_poll(struct pollfd *fds, nfds_t n, int timeout) { return poll(fds, n, timeout); }
+
+int phid_eventfd(unsigned int initval, int flags) { return eventfd(initval, flags); }
+
+int phid_ioctl(int fd, unsigned long req, void *arg)
+{
+    dev *d = byfd(fd);
+    if (!d) return ioctl(fd, req, arg);
+    unsigned nr = _IOC_NR(req), size = _IOC_SIZE(req);
+    if (_IOC_TYPE(req) != 'H') { errno = ENOTTY; return -1; }
+    unsigned char *b = arg;
+    switch (nr) {
+    case 0x01: *(int *)arg = d->desclen; return 0;                                   /* HIDIOCGRDESCSIZE */
+    case 0x02: {                                                                      /* HIDIOCGRDESC */
+        struct hidraw_report_descriptor *r = arg;
+        memcpy(r->value, d->desc, (size_t)(r->size < (unsigned)d->desclen ? r->size : (unsigned)d->desclen));
+        return 0;
+    }
+    case 0x03: {                                                                      /* HIDIOCGRAWINFO */
+        struct hidraw_devinfo *i = arg; i->bustype = 3; i->vendor = (short)d->vid; i->product = (short)d->pid;
+        return 0;
+    }
+    case 0x06:                                                                        /* HIDIOCSFEATURE */
+        if (size == 0) { errno = EINVAL; return -1; }
+        logreport(d, "feature", b, size);
+        pthread_mutex_lock(&lock);
+        memcpy(d->feature[b[0]], b, size > 256 ? 256 : size); d->featurelen[b[0]] = (int)(size > 256 ? 256 : size);
+        pthread_mutex_unlock(&lock);
+        return (int)size;
+    case 0x07: {                                                                      /* HIDIOCGFEATURE */
+        if (size == 0) { errno = EINVAL; return -1; }
+        int id = b[0];
+        pthread_mutex_lock(&lock);
+        memset(b + 1, 0, size - 1);
+        if (d->featurelen[id]) memcpy(b, d->feature[id], (size_t)d->featurelen[id] < size ? (size_t)d->featurelen[id] : size);
+        pthread_mutex_unlock(&lock);
+        b[0] = (unsigned char)id;
+        return (int)size;
+    }
+    default: errno = EINVAL; return -1;
+    }
+}
