@@ -7,35 +7,33 @@ using System.Runtime.InteropServices;
 
 public sealed partial class ReactiveEffect
 {
-    private sealed partial class EffectLambdas
-    {
         /// <summary>
         /// These overloads differ only in the fifth argument passed to LakeColor and in whether
         /// LakeStops is used. Note that t moves after nx and ny in the call.
         /// </summary>
-        internal RGB LakeColor7(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
+        static RGB LakeRainShape(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
             LakeColor(st, nx, ny, t, 7, LakeMono());
 
-        internal RGB LakeDefault8(double t, double nx, double ny) =>
+        static RGB LakeSeaBase(double t, double nx, double ny) =>
             LakeColor(LakeStops, nx, ny, t, 8, LakeMono());
 
-        internal RGB LakeColor8(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
+        static RGB LakeSeaShape(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
             LakeColor(st, nx, ny, t, 8, LakeMono());
 
-        internal RGB LakeDefault9(double t, double nx, double ny) =>
+        static RGB LakeGlintBase(double t, double nx, double ny) =>
             LakeColor(LakeStops, nx, ny, t, 9, LakeMono());
 
-        internal RGB LakeColor9(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
+        static RGB LakeGlintShape(ValueTuple<double, double, double>[] st, double t, double nx, double ny) =>
             LakeColor(st, nx, ny, t, 9, LakeMono());
 
-        internal IEnumerable<ReactiveEffect> SelfEffects(IEnumerable<ReactiveEffect> x) => x;
+        static IEnumerable<ReactiveEffect> FlattenShapes(IEnumerable<ReactiveEffect> x) => x;
 
         /// <summary>
         /// Returns only the variants whose names are not already in AmbientBase, so a palette that
         /// already has all three yields an empty list rather than duplicate names. The rotating and
         /// spiral variants differ only in Ring's last argument, 0 versus 0.55.
         /// </summary>
-        internal IEnumerable<ReactiveEffect> RingVariants(ValueTuple<string, string[]> p)
+        static IEnumerable<ReactiveEffect> FillVariants(ValueTuple<string, string[]> p)
         {
             HashSet<string> existing = AmbientBase.Select(e => e.Name).ToHashSet();
             var added = new List<ReactiveEffect>();
@@ -51,23 +49,23 @@ public sealed partial class ReactiveEffect
         /// <summary>
         /// A code of 0 marks a slot with no key.
         /// </summary>
-        internal bool HasCode(KeySlot k) => k.Code != 0;
+        static bool IsK99Lit(KeySlot k) => k.Code != 0;
 
-        internal int CodeOf(KeySlot k) => k.Code;
+        static int K99Index(KeySlot k) => k.Code;
 
-        internal int GroupKey(IGrouping<int, KeySlot> g) => g.Key;
+        static int K99Key(IGrouping<int, KeySlot> g) => g.Key;
 
         /// <summary>
         /// Only the first key of the group is used, so this is that key's rectangle centre. For
         /// example, X 10 and Width 20 give 20.
         /// </summary>
-        internal PointF GroupCenter(IGrouping<int, KeySlot> g)
+        static PointF K99Center(IGrouping<int, KeySlot> g)
         {
             KeySlot first = g.First();
             return new PointF(first.Rect.X + first.Rect.Width / 2f, first.Rect.Y + first.Rect.Height / 2f);
         }
 
-        internal RGB HeartBeat(double t, KeySlot k, double x, double y)
+        static RGB AmbBeatHeart(double t, KeySlot k, double x, double y)
         {
             // The style option acts as a switch, and any value above 0.5 selects breathing.
             if (OptNum(OHeartBeatStyle) > 0.5)
@@ -101,7 +99,7 @@ public sealed partial class ReactiveEffect
             return Mx(new RGB(1, CcFlashWhite, CcMinSpeed).Scale(ring * RainbowSpin), new RGB(0, 0, 0));
         }
 
-        internal RGB HeartRipple(double t, KeySlot k, double x, double y)
+        static RGB AmbHeartRipple(double t, KeySlot k, double x, double y)
         {
             // Bands repeat every 1.1 units of HeartK and drift outward at 0.55 × 1.1 ≈ 0.6 units
             // per second. A larger RippleWidth lowers the exponent and widens each band, and
@@ -111,7 +109,7 @@ public sealed partial class ReactiveEffect
             return HGrad(ROSE, pos / ROSE.Length).Scale(level);
         }
 
-        internal RGB HeartSpin(double t, KeySlot k, double x, double y)
+        static RGB AmbRainbowHeart(double t, KeySlot k, double x, double y)
         {
             double hk = HeartK(k);
             // The hue is the angle around canvas pixel (353, 129) and turns once every 4 s.
@@ -122,14 +120,14 @@ public sealed partial class ReactiveEffect
             return outside;
         }
 
-        internal RGB NailongPlain(double t, KeySlot k, double x, double y) => Nailong(t, k, x, y, false);
+        static RGB AmbBlinkBlob(double t, KeySlot k, double x, double y) => Nailong(t, k, x, y, false);
 
-        internal RGB NailongAlt(double t, KeySlot k, double x, double y) => Nailong(t, k, x, y, true);
+        static RGB AmbBlinkBlobLook(double t, KeySlot k, double x, double y) => Nailong(t, k, x, y, true);
 
-        internal RGB SolidHeart(double t, KeySlot k, double x, double y) =>
+        static RGB AmbSolidHeart(double t, KeySlot k, double x, double y) =>
             HeartK(k) < 1 ? CustomColor("纯色爱心") : RGB.Black;
 
-        internal RGB RedHeart(double t, KeySlot k, double x, double y)
+        static RGB AmbRedHeart(double t, KeySlot k, double x, double y)
         {
             double hk = HeartK(k);
             // The picked colours follow the option order: index 0 is inside and index 1 is
@@ -140,7 +138,7 @@ public sealed partial class ReactiveEffect
             return colors[1];
         }
 
-        internal RGB PinkHeart(double t, KeySlot k, double x, double y)
+        static RGB AmbPinkHeart(double t, KeySlot k, double x, double y)
         {
             double hk = HeartK(k);
             RGB[] colors = HeartPick(OPinkHeartSet, PinkHeartSets, new EffectOpt[] { OPinkHeartC, OPinkHeartBg });
@@ -149,7 +147,7 @@ public sealed partial class ReactiveEffect
             return colors[1];
         }
 
-        internal RGB GradientHeart(double t, KeySlot k, double x, double y)
+        static RGB AmbGradientHeart(double t, KeySlot k, double x, double y)
         {
             double hk = HeartK(k);
             RGB[] colors = HeartPick(OGradHeartSet, GradHeartSets, new EffectOpt[] { OGradHeartTop, OGradHeartBot, OGradHeartBg });
@@ -161,11 +159,11 @@ public sealed partial class ReactiveEffect
             return colors[2];
         }
 
-        internal bool IsNewEntry(KeyValuePair<string, string> x) => IsNewVersion(x.Value);
+        static bool IsNewRelease(KeyValuePair<string, string> x) => IsNewVersion(x.Value);
 
-        internal string EntryKey(KeyValuePair<string, string> x) => x.Key;
+        static string KeyOf(KeyValuePair<string, string> x) => x.Key;
 
-        internal IEnumerable<ReactiveEffect> SpectrumVariants(ValueTuple<string, string[]> p)
+        static IEnumerable<ReactiveEffect> MusicPaletteVariants(ValueTuple<string, string[]> p)
         {
             ValueTuple<double, double, double>[] st = HsvStops(p.Item2);
             double n = st.Length;
@@ -199,7 +197,7 @@ public sealed partial class ReactiveEffect
             };
         }
 
-        internal RGB SpectrumLevel(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusEqualizer(Music m, double t, double nx, double ny, KeySlot k)
         {
             double row = MusRow(ny);
             double top = MusTop;
@@ -213,7 +211,7 @@ public sealed partial class ReactiveEffect
             return color.Scale(lit);
         }
 
-        internal RGB NeonSpectrum(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusNeonSpectrum(Music m, double t, double nx, double ny, KeySlot k)
         {
             double band = NeonEase.Band(m, t, nx);
             // Jitter is added only when the band is above 0.01, so silent columns stay dark. It is
@@ -228,7 +226,7 @@ public sealed partial class ReactiveEffect
             return RGB.Lerp(NeonColor(C01(nx), t), new RGB(1, 1, 1), 0.14 * C01((fill - 1.5) / 3)).Scale(NeonFade.Value(t, k, level));
         }
 
-        internal RGB NeonRingSpectrum(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusNeonSpectrumFlow(Music m, double t, double nx, double ny, KeySlot k)
         {
             double band = NeonEase2.Band(m, t, nx);
             double height = band * 1.1 + (band > 0.01 ? KgPressT * (ColorMath.Hash((long)(nx * 997), (long)(t * 15)) - 0.5) : 0);
@@ -238,13 +236,13 @@ public sealed partial class ReactiveEffect
             return RGB.Lerp(NeonRing(C01(nx) * 2.4 + t * 0.55), new RGB(1, 1, 1), 0.14 * C01((fill - 1.5) / 3)).Scale(NeonFade2.Value(t, k, level));
         }
 
-        internal RGB HeatFlow(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusWaterfall(Music m, double t, double nx, double ny, KeySlot k)
         {
             int row = (int)MusRow(ny);
             return Heat(m.HistFlow((int)MusTop - row, nx) * RainbowEmit);
         }
 
-        internal RGB MusicHeart(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusHeart(Music m, double t, double nx, double ny, KeySlot k)
         {
             double hk = HeartK(k);
             double pulse = m.Pulse(3.5);
@@ -259,7 +257,7 @@ public sealed partial class ReactiveEffect
             return new RGB(1, CcFlashWhite, CcMinSpeed).Scale(Math.Max(halo, wave * RainbowSpin));
         }
 
-        internal RGB HistoryWave(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusBassSurge(Music m, double t, double nx, double ny, KeySlot k)
         {
             int rows = MusGeo.Current.Rows;
             int row = (int)MusRow(ny);
@@ -285,7 +283,7 @@ public sealed partial class ReactiveEffect
             return ColorMath.Hsv(0.72 + level * 0.25, 1 - Math.Pow(level, 4) * 0.5, Math.Pow(level, 1.4));
         }
 
-        internal RGB StarTwinkle(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusStarfield(Music m, double t, double nx, double ny, KeySlot k)
         {
             long hx = (long)(nx * 997);
             long hy = (long)(ny * 991);
@@ -302,7 +300,7 @@ public sealed partial class ReactiveEffect
             return color;
         }
 
-        internal RGB FireSpectrum(Music m, double t, double nx, double ny, KeySlot k)
+        static RGB MusFire(Music m, double t, double nx, double ny, KeySlot k)
         {
             double col = m.Col(nx);
             // This is 0 at row MusTop and 1 at row 0. Flames thin out by up to 40% toward the
@@ -312,13 +310,13 @@ public sealed partial class ReactiveEffect
             return Fire(C01((col * 1.15 + flicker - height * 0.95) * 3) * (1 - height * 0.4));
         }
 
-        internal ReactiveEffect SoftBarVariant(ValueTuple<string, string[]> p)
+        static ReactiveEffect SoftSpectrumFor(ValueTuple<string, string[]> p)
         {
             ValueTuple<double, double, double>[] st = HsvStops(p.Item2);
             return Mus("柔光频谱·" + p.Item1, (Music m, double t, double nx, double ny, KeySlot k) => SoftBar(st, m, t, nx, ny, k));
         }
 
-        internal IEnumerable<ReactiveEffect> MusicVariants(ValueTuple<string, string[]> p)
+        static IEnumerable<ReactiveEffect> MusicFamilyVariants(ValueTuple<string, string[]> p)
         {
             ValueTuple<double, double, double>[] st = HsvStops(p.Item2);
             return new ReactiveEffect[]
@@ -480,7 +478,7 @@ public sealed partial class ReactiveEffect
             };
         }
 
-        internal IEnumerable<ReactiveEffect> LoopWipeVariants(ValueTuple<string, string[]> p)
+        static IEnumerable<ReactiveEffect> LoopWipeVariants(ValueTuple<string, string[]> p)
         {
             ValueTuple<double, double, double>[] st = HsvStops(p.Item2);
             return new ReactiveEffect[]
@@ -491,7 +489,7 @@ public sealed partial class ReactiveEffect
             };
         }
 
-        internal RGB SwirlGif(double nx, double ny, double T)
+        static RGB GifTieDye(double nx, double ny, double T)
         {
             // The 2.7 factor on x matches the other effects' horizontal stretch, so distances come
             // out round on the wide board.
@@ -503,13 +501,13 @@ public sealed partial class ReactiveEffect
             return ColorMath.Hsv(Math.Atan2(dy, dx) / Tau + Hypot(dx, dy) * 0.7 + wobble - T, 1, 1);
         }
 
-        internal RGB CausticGif(double nx, double ny, double T)
+        static RGB GifMarble(double nx, double ny, double T)
         {
             double wave = nx * 3 + ny * 1.5 + 1.4 * Math.Sin(nx * 3.1 + ny * 4.7 + T * Tau) + RainbowSpin * Math.Sin(nx * 7.3 - ny * 5.1 - T * Tau * 2);
             return RGB.Lerp(ColorMath.Hsv(KgRetreat + 0.12 * Math.Sin(T * Tau + nx * 2), 1, 1), new RGB(0.85, 0.95, 1), Math.Pow(Math.Abs(Math.Sin(wave)), RainbowSpin));
         }
 
-        internal RGB AuroraGif(double nx, double ny, double T)
+        static RGB GifHologram(double nx, double ny, double T)
         {
             double hue = 0.5 + 0.22 * Math.Sin(nx * 5 + ny * 3 + T * Tau) + KgNearWhite * Math.Sin(nx * 2.3 - ny * 6 - T * Tau * 0.5);
             double band = nx * RainbowSpin + ny * 0.25 - ColorMath.FmodP(T * CcMinSpeed, 1) * 1.8 + 0.4;
@@ -518,7 +516,7 @@ public sealed partial class ReactiveEffect
             return RGB.Lerp(ColorMath.Hsv(hue, 0.55, 1), new RGB(1, 1, 1), Math.Exp(-band * band * 40) * 0.7);
         }
 
-        internal RGB PaletteGif(double nx, double ny, double T)
+        static RGB GifOilFilm(double nx, double ny, double T)
         {
             double phase = ComboGap + CcFlashWhite * Math.Sin(nx * 3 + T * Tau) * Math.Cos(ny * OrbitPeriod - T * Tau)
                 + CcHaloHold * Math.Sin((nx + ny) * 4 + T * Tau * 2) + Hypot((nx - 0.5) * 2.7, ny - 0.5) * KgFade + T * 0.25;
@@ -529,5 +527,4 @@ public sealed partial class ReactiveEffect
                 KgPressT + 0.85 * (0.5 + 0.5 * Math.Cos(Tau * (phase + 0.33))),
                 KgPressT + 0.85 * (0.5 + 0.5 * Math.Cos(Tau * (phase + 0.67))));
         }
-    }
 }

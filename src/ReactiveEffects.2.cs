@@ -1029,7 +1029,7 @@ public sealed partial class ReactiveEffect
                 Shape("光晕", GlowBase, GlowShape, true, 1),
                 Palettes.Select(PatchworkFor),
             }
-            .SelectMany(FlattenStatic).ToArray();
+            .SelectMany(FlattenShapes).ToArray();
 
         EcgHeart = new HashSet<int> { 37, 38, 45, 46, 24, 12, 18, 19, 47, 48, 13, 14, 15, 51, 52, 16, 54, 55, 56, 230 };
         // EcgPath and EcgAmp both hold 17 entries, so add or remove a step in both together. The
