@@ -291,7 +291,7 @@ public static class DualFx
     public static C Hsv(double h0, double s, double v)
     {
         double hh = (h0 - Math.Floor(h0)) * 6, i = Math.Floor(hh), ff = hh - i, p = v * (1 - s), q = v * (1 - ff * s), rr = v * (1 - (1 - ff) * s);
-        var (r, gg, b) = (int)i % 6 switch { 0 => (v, rr, p), 1 => (q, v, p), 2 => (p, v, rr), 3 => (p, q, v), 4 => (rr, p, v), _ => (v, p, q) };
+        var (r, gg, b) = ((int)i % 6) switch { 0 => (v, rr, p), 1 => (q, v, p), 2 => (p, v, rr), 3 => (p, q, v), 4 => (rr, p, v), _ => (v, p, q) };
         return new C(r, gg, b);
     }
     /// <summary>

@@ -431,7 +431,7 @@ public static class DualFx3
                         var wv = (dist - rr) / sw;
                         var ring = Math.Exp(-wv * wv) * Math.Exp(-el * (o.Tune.Enhanced ? (bot ? 3.8 : 3) : (bot ? 3 : 2.2)));
                         var core = Math.Exp(-dist * dist / (bot ? 3 : 7)) * Math.Exp(-el * (bot ? 5 : 3.5));
-                        v = 1 - (1 - v) * (1 - Math.Max(ring, core) * Att(el, o.Tune.Enhanced ? 0.025 : 0.16) * (0.55 + 0.45 * a.Beats[b].B));
+                        v = 1 - (1 - v) * (1 - Math.Max(ring, core) * Att(el, o.Tune.Enhanced ? 0.025 : 0.16) * (0.55 + 0.45 * a.Beats[b].Strength));
                     }
                     if (bot) return Sc(Mix(Mix(o.B, o.A, Sm(0.1, 0.7, v)), White, 0.18 * v * v), o.Glow ? 0.03 + 0.97 * v : v);
                     return Sc(Mix(o.B, o.A, 0.2 * v), Cl(o.Glow ? 0.06 + 0.84 * v : 0.9 * v));
@@ -441,7 +441,7 @@ public static class DualFx3
                     // The lead fades with the age of the newest beat; after 0.1 s it is e^−0.6 ≈
                     // 0.55 of the beat strength. Enhanced mode keeps a 0.25 floor, and the
                     // original ignores it.
-                    var lead = a.Beats.Length > 0 ? Math.Exp(-a.Beats[0].T * 6) * (0.55 + 0.45 * a.Beats[0].B) : 0;
+                    var lead = a.Beats.Length > 0 ? Math.Exp(-a.Beats[0].T * 6) * (0.55 + 0.45 * a.Beats[0].Strength) : 0;
                     var lead1 = o.Tune.Enhanced ? 0.25 + 0.75 * lead : 1;
                     var m = Cl(BandOf(bs, lx) * o.P * 1.05);
                     if (bot)

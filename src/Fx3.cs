@@ -491,7 +491,7 @@ internal static partial class Fx3
             (24, C(.01,.02,.1), C(.03,.05,.2)),
         };
         public double Hours = 12;
-        double h; RGB top, hor, day;
+        double h, day; RGB top, hor;
         protected override void Setup() => Update(0);
         protected override void Update(double dt)
         {

@@ -125,3 +125,13 @@ namespace System.Numerics
         public static int Log2(uint v) => 31 - LeadingZeroCount(v | 1);
     }
 }
+
+// effects: the platform attribute Fx3Sys.Query carries (net5+); here it only marks the method.
+namespace System.Runtime.Versioning
+{
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
+    sealed class SupportedOSPlatformAttribute(string platformName) : Attribute
+    {
+        public string PlatformName { get; } = platformName;
+    }
+}

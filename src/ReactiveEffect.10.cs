@@ -302,15 +302,15 @@ public static bool NoBaseOverlay(string n) =>
     || (n != null && n.StartsWith("Agent:", StringComparison.Ordinal) && AgentFxStore.NeedsKeys(n));
 
 /// <summary>
-/// The key-press delegate always returns default. Ambient frames come from RenderT, which ignores
-/// pos and passes only time, slot and transform to LoveFx.
+/// The key-press delegate always returns default. Ambient frames come from RenderT, which the
+/// LoveRenderer draws from time, speed, layout and transform.
 /// </summary>
 private static ReactiveEffect LoveAmb(string name, Func<double, LoveFx.P, RGB> f)
 {
     return new ReactiveEffect(name, (now, ps, held, sp, L) => default)
     {
         Ambient = true,
-        RenderT = (pos, now, slot, xform) => LoveFx.WpFrameWith(now, slot, xform, f),
+        RenderT = new LoveRenderer { f = f, name = name }.RenderT,
     };
 }
 private static IEnumerable<ReactiveEffect> LoveAll()

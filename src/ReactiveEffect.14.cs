@@ -231,7 +231,7 @@ namespace DeviceBattery
                 return Pack(keys, slot =>
                 {
                     var k = new TransFx.K { Unit = unit };
-                    TransFx.FromLay(k, slot);
+                    k = TransFx.FromLay(k, slot);
                     // Time wraps at the period so the show loops.
                     var c = f(t % period, k, g);
                     // Heart shows add the halo to every key. The two named shows add it only on

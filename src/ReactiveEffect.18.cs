@@ -6,8 +6,8 @@ namespace DeviceBattery;
 
 public sealed partial class ReactiveEffect
 {
-    delegate byte[] RenderFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
-    delegate (byte[] a, byte[] m) DualFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
+    public delegate byte[] RenderFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
+    public delegate byte[] DualFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L, Transform tr, double dy);
 
     static RGB UnlitKey(KeySlot k) => new RGB(0d, 0d, 0d);
 

@@ -53,44 +53,21 @@ public sealed partial class ReactiveEffect
     /// </summary>
     private static DualFx3.Opt Dfx3Opt(EffectOpt[] os, EffectOpt glow = null) => new() { A = ToC(OptColor(os[0])), B = ToC(OptColor(os[1])), C = os.Length == 5 ? ToC(OptColor(os[2])) : new(1, 1, 1), P = OptNum(os[os.Length - 2]), Q = OptNum(os[os.Length - 1]), Glow = glow is null || OptOn(glow) };
 
-    private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind => new ReactiveEffect(DualFx3.AmbNames[kind], (_, hue, _, _) => DualFx3.RenderAmb(kind, hue))
-        {
-            Ambient = true,
-            RenderT = (t, _, _, _) => DualFx3.RenderAmb(kind, t),
-            RenderDual = (b, curves) =>
-            {
-                // Curves are bound before every render call, not once.
-                DualFx3.BindCtrls(kind, curves);
-                return DualFx3.RenderAmb(kind, b.HueClock);
-            }
-        });
+    private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind =>
+    {
+        var r = new Dfx3AmbientRenderer { kd = kind };
+        return new ReactiveEffect(DualFx3.AmbNames[kind], r.Render) { Ambient = true, RenderT = r.RenderT, RenderDual = r.RenderDual };
+    });
     private static IEnumerable<ReactiveEffect> DualFx3MusAll()
     {
-        // Each music kind gives two effects, track-following first and then original. foreach
-        // variables are fresh each iteration, so every lambda keeps its own kind and original.
-        foreach (int kind in Enumerable.Range(0, DualFx3.MusNames.Length)) foreach (bool original in new[] { false, true }) yield return new ReactiveEffect(original ? DualFx3.MusOrigNames[kind] : DualFx3.MusNames[kind],
-            (_, hue, _, tf) =>
-            {
-                // Centered audio is preferred, with plain Audio as the fallback. With no tf, the
-                // audio is null.
-                var audio = tf?.CenterAudio ?? tf?.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, hue) : DualFx3.RenderMusTrack(kind, audio, hue);
-            })
+        // Each music kind gives two effects, track-following first and then original. Every
+        // renderer keeps its own kind and original.
+        foreach (int kind in Enumerable.Range(0, DualFx3.MusNames.Length)) foreach (bool original in new[] { false, true })
         {
-            Ambient = true,
-            Music = true,
-            RenderT = (t, _, _, tf) =>
-            {
-                var audio = tf?.CenterAudio ?? tf?.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, t) : DualFx3.RenderMusTrack(kind, audio, t);
-            },
-            RenderDual = (b, curves) =>
-            {
-                DualFx3.BindCtrls(kind, curves);
-                var audio = b.CenterAudio ?? b.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, b.HueClock) : DualFx3.RenderMusTrack(kind, audio, b.HueClock);
-            }
-        };
+            var r = new Dfx3MusicRenderer { kd = kind, original = original };
+            yield return new ReactiveEffect(original ? DualFx3.MusOrigNames[kind] : DualFx3.MusNames[kind], r.Render)
+                { Ambient = true, Music = true, RenderT = r.RenderT, RenderDual = r.RenderDual };
+        }
     }
 
     /// <summary>

@@ -294,12 +294,13 @@ public sealed partial class ReactiveEffect
         for (int kind = 0; kind < DualFx.AmbNames.Length; kind++)
         {
             int k = kind; // 捕获循环变量:下面的 lambda 都用它
-            yield return new ReactiveEffect(DualFx.AmbNames[k], (now, ps, _, sp, L) => DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L))
+            var run = new DualAmbRun { kd = k };
+            yield return new ReactiveEffect(DualFx.AmbNames[k], run.RenderKeys)
             {
                 Ambient = true,
-                RenderT = (now, sp, L, _) => DualFx.AmbRender(DualFx.AmbNames[k], [], now, sp, L),
-                RenderDual = (now, ps, _, sp, L, _, dy) =>
-                    AmbOn(dy, k <= 1) ? DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L) : null,
+                RenderT = run.Render,
+                RenderDual = (now, ps, held, sp, L, tr, dy) =>
+                    AmbOn(dy, k <= 1) ? run.RenderWithDy(now, ps, held, sp, L, tr, dy) : null,
             };
         }
     }

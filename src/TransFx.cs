@@ -37,13 +37,15 @@ internal static class TransFx {
   /// </summary>
   public static RGB Grad(RGB[] st,double u0){double x=Fm(u0,1)*st.Length;int i=(int)x;double f=x-i;f=f*f*(3-2*f);return Mix(st[i%st.Length],st[(i+1)%st.Length],f);}
 
-  public readonly record struct G(double x0,double x1,double y0,double y1,double W,double H,double cx); // keyboard geometry
+  public record struct G(double x0,double x1,double y0,double y1,double W,double H,double cx,double lineY=.5){public double cy{get;set;}} // keyboard geometry; lineY = the row line's height in 0..1
   /// <summary>
   /// The default hx/hy of 99 lie far outside the heart, where HeartRadius saturates near its upper
   /// bound of 12. A non-null member overrides the built-in code list.
   /// </summary>
-  public readonly record struct K(double u,double v,double i,double hx=99,double hy=99,int code=0,bool? member=null);
+  public readonly record struct K(double u,double v,double i,double hx=99,double hy=99,int code=0,bool? member=null,double? text=null,double? heart=null,double? halo=null,double? tail=null){public double Unit{get;init;}}
   public readonly record struct P(double nx,double ny,double dx,double dy,double r,double a,double R); // per-key unit coords + polar
+  public static K FromLay(K k,KeySlot s)=>k with{u=s.Cx/k.Unit,v=s.Cy/k.Unit,i=s.Slot,hx=99,hy=99,code=s.Code}; // a layout key in key units
+  public static RGB Clamp01(RGB c)=>new(Clamp(c.R),Clamp(c.G),Clamp(c.B));
   /// <summary>
   /// dy is stretched by 1.1. a is the angle in turns, in [0,1). R is the half-diagonal of a box W/2
   /// wide and 0.55·H tall, and is used to normalise r.
@@ -135,7 +137,7 @@ internal static class TransFx {
   public static double HeartRadius(double x,double y){double lo=0,hi=12;for(int i=0;i<16;i++){double m=(lo+hi)/2,X=x/m,Y=y/m,q=X*X+Y*Y-1;if(q*q*q-X*X*Y*Y*Y<=0)hi=m;else lo=m;}return(lo+hi)/2;}
   static readonly HashSet<int> LoveKeys=new(){53,33,34,36,39,42,43,8,23,24,18,48,57,7,10,13,14,52,40,225,6,25,16,56,224,227,226,255,228,80};
   public static bool MainKey(int code)=>(code>=4&&code<=40)||(code>=42&&code<=57)||(code>=224&&code<=231)||code==101;
-  public static double LoveText(K k)=>LoveKeys.Contains(k.code)?1:0;
+  public static double LoveText(K k)=>k.text??(LoveKeys.Contains(k.code)?1:0);
   public static double NoiseLerp(double a,double b,double f)=>a+(b-a)*f;
   public static double SwellNode(double x,double y,double z)=>2*Hash(x+y*73.13,z+19.7)-1;
   /// <summary>

@@ -279,6 +279,8 @@ static class TrendFx
     public readonly record struct G(double x0, double x1, double y0, double y1, double W, double H, double cx)
     {
         public double cy => (y0 + y1) / 2;
+        public double CX => cx;
+        public double LineY => cy; // 中线：上下翻转时的对称轴
     }
     public static P Pt(in G g, double u, double v)
     {

@@ -1,5 +1,4 @@
 using System.Buffers.Text;
-using System.Reflection.Metadata.Ecma335;
 using static DeviceBattery.Fx3;
 
 namespace DeviceBattery;
@@ -70,6 +69,7 @@ static class Fx4
     public abstract class Fx : Fx3.Fx
     {
         public override bool Interactive => true;
+        public double RingWidth = 1; // 波纹宽度倍数：环形高斯的宽度按它缩放
         public virtual void Release(Key k) { }
         public virtual bool WantsRelease => false;
     }
@@ -263,7 +263,7 @@ static class Fx4
                         if (bnc > NB) continue;
                         double dyp = Img(e.k.V, j, y0, y1, H);
                         double d = Math.Abs(Hyp(dx, v - dyp) - R0);
-                        double g0 = Math.Exp(-Sq(d) / 0.09);
+                        double g0 = Math.Exp(-Sq(d) / (0.09 * RingWidth * RingWidth));
                         if (g0 < .01) continue;
                         RGB col = Sc(Mix(CY, BL, Clamp(bnc / 3.0, 0, 1)), g0 * .95 * Math.Pow(.56, bnc) * fade / (1 + R0 * .05));
                         best = Mx(best, col);
@@ -390,6 +390,7 @@ static class Fx4
     {
         static readonly RGB BLUE0 = C(.12, .34, 1), WHITE = C(.92, .96, 1), VIO0 = C(.52, .36, 1);
         public System.Nullable<RGB> Col;
+        public RGB[]? Pal; // 色组：两色以上时主色取第一色、伴色取第二色
         RGB BLUE = BLUE0, VIO = VIO0;
         public double MaxHold = 2.2, Size = 1;
         public readonly Dictionary<Key, double> H = new();
@@ -400,7 +401,11 @@ static class Fx4
         public override bool WantsRelease => true;
         protected override void Update(double dt)
         {
-            if (Col is { } c)
+            if (Pal is { Length: >= 2 } p)
+            {
+                BLUE = p[0]; VIO = p[1];
+            }
+            else if (Col is { } c)
             {
                 BLUE = c;
                 var (h, s, v) = ToHsv(c);
@@ -447,7 +452,7 @@ static class Fx4
                     // Two rings half a cycle apart shrink from rr to the key, cycling faster as
                     // the charge grows.
                     double sp = Fract(age * (.9 + h * 1.3) + j * .5), r = rr * (1 - sp);
-                    cc = Add(cc, VIO, Math.Exp(-Sq(d - r) / .05) * sp * (.25 + .6 * h) * Sm(0, .2, age));
+                    cc = Add(cc, VIO, Math.Exp(-Sq(d - r) / (.05 * RingWidth * RingWidth)) * sp * (.25 + .6 * h) * Sm(0, .2, age));
                 }
                 o = Mx(o, cc);
             }
@@ -457,7 +462,7 @@ static class Fx4
                 double d = Hyp(u - b.k.U, (v - b.k.V) * 1.1);
                 // Radius approaches (1.2 + 12E)·S at rate 3.4; v distances are stretched by 1.1.
                 double r = (1.2 + 12 * E) * S * (1 - Math.Exp(-age * 3.4));
-                double eps = .08 + .45 * E;
+                double eps = (.08 + .45 * E) * RingWidth * RingWidth;
                 // Full energy gives 1.65, inside the 2.2 removal age.
                 double life = .45 + 1.2 * E;
                 double fade = 1 - Sm(life * .4, life, age);
@@ -549,12 +554,12 @@ static class Fx4
                 RGB c = new();
                 if (r.big)
                 {
-                    c = Add(c, Mix(CY, DEEP, Clamp(age * 2, 0, 1)), Math.Exp(-Sq(dd - .35 - age * 3) / .09) * (1 - Sm(0, .75, age)) * .9);
+                    c = Add(c, Mix(CY, DEEP, Clamp(age * 2, 0, 1)), Math.Exp(-Sq(dd - .35 - age * 3) / (.09 * RingWidth * RingWidth)) * (1 - Sm(0, .75, age)) * .9);
                     c = Add(c, FOAM, Math.Exp(-dd * dd / .3) * Math.Exp(-age / .13));
                 }
                 else
                 {
-                    c = Add(c, CY, Math.Exp(-Sq(dd - age * 2.2) / .06) * (1 - Sm(0, .55, age)) * .6);
+                    c = Add(c, CY, Math.Exp(-Sq(dd - age * 2.2) / (.06 * RingWidth * RingWidth)) * (1 - Sm(0, .55, age)) * .6);
                     c = Add(c, FOAM, .75 * Math.Exp(-dd * dd / .2) * Math.Exp(-age / .1));
                 }
                 o = Mx(o, Sc(c, KF(r, t)));
@@ -671,7 +676,7 @@ static class Fx4
                 if (d > 5 * R) continue;
                 double decay = Math.Exp(-age * 1.3 / Kb);
                 // Phase lags by .6/R per unit of distance, so the wobble ripples outward.
-                double wv = Math.Cos(W * age - d * .6 / R);
+                double wv = Math.Cos(W * age - d * .6 / (R * RingWidth));
                 // The lit disc's radius pulses around 2.7R, by up to .9R while decay is high.
                 double hd = (2.7 + .9 * decay * Math.Cos(W * age)) * R;
                 // The last factor ends at 3.2·Kb, the age at which Update drops the event.
@@ -742,7 +747,7 @@ static class Fx4
                 double hue = rel < gap ? (1 - 0.8 * rel / gap) * Sm(0, .05, rel + .05) : 0;
                 RGB cc = new();
                 if (hue > 0) cc = Add(cc, Ramp(st, Fract((th - e.h0) / (Math.PI * 2) + age * .25)),
-                                    Math.Exp(-Sq(d - radius) / .08) * hue * 1.15);
+                                    Math.Exp(-Sq(d - radius) / (.08 * RingWidth * RingWidth)) * hue * 1.15);
                 // Closing flash between ages 1.3 and 1.85; Update removes events at 1.85.
                 double fl = Sm(1.3, 1.45, age) * (1 - Sm(1.45, 1.85, age));
                 cc = Add(cc, Mix(VI, WH, .5), fl * Math.Exp(-d * d / .35));
@@ -896,7 +901,7 @@ static class Fx4
                 double cs = Math.Cos(th), sn = Math.Sin(th);
                 X = e.k.U + (dx * cs - dy * sn) * rs;
                 Y = e.k.V + (dx * sn + dy * cs) * rs;
-                near += s * Math.Exp(-r2 / 7); far += s * Math.Exp(-Sq(Math.Sqrt(r2) - 1.2) / .2);
+                near += s * Math.Exp(-r2 / 7); far += s * Math.Exp(-Sq(Math.Sqrt(r2) - 1.2) / (.2 * RingWidth * RingWidth));
             }
             double n = X * .55 + Y * .4 + .7 * Math.Sin(Y * .5 + t * .25);
             double stripe = .5 + .5 * Math.Sin(n * 2.1 - t * .8);
