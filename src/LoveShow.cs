@@ -224,23 +224,30 @@ internal static class LoveShow
         foreach (var k in K) s = s * 1.000001 + k.Code * 0.37 + k.X * 1.3 + k.Y * 2.1 + k.W * 0.7 + k.H * 0.9;
         return s;
     }
-    public static Plan PlanOf(Key[] K, bool flipH = false, bool flipV = false)
+    public static Plan PlanOf(Key[] K, bool flipH = false, bool flipV = false, ISet<int> drop = null)
     {
-        var s = Sig(K);
-        // The cache is keyed by array identity. The signature catches in-place edits; on a
-        // mismatch all four flip variants are dropped.
+        var s = Sig(K) + (drop != null ? drop.Sum() * .013 : 0);
+        // The cache is keyed by array identity. The signature catches in-place edits and drop-set
+        // changes; on a mismatch all four flip variants are dropped.
         if (!cache.TryGetValue(K, out var c) || c.Sig != s) { c = new Cached { Sig = s }; cache.AddOrUpdate(K, c); }
         var par = (flipH ? 1 : 0) | (flipV ? 2 : 0);
         // Each flip combination (index 0..3) is built at most once per cache entry, under that
         // entry's lock.
-        lock (c) return c.P[par] ??= Build(K, flipH, flipV);
+        lock (c) return c.P[par] ??= Drop(Build(K, flipH, flipV), K, drop);
     }
-    public static void Render(double now, double sp, Key[] K, bool flipH, bool flipV, bool reverse, RGB[] o)
+    /// <summary>键盘上不属心形的键（drop）不跳心形那一路心电。</summary>
+    static Plan Drop(Plan p, Key[] K, ISet<int> drop)
+    {
+        if (drop != null) for (var i = 0; i < Math.Min(K.Length, p.N); i++) if (drop.Contains(K[i].Code) && p.Ecg[i] == 2)
+                p.Ecg[i] = 0;
+        return p;
+    }
+    public static void Render(double now, double sp, Key[] K, bool flipH, bool flipV, bool reverse, RGB[] o, ISet<int> drop = null)
     {
         // Reducing modulo 100000 first keeps the product with sp small. Reverse relies on Wrap
         // mapping negatives into the loop.
         var t = Wrap(now % 100000.0 * sp * (reverse ? -1 : 1));
-        var plan = PlanOf(K, flipH, flipV);
+        var plan = PlanOf(K, flipH, flipV, drop);
         // Guards against a plan built for a different key count or a short output array.
         var N = Math.Min(Math.Min(K.Length, plan.N), o.Length);
         for (var i = 0; i < N; i++)

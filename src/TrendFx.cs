@@ -381,6 +381,20 @@ static class TrendFx
     }
 
     public sealed class Keys { public G g; public double[] U, V, I; public int N => U.Length; }
+    /// <summary>不翻转、不倒放的变换（没有岛屿变换时用）。</summary>
+    public static readonly Transform Tr = default;
+    /// <summary>按布局顺序的逐键颜色写回灯位帧：128 灯 × 3 字节，越界灯位跳过。</summary>
+    public static byte[] InverseMap(KeySlot[] L, RGB[] im)
+    {
+        static byte B(double v) => (byte)Math.Clamp(v * 255, 0, 255);
+        var d = new byte[384];
+        for (int i = 0; i < L.Length && i < im.Length; i++)
+        {
+            int s = L[i].Slot;
+            if ((uint)s < 128) { d[s * 3] = B(im[i].R); d[s * 3 + 1] = B(im[i].G); d[s * 3 + 2] = B(im[i].B); }
+        }
+        return d;
+    }
     public sealed class Aud
     {
         public const int NB = 16; public readonly double[] b = new double[NB];
@@ -389,6 +403,8 @@ static class TrendFx
         /// Must run after b is filled. Bands 3, 4, 9 to 11 and 15 feed none of these three values.
         /// </summary>
         public void Derive() { bass = (b[0] + b[1] + b[2]) / 3; mid = (b[5] + b[6] + b[7] + b[8]) / 4; high = (b[12] + b[13] + b[14]) / 3; }
+        /// <summary>没有声音时的输入：全部为 0（每次新建，调用方可以改）。</summary>
+        public static Aud Silent => new();
     }
     /// <summary>火焰眼 2.0: 随节拍张缩的竖瞳、击打光环与眼睑火焰描边。</summary>
     public static RGB Eye2(double t, double u, double v, in G g, Aud A, Eye2P? P = null)
