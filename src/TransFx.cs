@@ -188,7 +188,7 @@ internal static class TransFx {
     double garden=Math.Pow(0.5+0.5*Math.Cos(Hypot(p.dx-g.W*0.22*Math.Sin(t*0.9),p.dy)*1.6-(t-11.5)*4),5);RGB gardenC=Sc(Grad(new[]{ORNG,MAG,CYAN},p.nx+t*0.2),garden);
     double spark=Math.Pow(Math.Max(0,Math.Sin(t*5+Hash(k.i,8)*6)),6)*(1-Sm(15.5,17.4,t));RGB stars=Sc(Mix(ORNG,MAG,Hash(k.i,1)),spark);
     return Story(t,T,rockets,peonyC,bloom,chrysC,gardenC,stars);}
-  public static RGB StellarRipple(double t,K k,G g,double rw=1){ // rw: ripple width, scales the rings apartP p=Pt(g,k.u,k.v);const double T=24;double phase=t*2*Math.PI/T;RGB galaxy=Grad(new[]{CYAN,BLUE,PURP,MAG},p.r*0.06+p.a-t*0.15);
+  public static RGB StellarRipple(double t,K k,G g,double rw=1){ /* rw: ripple width, scales the rings apart */P p=Pt(g,k.u,k.v);const double T=24;double phase=t*2*Math.PI/T;RGB galaxy=Grad(new[]{CYAN,BLUE,PURP,MAG},p.r*0.06+p.a-t*0.15);
     double after=Math.Pow(0.5+0.5*Math.Cos(p.r*1.5/rw-phase*12),5);RGB afterimage=Sc(Grad(new[]{CYAN,BLUE,PURP,MAG},p.r*0.06+p.a-phase/(2*Math.PI)*4),0.08+0.92*after);
     double spiral=Math.Pow(0.5+0.5*Math.Cos(p.a*6*Math.PI+p.r*0.8-t*3),5);RGB spiralC=Sc(galaxy,0.08+0.92*spiral);
     double bring=Math.Pow(0.5+0.5*Math.Cos(p.a*4*Math.PI-t*4),10);RGB brightness=Sc(Mix(galaxy,WHT,bring*0.35),0.08+0.92*bring);
