@@ -82,7 +82,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
     static double RowScan(double nx, double ny) => ny * 0.7 + nx * 0.13; // 整体扫描：纵向主导 + 微斜
 
     static ReactiveEffect OrbitMeteor() =>
-        new("环绕流星", static (now, _, _, sp, L) => OrbitRim(now, sp, L, default)) { Ambient = true, RenderT = OrbitRim };
+        new("环绕流星", static (now, _, _, sp, L) => OrbitMeteorFrame(now, sp, L, default)) { Ambient = true, RenderT = OrbitMeteorFrame };
     static int OrbitStripAxis(double[] nx, double[] ny) { // 灯带上键的整齐分布轴：0 非灯带 · 1 对角或横向 · 2 纵向(x 共线)
         if (nx.Length < 3) return 0;
         bool anti = true, diag = true, col = true, row = true;
@@ -139,8 +139,8 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
     static Func<double, double, double, RGB> DiagFlashPx(double t, TrendFx.G g, double dens, RGB col) { // 斜线簇按行迹流过
         // cycle is the spawn interval; higher density spawns faster, but never below the DiagHold
         // floor. span is at least 1, which keeps the row fraction finite. depth is never negative.
-        double age = 0.66, cycle = 0.5 / Math.Max(DiagHold, dens), yTop = VC(g.y0) + 0.5, span = Math.Max(1, VC(g.y1) - 0.5 - yTop),
-               depth = Math.Max(0, Math.Min(VC(g.W), 15) - 1 - span), x0 = VC(g.x0);
+        double age = 0.66, cycle = 0.5 / Math.Max(DiagHold, dens), yTop = Round4(g.y0) + 0.5, span = Math.Max(1, Round4(g.y1) - 0.5 - yTop),
+               depth = Math.Max(0, Math.Min(Round4(g.W), 15) - 1 - span), x0 = Round4(g.x0);
         var st = new List<(double Sx, double Dir, double Age, double Bright)>();
         // kMax looks back far enough that every streak still younger than age is rebuilt each
         // frame, jitter included.
@@ -156,7 +156,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
         // The streak list is built once per frame; the returned closure only measures each key
         // against it.
         return (u0, v0, kw0) => {
-            double u = VC(u0), v = VC(v0), kw = VC(kw0), im = 0;
+            double u = Round4(u0), v = Round4(v0), kw = Round4(kw0), im = 0;
             foreach (var s in st) {
                 // Lower rows see a streak up to 0.16 later. Rows it has not reached yet are
                 // skipped.
@@ -173,7 +173,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
         };
     }
     static ReactiveEffect DiagFlash() => TrendAmb(DiagFlashName, 1e6, (t, L, U, V, _, o) => {
-        var f = DiagFlashPx(t * GNum(ODiagFlashSpeed), L.K.g, GNum(ODiagFlashDens), OptColor(ODiagFlashColor));
+        var f = DiagFlashPx(t * ClampOptA(ODiagFlashSpeed), L.K.g, ClampOptA(ODiagFlashDens), OptColor(ODiagFlashColor));
         for (int i = 0; i < o.Length; i++) o[i] = TrendFx.Clamp01(f(U[i], V[i], L.KW[i]));
     });
 
@@ -206,7 +206,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
     // 全色板家族：每个形状按各色板生成一套（彩虹用原函数）
     static IEnumerable<ReactiveEffect> Shape(string prefix, Func<double, double, double, RGB> orig,
         ReactiveEffect.ShapeFn f, bool box = false, double period = 1) =>
-        Palettes.Select(p => { var st = HsvStops(p.Hex);
+        Palettes.Select(p => { var st = HsvStops(p.Colors);
             // The rainbow palette keeps the original function instead of its stops.
             var g = p.Name == "彩虹" ? orig : (Func<double, double, double, RGB>)((T, x, y) => f(st, T, x, y));
             // Box shapes use key-box coordinates and time divided by period; the others use canvas
@@ -391,10 +391,10 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
         double u = x - ix, v = y - iy, w = z - iz;
         // The smoothstep fade gives zero slope at lattice points, so no creases appear.
         u = u * u * (3 - 2 * u); v = v * v * (3 - 2 * v); w = w * w * (3 - 2 * w);
-        double x0 = Lerp(LakeVN(xi, yi, zi, seed), LakeVN(xi + 1, yi, zi, seed), u), x1 = Lerp(LakeVN(xi, yi + 1, zi, seed), LakeVN(xi + 1, yi + 1, zi, seed), u),
-               x2 = Lerp(LakeVN(xi, yi, zi + 1, seed), LakeVN(xi + 1, yi, zi + 1, seed), u), x3 = Lerp(LakeVN(xi, yi + 1, zi + 1, seed), LakeVN(xi + 1, yi + 1, zi + 1, seed), u);
-        double y0 = Lerp(x0, x1, v), y1 = Lerp(x2, x3, v);
-        return Lerp(y0, y1, w);
+        double x0 = LerpValue(LakeVN(xi, yi, zi, seed), LakeVN(xi + 1, yi, zi, seed), u), x1 = LerpValue(LakeVN(xi, yi + 1, zi, seed), LakeVN(xi + 1, yi + 1, zi, seed), u),
+               x2 = LerpValue(LakeVN(xi, yi, zi + 1, seed), LakeVN(xi + 1, yi, zi + 1, seed), u), x3 = LerpValue(LakeVN(xi, yi + 1, zi + 1, seed), LakeVN(xi + 1, yi + 1, zi + 1, seed), u);
+        double y0 = LerpValue(x0, x1, v), y1 = LerpValue(x2, x3, v);
+        return LerpValue(y0, y1, w);
     }
 
     static double LakeLight(double nx, double ny, double t, int style) {

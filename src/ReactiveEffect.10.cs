@@ -55,7 +55,7 @@ get
 if (_oIgniteColors == null) {
 // Fx4List passes this option to NormColorList, so Min and Max of 3 are the bounds that call
 // receives for this list.
-_oIgniteColors = new ReactiveEffect.EffectOpt("lights.ignite.colors", "火焰配色", ReactiveEffect.OptKind.List, Fx4IgniteDefault, 3.0, 3.0, 0.05, "", null, null, null, "颜色", new[]
+_oIgniteColors = new ReactiveEffect.EffectOpt("lights.ignite.colors", "火焰配色", ReactiveEffect.OptKind.ColorList, Fx4IgniteDefault, 3.0, 3.0, 0.05, "", null, null, null, "颜色", new[]
 {
 ("原版", Fx4IgniteDefault),
 ("蓝火", "#C8F0FF,#2D7DFF,#0B1A6B"),
@@ -108,7 +108,7 @@ private static ReactiveEffect.EffectOpt ORingColors
 get
 {
 if (_oRingColors == null) {
-_oRingColors = new ReactiveEffect.EffectOpt("lights.ringarc.colors", "配色", ReactiveEffect.OptKind.List, Fx4RingDefault, 2.0, 8.0, 0.05, "", null, null, null, "颜色", new[]
+_oRingColors = new ReactiveEffect.EffectOpt("lights.ringarc.colors", "配色", ReactiveEffect.OptKind.ColorList, Fx4RingDefault, 2.0, 8.0, 0.05, "", null, null, null, "颜色", new[]
 {
 ("原版", Fx4RingDefault),
 ("彩虹", "#FF3030,#FFB000,#30E060,#20B0FF,#A040FF"),
@@ -153,7 +153,7 @@ private static ReactiveEffect.EffectOpt OWarpColors
 get
 {
 if (_oWarpColors == null) {
-_oWarpColors = new ReactiveEffect.EffectOpt("lights.warp.colors", "底纹配色", ReactiveEffect.OptKind.List, Fx4WarpDefault, 3.0, 3.0, 0.05, "", null, null, null, "颜色", new[]
+_oWarpColors = new ReactiveEffect.EffectOpt("lights.warp.colors", "底纹配色", ReactiveEffect.OptKind.ColorList, Fx4WarpDefault, 3.0, 3.0, 0.05, "", null, null, null, "颜色", new[]
 {
 ("原版", Fx4WarpDefault),
 ("深海", "#04163A,#0A5C7A,#7FD8FF"),

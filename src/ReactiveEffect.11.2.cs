@@ -226,19 +226,6 @@ public sealed partial class ReactiveEffect
 
     static KeySlot[] RowAt(KeySlot[] L, double h, double y) => L.Where(k => Math.Abs(k.Cy - y) < h * 0.5).ToArray();
 
-    static int SlotCode(KeySlot[] L, int slot)
-    {
-        foreach (KeySlot k in L)
-        {
-            if (k.Slot != slot) continue;
-            // A code-0 key named "Space" reports 44. Only the first slot match counts, and 0 means
-            // the slot was not found.
-            if (k.Code != 0 || k.Name != "Space") return k.Code;
-            return 44;
-        }
-        return 0;
-    }
-
     static Fx3.KeyIn ToKeyIn(KeySlot k, double unit) =>
         new Fx3.KeyIn(k.Code, k.Name, k.Rect.X / unit, k.Rect.Y / unit, k.Rect.Width / unit, k.Rect.Height / unit);
 

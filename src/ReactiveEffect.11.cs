@@ -284,7 +284,7 @@ public sealed partial class ReactiveEffect
         double f = (age - start) / KgFade;
         return f >= 1 ? 0 : .5 + .5 * Math.Cos(Math.PI * f);
     }
-    private static EffectOpt OKgRainbowColors => _oKgRainbowColors ??= new("lights.keyglowRainbow.colors", "配色", OptKind.Stops, KgRainbowDefault,
+    private static EffectOpt OKgRainbowColors => _oKgRainbowColors ??= new("lights.keyglowRainbow.colors", "配色", OptKind.ColorList, KgRainbowDefault,
         2, 8, 0.05, "", null, null, null, "颜色",
         new (string, string)[]
         {

@@ -7,15 +7,15 @@ public sealed partial class ReactiveEffect
 {
     /// <summary>晃灯链:圈数。</summary>
     private static EffectOpt OLampChainLaps => _oLcLaps ??= new("lights.lampChain.laps", "圈数", OptKind.Range, "2", 1, 4, 1,
-    "圈", group: "彩虹");
+    "圈", Group: "彩虹");
 
     private static EffectOpt OLampChainCMode => _oLcCMode ??= new("lights.lampChain.cmode", "颜色模式", OptKind.Choice, "0", 0, 1, 0.05,
-        "", ["彩虹", "自定义多色"], tip: ["彩虹七色顺着灯珠走线流动", "在你挑的几种颜色之间按顺序渐变，首尾相接"], group: "颜色");
+        "", ["彩虹", "自定义多色"], Hints: ["彩虹七色顺着灯珠走线流动", "在你挑的几种颜色之间按顺序渐变，首尾相接"], Group: "颜色");
 
     private static EffectOpt OLampChainColors => _oLcColors ??= new("lights.lampChain.colors", "颜色顺序", OptKind.ColorList,
         "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF", 2, 8, 0.05, "",
-        showIf: ("lights.lampChain.cmode", "1"), group: "颜色",
-        presets: [("默认", "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF"),
+        When: ("lights.lampChain.cmode", "1"), Group: "颜色",
+        Presets: [("默认", "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF"),
                   ("冰霓虹", "#1EE6FF,#3264FF,#8A2EFF,#F23CE0")]);
 
     private static EffectOpt[] LampChainOpts => [OLampChainSpeed, OLampChainDir, OLampChainLaps, OLampChainCMode, OLampChainColors];
@@ -193,56 +193,56 @@ public sealed partial class ReactiveEffect
 
     // ── 自然物系列(野性) ──
     private static EffectOpt ONatSnowSpeed => _oNatSnowSpeed ??= new("lights.nature.snow.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>雪量:倍数。</summary>
     private static EffectOpt ONatSnowDens => _oNatSnowDens ??= new("lights.nature.snow.dens",
-    "雪量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "雪花");
+    "雪量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "雪花");
 
     /// <summary>积雪:开关。</summary>
-    private static EffectOpt ONatSnowPile => _oNatSnowPile ??= new("lights.nature.snow.pile", "积雪", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "雪花");
+    private static EffectOpt ONatSnowPile => _oNatSnowPile ??= new("lights.nature.snow.pile", "积雪", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "雪花");
 
     /// <summary>细雨·速度:倍数。</summary>
     private static EffectOpt ONatRainSpeed => _oNatRainSpeed ??= new("lights.nature.rain.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>细雨·雨量:倍数(密度)。</summary>
     private static EffectOpt ONatRainDens => _oNatRainDens ??= new("lights.nature.rain.dens",
-    "雨量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "雨");
+    "雨量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "雨");
 
     /// <summary>细雨·远处闪电:开关。</summary>
-    private static EffectOpt ONatRainBolt => _oNatRainBolt ??= new("lights.nature.rain.bolt", "远处闪电", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "雨");
+    private static EffectOpt ONatRainBolt => _oNatRainBolt ??= new("lights.nature.rain.bolt", "远处闪电", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "雨");
 
     /// <summary>森林·速度:倍数。</summary>
     private static EffectOpt ONatForestSpeed => _oNatForestSpeed ??= new("lights.nature.forest.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>森林·萤火虫:数量倍率。</summary>
     private static EffectOpt ONatForestFly => _oNatForestFly ??= new("lights.nature.forest.fly",
-    "萤火虫数量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "林间");
+    "萤火虫数量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "林间");
 
     /// <summary>森林·斜阳光斑:开关。</summary>
-    private static EffectOpt ONatForestSun => _oNatForestSun ??= new("lights.nature.forest.sun", "斜阳光斑", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "林间");
+    private static EffectOpt ONatForestSun => _oNatForestSun ??= new("lights.nature.forest.sun", "斜阳光斑", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "林间");
 
     /// <summary>蓝色海浪·速度:倍数。</summary>
     private static EffectOpt ONatOceanSpeed => _oNatOceanSpeed ??= new("lights.nature.ocean.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>蓝色海浪·白沫:倍率(上限 1.5)。</summary>
     private static EffectOpt ONatOceanFoam => _oNatOceanFoam ??= new("lights.nature.ocean.foam",
-    "白沫", OptKind.Range, "1", 0, 1.5, DiagHold, "倍", group: "海浪");
+    "白沫", OptKind.Range, "1", 0, 1.5, DiagHold, "倍", Group: "海浪");
 
     /// <summary>绿色代码雨·速度:倍数。</summary>
     private static EffectOpt ONatCodeSpeed => _oNatCodeSpeed ??= new("lights.nature.code.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>绿色代码雨·密度。</summary>
     private static EffectOpt ONatCodeDens => _oNatCodeDens ??= new("lights.nature.code.dens",
-    "密度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "代码雨");
+    "密度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "代码雨");
 
     /// <summary>绿色代码雨·拖尾:倍率(区间 0.5‥2)。</summary>
     private static EffectOpt ONatCodeTrail => _oNatCodeTrail ??= new("lights.nature.code.trail",
-    "拖尾长度", OptKind.Range, "1", 0.5, 2, DiagHold, "倍", group: "代码雨");
+    "拖尾长度", OptKind.Range, "1", 0.5, 2, DiagHold, "倍", Group: "代码雨");
 
     /// <summary>自然物系列:夜雪、细雨、森林、海浪、代码雨;时间乘速度倍率,其余参数逐帧读 Opt。</summary>
     private static IEnumerable<ReactiveEffect> NatureAll()
@@ -266,16 +266,16 @@ public sealed partial class ReactiveEffect
     /// <summary>宠物配色:每只宠物一份,选项来自 PetFx.SkinNames。</summary>
     private static EffectOpt[] OPetSkin => _oPetSkin ??= [.. PetFx.Ids.Select((id, i) => new EffectOpt(
         "lights.pet." + id + ".skin", "配色", OptKind.Choice, "0", 0, 1, 0.05,
-        "", PetFx.SkinNames[i], group: "外观"))];
+        "", PetFx.SkinNames[i], Group: "外观"))];
 
     /// <summary>宠物背景:0 柔光 / 1 全黑。</summary>
     private static EffectOpt[] OPetBg => _oPetBg ??= [.. PetFx.Ids.Select(id => new EffectOpt(
         "lights.pet." + id + ".bg", "背景", OptKind.Choice, "0", 0, 1, 0.05,
-        "", ["柔光", "全黑"], tip: ["带一点氛围底色和小场景（雪地、荷叶、星星…）", "只亮小动物，其余全黑"], group: "外观"))];
+        "", ["柔光", "全黑"], Hints: ["带一点氛围底色和小场景（雪地、荷叶、星星…）", "只亮小动物，其余全黑"], Group: "外观"))];
 
     /// <summary>宠物按键互动:开关。</summary>
     private static EffectOpt[] OPetReact => _oPetReact ??= [.. PetFx.Ids.Select(id => new EffectOpt(
-        "lights.pet." + id + ".react", "按键互动", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "互动"))];
+        "lights.pet." + id + ".react", "按键互动", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "互动"))];
 
     /// <summary>每只宠物的名字与它的三个 Opt(配色、背景、按键互动)。</summary>
     private static IEnumerable<(string Name, EffectOpt[] Opts)> PetOpts()

@@ -143,7 +143,7 @@ public sealed partial class ReactiveEffect
             var name = FxCMode.Pals[Idx(o[4], FxCMode.Pals.Length)];
             // The ?? [] turns a null Hexes into an empty colour group rather than failing later in
             // Select.
-            var hx = Array.Find(Palettes, x => x.Name == name).Hexes ?? [];
+            var hx = Array.Find(Palettes, x => x.Name == name).Colors ?? [];
             c.pal = hx.Select(h => { var q = ColorMath.Hex(h); return (q.R, q.G, q.B); }).ToArray();
         }
         return c;

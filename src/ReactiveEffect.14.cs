@@ -277,7 +277,7 @@ namespace DeviceBattery
             var pal = (int)OptNum(OOriginalPal); if (pal == 0) return c;
             RGB tint;
             if (pal == 1) tint = OptColor(OOriginalColor);
-            else if (pal >= 2 && pal - 2 < Palettes.Length) tint = TransFx.Grad(Palettes[pal - 2].Hex.Select(ColorMath.Hex).ToArray(), t / 24);
+            else if (pal >= 2 && pal - 2 < Palettes.Length) tint = TransFx.Grad(Palettes[pal - 2].Colors.Select(ColorMath.Hex).ToArray(), t / 24);
             else return c;
             // The tint takes the original's brightest channel as its level, so shading survives
             // while the hue is replaced.

@@ -6,9 +6,6 @@ namespace DeviceBattery;
 
 public sealed partial class ReactiveEffect
 {
-    delegate byte[] RenderFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
-    delegate (byte[] a, byte[] m) DualFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
-
     static RGB UnlitKey(KeySlot k) => new RGB(0d, 0d, 0d);
 
     static RGB UnlitFallback(KeySlot k) => new RGB(0d, 0d, 0d);
@@ -16,12 +13,6 @@ public sealed partial class ReactiveEffect
     static double KeyHeight(KeySlot k) => k.Rect.Height;
 
     static double Identity(double h) => h;
-
-    static byte[] RenderFlat(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) =>
-        RenderTransformed(now, sp, L, default(Transform));
-
-    static byte[] RenderShifted(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L, Transform tr, double dy) =>
-        RenderTransformedAt(now, sp, L, tr, dy);
 
     static RGB ReadCustomColor(string key)
     {

@@ -19,6 +19,7 @@ public sealed partial class ReactiveEffect
             double decay = Math.Exp(-since * 9), lvl = Math.Min(1, 0.7 + n / 50.0 * CcFlashWhite) * (KgRetreat + 0.25 * decay) * fade;
             bool crit = n >= 10 && n % 10 == 0 && since < CcFlashWhite;
             var allRows = KeyRows(L);
+            int[] Mma(int[] codes, int row) => new ComboState { L = L, allRows = allRows }.SlotsFor(codes, row);
             int rowOff = allRows.Count >= 5 ? 1 : 0;
             var lv = new Dictionary<int, double>();
             if (fade > 0 && n > 0)
@@ -36,7 +37,7 @@ public sealed partial class ReactiveEffect
                 int m = Math.Min(n / 10, colL.Length);
                 for (int i = 0; i < m; i++) lv[colL[i]] = crit && i == m - 1 ? lvl : lvl * CcMinSpeed;
             }
-            double[] ks = L.OrderBy(k => k.Rect.Width).Select(k => k.Rect.Width).ToArray();
+            double[] ks = L.OrderBy(k => k.Rect.Width).Select(k => (double)k.Rect.Width).ToArray();
             // The pitch is the width a third of the way up the sorted widths, so a few wide keys
             // do not inflate it. An empty layout falls back to 30.
             double pitch = ks.Length == 0 ? 30 : ks[ks.Length / 3] * 1.05;
@@ -49,7 +50,7 @@ public sealed partial class ReactiveEffect
             double gk = Math.Min(1, n / 40.0), life = CcMinSpeed + CcFlashWhite * gk, ringAmp = (CcHaloHold + KgPressT * gk) * fade;
             // The key level and edge glow give br. White is scaled by br and the grid colour by 1
             // − br, so lit keys cover the pattern. Keys with no input slot get only the edge glow.
-            return Pack(L, k => { double br = Math.Max(k.InputSlot >= 0 && lv.TryGetValue(k.InputSlot, out double v) ? v : 0, EdgeAt(pitch, x0, y0, x1, y1, edge, k)); return RGB.White.Scale(Math.Min(1, br)).Add(col.Scale((ringAmp * Math.Exp(-(ColorMath.FmodP(k.Cx - x0, pitch) + ColorMath.FmodP(k.Cy - y0, pitch)) / (pitch * 0.6) * life))).Scale(1 - Math.Min(1, br))); });
+            return Pack(L, k => { double br = Math.Max(k.InputSlot >= 0 && lv.TryGetValue(k.InputSlot, out double v) ? v : 0, EdgeAt(pitch, x0, y0, x1, y1, edge, k)); return new RGB(1, 1, 1).Scale(Math.Min(1, br)).Add(col.Scale((ringAmp * Math.Exp(-(ColorMath.FmodP(k.Cx - x0, pitch) + ColorMath.FmodP(k.Cy - y0, pitch)) / (pitch * 0.6) * life))).Scale(1 - Math.Min(1, br))); });
         }
 
         internal double lor(KeySlot k) { return k.Rect.Width; }
@@ -102,6 +103,7 @@ public sealed partial class ReactiveEffect
         internal byte[] lpc(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L)
         {
             var s1 = ReactiveEffect.galagaPlay.Value; double sel = Fx3SelOf(Fx3Board());
+            int Mmi(int slot) => SlotCode(L, slot);
             // A new board selection restarts the game. LastPress is set to the newest press so
             // that existing presses are not replayed as input.
             if (sel != galagaSel) { galagaSel = sel; ReactiveEffect.galagaPlay.Value = s1 = new GalagaSim(true); foreach (var w in ps) s1.LastPress = Math.Max(s1.LastPress, w.T); }
@@ -120,9 +122,7 @@ public sealed partial class ReactiveEffect
                 // The keys used for control stay dark so they are not drawn as game cells.
                 if (ci == 79 || ci == 44 || ci == 80) return RGB.Black;
                 if (k.InputSlot < 0) return RGB.Black;
-                var cell = g.Cells.FirstOrDefault(v => v.Slot == k.InputSlot);
-                if (cell != default) return cell.Color;
-                return RGB.Black;
+                return FcGrid.At(g, k);
             });
         }
 
@@ -130,7 +130,7 @@ public sealed partial class ReactiveEffect
         {
             var pick = HolePick();
             var ring = OptColor(OHoleRing);
-            var geo = HoleGeometry(L, OptPrefix); double hx = geo.hx, hy = geo.hy, R = geo.R;
+            var geo = HoleGeometry(L, OptPrefix); double hx = geo.Cx, hy = geo.Cy, R = geo.R;
             // The time is wrapped to keep the angle argument bounded.
             double w = 2.4 * sp, t = now % 10000;
             var polar = HoleRingPolar(L, OptPrefix, hx, hy);
@@ -187,7 +187,7 @@ public sealed partial class ReactiveEffect
                         // 2.2 s, plus a quick e^(-7t) flash. Bodies here add together, while in
                         // flight they take the maximum.
                         double tq = now - tp, td = ic + 1.3 + w * tq, vr = KgNearWhite + tq * 0.5;
-                        double intn = grid * Math.Exp(-Math.Pow(glr(ik - td), 2) / vr) * Math.Exp(-tq / 2.2) * 1.3
+                        double intn = grid * Math.Exp(-Math.Pow(WrapAngle(ik - td), 2) / vr) * Math.Exp(-tq / 2.2) * 1.3
                                     + grid * Math.Exp(-tq * 7) * CcMinSpeed;
                         er += pc.R * intn; eg += pc.G * intn; eb += pc.B * intn; max += intn;
                     }

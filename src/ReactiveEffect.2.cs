@@ -99,7 +99,7 @@ public sealed partial class ReactiveEffect {
 
   private static EffectOpt OCrossCurtainColor => _oCrossCurtainColor ??= new("lights.thickcross.color", "光的颜色", OptKind.Color, "#12D8F2", 0, 1, 0.05, Group: "颜色");
   private static EffectOpt OCrossCurtainWidth => _oCrossCurtainWidth ??= new("lights.thickcross.width", "粗细", OptKind.Choice, "1", 0, 1, 0.05,
-    Choices: ["1 颗键", "3 颗键", "5 颗键"], ChoiceDescs: ["细十字，只亮按下的这一行、这一列", "多亮上下两行、左右两列，外圈先收(视频原样)", "再多一圈，更粗"], Group: "效果");
+    Choices: ["1 颗键", "3 颗键", "5 颗键"], Hints: ["细十字，只亮按下的这一行、这一列", "多亮上下两行、左右两列，外圈先收(视频原样)", "再多一圈，更粗"], Group: "效果");
   private static EffectOpt OCrossCurtainLen => _oCrossCurtainLen ??= new("lights.thickcross.len", "亮多久", OptKind.Range, "1", 0.5, 3, 0.1, "倍", Group: "时间");
 
   /// <summary>Full brightness until <paramref name="start"/>, then a cosine fade to zero over <paramref name="fade"/>.</summary>

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Collections.Frozen;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 

@@ -22,8 +22,8 @@ public sealed partial class ReactiveEffect
     /// One glow toggle per key kind, off by default. Its key must match the one Dfx3GlowGate builds
     /// for the gate.
     /// </summary>
-    private static EffectOpt[] ODfx3KeyGlow => _oDfx3KeyGlow ??= [.. DualFx3.KeyNames.Select((_, i) => new EffectOpt($"lights.dualfx3.k{i}.glow", "自带底光", OptKind.Toggle, "0", 0, 1, 0.05, "", Section: "效果"))];
-    private static EffectOpt[] ODfx3MusGlow => _oDfx3MusGlow ??= [.. DualFx3.MusNames.Select((_, i) => new EffectOpt($"lights.dualfx3.m{i}.glow", "自带底光", OptKind.Toggle, "0", 0, 1, 0.05, "", Section: "效果"))];
+    private static EffectOpt[] ODfx3KeyGlow => _oDfx3KeyGlow ??= [.. DualFx3.KeyNames.Select((_, i) => new EffectOpt($"lights.dualfx3.k{i}.glow", "自带底光", OptKind.Toggle, "0", 0, 1, 0.05, "", Group: "效果"))];
+    private static EffectOpt[] ODfx3MusGlow => _oDfx3MusGlow ??= [.. DualFx3.MusNames.Select((_, i) => new EffectOpt($"lights.dualfx3.m{i}.glow", "自带底光", OptKind.Toggle, "0", 0, 1, 0.05, "", Group: "效果"))];
     // Gates the last option of the listed kinds on that kind's glow toggle being on.
     private static EffectOpt[][] Dfx3GlowGate(EffectOpt[][] all, string pre, int[] kinds) =>
         [.. all.Select((os, i) => !kinds.Contains(i) ? os : [.. os.Take(os.Length - 1), os[os.Length - 1] with { When = ($"lights.dualfx3.{pre}{i}.glow", "1") }])];
@@ -122,58 +122,58 @@ public sealed partial class ReactiveEffect
         "一按键整个 LOVE 一起亮起",
         "每按一下亮下一个字母，L → O → V → E 轮着来",
         "每按一下写几笔，打一会儿字把 LOVE 写完",
-    ], Section: "效果");
-    private static EffectOpt OLoveHold => _oLoveHold ??= new EffectOpt("lights.lovetype.hold", "停手后保持", OptKind.Range, "1.6", .3, 5, .1, "秒", Section: "时间");
-    private static EffectOpt OLoveFade => _oLoveFade ??= new EffectOpt("lights.lovetype.fade", "淡出时间", OptKind.Range, "1.2", .2, 4, .1, "秒", Section: "时间");
-    private static EffectOpt OLoveGlow => _oLoveGlow ??= new EffectOpt("lights.lovetype.glow", "自带底光", OptKind.Toggle, "0", 0, 1, .05, "", Section: "效果");
+    ], Group: "效果");
+    private static EffectOpt OLoveHold => _oLoveHold ??= new EffectOpt("lights.lovetype.hold", "停手后保持", OptKind.Range, "1.6", .3, 5, .1, "秒", Group: "时间");
+    private static EffectOpt OLoveFade => _oLoveFade ??= new EffectOpt("lights.lovetype.fade", "淡出时间", OptKind.Range, "1.2", .2, 4, .1, "秒", Group: "时间");
+    private static EffectOpt OLoveGlow => _oLoveGlow ??= new EffectOpt("lights.lovetype.glow", "自带底光", OptKind.Toggle, "0", 0, 1, .05, "", Group: "效果");
     /// <summary>
     /// Only shown while the glow toggle is on. It ranges from 0 to 0.3.
     /// </summary>
-    private static EffectOpt OLoveBase => _oLoveBase ??= new EffectOpt("lights.lovetype.base", "底色亮度", OptKind.Range, "0.05", 0, .3, .01, "", When: ("lights.lovetype.glow", "1"), Section: "效果");
-    private static EffectOpt OLoveGloss => _oLoveGloss ??= new EffectOpt("lights.lovetype.gloss", "光泽扫过", OptKind.Toggle, "1", 0, 1, .05, "", Section: "效果");
-    private static EffectOpt OLoveColor => _oLoveColor ??= new EffectOpt("lights.lovetype.color", "颜色", OptKind.Color, "#FF4D8D", 0, 1, .05, "", Section: "颜色");
-    private static EffectOpt OLoveTop => _oLoveTop ??= new EffectOpt("lights.lovetype.top", "上灯颜色", OptKind.Color, "#FF4D8D", 0, 1, .05, "", Section: "颜色");
-    private static EffectOpt OLoveBottom => _oLoveBottom ??= new EffectOpt("lights.lovetype.bottom", "下灯颜色", OptKind.Color, "#8A5CFF", 0, 1, .05, "", Section: "颜色");
-    private static EffectOpt OLoveTopOn => _oLoveTopOn ??= new EffectOpt("lights.lovetype.topOn", "上灯亮", OptKind.Toggle, "1", 0, 1, .05, "", Section: "颜色");
-    private static EffectOpt OLoveBottomOn => _oLoveBottomOn ??= new EffectOpt("lights.lovetype.bottomOn", "下灯亮", OptKind.Toggle, "1", 0, 1, .05, "", Section: "颜色");
-    private static EffectOpt[] ODualAmbA => _oDualAmbA ??= [.. DualFx.AmbNames.Select((_, i) => new EffectOpt($"lights.dualfx.{i}.a", "上灯颜色", OptKind.Color, DualFx.AmbDefA[i], 0, 1, .05, "", Section: "颜色"))];
-    private static EffectOpt[] ODualAmbB => _oDualAmbB ??= [.. DualFx.AmbNames.Select((_, i) => new EffectOpt($"lights.dualfx.{i}.b", "下灯颜色", OptKind.Color, DualFx.AmbDefB[i], 0, 1, .05, "", Section: "颜色"))];
+    private static EffectOpt OLoveBase => _oLoveBase ??= new EffectOpt("lights.lovetype.base", "底色亮度", OptKind.Range, "0.05", 0, .3, .01, "", When: ("lights.lovetype.glow", "1"), Group: "效果");
+    private static EffectOpt OLoveGloss => _oLoveGloss ??= new EffectOpt("lights.lovetype.gloss", "光泽扫过", OptKind.Toggle, "1", 0, 1, .05, "", Group: "效果");
+    private static EffectOpt OLoveColor => _oLoveColor ??= new EffectOpt("lights.lovetype.color", "颜色", OptKind.Color, "#FF4D8D", 0, 1, .05, "", Group: "颜色");
+    private static EffectOpt OLoveTop => _oLoveTop ??= new EffectOpt("lights.lovetype.top", "上灯颜色", OptKind.Color, "#FF4D8D", 0, 1, .05, "", Group: "颜色");
+    private static EffectOpt OLoveBottom => _oLoveBottom ??= new EffectOpt("lights.lovetype.bottom", "下灯颜色", OptKind.Color, "#8A5CFF", 0, 1, .05, "", Group: "颜色");
+    private static EffectOpt OLoveTopOn => _oLoveTopOn ??= new EffectOpt("lights.lovetype.topOn", "上灯亮", OptKind.Toggle, "1", 0, 1, .05, "", Group: "颜色");
+    private static EffectOpt OLoveBottomOn => _oLoveBottomOn ??= new EffectOpt("lights.lovetype.bottomOn", "下灯亮", OptKind.Toggle, "1", 0, 1, .05, "", Group: "颜色");
+    private static EffectOpt[] ODualAmbA => _oDualAmbA ??= [.. DualFx.AmbNames.Select((_, i) => new EffectOpt($"lights.dualfx.{i}.a", "上灯颜色", OptKind.Color, DualFx.AmbDefA[i], 0, 1, .05, "", Group: "颜色"))];
+    private static EffectOpt[] ODualAmbB => _oDualAmbB ??= [.. DualFx.AmbNames.Select((_, i) => new EffectOpt($"lights.dualfx.{i}.b", "下灯颜色", OptKind.Color, DualFx.AmbDefB[i], 0, 1, .05, "", Group: "颜色"))];
 
     /// <summary>
     /// Mode indices 0–7 follow this list. The When strings below refer to them by number, so
     /// reordering the list breaks those conditions.
     /// </summary>
-    private static EffectOpt ODualMode => _oDualMode ??= new EffectOpt("lights.dual.mode", "上下灯位", OptKind.Choice, "0", 0, 1, .05, "", ["灯效原样", "上下同色", "变暗", "第二色", "只亮上灯", "只亮下灯", "偏色", "每键异色"], null, ["按灯效自己的上下颜色（大多数灯效上下同色）", "两层一模一样", "跟着另一层，但暗一些", "换成第二种颜色，亮暗跟着另一层", "关掉下灯位", "关掉上灯位", "跟着另一层，色相转一个角度", "每颗键一个颜色（彩虹或自己配的色组），亮暗跟着灯效"], Section: "上下灯位");
+    private static EffectOpt ODualMode => _oDualMode ??= new EffectOpt("lights.dual.mode", "上下灯位", OptKind.Choice, "0", 0, 1, .05, "", ["灯效原样", "上下同色", "变暗", "第二色", "只亮上灯", "只亮下灯", "偏色", "每键异色"], null, ["按灯效自己的上下颜色（大多数灯效上下同色）", "两层一模一样", "跟着另一层，但暗一些", "换成第二种颜色，亮暗跟着另一层", "关掉下灯位", "关掉上灯位", "跟着另一层，色相转一个角度", "每颗键一个颜色（彩虹或自己配的色组），亮暗跟着灯效"], Group: "上下灯位");
     /// <summary>
     /// Hidden for mode 0 (effect as-is) and mode 5 (bottom only).
     /// </summary>
-    private static EffectOpt ODualTop => _oDualTop ??= new EffectOpt("lights.dual.topPct", "上灯亮度", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "1|2|3|4|6|7"), Section: "上下灯位");
-    private static EffectOpt ODualDimPct => _oDualDimPct ??= new EffectOpt("lights.dual.dimPct", "变暗后亮度", OptKind.Range, "35", 0, 100, 1, "%", When: ("lights.dual.mode", "2"), Section: "上下灯位");
+    private static EffectOpt ODualTop => _oDualTop ??= new EffectOpt("lights.dual.topPct", "上灯亮度", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "1|2|3|4|6|7"), Group: "上下灯位");
+    private static EffectOpt ODualDimPct => _oDualDimPct ??= new EffectOpt("lights.dual.dimPct", "变暗后亮度", OptKind.Range, "35", 0, 100, 1, "%", When: ("lights.dual.mode", "2"), Group: "上下灯位");
     /// <summary>
     /// Hidden for mode 0, mode 2 (which uses dimPct instead) and mode 4 (top only).
     /// </summary>
-    private static EffectOpt ODualBot => _oDualBot ??= new EffectOpt("lights.dual.botPct", "下灯亮度", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "1|3|5|6|7"), Section: "上下灯位");
-    private static EffectOpt ODualHue => _oDualHue ??= new EffectOpt("lights.dual.hue", "偏色角度", OptKind.Range, "40", -180, 180, 1, "°", When: ("lights.dual.mode", "6"), Section: "上下灯位");
-    private static EffectOpt ODualSat => _oDualSat ??= new EffectOpt("lights.dual.sat", "偏色饱和度", OptKind.Range, "100", 0, 150, 1, "%", When: ("lights.dual.mode", "6"), Section: "上下灯位");
-    private static EffectOpt ODualColor => _oDualColor ??= new EffectOpt("lights.dual.color", "第二色", OptKind.Color, "#8A5CFF", 0, 1, .05, "", When: ("lights.dual.mode", "3"), Section: "上下灯位",
+    private static EffectOpt ODualBot => _oDualBot ??= new EffectOpt("lights.dual.botPct", "下灯亮度", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "1|3|5|6|7"), Group: "上下灯位");
+    private static EffectOpt ODualHue => _oDualHue ??= new EffectOpt("lights.dual.hue", "偏色角度", OptKind.Range, "40", -180, 180, 1, "°", When: ("lights.dual.mode", "6"), Group: "上下灯位");
+    private static EffectOpt ODualSat => _oDualSat ??= new EffectOpt("lights.dual.sat", "偏色饱和度", OptKind.Range, "100", 0, 150, 1, "%", When: ("lights.dual.mode", "6"), Group: "上下灯位");
+    private static EffectOpt ODualColor => _oDualColor ??= new EffectOpt("lights.dual.color", "第二色", OptKind.Color, "#8A5CFF", 0, 1, .05, "", When: ("lights.dual.mode", "3"), Group: "上下灯位",
         Presets: new[] { ("冰蓝", "#5FD7FF"), ("粉", "#FF5FA8"), ("琥珀", "#FFB340"), ("紫", "#8A5CFF") });
-    private static EffectOpt ODualMix => _oDualMix ??= new EffectOpt("lights.dual.mix", "混合比例", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "3|7"), Section: "上下灯位");
-    private static EffectOpt ODualTopFix => _oDualTopFix ??= new EffectOpt("lights.dual.topFix", "另一层用固定色", OptKind.Toggle, "0", 0, 1, .05, "", Section: "上下灯位");
-    private static EffectOpt ODualTopColor => _oDualTopColor ??= new EffectOpt("lights.dual.topColor", "另一层颜色", OptKind.Color, "#5FD7FF", 0, 1, .05, "", When: ("lights.dual.topFix", "1"), Section: "上下灯位");
-    private static EffectOpt ODualTarget => _oDualTarget ??= new EffectOpt("lights.dual.target", "作用于", OptKind.Choice, "0", 0, 1, .05, "", ["下灯", "上灯"], When: ("lights.dual.mode", "1|2|3|6|7"), Section: "上下灯位");
-    private static EffectOpt ODualSwap => _oDualSwap ??= new EffectOpt("lights.dual.swap", "上下互换", OptKind.Toggle, "0", 0, 1, .05, "", Section: "上下灯位");
-    private static EffectOpt ODualSrc => _oDualSrc ??= new EffectOpt("lights.dual.src", "颜色来源", OptKind.Choice, "0", 0, 1, .05, "", ["彩虹", "自定义色组"], When: ("lights.dual.mode", "7"), Section: "上下灯位");
+    private static EffectOpt ODualMix => _oDualMix ??= new EffectOpt("lights.dual.mix", "混合比例", OptKind.Range, "100", 0, 100, 1, "%", When: ("lights.dual.mode", "3|7"), Group: "上下灯位");
+    private static EffectOpt ODualTopFix => _oDualTopFix ??= new EffectOpt("lights.dual.topFix", "另一层用固定色", OptKind.Toggle, "0", 0, 1, .05, "", Group: "上下灯位");
+    private static EffectOpt ODualTopColor => _oDualTopColor ??= new EffectOpt("lights.dual.topColor", "另一层颜色", OptKind.Color, "#5FD7FF", 0, 1, .05, "", When: ("lights.dual.topFix", "1"), Group: "上下灯位");
+    private static EffectOpt ODualTarget => _oDualTarget ??= new EffectOpt("lights.dual.target", "作用于", OptKind.Choice, "0", 0, 1, .05, "", ["下灯", "上灯"], When: ("lights.dual.mode", "1|2|3|6|7"), Group: "上下灯位");
+    private static EffectOpt ODualSwap => _oDualSwap ??= new EffectOpt("lights.dual.swap", "上下互换", OptKind.Toggle, "0", 0, 1, .05, "", Group: "上下灯位");
+    private static EffectOpt ODualSrc => _oDualSrc ??= new EffectOpt("lights.dual.src", "颜色来源", OptKind.Choice, "0", 0, 1, .05, "", ["彩虹", "自定义色组"], When: ("lights.dual.mode", "7"), Group: "上下灯位");
     /// <summary>
     /// These depend on src, not on mode, and src itself is only shown in mode 7.
     /// </summary>
-    private static EffectOpt ODualDir => _oDualDir ??= new EffectOpt("lights.dual.dir", "彩虹方向", OptKind.Choice, "0", 0, 1, .05, "", ["横向", "竖向", "斜向", "中心放射"], When: ("lights.dual.src", "0"), Section: "上下灯位");
-    private static EffectOpt ODualFlow => _oDualFlow ??= new EffectOpt("lights.dual.flow", "流动速度", OptKind.Range, "0", 0, 100, 1, "%", When: ("lights.dual.src", "0"), Section: "上下灯位");
+    private static EffectOpt ODualDir => _oDualDir ??= new EffectOpt("lights.dual.dir", "彩虹方向", OptKind.Choice, "0", 0, 1, .05, "", ["横向", "竖向", "斜向", "中心放射"], When: ("lights.dual.src", "0"), Group: "上下灯位");
+    private static EffectOpt ODualFlow => _oDualFlow ??= new EffectOpt("lights.dual.flow", "流动速度", OptKind.Range, "0", 0, 100, 1, "%", When: ("lights.dual.src", "0"), Group: "上下灯位");
     /// <summary>
     /// The color list holds 2 to 12 colors, written as comma-separated hex values.
     /// </summary>
-    private static EffectOpt ODualColors => _oDualColors ??= new EffectOpt("lights.dual.colors", "色组", OptKind.ColorList, DualGroupDef, 2, 12, .05, "", When: ("lights.dual.src", "1"), Section: "上下灯位", Presets: new[] { ("霓虹", DualGroupDef), ("海盐", "#5FD7FF,#A0FFE6,#FFFFFF,#7AA7FF"), ("落日", "#FF5F6D,#FFC371,#FFB340,#FF8A5C") });
-    private static EffectOpt ODualOrder => _oDualOrder ??= new EffectOpt("lights.dual.order", "分配方式", OptKind.Choice, "0", 0, 1, .05, "", ["顺序", "随机"], When: ("lights.dual.src", "1"), Section: "上下灯位");
-    private static EffectOpt ODualRotate => _oDualRotate ??= new EffectOpt("lights.dual.rotate", "轮换间隔", OptKind.Range, "0", 0, 30, 1, "秒", When: ("lights.dual.src", "1"), Section: "上下灯位");
+    private static EffectOpt ODualColors => _oDualColors ??= new EffectOpt("lights.dual.colors", "色组", OptKind.ColorList, DualGroupDef, 2, 12, .05, "", When: ("lights.dual.src", "1"), Group: "上下灯位", Presets: new[] { ("霓虹", DualGroupDef), ("海盐", "#5FD7FF,#A0FFE6,#FFFFFF,#7AA7FF"), ("落日", "#FF5F6D,#FFC371,#FFB340,#FF8A5C") });
+    private static EffectOpt ODualOrder => _oDualOrder ??= new EffectOpt("lights.dual.order", "分配方式", OptKind.Choice, "0", 0, 1, .05, "", ["顺序", "随机"], When: ("lights.dual.src", "1"), Group: "上下灯位");
+    private static EffectOpt ODualRotate => _oDualRotate ??= new EffectOpt("lights.dual.rotate", "轮换间隔", OptKind.Range, "0", 0, 30, 1, "秒", When: ("lights.dual.src", "1"), Group: "上下灯位");
 
     private static EffectOpt[] DualLegacyOpts => [ODualMode, ODualTarget, ODualSrc, ODualDir, ODualFlow, ODualColors, ODualOrder, ODualRotate,
         ODualHue, ODualSat, ODualColor, ODualMix, ODualDimPct, ODualTop, ODualBot, ODualTopFix, ODualTopColor, ODualSwap];

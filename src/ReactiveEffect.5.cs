@@ -323,7 +323,7 @@ public sealed partial class ReactiveEffect
     static EffectOpt ODualRbSpeed => _oRbSpeed ??= new EffectOpt("lights.dualRainbow.speed", "速度", OptKind.Range, "1",
         CcHaloHold, 3.0, DiagHold, "倍", null, default, null, "时间");
 
-    static EffectOpt ODualRbDir => _oRbDir ??= new EffectOpt("lights.dualRainbow.dir", "方向", OptKind.Option, "0", 0, 1, 0.05, "",
+    static EffectOpt ODualRbDir => _oRbDir ??= new EffectOpt("lights.dualRainbow.dir", "方向", OptKind.Choice, "0", 0, 1, 0.05, "",
         ["上左下右", "上右下左", "同向向左", "同向向右"],
         null,
         ["上灯往左流、下灯往右流", "上灯往右流、下灯往左流", "上下两层一起往左流", "上下两层一起往右流"], "时间");
@@ -336,7 +336,7 @@ public sealed partial class ReactiveEffect
         0, 180, 5, "°", null, default, null, "彩虹");
 
     static EffectOpt ODualRbTilt => _oRbTilt ??= new EffectOpt("lights.dualRainbow.tilt", "倾斜", OptKind.Range, "0", -45, 45, 5, "°", null, default, null, "彩虹");
-    static EffectOpt ODualRbCMode => _oRbCMode ??= new EffectOpt("lights.dualRainbow.cmode", "色彩", OptKind.Option, "0", 0, 1, 0.05, "", ["彩虹", "色组"], null, ["完整七彩色环", "在你挑的几种颜色之间循环渐变，首尾相接"], "颜色");
+    static EffectOpt ODualRbCMode => _oRbCMode ??= new EffectOpt("lights.dualRainbow.cmode", "色彩", OptKind.Choice, "0", 0, 1, 0.05, "", ["彩虹", "色组"], null, ["完整七彩色环", "在你挑的几种颜色之间循环渐变，首尾相接"], "颜色");
     static EffectOpt ODualRbColors => _oRbColors ??= new EffectOpt("lights.dualRainbow.colors", "颜色顺序", OptKind.ColorList,
         "#FF2E88,#FF9A3C,#3CF2C8,#3C7BFF,#A23CFF", 2, 8, 0.05, "",
         null, ("lights.dualRainbow.cmode", "1"), null, "颜色",

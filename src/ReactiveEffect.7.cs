@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Globalization;
 using System.Text.Json;
-using static DeviceBattery.KeyboardEffect;
 
 namespace DeviceBattery;
 

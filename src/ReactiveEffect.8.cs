@@ -289,7 +289,7 @@ public sealed partial class ReactiveEffect
             string hex = FggCore.ThemeHexes(FggCore.Themes[0].Item2);
             return (new EffectOpt($"lights.fggmulti.{k}.colors", "多色", OptKind.ColorList, hex, 2, 8, 0.05, "",
                         null, null, null, "颜色", presets, "1.2.7"),
-                    new EffectOpt($"lights.fggmulti.{k}.order", "分配方式", OptKind.Enum, "0", 0, 1, 0.05, "",
+                    new EffectOpt($"lights.fggmulti.{k}.order", "分配方式", OptKind.Choice, "0", 0, 1, 0.05, "",
                         new[] { "渐变", "顺序", "随机" }, null,
                         new[] { "颜色从左到右平滑过渡", "从左到右等分成几段，每段一种颜色", "每列随机挑一种颜色，每个鼓点重新洗一次" },
                         "颜色", null, "1.2.7"));

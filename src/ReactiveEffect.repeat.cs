@@ -10,4 +10,46 @@ namespace DeviceBattery;
 public sealed partial class ReactiveEffect
 {
     private const double DiagSweep = 0.16;
+
+    // Another generation of option registration (PlayOpts); the lazy properties that read these
+    // fields (OEcgTrioSpeed, ODualRbSpeed, ODfx3KeyGlow …) build the options the settings use.
+    private static ReactiveEffect.EffectOpt _oDfx2Rainbow = PlayOpts.Add(new ReactiveEffect.NumOpt(DualPfx2, "(Rainbow)", "渐变色分配度%", 0, 100, 0, 5, "F0"));
+    private static ReactiveEffect.EffectOpt[] _oDfx3KeyGlow = { PlayOpts.Add(new ReactiveEffect.NumOpt(DualPkeyGl, "(Glow)", "光晕宽幅%", 0, 200, 100, 10, "F0")), PlayOpts.Add(new ReactiveEffect.NumOpt(DualPkeyGl, "(Rainbow)", "渐变色分配度%", 0, 100, 0, 5, "F0")) };
+    private static ReactiveEffect.EffectOpt[] _oDfx3MusGlow = { PlayOpts.Add(new ReactiveEffect.NumOpt(DualPmusGl, "(Glow)", "光晕宽幅%", 0, 200, 100, 10, "F0")), PlayOpts.Add(new ReactiveEffect.NumOpt(DualPmusGl, "(Rainbow)", "渐变色分配度%", 0, 100, 0, 5, "F0"))
+    };
+    private static ReactiveEffect.EffectOpt _oRbSpeed = PlayOpts.Add(new ReactiveEffect.NumOpt("RB.", "(Speed)", "速度×", 0.1, 10, 0.9, 1, "F1"));
+    private static ReactiveEffect.EffectOpt _oRbDir = PlayOpts.Add(new ReactiveEffect.ChoiceOpt("RB.", "(Dir)", "方向", new[] { "→", "←" }, "→", DirParse));
+    private static ReactiveEffect.EffectOpt _oRbSpan = PlayOpts.Add(new ReactiveEffect.NumOpt("RB.", "(Span)", "幅度%", 25, 200, 100, 5, "F0"));
+    private static ReactiveEffect.EffectOpt _oRbOffset = PlayOpts.Add(new ReactiveEffect.NumOpt("RB.", "(Offset)", "默认偏移°", 0, 359, 0, 5, "F0", wrap: true));
+    private static ReactiveEffect.EffectOpt _oRbTilt = PlayOpts.Add(new ReactiveEffect.NumOpt("RB.", "(Tilt)", "左上↔右下°", 0, 90, 0, 5, "F0"));
+    private static ReactiveEffect.EffectOpt _oRbCMode = PlayOpts.Add(new ReactiveEffect.ChoiceOpt("RB.", "(CMode)", "色源", new[] { "跟随流光", "跟随底色", "独立渐变色" }, "跟随流光", s => s == "跟随底色" ? 2.0 : s == "独立渐变色" ? 1.0 : 0.0));
+    private static ReactiveEffect.EffectOpt _oRbColors = PlayOpts.Add(new ReactiveEffect.PaletteOpt("RB.", "(Gradient)", "渐变色", "#00B2FF,#00FF38,#DBFF00,#FF0F00,#FA00FF"));
+    private static ReactiveEffect.EffectOpt _oEcgTrioSpeed = PlayOpts.Add(new ReactiveEffect.NumOpt("PC.", "(TrioSpeed)", "三合一速度", 0.25, 4, 1, 0.25, "F2"));
+    private static ReactiveEffect.EffectOpt _oEcgTrioLove = PlayOpts.Add(new ReactiveEffect.NumOpt("PC.", "(TrioLove)", "爱心强度%", 0, 100, BeatHearts.DefLove, 5, "F0"));
+    private static ReactiveEffect.EffectOpt _oEcgTrioBright = PlayOpts.Add(new ReactiveEffect.NumOpt("PC.", "(TrioBright)", "爱心亮度%", 25, 150, BeatHearts.DefBright, 5, "F0"));
+    // The notes that stood on those fields:
+    /// <summary>
+    /// Static field initializers run once, when the type initializes, in textual order within this
+    /// file. The PlayOpts.Add calls here therefore register in the order written, but the language
+    /// fixes no order against initializers in other files of this partial class. An exception
+    /// thrown by any initializer surfaces as TypeInitializationException and leaves the whole class
+    /// unusable.
+    /// </summary>
+    /// <summary>
+    /// Both slots share one prefix and differ only by key. The same "(Glow)" and "(Rainbow)" keys
+    /// recur under DualPmusGl and DualPfx2, so the prefix is the only part that tells those options
+    /// apart.
+    /// </summary>
+    /// <summary>
+    /// Degrees stop at 359 because 360 is the same angle as 0.
+    /// </summary>
+    /// <summary>
+    /// The mapped numbers don't follow list position. "跟随底色" gives 2 and "独立渐变色" gives 1. "跟随流光"
+    /// and any string matching no choice give 0, so an unrecognised stored value behaves like the
+    /// default.
+    /// </summary>
+    /// <summary>
+    /// The quarter step pairs with "F2", which shows two decimals, so a value such as 1.25 is
+    /// displayed in full. Under "F1" it would lose its second digit.
+    /// </summary>
 }

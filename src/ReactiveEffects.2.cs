@@ -6,8 +6,6 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using ReactiveInput;
-using static DeviceBattery.LightCommon;
 
 namespace DeviceBattery;
 
@@ -66,18 +64,18 @@ public sealed partial class ReactiveEffect
         dimCache = new Dictionary<string, bool>();
         dimLock = new object();
 
-        e0 = new ReactiveEffect("余辉(彩虹)", RenderAfterglowRainbow);
-        e1 = new ReactiveEffect("余辉(白色 + 彩虹底)", RenderAfterglowWhite);
+        e0 = new ReactiveEffect("余辉(彩虹)", RenderPressGlow);
+        e1 = new ReactiveEffect("余辉(白色 + 彩虹底)", RenderRainbowWhiteKeys);
         e2 = new ReactiveEffect("涟漪", RenderRipple);
-        e2m = new ReactiveEffect("单色涟漪", RenderRippleMono);
+        e2m = new ReactiveEffect("单色涟漪", RenderMonoRipple);
         Glow15 = new Afterglow(0.35);
-        e3 = new ReactiveEffect("扩散", RenderSpread);
+        e3 = new ReactiveEffect("扩散", RenderSplash);
         e4 = new ReactiveEffect("十字", RenderCross);
-        e5 = new ReactiveEffect("射线", RenderRay);
+        e5 = new ReactiveEffect("射线", RenderRowWave);
         e6 = new ReactiveEffect("火焰", RenderFlame);
-        e7 = new ReactiveEffect("星光 + 余辉", RenderStarAfterglow);
-        e8 = new ReactiveEffect("彩虹涟漪 + 流动底", RenderRainbowRippleFlow);
-        e9 = new ReactiveEffect("扩散(小)", RenderSpreadSmall);
+        e7 = new ReactiveEffect("星光 + 余辉", RenderStarlight);
+        e8 = new ReactiveEffect("彩虹涟漪 + 流动底", RenderRainbowRipple);
+        e9 = new ReactiveEffect("扩散(小)", RenderSpark);
         eHalo = new ReactiveEffect("光环", RenderHalo);
         eHaloR = new ReactiveEffect("光环(随机色)", RenderHaloRandom);
         e10 = new ReactiveEffect("轨迹", RenderTrail);
@@ -303,12 +301,12 @@ public sealed partial class ReactiveEffect
             Amb("旋涡", AmbWhirl),
             Amb("糖果条纹", AmbCandyStripes),
             Gif("逐行·原版", 10.0 / 3, GifRowFlow),
-            Amb("波点", AmbPolkaDots),
-            Amb("樱花", AmbSakura),
-            Amb("雷暴", AmbThunderstorm),
-            Amb("彩虹呼吸波", AmbRainbowBreathWave),
-            AmbBox("霓虹边框", AmbNeonBorder),
-            Amb("心电图", AmbEcgLine),
+            Amb("波点", SpotBeams),
+            Amb("樱花", SoftBlobs),
+            Amb("雷暴", LightningFlash),
+            Amb("彩虹呼吸波", RainbowPulseWave),
+            AmbBox("霓虹边框", EdgeChase),
+            Amb("心电图", TunnelBand),
             Ring("旋转·撞色", new[] { "#FFF200", "#FF00D0", "#2A2AFF", "#00FF55" }, 0),
             Ring("旋转·彩虹", new[] { "#FF0040", "#FF8000", "#FFF000", "#00FF40", "#00E0FF", "#3040FF", "#B000FF", "#FF00C0" }, 0),
             OrbitMeteor(),
@@ -334,7 +332,7 @@ public sealed partial class ReactiveEffect
             Ring("螺旋·海洋", new[] { "#00FFC8", "#00E0FF", "#1FA0FF", "#2F4BFF", "#5A2BFF", "#9B3CFF" }, 0.55),
             Ring("螺旋·热带", new[] { "#FF2BB0", "#FF7A1A", "#FFE11A", "#8CFF1A", "#00F5C4", "#1A8CFF", "#8C1AFF" }, 0.55),
             Ring("螺旋·极光", new[] { "#00FF9C", "#00E5FF", "#3C64FF", "#8C3CFF", "#E03CFF", "#3CFF64" }, 0.55),
-            Gif("霓虹脉冲", 3, GifNeonPulse),
+            Gif("霓虹脉冲", 3, RadialGradientWave),
             Gif("跑马灯", 3, GifMarquee),
             Gif("风车", LakeHold, GifWindmill),
             Gif("风车循环", LakeHold, GifWindmillLoop),

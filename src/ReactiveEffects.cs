@@ -64,9 +64,9 @@ public sealed partial class ReactiveEffect {
         RenderT = b.RenderT == null ? null : (now, sp, L, tr) => Ex60KeyedFrame(L, keys => b.RenderT(now, sp, keys, tr), Ex60KeyedArtwork(b.Name, now, sp, tr)),
         RenderDual = b.RenderDual == null ? null : (now, ps, held, sp, L, tr, dy) => Ex60KeyedFrame(L, keys => b.RenderDual(now, ps, held, sp, keys, tr, dy), Ex60KeyedArtwork(b.Name, now, sp, tr))
     };
-    static EffectOpt OEcgTrioSpeed => _oEcgTrioSpeed ??= new("lights.ecgtrio.speed", "速度", OptKind.Range, "1", 0.5, 2, .1, "倍", Cat: "时间");
+    static EffectOpt OEcgTrioSpeed => _oEcgTrioSpeed ??= new("lights.ecgtrio.speed", "速度", OptKind.Range, "1", 0.5, 2, .1, "倍", Group: "时间");
     static EffectOpt OEcgTrioLove => _oEcgTrioLove ??= new("lights.ecgtrio.love", "LOVE 字色", OptKind.Choice, "0", 0, 1, .05, "", new[] { "粉青交替(原版)", "全青", "全粉" }, default, new[] { "原视频每颗字键上灯粉、下灯青;上下双灯的键盘(GTS68 / EX60 / FUZZY 60 V2 / MAD 68 V2 Dual / MAD 75 Dual / MAD LIGHT 60 Quattro)照原样分色,一键一灯的字全部粉红", "字全部青色", "字全部粉红" }, "颜色");
-    static EffectOpt OEcgTrioBright => _oEcgTrioBright ??= new("lights.ecgtrio.bright", "亮度", OptKind.Range, "1", CcHaloHold, 1, .05, "", Cat: "颜色");
+    static EffectOpt OEcgTrioBright => _oEcgTrioBright ??= new("lights.ecgtrio.bright", "亮度", OptKind.Range, "1", CcHaloHold, 1, .05, "", Group: "颜色");
 
     public bool Premul => PremulNames.Contains(Name);
     public bool Ambient { get; private init; }
@@ -85,7 +85,7 @@ public sealed partial class ReactiveEffect {
         // more than once.
         var dk = new[] { ks[ks.Length / 3], ks[ks.Length / 2], ks[ks.Length * 3 / 4] };
         // Presses land 0.30, 0.65 and 1.00 s before now.
-        var ps = dk.Select((k, i) => new Press(k.Cx, k.Cy, now - 0.30 - i * 0.35)).ToList();
+        var ps = dk.Select((k, i) => new Press { X = k.Cx, Y = k.Cy, T = now - 0.30 - i * 0.35 }).ToList();
         var held = new HashSet<int> { dk[0].Slot }; // 第一颗还按着
         // 非背景类先用空输入渲染一帧预热
         if (!Ambient) Render(0, Array.Empty<Press>(), new HashSet<int>(), 1, ks);
@@ -178,7 +178,7 @@ public sealed partial class ReactiveEffect {
     }
     static EffectOpt OHolePal => _oHolePal ??= new("lights.hole.pal", "配色", OptKind.Choice, "0", 0, 1, .05, "", new[] { "随机彩虹", MonoPalette }.Concat(HolePals).ToArray(), default, new[] { "每按一下随机一种颜色", "都用「颜色」里选的颜色" }.Concat(HolePals.Select(_ => "每按一下从这套配色里随机取一种颜色")).ToArray(), "颜色");
     static EffectOpt OHoleColor => _oHoleColor ??= new("lights.hole.color", "颜色", OptKind.Color, "#3DE0FF", 0, 1, .05, "", null, ("lights.hole.pal", "1"), null, "颜色");
-    static EffectOpt OHoleRing => _oHoleRing ??= new("lights.hole.ring", "黑洞颜色", OptKind.Color, "#FFFFFF", Cat: "颜色");
+    static EffectOpt OHoleRing => _oHoleRing ??= new("lights.hole.ring", "黑洞颜色", OptKind.Color, "#FFFFFF", Group: "颜色");
     static Func<double, RGB> HolePick() {
         int pal = (int)OptNum(OHolePal);
         if (pal == 1) { var one = OptColor(OHoleColor); return _ => one; }
