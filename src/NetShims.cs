@@ -100,6 +100,16 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // effects: Unicode scalar values of a string, each as its own string (surrogate pairs kept whole)
+        extension(string s)
+        {
+            public IEnumerable<string> EnumerateRunes()
+            {
+                for (int i = 0; i < s.Length; i += char.IsSurrogatePair(s, i) ? 2 : 1)
+                    yield return s.Substring(i, char.IsSurrogatePair(s, i) ? 2 : 1);
+            }
+        }
     }
 }
 

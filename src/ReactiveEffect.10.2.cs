@@ -7,6 +7,7 @@ namespace DeviceBattery
     public sealed partial class ReactiveEffect {
         private sealed partial class SoftSpec {
             private partial record Level {
+                private double oce, ocf, ocg, och, oci, ocj, ock, ocl, ocm, ocn, oco;
                 public double Lo { get => oce; init => oce = value; }
                 public double Hi { get => ocf; init => ocf = value; }
                 public double Gamma { get => ocg; init => ocg = value; }

@@ -226,9 +226,6 @@ public sealed partial class ReactiveEffect
 
     static KeySlot[] RowAt(KeySlot[] L, double h, double y) => L.Where(k => Math.Abs(k.Cy - y) < h * 0.5).ToArray();
 
-    static Fx3.KeyIn ToKeyIn(KeySlot k, double unit) =>
-        new Fx3.KeyIn(k.Code, k.Name, k.Rect.X / unit, k.Rect.Y / unit, k.Rect.Width / unit, k.Rect.Height / unit);
-
     // =================== ambient / music adapters ===================
     static byte[] AmbientFrame(AmbFn f, double now, double sp, KeySlot[] L, Transform tr)
     {

@@ -114,7 +114,7 @@ public sealed partial class ReactiveEffect
             int slot = L[n].Slot;
             if ((uint)slot >= 128) continue;
             var (r, gg, b) = cols[n];
-            rgb[slot * 3] = glx(r); rgb[slot * 3 + 1] = glx(gg); rgb[slot * 3 + 2] = glx(b);
+            rgb[slot * 3] = ToByte(r); rgb[slot * 3 + 1] = ToByte(gg); rgb[slot * 3 + 2] = ToByte(b);
         }
         return rgb;
     }
@@ -161,10 +161,10 @@ public sealed partial class ReactiveEffect
         return Pack(L, k => k.Slot >= 0 ? bySlot[k.Slot] : RGB.Black);
     }
     private static ReactiveEffect IpiAmbFx(string name, Func<double, IpiCore.Pts, RGB[]> f)
-        => new(name, (now, _, _, _, L) => IpiPack(L, f(now, IpiPts(L, Transform.Identity)))) { Ambient = true,
+        => new(name, (now, _, _, _, L) => IpiPack(L, f(now, IpiPts(L, default(Transform))))) { Ambient = true,
             RenderT = (now, sp, L, tr) => IpiPack(L, f(now, IpiPts(L, tr))) };
     private static ReactiveEffect IpiMusFx(string name, Func<Music, (double, int)[], IpiCore.Pts, RGB[]> f)
-        => new(name, (now, _, _, _, L) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, Transform.Identity)))) { Ambient = true, Music = true,
+        => new(name, (now, _, _, _, L) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, default(Transform))))) { Ambient = true, Music = true,
             RenderT = (now, sp, L, tr) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, tr))) };
     private static ReactiveEffect IpiAmb(string name, Func<double, KeySlot, double, double, RGB> f)
         => new(name, (now, _, _, _, L) => Fit(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,

@@ -29,10 +29,10 @@ public sealed partial class ReactiveEffect
                 var c = OptColor(ORaindropColor);
                 var opt = new RaindropFx.Opt
                 {
-                    dens = gmf(ORaindropDens), size = gmf(ORaindropSize), slant = gmf(ORaindropSlant),
+                    dens = ClampOptB(ORaindropDens), size = ClampOptB(ORaindropSize), slant = ClampOptB(ORaindropSlant),
                     mono = OptNum(ORaindropCMode) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORaindropCModes), tune = tune,
                 };
-                var px = RaindropFx.Px(t * gmf(ORaindropSpeed), new RaindropFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+                var px = RaindropFx.Px(t * ClampOptB(ORaindropSpeed), new RaindropFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
                 for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
             });
     }
@@ -68,10 +68,10 @@ public sealed partial class ReactiveEffect
             var c = OptColor(ORainfallCModes[1]);
             var opt = new RainfallFx.Opt
             {
-                dens = gmg(ORainfallDens), trail = gmg(ORainfallTrail),
+                dens = ClampOptC(ORainfallDens), trail = ClampOptC(ORainfallTrail),
                 mono = OptNum(ORainfallCModes[0]) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORainfallCModes),
             };
-            var px = RainfallFx.Px(t * gmg(ORainfallSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+            var px = RainfallFx.Px(t * ClampOptC(ORainfallSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
             for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
         });
 
@@ -82,10 +82,10 @@ public sealed partial class ReactiveEffect
             var c = OptColor(ORainCurtainCModes[1]);
             var opt = new RainCurtainFx.Opt
             {
-                dens = gmg(ORainCurtainDens), trail = gmg(ORainCurtainTrail),
+                dens = ClampOptC(ORainCurtainDens), trail = ClampOptC(ORainCurtainTrail),
                 mono = OptNum(ORainCurtainCModes[0]) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORainCurtainCModes),
             };
-            var px = RainCurtainFx.Px(t * gmg(ORainCurtainSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+            var px = RainCurtainFx.Px(t * ClampOptC(ORainCurtainSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
             for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
         });
     }

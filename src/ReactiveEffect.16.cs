@@ -136,7 +136,7 @@ public sealed partial class ReactiveEffect
             double bw = bf - bi;
             // bi reaches 17 only at u = 1, so reading v[bi + 1] there would run past the array.
             double mic = bi >= 17 ? v[17] : v[bi] * (1 - bw) + v[bi + 1] * bw;
-            double col = vc[Music.ColIndex(u)];
+            double col = vc[DeviceBattery.Music.ColIndex(u)];
             return colMix <= 0 ? mic : colMix >= 1 ? col : mic * (1 - colMix) + col * colMix;
         }
     }

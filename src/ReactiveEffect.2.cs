@@ -36,22 +36,11 @@ public sealed partial class ReactiveEffect {
     return (st.E, st.P);
   }
 
-  private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st) =>
-    new(name, (t, presses, held, sp, keys) => {
-      var m = Music.Current();
-      // Both render paths step the same envelope with the same t. Whichever runs second in a frame
-      // sees dt 0 and does not advance it again.
-      var (env, peak) = WelnoraEnvStep(t, m.E());
-      return WelnoraMusFx.Px(id, Music.DispT(t), m.X(), m.Y(), in m, st, env, peak);
-    }) {
-      Ambient = true,
-      Music = true,
-      RenderT = (t, tAmb, keys, xf) => {
-        var m = Music.Current();
-        var (env, peak) = WelnoraEnvStep(t, m.E());
-        return WelnoraMus(id, st, Music.DispT(t), (x, y) => m.X(xf.FX(x, y)), (x, y) => m.Y(xf.FY(x, y)), in m, env, peak);
-      }
-    };
+  private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st)
+  {
+    var run = new WelnoraMusRun { id = id, st = st };
+    return new(name, run.RenderKeys) { Ambient = true, Music = true, RenderT = run.Render };
+  }
 
   private static IEnumerable<ReactiveEffect> WelnoraMusAll() {
     for (int id = 0; id < WelnoraMusFx.Names.Length; id++)

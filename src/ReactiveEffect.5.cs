@@ -314,10 +314,10 @@ public sealed partial class ReactiveEffect
     };
 
     static ReactiveEffect LoveType() =>
-        new("打字 LOVE", (now, ps, _, sp, L) => glf(now, ps, sp, L, 0))
+        new("打字 LOVE", (now, ps, _, sp, L) => DualLoveFrame(now, ps, sp, L, 0))
         {
             // 按所在层派相位
-            RenderDual = (now, ps, _, sp, L, _, dy) => glf(now, ps, sp, L, dy < 0 ? -1 : 1)
+            RenderDual = (now, ps, _, sp, L, _, dy) => DualLoveFrame(now, ps, sp, L, dy < 0 ? -1 : 1)
         };
 
     static EffectOpt ODualRbSpeed => _oRbSpeed ??= new EffectOpt("lights.dualRainbow.speed", "速度", OptKind.Range, "1",

@@ -113,9 +113,11 @@ public sealed partial class ReactiveEffect {
     static double MusTop => MusGeo.Current.Rows - 1;
 
     //音乐类效果共用外壳
-    static ReactiveEffect Mus(string name, MusFn f) => new(name, (t, nx, ny, k) => f(global::DeviceBattery.Music.Load(), t, nx, ny, k)) {
-        Ambient = true, Music = true
-    };
+    static ReactiveEffect Mus(string name, MusFn f)
+    {
+        var run = new MusRun { f = f };
+        return new(name, run.RenderKeys) { Ambient = true, Music = true, RenderT = run.Render };
+    }
 
     static double C01(double v) => Math.Max(0, Math.Min(1, v));
 

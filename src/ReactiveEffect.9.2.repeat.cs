@@ -234,41 +234,9 @@ public sealed partial class ReactiveEffect
         }
     }
 
-    // 余晖：取当前帧与上一帧指数衰减后的较大者
+    // Afterglow now stands in ReactiveEffect.9.2.cs (its field tau in ReactiveEffect.16.cs).
     public sealed class Afterglow
     {
         readonly double tau;
-        readonly System.Threading.ThreadLocal<St> st = new(() => new St());
-
-        public Afterglow(double tau) { this.tau = tau; }
-
-        public byte[] Apply(double now, byte[] f)
-        {
-            if (!AudioMeter.LiveThread) return f;
-            var s = st.Value;
-            double[] v = new double[f.Length];
-            for (int i = 0; i < f.Length; i++) v[i] = f[i];
-            // The old frame only persists across calls less than 0.5 s apart with an unchanged
-            // length. For example, tau = 0.2 and dt = 0.05 scale it by about 0.78.
-            if (s.F != null && s.F.Length == v.Length && now - s.T < 0.5)
-            {
-                double k = Math.Exp(-Math.Max(0, now - s.T) / tau);
-                for (int i = 0; i < v.Length; i++) v[i] = Math.Max(v[i], s.F[i] * k);
-            }
-            s.T = now;
-            // The stored frame is the max-ed one, so a trail keeps decaying from its own value
-            // rather than restarting.
-            s.F = v;
-            byte[] o = new byte[v.Length];
-            // Values here are never negative, so only the upper bound needs capping.
-            for (int i = 0; i < v.Length; i++) o[i] = (byte)Math.Min(255, Math.Round(v[i]));
-            return o;
-        }
-
-        sealed class St
-        {
-            public double T;
-            public double[]? F;
-        }
     }
 }

@@ -16,7 +16,7 @@ public sealed partial class ReactiveEffect
         // The unit is the median key x times 1.03, and at least 1. With no keys it falls back
         // to 32. Example: median 100 gives unit 103, so a key at x 206 maps to 2.0.
         double unit = Math.Max(1, (xs.Length == 0 ? 32 : xs[xs.Length / 2]) * 1.03);
-        var keys = L.Select(k => new Fx3.KeyIn(k.Slot, k.Cx / unit, k.Cy / unit, k.C)).ToArray();
+        var keys = L.Select(k => ToKeyIn(k, unit)).ToArray();
         var lay = new Fx3Lay { Sig = sig, N = L.Length, G = new Fx3.Geo(keys), SlotIdx = new Dictionary<int, int>() };
         // When a slot repeats, TryAdd keeps its first index.
         for (int i = 0; i < L.Length; i++) lay.SlotIdx.TryAdd(L[i].Slot, i);

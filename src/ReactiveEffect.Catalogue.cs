@@ -85,6 +85,9 @@ public sealed partial class ReactiveEffect
         return 0;
     }
 
+    static Fx3.KeyIn ToKeyIn(KeySlot k, double unit) =>
+        new Fx3.KeyIn(k.Code, k.Name, k.Rect.X / unit, k.Rect.Y / unit, k.Rect.Width / unit, k.Rect.Height / unit);
+
     /// <summary>The key lies on the outer ring of the key bounds: it gets the edge glow.</summary>
     static double EdgeAt(double pitch, double x0, double y0, double x1, double y1, double edge, KeySlot k) =>
         edge > 0 && Math.Min(Math.Min(k.Cx - x0, x1 - k.Cx), Math.Min(k.Cy - y0, y1 - k.Cy)) < pitch * 0.5 ? edge : 0;
@@ -520,4 +523,46 @@ public sealed partial class ReactiveEffect
             }
             return acc;
         });
+
+    /// <summary>Mean byte value of a frame: how bright it looks, 0 when all black.</summary>
+    static double Mir(byte[] frame) => frame.Length == 0 ? 0 : frame.Average(b => (double)b);
+
+    static byte ToByte(double v) => (byte)Math.Clamp(Math.Round(v * 255), 0, 255);
+
+    /// <summary>The beat sweep of 节拍扫光: the band DiagSweep draws at nx for this beat.</summary>
+    static double BeatSweep(double age, int n, double nx)
+    {
+        var a = new alp { nx = nx };
+        return DiagSweep(age, n, ref a);
+    }
+
+    struct alp { public double nx; }
+
+    struct aht { public bool tint; }
+
+    /// <summary>简单灯效（ZoneBasicNames：静态色带 · 柔和呼吸 · 简洁闪烁 · 单向扫光），mode 是名字的序号。</summary>
+    sealed class ahr
+    {
+        public int mode;
+
+        internal byte[] mhc(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) => mhb(now, sp, L, default);
+
+        internal byte[] mhb(double now, double sp, KeySlot[] L, Transform tr)
+        {
+            double t = now % 100000 * sp * (tr.Reverse ? -1 : 1);
+            return Pack(L, k =>
+            {
+                double x = k.Cx / KeyMap.Canvas.Width;
+                if (tr.FlipH) x = 1 - x;
+                RGB band = ColorMath.Hsv(x * 0.8, 1d, 1d);
+                return mode switch
+                {
+                    0 => band,
+                    1 => band.Scale(0.1 + 0.9 * BreathLevel(t / 4)),
+                    2 => band.Scale(ColorMath.FmodP(t, 1.2) < 0.6 ? 1 : 0.05),
+                    _ => band.Scale(Math.Exp(-Math.Pow(ColorMath.FmodP(t / 2.5 - x, 1) * 5, 2))),
+                };
+            });
+        }
+    }
 }

@@ -52,4 +52,27 @@ public sealed partial class ReactiveEffect
     /// The quarter step pairs with "F2", which shows two decimals, so a value such as 1.25 is
     /// displayed in full. Under "F1" it would lose its second digit.
     /// </summary>
+
+    // Another form of WelnoraMus (ReactiveEffect.2.cs), on a Music API that stands nowhere; WelnoraMusRun renders it.
+  private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st) =>
+    new(name, (t, presses, held, sp, keys) => {
+      var m = Music.Current();
+      // Both render paths step the same envelope with the same t. Whichever runs second in a frame
+      // sees dt 0 and does not advance it again.
+      var (env, peak) = WelnoraEnvStep(t, m.E());
+      return WelnoraMusFx.Px(id, Music.DispT(t), m.X(), m.Y(), in m, st, env, peak);
+    }) {
+      Ambient = true,
+      Music = true,
+      RenderT = (t, tAmb, keys, xf) => {
+        var m = Music.Current();
+        var (env, peak) = WelnoraEnvStep(t, m.E());
+        return WelnoraMus(id, st, Music.DispT(t), (x, y) => m.X(xf.FX(x, y)), (x, y) => m.Y(xf.FY(x, y)), in m, env, peak);
+      }
+    };
+
+    // Another form of Mus (ReactiveEffect.6.cs): a four-argument RenderFn over Music.Load(), which stands nowhere; MusRun renders it.
+    static ReactiveEffect Mus(string name, MusFn f) => new(name, (t, nx, ny, k) => f(global::DeviceBattery.Music.Load(), t, nx, ny, k)) {
+        Ambient = true, Music = true
+    };
 }
