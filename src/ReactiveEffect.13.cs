@@ -206,7 +206,7 @@ public sealed partial class ReactiveEffect
             {
                 var (v, b) = RainyOpt(kd);
                 var px = RainyFx.Px(kd, t * v * b.dir, RainyGeo(lay.K.g), b);
-                for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k], lay.K.I[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
+                for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k], (long)lay.K.I[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
             });
         }
         yield return new ReactiveEffect(RainyFx.Names[7], RainyReact) { Ambient = true };
@@ -271,7 +271,7 @@ public sealed partial class ReactiveEffect
             var cell = RefCells(L);
             var o = new RGB[L.Length];
             for (int i = 0; i < L.Length; i++) o[i] = f(t, L[i], cell[L[i].Slot]);
-            return Pack(L, o);
+            return TrendPack(L, o);
         })
         {
             Ambient = true,
@@ -280,7 +280,7 @@ public sealed partial class ReactiveEffect
                 var cell = RefCells(L);
                 var o = new RGB[L.Length];
                 for (int i = 0; i < L.Length; i++) o[i] = f(t, L[i], cell[L[i].Slot]);
-                return Pack(L, o);
+                return TrendPack(L, o);
             },
         };
 

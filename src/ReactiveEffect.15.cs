@@ -357,7 +357,7 @@ public sealed partial class ReactiveEffect
     internal static byte[] LoveShowFrame(double now, double sp, KeySlot[] L, Transform tr)
     {
         RGB[] rgb = new RGB[L.Length];
-        LoveShow.Render(now, sp, LoveShowKeys(L), tr.FlipH, tr.FlipV, tr.Reverse, rgb, KeyFit.DropOf(L));
+        LoveShow.Render(now, sp, LoveShowKeys(L), tr.FlipH, tr.FlipV, tr.Reverse, rgb);
         return TrendPack(L, rgb);
     }
     internal static byte[] DimBlue(byte[] f)

@@ -50,7 +50,7 @@ public sealed partial class ReactiveEffect
             double gk = Math.Min(1, n / 40.0), life = CcMinSpeed + CcFlashWhite * gk, ringAmp = (CcHaloHold + KgPressT * gk) * fade;
             // The key level and edge glow give br. White is scaled by br and the grid colour by 1
             // − br, so lit keys cover the pattern. Keys with no input slot get only the edge glow.
-            return Pack(L, k => { double br = Math.Max(k.InputSlot >= 0 && lv.TryGetValue(k.InputSlot, out double v) ? v : 0, EdgeAt(pitch, x0, y0, x1, y1, edge, k)); return new RGB(1, 1, 1).Scale(Math.Min(1, br)).Add(col.Scale((ringAmp * Math.Exp(-(ColorMath.FmodP(k.Cx - x0, pitch) + ColorMath.FmodP(k.Cy - y0, pitch)) / (pitch * 0.6) * life))).Scale(1 - Math.Min(1, br))); });
+            return Pack(L, k => { double br = Math.Max(k.InputSlot >= 0 && lv.TryGetValue(k.InputSlot, out double v) ? v : 0, EdgeAt(pitch, x0, y0, x1, y1, edge, k)); return Sum(new RGB(1, 1, 1).Scale(Math.Min(1, br)), col.Scale((ringAmp * Math.Exp(-(ColorMath.FmodP(k.Cx - x0, pitch) + ColorMath.FmodP(k.Cy - y0, pitch)) / (pitch * 0.6) * life))).Scale(1 - Math.Min(1, br))); });
         }
 
         internal double lor(KeySlot k) { return k.Rect.Width; }

@@ -32,10 +32,10 @@ public sealed partial class ReactiveEffect
         // change this effect's output. RenderT points at the same renderer, which gets the
         // caller's value where this path passes default.
         yield return new ReactiveEffect("LOVE 开机秀", (now, presses, held, speed, keys) =>
-            RenderLoveAmbientT(now, speed, keys, default))
+            LoveShowFrame(now, speed, keys, default))
         {
             Ambient = true,
-            RenderT = RenderLoveAmbientT,
+            RenderT = LoveShowFrame,
         };//永远开着的
     }
 }

@@ -293,14 +293,8 @@ public sealed partial class ReactiveEffect
     {
         for (int kind = 0; kind < DualFx.AmbNames.Length; kind++)
         {
-            int k = kind; // 捕获循环变量:下面的 lambda 都用它
-            yield return new ReactiveEffect(DualFx.AmbNames[k], (now, ps, _, sp, L) => DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L))
-            {
-                Ambient = true,
-                RenderT = (now, sp, L, _) => DualFx.AmbRender(DualFx.AmbNames[k], [], now, sp, L),
-                RenderDual = (now, ps, _, sp, L, _, dy) =>
-                    AmbOn(dy, k <= 1) ? DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L) : null,
-            };
+            var run = new DualAmbRun { kd = kind };
+            yield return new ReactiveEffect(DualFx.AmbNames[kind], run.RenderKeys) { Ambient = true, RenderT = run.Render, RenderDual = run.RenderWithDy };
         }
     }
 

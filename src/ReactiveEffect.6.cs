@@ -283,7 +283,7 @@ public sealed partial class ReactiveEffect {
         try { return body(); } finally { ccOvName = on; ccOv = oc; }
     }
 
-    public static RGB CustomColor(string n) => ccOvName != null && ccOvName == n ? ccOv : ccCache.GetOrAdd(n, key => KX.EffParam(key, new RGB(1, 1, 1)));
+    public static RGB CustomColor(string n) => ccOvName != null && ccOvName == n ? ccOv : ccCache.GetOrAdd(n, ReadCustomColor);
 
     public static string CustomHex(string n) {
         var c = CustomColor(n); return $"#{(int)Math.Round(c.R * 255):X2}{(int)Math.Round(c.G * 255):X2}{(int)Math.Round(c.B * 255):X2}";

@@ -527,7 +527,7 @@ public sealed partial class ReactiveEffect
     /// <summary>Mean byte value of a frame: how bright it looks, 0 when all black.</summary>
     static double Mir(byte[] frame) => frame.Length == 0 ? 0 : frame.Average(b => (double)b);
 
-    static byte ToByte(double v) => (byte)Math.Clamp(Math.Round(v * 255), 0, 255);
+    static RGB Sum(RGB a, RGB b) => new(a.R + b.R, a.G + b.G, a.B + b.B);
 
     /// <summary>The beat sweep of 节拍扫光: the band DiagSweep draws at nx for this beat.</summary>
     static double BeatSweep(double age, int n, double nx)

@@ -75,4 +75,16 @@ public sealed partial class ReactiveEffect
     static ReactiveEffect Mus(string name, MusFn f) => new(name, (t, nx, ny, k) => f(global::DeviceBattery.Music.Load(), t, nx, ny, k)) {
         Ambient = true, Music = true
     };
+
+    // Another form of the DualAmbAll loop body (ReactiveEffect.5.cs), on DualFx.AmbRender and AmbOn, which stand nowhere; DualAmbRun renders it.
+    // static IEnumerable<ReactiveEffect> DualAmbAll() { for (int kind = 0; kind < DualFx.AmbNames.Length; kind++) {
+            int k = kind; // 捕获循环变量:下面的 lambda 都用它
+            yield return new ReactiveEffect(DualFx.AmbNames[k], (now, ps, _, sp, L) => DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L))
+            {
+                Ambient = true,
+                RenderT = (now, sp, L, _) => DualFx.AmbRender(DualFx.AmbNames[k], [], now, sp, L),
+                RenderDual = (now, ps, _, sp, L, _, dy) =>
+                    AmbOn(dy, k <= 1) ? DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L) : null,
+            };
+    // } }
 }
