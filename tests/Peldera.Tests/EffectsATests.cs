@@ -1,0 +1,72 @@
+using System.Drawing;
+using DeviceBattery;
+using Xunit;
+
+namespace Peldera.Tests;
+
+/// <summary>The effect catalogue (first half): the registry's effects render real frames.</summary>
+public class EffectsATests
+{
+    // Six rows of fifteen 40-unit keys on the 655 × 240 canvas.
+    static readonly KeySlot[] Layout = Enumerable.Range(0, 90)
+        .Select(i => new KeySlot(i, "K" + i, 4 + i, new RectangleF(i % 15 * 43 + 2, i / 15 * 40, 40, 36))).ToArray();
+
+    static ReactiveEffect Named(string name) => ReactiveEffect.All.First(e => e.Name == name);
+
+    static byte[] Frame(ReactiveEffect fx, double now, params Press[] ps) => fx.Render(now, ps, new HashSet<int>(), 1, Layout);
+
+    static Press PressOn(int slot, double t, double hue = 0.3)
+    {
+        var k = Layout[slot];
+        return new Press { Slot = slot, X = k.Cx, Y = k.Cy, T = t, Hue = hue };
+    }
+
+    static int Lit(byte[] f) => Enumerable.Range(0, f.Length / 3).Count(s => f[s * 3] + f[s * 3 + 1] + f[s * 3 + 2] > 30);
+
+    [Theory]
+    [InlineData("扫描光带")]
+    [InlineData("极光")]
+    [InlineData("彩虹呼吸波")]
+    [InlineData("霓虹边框")]
+    [InlineData("逐行·原版")]
+    public void AmbientEffectDrawsAFrameThatMovesOverTime(string name)
+    {
+        var fx = Named(name);
+        Assert.True(fx.Ambient);
+        var frames = Enumerable.Range(0, 8).Select(i => Frame(fx, 10 + i * 0.7)).ToList();
+        Assert.All(frames, f => Assert.Equal(384, f.Length));
+        Assert.Contains(frames, f => Lit(f) > 0);
+        Assert.Contains(frames.Skip(1), f => !f.SequenceEqual(frames[0]));
+    }
+
+    [Theory]
+    [InlineData("烟花")]
+    [InlineData("射线")]
+    [InlineData("菱形扩散(四圈)")]
+    [InlineData("花瓣")]
+    public void PressEffectLightsAroundThePressAndFadesOut(string name)
+    {
+        var fx = Named(name);
+        Assert.Equal(0, Lit(Frame(fx, 5)));
+        var p = PressOn(37, 5);
+        byte[] early = Frame(fx, 5.15, p);
+        Assert.True(Lit(early) > 0);
+        Assert.Equal(0, Lit(Frame(fx, 9, p)));
+    }
+
+    [Fact]
+    public void FloodSpreadsANewColourFromThePressOverTheOldOne()
+    {
+        var fx = Named("染色");
+        var first = PressOn(0, 100, 0.0);
+        // Long after the first press the whole board holds its colour (red).
+        byte[] settled = Frame(fx, 110, first);
+        Assert.Equal(90, Lit(settled));
+        Assert.True(settled[89 * 3] > 200 && settled[89 * 3 + 2] < 30);
+        // A second press spreads green from the far corner; the first key still shows red.
+        var second = PressOn(89, 111, 1.0 / 3);
+        byte[] spreading = Frame(fx, 111.1, first, second);
+        Assert.True(spreading[89 * 3 + 1] > 200);
+        Assert.True(spreading[0] > 200 && spreading[1] < 30);
+    }
+}
