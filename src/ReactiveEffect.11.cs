@@ -161,14 +161,20 @@ public sealed partial class ReactiveEffect
         return Pack(L, k => k.Slot >= 0 ? bySlot[k.Slot] : RGB.Black);
     }
     private static ReactiveEffect IpiAmbFx(string name, Func<double, IpiCore.Pts, RGB[]> f)
-        => new(name, (now, _, _, _, L) => IpiPack(L, f(now, IpiPts(L, default(Transform))))) { Ambient = true,
-            RenderT = (now, sp, L, tr) => IpiPack(L, f(now, IpiPts(L, tr))) };
+    {
+        var r = new IpiRenderer { f = f };
+        return new(name, r.Render) { Ambient = true, RenderT = r.RenderT };
+    }
     private static ReactiveEffect IpiMusFx(string name, Func<Music, (double, int)[], IpiCore.Pts, RGB[]> f)
-        => new(name, (now, _, _, _, L) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, default(Transform))))) { Ambient = true, Music = true,
-            RenderT = (now, sp, L, tr) => IpiPack(L, f(Demos.Music(now), Demos.Bands(now), IpiPts(L, tr))) };
+    {
+        var r = new IpiMusicRenderer { f = f };
+        return new(name, r.Render) { Ambient = true, Music = true, RenderT = r.RenderT };
+    }
     private static ReactiveEffect IpiAmb(string name, Func<double, KeySlot, double, double, RGB> f)
-        => new(name, (now, _, _, _, L) => Fit(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
-            RenderT = (now, sp, L, tr) => Fit(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
+    {
+        var r = new UvRenderer { f = f };
+        return new(name, r.Render) { Ambient = true, RenderT = r.RenderT };
+    }
     private static IEnumerable<ReactiveEffect> IpiAll()
     {
         yield return IpiAmbFx("侧向扫动", IpiCore.Sweep);
@@ -179,8 +185,10 @@ public sealed partial class ReactiveEffect
         yield return IpiAmb("极光涟漪", (t, k, px, py) => IpiCore.AuroraRipple(t, k.Slot, px, py, RippleWidth));
     }
     private static ReactiveEffect JwAmb(string name, Func<double, KeySlot, double, double, RGB> f)
-        => new(name, (now, _, _, _, L) => Fit(L, k => f(now, k, k.Cx, k.Cy))) { Ambient = true,
-            RenderT = (now, sp, L, tr) => Fit(L, k => { var (px, py) = Tx(k, tr); return f(now, k, px, py); }) };
+    {
+        var r = new UvAltRenderer { f = f };
+        return new(name, r.Render) { Ambient = true, RenderT = r.RenderT };
+    }
     /// <summary>六个环境模式——不随输入</summary>
     private static IEnumerable<ReactiveEffect> JiangwanAll()
     {
@@ -191,68 +199,47 @@ public sealed partial class ReactiveEffect
         yield return JwAmb("百花争艳", (t, _, x, y) => JiangwanCore.Flowers(t, x, y));
         yield return JwAmb("移形换影", (t, _, x, y) => JiangwanCore.Phantom(t, x, y));
     }
-    // === 经典款与 K99 动画（ClassicFx）===============
-    private static ReactiveEffect ClassicAmb(ClassicFx.Amb fx)
-        => new(ClassicFx.AmbNames[(int)fx], (now, _, held, sp, L) =>
-        {
-            var rgb = new byte[64 * 3];
-            switch (fx)
-            {
-                case ClassicFx.Amb.Dazzle: ClassicFx.Dazzle(now, RippleCycle, rgb); break;
-                case ClassicFx.Amb.Diagonal: ClassicFx.Diagonal(now, OrbitPeriod, VioletBlue, rgb); break;
-                case ClassicFx.Amb.Channels: ClassicFx.Channels(now, OrbitPeriod, null, rgb); break;
-                case ClassicFx.Amb.Wings: ClassicFx.Wings(now, VioletBlue, ButterflyPeriod, rgb); break;
-                case ClassicFx.Amb.Jellyfish: ClassicFx.Jellyfish(now, RippleCycle, rgb); break;
-                case ClassicFx.Amb.Neon: ClassicFx.Neon(now, null, null, (int[])null!, (int[])null!, rgb); break;
-                case ClassicFx.Amb.Clouds: ClassicFx.Clouds(now, RippleCycle, rgb); break;
-                // For a non-negative time and speed, the phase falls in [-3, 3).
-                case ClassicFx.Amb.Galaxy: { double phase = now % SpectrumArk * sp % 6 - 3; ClassicFx.Galaxy(RippleCycle, null, (int[])null!, phase, rgb); break; }
-            }
-            return rgb;
-        })
-    { Ambient = true,
-        RenderT = (now, sp, L, tr) => Fit(L, k =>
-        {
-            var (px, py) = Tx(k, tr);
-            return fx switch
-            {
-                ClassicFx.Amb.Dazzle => ClassicFx.Dazzle(now, RippleCycle, px, py),
-                ClassicFx.Amb.Diagonal => ClassicFx.Diagonal(now, OrbitPeriod, VioletBlue, px, py),
-                ClassicFx.Amb.Channels => ClassicFx.Channels(now, OrbitPeriod, null, px, py),
-                ClassicFx.Amb.Wings => ClassicFx.Wings(now, VioletBlue, ButterflyPeriod, px, py),
-                ClassicFx.Amb.Jellyfish => ClassicFx.Jellyfish(now, RippleCycle, px, py),
-                ClassicFx.Amb.Neon => ClassicFx.Neon(now, null, null, null, null, px, py),
-                ClassicFx.Amb.Clouds => ClassicFx.Clouds(now, RippleCycle, px, py),
-                _ => ClassicFx.Galaxy(RippleCycle, null, null, now % SpectrumArk * sp % 6 - 3, px, py),
-            };
-        })
-    };
-    private static ReactiveEffect ClassicKey(ClassicFx.Key fx)
+    static ReactiveEffect K99Det(string name, int period, Action<long, byte[]> at)
     {
-        // 状态按几何分开保存——几何变了就换一份新状态
-        var states = new ThreadLocal<Dictionary<ClassicFx.Geo, ClassicFx.KeyState>>(() => new());
-        var evBuf = new ThreadLocal<List<ClassicFx.KeyEv>>(() => new());
-        return new(ClassicFx.KeyNames[(int)fx], (now, ps, held, sp, L) =>
-        {
-            var geo = ClassicFx.GeoOf(L);
-            var byGeo = states.Value!;
-            if (!byGeo.TryGetValue(geo, out var st)) byGeo[geo] = st = new(fx);
-            // The buffer is cleared and refilled every frame rather than reallocated.
-            var evs = evBuf.Value!; evs.Clear();
-            foreach (var p in ps) evs.Add(new(p.Slot, p.X, p.Y, p.T, p.Up));
-            var rgb = new byte[128 * 3];
-            st.RippleWidth = RippleWidth;
-            st.Frame(now, evs, held, sp, geo, rgb);
-            return rgb;
-        });
+        var buf = new ThreadLocal<byte[]>(() => new byte[336]);
+        double stepSec = 0.00375 * period;
+        // The frame number follows the scaled time, so these animations also run backwards.
+        byte[] Frame(double t, KeySlot[] L, Transform tr) { at((long)Math.Floor(t / stepSec), buf.Value); return K99Run.Emit(buf.Value, L, tr.FlipH, tr.FlipV); }
+        return new ReactiveEffect(name, (now, ps, held, sp, L) => Frame(now % 100000 * sp, L, default))
+            { Ambient = true, RenderT = (r, sp, L, tr) => Frame(r % 100000 * sp * (tr.Reverse ? -1 : 1), L, tr) };
     }
-    private static IEnumerable<ReactiveEffect> K99AmbAll()
+
+    static ReactiveEffect K99Sim(string name, int period, Func<K99Fx.Sim> make)
     {
-        foreach (var a in Enum.GetValues<ClassicFx.Amb>()) yield return ClassicAmb(a);
+        var run = new ThreadLocal<K99Run.Runner>(() => new K99Run.Runner(period, make));
+        // A simulation only steps forward, so Reverse does not apply to it.
+        return new ReactiveEffect(name, (now, ps, held, sp, L) => K99Run.Emit(run.Value.At(now % 100000 * sp), L, false, false))
+            { Ambient = true, RenderT = (r, sp, L, tr) => K99Run.Emit(run.Value.At(r % 100000 * sp), L, tr.FlipH, tr.FlipV) };
     }
-    private static ReactiveEffect K99RippleConst() => ClassicKey(ClassicFx.Key.Ripple);
-    private static ReactiveEffect K99KeyFirework() => ClassicKey(ClassicFx.Key.Burst);
-    private static ReactiveEffect K99KeyBeam() => ClassicKey(ClassicFx.Key.Beam);
+
+    static ReactiveEffect K99Keys(string name, int period, Func<K99Fx.Sim> make)
+    {
+        var run = new ThreadLocal<K99Run.KeyRunner>(() => new K99Run.KeyRunner(period, make));
+        return new ReactiveEffect(name, (now, ps, held, sp, L) => K99Run.Emit(run.Value.At(now, sp, ps, held, p => K99Run.PressSlot(L, p)), L, false, false));
+    }
+
+    static IEnumerable<ReactiveEffect> K99AmbAll()
+    {
+        yield return K99Det("迪斯科", K99Fx.PDisco, K99Fx.DiscoAt);
+        yield return K99Det("底部升降", K99Fx.PBottom, K99Fx.BottomAt);
+        yield return K99Sim("往复回弹", K99Fx.PBounce, () => new K99Fx.Bounce());
+        yield return K99Sim("三角回弹", K99Fx.PTri, () => new K99Fx.TriBounce());
+        yield return K99Det("中心回旋", K99Fx.PSpiral, K99Fx.SpiralAt);
+        yield return K99Sim("激光雨", K99Fx.PRain, () => new K99Fx.Rain());
+        yield return K99Sim("光点闪烁", K99Fx.PDots, () => new K99Fx.Dots());
+        yield return K99Det("星光闪烁", K99Fx.PStar, K99Fx.StarAt);
+        yield return K99Sim("烟花绽放", K99Fx.PFirework, () => new K99Fx.Firework());
+        yield return K99Sim("斜向流光", K99Fx.PDiag, () => new K99Fx.Diag());
+    }
+
+    static ReactiveEffect K99RippleConst() => K99Keys("常亮涟漪", K99Fx.PRipple, () => new K99Fx.RippleConst());
+    static ReactiveEffect K99KeyFirework() => K99Keys("按键烟花", K99Fx.PKeyFirework, () => new K99Fx.KeyFirework());
+    static ReactiveEffect K99KeyBeam() => K99Keys("按键光柱", K99Fx.PBeam, () => new K99Fx.Beam());
 
     // === 键盘时钟 ================
 
@@ -316,7 +303,7 @@ public sealed partial class ReactiveEffect
             {
                 double t = TEdge(src, k.Cx, k.Cy, edge, v);
                 if (t < 0) return RGB.Black;
-                RGB hue = ColorMath.Sample(st, RainbowSpin * (k.Cx - x0) / W + now * RainbowDrift);
+                RGB hue = HGrad(st, RainbowSpin * (k.Cx - x0) / W + now * RainbowDrift);
                 // With dn = 0, every key holds for the same lag regardless of distance.
                 return hue.Scale(KeyGlowLife(t, 0, lag));
             });

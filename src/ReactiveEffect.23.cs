@@ -568,36 +568,6 @@ namespace DeviceBattery
             }
         }
 
-        private sealed class ClassicAmbientRenderer
-        {
-            public ClassicFx.Amb fx;
-
-            internal byte[] RenderT(double now, double sp, KeySlot[] L, Transform tr)
-            {
-                double a = now % 100000d * sp;
-                // Only reversible effects honour Reverse. The others take the absolute time, so
-                // they always run forward even if the scaled time is negative.
-                if (ClassicFx.Reversible(fx))
-                {
-                    if (tr.Reverse)
-                        a = -a;
-                }
-                else
-                {
-                    a = Math.Abs(a);
-                }
-                // A fresh 384-byte buffer is filled in place by Ambient for each frame.
-                byte[] b = new byte[384];
-                ClassicFx.Ambient(fx, a, ClassicFx.GeoOf(L), tr.FlipH, tr.FlipV, b);
-                return b;
-            }
-
-            internal byte[] Render(double now, IReadOnlyList<Press> a, ISet<int> b, double sp, KeySlot[] L)
-            {
-                return RenderT(now, sp, L, default(Transform));
-            }
-        }
-
         private static IEnumerable<ReactiveEffect> EcgTrioAll()
         {
             // This is registered as ambient, with the plain, transformed and two-zone render paths
@@ -605,7 +575,7 @@ namespace DeviceBattery
             yield return new ReactiveEffect("三色心电图", EcgTrioRender)
             {
                 Ambient = true,
-                RenderT = EcgTrioRenderT,
+                RenderT = EcgTrioFrame,
                 RenderDual = EcgTrioDual
             };
         }

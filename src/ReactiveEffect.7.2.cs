@@ -32,44 +32,6 @@ public sealed partial class ReactiveEffect
         yield return JwAmb("移形换影", static (double t, KeySlot _, double x, double y) => JiangwanCore.Phantom(t, x, y));
     }
 
-    static ReactiveEffect K99Det(string name, int period, Action<long, byte[]> at)
-    {
-        var buf = new ThreadLocal<byte[]>(() => new byte[336]);
-        double stepSec = 0.00375 * period;
-        return new ReactiveEffect(name, (now, ps, held, sp, L) => K99Run.Emit(K99Run.Run(now, sp, L, i => { at((long)Math.Round(i * stepSec * sp * K99Run.Hz), buf.Value); return buf.Value; }), L, false, false))
-            { Ambient = true, RenderT = (r, sp, L, sx) => K99Run.Emit(K99Run.Run(r, sp, L, i => { at((long)Math.Round(i * stepSec * sp * K99Run.Hz * sx.S), buf.Value); return buf.Value; }), L, false, false) };
-    }
-
-    static ReactiveEffect K99Sim(string name, int period, Func<K99Fx.Sim> make)
-    {
-        var run = new ThreadLocal<K99Run.Runner>(() => new K99Run.Runner(K99Run.Hz / (0.00375 * period), make));
-        return new ReactiveEffect(name, (now, ps, held, sp, L) => K99Run.Emit(run.Value.At(now, sp, L), L, false, false))
-            { Ambient = true, RenderT = (r, sp, L, sx) => K99Run.Emit(run.Value.At(r * sx.S, sp, L), L, false, false) };
-    }
-
-    static ReactiveEffect K99Keys(string name, int period, Func<K99Fx.Sim> make)
-    {
-        var run = new ThreadLocal<K99Run.KeyRunner>(() => new K99Run.KeyRunner(period, make));
-        return new ReactiveEffect(name, (now, ps, held, sp, L) => K99Run.Emit(run.Value.At(now, sp, ps, held, p => K99Run.PressSlot(L, p)), L, false, false));
-    }
-
-    static IEnumerable<ReactiveEffect> K99AmbAll()
-    {
-        yield return K99Det("迪斯科", K99Fx.PDisco, K99Fx.DiscoAt);
-        yield return K99Det("底部升降", K99Fx.PBottom, K99Fx.BottomAt);
-        yield return K99Sim("往复回弹", K99Fx.PBounce, () => new K99Fx.Bounce());
-        yield return K99Sim("三角回弹", K99Fx.PTri, () => new K99Fx.TriBounce());
-        yield return K99Det("中心回旋", K99Fx.PSpiral, K99Fx.SpiralAt);
-        yield return K99Sim("激光雨", K99Fx.PRain, () => new K99Fx.Rain());
-        yield return K99Sim("光点闪烁", K99Fx.PDots, () => new K99Fx.Dots());
-        yield return K99Det("星光闪烁", K99Fx.PStar, K99Fx.StarAt);
-        yield return K99Sim("烟花绽放", K99Fx.PFirework, () => new K99Fx.Firework());
-        yield return K99Sim("斜向流光", K99Fx.PDiag, () => new K99Fx.Diag());
-    }
-
-    static ReactiveEffect K99RippleConst() => K99Keys("常亮涟漪", K99Fx.PRipple, () => new K99Fx.RippleConst());
-    static ReactiveEffect K99KeyFirework() => K99Keys("按键烟花", K99Fx.PKeyFirework, () => new K99Fx.KeyFirework());
-    static ReactiveEffect K99KeyBeam() => K99Keys("按键光柱", K99Fx.PBeam, () => new K99Fx.Beam());
 
     // ═══════ 光的颜色 ═══════
     static EffectOpt OKeyGlowColor => _oKeyGlowColor ??= new EffectOpt("lights.keyglow.color", "光的颜色", OptKind.Color, "#5FE6FF", group: "颜色");

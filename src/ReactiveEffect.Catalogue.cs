@@ -34,6 +34,8 @@ public sealed partial class ReactiveEffect
     });
 
     static ComboSt NewComboState() => new();
+    static byte[] EcgTrioRender(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) => EcgTrioFrame(now, sp, L, default);
+    static byte[] EcgTrioDual(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L, Transform tr, double dy) => EcgTrioFrame(now, sp, L, tr, dy);
     static GalagaSim NewGalagaPlay() => Lambdas.loy();
     static string CatPawStoryName((string, string[]) p) => Lambdas.lpf(p);
     static bool IsOverlay(ReactiveEffect r) => Lambdas.lpg(r);
@@ -564,5 +566,23 @@ public sealed partial class ReactiveEffect
                 };
             });
         }
+    }
+
+    /// <summary>彩虹唤醒的色带随时间漂移的速度（每秒色环的份数），与打字唤醒的彩虹一致。</summary>
+    const double RainbowDrift = 0.04;
+
+    /// <summary>
+    /// 彩虹唤醒：光从每个按下点以 v 向外扩散（软边 edge）；返回扫到这颗键后经过的时间，取最近一次，
+    /// 还没扫到时为 -1。
+    /// </summary>
+    static double TEdge(List<(double x, double y, double te, int slot)> src, double x, double y, double edge, double v)
+    {
+        double best = -1;
+        foreach (var (px, py, te, _) in src)
+        {
+            double t = te - Math.Max(0, Hypot(x - px, y - py) - edge) / v;
+            if (t >= 0 && (best < 0 || t < best)) best = t;
+        }
+        return best;
     }
 }
