@@ -37,9 +37,9 @@ public sealed partial class ReactiveEffect
     private static IEnumerable<ReactiveEffect> LampChainAll()
     {
         // The plain render passes no transform (default) and no dy.
-        yield return new("灯珠彩虹", (now, _, _, sp, L) => LampChainRender(now, sp, L, default, null))
-        { Ambient = true, RenderT = (now, sp, L, tr) => LampChainRender(now, sp, L, tr, null),
-          RenderDual = (now, _, _, sp, L, tr, dy) => LampChainRender(now, sp, L, tr, dy) };
+        yield return new("灯珠彩虹", (now, _, _, sp, L) => LampChainFrame(now, sp, L, default, null))
+        { Ambient = true, RenderT = (now, sp, L, tr) => LampChainFrame(now, sp, L, tr, null),
+          RenderDual = (now, _, _, sp, L, tr, dy) => LampChainFrame(now, sp, L, tr, dy) };
     }
 
     // ── 爱心造型:给特效「爱心」用的 ──
@@ -50,10 +50,10 @@ public sealed partial class ReactiveEffect
         // The cache is keyed by the array instance, and the signature check catches a changed
         // layout in the same array.
         if (loveShowLays.TryGetValue(L, out var hit) && hit.Sig == Sig) return hit.K;
-        var spans = L.Select(k => Score(k.Code)).OrderBy(v => v).ToArray();
+        var spans = L.Select(k => (double)k.Rect.Height).OrderBy(v => v).ToArray();
         // For example, spans 30, 32, 40 give the median 32, so u is 32 × 1.03 = 32.96.
         double u = Math.Max(1, (spans.Length == 0 ? 32 : spans[spans.Length / 2]) * 1.03);   // 取中位数 × 1.03(无键时按 32),至少 1
-        var K = L.Select(k => LoveShow.Of(StHalf(k.Code), Score(k.Code), k.Rect.Left + k.Rect.Width / 2.0, k.Rect.Top + k.Rect.Height / 2.0, u)).ToArray();
+        var K = L.Select(k => new LoveShow.Key(k.Code, k.Name, k.Rect.Left / u, k.Rect.Top / u, k.Rect.Width / u, k.Rect.Height / u)).ToArray();
         loveShowLays.AddOrUpdate(L, new LoveShowLay { Sig = Sig, K = K });
         return K;
     }
@@ -85,7 +85,7 @@ public sealed partial class ReactiveEffect
     {
         // PalFams is checked before the "·" split, so a listed family takes precedence. A name
         // with no "·" and no family match has no mono version.
-        foreach (var f in PalFams) if (n == f.F || n.StartsWith(f.Pre, StringComparison.Ordinal)) return f.F;
+        foreach (var f in PalFams) if (n == f.Item1 || n.StartsWith(f.Item2, StringComparison.Ordinal)) return f.Item1;
         int i = n.IndexOf('·'); return i < 0 ? null : n[..i];
     }
 
@@ -161,11 +161,11 @@ public sealed partial class ReactiveEffect
             var br = b.Render;
             var rt = b.RenderT;
             var rd = b.RenderDual;
-            return new ReactiveEffect(b.Name, (now, ps, held, sp, L) => LavaFilter(br(now, ps, held, sp, L)))
+            return new ReactiveEffect(b.Name, (now, ps, held, sp, L) => DimBlue(br(now, ps, held, sp, L)))
             {
                 Ambient = b.Ambient, Music = b.Music,
-                RenderT = rt == null ? null : (now, sp, L, t) => LavaFilter(rt(now, sp, L, t)),
-                RenderDual = rd == null ? null : (now, ps, held, sp, L, t, dy) => LavaFilter(rd(now, ps, held, sp, L, t, dy))
+                RenderT = rt == null ? null : (now, sp, L, t) => DimBlue(rt(now, sp, L, t)),
+                RenderDual = rd == null ? null : (now, ps, held, sp, L, t, dy) => DimBlue(rd(now, ps, held, sp, L, t, dy))
             };
         }).ToList();
         // Sorting by key with ordinal comparison makes the appended mono entries come out in the
@@ -247,18 +247,18 @@ public sealed partial class ReactiveEffect
     /// <summary>自然物系列:夜雪、细雨、森林、海浪、代码雨;时间乘速度倍率,其余参数逐帧读 Opt。</summary>
     private static IEnumerable<ReactiveEffect> NatureAll()
     {
-        yield return TrendAmb("夜雪", 1e6, NatureFn((t, g) => NatureFx.Snow(t * F(ONatSnowSpeed), g,
+        yield return TrendAmb("夜雪", 1e6, NatureFrame((t, g) => NatureFx.Snow(t * F(ONatSnowSpeed), g,
             F(ONatSnowDens), OptOn(ONatSnowPile))));
 
-        yield return TrendAmb("细雨", 1e6, NatureFn((t, g) => NatureFx.Rain(t * F(ONatRainSpeed), g,
+        yield return TrendAmb("细雨", 1e6, NatureFrame((t, g) => NatureFx.Rain(t * F(ONatRainSpeed), g,
             F(ONatRainDens), OptOn(ONatRainBolt))));
 
-        yield return TrendAmb("森林", 1e6, NatureFn((t, g) => NatureFx.Forest(t * F(ONatForestSpeed), g,
+        yield return TrendAmb("森林", 1e6, NatureFrame((t, g) => NatureFx.Forest(t * F(ONatForestSpeed), g,
             F(ONatForestFly), OptOn(ONatForestSun))));
 
-        yield return TrendAmb("蓝色海浪", 1e6, NatureFn((t, g) => NatureFx.Ocean(t * F(ONatOceanSpeed), g, F(ONatOceanFoam))));
+        yield return TrendAmb("蓝色海浪", 1e6, NatureFrame((t, g) => NatureFx.Ocean(t * F(ONatOceanSpeed), g, F(ONatOceanFoam))));
 
-        yield return TrendAmb("绿色代码雨", 1e6, NatureFn((t, g) => NatureFx.Code(t * F(ONatCodeSpeed), g,
+        yield return TrendAmb("绿色代码雨", 1e6, NatureFrame((t, g) => NatureFx.Code(t * F(ONatCodeSpeed), g,
             F(ONatCodeDens), F(ONatCodeTrail))));
     }
 

@@ -337,11 +337,15 @@ namespace DeviceBattery
             return rgb;
         }
         private static ReactiveEffect TrendAmb(string name, double period, TrendFrame f)
-            => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, TrendFx.Aud.Silent, o); return TrendPack(keys, o); })
-            { Ambient = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, TrendFx.Aud.Silent, o); return TrendPack(keys, o); } };
+        {
+            var run = new TrendRun { period = period, f = f };
+            return new(name, run.RenderKeys) { Ambient = true, RenderT = run.Render };
+        }
         private static ReactiveEffect TrendMus(string name, double period, TrendFrame f)
-            => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); })
-            { Ambient = true, Music = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); } };
+        {
+            var run = new TrendMusicRun { period = period, f = f };
+            return new(name, run.RenderKeys) { Ambient = true, Music = true, RenderT = run.Render };
+        }
         private static TrendFrame TrendPer(Func<double, double, double, TrendFx.G, TrendFx.Aud, RGB> px)
             => (t, lay, U, V, A, o) => { var gm = lay.K.g; for (var i = 0; i < o.Length; i++) o[i] = TrendFx.Clamp01(px(t, U[i], V[i], gm, A)); };
         private static ReactiveEffect CatPawEffect(string name, TrendFx.StoryColors p)

@@ -301,7 +301,7 @@ namespace DeviceBattery
 				value.lvl = music.Level;
 				TrendLay trendLay = ReactiveEffect.TrendLayOf(L);
 				RGB[] array = new RGB[L.Length];
-				this.f(num, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, new TrendFx.Aud?(value), array);
+				this.f(num, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, value, array);
 				return ReactiveEffect.TrendPack(L, array);
 			}
 
@@ -731,7 +731,7 @@ namespace DeviceBattery
 			public MusFn f;
 		}
 
-		private sealed partial class DualAmbFlags
+		private sealed partial class Dfx2MusicRenderer
 		{
 			public bool original;
 

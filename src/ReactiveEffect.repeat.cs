@@ -87,4 +87,42 @@ public sealed partial class ReactiveEffect
                     AmbOn(dy, k <= 1) ? DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L) : null,
             };
     // } }
+
+    // Another form of the per-key paint of CrossCurtainFrame (ReactiveEffect.25.cs), on a MatrixFx that stands nowhere;
+    // CrossCurtainPaint paints it.
+        return Pack(L, k =>
+        {
+            RGB col = C.Black;
+            double best = 0; int rd = MatrixFx.RDist(L, k); int cd = MatrixFx.CDist(L, k);
+            foreach (var (X, Y, age) in src)
+            {
+                int qR = MatrixFx.RayDist(L, k, Y, X, Y >= U, false);
+                int qC = MatrixFx.RayDist(L, k, X, Y, X >= U, true);
+                // int.MaxValue marks a key with no row distance; the offset then falls back to a
+                // coordinate delta.
+                int dR = rd >= int.MaxValue ? MatrixFx.AxisDelta(MatrixFx.ColEdges(L), X, k.X) : MatrixFx.Overlap(qR, rd);
+                int dC = cd >= int.MaxValue ? MatrixFx.AxisDelta(MatrixFx.RowEdges(L), Y, k.Y) : MatrixFx.Overlap(qC, cd);
+                if (dR > half && dC > half) continue; // 行集 OR 列集
+                double op = CrossCurtainLife(age, ledDy == null ? CcCoreHold : CcHaloHold, ledDy == null ? CcHaloFade : CcFade);
+                // Each key takes the strongest press; weaker or equal ones are skipped.
+                if (op <= best) continue;
+                // Row-band keys fade faster: at op 0.5 they give about 0.08, column keys about
+                // 0.43.
+                double u = Math.Pow(op, dR <= half ? 3.6 : 1.22);
+                double v = (dR <= half && dC <= half) ? 1 : u; // 同行同列(包括自身键)=满亮
+                // The white flash starts at 0.3 and falls to 0 once age reaches 0.12.
+                double w = Math.Max(0, 1 - age / CcFlashT) * CcFlashWhite; // 按下瞬间的白闪
+                best = op; col = HScale(c, v) + new RGB(255, 255, 255) * w;
+            }
+            return col;
+        });
+
+    // Other forms of TrendAmb and TrendMus (ReactiveEffect.14.cs), on TrendFx.Aud.Silent and MusicAud, which stand nowhere;
+    // TrendRun and TrendMusicRun render them.
+        private static ReactiveEffect TrendAmb(string name, double period, TrendFrame f)
+            => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, TrendFx.Aud.Silent, o); return TrendPack(keys, o); })
+            { Ambient = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, TrendFx.Aud.Silent, o); return TrendPack(keys, o); } };
+        private static ReactiveEffect TrendMus(string name, double period, TrendFrame f)
+            => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); })
+            { Ambient = true, Music = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); } };
 }
