@@ -247,19 +247,19 @@ public sealed partial class ReactiveEffect
     /// <summary>自然物系列:夜雪、细雨、森林、海浪、代码雨;时间乘速度倍率,其余参数逐帧读 Opt。</summary>
     private static IEnumerable<ReactiveEffect> NatureAll()
     {
-        yield return TrendAmb("夜雪", 1e6, NatureFrame((t, g) => NatureFx.Snow(t * F(ONatSnowSpeed), g,
-            F(ONatSnowDens), OptOn(ONatSnowPile))));
+        yield return TrendAmb("夜雪", 1e6, NatureFrame((t, g) => NatureFx.Snow(t * ClampOptD(ONatSnowSpeed), g,
+            ClampOptD(ONatSnowDens), OptOn(ONatSnowPile))));
 
-        yield return TrendAmb("细雨", 1e6, NatureFrame((t, g) => NatureFx.Rain(t * F(ONatRainSpeed), g,
-            F(ONatRainDens), OptOn(ONatRainBolt))));
+        yield return TrendAmb("细雨", 1e6, NatureFrame((t, g) => NatureFx.Rain(t * ClampOptD(ONatRainSpeed), g,
+            ClampOptD(ONatRainDens), OptOn(ONatRainBolt))));
 
-        yield return TrendAmb("森林", 1e6, NatureFrame((t, g) => NatureFx.Forest(t * F(ONatForestSpeed), g,
-            F(ONatForestFly), OptOn(ONatForestSun))));
+        yield return TrendAmb("森林", 1e6, NatureFrame((t, g) => NatureFx.Forest(t * ClampOptD(ONatForestSpeed), g,
+            ClampOptD(ONatForestFly), OptOn(ONatForestSun))));
 
-        yield return TrendAmb("蓝色海浪", 1e6, NatureFrame((t, g) => NatureFx.Ocean(t * F(ONatOceanSpeed), g, F(ONatOceanFoam))));
+        yield return TrendAmb("蓝色海浪", 1e6, NatureFrame((t, g) => NatureFx.Ocean(t * ClampOptD(ONatOceanSpeed), g, ClampOptD(ONatOceanFoam))));
 
-        yield return TrendAmb("绿色代码雨", 1e6, NatureFrame((t, g) => NatureFx.Code(t * F(ONatCodeSpeed), g,
-            F(ONatCodeDens), F(ONatCodeTrail))));
+        yield return TrendAmb("绿色代码雨", 1e6, NatureFrame((t, g) => NatureFx.Code(t * ClampOptD(ONatCodeSpeed), g,
+            ClampOptD(ONatCodeDens), ClampOptD(ONatCodeTrail))));
     }
 
     // ── 宠物系列 ──

@@ -53,44 +53,19 @@ public sealed partial class ReactiveEffect
     /// </summary>
     private static DualFx3.Opt Dfx3Opt(EffectOpt[] os, EffectOpt glow = null) => new() { A = ToC(OptColor(os[0])), B = ToC(OptColor(os[1])), C = os.Length == 5 ? ToC(OptColor(os[2])) : new(1, 1, 1), P = OptNum(os[os.Length - 2]), Q = OptNum(os[os.Length - 1]), Glow = glow is null || OptOn(glow) };
 
-    private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind => new ReactiveEffect(DualFx3.AmbNames[kind], (_, hue, _, _) => DualFx3.RenderAmb(kind, hue))
-        {
-            Ambient = true,
-            RenderT = (t, _, _, _) => DualFx3.RenderAmb(kind, t),
-            RenderDual = (b, curves) =>
-            {
-                // Curves are bound before every render call, not once.
-                DualFx3.BindCtrls(kind, curves);
-                return DualFx3.RenderAmb(kind, b.HueClock);
-            }
-        });
+    private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind =>
+    {
+        var r = new Dfx3AmbientRenderer { kd = kind };
+        return new ReactiveEffect(DualFx3.AmbNames[kind], r.Render) { Ambient = true, RenderT = r.RenderT, RenderDual = r.RenderDual };
+    });
     private static IEnumerable<ReactiveEffect> DualFx3MusAll()
     {
-        // Each music kind gives two effects, track-following first and then original. foreach
-        // variables are fresh each iteration, so every lambda keeps its own kind and original.
-        foreach (int kind in Enumerable.Range(0, DualFx3.MusNames.Length)) foreach (bool original in new[] { false, true }) yield return new ReactiveEffect(original ? DualFx3.MusOrigNames[kind] : DualFx3.MusNames[kind],
-            (_, hue, _, tf) =>
-            {
-                // Centered audio is preferred, with plain Audio as the fallback. With no tf, the
-                // audio is null.
-                var audio = tf?.CenterAudio ?? tf?.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, hue) : DualFx3.RenderMusTrack(kind, audio, hue);
-            })
+        // Each music kind gives two effects, track-following first and then original.
+        foreach (int kind in Enumerable.Range(0, DualFx3.MusNames.Length)) foreach (bool original in new[] { false, true })
         {
-            Ambient = true,
-            Music = true,
-            RenderT = (t, _, _, tf) =>
-            {
-                var audio = tf?.CenterAudio ?? tf?.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, t) : DualFx3.RenderMusTrack(kind, audio, t);
-            },
-            RenderDual = (b, curves) =>
-            {
-                DualFx3.BindCtrls(kind, curves);
-                var audio = b.CenterAudio ?? b.Audio;
-                return original ? DualFx3.RenderMusOriginal(kind, audio, b.HueClock) : DualFx3.RenderMusTrack(kind, audio, b.HueClock);
-            }
-        };
+            var r = new Dfx3MusicRenderer { kd = kind, original = original };
+            yield return new ReactiveEffect(original ? DualFx3.MusOrigNames[kind] : DualFx3.MusNames[kind], r.Render) { Ambient = true, Music = true, RenderT = r.RenderT, RenderDual = r.RenderDual };
+        }
     }
 
     /// <summary>
@@ -99,20 +74,28 @@ public sealed partial class ReactiveEffect
     /// </summary>
     private static ConditionalWeakTable<KeySlot[], Dictionary<int, int>> Dfx3Idx => _dfx3Idx ??= new();
 
-    private static IEnumerable<ReactiveEffect> DualFx3KeyAll() => Enumerable.Range(0, DualFx3.KeyNames.Length).Select(kind => new ReactiveEffect(DualFx3.KeyNames[kind],
-        (rc, hue, _, _) =>
+    private static IEnumerable<ReactiveEffect> DualFx3KeyAll() => Enumerable.Range(0, DualFx3.KeyNames.Length).Select(kind =>
+        new ReactiveEffect(DualFx3.KeyNames[kind], (now, ps, _, sp, L) => Dfx3KeyFrame(kind, now, ps, sp, L, null))
         {
-            // The pressed state and the next-key state are read under the render lock, so both
-            // come from the same moment.
-            lock (rc._renderLock) return DualFx3.RenderKey(kind, rc._lastDown, DualFx3KeyNext(rc), hue);
-        })
+            RenderDual = (now, ps, _, sp, L, _, dy) => Dfx3KeyFrame(kind, now, ps, sp, L, dy)
+        });
+
+    /// <summary>双灯位按键灯效：按下按布局位置传给 DualFx3.Key，与 Dfx2KeyRenderer 同一做法。</summary>
+    private static byte[] Dfx3KeyFrame(int kind, double now, IReadOnlyList<Press> ps, double sp, KeySlot[] L, double? dy)
     {
-        RenderDual = (b, curves) =>
+        if (L.Length == 0) return new byte[384];
+        DualFx.Geo g = DualGeo(L);
+        DualFx3.Opt o = Dfx3Opt(ODfx3Key[kind], ODfx3KeyGlow[kind]);
+        Dictionary<int, int> idx = Dfx3Idx.GetValue(L, k =>
         {
-            DualFx3.BindCtrls(kind, curves);
-            lock (b.RcLock) return DualFx3.RenderKey(kind, b.Down, DualFx3KeyNext(b.RuleCtrl), b.HueClock);
-        }
-    });
+            var a = new Dictionary<int, int>();
+            for (int f = 0; f < k.Length; f++) a.TryAdd(k[f].Slot, f);
+            return a;
+        });
+        (double, int)[] d = ps.Where(p => p.T <= now).OrderBy(p => p.T).Where(p => idx.ContainsKey(p.Slot)).Select(p => (p.T, idx[p.Slot])).ToArray();
+        DualFx.C[] cs = dy.HasValue ? DualFx3.Key(kind, g, d, now, sp, dy.Value, o) : DualFx3.KeySingle(kind, g, d, now, sp, o);
+        return DualPack(L, i => cs[i]);
+    }
 
     /// <summary>
     /// The choice index 0–2 follows the order of the three descriptions.

@@ -58,14 +58,14 @@ public sealed partial class ReactiveEffect
         var tails = new[] { "fx" };
         var list = new System.Collections.Generic.List<DualPreset>
         {
-            new("灯效原样", "用灯效色",   FxVals(100), FxVals(100), tails, tails),
-            new("灯效深浅", "用灯效色",   FxVals(100), FxVals(45),  tails, new[] { "fxdim" }),
+            new("灯效原样", "用灯效色",   BaseSrcVals(100), BaseSrcVals(100), tails, tails),
+            new("灯效深浅", "用灯效色",   BaseSrcVals(100), BaseSrcVals(45),  tails, new[] { "fxdim" }),
         };
         // Without tint, "灯效邻色" and every DualTintPairs preset are left out. Only the groups built
         // in both branches can be migrated.
         if (tint)
         {
-            list.Add(new("灯效邻色", "用灯效色", FxVals(100),
+            list.Add(new("灯效邻色", "用灯效色", BaseSrcVals(100),
                 new Dictionary<string, string>
                 {
                     ["src"] = "3",
@@ -118,20 +118,20 @@ public sealed partial class ReactiveEffect
             ("暖橙底光",   "#FF9F43"),
             ("深蓝底光",   "#2F5BFF"),
             ("紫色底光",   "#6A4CFF") })
-            list.Add(new(n, "下层淡底光", FxVals(100), TintVals(c, 34, 1, tint), tails, new[] { c }));
+            list.Add(new(n, "下层淡底光", BaseSrcVals(100), TintVals(c, 34, 1, tint), tails, new[] { c }));
 
         // 彩色:上层照灯效,下层铺反向彩虹或随机轮换的糖果色组
         var mR = new[] { "#FF3B3B", "#FFC940", "#3DFF7A", "#19F0FF", "#3D7BFF", "#B05CFF" };
         var mG = new[] { "#FF8AD8", "#8AE8FF", "#FFE38A", "#B48AFF", "#8AFFB5" };
-        list.Add(new("反向彩虹", "彩色", FxVals(100),
+        list.Add(new("反向彩虹", "彩色", BaseSrcVals(100),
             new Dictionary<string, string>
             {
                 ["src"] = "4",
                 ["dir"] = "0",
                 ["flow"] = "40",
                 ["pct"] = "90",
-            }, tails, mR.Reverse().ToArray()));
-        list.Add(new("随机糖果", "彩色", FxVals(100),
+            }, tails, Enumerable.Reverse(mR).ToArray()));
+        list.Add(new("随机糖果", "彩色", BaseSrcVals(100),
             new Dictionary<string, string>
             {
                 ["src"] = "5",
@@ -194,6 +194,8 @@ public sealed partial class ReactiveEffect
     public static int? DualPresetPick(Func<string, string> get, bool ignorePct)
     {
         var id = get(ODualPreset.Key) ?? "";
+        var match = new DualPresetMatch { get = get, pctKeys = DualPresetPctKeys, id = id };
+        bool Mine(int i, bool loose) => match.Matches(i, loose);
         if (id.Length > 0)
         {
             int i = System.Array.FindIndex(DualPresets, x => x.Name == id);
@@ -227,7 +229,7 @@ public sealed partial class ReactiveEffect
             // Every key of both layers must equal the old preset exactly, including the definition
             // defaults for keys the preset leaves out. One changed value keeps the user's settings
             // as they are.
-            if (!DualPresetValues(op).All(e => OptValue(e.Key, prefix) == e.Val)) continue;
+            if (!DualPresetValues(op).All(e => new DualOptLookup { prefix = prefix }.Value(e.Key) == e.Val)) continue;
             var np = DualPresets.FirstOrDefault(x => x.Name == op.Name);
             if (np == null) continue;
             foreach (var e in DualPresetValues(np)) SetOpt(e.Key, e.Val, prefix);

@@ -585,4 +585,11 @@ public sealed partial class ReactiveEffect
         }
         return best;
     }
+
+    /// <summary>固定色一侧的取值（src 2）；tint 时 lum 0 的一侧改走双色调（见 ColorSrcVals）。</summary>
+    static Dictionary<string, string> TintVals(string c, int pct, int lum, bool tint)
+    {
+        var a = new aht { tint = tint };
+        return ColorSrcVals(c, pct, lum, ref a);
+    }
 }

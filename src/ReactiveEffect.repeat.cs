@@ -125,4 +125,60 @@ public sealed partial class ReactiveEffect
         private static ReactiveEffect TrendMus(string name, double period, TrendFrame f)
             => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); })
             { Ambient = true, Music = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); } };
+
+    // Other forms of DualFx3AmbAll, DualFx3MusAll and DualFx3KeyAll (ReactiveEffect.3.cs), on DualFx3.RenderAmb, RenderMus*,
+    // RenderKey and BindCtrls, which stand nowhere; Dfx3AmbientRenderer, Dfx3MusicRenderer and Dfx3KeyFrame render them.
+    private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind => new ReactiveEffect(DualFx3.AmbNames[kind], (_, hue, _, _) => DualFx3.RenderAmb(kind, hue))
+        {
+            Ambient = true,
+            RenderT = (t, _, _, _) => DualFx3.RenderAmb(kind, t),
+            RenderDual = (b, curves) =>
+            {
+                // Curves are bound before every render call, not once.
+                DualFx3.BindCtrls(kind, curves);
+                return DualFx3.RenderAmb(kind, b.HueClock);
+            }
+        });
+    private static IEnumerable<ReactiveEffect> DualFx3MusAll()
+    {
+        // Each music kind gives two effects, track-following first and then original. foreach
+        // variables are fresh each iteration, so every lambda keeps its own kind and original.
+        foreach (int kind in Enumerable.Range(0, DualFx3.MusNames.Length)) foreach (bool original in new[] { false, true }) yield return new ReactiveEffect(original ? DualFx3.MusOrigNames[kind] : DualFx3.MusNames[kind],
+            (_, hue, _, tf) =>
+            {
+                // Centered audio is preferred, with plain Audio as the fallback. With no tf, the
+                // audio is null.
+                var audio = tf?.CenterAudio ?? tf?.Audio;
+                return original ? DualFx3.RenderMusOriginal(kind, audio, hue) : DualFx3.RenderMusTrack(kind, audio, hue);
+            })
+        {
+            Ambient = true,
+            Music = true,
+            RenderT = (t, _, _, tf) =>
+            {
+                var audio = tf?.CenterAudio ?? tf?.Audio;
+                return original ? DualFx3.RenderMusOriginal(kind, audio, t) : DualFx3.RenderMusTrack(kind, audio, t);
+            },
+            RenderDual = (b, curves) =>
+            {
+                DualFx3.BindCtrls(kind, curves);
+                var audio = b.CenterAudio ?? b.Audio;
+                return original ? DualFx3.RenderMusOriginal(kind, audio, b.HueClock) : DualFx3.RenderMusTrack(kind, audio, b.HueClock);
+            }
+        };
+    }
+    private static IEnumerable<ReactiveEffect> DualFx3KeyAll() => Enumerable.Range(0, DualFx3.KeyNames.Length).Select(kind => new ReactiveEffect(DualFx3.KeyNames[kind],
+        (rc, hue, _, _) =>
+        {
+            // The pressed state and the next-key state are read under the render lock, so both
+            // come from the same moment.
+            lock (rc._renderLock) return DualFx3.RenderKey(kind, rc._lastDown, DualFx3KeyNext(rc), hue);
+        })
+    {
+        RenderDual = (b, curves) =>
+        {
+            DualFx3.BindCtrls(kind, curves);
+            lock (b.RcLock) return DualFx3.RenderKey(kind, b.Down, DualFx3KeyNext(b.RuleCtrl), b.HueClock);
+        }
+    });
 }
