@@ -59,10 +59,10 @@ public sealed partial class ReactiveEffect
             if (w == null || k.Slot < 0 || k.Slot * 3 + 2 >= w.Length) return Color.Gray;
             int y = k.Slot;
             // When the first key reads below 21, retry on the spread slots, then on every slot.
-            if (glt(w, y) < 21)
+            if (SlotPeak(w, y) < 21)
             {
-                y = glu(w, spread, k.Slot);
-                if (glt(w, y) < 21) y = glu(w, ks.Select(x => x.Slot), y);
+                y = BrightestSlot(w, spread, k.Slot);
+                if (SlotPeak(w, y) < 21) y = BrightestSlot(w, ks.Select(x => x.Slot), y);
             }
             return Color.FromArgb(w[y * 3], w[y * 3 + 1], w[y * 3 + 2]);
         }).ToArray();
@@ -110,31 +110,14 @@ public sealed partial class ReactiveEffect
     /// <summary>以临时选项（及颜色）包装本效果，返回一个新的效果实例。</summary>
     internal ReactiveEffect Temporary(IReadOnlyDictionary<string, string>? opts = null, string? color = null, string scope = "scene", bool? screen = null)
     {
-        var saved = new Dictionary<string, string>();
-        // These values are read before the writes below, so saved holds each option as it stood on
-        // entry.
-        foreach (var k in opts?.Keys ?? Enumerable.Empty<string>()) saved[k] = OptValue(k);
-        string? done = color != null ? LiftColorText(color) : null;
-        if (color != null) OptionWrite(Opt0(Name), done, scope);
-        foreach (var o in opts ?? new Dictionary<string, string>()) OptionWrite(o.Key, o.Value, scope);
-        var e = new ReactiveEffect(Name, (t, dn, n, _, ks) =>
+        // The scene options, scope and colour are swapped in around each render and restored after it.
+        var run = new SceneScoped { opts = opts ?? new Dictionary<string, string>(), scope = scope, effect = this, color = color };
+        return new ReactiveEffect(Name, run.Render)
         {
-            foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return Render(t, dn, n, 1, ks);
-        })
-        {
-            Ambient = Ambient, Music = Music,
-            RenderT = RenderT == null ? null : (t, s, ks, tf) =>
-            {
-                foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return RenderT(t, s, ks, tf);
-            },
-            RenderDual = RenderDual == null ? null : (t, s, ch, sk) =>
-            {
-                foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return RenderDual(t, s, ch, sk);
-            },
+            Ambient = Ambient, Music = Music, Screen = screen ?? Screen, ZoneOverlay = ZoneOverlay,
+            RenderT = RenderT == null ? null : run.RenderT,
+            RenderDual = RenderDual == null ? null : run.RenderDual,
         };
-        e.Screen = screen ?? Screen;
-        e.ZoneOverlay = ZoneOverlay;
-        return e;
     }
 
     internal static System.IDisposable? BeginSceneOptions(IReadOnlyDictionary<string, string>? opts, string? scope)
@@ -198,8 +181,8 @@ public sealed partial class ReactiveEffect
         yield return Amb("超空间跃迁", (t, _, x, y) => ExtraCore.Hyper(t, x, y));
         yield return Amb("融球", (t, _, x, y) => ExtraCore.Meta(t, x, y));
         yield return Amb("滚动文字", (t, k, _, _) => FcGrid.At(TextFrame(t), k));
-        yield return Mus("音乐水洼", (m, t, x, y, _) => ExtraCore.Puddles(m.Beats, m.Treble, m.Level, t, x, y, KeyFit.Current.Spread, false));
-        yield return Mus("音乐水洼·原版", (m, t, x, y, _) => ExtraCore.Puddles(m.Beats, m.Treble, m.Level, t, x, y, KeyFit.Current.Spread, true));
+        yield return Mus("音乐水洼", (m, t, x, y, _) => ExtraCore.Puddles(m.Beats, m.Treble, m.Level, t, x, y, KeyFit.Current.Spread));
+        yield return Mus("音乐水洼·原版", (m, t, x, y, _) => ExtraCore.Puddles(m.Beats, m.Treble, m.Level, t, x, y, KeyFit.Current.Spread));
     }
 
     private static EffectOpt[] ExtraTextOpts => new[] { OTextStr, OTextMode, OTextColor };
@@ -230,7 +213,7 @@ public sealed partial class ReactiveEffect
         var g = FggCore.MakeGeo(L.Select(k =>
         {
             int hc = KeyFit.HeartCode(k);
-            return (tr.FlipH ? sx - k.Cx : k.Cx, tr.FlipV ? sy - k.Cy : k.Cy, k.Rect.Height, k.Code,
+            return (tr.FlipH ? sx - k.Cx : k.Cx, tr.FlipV ? sy - k.Cy : k.Cy, (double)k.Rect.Height, k.Code,
                 (KeyFit.FinalHeartCodes.Contains(hc) || hc == 230 || KeyFit.HeartAdded(hc)) && !KeyFit.HeartDropped(hc));
         }).ToArray(), key);
         // The cache is capped by clearing it completely once it holds more than 64 entries.
@@ -239,21 +222,10 @@ public sealed partial class ReactiveEffect
     }
 
     private static ReactiveEffect FggEffect(string name, bool music, Func<FggCore.Geo, FggCore.Sim> make)
-        => new(name, (tt, dn, n, _, L) =>
-        {
-            // A sim is made as soon as a mapped key is down, so every press lands in the same sim.
-            // Otherwise a fresh sim is made just for the frame.
-            FggCore.Sim? mem = null;
-            foreach (var sw in dn) if (FggCore.HudeMap(FggCore.KeyNum(sw.Keycode)) is { } h)
-                { mem ??= make(FggGeo(L, TrendFx.Tr)); mem.Kd(h, sw.Timestamp); }
-            var im = (mem ?? make(FggGeo(L, TrendFx.Tr)))!.Frame(tt, n.Count > 0);
-            return TrendFx.InverseMap(L, im);
-        })
-        { Ambient = true, Music = music, RenderT = (n, s, L, tr) =>
-        {
-            var im = make(FggGeo(L, tr)).Frame(n, false);
-            return TrendFx.InverseMap(L, im);
-        } };
+    {
+        var r = new FggRenderer { name = name, music = music, make = make };
+        return new(name, r.Render) { Ambient = true, Music = music, RenderT = r.RenderT };
+    }
 
     private static IEnumerable<ReactiveEffect> FggAll()
     {

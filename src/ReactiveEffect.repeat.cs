@@ -181,4 +181,49 @@ public sealed partial class ReactiveEffect
             lock (b.RcLock) return DualFx3.RenderKey(kind, b.Down, DualFx3KeyNext(b.RuleCtrl), b.HueClock);
         }
     });
+
+    // Other forms of the bodies of Temporary and FggEffect (ReactiveEffect.8.cs), on OptionWrite, LiftColorText, Opt0 and an
+    // FggCore API (HudeMap, KeyNum, Sim.Kd) that stand nowhere; SceneScoped and FggRenderer render them.
+        var saved = new Dictionary<string, string>();
+        // These values are read before the writes below, so saved holds each option as it stood on
+        // entry.
+        foreach (var k in opts?.Keys ?? Enumerable.Empty<string>()) saved[k] = OptValue(k);
+        string? done = color != null ? LiftColorText(color) : null;
+        if (color != null) OptionWrite(Opt0(Name), done, scope);
+        foreach (var o in opts ?? new Dictionary<string, string>()) OptionWrite(o.Key, o.Value, scope);
+        var e = new ReactiveEffect(Name, (t, dn, n, _, ks) =>
+        {
+            foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return Render(t, dn, n, 1, ks);
+        })
+        {
+            Ambient = Ambient, Music = Music,
+            RenderT = RenderT == null ? null : (t, s, ks, tf) =>
+            {
+                foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return RenderT(t, s, ks, tf);
+            },
+            RenderDual = RenderDual == null ? null : (t, s, ch, sk) =>
+            {
+                foreach (var o in saved) OptionWrite(o.Key, o.Value, scope); return RenderDual(t, s, ch, sk);
+            },
+        };
+        e.Screen = screen ?? Screen;
+        e.ZoneOverlay = ZoneOverlay;
+        return e;
+
+    private static ReactiveEffect FggEffect(string name, bool music, Func<FggCore.Geo, FggCore.Sim> make)
+        => new(name, (tt, dn, n, _, L) =>
+        {
+            // A sim is made as soon as a mapped key is down, so every press lands in the same sim.
+            // Otherwise a fresh sim is made just for the frame.
+            FggCore.Sim? mem = null;
+            foreach (var sw in dn) if (FggCore.HudeMap(FggCore.KeyNum(sw.Keycode)) is { } h)
+                { mem ??= make(FggGeo(L, TrendFx.Tr)); mem.Kd(h, sw.Timestamp); }
+            var im = (mem ?? make(FggGeo(L, TrendFx.Tr)))!.Frame(tt, n.Count > 0);
+            return TrendFx.InverseMap(L, im);
+        })
+        { Ambient = true, Music = music, RenderT = (n, s, L, tr) =>
+        {
+            var im = make(FggGeo(L, tr)).Frame(n, false);
+            return TrendFx.InverseMap(L, im);
+        } };
 }
