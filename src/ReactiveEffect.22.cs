@@ -52,7 +52,7 @@ namespace DeviceBattery
 				}
 				// The plan exists only for the original effects. Without it InText is false for
 				// every key, so textSlots ends up empty.
-				pass.lovePlan = (pass.original ? LoveShow.PlanOf(ReactiveEffect.LoveShowKeys(L), false, false, KeyFit.DropOf(L)) : null);
+				pass.lovePlan = (pass.original ? LoveShow.PlanOf(ReactiveEffect.LoveShowKeys(L), false, false) : null);
 				// InText reads Love by position in L, not by slot number, so Love must line up
 				// with L.
 				pass.textSlots = new HashSet<int>(from k in L.Where(new Func<KeySlot, int, bool>(pass.InText))
@@ -179,7 +179,7 @@ namespace DeviceBattery
 				}
 				if (this.original)
 				{
-					return new RGB(ReactiveEffect.gmj(rgb.R), ReactiveEffect.gmj(rgb.G), ReactiveEffect.gmj(rgb.B));
+					return new RGB(ReactiveEffect.Quantize8(rgb.R), ReactiveEffect.Quantize8(rgb.G), ReactiveEffect.Quantize8(rgb.B));
 				}
 				return new RGB(TransFx.Clamp(rgb.R, 0.0, 1.0), TransFx.Clamp(rgb.G, 0.0, 1.0), TransFx.Clamp(rgb.B, 0.0, 1.0));
 			}

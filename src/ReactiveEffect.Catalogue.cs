@@ -592,4 +592,13 @@ public sealed partial class ReactiveEffect
         var a = new aht { tint = tint };
         return ColorSrcVals(c, pct, lum, ref a);
     }
+
+    /// <summary>TransAmb 的一张灯效：名字、循环周期、逐键取色函数、是否叠爱心光晕。</summary>
+    private sealed partial class TransClip
+    {
+        public string name;
+        public double period;
+        public Func<double, TransFx.K, TransFx.G, RGB> f;
+        public bool heart;
+    }
 }

@@ -628,7 +628,7 @@ public sealed partial class ReactiveEffect
     private static readonly ReactiveEffect.EffectOpt OScreenVivid;
     private static readonly ReactiveEffect.EffectOpt[] ScreenOpts;
     private static readonly object ScreenGate;
-    private static readonly Dictionary<string, (double, RectangleF, ScreenFrame)> ScreenHistory;
+    private static readonly Dictionary<string, (double Time, RectangleF Rect, ScreenFrame Frame)> ScreenHistory;
     private static readonly string[] OriginalNames;
     private static ReactiveEffect.EffectOpt _originalPal;
     private static ReactiveEffect.EffectOpt _originalColor;
