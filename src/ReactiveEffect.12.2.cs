@@ -207,37 +207,6 @@ namespace DeviceBattery {
                 double sp, KeySlot[] L) => Render(now, sp, L, default(Transform));
         }
 
-        private sealed class ScreenRender {
-            public string name;
-            public int mode;
-            internal byte[] Render(double now, double speed, KeySlot[] keys, Transform tr) {
-                RectangleF rect = ScreenRect((int)OptNum(OScreenRegion), OptNum(OScreenX), OptNum(OScreenY),
-                    OptNum(OScreenW), OptNum(OScreenH));
-                ScreenFrame frame = ScreenSample(ScreenMeter.Read(now), rect, now, OptNum(OScreenEase),
-                    (OptPrefix ?? "lights.") + name);
-                MusGeo geo = MusGeo.Of(keys);
-                double gain = OptNum(OScreenVivid);
-                return Pack(keys, k => {
-                    // Spans are floored at 0.01 so a single-row or single-column layout does not
-                    // divide by zero.
-                    double x = (k.Cx - geo.X0) / Math.Max(0.01, geo.W);
-                    double y = (k.Cy - geo.Y0) / Math.Max(0.01, geo.H);
-                    if (tr.FlipH) x = 1d - x;
-                    if (tr.FlipV) y = 1d - y;
-                    switch (mode) {
-                        case 3: return ScreenMonet(frame.Main, x, y);
-                        case 2: return ScreenVivid(frame.Main, gain);
-                        // Mode 1 averages a full-height strip 0.1 wide. The default samples a
-                        // small patch around the key.
-                        case 1: return ScreenVivid(frame.Avg(x - 0.05, x + 0.05, 0d, 1d, true), gain);
-                        default:
-                            return ScreenVivid(frame.Avg(x - 0.035, x + 0.035, y - CcHaloTaper, y + CcHaloTaper, false), gain);
-                    }
-                });
-            }
-            internal byte[] RenderPlain(double now, IReadOnlyList<Press> presses, ISet<int> held,
-                double sp, KeySlot[] L) => Render(now, sp, L, default(Transform));
-        }
 
         private sealed class TransRender {
             public double period;

@@ -133,9 +133,42 @@ namespace DeviceBattery
         /// Key positions are normalised to the surface, with height floored at 1. With no sampler
         /// the key stays black.
         /// </summary>
-        private static ReactiveEffect ScreenEffect(string name, int mode) => new(name, (now, _, _, _, keys) =>
-            Pack(keys, k => ScreenVivid(ScreenMonet(ScreenSampler?.Invoke(now, k) ?? RGB.Black, k.Cx / SurfaceW, (k.Cy - SurfaceTop) / Math.Max(1, SurfaceH)), 1.28)))
-        { Ambient = true, Screen = true, RenderT = (t, _, keys, _) => Pack(keys, k => ScreenVivid(ScreenMonet(ScreenSampler?.Invoke(t, k) ?? RGB.Black, k.Cx / SurfaceW, (k.Cy - SurfaceTop) / Math.Max(1, SurfaceH)), 1.28)) };
+        private static ReactiveEffect ScreenEffect(string name, int mode)
+        {
+            var r = new ScreenRender { name = name, mode = mode };
+            return new(name, r.RenderPlain) { Ambient = true, Screen = true, RenderT = r.Render };
+        }
+        private sealed class ScreenRender {
+            public string name;
+            public int mode;
+            internal byte[] Render(double now, double speed, KeySlot[] keys, Transform tr) {
+                RectangleF rect = ScreenRect((int)OptNum(OScreenRegion), OptNum(OScreenX), OptNum(OScreenY),
+                    OptNum(OScreenW), OptNum(OScreenH));
+                ScreenFrame frame = ScreenSample(ScreenMeter.Read(now), rect, now, OptNum(OScreenEase),
+                    (OptPrefix ?? "lights.") + name);
+                MusGeo geo = MusGeo.Of(keys);
+                double gain = OptNum(OScreenVivid);
+                return Pack(keys, k => {
+                    // Spans are floored at 0.01 so a single-row or single-column layout does not
+                    // divide by zero.
+                    double x = (k.Cx - geo.X0) / Math.Max(0.01, geo.W);
+                    double y = (k.Cy - geo.Y0) / Math.Max(0.01, geo.H);
+                    if (tr.FlipH) x = 1d - x;
+                    if (tr.FlipV) y = 1d - y;
+                    switch (mode) {
+                        case 3: return ScreenMonet(frame.Main, x, y);
+                        case 2: return ScreenVivid(frame.Main, gain);
+                        // Mode 1 averages a full-height strip 0.1 wide. The default samples a
+                        // small patch around the key.
+                        case 1: return ScreenVivid(frame.Avg(x - 0.05, x + 0.05, 0d, 1d, true), gain);
+                        default:
+                            return ScreenVivid(frame.Avg(x - 0.035, x + 0.035, y - CcHaloTaper, y + CcHaloTaper, false), gain);
+                    }
+                });
+            }
+            internal byte[] RenderPlain(double now, IReadOnlyList<Press> presses, ISet<int> held,
+                double sp, KeySlot[] L) => Render(now, sp, L, default(Transform));
+        }
         private static ReactiveEffect[] ScreenEffects => ScreenNames.Select(ScreenEffect).ToArray();
         private static HashSet<int> ArrowTailSlots(KeySlot[] keys, TransFx.G g, double unit)
         {

@@ -86,4 +86,9 @@ public sealed partial class ReactiveEffect
             }
             return new(name, (now, _, _, _, keys) => Render(now, keys)) { Ambient = true, RenderT = (t, _, keys, _) => Render(t, keys) };
         }
+    // Another form of ScreenEffect, on a ScreenSampler hook and Surface* bounds that stand nowhere; ScreenRender
+    // (moved here from ReactiveEffect.12.2.cs) samples ScreenMeter for it.
+        private static ReactiveEffect ScreenEffect(string name, int mode) => new(name, (now, _, _, _, keys) =>
+            Pack(keys, k => ScreenVivid(ScreenMonet(ScreenSampler?.Invoke(now, k) ?? RGB.Black, k.Cx / SurfaceW, (k.Cy - SurfaceTop) / Math.Max(1, SurfaceH)), 1.28)))
+        { Ambient = true, Screen = true, RenderT = (t, _, keys, _) => Pack(keys, k => ScreenVivid(ScreenMonet(ScreenSampler?.Invoke(t, k) ?? RGB.Black, k.Cx / SurfaceW, (k.Cy - SurfaceTop) / Math.Max(1, SurfaceH)), 1.28)) };
 }
