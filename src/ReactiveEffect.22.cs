@@ -52,7 +52,7 @@ namespace DeviceBattery
 				}
 				// The plan exists only for the original effects. Without it InText is false for
 				// every key, so textSlots ends up empty.
-				pass.lovePlan = (pass.original ? LoveShow.PlanOf(ReactiveEffect.LoveShowKeys(L), false, false) : null);
+				pass.lovePlan = (pass.original ? LoveShow.PlanOf(ReactiveEffect.LoveShowKeys(L), false, false, KeyFit.DropOf(L)) : null);
 				// InText reads Love by position in L, not by slot number, so Love must line up
 				// with L.
 				pass.textSlots = new HashSet<int>(from k in L.Where(new Func<KeySlot, int, bool>(pass.InText))
