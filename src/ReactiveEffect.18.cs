@@ -28,14 +28,14 @@ public sealed partial class ReactiveEffect
         }
     }
 
-    static string PresetName((string, string[]) p) => p.Item1;
+    static string PaletteNameOf((string, string[]) p) => p.Item1;
 
-    static string PresetTitle((string, string[]) p) => p.Item1;
+    static string FlowPaletteName((string, string[]) p) => p.Item1;
 
-    static IEnumerable<string> RippleVariants((string, string[]) p) =>
+    static IEnumerable<string> RippleVariantNames((string, string[]) p) =>
         new[] { "湖面涟漪·" + p.Item1, "节拍涟漪·" + p.Item1 };
 
-    static bool NotRippleWidth(EffectOpt o) => o.Key != ORippleWidth.Key;
+    static bool IsNotRippleWidth(EffectOpt o) => o.Key != ORippleWidth.Key;
 
     static byte[] RenderPressGlow(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) =>
         Pack(L, k =>
