@@ -29,6 +29,8 @@ public class EffectsATests
     [InlineData("彩虹呼吸波")]
     [InlineData("霓虹边框")]
     [InlineData("逐行·原版")]
+    [InlineData("迪斯科")]
+    [InlineData("往复回弹")]
     public void AmbientEffectDrawsAFrameThatMovesOverTime(string name)
     {
         var fx = Named(name);
@@ -68,5 +70,18 @@ public class EffectsATests
         byte[] spreading = Frame(fx, 111.1, first, second);
         Assert.True(spreading[89 * 3 + 1] > 200);
         Assert.True(spreading[0] > 200 && spreading[1] < 30);
+    }
+
+    [Fact]
+    public void TypingFasterMakesTheBoardWarmerAndBrighter()
+    {
+        var fx = Named("打字速度");
+        byte[] slow = Frame(fx, 50, PressOn(10, 49));
+        var burst = Enumerable.Range(0, 12).Select(i => PressOn(i, 48.5 + i * 0.12)).ToArray();
+        byte[] fast = Frame(fx, 50, burst);
+        // Key 80 was never pressed: it shows only the typing-speed base colour.
+        int s = 80 * 3;
+        Assert.True(fast[s] + fast[s + 1] + fast[s + 2] > slow[s] + slow[s + 1] + slow[s + 2]);
+        Assert.True(fast[s] - fast[s + 2] > slow[s] - slow[s + 2]);
     }
 }
