@@ -179,7 +179,7 @@ namespace DeviceBattery
 				}
 				if (this.original)
 				{
-					return new RGB(ReactiveEffect.gmj(rgb.R), ReactiveEffect.gmj(rgb.G), ReactiveEffect.gmj(rgb.B));
+					return new RGB(ReactiveEffect.Quantize8(rgb.R), ReactiveEffect.Quantize8(rgb.G), ReactiveEffect.Quantize8(rgb.B));
 				}
 				return new RGB(TransFx.Clamp(rgb.R, 0.0, 1.0), TransFx.Clamp(rgb.G, 0.0, 1.0), TransFx.Clamp(rgb.B, 0.0, 1.0));
 			}
@@ -731,7 +731,7 @@ namespace DeviceBattery
 			public MusFn f;
 		}
 
-		private sealed partial class DualAmbFlags
+		private sealed partial class Dfx2MusicRenderer
 		{
 			public bool original;
 

@@ -293,15 +293,8 @@ public sealed partial class ReactiveEffect
     {
         for (int kind = 0; kind < DualFx.AmbNames.Length; kind++)
         {
-            int k = kind; // 捕获循环变量:下面的 lambda 都用它
-            var run = new DualAmbRun { kd = k };
-            yield return new ReactiveEffect(DualFx.AmbNames[k], run.RenderKeys)
-            {
-                Ambient = true,
-                RenderT = run.Render,
-                RenderDual = (now, ps, held, sp, L, tr, dy) =>
-                    AmbOn(dy, k <= 1) ? run.RenderWithDy(now, ps, held, sp, L, tr, dy) : null,
-            };
+            var run = new DualAmbRun { kd = kind };
+            yield return new ReactiveEffect(DualFx.AmbNames[kind], run.RenderKeys) { Ambient = true, RenderT = run.Render, RenderDual = run.RenderWithDy };
         }
     }
 
@@ -315,16 +308,16 @@ public sealed partial class ReactiveEffect
     };
 
     static ReactiveEffect LoveType() =>
-        new("打字 LOVE", (now, ps, _, sp, L) => glf(now, ps, sp, L, 0))
+        new("打字 LOVE", (now, ps, _, sp, L) => DualLoveFrame(now, ps, sp, L, 0))
         {
             // 按所在层派相位
-            RenderDual = (now, ps, _, sp, L, _, dy) => glf(now, ps, sp, L, dy < 0 ? -1 : 1)
+            RenderDual = (now, ps, _, sp, L, _, dy) => DualLoveFrame(now, ps, sp, L, dy < 0 ? -1 : 1)
         };
 
     static EffectOpt ODualRbSpeed => _oRbSpeed ??= new EffectOpt("lights.dualRainbow.speed", "速度", OptKind.Range, "1",
         CcHaloHold, 3.0, DiagHold, "倍", null, default, null, "时间");
 
-    static EffectOpt ODualRbDir => _oRbDir ??= new EffectOpt("lights.dualRainbow.dir", "方向", OptKind.Option, "0", 0, 1, 0.05, "",
+    static EffectOpt ODualRbDir => _oRbDir ??= new EffectOpt("lights.dualRainbow.dir", "方向", OptKind.Choice, "0", 0, 1, 0.05, "",
         ["上左下右", "上右下左", "同向向左", "同向向右"],
         null,
         ["上灯往左流、下灯往右流", "上灯往右流、下灯往左流", "上下两层一起往左流", "上下两层一起往右流"], "时间");
@@ -337,7 +330,7 @@ public sealed partial class ReactiveEffect
         0, 180, 5, "°", null, default, null, "彩虹");
 
     static EffectOpt ODualRbTilt => _oRbTilt ??= new EffectOpt("lights.dualRainbow.tilt", "倾斜", OptKind.Range, "0", -45, 45, 5, "°", null, default, null, "彩虹");
-    static EffectOpt ODualRbCMode => _oRbCMode ??= new EffectOpt("lights.dualRainbow.cmode", "色彩", OptKind.Option, "0", 0, 1, 0.05, "", ["彩虹", "色组"], null, ["完整七彩色环", "在你挑的几种颜色之间循环渐变，首尾相接"], "颜色");
+    static EffectOpt ODualRbCMode => _oRbCMode ??= new EffectOpt("lights.dualRainbow.cmode", "色彩", OptKind.Choice, "0", 0, 1, 0.05, "", ["彩虹", "色组"], null, ["完整七彩色环", "在你挑的几种颜色之间循环渐变，首尾相接"], "颜色");
     static EffectOpt ODualRbColors => _oRbColors ??= new EffectOpt("lights.dualRainbow.colors", "颜色顺序", OptKind.ColorList,
         "#FF2E88,#FF9A3C,#3CF2C8,#3C7BFF,#A23CFF", 2, 8, 0.05, "",
         null, ("lights.dualRainbow.cmode", "1"), null, "颜色",
