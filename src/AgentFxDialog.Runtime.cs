@@ -79,8 +79,8 @@ partial class AgentFxDialog {
 		// half, and other boards use -0.25.
 		bool dual=MultiLEDPreview.IsDual(p);
 		double half=p.StartsWith("gts68")?.25:-.25;
-		byte[] a=AgentFxStore.Frame(fx,now,presses,1,sampleKeys,board:board,held:held,half:dual?half:(double?)null);
-		byte[] b=dual?AgentFxStore.Frame(fx,now,presses,1,sampleKeys,board:board,half:-half,held:held):null;
+		byte[] a=AgentFxStore.Frame(fx,now,presses,1,sampleKeys,default,device:board,held:held,ledDy:dual?half:(double?)null);
+		byte[] b=dual?AgentFxStore.Frame(fx,now,presses,1,sampleKeys,default,device:board,ledDy:-half,held:held):null;
 		var bytes=MultiLEDPreview.Frame(p,a,b);
 		var status=AgentScripts.Status(fx);
 		runtimeError=Blocking(status) ? AgentFxNotice.Text(status)+(status=="脚本太慢" ? SlowText(AgentScripts.SlowDetail(fx)) : "") : "";

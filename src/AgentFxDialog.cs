@@ -56,7 +56,7 @@ partial class AgentFxDialog {
 		var uses=fx["uses"] as JsonArray ?? new JsonArray();
 		bool keys=uses.Any(x=>x.ToString()=="keys");
 		return ReactiveEffect.MakeCustom(e.EffectName, uses.Any(x=>x.ToString()=="music"),
-			(now,ps,_,sp,k)=>AgentFxStore.Frame(fx,now,ps,sp,k),
+			(now,ps,_,sp,k)=>AgentFxStore.Frame(fx,now,ps,sp,k,default),
 			keys ? null : new Func<double,double,KeySlot[],Transform,byte[]>((now,sp,k,t)=>AgentFxStore.Frame(fx,now,Array.Empty<Press>(),sp,k,t)),
 			keys, null
 		).DemoFrame(ks);

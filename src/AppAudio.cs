@@ -121,7 +121,7 @@ internal static class AppAudio
         _ => id,
     });
     /// 名单内软件当前各会话的 {pid, 电平}。读失败的会话跳过。
-    public static List<(int Pid, double Level)> Sessions(string[] apps)
+    public static List<(int pid, double peak)> Sessions(string[] apps)
     {
         var r = new List<(int, double)>();
         // An empty list returns at once without touching the audio devices.

@@ -49,7 +49,7 @@ public sealed class AudioMeter
         {
             string stored = Settings.String("lights.audioDevice");
             // A stored value that doesn't parse counts as no selection.
-            return AudioPick.ParseDevice(stored).dev == null ? "" : stored;
+            return AudioPick.ParseDevice(stored).id == null ? "" : stored;
         }
     }
 

@@ -51,7 +51,7 @@ static class FxRuntime
         (n?[k] as JsonValue)?.TryGetValue<ushort>(out var us) == true ? us :
         (n?[k] as JsonValue)?.TryGetValue<byte>(out var b) == true ? b :
         (n?[k] as JsonValue)?.TryGetValue<sbyte>(out var sb) == true ? sb : d;
-    internal static string S(JsonNode n, string k, string d = "") => (n?[k] as JsonValue)?.TryGetValue<string>(out var v) == true ? v : d;
+    internal static string S(this JsonNode n, string k, string d = "") => (n?[k] as JsonValue)?.TryGetValue<string>(out var v) == true ? v : d;
     internal static bool B(JsonNode n, string k, bool d = false) => (n?[k] as JsonValue)?.TryGetValue<bool>(out var v) == true ? v : d;
     /// <summary>
     /// A missing or non-array field gives a fresh empty array, so additions only stick when the

@@ -68,7 +68,7 @@ internal static class MusicEase {
         c.FlowHist = st.FH.Select(h => (double[])h.Clone()).ToArray();    // 流水频面：同一份克制基线
         c.Level = st.L; c.Bass = st.Bass; c.Treble = st.Tr;
         c.BeatAge = m.BeatAge * slow; c.KickAge = m.KickAge * slow;
-        c.Beats = m.Beats.Select(b => (b.Age * slow, b.I, b.Strength)).ToArray();
+        c.Beats = m.Beats.Select(b => (b.T * slow, b.B, b.P)).ToArray();
         return c;
     }
 
