@@ -28,9 +28,9 @@ namespace DeviceBattery {
             // Tries the usages in this order. The first interface found wins.
             HidDevice? Scan(int pid, Func<HidDevice, bool>? w = null)
             {
-                return OnboardHid.Find(m.Vid, pid, 0x10000, filter: w)
-                    ?? OnboardHid.Find(m.Vid, pid, 0xFF000001, filter: w)
-                    ?? OnboardHid.Find(m.Vid, pid, input: 65, filter: w);
+                return OnboardHid.Find(m.Vid, pid, 0x10000, where: w)
+                    ?? OnboardHid.Find(m.Vid, pid, 0xFF000001, where: w)
+                    ?? OnboardHid.Find(m.Vid, pid, outLen: 65, where: w);
             }
             // 自己那根线插着时不认接收器。
             if (m.WiredPid is int wired && Scan(wired) != null) return null;

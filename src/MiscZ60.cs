@@ -62,7 +62,7 @@ namespace DeviceBattery
             Id = "meetkb-locus61pro", Title = "MEETKB Locus 61 Pro(实验)",
             Vid = Vid, Pid = 0xAB1A, UsagePage = 0xFF60, Usage = 0x61, MinReport = PktLen, LayerNames = new[] { "主层", "Fn 层" }, Pause = new[] { "meetkb-locus61pro" },
             Note = "只支持插线;先关掉 MEETKB HUB 网页驱动。只改键盘当前板载配置的主层 / Fn 层", Confidence = 65, Registered = true },
-            SlotTable = R(0, 13).Concat(R(14, 27).Reverse()).Concat(R(28, 39))
+            SlotTable = R(0, 13).Concat(R(14, 27).AsEnumerable().Reverse()).Concat(R(28, 39))
                 .Concat(new[] { 41, 54, 53, 52, 51, 50, 49, 48, 47, 46, 45, 44, 42, 56, 57, 58, -1, -1, 62, -1, -1, 66, 67, 68, 69 }).ToArray(),
             Fw0 = Fw0Head.Concat(new ushort[] { 225, 0, 29, 27, 6, 25, 5, 17, 16, 54, 55, 56, 229, 0 }).Concat(Fw0Tail).ToArray(),
         };

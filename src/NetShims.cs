@@ -100,6 +100,37 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // ---- inputs / devices-m ----
+        extension(string s)
+        {
+            public IEnumerable<System.Text.Rune> EnumerateRunes()
+            {
+                for (int i = 0; i < s.Length; i++)
+                {
+                    int v = char.IsSurrogatePair(s, i) ? char.ConvertToUtf32(s[i], s[++i]) : s[i];
+                    yield return new System.Text.Rune(v);
+                }
+            }
+        }
+
+        extension<T>(IEnumerable<T> src)
+        {
+            public IEnumerable<(T First, U Second)> Zip<U>(IEnumerable<U> second) => src.Zip(second, (a, b) => (a, b));
+            public IOrderedEnumerable<T> Order(IComparer<T> comparer) => src.OrderBy(x => x, comparer);
+            public T FirstOrDefault(T defaultValue) { foreach (var x in src) return x; return defaultValue; }
+            public T FirstOrDefault(Func<T, bool> predicate, T defaultValue) { foreach (var x in src) if (predicate(x)) return x; return defaultValue; }
+        }
+
+        extension(Random r)
+        {
+            public long NextInt64(long min, long max) => min + (long)(r.NextDouble() * (max - min));
+        }
+
+        extension(nint)
+        {
+            public static nint Add(nint p, int offset) => IntPtr.Add(p, offset);
+        }
     }
 }
 
@@ -113,6 +144,17 @@ namespace System
     }
 }
 
+namespace System.Text
+{
+    /// <summary>One Unicode scalar value (inputs: string.EnumerateRunes).</summary>
+    readonly struct Rune
+    {
+        public Rune(int value) => Value = value;
+        public int Value { get; }
+        public override string ToString() => char.ConvertFromUtf32(Value);
+    }
+}
+
 namespace System.Numerics
 {
     static class BitOperations
@@ -121,6 +163,7 @@ namespace System.Numerics
         public static int PopCount(ulong v) { int c = 0; while (v != 0) { v &= v - 1; c++; } return c; }
         public static int TrailingZeroCount(uint v) { if (v == 0) return 32; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
         public static int TrailingZeroCount(ulong v) { if (v == 0) return 64; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
+        public static int TrailingZeroCount(int v) => TrailingZeroCount((uint)v);   // devices-m
         public static int LeadingZeroCount(uint v) { int c = 0; for (uint m = 0x80000000; m != 0 && (v & m) == 0; m >>= 1) c++; return c; }
         public static int Log2(uint v) => 31 - LeadingZeroCount(v | 1);
     }

@@ -229,7 +229,7 @@ static class AgentFxPrivacy
             lock (Sync)
             {
                 var desk = OpenInputDesktop(0, false, 1);   // DESKTOP_READOBJECTS
-                if (desk == 0) return allowed = false;      // 读不到就当不允许
+                if (desk == IntPtr.Zero) return allowed = false;      // 读不到就当不允许
                 try
                 {
                     var sb = new System.Text.StringBuilder(128);

@@ -23,11 +23,13 @@ internal sealed partial class ProcCapture : IDisposable {
     /// <summary>
     /// Returns null on any failure, after releasing whatever Init acquired.
     /// </summary>
-    public static ProcCapture? Open(int pid, Action<ProcCapture, float[]> onData) {
+    public static ProcCapture? Open(int pid, Action<ProcCapture, float[]> onData, out string? why) {
         ProcCapture p = new(pid, onData);
+        why = "激活失败";
         try {
-            if (p.Init()) return p;
+            if (p.Init()) { why = null; return p; }
         } catch (Exception e) {
+            why = e.Message;
             AudioMeter.Log("进程回环打不开 " + pid + ": " + e.Message);
         }
         p.Dispose();
@@ -113,6 +115,7 @@ internal sealed partial class ProcCapture : IDisposable {
                     // 0.3.
                     for (int k = 0; k < frames; k++) ts.Add((fs[k * 2] + fs[k * 2 + 1]) * 0.5f);
                     cap.ReleaseBuffer(frames);
+                    Note(frames, flags, devPos);
                     // onData runs on this capture thread, after the buffer has been handed back.
                     if (frames > 0) onData(this, ts.ToArray());
                 }
