@@ -38,7 +38,7 @@ internal sealed class MiscSt63Core : IMiscCore
         byte cmd = p[0];
         // E5 回包能带命令壳(E5 在第二字节):两种都认
         return hid.Transact(p, r => r.Length >= minLen && (r[0] == cmd || (cmd == 0xE5 && r.Length > 1 && r[1] == cmd)),
-            what, repeats: 3, ms: 600);
+            what, tries: 3, timeoutMs: 600);
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ internal sealed class MiscSt63Core : IMiscCore
         {
             if (!MiscSt63.PacketOK(p, m)) throw OnboardException.Refused("写包没过白名单");
             // 等不到 20 回包就继续,靠回读核对
-            try { hid.Transact(p, r => r.Length > 0 && r[0] == 0x20, "写键位 20", repeats: 1, ms: 500); }
+            try { hid.Transact(p, r => r.Length > 0 && r[0] == 0x20, "写键位 20", tries: 1, timeoutMs: 500); }
             catch (OnboardException ex) when (ex.Message.StartsWith("键盘没应答"))
             { Log?.Invoke($"[写进键盘] 20 没等到回包({Hx(p.Take(8).ToArray())} …),继续,靠读回核对"); }
             // Irok boards get a 150 ms gap between write packets, others 10 ms.

@@ -63,6 +63,9 @@ internal static partial class Moon75
 
     public static bool Present() => Find() is not null;
 
+    /// <summary>The first n bytes as hex pairs for the log, e.g. "2E 00 10".</summary>
+    public static string Hex(byte[] b, int n) => string.Join(" ", b.Take(n).Select(x => x.ToString("X2")));
+
     public static void Log(string s)
     {
         try
