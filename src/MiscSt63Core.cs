@@ -165,7 +165,7 @@ internal sealed class MiscSt63Core : IMiscCore
         }
     }
 
-    public MKKey? ToMK(byte[] raw) => MiscSt63.ToMK(raw, m);
+    public MKKey ToMK(byte[] raw) => MiscSt63.ToMK(raw, m);
     public byte[]? FromMK(MKKey k, byte[]? old) => MiscSt63.FromMK(k, old, m);
 
     /// <summary>写完后到断电保留的时间。</summary>
