@@ -1,0 +1,165 @@
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
+using DeviceBattery;
+using Xunit;
+
+namespace Peldera.Tests;
+
+public class InputsTests
+{
+    static readonly FxRuntime.Layout Grid = new(Enumerable.Range(0, 30).Select(i => new FxRuntime.Key("K", 4 + i, i % 10, i / 10)).ToArray(), Array.Empty<FxRuntime.Zone>());
+
+    static string Sandbox() => new StreamReader(typeof(AgentScripts).Assembly.GetManifestResourceStream("fx.script-sandbox.js")!).ReadToEnd();
+
+    static JsonObject Script(string code) =>
+        AgentScriptDocument.Validate(new JsonObject { ["peldera"] = "fx", ["v"] = 0, ["kind"] = "script", ["meta"] = new JsonObject { ["name"] = "t" }, ["code"] = code }.ToJsonString()).Fx!;
+
+    // The program's path: AgentScripts queues the frame, AgentScriptProcess hands it to a worker
+    // process (this build started with --agent-fx-worker), whose AgentScriptCore runs the sandbox.
+    [Fact]
+    public void AgentScript_RendersThroughWorkerProcess()
+    {
+        var fx = Script("function render(c,o){for(var i=0;i<c.keys.length;i++)o.set(i,.2,.4,.6);}");
+        fx["x-instance-id"] = "inputs-test-" + Guid.NewGuid();
+        byte[]? rgb = null;
+        var until = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < until)
+        {
+            rgb = AgentScripts.Frame(fx, Grid, 0, new JsonObject(), new JsonObject());
+            if (AgentScripts.Ready(fx)) break;
+            Thread.Sleep(40);
+        }
+        Assert.True(AgentScripts.Ready(fx), "no frame from the worker: " + AgentScripts.Status(fx));
+        rgb = AgentScripts.Frame(fx, Grid, 0, new JsonObject(), new JsonObject());
+        Assert.Equal(Grid.Keys.Length * 3, rgb!.Length);
+        // Smoothing eases toward (51, 102, 153); the channels keep their order on the way.
+        Assert.True(rgb[0] > 0 && rgb[0] <= rgb[1] && rgb[1] <= rgb[2]);
+        AgentScripts.Reset(null, FxRuntime.S(fx, "x-instance-id"));
+    }
+
+    [Theory]
+    [InlineData("function render(c,o){ throw new Error('x'); }", false, 2)]
+    [InlineData("function render(c,o){ while(true){} }", false, 3)]
+    [InlineData("function render(c,o){", true, 4)]
+    public void AgentScriptCore_ReportsErrorCategory(string code, bool failed, int category)
+    {
+        using var core = new AgentScriptCore(code, Sandbox());
+        if (!core.Failed)
+        {
+            var input = AgentScriptDocument.Inputs(Script("function render(){}"), Grid, 1, new JsonObject(), new JsonObject()).Full;
+            Assert.True(core.Prepare(input));
+            Assert.Null(core.Run(input, false, .01));
+        }
+        Assert.Equal(failed, core.Failed);
+        Assert.Equal(category, core.Category);
+    }
+
+    [Fact]
+    public void JsonEffect_PaintsOnlySelectedKeys()
+    {
+        var v = FxRuntime.Validate("""{"peldera":"fx","v":0,"meta":{"name":"w"},"layers":[{"type":"fill","color":"#FF0000","keys":["W","a"]}]}""");
+        Assert.True(v.Ok, string.Join("; ", v.Errors.Select(e => e.Path + " " + e.Message)));
+        var bytes = FxRuntime.RenderDevice(v.Fx!, Grid, 1).Keys;
+        for (int i = 0; i < Grid.Keys.Length; i++)
+        {
+            bool lit = Grid.Keys[i].Code is 26 or 4;   // W and A
+            Assert.Equal(lit ? new byte[] { 255, 0, 0 } : new byte[3], bytes.Skip(i * 3).Take(3).ToArray());
+        }
+    }
+
+    [Fact]
+    public void JsonEffect_RejectsUnknownTypeKeyAndPalette()
+    {
+        var v = FxRuntime.Validate("""{"peldera":"fx","v":0,"meta":{"name":"x"},"palette":"nope","layers":[{"type":"laser"},{"type":"fill","keys":["NOKEY"]}]}""");
+        Assert.False(v.Ok);
+        var paths = v.Errors.Select(e => e.Path).ToArray();
+        Assert.Contains("/palette", paths);
+        Assert.Contains("/layers/0/type", paths);
+        Assert.Contains("/layers/1/keys/names", paths);
+    }
+
+    [Fact]
+    public void Cs2Parser_TurnsPayloadsIntoStateAndEvents()
+    {
+        var p = new Cs2Parser();
+        string Payload(int hp, int kills, int hs, string bomb, string seat = "7") =>
+            """{"provider":{"steamid":"7"},"player":{"steamid":"SEAT","activity":"playing","state":{"health":HP,"round_kills":KILLS,"round_killhs":HS,"money":8000},"weapons":{"weapon_1":{"state":"active","type":"Rifle","ammo_clip":12,"ammo_clip_max":30}}},"round":{"phase":"live","bomb":"BOMB"}}""".Replace("SEAT", seat).Replace("HP", $"{hp}").Replace("KILLS", $"{kills}").Replace("HS", $"{hs}").Replace("BOMB", bomb);
+        var (st, evs) = p.Feed(Payload(80, 0, 0, ""), 10);
+        Assert.Equal(80, st!.Hp); Assert.Equal(12, st.Clip); Assert.Equal(30, st.ClipMax); Assert.Equal(0.5, st.Money); Assert.Empty(evs);
+        (st, evs) = p.Feed(Payload(80, 2, 1, "planted"), 11);
+        var kill = Assert.Single(evs);
+        Assert.Equal(GameFx.Ripple, kill.Kind); Assert.Equal(1.35, kill.Size, 6); Assert.Equal(new RGB(1, 0.72, 0.08), kill.Color);
+        Assert.Equal(11, st!.BombAt);
+        // Spectating someone else: their health is not ours.
+        (st, _) = p.Feed(Payload(80, 2, 1, "planted", "8"), 12);
+        Assert.True(st!.Dead); Assert.Equal(0, st.Hp);
+    }
+
+    [Fact]
+    public void Cs2Server_ReadsPostRequestsInTurn()
+    {
+        var s = new MemoryStream(Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: 7\r\n\r\n{\"a\":1}POST / HTTP/1.1\r\nConnection: close\r\nContent-Length: 2\r\n\r\n{}"));
+        Assert.True(Cs2Server.ReadRequest(s, out var m, out var body, out var close));
+        Assert.Equal(("POST", "{\"a\":1}", false), (m, body, close));
+        Assert.True(Cs2Server.ReadRequest(s, out _, out body, out close));
+        Assert.Equal(("{}", true), (body, close));
+        Assert.False(Cs2Server.ReadRequest(s, out _, out _, out _));
+    }
+
+    static KeySlot[] Rows(int rows, int cols) =>
+        Enumerable.Range(0, rows * cols).Select(i => new KeySlot(i, "K", 4 + i, new RectangleF(i % cols * 10, i / cols * 10, 9, 9))).ToArray();
+
+    [Fact]
+    public void GameLayer_DrawsHealthBarAndRipple()
+    {
+        var keys = Rows(3, 10);
+        var canvas = new double[384]; var alpha = new double[128];
+        var st = new GameState { Game = "cs2", Hp = 50 };
+        GameLayer.Render(st, [new GameEvent(99.8, GameFx.Ripple, new RGB(1, 0, 0))], 100, keys, canvas, alpha, _ => true);
+        // Top row: five of ten keys lit, the rest held dark.
+        Assert.All(Enumerable.Range(0, 5), i => Assert.True(canvas[i * 3 + 1] > 0.3 && alpha[i] == 1));
+        Assert.All(Enumerable.Range(5, 5), i => Assert.True(canvas[i * 3 + 1] == 0 && alpha[i] == 1));
+        // The ripple, 0.2 s old, has reached keys below the bar.
+        Assert.Contains(Enumerable.Range(10, 20), i => alpha[i] > 0.1 && canvas[i * 3] > 0.1);
+        // Switched off, the health bar draws nothing.
+        var off = new double[128];
+        GameLayer.Render(st, [], 100, keys, new double[384], off, k => k != "cs.hp");
+        Assert.All(off, a => Assert.Equal(0, a));
+    }
+
+    [Fact]
+    public void GameLink_SimulatedRoundBlendsIntoFrame()
+    {
+        var keys = Rows(3, 10);
+        GameLink.Simulate("lol");
+        try
+        {
+            Thread.Sleep(400);   // past the 0.3 s fade-in
+            var frame = new byte[384];
+            GameLink.Apply(frame, keys);
+            // Full health at the start of the demo: the top row turns green.
+            Assert.All(Enumerable.Range(0, 10), i => Assert.True(frame[i * 3 + 1] > 200 && frame[i * 3] < 60));
+            Assert.Equal("lol", GameLink.Simulating);
+        }
+        finally { GameLink.StopSim(); }
+        Assert.Null(GameLink.Simulating);
+    }
+
+    [Fact]
+    public void Cs2Config_ListsSteamLibrariesOnce()
+    {
+        var vdf = "\"libraryfolders\"\n{\n \"0\" { \"path\" \"C:\\\\Steam\" }\n \"1\" { \"path\" \"D:\\\\Games\\\\SteamLibrary\" }\n \"2\" { \"path\" \"D:\\\\Games\\\\SteamLibrary\" }\n}";
+        Assert.Equal(new[] { "C:\\Steam", "D:\\Games\\SteamLibrary" }, Cs2Config.Libraries("C:\\Steam", vdf).ToArray());
+        Assert.Equal(new[] { "X" }, Cs2Config.Libraries("X", null).ToArray());
+    }
+
+    [Fact]
+    public void ProcCapture_WithoutWindowsAudioSaysWhy()
+    {
+        var cap = ProcCapture.Open(System.Diagnostics.Process.GetCurrentProcess().Id, (_, _) => { }, out var why);
+        Assert.Null(cap);
+        Assert.False(string.IsNullOrEmpty(why));
+    }
+}
