@@ -44,6 +44,8 @@ internal static class AppAudio
         // the order is by title, not by level.
         return [.. byName.Values.OrderByDescending(a => a.Level > 0.002).ThenBy(a => a.Title, StringComparer.CurrentCultureIgnoreCase)];
     }
+    /// List() 给设置页的形状:(进程名, 显示名, 现在是否在放声)。
+    public static List<(string id, string name, bool now)> Running() => List().Select(a => (a.Id, a.Title, a.Level > 0.002)).ToList();
     /// 进程名 + 显示名。进程名小写作为键,显示名取 `FileVersionInfo.FileDescription`,没有就用 Pretty。
     /// 进程已退出(GetProcessById 抛 ArgumentException)就两样都返回 null;其它异常记诊断。
     static (string? name, string? title) Name(int pid)

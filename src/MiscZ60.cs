@@ -13,6 +13,8 @@ namespace DeviceBattery
         public const int Chunk = 28, PktLen = 32, MacroMax = 8192;
         public const byte CmdVersion = 0x01, CmdGetKey = 0x04, CmdSetKey = 0x05, CmdMacroCount = 0x0C, CmdMacroSize = 0x0D, CmdMacroBuf = 0x0E;
         public const byte CmdLayerCount = 0x11, CmdGetBuf = 0x12, CmdGetProfile = 0x39;
+        /// <summary>Opens the EX60's settings interface exclusively (Ex60Exclusive), for Z60Ex60Link.</summary>
+        public static readonly System.Func<System.IO.Stream> Ex60Open = Ex60Exclusive.Open;
 
         public static readonly System.Collections.Generic.HashSet<byte> Allowed = new System.Collections.Generic.HashSet<byte> {
             CmdVersion, CmdGetKey, CmdSetKey, CmdMacroCount, CmdMacroSize, CmdMacroBuf, CmdLayerCount, CmdGetBuf, CmdGetProfile
