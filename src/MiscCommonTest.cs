@@ -65,51 +65,51 @@ internal static class MiscCommonTest
         var o2 = new MiscOnboard(o, () => new FakeCore());
 
         // 没有原厂备份就不让写
-        try { o2.Save(0, new() { [0] = new() { [0] = MKKey.Key(7) } }, Array.Empty<MKKey[]>()); failures.Add("没有原厂备份也写了"); } catch (OnboardException) { }
+        try { o2.Save(0, new() { [0] = new() { [0] = MKKey.Key(7) } }, Array.Empty<MKKey[]>(), null); failures.Add("没有原厂备份也写了"); } catch (OnboardException) { }
 
         // 原厂备份:配置和层名从板上读,再调用不重写
         var f = o2.EnsureFactory(null);
-        if (f.Profiles != 2 || !f.Created || o2.LayerNames.Length != 2) failures.Add("原厂备份配置 / 层数不对");
+        if (f.Item1 != 2 || !f.Item2 || o2.LayerNames.Length != 2) failures.Add("原厂备份配置 / 层数不对");
         // Changing the board after the backup proves the second call keeps the stored value 4.
         FakeCore.Mem![0][0][0] = new byte[] { 1, 9 };            // 备份之后被改了一格
-        if (o2.EnsureFactory(null).Created) failures.Add("原厂备份被重写了");
+        if (o2.EnsureFactory(null).Item2) failures.Add("原厂备份被重写了");
         if (o2.Factory()?.User[0][0][0][1] != 4) failures.Add("原厂备份被覆盖");
 
         // 槽号按 Mac→物理换算
-        var base_ = o2.ReadAll(0);
-        if (base_.Keys[0].Length != 6 || base_.Keys[0][5] != MKKey.Key(6) || base_.Keys[0][3] != MKKey.Empty || base_.Keys[0][2].Editable)
+        var base_ = o2.ReadAll(0, null);
+        if (base_.Item2[0].Length != 6 || base_.Item2[0][5] != MKKey.Key(6) || base_.Item2[0][3] != MKKey.Empty || base_.Item2[0][2].Editable)
             failures.Add("槽号换算不对");
-        var edited = base_.Keys.Select(x => x.ToArray()).ToArray();
+        var edited = base_.Item2.Select(x => x.ToArray()).ToArray();
         // This base no longer matches the board, so the save must be refused as stale.
         edited[0][0] = MKKey.Key(4);                                 // 改当前值 →不让写
-        try { o2.Save(0, new() { [0] = new() { [0] = MKKey.Key(7) } }, edited); failures.Add("当前值变了没拦"); } catch (OnboardException) { }
+        try { o2.Save(0, new() { [0] = new() { [0] = MKKey.Key(7) } }, edited, null); failures.Add("当前值变了没拦"); } catch (OnboardException) { }
 
         // 只写改动的键
         FakeCore.Writes = 0;
         var r = o2.Save(0, new()
         {
             [0] = new() { [0] = MKKey.Key(7), [1] = MKKey.Key(5), [2] = MKKey.Key(8) },   // 0 改了;1 字节相同不写;2 是鼠标键,不可改
-        }, base_.Keys);
+        }, base_.Item2, null);
         if (FakeCore.Mem![0][0][0][1] != 7 || r.Written != 1 || FakeCore.Writes != 1) failures.Add($"只写改了的格:written {r.Written} writes {FakeCore.Writes}");
         if (FakeCore.Mem![0][0][2][0] != 2 || r.Failures.Count == 0) failures.Add("Fn 格被写了 / 没报");
 
         // 写坏了 → 还原
         FakeCore.BreakKey = 1;
-        var base2 = o2.ReadAll(0);
-        var r2 = o2.Save(0, new() { [1] = new() { [1] = MKKey.Key(30) } }, base2.Keys);
+        var base2 = o2.ReadAll(0, null);
+        var r2 = o2.Save(0, new() { [1] = new() { [1] = MKKey.Key(30) } }, base2.Item2, null);
         if (r2.Verified != 0 || r2.Failures.Count == 0 || r2.RolledBack != 1) failures.Add("写坏没回滚");
         if (FakeCore.Mem![0][1][1][1] != 5) failures.Add("回滚后值不对");
 
         // 还原原厂回原样
         FakeCore.Mem![1][1][3] = new byte[] { 7, 7 };
-        var r3 = o2.RestoreFactory();
+        var r3 = o2.RestoreFactory(null);
         if (FakeCore.Mem![0][0][0][1] != 4 || FakeCore.Mem![1][1][3][0] != 7 || r3.Failures.Count == 0) failures.Add("还原原厂不对");
 
         // 备份文件名
         var files = Directory.GetFiles(dir).Select(Path.GetFileName).ToArray();
         if (!files.Contains("zzmisc-factory.json") || !files.Any(x => x.StartsWith("zzmisc-before-"))) failures.Add("备份文件名不对");
         var info = o2.Inspect(o2.FactoryPath);
-        if (info?.Kind != "factory" || info.Value.Profiles != 2) failures.Add("认不出自己的备份");
+        if (info?.Item1 != "factory" || info.Value.Item2 != 2) failures.Add("认不出自己的备份");
         var o3 = new MiscOnboard(new MiscBoardInfo { Id = "zzother", Title = "x", Vid = 1, Pid = 3, LayerNames = new[] { "a" }, Pause = new[] { "x" } }, () => new FakeCore());
         // The backup belongs to another board Id, so it must not be recognized.
         if (o3.Inspect(o2.FactoryPath) != null) failures.Add("别人的备份也认");
