@@ -142,7 +142,7 @@ internal sealed class MchoseCzDriver(MchoseCzModel m) : IOnboardKeymapDriver
             $"出厂表只对上 Peldera 键表 {b.HitRate*100:0}% 的键(要 ≥ 90%),键号对不准,不开放写进键盘");
     }
 
-    public (int Profiles, bool Fresh) EnsureFactory(Action<string>? log)
+    public (int, bool) EnsureFactory(Action<string>? log)
     {
         if (Keys.Length == 0) throw OnboardException.Refused("没有 " + Model.Map + " 键表");
         var f = Factory();
@@ -167,7 +167,7 @@ internal sealed class MchoseCzDriver(MchoseCzModel m) : IOnboardKeymapDriver
         });
     }
 
-    public (string Product, MKKey[][] Layers, MKKey[][] Defaults) ReadAll(int profile, Action<string>? log)
+    public (string, MKKey[][], MKKey[][]) ReadAll(int profile, Action<string>? log)
     {
         var fac = Factory() ?? throw OnboardException.Refused("还没有原厂备份");
         CheckIndex(fac);
@@ -288,7 +288,7 @@ internal sealed class MchoseCzDriver(MchoseCzModel m) : IOnboardKeymapDriver
     public OnboardResult Restore(string path, Action<string>? log) => RestoreFull(MchoseCzBackup.Load(path), log);
 
     /// <summary>只检查备份文件能不能读、属不属于这台型号(用来判断是不是备份)。</summary>
-    public (string Kind, int Profiles)? Inspect(string path)
+    public (string, int)? Inspect(string path)
     {
         // Any file that cannot be loaded, or that belongs to another model, returns null.
         try { var b = MchoseCzBackup.Load(path); return b.Model == Id ? (b.Kind, b.UserLayers.Length) : null; }
