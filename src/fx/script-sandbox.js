@@ -2,14 +2,15 @@
 // __PELDERA_SOURCE__ and evaluates this file: the value is a function that runs the script's top level
 // once and hands back the runner. runner(input, mode) takes one frame's JSON: a full payload (with
 // "keys") is kept as the layout, a light one is laid over the kept layout. mode 2 only takes the layout
-// and answers "[]"; otherwise the script's render(c, o) paints each key with o.set(i, r, g, b), channels
+// and answers "[]"; on the first frame (mode true) the script's optional setup(c) runs once; then its
+// render(c, o) paints each key with o.set(i, r, g, b), channels
 // 0..1, and the answer is a JSON array of bytes, three per key (twice over for dual-LED frames, upper
 // points first). A script that throws answers {"error":2}, bad input {"error":1}.
 (function (source) {
   'use strict';
-  var build = new Function('"use strict";\n' + source + '\n;return typeof render === "function" ? render : null;');
+  var build = new Function('"use strict";\n' + source + '\n;return [typeof render === "function" ? render : null, typeof setup === "function" ? setup : null];');
   return function () {
-    var render = build();
+    var made = build(), render = made[0], setup = made[1];
     if (typeof render !== 'function') throw new Error('render(c, o) is missing');
     var layout = null;
     function channel(v) {
@@ -39,6 +40,7 @@
       if (mode === 2) return '[]';
       var out = [];
       try {
+        if (mode === true && setup) { setup(c); setup = null; }
         if (c.dualFrames) {
           var keys = c.keys;
           ['upper', 'lower'].forEach(function (half) {
