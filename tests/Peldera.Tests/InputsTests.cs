@@ -156,6 +156,20 @@ public class InputsTests
     }
 
     [Fact]
+    public void AudioPick_DecodesCapturedFramesAndFallsBackToAutomatic()
+    {
+        // Two stereo 16-bit frames, then a 24-bit mono frame holding -1.
+        var i16 = new byte[] { 0x00, 0x40, 0x00, 0x20, 0x00, 0xC0, 0x00, 0xC0 };
+        Assert.Equal(0.375f, AudioPick.Frame(i16, 0, 2, AudioPick.Fmt.I16));
+        Assert.Equal(-0.5f, AudioPick.Frame(i16, 1, 2, AudioPick.Fmt.I16));
+        Assert.Equal(-1f / 8388608, AudioPick.Frame(new byte[] { 0xFF, 0xFF, 0xFF }, 0, 1, AudioPick.Fmt.I24));
+        Assert.Equal(AudioPick.Fmt.None, AudioPick.FormatOf(true, 16));
+        Assert.Equal((true, "mic"), AudioPick.ParseDevice("input:mic"));
+        Assert.Equal("", AudioPick.ResolveDevice("output:gone", new[] { "output:here" }));
+        Assert.Equal("output:here", AudioPick.ResolveDevice("output:here", new[] { "output:here" }));
+    }
+
+    [Fact]
     public void ProcCapture_WithoutWindowsAudioSaysWhy()
     {
         var cap = ProcCapture.Open(System.Diagnostics.Process.GetCurrentProcess().Id, (_, _) => { }, out var why);
