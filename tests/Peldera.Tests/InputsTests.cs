@@ -170,6 +170,29 @@ public class InputsTests
     }
 
     [Fact]
+    public void ScreenFrame_RegionAveragesMatchWithAndWithoutIntegralImage()
+    {
+        // 8 × 4 screen: red on the left half, blue on the right, the bottom row white.
+        var px = new double[8 * 4 * 3];
+        for (int y = 0; y < 4; y++) for (int x = 0; x < 8; x++)
+        {
+            int i = (y * 8 + x) * 3;
+            if (y == 3) { px[i] = px[i + 1] = px[i + 2] = 1; } else if (x < 4) px[i] = 1; else px[i + 2] = 1;
+        }
+        var plain = new ScreenFrame { W = 8, H = 4, Pixels = px };
+        var fast = new ScreenFrame { W = 8, H = 4, Pixels = px }; fast.Prepare();
+        Assert.Equal(new RGB(1, 0, 0), fast.Avg(0, .5, 0, .75));
+        foreach (var (x0, x1, y0, y1) in new[] { (0.0, 1.0, 0.0, 1.0), (.3, .7, .2, 1.0), (.5, 1.0, .5, 1.0) })
+            foreach (var bottom in new[] { false, true })
+            {
+                RGB a = plain.Avg(x0, x1, y0, y1, bottom), b = fast.Avg(x0, x1, y0, y1, bottom);
+                Assert.True(Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B) < 1e-9, $"{x0}-{x1} {y0}-{y1} {bottom}: {a} vs {b}");
+            }
+        // Weighting the bottom rows pulls the whole-screen average toward the white row.
+        Assert.True(fast.Avg(0, 1, 0, 1, true).G > fast.Avg(0, 1, 0, 1).G);
+    }
+
+    [Fact]
     public void ProcCapture_WithoutWindowsAudioSaysWhy()
     {
         var cap = ProcCapture.Open(System.Diagnostics.Process.GetCurrentProcess().Id, (_, _) => { }, out var why);
