@@ -32,11 +32,19 @@ public readonly record struct RGB(double R, double G, double B)
 internal static class ColorMath
 {
     /// <summary>
-    /// Colour at position u of a cyclic palette: the user's HSV stops (ReactiveEffect.LineGrad) or, with
-    /// none, the rainbow. u wraps into [0, 1).
+    /// Colour at position u of a cyclic palette: the user's HSV stops (hue, sat, val), blended linearly
+    /// with the hue taking the short way round, or, with none, the rainbow. u wraps into [0, 1).
     /// </summary>
-    public static RGB Sample((double, double, double)[] stops, double u) =>
-        stops is { Length: >= 2 } ? ReactiveEffect.LineGrad(stops, FmodP(u, 1)) : Hsv(u, 1, 1);
+    public static RGB Sample((double, double, double)[] stops, double u)
+    {
+        if (stops is not { Length: >= 2 }) return Hsv(u, 1, 1);
+        double f = FmodP(u, 1) * (stops.Length - 1);
+        int i = Math.Min(stops.Length - 2, (int)f);
+        double w = f - i;
+        var (h0, s0, v0) = stops[i]; var (h1, s1, v1) = stops[i + 1];
+        double dh = FmodP(h1 - h0 + .5, 1) - .5;
+        return Hsv(h0 + dh * w, s0 + (s1 - s0) * w, v0 + (v1 - v0) * w);
+    }
 
     public static RGB Hsv(double h, double s, double v)
     {
