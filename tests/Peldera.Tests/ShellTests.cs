@@ -1,0 +1,116 @@
+using DeviceBattery;
+using Xunit;
+
+namespace Peldera.Tests;
+
+public class ShellTests
+{
+    [Fact]
+    public void SettingsRoundTripAndDefaults()
+    {
+        try
+        {
+            Settings.Set("tests.shell.n", 7);
+            Settings.Set("tests.shell.on", true);
+            Settings.Set("tests.shell.s", "x");
+            Assert.Equal(7, Settings.Int("tests.shell.n"));
+            Assert.True(Settings.Bool("tests.shell.on"));
+            // missing keys and values of another type read as the default
+            Assert.False(Settings.Bool("tests.shell.missing"));
+            Assert.True(Settings.Bool("tests.shell.missing", true));
+            Assert.Equal(2.5, Settings.Double("tests.shell.s", 2.5));
+            Assert.Equal(0, Settings.Int("tests.shell.s"));
+        }
+        finally { Settings.RemoveWhere(k => k.StartsWith("tests.shell.")); }
+    }
+
+    [Fact]
+    public void KMLogWritesTheLineFormatLogTapReads()
+    {
+        string id = Guid.NewGuid().ToString("N");
+        KMLog.Write("测试 " + id, "[测试]");
+        var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "lights.log");
+        var line = File.ReadAllLines(log).Last(l => l.Contains(id));
+        Assert.True(System.Text.RegularExpressions.Regex.IsMatch(line, @"^\[\d\d-\d\d \d\d:\d\d:\d\d\] \[测试\] 测试 [0-9a-f]{32}$"), line);
+    }
+
+    [Fact]
+    public void DisplayOffSuspendsUnlessLockKeepAndRepeatsAreIgnored()
+    {
+        bool off = false;
+        LockKeep.OnDisplay(1, false, ref off);
+        Assert.Equal(LockKeep.DisplayAct.KeepPushing, LockKeep.OnDisplay(0, true, ref off));
+        Assert.False(off);
+        Assert.Equal(LockKeep.DisplayAct.None, LockKeep.OnDisplay(1, false, ref off));
+        Assert.Equal(LockKeep.DisplayAct.Suspend, LockKeep.OnDisplay(0, false, ref off));
+        Assert.True(off);
+        Assert.Equal(LockKeep.DisplayAct.None, LockKeep.OnDisplay(0, false, ref off));
+        Assert.False(LockKeep.CanResume(true, false, off));
+        Assert.Equal(LockKeep.DisplayAct.Resume, LockKeep.OnDisplay(1, false, ref off));
+        Assert.True(LockKeep.CanResume(true, false, off));
+        Assert.False(LockKeep.CanResume(true, true, off));
+    }
+
+    static RemoteConfigCore.ClientInfo Client(string ver) => new("win", ver, 0, false, "en");
+
+    [Fact]
+    public void RemoteConfigRejectsUnsignedDocumentsAndOlderSequences()
+    {
+        Assert.Null(RemoteConfigCore.Parse("RC1.eyJzZXEiOjl9.AAAA", UpdaterVerify.Pub));
+        Assert.Null(RemoteConfigCore.Parse("", UpdaterVerify.Pub));
+        Assert.False(RemoteConfigCore.AcceptSeq(5, 6));
+        Assert.True(RemoteConfigCore.AcceptSeq(6, 6));
+        Assert.Null(RemoteConfigCore.HttpsUrl("javascript:alert(1)"));
+        Assert.Null(RemoteConfigCore.HttpsUrl("http://a.example/x"));
+        Assert.Equal("https://a.example/x", RemoteConfigCore.HttpsUrl("https://a.example/x"));
+    }
+
+    [Fact]
+    public void RemoteConfigAppliesKillsAndUpdateRulesToThisClientOnly()
+    {
+        var doc = new RemoteConfigCore.Doc { Seq = 3, UpdMin = "3.0.0", UpdSuggest = "4.0.0" };
+        var why = new Dictionary<string, string> { ["en"] = "broken", ["zh"] = "坏了" };
+        doc.Kill.Add(new("k1", "effect", ["Rain"], "", "", why));
+        doc.Kill.Add(new("k2", "effect", ["Snow"], "mac", "", why));       // another platform
+        doc.Kill.Add(new("k3", "effect", ["Fire"], "", "3.1.0", why));     // fixed after 3.1.0
+        doc.Kill.Add(new("k4", "board", ["3434:0A00"], "", "", why));
+        doc.Notices.Add(new("n1", "warn", new() { [""] = "hi" }, "https://a.example", false, 0, 0, []));
+        doc.Notices.Add(new("n2", "info", new() { [""] = "old" }, null, false, 0, 100, []));
+        doc.Notices.Add(new("n3", "error", new() { [""] = "k" }, null, false, 0, 0, ["k99"]));
+
+        var a = new RemoteConfigCore.Applied(doc, Client("3.5.0"));
+        Assert.True(a.EffectKilled("Rain"));
+        Assert.False(a.EffectKilled("Snow"));
+        Assert.False(a.EffectKilled("Fire"));
+        Assert.Equal("broken", a.EffectReason["Rain"]);
+        Assert.Equal("suggested", a.Update.Decision);
+        Assert.Equal("required", new RemoteConfigCore.Applied(doc, Client("2.9.0")).Update.Decision);
+        Assert.Equal("none", new RemoteConfigCore.Applied(doc, Client("4.0.0")).Update.Decision);
+
+        var kb = new RemoteConfigCore.BoardInfo("x", "X", RemoteConfigCore.VidPidsOf("HID\\VID_3434&PID_0A00", null));
+        Assert.Equal("k4", a.BoardBlock(kb)?.Id);
+        Assert.Null(a.BoardBlock(new("y", "Y", ["1111:2222"])));
+
+        var seen = a.Notices([kb], 1000, ["n1"]);
+        Assert.Empty(seen);                                  // n1 dismissed, n2 expired, n3 for another board
+        var k99 = a.Notices([new("k99", "K99", [])], 50, []);
+        Assert.Equal(new[] { "n1", "n2", "n3" }, k99.Select(n => n.Id));
+        Assert.Equal("n3", RemoteConfigCore.PickBanner(k99)!.Id);
+    }
+
+    [Fact]
+    public void BootAgentWaitsForAFrameThenFallsBackAndFadesOut()
+    {
+        Assert.Equal(BootAgentCore.Step.Wait, BootAgentCore.Decide(false, false, 0.5, 2));
+        Assert.Equal(BootAgentCore.Step.Agent, BootAgentCore.Decide(true, false, 0.5, 2));
+        Assert.Equal(BootAgentCore.Step.Builtin, BootAgentCore.Decide(false, true, 0.1, 2));
+        Assert.Equal(BootAgentCore.Step.Builtin, BootAgentCore.Decide(false, false, 2, 2));
+        Assert.Equal(1d, BootAgentCore.FadeK(1, 4, 0.6));
+        Assert.Equal(0d, BootAgentCore.FadeK(4, 4, 0.6));
+        Assert.Equal((byte)100, BootAgentCore.Mix(200, 50, 1, 1 / 3.0));
+        Assert.Equal(3.5, BootAgentCore.Duration("const duration = 3.5;", 2));
+        Assert.Equal(2d, BootAgentCore.Duration("const duration = 300;", 2));
+        Assert.Equal("abc", BootAgentCore.Chosen("Agent:abc", ["abc"]));
+        Assert.Null(BootAgentCore.Chosen("gone", ["abc"]));
+    }
+}
