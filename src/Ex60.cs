@@ -1,3 +1,5 @@
+using HidSharp;
+
 namespace DeviceBattery;
 
 internal static class Ex60

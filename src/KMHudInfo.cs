@@ -24,7 +24,7 @@ sealed class KMHudInfo
     }
 
     /// <summary>文字提示:标题、图标、大字和小字。</summary>
-    public KMHudInfo(string title, string icon, string big, string small)
+    public KMHudInfo(string title, string icon, string big, string small = null)
     {
         Title = title;
         Icon = icon;

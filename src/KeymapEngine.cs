@@ -533,7 +533,7 @@ internal sealed class KeymapEngine
     public KMPlan PlanNow => hook.Plan;
     public string? ActiveVp => hook.ActiveVp;
 
-    public void PageKey(int u, bool down, bool rep) => hook.PageKey(u, down, rep);
+    public void PageKey(int u, bool down, bool rep, bool fnHeld = false) => hook.PageKey(u, down, rep, fnHeld);
 
     /// <summary>钩子收到了不少按键,页面却一个没收到。</summary>
     public bool NotepadHint => hook.Plan.Any && hook.RawSelf > 5 && hook.PageCount == 0;

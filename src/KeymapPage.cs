@@ -94,7 +94,7 @@ internal static class KeymapPage
         try
         {
             var en = KeymapEngine.Shared;
-            var key = KMKeys.FromHook((int)e.KeyCode);
+            var key = KMKeys.FromHook((int)e.KeyCode, 0, false);
             // Modifiers are left to the page script; only other keys are judged here.
             if (key == 0 || KMKeys.IsModifier(key)) return;
             int lay = 0; ICollection<int>? backed = null;
