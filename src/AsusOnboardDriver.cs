@@ -104,7 +104,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
         return b != null && b.Model == m.Id ? b : null;
     }
 
-    public (int count, bool created) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         if (Factory() != null) return (1, false);
         return Session(log, l =>
@@ -125,7 +125,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
         });
     }
 
-    public (string label, MKKey[][] table, MKKey[][]? extra) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         // Index 0 means the keyboard's current onboard profile, whatever its actual number.
         if (profile != 0) throw OnboardException.Refused("只支持键盘当前的板载配置");
@@ -293,5 +293,5 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
 
     public OnboardResult RestoreFactory(Action<string> log) => RestoreFrom(Factory() ?? throw OnboardException.Refused("还没有原厂备份"), log);
     public OnboardResult Restore(string path, Action<string> log) => RestoreFrom(Load(path) ?? throw OnboardException.Refused("这不是 " + m.Title + " 的备份"), log);
-    public (string kind, int layers)? Inspect(string path) { var b = Load(path); return b == null || b.Model != m.Id ? null : (b.Kind ?? "", 1); }
+    public (string Kind, int Layers)? Inspect(string path) { var b = Load(path); return b == null || b.Model != m.Id ? null : (b.Kind ?? "", 1); }
 }

@@ -139,7 +139,7 @@ sealed class EvOnboardDriver : IOnboardKeymapDriver
         if (cur.LedMatrix != refb.LedMatrix) throw OnboardException.Refused("这块键盘的灯位矩阵和备份时不一样,可能不是同一块键盘,不写");
     }
 
-    public (int Profiles, bool Created) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         // An existing file is returned as is, without reading the device. Whether it is valid is
         // checked later, in Factory().
@@ -167,7 +167,7 @@ sealed class EvOnboardDriver : IOnboardKeymapDriver
         return disp;
     }
 
-    public (string Title, MKKey[][] Main, MKKey[][]?Factory) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         if (profile != 0) throw OnboardException.Refused("只支持板载配置 1");
         return Session(log, l =>
@@ -272,7 +272,7 @@ sealed class EvOnboardDriver : IOnboardKeymapDriver
     public OnboardResult RestoreFactory(Action<string> log) => Restore(Factory(), log);
     public OnboardResult Restore(string path, Action<string> log) =>
         Restore((Mine(EvKMBackup.Load(path))) ?? throw OnboardException.Refused("这不是 " + b.Title + " 的备份"), log);
-    public (string Kind, int Profiles)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         try { return Mine(EvKMBackup.Load(path)) is { } x ? (x.Kind, 1) : null; } catch { return null; }
     }

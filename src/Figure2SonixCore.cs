@@ -18,7 +18,7 @@ internal interface IMiscCore : IDisposable
     byte[][] ReadDefaults(int profile, int layer);
     Dictionary<string, byte[]> ReadExtra();
     void Write(int profile, int layer, Dictionary<int, byte[]> cells, byte[][] current);
-    MKKey? ToMK(byte[] raw);
+    MKKey ToMK(byte[] raw);
     byte[]? FromMK(MKKey k, byte[] old);
     int SettleMs { get; }
 }

@@ -78,7 +78,7 @@ internal sealed class G813OnboardDriver : IOnboardKeymapDriver
 
     G813OnboardBackup? Factory() => Load(FactoryPath);
 
-    public (int count, bool @new) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         // An existing factory backup is never overwritten or refreshed.
         if (Factory() is { } old) return (old.Profiles.Length, false);
@@ -94,7 +94,7 @@ internal sealed class G813OnboardDriver : IOnboardKeymapDriver
         });
     }
 
-    public (string info, MKKey[][] layers, MKKey[][]? empty_defaults) ReadAll(int profile, Action<string> log) => Session(log, l =>
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log) => Session(log, l =>
     {
         var b = ReadFull(l, "read");
         if (profile < 0 || profile >= b.Profiles.Length) throw OnboardException.Refused($"板载配置 {profile + 1} 不存在");
@@ -237,5 +237,5 @@ internal sealed class G813OnboardDriver : IOnboardKeymapDriver
 
     public OnboardResult RestoreFactory(Action<string> log) => RestoreFrom(Factory() ?? throw OnboardException.Refused("还没有原厂备份"), log);
     public OnboardResult Restore(string path, Action<string> log) => RestoreFrom(Load(path) ?? throw OnboardException.Refused("这不是罗技 G813 的备份"), log);
-    public (string kind, int profiles)? Inspect(string path) => Load(path) is { } b ? (b.Kind, b.Profiles.Length) : null;
+    public (string Kind, int Layers)? Inspect(string path) => Load(path) is { } b ? (b.Kind, b.Profiles.Length) : null;
 }

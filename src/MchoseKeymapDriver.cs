@@ -25,12 +25,12 @@ internal sealed class MchoseKeymapDriver : IOnboardKeymapDriver {
     public bool Matches(int vid, int pid, string product) =>
         vid == 14391 && (pid == 8224 || (pid == 12339 && (product ?? "").Contains("K99", StringComparison.OrdinalIgnoreCase)));
 
-    public (string device, MKKey[][] layers, MKKey[][] defaults) ReadAll(int profile, Action<string> log) => MchoseKeymapFlow.ReadAll(profile, log);
+    public (string Title, MKKey[][] Keys, MKKey[][] Defaults) ReadAll(int profile, Action<string> log) => MchoseKeymapFlow.ReadAll(profile, log);
     public OnboardResult Save(int profile, Dictionary<int, Dictionary<int, MKKey>> changes, MKKey[][] expected, Action<string> log) => MchoseKeymapFlow.Save(profile, changes, expected, log);
     /// <summary>
     /// Only the profile count leaves this adapter, not the backup itself.
     /// </summary>
-    public (int profiles, bool created) EnsureFactory(Action<string> log) { var (b, c) = MchoseKeymapFlow.EnsureFactory(log); return (b.User.Length, c); }
+    public (int Layers, bool Created) EnsureFactory(Action<string> log) { var (b, c) = MchoseKeymapFlow.EnsureFactory(log); return (b.User.Length, c); }
     public OnboardResult RestoreFactory(Action<string> log) => MchoseKeymapFlow.RestoreFull(MKFullBackup.Factory() ?? throw OnboardException.Refused("还没有原厂备份"), log, false);
     public OnboardResult Restore(string path, Action<string> log) {
         // The file is tried as a full backup first, then in the older format. Anything else is
@@ -39,7 +39,7 @@ internal sealed class MchoseKeymapDriver : IOnboardKeymapDriver {
         var o = Old(path); if (o != null) return MchoseKeymapFlow.Restore(o, log);
         throw OnboardException.Refused("这不是 K99 V3 的备份");
     }
-    public (string kind, int profiles)? Inspect(string path) {
+    public (string Kind, int Layers)? Inspect(string path) {
         var f = Full(path); if (f != null) return (f.Kind, f.User.Length);
         if (Old(path) != null) return ("old", 1);
         return null;

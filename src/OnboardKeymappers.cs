@@ -21,6 +21,8 @@ internal readonly record struct MKKey(byte Type, byte Code1, byte Code2)
     /// </summary>
     public static readonly MKKey Empty = default;
     public static readonly MKKey Disabled = new(0x10, 0, 0);
+    /// <summary>Type 的取值:0x10 键盘、0x30 消费者;读到了但认不出(Unknown)、固件不支持(Unsupported)、表尾(Eop)都不能编码。</summary>
+    public const byte Keyboard = 0x10, Consumer = 0x30, Unknown = 0xFD, Unsupported = 0xFE, Eop = 0xFF;
     public byte[] Bytes => new[] { Type, Code1, Code2 };
     public bool Editable => Type == 0x10 || Type == 0x30;
     /// <summary>

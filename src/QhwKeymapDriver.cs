@@ -21,12 +21,12 @@ internal sealed class QhwKeymapDriver : IOnboardKeymapDriver {
 	/// </summary>
 	public bool Matches(int vid, int pid, string product) => vid == 0x3837 && pid == 0x2025;
 
-	public (int profiles, bool made) EnsureFactory(System.Action<string>? log) {
+	public (int Layers, bool Created) EnsureFactory(System.Action<string>? log) {
 		var (f, made) = QhwKeymapFlow.EnsureFactory(log);
 		return (f.Cells!.Length, made);
 	}
 
-	public (string name, MKKey[][] layers, MKKey[][]? defaults) ReadAll(int profile, System.Action<string>? log) {
+	public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, System.Action<string>? log) {
 		var (name, layers) = QhwKeymapFlow.ReadAll(profile, log);
 		// Defaults are null because the firmware has no default table. Comparisons use
 		// FactoryValue instead.
@@ -51,13 +51,13 @@ internal sealed class QhwKeymapDriver : IOnboardKeymapDriver {
 	/// <summary>
 	/// An unreadable or invalid file gives null.
 	/// </summary>
-	public (string kind, int profiles)? Inspect(string path) => Load(path) is { } b ? (b.Kind!, b.Cells!.Length) : null;
+	public (string Kind, int Layers)? Inspect(string path) => Load(path) is { } b ? (b.Kind!, b.Cells!.Length) : null;
 
 	public bool CanSwitchProfile => true;
 
 	// 固件 Fn 绑定也能改、能还(写回原值就是还)
 	public bool FirmwareFnEditable => true;
-	public (string name, string hex, bool editable)? FirmwareFn(MKKey k) {
+	public (string Param, string Label, bool Firmware)? FirmwareFn(MKKey k) {
 		if (!(k.Raw is { Length: > 0 } r && QhwKeymap.FnName(r) is { } fn)) return null;
 		// A cell is listed whenever FnName knows it, but editable only when its type is in FwTypes
 		// and the cell is writable.

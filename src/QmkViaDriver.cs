@@ -50,7 +50,7 @@ internal sealed class QmkViaDriver : IOnboardKeymapDriver
     });
 
     // ---------- 原厂快照:只存一次,之后只用,不重读 ----------
-    public (int Slots, bool Fresh) EnsureFactory(Action<string>? log)
+    public (int Layers, bool Created) EnsureFactory(Action<string>? log)
     {
         // Once a factory backup exists it is never read again or overwritten.
         if (Factory() != null) return (1, false);
@@ -72,7 +72,7 @@ internal sealed class QmkViaDriver : IOnboardKeymapDriver
     }
 
     // ---------- 读 ----------
-    public (string Product, MKKey[][] Mine, MKKey[][]? Default) ReadAll(int profile, Action<string>? log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string>? log)
     {
         if (profile != 0) throw OnboardException.Refused("只有一个配置");
         var fac = Factory();
@@ -170,7 +170,7 @@ internal sealed class QmkViaDriver : IOnboardKeymapDriver
         return res;
     });
 
-    public (string Kind, int Slots)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         // A backup always reports one slot.
         try { var b = QVBackup.Load(path); return b.Valid && b.Driver == Id ? (b.Kind, 1) : null; } catch { return null; }

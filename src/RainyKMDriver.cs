@@ -65,7 +65,7 @@ internal sealed class RainyKMDriver : IOnboardKeymapDriver
     private RainyKMBackup Factory() => RainyKMBackup.TryLoad(FactoryPath)
         ?? throw OnboardException.Refused("还没有原厂备份,不写");
 
-    public (int cfg, bool fresh) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         // An existing factory backup is never re-read, so it always stays the first copy taken.
         if (RainyKMBackup.TryLoad(FactoryPath) != null) return (1, false);  // 已有备份就不重取
@@ -90,7 +90,7 @@ internal sealed class RainyKMDriver : IOnboardKeymapDriver
         });
     }
 
-    public (string label, MKKey[][] layers, MKKey[][]? defaults) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         // Profile 0 stands for whatever config the board is on now.
         if (profile != 0) throw OnboardException.Refused("只能读键盘当前的板载配置");
@@ -193,7 +193,7 @@ internal sealed class RainyKMDriver : IOnboardKeymapDriver
         return RestoreFull(b, log);
     }
 
-    public (string kind, int cfg)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         var b = RainyKMBackup.TryLoad(path);
         return b == null ? null : (b.Kind, 1);  // 唯一的配置就是 1

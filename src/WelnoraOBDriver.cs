@@ -122,7 +122,7 @@ internal abstract class WelnoraOBDriver : IOnboardKeymapDriver
 
     // ---------- IOnboardKeymapDriver ----------
 
-    public (int Layers, bool Stored) EnsureFactory(Action<string> log) => OnboardKeymap.Held(PauseBoardIds, () => WithSession(log, s =>
+    public (int Layers, bool Created) EnsureFactory(Action<string> log) => OnboardKeymap.Held(PauseBoardIds, () => WithSession(log, s =>
     {
         var layers = s.Layers();
         // The field is replaced by the board's own layer list, so LayerNames follows the connected
@@ -147,7 +147,7 @@ internal abstract class WelnoraOBDriver : IOnboardKeymapDriver
         return (1, true);
     }));
 
-    public (string Model, MKKey[][] Layers, MKKey[][] Defaults) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][] Defaults) ReadAll(int profile, Action<string> log)
     {
         if (profile != 0) throw OnboardException.Refused("只支持当前板载配置");
         return OnboardKeymap.Held(PauseBoardIds, () => WithSession(log, s =>
@@ -308,5 +308,5 @@ internal abstract class WelnoraOBDriver : IOnboardKeymapDriver
     /// A backup that fails to load or belongs to another scheme or driver gives null; a matching
     /// one always reports one profile.
     /// </summary>
-    public (string Kind, int Profiles)? Inspect(string path) { try { var b = OnboardBackups.Load<WelnoraOBBackup>(path); return b == null || b.Scheme != Scheme || b.Driver != Id ? null : (b.Kind, 1); } catch { return null; } }
+    public (string Kind, int Layers)? Inspect(string path) { try { var b = OnboardBackups.Load<WelnoraOBBackup>(path); return b == null || b.Scheme != Scheme || b.Driver != Id ? null : (b.Kind, 1); } catch { return null; } }
 }

@@ -69,7 +69,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
         return hit * 10 >= keys.Length * 6 ? null : $"第 0 层只有 {hit} / {keys.Length} 个键和 Peldera 键位表对得上,可能键位表不对,先不开放";
     }
 
-    public (int Saved, bool New) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         // An existing file counts as saved and is not re-read. Its validity is checked only when
         // Factory() loads it.
@@ -89,7 +89,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
     }
 
     /// <summary>读当前系统 + 当前配置的 4 层,以及这套系统的出厂表(读得到的话)。</summary>
-    public (string Source, MKKey[][] Layers, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         if (profile != 0) throw OnboardException.Refused("只能读键盘当前的板载配置");
         return Session(log, l =>
@@ -186,7 +186,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
     public OnboardResult RestoreFactory(Action<string> log) => Restore(Factory(), log);
     public OnboardResult Restore(string path, Action<string> log) => Restore(Mine(XsydKMBackup.Load(path)) ?? throw OnboardException.Refused("这不是 " + m.Title + " 的备份"), log);
 
-    public (string Kind, int Count)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         // Count is always 1, since each file holds one snapshot.
         try { var b = Mine(XsydKMBackup.Load(path)); return b == null ? null : (b.Kind, 1); } catch { return null; }

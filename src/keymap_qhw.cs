@@ -221,7 +221,7 @@ internal sealed class MchoseQhwDriver : IOnboardKeymapDriver
             Created = DateTime.UtcNow, Base = info, Layers = layers };
     }
 
-    public (int profiles, bool created) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         var old = Factory();
         // An existing factory backup is never overwritten.
@@ -336,7 +336,7 @@ internal sealed class MchoseQhwDriver : IOnboardKeymapDriver
     }
     public OnboardResult RestoreFactory(Action<string> log) => RestoreFull(Factory() ?? throw OnboardException.Refused("还没有原厂备份"), log);
     public OnboardResult Restore(string path, Action<string> log) => RestoreFull(MchoseQhwBackup.Load(path), log);
-    public (string kind, int profiles)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         // Null for unreadable, invalid or other-model files.
         try { var b = MchoseQhwBackup.Load(path); return b.Model != Id ? null : (b.Kind, b.Layers.Length); }
