@@ -23,7 +23,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
     /// <summary>
     /// Tables are indexed by slot. For example, slots up to 103 give arrays of length 104.
     /// </summary>
-    private int MaxSlot => m.Keys.Max(k => k.Slot) + 1;
+    private int MaxSlot => m.Keys.Max(k => k.Pos) + 1;
 
     /// <summary>
     /// Boards in PauseBoardIds are held for the whole session, and the link is disposed even if
@@ -115,7 +115,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
             var b = ReadFull(l, "factory");
             if (!a.SameData(b)) throw OnboardException.Refused("两遍读出来的内容不一样,读得不稳定,先不开放写进键盘");
             var mk = ToMK(a);
-            int n = m.Keys.Count(k => mk[0][k.Slot].Type == 16);
+            int n = m.Keys.Count(k => mk[0][k.Pos].Type == 16);
             // At least 60% of the main-layer keys must decode as Type 16, counted as regular keys.
             // For example, 100 keys need n ≥ 60 before the factory backup is saved.
             if (n * 10 < m.Keys.Length * 6) throw OnboardException.Refused($"主层读出来只有 {n} / {m.Keys.Length} 个普通键,不像完整的键表,先不开放");
@@ -129,7 +129,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
     {
         // Index 0 means the keyboard's current onboard profile, whatever its actual number.
         if (profile != 0) throw OnboardException.Refused("只支持键盘当前的板载配置");
-        return Session(log, l =>
+        return Session<(string, MKKey[][], MKKey[][]?)>(log, l =>
         {
             var b = ReadFull(l, "read");
             return ($"{m.Title} · 板载配置 {b.Profile + 1}", ToMK(b), null);

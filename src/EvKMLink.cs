@@ -24,7 +24,7 @@ sealed class EvKMLink : IDisposable {
     public EvKMLink(EvKM.Board board) => b = board;
 
     public static HidDevice? Find(EvKM.Board b)
-        => OnboardHid.Find(b.Vid, b.Pid, 0xFF1C0092u, match: d => b.Match(EvKM.Norm(OnboardHid.Name(d))));
+        => OnboardHid.Find(b.Vid, b.Pid, 0xFF1C0092u, where: d => b.Match(EvKM.Norm(OnboardHid.Name(d))));
 
     /// <summary>Opens the board's configuration interface and reads its product name and serial.</summary>
     public void Open() {

@@ -5,7 +5,7 @@ namespace DeviceBattery;
 /// 一键预设: 出厂/游戏/打字. 字段先夹进能力范围和这颗键的行程上限,
 /// 死区再贴着触发点调整
 internal static class HEPresets {
-    public static HEKeyParams Apply(HEPreset preset, HEKeyParams p, HECapabilities caps, int travel, HEKeyParams factory) {
+    public static HEKeyParams Apply(HEPreset preset, HEKeyParams p, HECapabilities caps, int travel, HEKeyParams factory = null) {
         var r = p.Clone();
         switch (preset) {
             case HEPreset.Factory:

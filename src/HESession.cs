@@ -107,7 +107,7 @@ internal sealed class HESession {
     public int FlushLive(ISet<HEKey> only = null) {
         // Live writes only apply to onboard storage. Otherwise nothing is written and the result
         // is 0.
-        if (Caps.Storage != HEStorage.Onboard) return 0;
+        if (Caps.Storage != HEStorage.RamThenCommit) return 0;
         int n = 0;
         foreach (var k in Driver.Keys) {
             if (only != null && !only.Contains(k.Key)) continue;
@@ -129,7 +129,7 @@ internal sealed class HESession {
     public void Discard() {
         Working = Saved.Clone();
         // Working is reset first, even when nothing needs writing back.
-        if (Caps.Storage != HEStorage.Onboard || !LiveDirty) return;
+        if (Caps.Storage != HEStorage.RamThenCommit || !LiveDirty) return;
         CheckProfile();
         foreach (var k in Driver.Keys) {
             var p = Saved.Key(k.Key.Id);
@@ -186,7 +186,7 @@ internal sealed class HESession {
     void Write(HESnapshot target, HESnapshot cur, SaveResult r) {
         CheckProfile();
         // 板载存储的高级键有改动时, 等高级键写完再统一保存
-        var taken = Caps.Advanced.Any(a => a.Writable && a.Storage == HEStorage.Onboard
+        var taken = Caps.Advanced.Any(a => a.Writable && a.Storage == HEStorage.RamThenCommit
                                         && !HEAdvEntry.ListEq(target.Entries(a.Kind), cur.Entries(a.Kind)));
         foreach (var k in Driver.Keys) {
             var p = target.Key(k.Key.Id);
@@ -196,7 +196,7 @@ internal sealed class HESession {
         }
         // Commits even with no keys written this call when target keys differ from Saved. Keys
         // written live by FlushLive are on the device but not yet committed.
-        if (Caps.Storage == HEStorage.Onboard
+        if (Caps.Storage == HEStorage.RamThenCommit
             && (r.KeysWritten > 0 || !HESnapshot.KeysEq(target.Keys, Saved.Keys))
             && !taken) { Driver.Commit(); r.Committed = true; }
         foreach (var cap in Caps.Advanced.Where(a => a.Writable)) {

@@ -16,7 +16,7 @@ internal static class HeParamsKeychronSelfTest
             return m == null ? null : KeychronHE.MakeBoard(tag, m.Layout.Select(k => (k.Name, k.Row, k.Col, k.X, k.Y, k.W, k.H)));
         }
 
-        Expect(KeychronHE.EncodeKey(new KeychronHE.RawKey(2, 20, 4, 5, 3, 7)).SequenceEqual([0x52, 0x44, 0x31, 0x07]),
+        Expect(KeychronHE.EncodeKey(new KeychronHE.RawKey(2, 20, 4, 5, 3, 7)).SequenceEqual(new byte[] { 0x52, 0x44, 0x31, 0x07 }),
             $"analog_key_config_t 编码 {Hex(KeychronHE.EncodeKey(new KeychronHE.RawKey(2, 20, 4, 5, 3, 7)))}");
         Expect(KeychronHE.DecodeKey(KeychronHE.EncodeKey(new KeychronHE.RawKey(2, 20, 4, 5, 3, 7)), 0)
             == new KeychronHE.RawKey(2, 20, 4, 5, 3, 7), "analog_key_config_t 解码");
@@ -242,7 +242,7 @@ internal static class HeParamsKeychronSelfTest
                             if (new HEKey(row, col) == DropTravelFor) continue;
                             int off = 4 + 4 * (row * Cols + col);
                             var k = KeychronHE.DecodeKey(Ram[prof], off);
-                            k.Mode = mode; k.Act = act; k.Rt = q[5] & 0x3F; k.RtRls = q[6] & 0x3F;
+                            k = k with { Mode = mode, Act = act, Rt = q[5] & 0x3F, RtRls = q[6] & 0x3F };
                             KeychronHE.EncodeKey(k).CopyTo(Ram[prof], off);
                         }
                     }

@@ -119,7 +119,7 @@ public static class HeParamsSelfTest
 
         // 删光 = 个数 0,发两次
         var deleteOne = "2f" + new string('0', 62);
-        bad.Add(Z60HE.WriteSequence(HEAdvKind.Rs, new()).Select(Hex).SequenceEqual(new[] { deleteOne, deleteOne }),
+        bad.Add(Z60HE.WriteSequence(HEAdvKind.Rs, new List<HEAdvEntry>()).Select(Hex).SequenceEqual(new[] { deleteOne, deleteOne }),
             "删光 = 个数 0 发两次(同 Hub)");
 
         // 白名单外的命令必须拦住

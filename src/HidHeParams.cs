@@ -461,7 +461,7 @@ internal sealed class HeParamsHost
             title = L10n.Device(board.Title) + (board.Experimental ? " " + L10n.L("(实验)", new object[0]) : ""),
             board = board.Keys.Select(k => new { id = k.Key.Id, row = k.Key.Row, n = k.Name, x = k.X, y = k.Y, w = k.W, h = k.H }),
             caps = new { scale = caps.Scale, decimals = caps.Decimals, hasRT = caps.HasRT, fields = caps.Fields.Select(HEName.Raw),
-                         storage = caps.Storage == HEStorage.Ram ? "ram" : "flash",
+                         storage = caps.Storage == HEStorage.RamThenCommit ? "ram" : "flash",
                          ranges = caps.Ranges.ToDictionary(kv => kv.Key, kv => new[] { kv.Value.Min, kv.Value.Max }),
                          adv = caps.Advanced.ToDictionary(
                              a => HEName.Raw(a.Kind),

@@ -419,7 +419,7 @@ internal static class HiveStrip
         return ZoneMath.MasterLevel(seg.from, seg.to, seg.t0, Now.Seconds, 0.6);
     }
 
-    public static (double, double, double) RgbOf(string hex)
+    public static (double r, double g, double b) RgbOf(string hex)
     {
         // An unparsable colour falls back to white. "#FF8000" gives (1, 0.502, 0).
         int v; try { v = Convert.ToInt32(hex.TrimStart('#'), 16); } catch { v = 0xFFFFFF; }

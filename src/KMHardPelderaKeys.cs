@@ -175,7 +175,7 @@ internal sealed class KMHardPelderaKeys : NativeWindow
         {
             var tab0 = Table; var tab = MacroTable;
             if (tab0.Count == 0 && tab.Count == 0) return;
-            CreateHandle(new CreateParams { Parent = new nint(-3) });   // 消息窗口
+            CreateHandle(new CreateParams { Parent = (nint)(-3) });   // 消息窗口
         }
         // Everything is unregistered first; next only grows, so hotkey ids are never reused.
         foreach (var id in ids.Keys.Concat(macroIds.Keys).ToList()) UnregisterHotKey(Handle, id);

@@ -93,4 +93,7 @@ internal sealed class KeyInputSourceRetry
     public bool TakeDue(nint dev, double now) => due.TryGetValue(dev, out var d) && now >= d.Due;
 
     public void Forget(nint dev) => due.Remove(dev);
+
+    /// <summary>板表变了:全部重新认。</summary>
+    public void Clear() => due.Clear();
 }

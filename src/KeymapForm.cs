@@ -141,7 +141,7 @@ sealed class KeymapForm : Form
             {
                 KeymapEngine.Log("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind);
                 if (!CrashWatch.SessionEnding)
-                    CrashGuard.Report("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind + "(自动恢复)");
+                    CrashGuard.Report("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind + "(自动恢复)", null);
                 // A renderer loss is recoverable. ready is cleared so nothing is pushed to a dead
                 // page, and the reloaded page sends "ready" again, which triggers a fresh "init".
                 if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited or

@@ -84,7 +84,7 @@ internal static class KeymapPage
         foreach (Control x in c.Controls)
         {
             if (x is WebView2 v) yield return v;
-            foreach (var v in Find(x)) yield return v;
+            foreach (var w in Find(x)) yield return w;
         }
     }
 
@@ -267,6 +267,6 @@ internal static class KeyverseInfi100
     /// Only an interface whose product name matches and that has a 65-byte feature report with ID 0
     /// is used.
     /// </summary>
-    static HidSharp.HidDevice? Find() => HidFind.Find(0x05AC, 0x024F, 0xFF130001u, f: d => HidName.Same(d.GetProductName(), "INFI100")
+    static HidSharp.HidDevice? Find() => HidFind.Find(0x05AC, 0x024F, 0xFF130001u, where: d => HidName.Same(d.GetProductName(), "INFI100")
         && d.GetReportDescriptor().FeatureReports.Any(r => r.ReportID == 0 && r.Length == 65));
 }

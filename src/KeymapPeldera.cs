@@ -323,7 +323,7 @@ static class KeymapPeldera
             case "satUp": case "satDown":
             {
                 var (v, edge) = HotRange.Step(l.Board.Id, "sat", p.BaseSat, id == "satUp" ? 0.05 : -0.05, 0, 1, 100, HotRange.R100);
-                l.SetBaseSat(v); l.AutoSyncParams(); p.ShowLevelOsd(p.BaseSat);
+                l.SetBaseSat(v, null); l.AutoSyncParams(); p.ShowLevelOsd(p.BaseSat);
                 return new KMHudInfo(L10n.L("饱和度") + " · " + name, p.BaseSat, $"{System.Math.Round(p.BaseSat * 100)}%" + HotRange.EdgeText(edge), IcSat);
             }
             case "speedUp": case "speedDown":
@@ -450,7 +450,7 @@ static class KeymapPeldera
             }
             case "toggleFlipH": case "toggleFlipV": case "toggleReverse": case "clearTransform": case "nextTransform":   // 反向 / 翻转 / 变换:走 Lights.Transform
                 var t = l.Transform;
-                switch (id) { case "toggleFlipH": t.FlipH = !t.FlipH; break; case "toggleFlipV": t.FlipV = !t.FlipV; break; case "toggleReverse": t.Reverse = !t.Reverse; break; case "nextTransform":   // 正常 → 水平 → 垂直 → 两个 → 倒放
+                switch (id) { case "toggleFlipH": t = t with { FlipH = !t.FlipH }; break; case "toggleFlipV": t = t with { FlipV = !t.FlipV }; break; case "toggleReverse": t = t with { Reverse = !t.Reverse }; break; case "nextTransform":   // 正常 → 水平 → 垂直 → 两个 → 倒放
                         var order = new[] { new Transform(false, false, false), new Transform(true, false, false), new Transform(false, true, false), new Transform(true, true, false), new Transform(false, false, true) };
                         // If the current transform is not one of the five, IndexOf gives -1 and
                         // the step lands on the first, plain one.

@@ -100,6 +100,12 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // keymap: Mono's nint is not IntPtr, so it lacks IntPtr's members
+        extension(nint p)
+        {
+            public long ToInt64() => (long)p;
+        }
     }
 }
 

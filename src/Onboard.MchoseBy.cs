@@ -29,7 +29,7 @@ static class MchoseQhw
             if (keys.Length == 0)
                 f.Add(m.Id + ":找不到键表 " + m.Map);
             // Positions must fit the 6 × 18 grid, so 0 to 107 (6 × 18 = 108).
-            if (keys.Any(k => k.Pos < 0 || k.Pos >= 108))
+            if (keys.Any(k => k.Slot < 0 || k.Slot >= 108))
                 f.Add(m.Id + ":槽号超出 6 × 18");
         }
         // 这些命令必须拦住

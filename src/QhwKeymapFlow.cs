@@ -126,7 +126,7 @@ internal static class QhwKeymapFlow {
 	public static OnboardResult RestoreFull(QhwBackup b, System.Action<string>? log, bool onlyFirmware = false) => Held(() => {
 		var res = new OnboardResult();
 		using var l = Open(log);
-		int now = l.BaseInfo().n;
+		int now = l.BaseInfo().cfg;
 		// A backup from a board with a different profile count is never applied.
 		if (now != b.Cells!.Length) throw OnboardException.Refused($"键盘现在有 {now} 个板载配置,备份里是 {b.Cells.Length} 个,对不上,不还原");
 		// Saving the current state first lets this restore be undone too.

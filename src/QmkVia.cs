@@ -67,7 +67,7 @@ internal static class QmkVia
                     if (!Zeros(6)) return "尾部不是 0"; return null;
                 }
             case 0x14:
-                if (flavor is not QVFlavor.Standard and not QVFlavor.Keychron) return "这个方案不读旋钮";
+                if (flavor is not QVFlavor.Qmk and not QVFlavor.Keychron) return "这个方案不读旋钮";
                 // Byte 2 must be below MaxEncoders and byte 3 must be 0 or 1.
                 if (p[1] >= ctx.Layers || p[2] >= MaxEncoders || p[3] > 1) return "旋钮越界";
                 if (!Zeros(4)) return "尾部不是 0"; return null;

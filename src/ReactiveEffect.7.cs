@@ -299,7 +299,7 @@ public sealed partial class ReactiveEffect
         ("代码雨", "代码雨·", "新版", ["#021A07", "#16C24A", "#B8FFC8"]),
     ];
     /// <summary>名字解析：(族名, 族键, 配色名)；不属任何族时为 null。</summary>
-    public static (string, string, string)? Family(string name)
+    public static (string family, string key, string var)? Family(string name)
     {
         // First match wins. "烈焰之眼·原版" is listed ahead of "烈焰之眼" because it also starts with that
         // entry's "烈焰之眼·" prefix and would otherwise resolve to palette "原版". Here the family key

@@ -327,7 +327,7 @@ internal static class XsydKM
             if (map.Select(k => k.Item1).Distinct().Count() != map.Length) bad.Add(m.Id + " 键位表槽号重复");
             var layer0 = new int[Cells];
             foreach (var k in map) layer0[k.Item1] = k.Item2;
-            var driver = new XsydOnboardDriver(m, map);
+            var driver = new XsydOnboardDriver(m);
             // The layer built from the map must pass MapCheck. The same layer shifted by one slot
             // must fail, which shows the check depends on key position.
             if (driver.MapCheck(layer0) != null) bad.Add(m.Id + " 照表造的第 0 层没过 60% 门");

@@ -14,7 +14,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
 {
     private readonly XsydKM.Model m = model;
     public readonly (int Ui, int Code)[] Keys =
-        XsydKMMap.Load(model.Map).Where(k => Rc(k.Ui) != null).ToArray();
+        XsydKMMap.Load(model.Map).Where(k => Rc(k.slot) != null).ToArray();
     public string Id => "xsyd-" + m.Id;
     public string Title => m.Title + "(实验)";
     public bool Matches(int vid, int pid, string product) => vid == m.Vid && pid == m.Pid && !NeverVids.Contains(vid);
@@ -51,7 +51,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
         {
             Kind = kind, Board = m.Id, Vid = m.Vid, Pid = m.Pid, Product = l.Product, Serial = l.Serial, Created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             Info = Convert.ToHexString(info.Take(64).ToArray()), System = sys, Config = cur, ConfigCount = count, Layers = layers, Defaults = defaults,
-            MacroSpace = mac?.Space, Macros = mac?.Items,
+            MacroSpace = mac?.space, Macros = mac?.macros,
         };
     }
 
