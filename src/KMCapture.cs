@@ -7,7 +7,7 @@ namespace DeviceBattery;
 // 这是个纯状态机，喂按键进去、吐结果出来：不碰窗口、不碰计时器。
 internal sealed class KMCapture
 {
-    public enum Mode { Single, Combo }
+    public enum Mode { Single, Combo, OneKey = Single }
 
     // 单键模式下单独按着的那个修饰，放开时就是结果
     int? pendingMod;

@@ -21,7 +21,7 @@ sealed class KeymapForm : Form
     private static KeymapForm? shared;
 
     /// <summary>打开改键窗口。prefer 非空：预选这个键盘。tab：0 改键、1 宏、2 设置；-1 保持当前。</summary>
-    public static void Open(Board? prefer, int tab = 0)
+    public static void Open(Board? prefer = null, int tab = 0)
     {
         if (!Compat.WebUiSupported)
         {
