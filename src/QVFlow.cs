@@ -21,7 +21,7 @@ internal static class QVFlow
             if (g != null) ver = (g[1] << 8) | g[2];
         }
         catch (OnboardException e) when (IsTimeout(e) && (m.Flavor == QVFlavor.Bityuan || m.Flavor == QVFlavor.Duckbread)) { }
-        // Bityuan and Duckbread boards may stay silent here. Standard and Keychron boards must
+        // Bityuan and Duckbread boards may stay silent here. Qmk (standard VIA) and Keychron boards must
         // answer.
         if (ver < 0 && m.Flavor is QVFlavor.Qmk or QVFlavor.Keychron)
             throw OnboardException.Refused("键盘不回 VIA 协议版本(0x01),不是 VIA 固件,不开放");
