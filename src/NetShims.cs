@@ -132,6 +132,46 @@ namespace DeviceBattery
             public static nint Add(nint p, int offset) => IntPtr.Add(p, offset);
         }
 
+        // ---- shell / licence ----
+        extension<T>(IEnumerable<T> src)
+        {
+            public T? Max(IComparer<T> comparer) { T? best = default; bool any = false; foreach (var x in src) if (!any || comparer.Compare(x, best!) > 0) { best = x; any = true; } return best; }
+        }
+
+        extension(Stopwatch)
+        {
+            public static TimeSpan GetElapsedTime(long start, long end) => TimeSpan.FromTicks((long)((end - start) * (TimeSpan.TicksPerSecond / (double)Stopwatch.Frequency)));
+        }
+
+        extension(System.Net.Http.HttpContent c)
+        {
+            public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+            public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
+        }
+
+        // Mono's WinForms draws at 96 DPI and never moves a window to another DPI.
+        extension(System.Windows.Forms.Control c)
+        {
+            public int DeviceDpi => 96;
+        }
+
+        extension(System.Windows.Forms.Form f)
+        {
+            public EventHandler? DpiChanged { get => null; set { } }
+        }
+
+        // Mono's TextBox draws no placeholder: the text is kept and not shown.
+        extension(System.Windows.Forms.TextBox t)
+        {
+            public string PlaceholderText { get => t.AccessibleDescription ?? ""; set => t.AccessibleDescription = value; }
+        }
+
+        // .NET Framework's ECDsa signs and verifies in IEEE P1363 form already.
+        extension(ECDsa ec)
+        {
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) => ec.VerifyData(data, signature, hash);
+        }
+
         // keymap: Mono's nint is not IntPtr, so it lacks IntPtr's members
         extension(nint p)
         {
@@ -159,6 +199,23 @@ namespace System.Text
         public int Value { get; }
         public override string ToString() => char.ConvertFromUtf32(Value);
     }
+}
+
+namespace System.Runtime.Loader
+{
+    /// <summary>.NET Framework has no load contexts; the type stands so the startup preload names it (shell).</summary>
+    static class AssemblyLoadContext { }
+}
+
+namespace System.Runtime.Versioning
+{
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method | AttributeTargets.Field, AllowMultiple = true)]
+    sealed class SupportedOSPlatformGuardAttribute(string platformName) : Attribute { public string PlatformName { get; } = platformName; }   // shell
+}
+
+namespace System.Security.Cryptography
+{
+    enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }   // shell / licence
 }
 
 namespace System.Numerics
