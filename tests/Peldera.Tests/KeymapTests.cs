@@ -100,6 +100,16 @@ public class KeymapTests
     }
 
     [Fact]
+    public void RecordingKeepsModifierEdgesAndSkipsKeysHeldAtTheStart()
+    {
+        var rec = new KMRecorder(new[] { 5 });
+        var steps = new[] { (5, false), (224, true), (4, true), (4, false), (224, false), (225, true), (225, false), (6, true) }
+            .Select(e => rec.Feed(e.Item1, e.Item2)).Where(s => s != null).Select(s => s!).ToList();
+        Assert.Equal(new[] { (224, "down"), (4, null), (224, "up"), (225, "down"), (225, "up"), (6, null) }, steps.Select(s => (s.Usage, s.Edge)));
+        Assert.Equal((225, 6), KMRecorder.LooseCombo(steps));
+    }
+
+    [Fact]
     public void KnobActionsAreStoredWithTheProfileAndDefaultsAreNotSaved()
     {
         var p = new KMProfile { Id = "1EA7:0907" };
