@@ -171,6 +171,12 @@ namespace DeviceBattery
         {
             public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) => ec.VerifyData(data, signature, hash);
         }
+
+        // keymap: Mono's nint is not IntPtr, so it lacks IntPtr's members
+        extension(nint p)
+        {
+            public long ToInt64() => (long)p;
+        }
     }
 }
 
