@@ -135,7 +135,7 @@ internal sealed class LightPlayer
         {
             trFrom = Playing && secs > 0 ? LastSent : null; trAt = Now.Seconds; trSecs = secs;
             fx = run; Current = gif; CurrentReactive = reactive;
-            Playing = true; Frozen = false; disposed = false;
+            Playing = true; Frozen = false; disposed = false; farewellAt = double.NaN;
         }
         Ensure();
     }
@@ -143,12 +143,23 @@ internal sealed class LightPlayer
     /// <summary>停下当前灯效。keep = 把键盘交回它自己的灯效(Stopped);否则清掉(Reset)。</summary>
     public void Stop(bool keep = true)
     {
-        lock (lk) { Playing = false; Frozen = false; fx = null; CurrentReactive = null; Current = null; }
+        lock (lk) { Playing = false; Frozen = false; fx = null; CurrentReactive = null; Current = null; farewellAt = double.NaN; }
         if (Active) { Kick(); return; }
         Join();
         try { lock (sendLk) { var l = link; if (l != null && HeldBy == null) { if (keep) l.Stopped(); else l.Reset(); } } } catch (Exception e) { Log($"停止出错\n{e}"); }
         stats?.SetMode(FrameStats.Mode.Stopped);
     }
+
+    double farewellAt = double.NaN; byte[]? farewellFrom;
+    /// <summary>在最后一帧上反着放一次开机动画、沉到黑,放完再 Stop()。</summary>
+    public void StopWithFarewell()
+    {
+        if (!Playing) { Stop(); return; }
+        farewellFrom = LastSent; farewellAt = Now.Seconds; Kick();
+    }
+
+    /// <summary>恢复播放时放一次开机动画。</summary>
+    public void ShowResumed() { boot.Resumed(Board.Id); Kick(); }
 
     /// <summary>交还灯光口:停线程并释放链路,下次播放再建新的。</summary>
     public void Shutdown()
@@ -295,8 +306,16 @@ internal sealed class LightPlayer
             if (IdlePaused) { IdlePaused = false; Stats.SetMode(FrameStats.Mode.Run); }
 
             byte[] frame;
-            try { frame = Frozen ? LastSent : Compose(now, ps, held, keys, l, clock); }
+            if (!double.IsNaN(farewellAt))
+            {
+                double e = now - farewellAt;
+                if (e >= BootAnim.Duration || !Playing) { farewellAt = double.NaN; if (Playing) Stop(); continue; }
+                geo ??= new BootAnim.Geo(keys);
+                frame = BootAnim.Farewell(BootAnim.Style, e, geo, farewellFrom!, ShownBright(now));
+            }
+            else try { frame = Frozen ? LastSent : Compose(now, ps, held, keys, l, clock); }
             catch (Exception e) { Log($"渲染出错 {CurrentName}\n{e}"); frame = new byte[KeyMap.Slots * 3]; }
+            if (WhiteBalance.Testing(Board.P)) frame = WhiteBalance.TestFrame(frame.Length, ShownBright(now));   // 白平衡校正预览
             LastSent = frame;
             bool ok = false;
             lock (sendLk)
@@ -305,7 +324,7 @@ internal sealed class LightPlayer
                 else
                 {
                     var sw = Stopwatch.StartNew();
-                    try { l.Hint(held.Count > 0 || ps.Count > 0); ok = l.Send(frame); }
+                    try { l.Hint(held.Count > 0 || ps.Count > 0); ok = l.Send(WhiteBalance.Apply(frame, Board.P)); }
                     catch (Exception e) { Log($"发帧出错\n{e}"); }
                     Stats.SetMode(FrameStats.Mode.Run);
                     Stats.Frame(frame, ok, sw.Elapsed.TotalMilliseconds);

@@ -1,6 +1,6 @@
 namespace DeviceBattery;
 
-sealed class Lights
+sealed partial class Lights
 {
     public readonly Board Board;
     public readonly string Id;
@@ -78,7 +78,7 @@ sealed class Lights
         string? on = Settings.String(P + "overlay");
         if (on != null) Player.SetOverlay(Overlays.FirstOrDefault(r => r.Name == on));
         StartProTimer();
-        autoTimer.Tick += (_, _) => AutoTick();
+        autoTimer.Tick += (_, _) => { AutoTick(); FavTick(); };
         autoTimer.Start();
     }
 
@@ -124,7 +124,9 @@ sealed class Lights
         autoPrevG = autoPrevR == null ? Player.Current : null;
         // With nothing to come back to, auto mode is not entered.
         if (autoPrevR == null && autoPrevG == null) return;
-        autoFx = fx; Player.Play(fx, AutoMusicFade);
+        // 设了组合(预设)就套它,否则切到单个音乐灯效
+        if (AutoComboName is { } combo && PresetStore.Items.FirstOrDefault(x => x.Name == combo) is { } pre) { ApplyPreset(pre, out _, true); autoFx = Player.CurrentReactive; }
+        else { autoFx = fx; Player.Play(fx, AutoMusicFade); }
         InAutoMusic = true; AutoSwitchedAt = Now.Seconds;
     }
 
@@ -364,7 +366,14 @@ sealed class Lights
 
     // 偏好设置里那格"跟其他键盘灯效、音乐联动、参数一样"的开关
     public static bool AutoSync { get => Settings.Bool("lights.autoSync"); set => Settings.Set("lights.autoSync", value); }
-    public void AutoSyncEffect() { if (AutoSync && Player.Playing) SyncToOthers(); }
+    /// <summary>feedback = 由用户亲手恢复引起:跟着开播的其他键盘也放一次恢复动画。</summary>
+    public void AutoSyncEffect(bool feedback = false)
+    {
+        if (!AutoSync || !Player.Playing) return;
+        var idle = feedback && BootAnim.StopResumeOK(false) ? Others.Where(o => !o.Player.Playing).ToList() : [];
+        SyncToOthers();
+        foreach (var o in idle) if (o.Player.Playing) o.Player.ShowResumed();
+    }
     public void AutoSyncMusic() { if (!AutoSync) return;
         foreach (var o in Others.ToList()) { o.AutoMusic = AutoMusic; o.AutoMusicFx = AutoMusicFx;      // Others 返回的是懒序列，
                                              o.AutoMusicBack = AutoMusicBack; o.AutoMusicFade = AutoMusicFade; o.Changed?.Invoke(); } }   // 边遍历边被改掉会 InvalidOperationException
@@ -664,9 +673,11 @@ sealed class Lights
         if (Id != "zuohe-zh980-sonix" && !Settings.Bool(P + "stopped")) Resume(); }    // 这块键盘硬件上有灯效：开 APP 不碰它
     /// <summary>这块上次放的灯效名(去掉反应式前缀)</summary>
     public string? LastName => Settings.String(P + "last")?.Replace("反应式:", "");
-    public void Resume()
+    /// <summary>feedback = 用户亲手点的:开着「恢复时放动画」就在键盘上放一次。</summary>
+    public void Resume(bool feedback = false)
     {
         if (Player.Playing) return;                       // 已经在放就不打断
+        if (feedback && BootAnim.StopResumeOK(false)) Player.ShowResumed();
         Settings.Set(P + "stopped", false);
         string? last = Settings.String(P + "last");
         if (last == null) return;
@@ -713,7 +724,8 @@ sealed class Lights
         Player.Play(e, Transform, 0); Remember(e.Name); return true;
     }
     void Remember(string last) { Settings.Set(P + "last", last); Settings.Set(P + "stopped", false); }
-    public void Stop() { Player.Stop(); Settings.Set(P + "stopped", true); }
+    /// <summary>feedback = 用户亲手点的:开着「停止时放动画」就先放完收尾动画再停。</summary>
+    public void Stop(bool feedback = false) { if (feedback && BootAnim.StopResumeOK(true)) Player.StopWithFarewell(); else Player.Stop(); Settings.Set(P + "stopped", true); }
     public void SetOverlay(ReactiveEffect? r) { Player.SetOverlay(r); Settings.Set(P + "overlay", r?.Name); }
 
     public string Folder
@@ -830,7 +842,7 @@ sealed class Lights
     }
 
     /// <summary>套用预设；返回 null = 成功，否则是错误提示。locked = 因为试用用完没套上的那项。</summary>
-    public string? ApplyPreset(PelderaPreset p, out string? locked)
+    public string? ApplyPreset(PelderaPreset p, out string? locked, bool auto = false)
     {
         locked = null;
         var b = p.Base; var o = p.Overlay;
@@ -879,7 +891,7 @@ sealed class Lights
             string k = FxKey(n);
             Settings.Set(k + "speed", b.Speed); Settings.Set(k + "bright", b.Brightness); Settings.Set(k + "sat", b.Saturation);
         }
-        InAutoMusic = false;
+        if (!auto) InAutoMusic = false;
         if (r != null) Play(r); else Play(Effects.First(x => x.Name == n));
         var bg = b.MusicBg;
         if (bg != null && r != null && (r.Music || ReactiveEffect.DimBase(r)))

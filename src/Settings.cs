@@ -300,7 +300,7 @@ internal static class Settings
         }
     }
 
-    public static bool Bool(string k, bool def)
+    public static bool Bool(string k, bool def = false)
     {
         lock (Lock)
         {
