@@ -86,7 +86,7 @@ internal static class WinLook
             File.Copy(d.FileName, Path.Combine(LookDir, name), true);
             Settings.Set(P + "bg", name);
         }
-        catch (Exception e) { LightsWebForm.UiLog($"背景图保存出错\n{e}"); return; }
+        catch { return; }   // 复制不了(文件被占用 / 没权限):不换背景
         Changed?.Invoke();
     }
 
