@@ -81,7 +81,7 @@ internal sealed class LightPlayer
     public string? CurrentName => CurrentReactive?.Name ?? Current?.Name;
     public ReactiveEffect? CurrentOverlay { get; private set; }
     public bool Playing { get; private set; }
-    public bool OverlayOnly { get => overlayOnly; set { overlayOnly = value; Kick(); } }
+    public bool OverlayOnly { get => overlayOnly; set { overlayOnly = value; if (Active) Ensure(); else Kick(); } }
     bool overlayOnly;
     public bool Frozen { get; private set; }
     public bool IdlePaused { get; private set; }

@@ -1,0 +1,217 @@
+using System.Windows.Forms;
+using DeviceBattery;
+using Xunit;
+
+namespace Peldera.Tests;
+
+/// <summary>Part core: the player that runs an effect on a board through its IFrameLink, and the window look.</summary>
+public class CoreTests
+{
+    /// <summary>A link of the test's own: keeps every frame it is sent and counts the hand-backs.</summary>
+    sealed class KeepLink : IFrameLink
+    {
+        public readonly List<byte[]> Frames = new();
+        public int Stops, Resets, Releases;
+        public bool Connected => true;
+        public bool Send(byte[] rgb) { lock (Frames) Frames.Add(rgb); return true; }
+        public void Release() => Interlocked.Increment(ref Releases);
+        public void Stopped() => Interlocked.Increment(ref Stops);
+        public void Reset() => Interlocked.Increment(ref Resets);
+        public int FrameMs => 5;
+        public int Count { get { lock (Frames) return Frames.Count; } }
+        public byte[] Last { get { lock (Frames) return Frames[^1]; } }
+    }
+
+    static int n;
+    static (LightPlayer, KeepLink) NewPlayer()
+    {
+        var id = "coretest" + Interlocked.Increment(ref n);
+        var link = new KeepLink();
+        var board = new Board { Id = id, Title = id, P = $"lights.{id}.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link };
+        return (new LightPlayer(board, default), link);
+    }
+
+    /// <summary>Every key of the frame at one colour.</summary>
+    static ReactiveEffect Solid(string name, byte r, byte g, byte b) =>
+        new(name, (now, ps, held, sp, keys) => KeyMap.Pack(keys, _ => new RGB(r / 255.0, g / 255.0, b / 255.0)));
+
+    static void Until(Func<bool> ok)
+    {
+        var end = DateTime.UtcNow.AddSeconds(5);
+        while (!ok() && DateTime.UtcNow < end) Thread.Sleep(10);
+        Assert.True(ok());
+    }
+
+    static int Slot0 => KeyMap.K99[0].Slot * 3;
+
+    [Fact]
+    public void PlayingAnEffectSendsItsFramesThroughTheBoardsLink()
+    {
+        var (p, link) = NewPlayer();
+        p.Play(Solid("red", 200, 0, 0));
+        Until(() => link.Count >= 3);
+        Assert.True(p.Playing);
+        Assert.Equal("red", p.CurrentName);
+        Assert.Equal(KeyMap.Slots * 3, link.Last.Length);
+        Assert.Equal(200, link.Last[Slot0]);
+        Assert.True(Now.Seconds - p.LastSentAt < 2);
+        p.Stop();
+        Assert.False(p.Playing);
+        Assert.Equal(1, link.Stops);
+        int sent = link.Count;
+        Thread.Sleep(100);
+        Assert.Equal(sent, link.Count);
+    }
+
+    [Fact]
+    public void BrightnessAndSaturationShapeTheFrameThatIsSent()
+    {
+        var (p, link) = NewPlayer();
+        p.Brightness = 0.5;
+        p.SatOverride = 0;                          // 0 = grey at the brightest channel
+        p.Play(Solid("orange", 200, 100, 0));
+        Until(() => link.Count >= 2 && link.Last[Slot0] == 100);
+        var f = link.Last;
+        Assert.Equal(new byte[] { 100, 100, 100 }, f.Skip(Slot0).Take(3).ToArray());
+        p.Stop(keep: false);
+        Assert.Equal(1, link.Resets);
+    }
+
+    [Fact]
+    public void OverlayOnlyDrawsTheOverlayOnBlackWithoutABaseEffect()
+    {
+        var (p, link) = NewPlayer();
+        p.SetOverlay(Solid("blue", 0, 0, 90));
+        Assert.Equal(0, link.Count);                // an overlay alone is not played
+        p.OverlayOnly = true;
+        Until(() => link.Count >= 2);
+        Assert.False(p.Playing);
+        Assert.Equal(new byte[] { 0, 0, 90 }, link.Last.Skip(Slot0).Take(3).ToArray());
+        p.OverlayOnly = false;
+        p.Stop();
+    }
+
+    [Fact]
+    public void OverlayIsBlendedOnAnAmbientBaseByTheBrighterChannel()
+    {
+        var (p, link) = NewPlayer();
+        var amb = ReactiveEffect.All.First(r => r.Ambient && !r.Music && !r.Screen);
+        p.SetOverlay(Solid("green", 0, 250, 0));
+        p.Play(amb);
+        Until(() => link.Count >= 3);
+        Assert.True(link.Last[Slot0 + 1] >= 250);
+        p.Stop();
+    }
+
+    [Fact]
+    public void HoldKeepsFramesBackUntilUnholdWhichCountsThem()
+    {
+        var (p, link) = NewPlayer();
+        p.Play(Solid("white", 255, 255, 255));
+        Until(() => link.Count >= 1);
+        Assert.True(p.Hold("test ", 1000));
+        Assert.Equal("test ", p.HeldBy);
+        int at = link.Count;
+        Thread.Sleep(150);
+        Assert.Equal(at, link.Count);
+        Assert.True(p.Unhold() > 0);
+        Assert.Null(p.HeldBy);
+        Until(() => link.Count > at);
+        p.Stop();
+    }
+
+    [Fact]
+    public void ShutdownReleasesTheLinkAndTheNextPlayMakesANewOne()
+    {
+        var (p, link) = NewPlayer();
+        p.Play(Solid("red", 10, 0, 0));
+        Until(() => link.Count >= 1);
+        p.Shutdown();
+        Assert.Equal(1, link.Releases);
+        int at = link.Count;
+        Thread.Sleep(100);
+        Assert.Equal(at, link.Count);
+        p.Play(Solid("red", 10, 0, 0));
+        Until(() => link.Count > at);
+        p.Stop();
+    }
+
+    [Fact]
+    public void FreezeHoldsTheLastFrameAndNothingToFreezeWhenStopped()
+    {
+        var (p, _) = NewPlayer();
+        Assert.Null(p.ToggleFreeze());
+        p.Play(Solid("red", 10, 0, 0));
+        Assert.True(p.ToggleFreeze());
+        Assert.False(p.ToggleFreeze());
+        p.Stop();
+    }
+
+    [Fact]
+    public void SaturationChangeTellsWhoMadeIt()
+    {
+        object? seen = "none";
+        Action<object?> h = s => seen = s;
+        LightPlayer.SaturationChanged += h;
+        try
+        {
+            var me = new object();
+            LightPlayer.SetSaturation(0.4, me);
+            Assert.Same(me, seen);
+            Assert.Equal(0.4, LightPlayer.Saturation, 3);
+            LightPlayer.SetSaturation(7, null);     // kept within 0..1
+            Assert.Equal(1, LightPlayer.Saturation, 3);
+        }
+        finally { LightPlayer.SaturationChanged -= h; }
+    }
+
+    [Fact]
+    public void LightsPlayRemembersTheEffectAndStopMarksItStopped()
+    {
+        var (p, link) = NewPlayer();
+        var l = new Lights(p.Board);
+        var r = l.Reactives.First(x => !Pro.Locked(x));
+        Assert.True(l.Play(r));
+        Until(() => l.Player.Playing);
+        Assert.Equal(r.Name, l.LastName);
+        l.Stop();
+        Assert.False(l.Player.Playing);
+        Assert.True(Settings.Bool(l.P + "stopped"));
+    }
+
+    [Fact]
+    public void WindowBoundsComeBackOnlyWhenSavedAndOnScreen()
+    {
+        using var f = new Form { StartPosition = FormStartPosition.CenterScreen, Bounds = new System.Drawing.Rectangle(40, 50, 500, 400) };
+        f.Show();
+        WinLook.SaveBounds(f, "coretest");
+        using var g = new Form();
+        Assert.True(WinLook.RestoreBounds(g, "coretest"));
+        Assert.Equal(new System.Drawing.Size(500, 400), g.Size);
+        Assert.False(WinLook.RestoreBounds(g, "coretest-never-saved"));
+        Settings.Set("win.coretest", "90000,90000,500,400,0");
+        Assert.False(WinLook.RestoreBounds(g, "coretest"));
+    }
+
+    [Fact]
+    public void LookKeysAreCheckedAndAnEmptyValuePutsTheDefaultBack()
+    {
+        int changed = 0;
+        Action h = () => changed++;
+        WinLook.Changed += h;
+        try
+        {
+            Assert.True(WinLook.Set("zoom", "1.5"));
+            Assert.Equal(1.5, WinLook.Zoom, 3);
+            Assert.True(WinLook.Set("zoom", "9"));
+            Assert.Equal(2, WinLook.Zoom, 3);       // clamped
+            Assert.True(WinLook.Set("zoom", ""));
+            Assert.Equal(1, WinLook.Zoom, 3);
+            Assert.False(WinLook.Set("../x", "1"));
+            Assert.False(WinLook.Set("bg", "a.jpg"));   // the background goes through PickBackground only
+            Assert.Equal(3, changed);
+            Assert.Null(WinLook.BgFile("../secret.txt"));
+        }
+        finally { WinLook.Changed -= h; }
+    }
+}
