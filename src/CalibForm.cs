@@ -239,7 +239,7 @@ sealed class CalibForm : Form
         if (cleanupDone) return;
         cleanupDone = true;
         Running.Remove(L.Id);
-        if (done) L.Player.Stop(save: false); // 校准使用新版字节;停止播放,避免恢复旧版映射的画面。
+        if (done) L.Player.Stop(keep: false); // 校准使用新版字节;停止播放,避免恢复旧版映射的画面。
         int missed = held.Sum(x => x.Player.Unhold()); // 放手的同时把期间被挡下的帧算出来
         KMLog.Write(L.Id + " 结束:放开 " + string.Join("、", held.Select(x => x.Id)) + " 的播放" + (missed > 0 ? $",挂起期间挡下 {missed} 帧" : ""), "[校准]");
         if (EvModes.Of(L.Id) is { } ev)

@@ -29,8 +29,8 @@ internal static class Calibration
     /// <summary>Per-device built-in extra slots, never reported as extras again.</summary>
     private static readonly Dictionary<string, HashSet<int>> Builtin = new()
     {
-        ["ex60"] = Ex60.Map.extra.Select(e => e.Item1).ToHashSet(),
-        [Ex60.Locus61Pro.Id] = Ex60.Locus61Pro.Map.extra.Select(e => e.Item1).ToHashSet(),
+        ["ex60"] = Ex60.Map.Item3.Select(e => e.Item1).ToHashSet(),
+        [Ex60.Locus61Pro.Id] = Ex60.Locus61Pro.Map.Item3.Select(e => e.Item1).ToHashSet(),
     };
 
     public static string PathOf(string boardId) => Path.Combine(
@@ -63,7 +63,7 @@ internal static class Calibration
             // A Made84 file whose overlay would drop any template key is discarded whole.
             if (LosesMade84Keys(boardId, cal)) return null;
             if (boardId == "blockboy-fk680prov2" &&
-                ApplyMeasured(boardId, BlockboyFK680.Map.cells, cal).Length != BlockboyFK680.Map.cells.Length) return null;
+                ApplyMeasured(boardId, BlockboyFK680.Map.Item1, cal).Length != BlockboyFK680.Map.Item1.Length) return null;
             if (boardId is "fl980" or "fl980mac")
             {
                 if (!FL980.CalibrationUsable(cal))
@@ -121,7 +121,7 @@ internal static class Calibration
     public static bool LosesMade84Keys(string boardId, Dictionary<int, int> cal)
     {
         if (boardId != "brabenor-made84v2") return false;
-        var built = BrabenorMade84V2.Map.cells;
+        var built = BrabenorMade84V2.Map.Item1;
         return ApplyMeasured(boardId, built, cal).Length != built.Length;
     }
 
@@ -222,7 +222,7 @@ internal static class Calibration
         var lamps = SpaceSegments.For(boardId);
         // Space-segment slots, wires and pairs are driven by the segment logic, not mirrored.
         if (lamps != null) extra = extra.Where(e => !lamps.Slots.Contains(e.slot) &&
-            !lamps.WireSlots.Contains(e.slot) && !lamps.Pairs.Any(p => p.slot == e.slot)).ToArray();
+            !lamps.WireSlots.Contains(e.slot) && !lamps.Pairs.Any(p => p.Target == e.slot)).ToArray();
         var space = SpaceSegments.For(boardId);
         if (space != null && space.CanSplit(Apply(boardId, template!)))
         {
@@ -252,7 +252,7 @@ internal sealed class ExtraLink(IFrameLink inner, (int slot, int code)[] extra) 
     /// </summary>
     public int[]? PreviewLEDOrder => (Inner as IMultiLEDFrameLink)?.PreviewLEDOrder;
     public byte[]? PreviewLEDFrame => (Inner as IMultiLEDFrameLink)?.PreviewLEDFrame;
-    public (double x, double y)? DualDy => (Inner as IDualLedLink)?.DualDy;
+    public (double Dx, double Dy)? DualDy => (Inner as IDualLedLink)?.DualDy;
     public byte[]? AltFrame
     {
         get => (Inner as IDualLedLink)?.AltFrame;

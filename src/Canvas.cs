@@ -205,7 +205,7 @@ internal static class DeviceCanvas {
             // 渲染形态的灯心改用输入键的中心。
             foreach (var dv in drawn.Devs)
                 foreach (var (s, p) in RenderKeyGeometry.InputCentres(dv.Keys))
-                { dv.Ex[s] = p.X; dv.Ey[s] = p.Y; }
+                { dv.Ex[s] = p.Cx; dv.Ey[s] = p.Cy; }
         }
         foreach (var dv in drawn.Devs)
             if (!dv.Mouse && !dv.Hidden && !dv.Pass)
@@ -257,10 +257,10 @@ internal static class DeviceCanvas {
                 return new
                 {
                     id = d.Id, title = d.Mouse ? L10n.L("鼠标") : L10n.Device(c.Titles.GetValueOrDefault(d.Id) ?? d.Id),
-                    mouse = d.Mouse, nat = new[] { nt.W, nt.H },
+                    mouse = d.Mouse, nat = new[] { nt.w, nt.h },
                     u = CanvasCore.Unit(d.Keys),
                     bm = new[] { (x0 + x1) / 2, (y0 + y1) / 2 },
-                    keys = d.Mouse ? Array.Empty<double[]>()
+                    keys = d.Mouse ? Array.Empty<float[]>()
                         : d.Keys.Select(k => new[] { k.Slot, k.Rect.X, k.Rect.Y, k.Rect.Width, k.Rect.Height }).ToArray(),
                 };
             }).ToArray(),

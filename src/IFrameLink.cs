@@ -20,6 +20,9 @@ internal interface IFrameLink
 
     public bool SelfPaced => false;
 
+    /// <summary>打字让步按输入活动判断(而不只看按键)的链路为 true。</summary>
+    public bool TypingYieldUsesActivity => false;
+
     public void Hint(bool keysChanged) { }
 
     public bool BeforeRender(System.Threading.WaitHandle wake) => false;

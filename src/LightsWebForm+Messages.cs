@@ -744,7 +744,7 @@ sealed partial class LightsWebForm {
 			case "mouseFollow": {
 				MouseLight.Follow = m.GetProperty("v").GetBoolean();
 				MouseLight.Log($"跟随键盘 → {(MouseLight.Follow ? "开" : "关")}");
-				if (MouseLight.Follow) Task.Run(MouseLight.Run); else DeviceCanvas.Refresh();
+				if (MouseLight.Follow) Task.Run(MouseLight.Probe); else DeviceCanvas.Refresh();
 				break;
 			}
 			case "strip": {

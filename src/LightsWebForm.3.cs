@@ -156,8 +156,8 @@ internal sealed partial class LightsWebForm : Form
         var fam = ReactiveEffect.Family(r.Name);
         if (fam is { } f)
         {
-            var vars = ReactiveEffect.Variants(f.family).Length;
-            return Taglines.All.TryGetValue(f.title, out var tag) ? L10n.L("{0}。共 {1} 套配色可选", L10n.L(tag, Array.Empty<object>()), vars) : L10n.L("共 {0} 套配色可选", vars);
+            var vars = ReactiveEffect.Variants(f.Item1).Length;
+            return Taglines.All.TryGetValue(f.Item2, out var tag) ? L10n.L("{0}。共 {1} 套配色可选", L10n.L(tag, Array.Empty<object>()), vars) : L10n.L("共 {0} 套配色可选", vars);
         }
         if (r.Ambient) return Taglines.All.TryGetValue(r.Name, out var t) ? L10n.L(t, Array.Empty<object>()) : "";
         return ReactiveEffect.Blurbs.TryGetValue(r.Name, out var blurb) ? L10n.L(blurb, Array.Empty<object>()) : "";
@@ -172,7 +172,7 @@ internal sealed partial class LightsWebForm : Form
         var id = Id(r);
         var fav = FavKey(r);
         var title = AgentFxStore.Get(r.Name)?.Name
-                    ?? fam?.title ?? CustomFxStore.DisplayName(r.Name) ?? ShowStore.DisplayName(r.Name) ?? r.Name;
+                    ?? fam?.Item2 ?? CustomFxStore.DisplayName(r.Name) ?? ShowStore.DisplayName(r.Name) ?? r.Name;
         var fx = AgentFxStore.Get(r.Name)?.EffectName;
         var live = AgentFxStore.Get(r.Name);
         var pal = live != null && AgentFxOptions.UsesPalette(live.Fx) ? AgentFxOptions.Palette(live.Fx) : null;
@@ -195,8 +195,8 @@ internal sealed partial class LightsWebForm : Form
             };
         var cfxTitle = CustomFxStore.DisplayName(r.Name);
         var showTitle = ShowStore.DisplayName(r.Name);
-        var fam1 = fam?.family;
-        var fams = fam == null ? 0 : ReactiveEffect.Variants(fam.Value.family).Length;
+        var fam1 = fam?.Item1;
+        var fams = fam == null ? 0 : ReactiveEffect.Variants(fam.Value.Item1).Length;
         var locked = Pro.Locked(r);
         // Agent effects use their own unseen flag instead of the shared new marker.
         var newTag = r.Name.StartsWith("Agent:", StringComparison.Ordinal) ? AgentFxStore.IsUnseen(r.Name) : ReactiveEffect.IsNew(r.Name);
@@ -215,7 +215,7 @@ internal sealed partial class LightsWebForm : Form
         var hues = r.Ambient && fam == null ? Hues(r) : null;
         // A family's keywords are all its variant names, so a search for any variant finds the
         // card.
-        var kw = fam != null ? string.Join(" ", ReactiveEffect.Variants(fam.Value.family).Select(v => v.Name)) : ReactiveEffect.FxKeywords(r.Name);
+        var kw = fam != null ? string.Join(" ", ReactiveEffect.Variants(fam.Value.Item1).Select(v => v.Name)) : ReactiveEffect.FxKeywords(r.Name);
         int? scSegs = show == null ? (int?)null : show.Segs.Count;
         // This is rounded to one decimal, so 37.46 seconds shows as 37.5.
         double? scSec = show == null ? (double?)null : Math.Round(show.Total, 1);
@@ -235,7 +235,7 @@ internal sealed partial class LightsWebForm : Form
     /// Every variant of a family shares one "fam:" key, so favouriting one favourites the family.
     /// Groups shows whichever variant is chosen now.
     /// </summary>
-    private static string FavKey(ReactiveEffect r) => ReactiveEffect.Family(r.Name) is { } f ? "fam:" + f.family : r.Name;
+    private static string FavKey(ReactiveEffect r) => ReactiveEffect.Family(r.Name) is { } f ? "fam:" + f.Item1 : r.Name;
     /// <summary>GIF 的收藏键</summary>
     private static string FavKey(GifEffect g) => "gif:" + g.Name;
     /// <summary>
@@ -310,7 +310,7 @@ internal sealed partial class LightsWebForm : Form
                 var fam = ReactiveEffect.Family(m);
                 // An ambient family member is replaced by the variant chosen now, so the group
                 // shows one card per family.
-                var name = fam.HasValue ? L.ChosenVariant(fam.Value.family)! : m;
+                var name = fam.HasValue ? L.ChosenVariant(fam.Value.Item1)! : m;
                 var r = L.Reactives.FirstOrDefault(x => x.Ambient && x.Name == name);
                 if (r != null && !hide(Id(r))) groupItems.Add(Row(r));
             }

@@ -27,7 +27,7 @@ internal sealed partial class LightsWebForm : Form
                 // Effects in a family are scored through the variant the user picked, not the name
                 // listed in the group.
                 var fam = ReactiveEffect.Family(raw);
-                var name = fam is { } f ? L.ChosenVariant(f.Family) : raw;
+                var name = fam is { } f ? L.ChosenVariant(f.Item1) : raw;
                 var fx = L.Reactives.FirstOrDefault(x => x.Ambient && x.Name == name);
                 if (fx is null || !MonoLight.Testable(fx)) continue;
                 var id = Id(fx);
@@ -92,7 +92,7 @@ internal sealed partial class LightsWebForm : Form
             used.UnionWith(rs);
             // Overlays without a family are grouped under their own name, so each becomes its own
             // tile.
-            var fams = rs.GroupBy(r => ReactiveEffect.Family(r.Name)?.Family ?? r.Name);
+            var fams = rs.GroupBy(r => ReactiveEffect.Family(r.Name)?.Item1 ?? r.Name);
             var items = fams.Select(g => g.FirstOrDefault(r => r.Name == L.Player.CurrentOverlay?.Name)
                                          ?? g.FirstOrDefault(r => r.Name == L.ChosenVariant(g.Key))
                                          ?? g.First()).Select(Row).ToList();

@@ -28,7 +28,7 @@ internal sealed partial class LightsWebForm : Form {
 			: null;
 		var groups = RcFilter(Groups());
 		var overs = RcFilter(Overlays());
-		var xl = ShowCore.TransInfo.Select(t => new {id = t.key, name = L10n.L(t.label)}).ToArray();
+		var xl = ShowCore.TransInfo.Select(t => new {id = t.id, name = L10n.L(t.name)}).ToArray();
 		var settings = SettingsObj();
 		double[] minChoices = [1, 2, 3, 5, 10, 15, 20, 30, 45, 60, 0];
 		bool btPick = Environment.OSVersion.Version.Build >= 20348;
@@ -145,7 +145,7 @@ internal sealed partial class LightsWebForm : Form {
 	}
 
 	/// <summary>「侧灯」页的状态。</summary>
-	void SendK99Side(bool loading) {
+	void SendK99Side(bool loading = false) {
 		if (!ready) return;
 		// A null state tells the page the side-light state is still loading.
 		if (loading) { Post(new {t = "k99side", s = (object?)null}); return; }
@@ -203,7 +203,7 @@ internal sealed partial class LightsWebForm : Form {
 		new {v = "rec:macro", t = L10n.L("录一段宏（按键序列）…"), g = "宏"},
 		..KMMedia.List.Select(x => new {v = $"media:{x.key}", t = x.zh, g = "媒体"}),
 		..(KeymapEngine.Shared.Config.Macros ?? []).Select(x => new {v = $"macro:{x.Id}", t = x.Name, g = "宏"}),
-		..KMPeldera.ListFor(null).Select(x => new {v = $"peldera:{x.key}", t = x.zh, g = "Peldera · " + L10n.L(x.group)}),
+		..KMPeldera.ListFor(null).Select(x => new {v = $"peldera:{x.Id}", t = x.Title, g = "Peldera · " + L10n.L(x.Group)}),
 		new {v = "pick:app", t = L10n.L("打开应用 / 文件…"), g = "其他"},
 		new {v = "disable", t = L10n.L("禁用（什么都不做）"), g = "其他"}];
 
@@ -382,7 +382,7 @@ internal sealed partial class LightsWebForm : Form {
 		}
 		Box63Matrix.Set(L.P, v);
 	}
-	void SendLocked(string what) {
+	void SendLocked(string what = null) {
 		Post(new {t = "locked", what = L10n.Dotted(what), text = L10n.L("每天可以免费试用 Pro {0} 分钟。{1}。", 15, Pro.TrialText) + "\n" + L10n.L("解锁后全部 {0} 种灯效和配色、按键叠加、翻转与倒放、移动圆心、音乐缓动、放音乐自动切换、只跟随指定软件都能用。", ReactiveEffect.ListedCount)});
 	}
 	/// <summary>最近在线的设备。</summary>

@@ -279,7 +279,7 @@ sealed partial class LightsWebForm : Form {
     /// </summary>
     internal static void ShowsImported() => ShowChanged();
 
-    void ShowMsg(string msg, bool warn, object imported = null)
+    void ShowMsg(string msg, bool warn = false, object imported = null)
         => Post(new { t = "showMsg", msg, warn, imported });
 
     ReactiveEffect ShowFx(string name, bool music)

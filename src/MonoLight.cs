@@ -102,7 +102,7 @@ namespace DeviceBattery
         public static readonly HashSet<string> Keep = new() { "r:纯白" };
         static readonly HashSet<string> SkipGroups = new() { "音乐律动", "复古小游戏" };
         static readonly HashSet<string> SkipNames = ReactiveEffect.AmbientGroups
-            .Where(g => SkipGroups.Contains(g.group)).SelectMany(g => g.names).ToHashSet();
+            .Where(g => SkipGroups.Contains(g.Item1)).SelectMany(g => g.Item2).ToHashSet();
         /// <summary>
         /// Uses the three-part assembly version. Without a version it is "0".
         /// </summary>

@@ -28,6 +28,8 @@ namespace DeviceBattery
         static volatile bool shown;                              // 鼠标正在显示跟随的颜色
         static double fps;
         static string hex;
+        /// <summary>鼠标现在显示的颜色("#RRGGBB");没在跟随时是 null。</summary>
+        public static string Hex => shown ? hex : null;
         static double errAt;
         static Thread thread;
         static string err;

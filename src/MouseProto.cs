@@ -104,7 +104,7 @@ static class MouseProto
         n > 1 ? buf.Skip(1).Take(n - 1).ToArray() : Array.Empty<byte>();
 
     /// <summary>按亮度加权的平均色。</summary>
-    public static (double, double, double) Wavg(byte[] f, int[] idx)
+    public static (double r, double g, double b) Wavg(byte[] f, int[] idx)
     {
         double r = 0, g = 0, b = 0, w = 0;
         foreach (var h in idx)
