@@ -174,7 +174,7 @@ sealed class CalibForm : Form
         Shown += (_, _) => { UpdateText(); timer.Start(); };
         Load += (_, _) => FitText(); // 销魂键盘这类字多的窗口,窗口栏会把它顶出屏幕
         // Deferred so the measurement runs after the DPI change has been applied.
-        DpiChanged += (_, _) => BeginInvoke(FitText);
+        this.DpiChanged += (_, _) => BeginInvoke(FitText);
         step.TextChanged += (_, _) => FitText();
         info.TextChanged += (_, _) => FitText();
         FormClosing += async (_, e) =>
@@ -488,13 +488,13 @@ sealed class CalibForm : Form
         int w = ClientSize.Width - Padding.Horizontal;
         if (w <= 0) return;
         // The logical sizes are minimums; labels grow when wrapped text needs more.
-        step.Height = Math.Max(LogicalToDeviceUnits(40), Need(step, w) + LogicalToDeviceUnits(6));
-        info.Height = Math.Max(LogicalToDeviceUnits(26), Need(info, w) + LogicalToDeviceUnits(4));
+        step.Height = Math.Max(this.LogicalToDeviceUnits(40), Need(step, w) + this.LogicalToDeviceUnits(6));
+        info.Height = Math.Max(this.LogicalToDeviceUnits(26), Need(info, w) + this.LogicalToDeviceUnits(4));
         // 帮助框是多行的一块:两端切掉一行时人就看不到它写了什么(销魂键盘检查出来的,2026-07-27)
-        help.Height = Need(help, w) + LogicalToDeviceUnits(8);
+        help.Height = Need(help, w) + this.LogicalToDeviceUnits(8);
         int barH = bar.Controls.Cast<Control>().Select(c => c.GetPreferredSize(Size.Empty).Height + c.Margin.Vertical).DefaultIfEmpty(0).Max();
-        bar.Height = Math.Max(LogicalToDeviceUnits(44), barH + bar.Padding.Vertical + LogicalToDeviceUnits(4));
-        int want = Padding.Vertical + step.Height + info.Height + help.Height + bar.Height + ((pickerBox?.Visible ?? false) ? pickerBox.Height : 0) + LogicalToDeviceUnits(12);
+        bar.Height = Math.Max(this.LogicalToDeviceUnits(44), barH + bar.Padding.Vertical + this.LogicalToDeviceUnits(4));
+        int want = Padding.Vertical + step.Height + info.Height + help.Height + bar.Height + ((pickerBox?.Visible ?? false) ? pickerBox.Height : 0) + this.LogicalToDeviceUnits(12);
         var wa = Screen.FromControl(this).WorkingArea;
         int cap = wa.Height - (Height - ClientSize.Height); // 窗口不能高过一整屏(标题栏得在上面)
         if (want > ClientSize.Height) ClientSize = new Size(ClientSize.Width, Math.Min(want, cap));

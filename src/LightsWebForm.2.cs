@@ -380,7 +380,7 @@ internal sealed partial class LightsWebForm : Form
     {
         if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
         var wa = Screen.FromControl(this).WorkingArea;
-        var want = LogicalToDeviceUnits(new System.Drawing.Size(1360, 860));
+        var want = this.LogicalToDeviceUnits(new System.Drawing.Size(1360, 860));
         // The client size is converted to device units and the frame is added back. For example,
         // at 150% scaling 1360x860 becomes 2040x1290 plus the frame. On a 1920x1040 work area that
         // is capped at 1766x956.

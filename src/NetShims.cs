@@ -100,6 +100,13 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // core: Mono's WinForms has one DPI for every control (96 here), so logical units are device units.
+        extension(System.Windows.Forms.Control c)
+        {
+            public int LogicalToDeviceUnits(int v) => v;
+            public System.Drawing.Size LogicalToDeviceUnits(System.Drawing.Size s) => s;
+        }
     }
 }
 

@@ -120,7 +120,7 @@ internal sealed class Speaker
     /// <summary>
     /// Theme is clamped only for the ThemeIndex lookup; the unclamped value is still sent.
     /// </summary>
-    private static byte[] ScreenParams(K20State s) => [s.ScreenOn ? (byte)1 : (byte)0, s.ScreenColor.g, s.ScreenColor.r, s.ScreenColor.b, (byte)s.ScreenMode, (byte)s.Theme, (byte)s.ThemeIndex[Math.Clamp(s.Theme, 0, 8)]];
+    private static byte[] ScreenParams(K20State s) => [s.ScreenOn ? (byte)1 : (byte)0, s.ScreenColor.Item2, s.ScreenColor.Item1, s.ScreenColor.Item3, (byte)s.ScreenMode, (byte)s.Theme, (byte)s.ThemeIndex[Math.Clamp(s.Theme, 0, 8)]];
     public void SetScreen(Action<K20State> f) => Apply(f, (l, s) => l.Set(9, ScreenParams(s)));
     /// <summary>
     /// An enabled slot i is sent as i+1 and a disabled one as 0.
@@ -168,7 +168,7 @@ internal sealed class Speaker
         if (img == null) return;
         var f = DotImage.Load(img, DotImage.Fit.Stretch, true);
         if (f == null) return;
-        Upload(DotImage.Make(f.Value.frames, f.Value.delay, false, false, 0.039215688f), theme, i);
+        Upload(DotImage.Make(f.Value.Frames, f.Value.Delay, false, false, 0.039215688f), theme, i);
     }
 
     /// <summary>上传自定义图,结束后切到它。默认传到 8/1。</summary>
@@ -186,7 +186,7 @@ internal sealed class Speaker
             if (err == null && theme == 8 && index == 1)
             {
                 var name = K20.Utf8($"win_{DateTimeOffset.Now.ToUnixTimeSeconds()}", 54);
-                link.Send(K20.UpImg, 5, [(byte)name.Length, .. name], waitNotify: false, softAckCmd: null, timeoutS: 1.5);
+                link.Send(K20.UpImg, 5, [(byte)name.Length, .. name], check: false, want: null, timeout: 1.5);
             }
             ui.Post(_ =>
         {
@@ -212,7 +212,7 @@ internal sealed class Speaker
         // Byte 0 is theme+3. The total size is four bytes, high first. Frame count and packet
         // count are one byte each.
         var begin = new byte[] { (byte)(theme + 3), (byte)index, (byte)frames.Count, (byte)(d >> 8), (byte)d, (byte)(total >> 24), (byte)(total >> 16), (byte)(total >> 8), (byte)total, 1, 0, 32, (byte)packets.Count };
-        var r0 = link.Send(K20.UpImg, 1, begin, waitNotify: true, softAckCmd: K20.UpImg, timeoutS: 3);
+        var r0 = link.Send(K20.UpImg, 1, begin, check: true, want: K20.UpImg, timeout: 3);
         if (r0 == null) return "音箱没有应答(开始阶段)";
         // Status 3 means busy; any other non-zero value is a refusal. An empty reply is reported
         // as code 255.
@@ -229,7 +229,7 @@ internal sealed class Speaker
             // upload.
             for (int tries = 0; tries < 3 && !ok; tries++)
             {
-                var r = link.Send(K20.UpImg, 2, payload, waitNotify: true, softAckCmd: K20.UpImg, timeoutS: 3);
+                var r = link.Send(K20.UpImg, 2, payload, check: true, want: K20.UpImg, timeout: 3);
                 ok = r is { Length: > 0 } && r[0] == 0;
             }
             if (!ok) return $"第 {k + 1}/{packets.Count} 包没有成功";
@@ -238,7 +238,7 @@ internal sealed class Speaker
         }
         // The CRC covers all paged frames joined in order and is sent high byte first.
         uint crc = Crc32.Of(frames.SelectMany(f => f).ToArray());
-        var r2 = link.Send(K20.UpImg, 3, [(byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc], waitNotify: true, softAckCmd: K20.UpImg, timeoutS: 5);
+        var r2 = link.Send(K20.UpImg, 3, [(byte)(crc >> 24), (byte)(crc >> 16), (byte)(crc >> 8), (byte)crc], check: true, want: K20.UpImg, timeout: 5);
         if (r2 == null) return "音箱没有应答(校验阶段)";
         if (r2.Length == 0 || r2[0] != 0) return $"校验失败(代码 {(r2.Length == 0 ? 255 : r2[0])})";
         return null;

@@ -48,7 +48,7 @@ sealed class SpeakerForm : Form {
 
     public SpeakerForm(Speaker sp) {
         this.sp = sp;
-        Text = L10n.L("K20 GT 音箱"); Font = L10n.UiFont(); Icon = Program.AppIcon;
+        Text = L10n.L("K20 GT 音箱"); Font = L10n.UiFont(9); Icon = Program.AppIcon;
         AutoScaleMode = AutoScaleMode.Dpi;
         AutoScaleDimensions = new SizeF(96, 96);
         FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
@@ -89,9 +89,9 @@ sealed class SpeakerForm : Form {
         lyrics.Location = new(col, 28); lyrics.CheckedChanged += (_, _) => { if (!syncing) sp.SetLyrics(lyrics.Checked); }; otherBox.Controls.Add(lyrics);
         song.Bounds = new(col, 54, 360 - d, 20); otherBox.Controls.Add(song);
         Row(otherBox, "换行动画", 82, lyricAnim, 130);
-        lyricAnim.Items.AddRange(K20.LyricAnims.Select(a => L10n.L(a.Name)).ToArray());
+        lyricAnim.Items.AddRange(K20.LyricAnims.Select(a => L10n.L(a.Item2)).ToArray());
         // A negative index means no selection, and nothing is sent then.
-        lyricAnim.SelectedIndexChanged += (_, _) => { if (!syncing && lyricAnim.SelectedIndex >= 0) sp.SetLyricAnim(K20.LyricAnims[lyricAnim.SelectedIndex].Code); };
+        lyricAnim.SelectedIndexChanged += (_, _) => { if (!syncing && lyricAnim.SelectedIndex >= 0) sp.SetLyricAnim(K20.LyricAnims[lyricAnim.SelectedIndex].Item1); };
         lyricLarge.Location = new(210 + d, 84); lyricLarge.CheckedChanged += (_, _) => { if (!syncing) sp.SetLyricLarge(lyricLarge.Checked); }; otherBox.Controls.Add(lyricLarge);
         voice.Location = new(col, 124); voice.CheckedChanged += (_, _) => { if (!syncing) sp.SetVoice(voice.Checked); }; otherBox.Controls.Add(voice);
         var off = new Button { Text = L10n.L("关闭音箱…"), AutoSize = true, Location = new(col, 160) };
@@ -163,7 +163,7 @@ sealed class SpeakerForm : Form {
     /// 96 DPI and scaled by the form. For example, 150 px at 144 DPI gives 100. Below 96 DPI no
     /// scaling up is done.
     /// </summary>
-    int TW(string t) => (int)Math.Ceiling(TextRenderer.MeasureText(t, Font).Width * 96d / Math.Max(96, DeviceDpi));
+    int TW(string t) => (int)Math.Ceiling(TextRenderer.MeasureText(t, Font).Width * 96d / Math.Max(96, this.DeviceDpi));
 
     void Row(Control parent, string label, int y, Control c, int w) {
         parent.Controls.Add(new Label { Text = L10n.L(label), Location = new(10, y + 4), AutoSize = true, ForeColor = Color.DimGray });
@@ -222,11 +222,11 @@ sealed class SpeakerForm : Form {
         if (!bright.Capture) bright.Value = Math.Clamp(s.Brightness, 0, 100);
         if (!speed.Capture) speed.Value = Math.Clamp(s.SpeedLevel, 1, 10);
         brightVal.Text = canBright ? bright.Value.ToString() : "—"; speedVal.Text = canSpeed ? speed.Value.ToString() : "—";
-        lightColor.BackColor = Color.FromArgb(s.Color.R, s.Color.G, s.Color.B);
+        lightColor.BackColor = Color.FromArgb(s.Color.Item1, s.Color.Item2, s.Color.Item3);
         smart.Checked = s.SmartLight; screenOn.Checked = s.ScreenOn;
         // Custom-text mode maps to the extra item appended after the themes.
         theme.SelectedIndex = s.ScreenMode == 1 ? K20.Themes.Length : Math.Clamp(s.Theme, 0, K20.Themes.Length - 1);
-        screenColor.BackColor = Color.FromArgb(s.ScreenColor.R, s.ScreenColor.G, s.ScreenColor.B);
+        screenColor.BackColor = Color.FromArgb(s.ScreenColor.Item1, s.ScreenColor.Item2, s.ScreenColor.Item3);
         for (int i = 0; i < rotation.Length; i++) rotation[i].Checked = s.ThemeOn[i];
         // While the box has focus, its text and options are not overwritten, so typing survives
         // device refreshes.
@@ -242,7 +242,7 @@ sealed class SpeakerForm : Form {
         lyrics.Checked = sp.LyricsEnabled;
         song.Text = sp.NowPlayingLine ?? (sp.LyricsEnabled ? L10n.L("没有在播放") : "");
         song.Visible = sp.LyricsEnabled;
-        int li = Array.FindIndex(K20.LyricAnims, a => a.Code == s.LyricAnim);
+        int li = Array.FindIndex(K20.LyricAnims, a => a.Item1 == s.LyricAnim);
         // An animation code not in the list selects a fixed default entry, so the box never stays
         // empty.
         lyricAnim.SelectedIndex = li < 0 ? 6 : li;
@@ -271,7 +271,7 @@ sealed class SpeakerForm : Form {
         presets.Visible = s.ScreenMode == 0;
         if (s.ScreenMode == 0) {
             int sel = s.ThemeIndex[Math.Clamp(s.Theme, 0, 8)];
-            var tint = Color.FromArgb(s.ScreenColor.R, s.ScreenColor.G, s.ScreenColor.B);
+            var tint = Color.FromArgb(s.ScreenColor.Item1, s.ScreenColor.Item2, s.ScreenColor.Item3);
             if (tint.R + tint.G + tint.B < 40) tint = Color.White;          // 黑色图标会和黑底看不见
             for (int slot = 0; slot < K20.PresetCounts[Math.Clamp(s.Theme, 0, 8)]; slot++) {
                 var src = K20.Preset(s.Theme, slot, "preview");
@@ -326,7 +326,7 @@ sealed class SpeakerForm : Form {
         // The image is read before the dialog opens; if it cannot be loaded, nothing else happens.
         try { img = Image.FromFile(dlg.FileName); } catch { MessageBox.Show(this, L10n.L("读不了这张图片")); return; }
         var s = sp.State;
-        using var pick = new UploadDialog(img, Color.FromArgb(s.ScreenColor.R, s.ScreenColor.G, s.ScreenColor.B));
+        using var pick = new UploadDialog(img, Color.FromArgb(s.ScreenColor.Item1, s.ScreenColor.Item2, s.ScreenColor.Item3));
         // Theme 8, slot 1 is the entry the preset list labels as the last uploaded custom image.
         if (pick.ShowDialog(this) == DialogResult.OK && pick.Result != null) sp.Upload(pick.Result, 8, 1);
         img.Dispose();

@@ -98,7 +98,7 @@ internal sealed class UploadDialog : Form
         var l = DotImage.Load(img, (DotImage.Fit)fit.SelectedIndex, false);
         // If the load fails, the previous frames and delay are kept, so the preview still shows
         // the last good result.
-        if (l != null) { gray = l.Value.gray; delay = l.Value.delay; }
+        if (l != null) { gray = l.Value.Frames; delay = l.Value.Delay; }
     }
 
     /// <summary>

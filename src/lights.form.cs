@@ -53,7 +53,7 @@ internal sealed class LightsForm : Form
     /// scales every coordinate later. At 144 DPI a 150 px string gives 100. Below 96 DPI the
     /// divisor stays 96, so the width is never enlarged.
     /// </summary>
-    private int TW(string t) => (int)Math.Ceiling(TextRenderer.MeasureText(t, Font).Width * 96.0 / Math.Max(96, DeviceDpi));
+    private int TW(string t) => (int)Math.Ceiling(TextRenderer.MeasureText(t, Font).Width * 96.0 / Math.Max(96, this.DeviceDpi));
     private readonly Dictionary<ReactiveEffect, Bitmap> thumbs = [];
     private readonly System.Windows.Forms.Timer timer = new() { Interval = 40 };
 
