@@ -22,7 +22,7 @@ internal static class EndorfyOmnis {
     public static readonly Board Board = new() {
         Id = Id, Title = "ENDORFY Omnis · 有线测试",
         DeviceTag = "VID_3299&PID_0012", P = $"lights.{Id}.", Leds = 104,
-        Keys = CMK87.Load(Map).Keys,
+        Keys = CMK87.Load(Map).Item1,
         Present = () => Find() != null, MakeLink = () => new EndorfyOmnisLink() };
 
     public static byte[] Request(byte cmd, int length = 0, int offset = 0, byte[]? data = null) {

@@ -27,7 +27,7 @@ public static class CanvasGeometry {
     /// <summary>
     /// Inactive reports -1, so a cached version never matches while nothing is set.
     /// </summary>
-    public static int Version => active ? Volatile.Read(in version) : -1;
+    public static int Version => active ? Volatile.Read(ref version) : -1;
 
     public static double SinceChange(double now) {
         lock (lk) return now - changedAt;

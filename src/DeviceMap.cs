@@ -121,7 +121,8 @@ static class Dareu
         return best;
     }
 
-    /// <summary>命中的那个集合口 + 它的 Feature 报告号。</summary> public sealed record Port(HidDevice Dev, byte Rid);
+    /// <summary>命中的那个集合口 + 它的 Feature 报告号。</summary>
+    public sealed record Port(HidDevice Dev, byte Rid);
     /// <summary>键位图由 dareu_cool98_map.json 在这里一次载入(slots,leds,caps)。</summary>
     public static readonly (KeySlot[] slots, int leds, (int idx, int zone)[] caps) Map = UnitMap.Load("dareu_cool98_map.json");
     /// <summary>

@@ -102,7 +102,7 @@ internal static class Rainy75
         foreach (var d in all)
         {
             if (!IsRainy75(d)) continue;
-            var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092, pred: IsRainy75);
+            var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092, where: IsRainy75);
             // A device is accepted only when HidFind's pick for the same ids, usage and name test
             // is this very path. The path is cached only on success, so a failed search tries
             // again next time.
@@ -189,7 +189,7 @@ internal static class Crush80
         foreach (var d in all)
         {
             if (!IsCrush80(d)) continue;
-            var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092, pred: IsCrush80);
+            var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092, where: IsCrush80);
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -205,7 +205,7 @@ internal static class Crush80
     public static Board Board = new()
     {
         Id = "wobkey-crush80-pkrg", Title = "WOBKEY Crush 80 Reboot Pro RGB · PKRG v2 测试", P = "lights.wobkey-crush80-pkrg.",
-        Keys = Crush80Pkrg.Map.Slots, Leds = 92, DeviceTag = "VID_320F&PID_5055",
+        Keys = Crush80Pkrg.Map.Item1, Leds = 92, DeviceTag = "VID_320F&PID_5055",
         MakeLink = () => new Crush80PkrgLink(),
         Present = Crush80Pkrg.Present,
         InputProduct = Crush80Pkrg.Named,
@@ -230,7 +230,7 @@ internal static class VgnN75Pro
         {
             if (!IsN75Pro(d)) continue;
             var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092,
-                pred: IsN75Pro);
+                where: IsN75Pro);
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -280,7 +280,7 @@ internal static class VgnN75Rgb
         {
             if (!IsN75Rgb(d)) continue;
             var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092,
-                pred: x => IsN75Rgb(x) && Reports(x));
+                where: x => IsN75Rgb(x) && Reports(x));
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -327,7 +327,7 @@ internal static class VxeV87
         {
             if (!IsVxeV87(d)) continue;
             var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092,
-                pred: x => IsVxeV87(x) && Reports(x));
+                where: x => IsVxeV87(x) && Reports(x));
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -385,7 +385,7 @@ internal static class AjazzAk966
         {
             if (!IsAk966(d)) continue;
             var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092,
-                pred: IsAk966);
+                where: IsAk966);
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -421,7 +421,7 @@ internal static class AtkV75x
         {
             if (!IsV75x(d)) continue;
             var f = HidFind.Find(0x320F, 0x5055, 0xFF1C0092,
-                pred: IsV75x);
+                where: IsV75x);
             if (f?.DevicePath == d.DevicePath) { path = d.DevicePath; return d; }
         }
         return null;
@@ -458,7 +458,7 @@ internal static class AtkZ87
         try
         {
             return HidFind.Find(Vid, v2 ? PidV2 : Pid, 0xFF1C0092,
-                pred: d => IsWired(d, v2));
+                where: d => IsWired(d, v2));
         }
         catch { return null; }
     }

@@ -44,7 +44,7 @@ static class ZoneCore {
         foreach (ZKey k in keys) {
             CustomDef.KeyId id = Id(k);
             ZKey bare = k;
-            bare.Physical = null;
+            bare = bare with { Physical = null };
             CustomDef.KeyId code = Id(bare);
             if (kind == "all" || code.Name == null && QuickCodes.TryGetValue(kind, out var set) && set.Contains(code.Hid)) {
                 if (seen.Add(id)) picked.Add(id);
@@ -147,7 +147,7 @@ static class ZoneCore {
                 // Match by physical name first, then by code alone.
                 if (map.TryGetValue(Id(k), out int z)) return (slot, z);
                 ZKey bare = k;
-                bare.Physical = null;
+                bare = bare with { Physical = null };
                 return (slot, map.TryGetValue(Id(bare), out int b) ? b : -1);
             }).ToArray();
             spatial = def.Zones.Select(z => z.Spatial).ToArray();
