@@ -364,6 +364,7 @@ internal sealed class LightPlayer
             f = Blend(f, Overlay(ov, now, ps, held, keys, gain, sat));
         if (geo == null || geo.Slots.Length != keys.Length) geo = new BootAnim.Geo(keys);
         f = boot.Mix(f, geo, ShownBright(now), (o, el, pr) => BootAnim.AgentFrame(o, el, pr, keys, t));
+        if (LockLed.Enabled(Board.P, Board.Id)) f = LockLed.Apply(f, keys);
         if (now < osdUntil) f = Osd(f, keys);
         return f;
     }

@@ -1014,12 +1014,12 @@ sealed partial class LightsWebForm {
 			}
 			// Running apps are listed on a pool thread, and the reply is posted from there.
 			case "apps": _ = Task.Run(() => Post(new { t = "apps", v = AppAudio.Running().Select(x => new { id = x.id, name = x.name, now = x.now }) })); break;
-			case "calibrate": BeginInvoke(LightCalibrate.Start); break;
-			case "cfgExport": BeginInvoke(GuildConfig.Export); break;
-			case "cfgImport": BeginInvoke(GuildConfig.Import); break;
+			case "calibrate": BeginInvoke(() => CalibForm.Open(L, () => TrayApp.Instance?.Restart())); break;
+			case "cfgExport": BeginInvoke(() => ConfigBackup.Export(this)); break;
+			case "cfgImport": BeginInvoke(() => ConfigBackup.Import(this, () => TrayApp.Instance?.Restart())); break;
 			case "feedback": {
 				var ft = m.TryGetProperty("type", out var fte) ? fte.GetString() : null;
-				BeginInvoke(() => OpenFeedback(ft));
+				BeginInvoke(() => Feedback.Open(L, ft, this));
 				break;
 			}
 			case "opt": {
