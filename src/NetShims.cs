@@ -101,6 +101,77 @@ namespace DeviceBattery
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
 
+        // ---- inputs / devices-m ----
+        extension(string s)
+        {
+            public IEnumerable<System.Text.Rune> EnumerateRunes()
+            {
+                for (int i = 0; i < s.Length; i++)
+                {
+                    int v = char.IsSurrogatePair(s, i) ? char.ConvertToUtf32(s[i], s[++i]) : s[i];
+                    yield return new System.Text.Rune(v);
+                }
+            }
+        }
+
+        extension<T>(IEnumerable<T> src)
+        {
+            public IEnumerable<(T First, U Second)> Zip<U>(IEnumerable<U> second) => src.Zip(second, (a, b) => (a, b));
+            public IOrderedEnumerable<T> Order(IComparer<T> comparer) => src.OrderBy(x => x, comparer);
+            public T FirstOrDefault(T defaultValue) { foreach (var x in src) return x; return defaultValue; }
+            public T FirstOrDefault(Func<T, bool> predicate, T defaultValue) { foreach (var x in src) if (predicate(x)) return x; return defaultValue; }
+        }
+
+        extension(Random r)
+        {
+            public long NextInt64(long min, long max) => min + (long)(r.NextDouble() * (max - min));
+        }
+
+        extension(nint)
+        {
+            public static nint Add(nint p, int offset) => IntPtr.Add(p, offset);
+        }
+
+        // ---- shell / licence ----
+        extension<T>(IEnumerable<T> src)
+        {
+            public T? Max(IComparer<T> comparer) { T? best = default; bool any = false; foreach (var x in src) if (!any || comparer.Compare(x, best!) > 0) { best = x; any = true; } return best; }
+        }
+
+        extension(Stopwatch)
+        {
+            public static TimeSpan GetElapsedTime(long start, long end) => TimeSpan.FromTicks((long)((end - start) * (TimeSpan.TicksPerSecond / (double)Stopwatch.Frequency)));
+        }
+
+        extension(System.Net.Http.HttpContent c)
+        {
+            public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+            public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
+        }
+
+        // Mono's WinForms draws at 96 DPI and never moves a window to another DPI.
+        extension(System.Windows.Forms.Control c)
+        {
+            public int DeviceDpi => 96;
+        }
+
+        extension(System.Windows.Forms.Form f)
+        {
+            public EventHandler? DpiChanged { get => null; set { } }
+        }
+
+        // Mono's TextBox draws no placeholder: the text is kept and not shown.
+        extension(System.Windows.Forms.TextBox t)
+        {
+            public string PlaceholderText { get => t.AccessibleDescription ?? ""; set => t.AccessibleDescription = value; }
+        }
+
+        // .NET Framework's ECDsa signs and verifies in IEEE P1363 form already.
+        extension(ECDsa ec)
+        {
+            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format) => ec.VerifyData(data, signature, hash);
+        }
+
         // core: Mono's WinForms has one DPI for every control (96 here), so logical units are device units.
         extension(System.Windows.Forms.Control c)
         {
@@ -120,6 +191,34 @@ namespace System
     }
 }
 
+namespace System.Text
+{
+    /// <summary>One Unicode scalar value (inputs: string.EnumerateRunes).</summary>
+    readonly struct Rune
+    {
+        public Rune(int value) => Value = value;
+        public int Value { get; }
+        public override string ToString() => char.ConvertFromUtf32(Value);
+    }
+}
+
+namespace System.Runtime.Loader
+{
+    /// <summary>.NET Framework has no load contexts; the type stands so the startup preload names it (shell).</summary>
+    static class AssemblyLoadContext { }
+}
+
+namespace System.Runtime.Versioning
+{
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Method | AttributeTargets.Field, AllowMultiple = true)]
+    sealed class SupportedOSPlatformGuardAttribute(string platformName) : Attribute { public string PlatformName { get; } = platformName; }   // shell
+}
+
+namespace System.Security.Cryptography
+{
+    enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }   // shell / licence
+}
+
 namespace System.Numerics
 {
     static class BitOperations
@@ -128,7 +227,18 @@ namespace System.Numerics
         public static int PopCount(ulong v) { int c = 0; while (v != 0) { v &= v - 1; c++; } return c; }
         public static int TrailingZeroCount(uint v) { if (v == 0) return 32; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
         public static int TrailingZeroCount(ulong v) { if (v == 0) return 64; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
+        public static int TrailingZeroCount(int v) => TrailingZeroCount((uint)v);   // devices-m
         public static int LeadingZeroCount(uint v) { int c = 0; for (uint m = 0x80000000; m != 0 && (v & m) == 0; m >>= 1) c++; return c; }
         public static int Log2(uint v) => 31 - LeadingZeroCount(v | 1);
+    }
+}
+
+// effects: the platform attribute Fx3Sys.Query carries (net5+); here it only marks the method.
+namespace System.Runtime.Versioning
+{
+    [AttributeUsage(AttributeTargets.All, AllowMultiple = true, Inherited = false)]
+    sealed class SupportedOSPlatformAttribute(string platformName) : Attribute
+    {
+        public string PlatformName { get; } = platformName;
     }
 }
