@@ -159,7 +159,7 @@ sealed partial class LightsWebForm {
 
 				var arr = new System.Text.Json.Nodes.JsonArray();
 				foreach (var key in order) arr.Add(key);
-				Settings.Merge(new("lights.panels", arr));
+				Settings.Merge([new KeyValuePair<string, System.Text.Json.Nodes.JsonNode>("lights.panels", arr)]);
 				break;
 			}
 			case "dualUi": {

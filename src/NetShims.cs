@@ -178,6 +178,16 @@ namespace DeviceBattery
             public int LogicalToDeviceUnits(int v) => v;
             public System.Drawing.Size LogicalToDeviceUnits(System.Drawing.Size s) => s;
         }
+
+        // core: the task, or a TimeoutException once the time is up (the task itself keeps running)
+        extension<T>(Task<T> t)
+        {
+            public async Task<T> WaitAsync(TimeSpan timeout)
+            {
+                if (await Task.WhenAny(t, Task.Delay(timeout)) != t) throw new TimeoutException();
+                return await t;
+            }
+        }
     }
 }
 
