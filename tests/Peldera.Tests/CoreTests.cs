@@ -214,4 +214,32 @@ public class CoreTests
         }
         finally { WinLook.Changed -= h; }
     }
+
+    [Fact]
+    public void LegacyStripLeavesFollowToTheCallerAndDrawsItsOtherModes()
+    {
+        string p = "lights.coretest-strip.";
+        var col = Enumerable.Repeat((byte)200, 12).ToArray();
+        Assert.False(LegacyStrip.Apply(col, [0, 1, 2], p, Now.Seconds));   // default mode: follow the effect
+        Assert.All(col, b => Assert.Equal(200, b));
+        var c = HiveStrip.Get(p, LegacyStrip.ZoneId);
+        c.Mode = "off";
+        HiveStrip.Set(p, LegacyStrip.ZoneId, c);
+        Assert.True(LegacyStrip.Apply(col, [0, 1, 2], p, Now.Seconds));
+        Assert.All(col.Take(9), b => Assert.Equal(0, b));
+        Assert.All(col.Skip(9), b => Assert.Equal(200, b));                 // LED 3 is not the strip's
+    }
+
+    [Fact]
+    public void MatrixPresetRequestWithoutTheKeyboardFailsAndHandsTheChannelBack()
+    {
+        var (p, _) = NewPlayer();
+        Box63PresetCtl.Outcome? got = null;
+        using var done = new ManualResetEventSlim();
+        Box63PresetCtl.Request(p, "coretest-box63", 0x2730, Box63PresetCtl.Op.Preset, 4, o => { got = o; done.Set(); });
+        Assert.True(done.Wait(5000));
+        Assert.False(got!.Ok);
+        Assert.Null(p.HeldBy);
+        Assert.Null(Box63PresetCtl.Current("coretest-box63"));
+    }
 }
