@@ -159,7 +159,7 @@ sealed partial class LightsWebForm {
 
 				var arr = new System.Text.Json.Nodes.JsonArray();
 				foreach (var key in order) arr.Add(key);
-				Settings.Merge(new("lights.panels", arr));
+				Settings.Merge([new KeyValuePair<string, System.Text.Json.Nodes.JsonNode>("lights.panels", arr)]);
 				break;
 			}
 			case "dualUi": {
@@ -744,7 +744,7 @@ sealed partial class LightsWebForm {
 			case "mouseFollow": {
 				MouseLight.Follow = m.GetProperty("v").GetBoolean();
 				MouseLight.Log($"跟随键盘 → {(MouseLight.Follow ? "开" : "关")}");
-				if (MouseLight.Follow) Task.Run(MouseLight.Run); else DeviceCanvas.Refresh();
+				if (MouseLight.Follow) Task.Run(MouseLight.Probe); else DeviceCanvas.Refresh();
 				break;
 			}
 			case "strip": {
@@ -1014,12 +1014,12 @@ sealed partial class LightsWebForm {
 			}
 			// Running apps are listed on a pool thread, and the reply is posted from there.
 			case "apps": _ = Task.Run(() => Post(new { t = "apps", v = AppAudio.Running().Select(x => new { id = x.id, name = x.name, now = x.now }) })); break;
-			case "calibrate": BeginInvoke(LightCalibrate.Start); break;
-			case "cfgExport": BeginInvoke(GuildConfig.Export); break;
-			case "cfgImport": BeginInvoke(GuildConfig.Import); break;
+			case "calibrate": BeginInvoke(() => CalibForm.Open(L, () => TrayApp.Instance?.Restart())); break;
+			case "cfgExport": BeginInvoke(() => ConfigBackup.Export(this)); break;
+			case "cfgImport": BeginInvoke(() => ConfigBackup.Import(this, () => TrayApp.Instance?.Restart())); break;
 			case "feedback": {
 				var ft = m.TryGetProperty("type", out var fte) ? fte.GetString() : null;
-				BeginInvoke(() => OpenFeedback(ft));
+				BeginInvoke(() => Feedback.Open(L, ft, this));
 				break;
 			}
 			case "opt": {
