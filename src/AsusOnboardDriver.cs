@@ -23,7 +23,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
     /// <summary>
     /// Tables are indexed by slot. For example, slots up to 103 give arrays of length 104.
     /// </summary>
-    private int MaxSlot => m.Keys.Max(k => k.Slot) + 1;
+    private int MaxSlot => m.Keys.Max(k => k.Pos) + 1;
 
     /// <summary>
     /// Boards in PauseBoardIds are held for the whole session, and the link is disposed even if
@@ -104,7 +104,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
         return b != null && b.Model == m.Id ? b : null;
     }
 
-    public (int count, bool created) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         if (Factory() != null) return (1, false);
         return Session(log, l =>
@@ -115,7 +115,7 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
             var b = ReadFull(l, "factory");
             if (!a.SameData(b)) throw OnboardException.Refused("两遍读出来的内容不一样,读得不稳定,先不开放写进键盘");
             var mk = ToMK(a);
-            int n = m.Keys.Count(k => mk[0][k.Slot].Type == 16);
+            int n = m.Keys.Count(k => mk[0][k.Pos].Type == 16);
             // At least 60% of the main-layer keys must decode as Type 16, counted as regular keys.
             // For example, 100 keys need n ≥ 60 before the factory backup is saved.
             if (n * 10 < m.Keys.Length * 6) throw OnboardException.Refused($"主层读出来只有 {n} / {m.Keys.Length} 个普通键,不像完整的键表,先不开放");
@@ -125,11 +125,11 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
         });
     }
 
-    public (string label, MKKey[][] table, MKKey[][]? extra) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         // Index 0 means the keyboard's current onboard profile, whatever its actual number.
         if (profile != 0) throw OnboardException.Refused("只支持键盘当前的板载配置");
-        return Session(log, l =>
+        return Session<(string, MKKey[][], MKKey[][]?)>(log, l =>
         {
             var b = ReadFull(l, "read");
             return ($"{m.Title} · 板载配置 {b.Profile + 1}", ToMK(b), null);
@@ -293,5 +293,5 @@ internal sealed class AsusOnboardDriver : IOnboardKeymapDriver
 
     public OnboardResult RestoreFactory(Action<string> log) => RestoreFrom(Factory() ?? throw OnboardException.Refused("还没有原厂备份"), log);
     public OnboardResult Restore(string path, Action<string> log) => RestoreFrom(Load(path) ?? throw OnboardException.Refused("这不是 " + m.Title + " 的备份"), log);
-    public (string kind, int layers)? Inspect(string path) { var b = Load(path); return b == null || b.Model != m.Id ? null : (b.Kind ?? "", 1); }
+    public (string Kind, int Layers)? Inspect(string path) { var b = Load(path); return b == null || b.Model != m.Id ? null : (b.Kind ?? "", 1); }
 }

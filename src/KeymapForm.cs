@@ -21,7 +21,7 @@ sealed class KeymapForm : Form
     private static KeymapForm? shared;
 
     /// <summary>打开改键窗口。prefer 非空：预选这个键盘。tab：0 改键、1 宏、2 设置；-1 保持当前。</summary>
-    public static void Open(Board? prefer, int tab = 0)
+    public static void Open(Board? prefer = null, int tab = 0)
     {
         if (!Compat.WebUiSupported)
         {
@@ -141,7 +141,7 @@ sealed class KeymapForm : Form
             {
                 KeymapEngine.Log("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind);
                 if (!CrashWatch.SessionEnding)
-                    CrashGuard.Report("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind + "(自动恢复)");
+                    CrashGuard.Report("改键窗口 WebView2 进程出错:" + e.ProcessFailedKind + "(自动恢复)", null);
                 // A renderer loss is recoverable. ready is cleared so nothing is pushed to a dead
                 // page, and the reloaded page sends "ready" again, which triggers a fresh "init".
                 if (e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited or

@@ -29,10 +29,10 @@ public sealed partial class ReactiveEffect
                 var c = OptColor(ORaindropColor);
                 var opt = new RaindropFx.Opt
                 {
-                    dens = gmf(ORaindropDens), size = gmf(ORaindropSize), slant = gmf(ORaindropSlant),
+                    dens = ClampOptB(ORaindropDens), size = ClampOptB(ORaindropSize), slant = ClampOptB(ORaindropSlant),
                     mono = OptNum(ORaindropCMode) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORaindropCModes), tune = tune,
                 };
-                var px = RaindropFx.Px(t * gmf(ORaindropSpeed), new RaindropFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+                var px = RaindropFx.Px(t * ClampOptB(ORaindropSpeed), new RaindropFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
                 for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
             });
     }
@@ -68,10 +68,10 @@ public sealed partial class ReactiveEffect
             var c = OptColor(ORainfallCModes[1]);
             var opt = new RainfallFx.Opt
             {
-                dens = gmg(ORainfallDens), trail = gmg(ORainfallTrail),
+                dens = ClampOptC(ORainfallDens), trail = ClampOptC(ORainfallTrail),
                 mono = OptNum(ORainfallCModes[0]) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORainfallCModes),
             };
-            var px = RainfallFx.Px(t * gmg(ORainfallSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+            var px = RainfallFx.Px(t * ClampOptC(ORainfallSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
             for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
         });
 
@@ -82,10 +82,10 @@ public sealed partial class ReactiveEffect
             var c = OptColor(ORainCurtainCModes[1]);
             var opt = new RainCurtainFx.Opt
             {
-                dens = gmg(ORainCurtainDens), trail = gmg(ORainCurtainTrail),
+                dens = ClampOptC(ORainCurtainDens), trail = ClampOptC(ORainCurtainTrail),
                 mono = OptNum(ORainCurtainCModes[0]) != 1, col = (c.R, c.G, c.B), cm = FxCModeOf(ORainCurtainCModes),
             };
-            var px = RainCurtainFx.Px(t * gmg(ORainCurtainSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
+            var px = RainCurtainFx.Px(t * ClampOptC(ORainCurtainSpeed), new RainfallFx.Geo(b.x0, b.x1, b.y0, b.y1, b.W, b.H), opt);
             for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
         });
     }
@@ -143,7 +143,7 @@ public sealed partial class ReactiveEffect
             var name = FxCMode.Pals[Idx(o[4], FxCMode.Pals.Length)];
             // The ?? [] turns a null Hexes into an empty colour group rather than failing later in
             // Select.
-            var hx = Array.Find(Palettes, x => x.Name == name).Hexes ?? [];
+            var hx = Array.Find(Palettes, x => x.Name == name).Colors ?? [];
             c.pal = hx.Select(h => { var q = ColorMath.Hex(h); return (q.R, q.G, q.B); }).ToArray();
         }
         return c;
@@ -206,7 +206,7 @@ public sealed partial class ReactiveEffect
             {
                 var (v, b) = RainyOpt(kd);
                 var px = RainyFx.Px(kd, t * v * b.dir, RainyGeo(lay.K.g), b);
-                for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k], lay.K.I[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
+                for (int k = 0; k < o.Length; k++) { var (r, g, x) = px(U[k], V[k], (long)lay.K.I[k]); o[k] = TrendFx.Clamp01(new RGB(r, g, x)); }
             });
         }
         yield return new ReactiveEffect(RainyFx.Names[7], RainyReact) { Ambient = true };
@@ -271,7 +271,7 @@ public sealed partial class ReactiveEffect
             var cell = RefCells(L);
             var o = new RGB[L.Length];
             for (int i = 0; i < L.Length; i++) o[i] = f(t, L[i], cell[L[i].Slot]);
-            return Pack(L, o);
+            return TrendPack(L, o);
         })
         {
             Ambient = true,
@@ -280,7 +280,7 @@ public sealed partial class ReactiveEffect
                 var cell = RefCells(L);
                 var o = new RGB[L.Length];
                 for (int i = 0; i < L.Length; i++) o[i] = f(t, L[i], cell[L[i].Slot]);
-                return Pack(L, o);
+                return TrendPack(L, o);
             },
         };
 

@@ -6,9 +6,6 @@ namespace DeviceBattery;
 
 public sealed partial class ReactiveEffect
 {
-    delegate byte[] RenderFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
-    delegate (byte[] a, byte[] m) DualFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
-
     static RGB UnlitKey(KeySlot k) => new RGB(0d, 0d, 0d);
 
     static RGB UnlitFallback(KeySlot k) => new RGB(0d, 0d, 0d);
@@ -16,12 +13,6 @@ public sealed partial class ReactiveEffect
     static double KeyHeight(KeySlot k) => k.Rect.Height;
 
     static double Identity(double h) => h;
-
-    static byte[] RenderFlat(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) =>
-        RenderTransformed(now, sp, L, default(Transform));
-
-    static byte[] RenderShifted(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L, Transform tr, double dy) =>
-        RenderTransformedAt(now, sp, L, tr, dy);
 
     static RGB ReadCustomColor(string key)
     {
@@ -37,14 +28,14 @@ public sealed partial class ReactiveEffect
         }
     }
 
-    static string PresetName((string, string[]) p) => p.Item1;
+    static string PaletteNameOf((string, string[]) p) => p.Item1;
 
-    static string PresetTitle((string, string[]) p) => p.Item1;
+    static string FlowPaletteName((string, string[]) p) => p.Item1;
 
-    static IEnumerable<string> RippleVariants((string, string[]) p) =>
+    static IEnumerable<string> RippleVariantNames((string, string[]) p) =>
         new[] { "湖面涟漪·" + p.Item1, "节拍涟漪·" + p.Item1 };
 
-    static bool NotRippleWidth(EffectOpt o) => o.Key != ORippleWidth.Key;
+    static bool IsNotRippleWidth(EffectOpt o) => o.Key != ORippleWidth.Key;
 
     static byte[] RenderPressGlow(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L) =>
         Pack(L, k =>

@@ -36,22 +36,11 @@ public sealed partial class ReactiveEffect {
     return (st.E, st.P);
   }
 
-  private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st) =>
-    new(name, (t, presses, held, sp, keys) => {
-      var m = Music.Current();
-      // Both render paths step the same envelope with the same t. Whichever runs second in a frame
-      // sees dt 0 and does not advance it again.
-      var (env, peak) = WelnoraEnvStep(t, m.E());
-      return WelnoraMusFx.Px(id, Music.DispT(t), m.X(), m.Y(), in m, st, env, peak);
-    }) {
-      Ambient = true,
-      Music = true,
-      RenderT = (t, tAmb, keys, xf) => {
-        var m = Music.Current();
-        var (env, peak) = WelnoraEnvStep(t, m.E());
-        return WelnoraMus(id, st, Music.DispT(t), (x, y) => m.X(xf.FX(x, y)), (x, y) => m.Y(xf.FY(x, y)), in m, env, peak);
-      }
-    };
+  private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st)
+  {
+    var run = new WelnoraMusRun { id = id, st = st };
+    return new(name, run.RenderKeys) { Ambient = true, Music = true, RenderT = run.Render };
+  }
 
   private static IEnumerable<ReactiveEffect> WelnoraMusAll() {
     for (int id = 0; id < WelnoraMusFx.Names.Length; id++)
@@ -99,7 +88,7 @@ public sealed partial class ReactiveEffect {
 
   private static EffectOpt OCrossCurtainColor => _oCrossCurtainColor ??= new("lights.thickcross.color", "光的颜色", OptKind.Color, "#12D8F2", 0, 1, 0.05, Group: "颜色");
   private static EffectOpt OCrossCurtainWidth => _oCrossCurtainWidth ??= new("lights.thickcross.width", "粗细", OptKind.Choice, "1", 0, 1, 0.05,
-    Choices: ["1 颗键", "3 颗键", "5 颗键"], ChoiceDescs: ["细十字，只亮按下的这一行、这一列", "多亮上下两行、左右两列，外圈先收(视频原样)", "再多一圈，更粗"], Group: "效果");
+    Choices: ["1 颗键", "3 颗键", "5 颗键"], Hints: ["细十字，只亮按下的这一行、这一列", "多亮上下两行、左右两列，外圈先收(视频原样)", "再多一圈，更粗"], Group: "效果");
   private static EffectOpt OCrossCurtainLen => _oCrossCurtainLen ??= new("lights.thickcross.len", "亮多久", OptKind.Range, "1", 0.5, 3, 0.1, "倍", Group: "时间");
 
   /// <summary>Full brightness until <paramref name="start"/>, then a cosine fade to zero over <paramref name="fade"/>.</summary>
