@@ -442,7 +442,7 @@ internal static class CustomFxStore
     {
         var shared = SpaceSegments.For(board);
         int[] extra = shared != null ? editorKeys.Where(k => k.ZoneSegmentId != null && k.Owner == shared.Primary).Select(k => k.Slot).ToArray()
-            : board == "atk-rs8air" ? AtkRs8Air.SpaceLeds : board == "titan-ultra63x" ? Ultra63XCore.SpaceLeds : board == "ex60" ? Ex60.SpaceLeds : board == "ipi-flash75" ? Eweadn.Flash75Space : [];
+            : board == "atk-rs8air" ? AtkRs8Air.SpaceLeds : board == "titan-ultra63x" ? Ultra63XCore.SpaceLeds.ToArray() : board == "ex60" ? Ex60.SpaceLeds : board == "ipi-flash75" ? Eweadn.Flash75Space : [];
         foreach (var z in d.Zones)
             if (extra.Length > 0 && z.Keys.Remove(CustomDef.KeyId.Of(44)))
                 foreach (int s in extra) { var id = CustomDef.KeyId.Named(shared?.Zone(s) ?? (board == "ipi-flash75" ? Eweadn.Flash75ZoneId(s) : SpaceId(s))); if (!z.Keys.Contains(id)) z.Keys.Add(id); }

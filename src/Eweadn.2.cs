@@ -286,5 +286,5 @@ internal static class Eweadn
     public static readonly int[] Flash75Space = [];
     public static string Flash75ZoneId(int slot) => $"IPI_FLASH75_LED_{slot}";
     public static KeySlot[] Flash75RenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, Flash75Space)];
-    public static KeySlot[] Ultra63XRenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, Ultra63XCore.SpaceLeds)];
+    public static KeySlot[] Ultra63XRenderKeys(KeySlot[] keys) => [.. RenderKeyGeometry.Split(keys, 44, Ultra63XCore.SpaceLeds.ToArray())];
 }
