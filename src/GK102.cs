@@ -12,7 +12,8 @@ internal static class GK102 {
   /// The Machenike GK80 RGB shares this VID/PID: gk80 picks it by its product name, otherwise it is
   /// left to its own board.
   /// </summary>
-  public static HidDevice Find(bool gk80 = false)
+  public static HidDevice Find() => Find(false);
+  public static HidDevice Find(bool gk80)
   {
     var d = DevGate.FindFeat(Vid, Pid, 382);
     string? name = null;
