@@ -18,7 +18,7 @@ internal static class LeobogAmg65Sonix
     public static readonly Board Board = new Board
     {
         Id = "leobog-amg65-sonix", Title = "莱奥伯格 AMG65 · 有线 · 测试", P = "lights.leobog-amg65.", DeviceTag = "VID_0C45&PID_800A",
-        Keys = CMK87.Load("leobog_amg65_map.json").Item1, Leds = Amg65SonixProtocol.LegacyItems,
+        Keys = LeobogAmg65.Map.Item1, Leds = Amg65SonixProtocol.LegacyItems,
         MakeLink = () => new Amg65SonixLink(),
         Present = Present,
     };
