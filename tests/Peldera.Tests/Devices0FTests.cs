@@ -107,4 +107,42 @@ public class Devices0FTests
         Assert.False(gate.Allow(10.62, 5, false, 0.1, true, 0));        // on and idle: paced to frameSec
         Assert.Equal(2, gate.Yielded);
     }
+
+    [Fact]
+    public void Amg65_frame_is_a_head_then_colour_packets_each_echoed_and_stops_at_the_first_silence()
+    {
+        var sent = new List<byte[]>();
+        string? why = null;
+        bool ok = Amg65SonixProtocol.Send(new byte[128 * 3], b => { sent.Add(b); return b; }, () => { }, false, r => why = r);
+        Assert.True(ok);
+        Assert.Equal(1 + 128 / 20 + 1, sent.Count);                   // head + 7 packets for 128 lights
+        Assert.Equal(new byte[] { 0x20, 7 }, sent[0].Take(2));
+        Assert.Equal(8, sent[7][2]);                                   // last packet: lights 120..127
+        sent.Clear();
+        Assert.False(Amg65SonixProtocol.Send(new byte[3], b => sent.Count < 2 ? Add(sent, b) : null, () => { }, false, r => why = r));
+        Assert.Equal(2, sent.Count);                                   // head and packet 0 answered, packet 1 silent
+        Assert.Contains("色包", why);
+        Assert.True(Amg65SonixProtocol.Ack([0x20, 0], true, 0x20));
+        Assert.False(Amg65SonixProtocol.Ack([0x20, 1], true, 0x20));   // strict: a non-zero status is no ack
+    }
+
+    static byte[] Add(List<byte[]> l, byte[] b) { l.Add(b); return b; }
+
+    [Fact]
+    public void AL98_receiver_frame_is_8_RGB565_packets_and_only_those_go_out()
+    {
+        var rgb = new byte[112 * 3];
+        rgb[14 * 3] = 255;                                             // light 14 red: first of packet 1
+        var f = AL98ProRx.Frame(rgb);
+        Assert.Equal(8, f.Length);
+        Assert.All(f, p => Assert.True(AL98ProRx.Allowed(p)));
+        Assert.Equal(new byte[] { 0xAA, 0x35, 1, 14, 0xF8, 0x00 }, f[1].Take(6));
+        Assert.True(AL98ProRx.Allowed(AL98ProRx.Battery()));
+        var odd = AL98ProRx.Battery(); odd[5] = 1;
+        Assert.False(AL98ProRx.Allowed(odd));
+        var reply = new byte[33]; reply[1] = 0xAA; reply[2] = 0x37; reply[3] = 80;
+        Assert.Equal(80, AL98ProRx.Pct(reply, 33));
+        reply[3] = 101;
+        Assert.Null(AL98ProRx.Pct(reply, 33));
+    }
 }
