@@ -7,6 +7,10 @@ namespace Peldera.Tests;
 /// tests hand the links frames and a port of their own.</summary>
 public class Devices0FTests
 {
+    // The program builds its board table before any driver class: the drivers' own board fields are
+    // read from inside that table's build, so it has to come first here too.
+    static Devices0FTests() => _ = Board.All;
+
     /// <summary>Echoes every packet back, or answers one command byte with FF, and keeps what it was sent.</summary>
     sealed class EchoPort(byte rejectCmd = 0) : IAge80Port
     {

@@ -6,6 +6,10 @@ namespace Peldera.Tests;
 /// <summary>Drivers G-L: the reports their links build from frames the tests make.</summary>
 public class DevicesGLTests
 {
+    // The program builds its board table before any driver class: the drivers' own board fields are
+    // read from inside that table's build, so it has to come first here too.
+    static DevicesGLTests() => _ = Board.All;
+
     [Fact]
     public void Keychron_frame_goes_out_as_9_lights_of_HSV_per_A8_0A_packet()
     {
