@@ -337,7 +337,7 @@ sealed class CalibForm : Form
         // the background sender that means the last successful Send was for this slot; with it,
         // the sender has confirmed the current generation.
         bool ready = background == null ? displayedSlot == slot : CurrentSlotReady;
-        if (presses.Press(usage, ready) == CalibrationPresses.Outcome.Ignore) return;
+        if (presses.Press(usage, ready) == CalibrationPresses.Result.Repeat) return;
         var result = steps.Press(usage, Now.Seconds, ready);
         switch (result.Kind)
         {

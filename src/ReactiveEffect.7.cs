@@ -313,6 +313,19 @@ public sealed partial class ReactiveEffect
             if (f.Item1 == head) return (head, f.Item2, name[(dot + 1)..]);
         return null;
     }
+    /// <summary>
+    /// The colours a family variant's palette turns through: its family's own colours for the family's
+    /// default variant, else the named palette its suffix picks; null when the name has no palette.
+    /// </summary>
+    public static string[]? Rotator(string name)
+    {
+        if (Family(name) is not { } f) return null;
+        foreach (var e in PalFams)
+            if (e.Item1 == f.family && e.Item3 == f.var) return e.Item4;
+        return Palettes.FirstOrDefault(p => p.Name == f.var).Colors;
+    }
+    /// <summary>Swatch colours shown for a variant; empty when it has no palette.</summary>
+    public static string[] ColorSwatches(string name) => Rotator(name) ?? [];
     /// <summary>某效果的配色变体；无则为空。</summary>
     public static ReactiveEffect[] Variants(string prefix) =>
         VariantMap.TryGetValue(prefix, out var v) ? v : [];

@@ -248,7 +248,7 @@ static class TrendFx
             Clamp(L2s(-.0041960863 * l - .7034186147 * m + 1.7076147010 * s)));
     }
     /// <summary>OKLab 加权混合; keepC 按比例恢复平均彩度 (0 = 不恢复)。</summary>
-    public static RGB LabMix(Lab[] labs, ReadOnlySpan<double> ws, double keepC)
+    public static RGB LabMix(Lab[] labs, Span<double> ws, double keepC)
     {
         // The sum of weights starts at 1e-9, so all-zero weights give L = A = B = 0, which is
         // black, rather than a division by zero.
