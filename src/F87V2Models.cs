@@ -22,7 +22,7 @@ internal static class NUT75
 {
     public const int Vid = 0x0C45, Pid = 0x880C;
     public static readonly (KeySlot[] cells, int leds, (int Start, int Count)[] extra) Map = UnitMap.Load("nut75_map.json");
-    public static readonly HiveZone[] Zones = HiveStrip.Load("nut75_extra.json").zones;
+    public static readonly HiveZone[] Zones = HiveStrip.Load("nut75_extra.json").Zones;
     public static readonly string[] StripNotes =
     [
         "跟随灯效：灯带取离它最近的按键颜色。其他模式由 Peldera 实时生成，只走灯效流、不改键盘里存的设置，停止播放后回到键盘自己的灯效。",

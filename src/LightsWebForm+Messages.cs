@@ -70,7 +70,7 @@ sealed partial class LightsWebForm {
 				break;
 			}
 			case "community": BeginInvoke(() => TrayApp.OpenLight(L.Id, "community")); break;
-			case "heParams": BeginInvoke(Centauri80Link.ChangeSpeed); break;
+			case "heParams": BeginInvoke(TrayApp.OpenKeymap); break;
 			case "openBoard": {
 				var id = m.GetProperty("id").GetString()!;
 				BeginInvoke(() => TrayApp.Instance?.OpenBoard(id));

@@ -21,7 +21,7 @@ internal sealed partial class LightsWebForm : Form {
 		// bound to the space key (0x2C and 44 are the same code). Null means no split key.
 		var splits = segs != null && segs.CanSplit(L.Keys) ? new[] {new {key = segs.Primary, slots = segs.Slots}}
 			: L.Id == "atk-rs8air" ? L.Keys.Where(k => k.Code == 0x2C).Select(k => new {key = k.Slot, slots = AtkRs8Air.SpaceLeds}).ToArray()
-			: L.Id == "titan-ultra63x" ? L.Keys.Where(k => k.Code == 0x2C).Select(k => new {key = k.Slot, slots = Ultra63XCore.SpaceLeds}).ToArray()
+			: L.Id == "titan-ultra63x" ? L.Keys.Where(k => k.Code == 0x2C).Select(k => new {key = k.Slot, slots = Ultra63XCore.SpaceLeds.ToArray()}).ToArray()
 			: L.Id == "ipi-flash75" ? L.Keys.Where(k => k.Code == 0x2C).Select(k => new {key = k.Slot, slots = Eweadn.Flash75Space}).ToArray()
 			: L.Id == "ex60" ? L.Keys.Where(k => k.Code == 0x2C).Select(k => new {key = k.Slot, slots = Ex60.SpaceLeds}).ToArray()
 			: AsusKb.IsS96(L.Id) ? L.Keys.Where(k => k.Code == 44).Select(k => new {key = k.Slot, slots = AsusKb.S96SpaceLeds}).ToArray()

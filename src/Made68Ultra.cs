@@ -28,7 +28,7 @@ internal static class Made68Ultra
     public static readonly (KeySlot[] Keys, int Leds, (int Led, int Count)[] Multi) Map =
         UnitMap.Load("made68ultraplus_map.json");
     public static readonly int SendLeds = HiveStrip.SendLeds(103, "made68ultra_extra.json");
-    public static readonly HiveZone[] Zones = HiveStrip.Load("made68ultra_extra.json").zones;
+    public static readonly HiveZone[] Zones = HiveStrip.Load("made68ultra_extra.json").Zones;
     public static readonly (int Code, (int Led, double Strength)[] Leds)[] Blend =
         Made68V2.LoadBlend("made68ultra_extra.json");
 

@@ -24,7 +24,7 @@ internal static class Made68V2
     public const int Vid = 0x3854, Pid = 0x040F;
     public static readonly (KeySlot[] Keys, int Leds, (int Led, int Count)[] Multi) Map = UnitMap.Load("made68v2_map.json");
     public static readonly int SendLeds = HiveStrip.SendLeds(285, "made68v2_extra.json");
-    public static readonly HiveZone[] Zones = HiveStrip.Load("made68v2_extra.json").zones;
+    public static readonly HiveZone[] Zones = HiveStrip.Load("made68v2_extra.json").Zones;
     public static readonly int[][] PreviewEdges = Centauri80.BuildPreviewEdges(Zones);
     public static readonly (int Code, (int Led, double Strength)[] Leds)[] Blend = LoadBlend("made68v2_extra.json");
     /// <summary>按 PID 或产品名匹配，再与 HidFind 找到的设备路径对照。</summary>

@@ -8,5 +8,5 @@ internal static class MchoseG75Pro {
   //机身码 PCSKYLE-FL277
   public static bool IsG75Pro(int? m) => m == 0x115;
   public static bool Present() { var d = F87V1.Find(); return d != null && IsG75Pro(F87V1.Model(d)); }
-  public static readonly KeySlot[] Keys = CMK87.Load("mchose_g75pro_map.json").keys;
+  public static readonly KeySlot[] Keys = CMK87.Load("mchose_g75pro_map.json").Keys;
 }

@@ -7,7 +7,7 @@ internal sealed class Moon75Echo
     readonly Dictionary<int, byte[]> previous = new();
     static bool HasData(ReadOnlySpan<byte> bytes) { foreach (var b in bytes) if (b != 0) return true; return false; }
 
-    public bool Accept(byte[] request, ReadOnlySpan<byte> ack)
+    public bool Accept(byte[] request, Span<byte> ack)
     {
         if (request[1] != 0x2E || ack[7] != 0x55) return true; // 只管成功的 2E 回包
         int len = request[4], off = request[2] | (request[3] << 8);

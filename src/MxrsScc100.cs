@@ -10,5 +10,5 @@ internal static class MxrsScc100 {
   /// True only when F87V1.Find returns a device reporting 0x1CF (463).
   /// </summary>
   public static bool Present() { var d = F87V1.Find(); return d != null && IsSCC100(F87V1.Model(d)); }
-  public static readonly KeySlot[] Keys = CMK87.Load("mxrskey_scc100_map.json").keys;
+  public static readonly KeySlot[] Keys = CMK87.Load("mxrskey_scc100_map.json").Keys;
 }
