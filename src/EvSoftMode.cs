@@ -80,7 +80,7 @@ sealed class EvSoftMode
         {
             // The guard runs before Drain and Write, so a blocked request never reaches the
             // device. It returns null like a timeout, so callers treat it as a failed request.
-            var why = Lio87Proto.Crush80Block(req, OrigRec);
+            var why = Lio87Proto.Crush80Block(req, OrigRec, L);
             if (why is not null) { Log($"拦下没发({why}):{what} {Lio87Proto.Hex(req, 8 + req[4])}"); return null; }
         }
         Drain(s);
@@ -185,7 +185,7 @@ sealed class EvSoftMode
     bool PendingNow(out int p, out byte m)
     {
         var r = Lio87Proto.MigratePending(Settings.String(Key), out var np, out var note, L);
-        if (r is Lio87Proto.Mig.Adopted or Lio87Proto.Mig.Abandoned)
+        if (r is Lio87Proto.Mig.Migrated or Lio87Proto.Mig.Discarded)
         {
             Settings.Set(Key, np);
             Log(note);
@@ -216,16 +216,16 @@ sealed class EvSoftMode
                 if (plan != Lio87Proto.Plan.Apply)
                 {
                     FeProfile = p;
-                    // Resume on a StrictRec model needs a saved full record whose mode byte
+                    // Adopt on a StrictRec model needs a saved full record whose mode byte
                     // matches. Without it nothing could be written back, so the profile is cleared
                     // and takeover declined.
-                    if (plan == Lio87Proto.Plan.Resume && L.StrictRec && OrigRec?[1] != orig)
+                    if (plan == Lio87Proto.Plan.Adopt && L.StrictRec && OrigRec?[1] != orig)
                     {
                         Log("键盘已经是 0xFE、存着原灯效档但原记录整条没存好:不改,停止时也不写回(要换灯效按 Fn + 灯效键)");
                         FeProfile = -1;
                         return null;
                     }
-                    if (plan == Lio87Proto.Plan.Resume)
+                    if (plan == Lio87Proto.Plan.Adopt)
                     {
                         Held = true;
                         Log($"键盘已经是 0xFE(上次没写回),原灯效按存下的 {orig:X2}");

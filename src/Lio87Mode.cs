@@ -131,7 +131,7 @@ namespace DeviceBattery
             var mig = Lio87Proto.MigratePending(Settings.String(Key), out var np, out var note);
             // Only an upgraded or cleared value is written back to settings, so migration happens
             // once.
-            if (mig is Lio87Proto.Mig.Upgraded or Lio87Proto.Mig.Cleared)
+            if (mig is Lio87Proto.Mig.Migrated or Lio87Proto.Mig.Discarded)
             {
                 Settings.Set(Key, np);
                 Log(note);
@@ -156,12 +156,12 @@ namespace DeviceBattery
                     bool had = PendingNow(out int pp, out byte pm);
                     switch (Lio87Proto.Decide(p0, rec[1], had, pp))
                     {
-                        case Lio87Proto.Plan.AlreadyOk:
+                        case Lio87Proto.Plan.Adopt:
                             // 上次没写回:键盘还是 0xFE、存着的 pm 对得上 → 接着用
                             Held = true;
                             Log($"键盘已经是 0xFE(上次没写回),原灯效按存下的 {pm:X2}");
                             return (p0, pm);
-                        case Lio87Proto.Plan.Unsure:
+                        case Lio87Proto.Plan.Skip:
                             Log("键盘已经是 0xFE,但不知道原来的灯效:不改,停止时也不写回(要换灯效按 Fn + 灯效键)");
                             return null;
                         case Lio87Proto.Plan.Apply: break;

@@ -45,6 +45,8 @@ namespace DeviceBattery
         public const int FrameBytes = 128 * 3;        // 0x12 流式灯效帧大小
         public enum Plan { Adopt, Apply, Skip }       // 当前档是不是我们写的,其余写法见 Decide()
         public enum Mig { None, Current, Migrated, Discarded }
+        public enum Hold { Fe, White, PlainA }        // 怎么接管的:切 0xFE(+ 板载颜色白)/ 只把板载颜色改白 / 方式 A 不写
+        public enum RecState { Orig, Fe, FeOld, White, Other } // 读到的记录和存下的原记录比:原样 / 我们写的 FE + 白 / 旧版只写 FE / 只改白 / 别人改过
 
         public static int RecOff(int profile, EvLayout L = null) { return profile * (L ?? EvLayout.Lio87).Stride; }
 
@@ -133,21 +135,21 @@ namespace DeviceBattery
             return null;
         }
 
-        // crush80 的包规则:只发 01 / 02 / 05 / 06,除此之外一律丢弃。
-        // 05 只许 len 1 / 39 / 56、偏移 0;01 / 02 不带参数;06 只许写回原记录(或原记录改 [1] = FE)
+        // crush80 的包规则(StrictRec 布局都照用,长度按布局,默认 crush80):只发 01 / 02 / 05 / 06,除此之外一律丢弃。
+        // 05 只许 len 1 / RecLen / VerifyLen(crush80 = 39 / 56)、偏移 0;01 / 02 不带参数;06 只许写回原记录(或原记录改 [1] = FE)
         // orig = 写回前存的原记录;null 一律拒掉
-        public static string Crush80Block(byte[] p, byte[] orig)
+        public static string Crush80Block(byte[] p, byte[] orig, EvLayout L = null)
         {
             if (p == null || p.Length != 64 || p[0] != 0x04) return "包长 / report ID 不对";
             int sum = 0; for (int i = 3; i < 64; i++) sum += p[i];
             if (p[1] != (byte)sum || p[2] != (byte)(sum >> 8) || p[7] != 0) return "包头不对";
             int cmd = p[3], len = p[4], off = p[5] | (p[6] << 8);
             bool Zero(int from) { for (int i = 8 + from; i < 64; i++) if (p[i] != 0) return false; return true; }
-            var L = EvLayout.Crush80;
+            if (L == null) L = EvLayout.Crush80;
             switch (cmd)
             {
                 case Read:
-                    if ((len != 1 && len != L.RecLen && len != L.VerifyLen) || off != 0 || !Zero(0)) return "05 只许 len 1 / 39 / 56 @ 0";
+                    if ((len != 1 && len != L.RecLen && len != L.VerifyLen) || off != 0 || !Zero(0)) return $"05 只许 len 1 / {L.RecLen} / {L.VerifyLen} @ 0";
                     break;
                 case Begin:
                 case End:
@@ -155,7 +157,7 @@ namespace DeviceBattery
                     break;
                 case Write:
                     if (orig?.Length != L.RecLen) return "06:没有存下的原记录";
-                    if (len != L.RecLen || off != 0 || !Zero(L.RecLen)) return "06 只许 len 39 @ 0";
+                    if (len != L.RecLen || off != 0 || !Zero(L.RecLen)) return $"06 只许 len {L.RecLen} @ 0";
                     var w = p.AsSpan(8, L.RecLen);
                     if (!w.SequenceEqual(orig) && !w.SequenceEqual(WithMode(orig, SoftMode))) return "06 数据既不是原记录也不是原记录改 [1] = FE";
                     break;
@@ -171,6 +173,60 @@ namespace DeviceBattery
             try { return s.Split(' ').Select(x => Convert.ToByte(x, 16)).ToArray(); } catch { return null; }
         }
         public static byte[] WithMode(byte[] rec, byte mode) { var r = (byte[])rec.Clone(); r[1] = mode; return r; }
+
+        // 03 读设备信息(34 字节);不在配置写路白名单里,不走 Pkt
+        public static byte[] InfoPkt()
+        {
+            var p = new byte[64];
+            p[0] = 0x04; p[3] = 0x03; p[4] = 34;
+            int sum = 0; for (int i = 3; i < 64; i++) sum += p[i];
+            p[1] = (byte)sum; p[2] = (byte)(sum >> 8);
+            return p;
+        }
+
+        // ── 板载颜色参与相乘的机型(L.WhiteAt >= 0)──────────────
+        // 灯效号不动,板载颜色 [WhiteAt..WhiteAt+2] 改成 FF FF FF(方式 A 乘白 = 原色)
+        public static byte[] WithWhite(byte[] rec, EvLayout L)
+        {
+            var r = (byte[])rec.Clone();
+            if (L.WhiteAt >= 0) for (int i = 0; i < 3; i++) r[L.WhiteAt + i] = 0xFF;
+            return r;
+        }
+        // 接管要写的记录:灯效 FE + 板载颜色白,一次写入
+        public static byte[] FeTarget(byte[] rec, EvLayout L) { return WithWhite(WithMode(rec, SoftMode), L); }
+        static bool IsWhite(byte[] rec, EvLayout L) { return L.WhiteAt >= 0 && rec.Length >= L.WhiteAt + 3 && rec.Skip(L.WhiteAt).Take(3).All(x => x == 0xFF); }
+
+        // 方式 A 照推颜色就对:板载是彩色(彩色开关非 0)或单色白 —— 这时不切 0xFE、不改颜色
+        public static bool PlainOk(byte[] rec, EvLayout L)
+        {
+            if (rec == null) return false;
+            return (L.ColorFlagAt >= 0 && rec[L.ColorFlagAt] != 0) || IsWhite(rec, L);
+        }
+
+        // 读到的记录是哪种写法留下的(saved = 接管前存下的原记录)
+        public static RecState StateOf(byte[] rec, byte[] saved, EvLayout L)
+        {
+            if (rec == null || saved == null || rec.Length != saved.Length) return RecState.Other;
+            if (rec.SequenceEqual(saved)) return RecState.Orig;
+            if (rec.SequenceEqual(FeTarget(saved, L))) return RecState.Fe;
+            if (rec.SequenceEqual(WithMode(saved, SoftMode))) return RecState.FeOld;
+            if (rec.SequenceEqual(WithWhite(saved, L))) return RecState.White;
+            return RecState.Other;
+        }
+
+        // 推流中确认灯效(d = 05 读到的记录开头):键盘还是不是我们接管的样子。
+        // Fe:灯效还是 FE;White:灯效还是原灯效(orig < 0 = 不知道,不比)且板载颜色还是白;
+        // PlainA 没写过什么,不用让。读不出灯效号算没读到,照推
+        public static bool StillOurs(byte[] d, Hold hold, int orig, EvLayout L)
+        {
+            if (d == null || d.Length < 2) return true;
+            switch (hold)
+            {
+                case Hold.Fe: return d[1] == SoftMode;
+                case Hold.White: return (orig < 0 || d[1] == orig) && (L.WhiteAt < 0 || d.Length < L.WhiteAt + 3 || IsWhite(d, L));
+                default: return true;
+            }
+        }
 
         // 一眼能看的档次,日志里用:00020B EF D2 ...
         public static string Hex(byte[] b, int n = -1) { return b == null ? "(无)" : string.Join(" ", b.Take(n < 0 ? b.Length : Math.Min(n, b.Length)).Select(x => x.ToString("X2"))); }
