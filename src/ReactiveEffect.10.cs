@@ -307,10 +307,11 @@ public static bool NoBaseOverlay(string n) =>
 /// </summary>
 private static ReactiveEffect LoveAmb(string name, Func<double, LoveFx.P, RGB> f)
 {
-    return new ReactiveEffect(name, (now, ps, held, sp, L) => default)
+    var r = new LoveRenderer { f = f, name = name };
+    return new ReactiveEffect(name, r.Render)
     {
         Ambient = true,
-        RenderT = new LoveRenderer { f = f, name = name }.RenderT,
+        RenderT = r.RenderT,
     };
 }
 private static IEnumerable<ReactiveEffect> LoveAll()
