@@ -105,6 +105,8 @@ internal sealed record BatterySpec(string Id, string Name, BatteryFamily Family)
         new("asus-omni", "ROG Omni", BatteryFamily.AsusOmni),
         new("steelseries-apexpro-mini-w1624", "Apex Pro Mini", BatteryFamily.Steel),
         new("steelseries-apexpro-tkl-gen3w1646", "Apex Pro TKL Gen 3", BatteryFamily.Steel),
+        new("razer-bw-v3mini-hs", "BlackWidow V3 Mini HyperSpeed", BatteryFamily.Razer),
+        new("razer-dsv2pro-tkl-hs", "DeathStalker V2 Pro TKL", BatteryFamily.Razer),
     };
 
     public static BatterySpec? Spec(string id) => All.FirstOrDefault(s => s.Id == id);
