@@ -1,5 +1,6 @@
 using HidSharp;
 using System.Threading;
+using Keyboards = DeviceBattery;
 
 namespace DeviceBattery;
 
