@@ -100,6 +100,12 @@ namespace DeviceBattery
             }
             public void ReadExactly(byte[] buf) => s.ReadExactly(buf, 0, buf.Length);
         }
+
+        // devices-n-z
+        extension(Convert)
+        {
+            public static string ToHexString(ReadOnlySpan<byte> b) => BitConverter.ToString(b.ToArray()).Replace("-", "");
+        }
     }
 }
 

@@ -302,6 +302,8 @@ internal sealed class SpeedNova8KLink : IFrameLink
             Time = Math.Max(Time, readyAt); Array.Copy(q.Dequeue(), b, 64); return 64;
         }
         public void Dispose() => Disposed = true;
+        public string Name => "mock";
+        public bool Ready => !Disposed;
         public void Cancel() => Dispose();
     }
 }
