@@ -7,7 +7,7 @@ internal sealed class HpGt06Clock
     /// <summary>
     /// Seconds per frame: 30 fps gives about 0.0333.
     /// </summary>
-    private readonly double Step;
+    internal double Step;
     private readonly System.Func<double> now;
     private readonly System.Action<double> wait;
     public HpGt06Clock(System.Func<double> now, System.Action<double> wait, double fps = 30.0)

@@ -302,5 +302,7 @@ sealed class X98NativeLink : IFrameLink, IFrameGapLink
         }
         public void Cancel() { Disposed = true; }
         public void Dispose() { Disposed = true; }
+        public string Name => "probe";
+        public bool Ready => !Disposed;
     }
 }
