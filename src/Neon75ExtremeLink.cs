@@ -70,7 +70,7 @@ namespace DeviceBattery
             var spontaneous = new byte[65]; for (int i = 0; i < 64; i++) { try { if (stream.Read(spontaneous) <= 0) break; } catch (TimeoutException) { break; } }
             stream.ReadTimeout = 300;
             // Begin rejects code 0, so every key except Fn needs a nonzero code in the map.
-            return new Neon75ExtremeSession(Neon75Extreme.Map.Keys.Select(k => (k.Slot, k.Code > 0 ? k.Code : k.Name == "Fn" ? 0xF101 : 0)).ToArray(), Io);
+            return new Neon75ExtremeSession(Neon75Extreme.Map.keys.Select(k => (k.Slot, k.Code > 0 ? k.Code : k.Name == "Fn" ? 0xF101 : 0)).ToArray(), Io);
         }
         void Open()
         {

@@ -60,7 +60,7 @@ namespace DeviceBattery
             // Air60He has its own lookup, which only accepts an interface whose input reports are
             // 65 bytes long.
             return pid == 0xFEE0
-                ? HidFind.Find(Vid, pid, 0x10000, 0x41, predicate: d => d.GetMaxInputReportLength() == 65)
+                ? HidFind.Find(Vid, pid, 0x10000, 0x41, where: d => d.GetMaxInputReportLength() == 65)
                 : FlAlpha.Find(pid, Vid);
         }
         public static bool Present(int pid)

@@ -23,8 +23,8 @@ namespace DeviceBattery
         /// If the first query finds nothing, a second query filtered by 65 is tried.
         /// </summary>
         public static HidDevice Find(int pid)
-            => HidFind.Find(Vid, pid, 0x10000, null, predicate: d => NameOk(pid, d))
-               ?? HidFind.Find(Vid, pid, null, 65, predicate: d => NameOk(pid, d));
+            => HidFind.Find(Vid, pid, 0x10000, null, where: d => NameOk(pid, d))
+               ?? HidFind.Find(Vid, pid, null, 65, where: d => NameOk(pid, d));
         public static bool Present(int pid) { try { return HidFind.Present(Vid, pid) && Find(pid) is not null; } catch { return false; } }
         public static readonly (KeySlot[] Keys, int Leds, (int, int)[] Extra) Map = UnitMap.Load("qk60he_map.json");
         /// <summary>
@@ -89,7 +89,7 @@ namespace DeviceBattery
         public static HidSharp.HidDevice Find(int pid)
         {
             if (!Pids.Contains(pid)) return null;
-            return HidFind.Find(Vid, pid, 0x10000, 0x41, predicate: d =>
+            return HidFind.Find(Vid, pid, 0x10000, 0x41, where: d =>
             {
                 // The product name must also contain "Nano 68" in any case, and a failing name
                 // read rejects the device.

@@ -42,7 +42,7 @@ sealed class RazerKbLink : IFrameLink
     tid = model.TidOrder[0]; rolling = model.RollTid; // RollTid 的型号一直轮转
     route = new RazerSdkRoute(tag, keys, () => RazerKb.Find(model) != null,
       // 鼠标垫、Firefly Pro 和 0x022B / 0x0244 不走虚拟键
-      virtualKeys: keys is not null && !model.MouseMat && !model.FireflyPro && model.Pid is not (0x022B or 0x0244));
+      eligible: keys is not null && !model.MouseMat && !model.FireflyPro && model.Pid is not (0x022B or 0x0244));
   }
   public bool Connected => dev != null || route.OnSdk;
   public int FrameMs => 30;

@@ -351,6 +351,87 @@ sealed class Spark1Link(bool nd63 = false) : IFrameLink
         Log($"{why}:写回备份颜色 {ok} 键" + (fail > 0 ? $",{fail} 键没等到回包" : "") + (wrote ? ",发送失败(键盘拔了?拔插后会自己回原来的灯效)" : ""));
     }
 
+    /// <summary>
+    /// 发一帧:只发和键盘当前颜色(cur)不同的键,以及上次没等到回包、不知道写没写进去的键(uncertain),
+    /// 变化最大的先发,一包最多 14 键等 AA 回包;时间预算用完就留到下一帧,下一帧从没轮到的那批开始(rot)。
+    /// 帧间至少隔 MinGapMs。
+    /// </summary>
+    public bool Send(byte[] rgb)
+    {
+        lock (io)
+        {
+            if (!EnsureOpen()) return false;
+            if (lastSendAt.IsRunning && lastSendAt.Elapsed.TotalMilliseconds < MinGapMs) Thread.Sleep((int)Math.Ceiling(MinGapMs - lastSendAt.Elapsed.TotalMilliseconds));
+            lastSendAt.Restart();
+            int sentPk = 0;
+            try
+            {
+                Diag(rgb);
+                var pend = new List<(int Diff, byte Key, byte[] Color)>();
+                foreach (var (key, slot) in order)
+                {
+                    // A frame too short for this slot is treated as black.
+                    var c = rgb.Length >= slot * 3 + 3 ? new[] { rgb[slot * 3], rgb[slot * 3 + 1], rgb[slot * 3 + 2] } : new byte[3];
+                    bool unsure = uncertain.Contains(key);
+                    if (!cur.TryGetValue(key, out var was)) { if (unsure) pend.Add((256, key, c)); continue; }
+                    if (unsure || Spark1.Changed(was, c))
+                        pend.Add((unsure ? 256 : Math.Max(Math.Abs(was[0] - c[0]), Math.Max(Math.Abs(was[1] - c[1]), Math.Abs(was[2] - c[2]))), key, c));
+                }
+                pend.Sort((x, y) => y.Diff.CompareTo(x.Diff));
+                // Batches left over from a budget cut go first next time.
+                int batches = (pend.Count + 13) / 14;
+                if (batches > 1) { int r = rot % batches * 14; pend = [.. pend.Skip(r), .. pend.Take(r)]; }
+                var sw = Stopwatch.StartNew();
+                for (var i = 0; i < pend.Count;)
+                {
+                    // Every frame sends at least one packet; the budget cuts the rest.
+                    if (sentPk > 0 && sw.Elapsed.TotalMilliseconds >= FrameBudgetMs) { budgetCut++; rot += i / 14; break; }
+                    var batch = pend.Skip(i).Take(14).Select(t => (t.Key, t.Color)).ToList();
+                    var at = DateTime.UtcNow;
+                    var ack = Ask(0x2A, Spark1.WrMulti(batch, ramPatch), 80, 0xFF, stale);
+                    sentPk++;
+                    stale = false;
+                    // No reply: these keys may or may not be written, so they go again next frame
+                    // and the late reply is drained first.
+                    if (ack == null) { timeouts++; stale = true; writeStalls++; foreach (var (k, _) in batch) uncertain.Add(k); break; }
+                    writeStalls = 0;
+                    ackSum += (DateTime.UtcNow - at).TotalMilliseconds;
+                    if (firstAck) { firstAck = false; Log("第一包回包 " + Hex(ack, 12)); }
+                    foreach (var (k, color) in batch) { cur[k] = [color[0] == 254 ? (byte)253 : color[0], color[1], color[2]]; uncertain.Remove(k); }
+                    i += batch.Count;
+                }
+                if (sentPk > 0) { frames++; pkts += sentPk; maxPk = Math.Max(maxPk, sentPk); }
+                var span = (DateTime.UtcNow - statAt).TotalSeconds;
+                if (span >= 10)
+                {
+                    Log($"10 秒:发了 {frames} 帧({frames / span:0.0} 帧/秒),共 {pkts} 包(最多 {maxPk} 包/帧),超时 {timeouts},没发完留到下一帧 {budgetCut} 次,平均回包 {(pkts > timeouts ? ackSum / (pkts - timeouts) : 0.0):0.0} ms");
+                    Log($"诊断 10 秒:调用 {dCalls} 次,画面在变 {dMoved} 帧(一帧最多变 {dMovedMax} 键),全黑 {dBlack} 帧,和键盘当前颜色最大差 {dGap},推流 {order.Length} 键,Esc {dEsc}");
+                    dCalls = dMoved = dMovedMax = dBlack = dGap = 0;
+                    frames = pkts = timeouts = maxPk = 0; ackSum = 0; budgetCut = 0; statAt = DateTime.UtcNow;
+                    var prgb = Ask(0x18, Spark1.PrgbRead, 300, 0, true);
+                    // The reply keeps its 4-byte header: prgb[43] is the mode byte (pd[39]).
+                    if (prgb != null && prgb.Length >= 45 && prgb[43] != 21)
+                    {
+                        var m = prgb[43];
+                        userLeftCustom = true;
+                        Log($"灯效被换成 mode {m},不是自定义了:写回备份、停推");
+                        Restore("灯效换了");
+                        Drop();
+                        Refuse($"当前灯效 mode {m} 不是 21(自定义),不推", "请先把灯效切成『自定义』，再回来播放", 10);
+                        return false;
+                    }
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log("发送失败,断开重连:" + e.Message);
+                Drop();
+                return false;
+            }
+        }
+    }
+
     public void Release()
     {
         lock (io)

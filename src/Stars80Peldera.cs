@@ -29,7 +29,7 @@ internal static class Stars80Peldera
         Id = Id, Title = "Stars80 V2 · 测试", P = "lights.stars80-v2-peldera.",
         DeviceTag = "VID_342D&PID_E401",
         Keys = Map.Keys, Leds = 105, Present = Present,
-        MakeLink = () => new SignalRgbLink(Find, Map.Keys, 105, "stars80-v2-peldera", highW: true, timing: 115, pace: 21, links: Map.Links),
+        MakeLink = () => new SignalRgbLink(Find, Map.Keys, 105, "stars80-v2-peldera", strict: true, stripStart: 115, stripGroups: 21, follow: Map.Links),
     };
 }
 
@@ -49,6 +49,6 @@ internal static class MW75R4Peldera
         Id = Id, Title = "MW75 R4 · 测试", P = "lights.mw75-r4-peldera.",
         DeviceTag = "VID_7BA1&PID_7501",
         Keys = Map.Keys, Leds = 98, Present = Present,
-        MakeLink = () => new SignalRgbLink(Find, Map.Keys, 98, "mw75-r4-peldera", highW: true, timing: 115, pace: 21, links: Map.Links),
+        MakeLink = () => new SignalRgbLink(Find, Map.Keys, 98, "mw75-r4-peldera", strict: true, stripStart: 115, stripGroups: 21, follow: Map.Links),
     };
 }

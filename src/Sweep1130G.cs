@@ -32,7 +32,7 @@ static class Sweep1130G
     public static readonly Board Ak039 = new()
     {
         Id="ajazz-ak039", Title="AJAZZ AK039 · 测试", P="lights.ajazz-ak039.", DeviceTag="VID_0C45&PID_80D5",
-        Keys=NUT87.Map.Keys, Leds=126, Present=()=>Ak039Find()!=null,
+        Keys=NUT87.Map.Item1, Leds=126, Present=()=>Ak039Find()!=null,
         MakeLink=()=>new F87V2Link("ajazz-ak039", Ak039Find, 9, true, 60, (byte)0, null),
     };
 

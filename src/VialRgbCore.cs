@@ -40,13 +40,13 @@ namespace DeviceBattery {
     public static int ViaVersion(byte[] r) =>
       r is null || r.Length < 3 || r[0] != 1 ? -1 : (r[1] << 8) | r[2];
 
-    // Keyboard info reply: 32-bit hash + eight flag bytes.
-    public static (int Hash, byte[] Flags)? VialInfo(byte[] r) =>
+    // Keyboard info reply: 32-bit Vial protocol version + the eight-byte keyboard uid.
+    public static (int Proto, byte[] Uid)? VialInfo(byte[] r) =>
       r is null || r.Length < 12 ? null :
         (r[0] | (r[1] << 8) | (r[2] << 16) | (r[3] << 24), r[4..12]);
 
-    // (fxMax, brightMax) from a data reply with value id = info (0x40).
-    public static (int FxMax, int BrightMax)? RgbInfo(byte[] r) =>
+    // (VialRGB protocol version, maximum brightness) from a data reply with value id = info (0x40).
+    public static (int Proto, int MaxV)? RgbInfo(byte[] r) =>
       r is null || r.Length < 5 || r[0] != 8 || r[1] != 0x40 ? null :
         (r[2] | (r[3] << 8), r[4]);
 

@@ -7,7 +7,7 @@ internal sealed class WelnoraByv3Driver : WelnoraOBDriver
     /// <summary>
     /// This layer list is a default; the session reports the layers actually read.
     /// </summary>
-    public WelnoraByv3Driver(WelnoraByv3Model m) : base("byv3-" + m.Id, m.Title + "(实验)", "byv3", "只支持插线;只改当前板载配置(不切配置);层数按键盘实际读出", m.Boards, Verified: false,
+    public WelnoraByv3Driver(WelnoraByv3Model m) : base("byv3-" + m.Id, m.Title + "(实验)", "byv3", "只支持插线;只改当前板载配置(不切配置);层数按键盘实际读出", m.Boards, false,
         new[] { 0, 1, 2, 4, 5, 6 }.Select(WelnoraK916.LayerDef).ToList()) => this.m = m;
     public override bool Matches(int vid, int pid, string? product)
     {

@@ -42,7 +42,7 @@ namespace DeviceBattery
         public static readonly Board Board = new Board
         {
             Id = "welnora-f87s", Title = "F87S 8K · 测试", P = "lights.welnora-f87s.",
-            DeviceTag = "VID_38A6&PID_2908", Keys = F87V2.Map.Keys, Leds = 112,
+            DeviceTag = "VID_38A6&PID_2908", Keys = F87V2.Map.Item1, Leds = 112,
             MakeLink = () => new F87V2Link("welnora-f87s", Find),
             Present = Present
         };

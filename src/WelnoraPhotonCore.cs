@@ -21,7 +21,7 @@ internal sealed class WelnoraPhotonSession : IWelnoraOBSession
 
     public WelnoraPhotonSession(WelnoraPhotonModel m, Action<string> log)
     {
-        var dev = WelnoraOBHid.Find(m.Vid, m.Pid, usagePage: 0xFF00, minInput: 65, nameOk: m.Name)
+        var dev = WelnoraOBHid.Find(m.Vid, m.Pid, 0xFF000001u, 65, null, m.Name)
                   ?? throw OnboardException.NoDevice(m.Title + "(插线,FF00 设置接口)");
         port = new WelnoraOBPort(dev);
         ver = m.Ver; Vid = m.Vid; Pid = m.Pid;
@@ -32,7 +32,7 @@ internal sealed class WelnoraPhotonSession : IWelnoraOBSession
         // before rethrowing.
         try { Handshake(); }
         catch { port.Dispose(); throw; }
-        log($"[改键] 打开 {DeviceName}(photonLink {(ver == PhotonVer.V120 ? "1.2.1" : "1.5.6")},{rows} 行 × {cols} 列)");
+        log($"[改键] 打开 {DeviceName}(photonLink {(ver == PhotonVer.V121 ? "1.2.1" : "1.5.6")},{rows} 行 × {cols} 列)");
     }
 
     public void Dispose() => port.Dispose();
@@ -62,16 +62,16 @@ internal sealed class WelnoraPhotonSession : IWelnoraOBSession
 
     private void Handshake()
     {
-        var si = Ask(WelnoraPhoton.Sync(ver));
+        var si = Ask(WelnoraPhoton.Sync(ver, 1));
         syncRaw = [.. si.Take(64)];
         // The row and column counts sit at different SYNC offsets depending on the protocol
         // version.
-        var (ri, ci) = ver != PhotonVer.V120 ? (49, 50) : (56, 57);
+        var (ri, ci) = ver != PhotonVer.V121 ? (49, 50) : (56, 57);
         // Only 1..16 rows and 1..32 columns are accepted.
         if (si.Length <= ci || si[ri] == 0 || si[ri] > 16 || si[ci] == 0 || si[ci] > 32)
             throw OnboardException.Refused("SYNC 读不出行列数(" + Hex(si, 60) + "),先不开放");
         rows = si[ri]; cols = si[ci];
-        if (ver == PhotonVer.V120)
+        if (ver == PhotonVer.V121)
         {
             // 键表固定 17 列。
             if (cols > 17) throw OnboardException.Refused($"列数 {cols} 超过键表的 17 列");

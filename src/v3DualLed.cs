@@ -20,7 +20,7 @@ internal interface IWelnoraOBSession : IDisposable
     byte[] ReadDefaults(int code);
     List<WelnoraOBBlob> Extras(Action<string>? log);
     void WriteLayer(int code, byte[] old, byte[] neu, List<int> slots, Action<string>? log = null);
-    MKKey? ToMK(byte[] raw, int slot, int layer, byte[] defaultRaw);
+    MKKey ToMK(byte[] raw, int slot, int layer, byte[] defaultRaw);
     byte[]? FromMK(MKKey k, int slot, int layer, byte[] defaultRaw);
     bool RawEditable(byte[] raw);
 }
