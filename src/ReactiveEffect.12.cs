@@ -7,15 +7,15 @@ public sealed partial class ReactiveEffect
 {
     /// <summary>晃灯链:圈数。</summary>
     private static EffectOpt OLampChainLaps => _oLcLaps ??= new("lights.lampChain.laps", "圈数", OptKind.Range, "2", 1, 4, 1,
-    "圈", group: "彩虹");
+    "圈", Group: "彩虹");
 
     private static EffectOpt OLampChainCMode => _oLcCMode ??= new("lights.lampChain.cmode", "颜色模式", OptKind.Choice, "0", 0, 1, 0.05,
-        "", ["彩虹", "自定义多色"], tip: ["彩虹七色顺着灯珠走线流动", "在你挑的几种颜色之间按顺序渐变，首尾相接"], group: "颜色");
+        "", ["彩虹", "自定义多色"], Hints: ["彩虹七色顺着灯珠走线流动", "在你挑的几种颜色之间按顺序渐变，首尾相接"], Group: "颜色");
 
     private static EffectOpt OLampChainColors => _oLcColors ??= new("lights.lampChain.colors", "颜色顺序", OptKind.ColorList,
         "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF", 2, 8, 0.05, "",
-        showIf: ("lights.lampChain.cmode", "1"), group: "颜色",
-        presets: [("默认", "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF"),
+        When: ("lights.lampChain.cmode", "1"), Group: "颜色",
+        Presets: [("默认", "#FF2D6F,#FFB020,#22E6A8,#2F7BFF,#B04DFF"),
                   ("冰霓虹", "#1EE6FF,#3264FF,#8A2EFF,#F23CE0")]);
 
     private static EffectOpt[] LampChainOpts => [OLampChainSpeed, OLampChainDir, OLampChainLaps, OLampChainCMode, OLampChainColors];
@@ -37,9 +37,9 @@ public sealed partial class ReactiveEffect
     private static IEnumerable<ReactiveEffect> LampChainAll()
     {
         // The plain render passes no transform (default) and no dy.
-        yield return new("灯珠彩虹", (now, _, _, sp, L) => LampChainRender(now, sp, L, default, null))
-        { Ambient = true, RenderT = (now, sp, L, tr) => LampChainRender(now, sp, L, tr, null),
-          RenderDual = (now, _, _, sp, L, tr, dy) => LampChainRender(now, sp, L, tr, dy) };
+        yield return new("灯珠彩虹", (now, _, _, sp, L) => LampChainFrame(now, sp, L, default, null))
+        { Ambient = true, RenderT = (now, sp, L, tr) => LampChainFrame(now, sp, L, tr, null),
+          RenderDual = (now, _, _, sp, L, tr, dy) => LampChainFrame(now, sp, L, tr, dy) };
     }
 
     // ── 爱心造型:给特效「爱心」用的 ──
@@ -50,10 +50,10 @@ public sealed partial class ReactiveEffect
         // The cache is keyed by the array instance, and the signature check catches a changed
         // layout in the same array.
         if (loveShowLays.TryGetValue(L, out var hit) && hit.Sig == Sig) return hit.K;
-        var spans = L.Select(k => Score(k.Code)).OrderBy(v => v).ToArray();
+        var spans = L.Select(k => (double)k.Rect.Height).OrderBy(v => v).ToArray();
         // For example, spans 30, 32, 40 give the median 32, so u is 32 × 1.03 = 32.96.
         double u = Math.Max(1, (spans.Length == 0 ? 32 : spans[spans.Length / 2]) * 1.03);   // 取中位数 × 1.03(无键时按 32),至少 1
-        var K = L.Select(k => LoveShow.Of(StHalf(k.Code), Score(k.Code), k.Rect.Left + k.Rect.Width / 2.0, k.Rect.Top + k.Rect.Height / 2.0, u)).ToArray();
+        var K = L.Select(k => new LoveShow.Key(k.Code, k.Name, k.Rect.Left / u, k.Rect.Top / u, k.Rect.Width / u, k.Rect.Height / u)).ToArray();
         loveShowLays.AddOrUpdate(L, new LoveShowLay { Sig = Sig, K = K });
         return K;
     }
@@ -85,7 +85,7 @@ public sealed partial class ReactiveEffect
     {
         // PalFams is checked before the "·" split, so a listed family takes precedence. A name
         // with no "·" and no family match has no mono version.
-        foreach (var f in PalFams) if (n == f.F || n.StartsWith(f.Pre, StringComparison.Ordinal)) return f.F;
+        foreach (var f in PalFams) if (n == f.Item1 || n.StartsWith(f.Item2, StringComparison.Ordinal)) return f.Item1;
         int i = n.IndexOf('·'); return i < 0 ? null : n[..i];
     }
 
@@ -161,11 +161,11 @@ public sealed partial class ReactiveEffect
             var br = b.Render;
             var rt = b.RenderT;
             var rd = b.RenderDual;
-            return new ReactiveEffect(b.Name, (now, ps, held, sp, L) => LavaFilter(br(now, ps, held, sp, L)))
+            return new ReactiveEffect(b.Name, (now, ps, held, sp, L) => DimBlue(br(now, ps, held, sp, L)))
             {
                 Ambient = b.Ambient, Music = b.Music,
-                RenderT = rt == null ? null : (now, sp, L, t) => LavaFilter(rt(now, sp, L, t)),
-                RenderDual = rd == null ? null : (now, ps, held, sp, L, t, dy) => LavaFilter(rd(now, ps, held, sp, L, t, dy))
+                RenderT = rt == null ? null : (now, sp, L, t) => DimBlue(rt(now, sp, L, t)),
+                RenderDual = rd == null ? null : (now, ps, held, sp, L, t, dy) => DimBlue(rd(now, ps, held, sp, L, t, dy))
             };
         }).ToList();
         // Sorting by key with ordinal comparison makes the appended mono entries come out in the
@@ -193,89 +193,89 @@ public sealed partial class ReactiveEffect
 
     // ── 自然物系列(野性) ──
     private static EffectOpt ONatSnowSpeed => _oNatSnowSpeed ??= new("lights.nature.snow.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>雪量:倍数。</summary>
     private static EffectOpt ONatSnowDens => _oNatSnowDens ??= new("lights.nature.snow.dens",
-    "雪量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "雪花");
+    "雪量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "雪花");
 
     /// <summary>积雪:开关。</summary>
-    private static EffectOpt ONatSnowPile => _oNatSnowPile ??= new("lights.nature.snow.pile", "积雪", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "雪花");
+    private static EffectOpt ONatSnowPile => _oNatSnowPile ??= new("lights.nature.snow.pile", "积雪", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "雪花");
 
     /// <summary>细雨·速度:倍数。</summary>
     private static EffectOpt ONatRainSpeed => _oNatRainSpeed ??= new("lights.nature.rain.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>细雨·雨量:倍数(密度)。</summary>
     private static EffectOpt ONatRainDens => _oNatRainDens ??= new("lights.nature.rain.dens",
-    "雨量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "雨");
+    "雨量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "雨");
 
     /// <summary>细雨·远处闪电:开关。</summary>
-    private static EffectOpt ONatRainBolt => _oNatRainBolt ??= new("lights.nature.rain.bolt", "远处闪电", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "雨");
+    private static EffectOpt ONatRainBolt => _oNatRainBolt ??= new("lights.nature.rain.bolt", "远处闪电", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "雨");
 
     /// <summary>森林·速度:倍数。</summary>
     private static EffectOpt ONatForestSpeed => _oNatForestSpeed ??= new("lights.nature.forest.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>森林·萤火虫:数量倍率。</summary>
     private static EffectOpt ONatForestFly => _oNatForestFly ??= new("lights.nature.forest.fly",
-    "萤火虫数量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "林间");
+    "萤火虫数量", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "林间");
 
     /// <summary>森林·斜阳光斑:开关。</summary>
-    private static EffectOpt ONatForestSun => _oNatForestSun ??= new("lights.nature.forest.sun", "斜阳光斑", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "林间");
+    private static EffectOpt ONatForestSun => _oNatForestSun ??= new("lights.nature.forest.sun", "斜阳光斑", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "林间");
 
     /// <summary>蓝色海浪·速度:倍数。</summary>
     private static EffectOpt ONatOceanSpeed => _oNatOceanSpeed ??= new("lights.nature.ocean.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>蓝色海浪·白沫:倍率(上限 1.5)。</summary>
     private static EffectOpt ONatOceanFoam => _oNatOceanFoam ??= new("lights.nature.ocean.foam",
-    "白沫", OptKind.Range, "1", 0, 1.5, DiagHold, "倍", group: "海浪");
+    "白沫", OptKind.Range, "1", 0, 1.5, DiagHold, "倍", Group: "海浪");
 
     /// <summary>绿色代码雨·速度:倍数。</summary>
     private static EffectOpt ONatCodeSpeed => _oNatCodeSpeed ??= new("lights.nature.code.speed",
-    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "时间");
+    "速度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "时间");
 
     /// <summary>绿色代码雨·密度。</summary>
     private static EffectOpt ONatCodeDens => _oNatCodeDens ??= new("lights.nature.code.dens",
-    "密度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", group: "代码雨");
+    "密度", OptKind.Range, "1", CcFlashWhite, 2, DiagHold, "倍", Group: "代码雨");
 
     /// <summary>绿色代码雨·拖尾:倍率(区间 0.5‥2)。</summary>
     private static EffectOpt ONatCodeTrail => _oNatCodeTrail ??= new("lights.nature.code.trail",
-    "拖尾长度", OptKind.Range, "1", 0.5, 2, DiagHold, "倍", group: "代码雨");
+    "拖尾长度", OptKind.Range, "1", 0.5, 2, DiagHold, "倍", Group: "代码雨");
 
     /// <summary>自然物系列:夜雪、细雨、森林、海浪、代码雨;时间乘速度倍率,其余参数逐帧读 Opt。</summary>
     private static IEnumerable<ReactiveEffect> NatureAll()
     {
-        yield return TrendAmb("夜雪", 1e6, NatureFn((t, g) => NatureFx.Snow(t * F(ONatSnowSpeed), g,
-            F(ONatSnowDens), OptOn(ONatSnowPile))));
+        yield return TrendAmb("夜雪", 1e6, NatureFrame((t, g) => NatureFx.Snow(t * ClampOptD(ONatSnowSpeed), g,
+            ClampOptD(ONatSnowDens), OptOn(ONatSnowPile))));
 
-        yield return TrendAmb("细雨", 1e6, NatureFn((t, g) => NatureFx.Rain(t * F(ONatRainSpeed), g,
-            F(ONatRainDens), OptOn(ONatRainBolt))));
+        yield return TrendAmb("细雨", 1e6, NatureFrame((t, g) => NatureFx.Rain(t * ClampOptD(ONatRainSpeed), g,
+            ClampOptD(ONatRainDens), OptOn(ONatRainBolt))));
 
-        yield return TrendAmb("森林", 1e6, NatureFn((t, g) => NatureFx.Forest(t * F(ONatForestSpeed), g,
-            F(ONatForestFly), OptOn(ONatForestSun))));
+        yield return TrendAmb("森林", 1e6, NatureFrame((t, g) => NatureFx.Forest(t * ClampOptD(ONatForestSpeed), g,
+            ClampOptD(ONatForestFly), OptOn(ONatForestSun))));
 
-        yield return TrendAmb("蓝色海浪", 1e6, NatureFn((t, g) => NatureFx.Ocean(t * F(ONatOceanSpeed), g, F(ONatOceanFoam))));
+        yield return TrendAmb("蓝色海浪", 1e6, NatureFrame((t, g) => NatureFx.Ocean(t * ClampOptD(ONatOceanSpeed), g, ClampOptD(ONatOceanFoam))));
 
-        yield return TrendAmb("绿色代码雨", 1e6, NatureFn((t, g) => NatureFx.Code(t * F(ONatCodeSpeed), g,
-            F(ONatCodeDens), F(ONatCodeTrail))));
+        yield return TrendAmb("绿色代码雨", 1e6, NatureFrame((t, g) => NatureFx.Code(t * ClampOptD(ONatCodeSpeed), g,
+            ClampOptD(ONatCodeDens), ClampOptD(ONatCodeTrail))));
     }
 
     // ── 宠物系列 ──
     /// <summary>宠物配色:每只宠物一份,选项来自 PetFx.SkinNames。</summary>
     private static EffectOpt[] OPetSkin => _oPetSkin ??= [.. PetFx.Ids.Select((id, i) => new EffectOpt(
         "lights.pet." + id + ".skin", "配色", OptKind.Choice, "0", 0, 1, 0.05,
-        "", PetFx.SkinNames[i], group: "外观"))];
+        "", PetFx.SkinNames[i], Group: "外观"))];
 
     /// <summary>宠物背景:0 柔光 / 1 全黑。</summary>
     private static EffectOpt[] OPetBg => _oPetBg ??= [.. PetFx.Ids.Select(id => new EffectOpt(
         "lights.pet." + id + ".bg", "背景", OptKind.Choice, "0", 0, 1, 0.05,
-        "", ["柔光", "全黑"], tip: ["带一点氛围底色和小场景（雪地、荷叶、星星…）", "只亮小动物，其余全黑"], group: "外观"))];
+        "", ["柔光", "全黑"], Hints: ["带一点氛围底色和小场景（雪地、荷叶、星星…）", "只亮小动物，其余全黑"], Group: "外观"))];
 
     /// <summary>宠物按键互动:开关。</summary>
     private static EffectOpt[] OPetReact => _oPetReact ??= [.. PetFx.Ids.Select(id => new EffectOpt(
-        "lights.pet." + id + ".react", "按键互动", OptKind.Toggle, "1", 0, 1, 0.05, "", group: "互动"))];
+        "lights.pet." + id + ".react", "按键互动", OptKind.Toggle, "1", 0, 1, 0.05, "", Group: "互动"))];
 
     /// <summary>每只宠物的名字与它的三个 Opt(配色、背景、按键互动)。</summary>
     private static IEnumerable<(string Name, EffectOpt[] Opts)> PetOpts()

@@ -113,9 +113,11 @@ public sealed partial class ReactiveEffect {
     static double MusTop => MusGeo.Current.Rows - 1;
 
     //音乐类效果共用外壳
-    static ReactiveEffect Mus(string name, MusFn f) => new(name, (t, nx, ny, k) => f(global::DeviceBattery.Music.Load(), t, nx, ny, k)) {
-        Ambient = true, Music = true
-    };
+    static ReactiveEffect Mus(string name, MusFn f)
+    {
+        var run = new MusRun { f = f };
+        return new(name, run.RenderKeys) { Ambient = true, Music = true, RenderT = run.Render };
+    }
 
     static double C01(double v) => Math.Max(0, Math.Min(1, v));
 
@@ -281,7 +283,7 @@ public sealed partial class ReactiveEffect {
         try { return body(); } finally { ccOvName = on; ccOv = oc; }
     }
 
-    public static RGB CustomColor(string n) => ccOvName != null && ccOvName == n ? ccOv : ccCache.GetOrAdd(n, key => KX.EffParam(key, RGB.White));
+    public static RGB CustomColor(string n) => ccOvName != null && ccOvName == n ? ccOv : ccCache.GetOrAdd(n, ReadCustomColor);
 
     public static string CustomHex(string n) {
         var c = CustomColor(n); return $"#{(int)Math.Round(c.R * 255):X2}{(int)Math.Round(c.G * 255):X2}{(int)Math.Round(c.B * 255):X2}";

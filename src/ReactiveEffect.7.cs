@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Globalization;
 using System.Text.Json;
-using static DeviceBattery.KeyboardEffect;
 
 namespace DeviceBattery;
 
@@ -299,7 +298,7 @@ public sealed partial class ReactiveEffect
         ("代码雨", "代码雨·", "新版", ["#021A07", "#16C24A", "#B8FFC8"]),
     ];
     /// <summary>名字解析：(族名, 族键, 配色名)；不属任何族时为 null。</summary>
-    public static (string, string, string)? Family(string name)
+    public static (string family, string key, string var)? Family(string name)
     {
         // First match wins. "烈焰之眼·原版" is listed ahead of "烈焰之眼" because it also starts with that
         // entry's "烈焰之眼·" prefix and would otherwise resolve to palette "原版". Here the family key
@@ -314,6 +313,19 @@ public sealed partial class ReactiveEffect
             if (f.Item1 == head) return (head, f.Item2, name[(dot + 1)..]);
         return null;
     }
+    /// <summary>
+    /// The colours a family variant's palette turns through: its family's own colours for the family's
+    /// default variant, else the named palette its suffix picks; null when the name has no palette.
+    /// </summary>
+    public static string[]? Rotator(string name)
+    {
+        if (Family(name) is not { } f) return null;
+        foreach (var e in PalFams)
+            if (e.Item1 == f.family && e.Item3 == f.var) return e.Item4;
+        return Palettes.FirstOrDefault(p => p.Name == f.var).Colors;
+    }
+    /// <summary>Swatch colours shown for a variant; empty when it has no palette.</summary>
+    public static string[] ColorSwatches(string name) => Rotator(name) ?? [];
     /// <summary>某效果的配色变体；无则为空。</summary>
     public static ReactiveEffect[] Variants(string prefix) =>
         VariantMap.TryGetValue(prefix, out var v) ? v : [];

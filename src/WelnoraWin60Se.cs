@@ -487,14 +487,14 @@ internal static class WelnoraWin60SeProto
     }
 
     /// <summary>回包前几字节的会话号 / cmd / sub 是否和发出去的一样(05 还核行号)。</summary>
-    public static bool IsReply(ReadOnlySpan<byte> r, byte[] p) =>
+    public static bool IsReply(Span<byte> r, byte[] p) =>
         r.Length >= 5 && r[0] == p[0] && r[1] == p[1] && r[2] == p[2] && (p[1] != 5 || r[4] == p[4]);
 
     /// <summary>SYNC 回包:第 49 字节是行数、第 50 字节是列数。</summary>
-    public static bool SyncOk(ReadOnlySpan<byte> r) => r.Length > 50 && r[49] == Rows && r[50] == Cols;
+    public static bool SyncOk(Span<byte> r) => r.Length > 50 && r[49] == Rows && r[50] == Cols;
 
     /// <summary>LedRow 回包:从 r[5] 起的 14 字节要和实测表一致。</summary>
-    public static bool MaskOk(ReadOnlySpan<byte> r, int row) => r.Length >= PerPage &&
+    public static bool MaskOk(Span<byte> r, int row) => r.Length >= PerPage &&
         r.Slice(5, Cols).SequenceEqual(Masks[row]);
 
     /// <summary>实测各行灯掩码(2 有灯 / 0 无灯)。</summary>

@@ -14,7 +14,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
 {
     private readonly XsydKM.Model m = model;
     public readonly (int Ui, int Code)[] Keys =
-        XsydKMMap.Load(model.Map).Where(k => Rc(k.Ui) != null).ToArray();
+        XsydKMMap.Load(model.Map).Where(k => Rc(k.slot) != null).ToArray();
     public string Id => "xsyd-" + m.Id;
     public string Title => m.Title + "(实验)";
     public bool Matches(int vid, int pid, string product) => vid == m.Vid && pid == m.Pid && !NeverVids.Contains(vid);
@@ -51,7 +51,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
         {
             Kind = kind, Board = m.Id, Vid = m.Vid, Pid = m.Pid, Product = l.Product, Serial = l.Serial, Created = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             Info = Convert.ToHexString(info.Take(64).ToArray()), System = sys, Config = cur, ConfigCount = count, Layers = layers, Defaults = defaults,
-            MacroSpace = mac?.Space, Macros = mac?.Items,
+            MacroSpace = mac?.space, Macros = mac?.macros,
         };
     }
 
@@ -69,7 +69,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
         return hit * 10 >= keys.Length * 6 ? null : $"第 0 层只有 {hit} / {keys.Length} 个键和 Peldera 键位表对得上,可能键位表不对,先不开放";
     }
 
-    public (int Saved, bool New) EnsureFactory(Action<string> log)
+    public (int Layers, bool Created) EnsureFactory(Action<string> log)
     {
         // An existing file counts as saved and is not re-read. Its validity is checked only when
         // Factory() loads it.
@@ -89,7 +89,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
     }
 
     /// <summary>读当前系统 + 当前配置的 4 层,以及这套系统的出厂表(读得到的话)。</summary>
-    public (string Source, MKKey[][] Layers, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
+    public (string Title, MKKey[][] Keys, MKKey[][]? Defaults) ReadAll(int profile, Action<string> log)
     {
         if (profile != 0) throw OnboardException.Refused("只能读键盘当前的板载配置");
         return Session(log, l =>
@@ -186,7 +186,7 @@ internal sealed class XsydOnboardDriver(XsydKM.Model model) : IOnboardKeymapDriv
     public OnboardResult RestoreFactory(Action<string> log) => Restore(Factory(), log);
     public OnboardResult Restore(string path, Action<string> log) => Restore(Mine(XsydKMBackup.Load(path)) ?? throw OnboardException.Refused("这不是 " + m.Title + " 的备份"), log);
 
-    public (string Kind, int Count)? Inspect(string path)
+    public (string Kind, int Layers)? Inspect(string path)
     {
         // Count is always 1, since each file holds one snapshot.
         try { var b = Mine(XsydKMBackup.Load(path)); return b == null ? null : (b.Kind, 1); } catch { return null; }
