@@ -134,10 +134,12 @@ internal abstract class CorsairLink(string tag) : IFrameLink
 internal sealed class CorsairK70Link : CorsairLink
 {
     readonly Corsair.Map map = Corsair.K70Map;
+    readonly Func<HidDevice?> find = Corsair.K70Find;
 
     public CorsairK70Link() : base("corsair-k70mk2") { }
+    public CorsairK70Link(Corsair.Map map, string tag, Func<HidDevice?> find) : base(tag) { this.map = map; this.find = find; }
 
-    protected override HidDevice? FindDev() => Corsair.K70Find();
+    protected override HidDevice? FindDev() => find();
     protected override byte[] HwFrame(byte[] rgb) => Corsair.HwFrame(map, rgb);
 
     static byte[] Pad(params byte[] b) { var r = new byte[64]; Array.Copy(b, r, Math.Min(64, b.Length)); return r; }

@@ -98,7 +98,7 @@ internal static class Corsair {
     }
 
     // 按 PID 列表逐个找输出报告够大的那个 HID 接口
-    static HidDevice? Find(int[] pids, uint usage) {
+    internal static HidDevice? Find(int[] pids, uint usage) {
         foreach (var pid in pids) {
             var d = HidFind.Find(Vid, pid, usage, null, null, p => {
                 // Needs at least 65 bytes: a 64-byte packet plus the report ID. An interface that

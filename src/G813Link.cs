@@ -555,7 +555,7 @@ internal sealed class G813Link : IFrameLink
         if (q is null || q.Length < 7 || q[2] != batIdx || q[4] > 100) return;
         var pct = q[4];
         var charging = q[6] is 1 or 2;
-        BatteryTap.Shared.Note("logi-g515", BatteryFamily.LightspeedKeyboard, new BatteryValue(pct, charging), g515Name.Length > 0 ? g515Name : G515Name ?? "G515");
+        BatteryTap.Shared.Note("logi-g515", BatteryFamily.G515Link, new BatteryValue(pct, charging), g515Name.Length > 0 ? g515Name : G515Name ?? "G515");
     }
 
     public static bool OwnsReceiver(string devicePath)

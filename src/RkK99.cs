@@ -22,6 +22,16 @@ internal static class RkK99 {
         try { return HidFind.Present(Vid, pid) && Find(pid) != null; } catch { return false; }
     }
 
+    /// <summary>A049 is the K99 behind its 2.4G receiver: frames go between boundary packets 01 / 02.</summary>
+    public static bool Wireless(int pid) => pid == Pids[1];
+
+    /// <summary>Frame boundary on the receiver: 01 opens a frame, 02 closes it (all other bytes zero).</summary>
+    public static byte[] Boundary(int edge) { var p = new byte[65]; p[1] = 0x55; p[2] = (byte)(edge == 1 ? 1 : 2); return p; }
+
+    /// <summary>The 07 key table read through the receiver holds every key code of the K99 map.</summary>
+    public static bool LooksLikeK99(Dictionary<int, List<int>> t, (int Code, int Slot)[] keys)
+        => keys.Any(k => k.Code > 0) && keys.Where(k => k.Code > 0).All(k => t.ContainsKey(k.Code));
+
     public static bool Lightbox => Settings.Bool("lights.rk-k99.lightbox", true);
 
     /// 没设置过就是 null

@@ -82,7 +82,7 @@ static class TunerExact
                 Present = () => Find(pid) != null,
                 MakeLink = () => Firmware != null ? new Cmk87Link(Vid, pid, Array.Empty<(int, int)>(), null, Firmware, null, Leds)
                     : Report != 0 ? new Vgn98Link(ev, id, () => Find(pid))
-                    : new F98WiredLink(() => Find(pid), keys, id, pollMax: 8, slots: Slots)
+                    : new F98WiredLink(() => Find(pid), keys, id, packets: 8, frameLights: Slots)
             };
         }
     }

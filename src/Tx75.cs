@@ -65,7 +65,7 @@ internal static class Tx75
 {
     public const string Id = "asus-tx75";
     public static readonly (KeySlot[] Keys, int LedCount, (int FromSlot, int ToSlot)[] Extra) Map = UnitMap.Load("asus_tx75_map.json");
-    public static readonly HiveZone[] Zones = HiveStrip.Load("asus_tx75_map.json").zones;
+    public static readonly HiveZone[] Zones = HiveStrip.Load("asus_tx75_map.json").Zones;
     public static readonly string[] StripNotes =
     {
         "跟随灯效：灯条显示离它最近的按键的颜色。其他模式由 Peldera 实时生成，只在软件控灯模式里生效，停止后回到键盘原来的灯效。",

@@ -228,6 +228,8 @@ internal static class MiscFlAlphaProto
     public static readonly HashSet<byte> Forbidden = new() { 0xEE, 0x06, 0x04, 0x0b, 0x0d, 0x0e, 0xA1, 0xA3, 0xA5, 0xA7, 0xB1, 0xB4, 0xA8, 0xA9, 0xAA, 0xC2, 0xC3, 0xC4, 0xF2, 0x5F, 0x80, 0x81, 0x82, 0x83, 0x84, 0x10, 0x11, 0x01, 0x02, 0xDD, 0xDE, 0xDF };
     /// <summary>4 层标签。</summary>
     public static readonly string[] LayerNames = { "Win 默认层", "Win Fn 层", "Mac 默认层", "Mac Fn 层" };
+    /// <summary>NuPhy 的 4 层:主层和 3 个 Fn 层,没有 Mac 层。</summary>
+    public static readonly string[] NuPhyLayerNames = { "主层", "Fn1 层", "Fn2 层", "Fn3 层" };
 }
 
 internal sealed class MiscFlAlphaSpec

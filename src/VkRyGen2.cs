@@ -9,6 +9,13 @@ namespace DeviceBattery;
 
 internal sealed record RyGen2Target(string Tag, HashSet<int> Dids, Func<HidDevice> Find, string Hint)
 {
+    /// <summary>Settings the boards give their target: rear strip on the r3 firmware, key pairs that mirror each other,
+    /// stop-only restore and a required stream (Akko Air01).</summary>
+    public bool RearRGB { get; init; }
+    public (int, int)[] Mirror { get; init; } = [];
+    public bool StopOnly { get; set; }
+    public bool RequireStream { get; set; }
+
     public void Log(string s)
     {
         try
