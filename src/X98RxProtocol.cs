@@ -42,22 +42,6 @@ internal static class X98RxProtocol
         return frames;
     }
 
-    /// <summary>GT06 packets in 56-byte sections: [09][cmd][param][0][sections][index][count][data][sum to FF].</summary>
-    static List<byte[]> Pack(byte cmd, byte param, IReadOnlyList<byte> data)
-    {
-        int sections = Math.Max(1, (data.Count + 55) / 56);
-        var packets = new List<byte[]>();
-        for (int s = 0; s < sections; s++)
-        {
-            int offset = s * 56, count = Math.Min(56, data.Count - offset);
-            var p = new byte[64]; p[0] = HpGt06Protocol.Rid; p[1] = cmd; p[2] = param; p[4] = (byte)sections; p[5] = (byte)s; p[6] = (byte)count;
-            for (int i = 0; i < count; i++) p[7 + i] = data[offset + i];
-            p[63] = (byte)(0xFF - (p.Take(63).Sum(b => b) & 0xFF));
-            packets.Add(p);
-        }
-        return packets;
-    }
-
     /// <summary>Read-only 82 query (param 1 = UUID).</summary>
     public static List<byte[]> Query(byte param, ref int sync) => Frames(HpGt06Protocol.Pack(0x82, param, Array.Empty<byte>()), ref sync);
 
@@ -74,7 +58,7 @@ internal static class X98RxProtocol
     {
         bool ok = ids.SequenceEqual([CalId]) || ids.Length is >= 1 and <= 10 && ids.All(KeyIds.Contains) && ids.Distinct().Count() == ids.Length;
         if (!ok) throw new ArgumentException("X98 A1 id list");
-        return Frames(Pack(0xA1, 0, ids.SelectMany(i => new[] { (byte)(i >> 8), (byte)i }).ToArray()), ref sync);
+        return Frames(HpGt06Protocol.EncodeValidatedPacket(0xA1, 0, ids.SelectMany(i => new[] { (byte)(i >> 8), (byte)i }).ToArray()), ref sync);
     }
 
     /// <summary>
@@ -121,7 +105,7 @@ internal static class X98RxProtocol
         cg.Beads.AddRange(beads[CalLed]);
         var body = groups.SelectMany(g => new[] { (byte)(g.Color >> 8), (byte)g.Color, (byte)g.Beads.Count }.Concat(g.Beads)).ToArray();
         if (body.Length > 0xFF) throw new ArgumentException("X98 08 04 payload budget");
-        return Frames(Pack(0x08, 4, body), ref sync);
+        return Frames(HpGt06Protocol.EncodeValidatedPacket(0x08, 4, body), ref sync);
     }
 
     public static HpGt06RxProtocol.RxFrame? Parse(byte[] b, int n)
