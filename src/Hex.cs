@@ -2,7 +2,6 @@ namespace DeviceBattery;
 
 // Hex(bytes, n): the first n bytes as upper-case hex pairs split by spaces, for the log lines of
 // these classes ("BE D1 05 01 ED").
-static partial class Moon75 { static string Hex(ReadOnlySpan<byte> b, int n) => HexText.Of(b, n); }
 sealed partial class RainyV2Link { static string Hex(ReadOnlySpan<byte> b, int n) => HexText.Of(b, n); }
 sealed partial class RainyV2RxLink { static string Hex(ReadOnlySpan<byte> b, int n) => HexText.Of(b, n); }
 sealed partial class WelnoraWin60SeLink { static string Hex(ReadOnlySpan<byte> b, int n) => HexText.Of(b, n); }
