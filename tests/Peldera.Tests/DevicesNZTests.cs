@@ -106,12 +106,14 @@ public class DevicesNZTests
 
     [Fact]
     public void X98_receiver_session_runs_the_links_own_check_over_its_mock_transport()
-        => Assert.Contains("passed", X98NativeLink.SelfTest());
+        => Assert.EndsWith("passed", X98NativeLink.SelfTest());
 
     [Fact]
     public void VialRgb_info_replies_give_protocol_and_maximum()
     {
-        Assert.Equal((1, 200), VialRgbCore.RgbInfo([8, 0x40, 1, 0, 200])!.Value);
+        var i = VialRgbCore.RgbInfo([8, 0x40, 1, 0, 200])!.Value;
+        Assert.Equal(1, i.Proto);
+        Assert.Equal(200, i.MaxV);
         var v = VialRgbCore.VialInfo([6, 0, 0, 0, 1, 2, 3, 4, 5, 6, 7, 8])!.Value;
         Assert.Equal(6, v.Proto);
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, v.Uid);
