@@ -143,7 +143,6 @@ internal static class X98Rx
 {
     public const int Vid = 0x372E, Pid = 0x106C;
     public const string Tag = "eweadn-x98pro-24g";
-    public static readonly (KeySlot[] Keys, int LedCount, (int FromSlot, int ToSlot)[] Extra) Map = UnitMap.Load("eweadn_x98pro_map.json");
     static string? last;
 
     /// <summary>Report id 9 of exactly len bytes both ways.</summary>
@@ -177,15 +176,10 @@ internal static class X98Rx
     public static readonly Board NativeBoard = new()
     {
         Id = Tag, Title = "X98 Pro · 2.4G 测试", P = "lights." + Tag + ".", DeviceTag = $"VID_{Vid:X4}&PID_{Pid:X4}",
-        Keys = Map.Keys, Leds = 106, MakeLink = () => new X98NativeLink(),
+        Keys = EweadnX98.Keys, Leds = 106, MakeLink = () => new X98NativeLink(),
         Present = () => !WiredPresent() && Find(false) != null,
     };
 
-    /// <summary>Receivers on older firmware that expose 64-byte reports: driven like the cable (K98ProLink, X98 mode).</summary>
-    public static readonly Board LegacyBoard = new()
-    {
-        Id = Tag + "-legacy", Title = "X98 Pro · 2.4G(旧接收器固件)", P = "lights." + Tag + "-legacy.", DeviceTag = $"VID_{Vid:X4}&PID_{Pid:X4}",
-        Keys = Map.Keys, Leds = 106, MakeLink = () => new K98ProLink(Map.Keys, Tag + "-legacy", eweadnX98: true),
-        Present = () => { try { return !WiredPresent() && Candidates(64).Any(); } catch { return false; } },
-    };
+    /// <summary>Receivers on older firmware: their protocol is not in the first commit (stubs/core, AbsentDevice).</summary>
+    public static readonly Board LegacyBoard = AbsentDevice.Board(Tag + "-legacy", "X98 Pro · 2.4G(旧接收器固件)");
 }
