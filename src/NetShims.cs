@@ -205,6 +205,12 @@ namespace DeviceBattery
         {
             public Stream ReadAsStream() => content.ReadAsStreamAsync().GetAwaiter().GetResult();
         }
+
+        // ---- devices-n-z ----
+        extension(Convert)
+        {
+            public static string ToHexString(ReadOnlySpan<byte> b) => BitConverter.ToString(b.ToArray()).Replace("-", "");
+        }
     }
 }
 
