@@ -34,7 +34,7 @@ internal static class EweadnX98
 
     public static readonly Board Board = new Board
     {
-        Id = Tag, Title = "前行者 X98 8K · 测试", P = "lights.eweadn-x98pro.",
+        Id = Tag, Title = "前行者 X98 8K · 测试", P = "lights.eweadn-x98pro.", DeviceTag = "", InputProduct = NameOk,
         Keys = Keys, Leds = 126,
         MakeLink = () => new K98ProLink(Keys, Tag, eweadnX98: true),
         Present = Present,

@@ -170,7 +170,6 @@ internal sealed class TrayApp : ApplicationContext
             }
             catch { }
         };
-        Rainy75.StartCapsMonitor();
         // 先预热音频栈(NAudio 程序集加载);到用户点音箱时已经是热的
         try
         {
@@ -182,6 +181,9 @@ internal sealed class TrayApp : ApplicationContext
         // boards[0] assumes Board.All is non-empty. An empty list would make the constructor
         // throw.
         foreach (var b in Board.All) KeyInput.Shared.AddBoard(b.Id, b.DeviceTag, b.CalKeys, b.Present, b.Pids, b.InputProduct);
+        // After Board.All: the monitor's first use of Rainy75 would otherwise build the board list while
+        // Rainy75.Board is still unset.
+        Rainy75.StartCapsMonitor();
         boards = Board.All.Select(b => new Lights(b)).ToArray();
         lights = boards[0];
         // 免费用户的 Pro 试用时间到了:灯效窗口没开时记一笔并弹一次气泡
