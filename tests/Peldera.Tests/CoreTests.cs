@@ -170,7 +170,10 @@ public class CoreTests
     {
         var (p, link) = NewPlayer();
         var l = new Lights(p.Board);
-        var r = l.Reactives.First(x => !Pro.Locked(x));
+        // Every effect of this build is a Pro one: it plays within the daily trial, behind the licence check.
+        var r = l.Reactives.First(x => Pro.Locked(x));
+        Assert.False(Pro.Unlocked);
+        Assert.True(Pro.TrialLeft > 0);
         Assert.True(l.Play(r));
         Until(() => l.Player.Playing);
         Assert.Equal(r.Name, l.LastName);

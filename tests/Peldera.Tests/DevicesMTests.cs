@@ -5,6 +5,9 @@ namespace Peldera.Tests;
 
 public class DevicesMTests
 {
+    // The board list first, as the program builds it: a driver class touched first would start it too early.
+    static DevicesMTests() => _ = Board.All;
+
     [Fact]
     public void MsiGk600_SendsFrameInChunksBetweenAcknowledgedControls()
     {

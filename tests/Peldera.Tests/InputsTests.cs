@@ -117,11 +117,12 @@ public class InputsTests
         var keys = Rows(3, 10);
         var canvas = new double[384]; var alpha = new double[128];
         var st = new GameState { Game = "cs2", Hp = 50 };
-        GameLayer.Render(st, [new GameEvent(99.8, GameFx.Ripple, new RGB(1, 0, 0))], 100, keys, canvas, alpha, _ => true);
+        GameLayer.Render(st, [], 100, keys, canvas, alpha, _ => true);
         // Top row: five of ten keys lit, the rest held dark.
         Assert.All(Enumerable.Range(0, 5), i => Assert.True(canvas[i * 3 + 1] > 0.3 && alpha[i] == 1));
         Assert.All(Enumerable.Range(5, 5), i => Assert.True(canvas[i * 3 + 1] == 0 && alpha[i] == 1));
-        // The ripple, 0.2 s old, has reached keys below the bar.
+        // A kill's ripple, 0.2 s old, has reached keys below the bar.
+        GameLayer.Render(st, [new GameEvent(99.8, GameFx.Ripple, new RGB(1, 0, 0))], 100, keys, canvas, alpha, _ => true);
         Assert.Contains(Enumerable.Range(10, 20), i => alpha[i] > 0.1 && canvas[i * 3] > 0.1);
         // Switched off, the health bar draws nothing.
         var off = new double[128];
