@@ -293,7 +293,7 @@ public sealed partial class ReactiveEffect
             // the width.
             double x0 = L.Min(k => k.Rect.Left), W = Math.Max(1, L.Max(k => k.Rect.Right) - x0), v = .95 * W * sp, edge = .07 * W;
             double lag = Math.Min(3.5, Math.Max(CcHaloHold, OptNum(OKgRainbowHold)));
-            var st = OptStops(OKgRainbowColors);
+            var st = OptStops(OKgRainbowColors) ?? HsvStops(KgRainbowDefault.Split(','));   // null: the default colours
             var src = new List<(double x, double y, double te, int slot)>();
             // Future presses are ignored. A press stays active for lag + 2.2/sp seconds, so lower
             // speeds keep it longer.
