@@ -1,5 +1,5 @@
 /*
- * STAND-IN for Windows services (user32 and friends) that Peldera calls by P/Invoke and that do not exist under
+ * STAND-IN for Windows services (user32, kernel32 and friends) that Peldera calls by P/Invoke and that do not exist under
  * Mono on Linux. Peldera.exe.config (src/App.config) sends only the entry points listed there to this library; each
  * answers as Windows does for the desktop this program runs on, or as Windows does when there is nothing to report.
  */
@@ -55,3 +55,11 @@ int RegisterRawInputDevices(const void *devices, unsigned int count, unsigned in
 /* GetKeyState / GetAsyncKeyState: no key of a Windows keyboard is down or toggled here (0). */
 short GetKeyState(int vk) { (void)vk; return 0; }
 short GetAsyncKeyState(int vk) { (void)vk; return 0; }
+
+/* CreateWaitableTimerExW (kernel32): no high-resolution waitable timer is had here, so none is made (NULL), as
+ * Windows answers when a timer cannot be created; the callers then wait by their own fallback. */
+void *CreateWaitableTimerExW(const void *attributes, const uint16_t *name, unsigned int flags, unsigned int access)
+{
+    (void)attributes; (void)name; (void)flags; (void)access;
+    return NULL;
+}
