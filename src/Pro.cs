@@ -15,10 +15,11 @@ namespace DeviceBattery;
 internal static class Pro
 {
     /// <summary>Free tier: effects, families and palettes usable without Pro.</summary>
-    public static readonly HashSet<string> FreeAmbient = ["Solid", "Breathing", "Rainbow"];
-    public static readonly HashSet<string> FreeFamilies = ["blend", "cycle"];
-    public static readonly HashSet<string> FreePalettes = ["warm", "ocean", "sunset", "forest", "berry"];
-    public static readonly HashSet<string> FreeReactive = ["FirstKey", "Snake"];
+    public static readonly HashSet<string> FreeAmbient = ["霓虹渐变", "跑马灯", "彩虹雨", "雷达扫描", "心跳", "极光", "海浪", "星云", "全板火焰", "星空", "流星", "代码雨", "雨滴",
+        "扫描光带", "色彩擦除", "贪吃蛇", "扎染", "丝绸", "纯色", "纯白", "暖白", "复古键帽"];
+    public static readonly HashSet<string> FreeFamilies = ["波浪", "环绕", "旋转", "循环", "呼吸", "渐变", "频谱柱", "节拍闪光"];
+    public static readonly HashSet<string> FreePalettes = ["光谱", "彩虹", "霓虹"];
+    public static readonly HashSet<string> FreeReactive = ["余辉(彩虹)", "涟漪", "扩散", "十字", "烟花", "飘雪"];
     public const string Fallback = "环绕·光谱";
 
     /// <summary>Base64 public key that verifies PELDERA1 license codes.</summary>

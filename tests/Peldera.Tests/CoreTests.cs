@@ -170,7 +170,7 @@ public class CoreTests
     {
         var (p, link) = NewPlayer();
         var l = new Lights(p.Board);
-        // Every effect of this build is a Pro one: it plays within the daily trial, behind the licence check.
+        // A Pro effect plays within the daily trial, behind the licence check.
         var r = l.Reactives.First(x => Pro.Locked(x));
         Assert.False(Pro.Unlocked);
         Assert.True(Pro.TrialLeft > 0);

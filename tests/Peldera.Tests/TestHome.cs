@@ -1,4 +1,8 @@
 using System.Runtime.CompilerServices;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("Peldera.Tests.TrialEndLast", "Peldera.Tests")]
 
 namespace System.Runtime.CompilerServices
 {
@@ -18,5 +22,12 @@ namespace Peldera.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         }
+    }
+
+    /// <summary>The day's trial, once used up, stays used up for the run: the collection that uses it up runs last.</summary>
+    public sealed class TrialEndLast : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+            collections.OrderBy(c => c.DisplayName == TrialEndTests.Name);
     }
 }
