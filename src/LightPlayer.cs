@@ -275,6 +275,7 @@ internal sealed class LightPlayer
 
     void Loop()
     {
+        AudioMeter.LiveThread = true;             // 这条线程读真的采集,不读演示数据
         Stats.SetMode(FrameStats.Mode.Run);
         while (true)
         {
@@ -352,6 +353,8 @@ internal sealed class LightPlayer
         if (clock) f = KeyboardClock.Frame(DateTime.Now, keys);
         else if (r != null)
         {
+            if (r.Music) AudioMeter.Shared.Touch();
+            if (r.Screen) ScreenMeter.Touch();
             f = r.RenderT != null ? r.RenderT(now, Speed, keys, t) : r.Render(now, ps, held, Speed, keys);
             f = Grade(f, sat, gain, CurrentReactive is { } cr && (cr.Music || ReactiveEffect.DimBase(cr)) ? (AutoMusic ? AutoBg : BaseBg) : null, keys);
             if (l is IDualLedLink d && d.DualDy is { } dy && r.RenderDual != null)
@@ -362,6 +365,7 @@ internal sealed class LightPlayer
         // 叠加只压在动图或背景类灯效上,或者「只放叠加」
         if (ov != null && !clock && (overlayOnly || (Playing && (Current != null || CurrentReactive?.Ambient == true))))
             f = Blend(f, Overlay(ov, now, ps, held, keys, gain, sat));
+        if (GameLink.Live) GameLink.Apply(f, keys);      // 游戏联动盖在灯效上
         if (geo == null || geo.Slots.Length != keys.Length) geo = new BootAnim.Geo(keys);
         f = boot.Mix(f, geo, ShownBright(now), (o, el, pr) => BootAnim.AgentFrame(o, el, pr, keys, t));
         if (LockLed.Enabled(Board.P, Board.Id)) f = LockLed.Apply(f, keys);
