@@ -1,3 +1,4 @@
+using System.Text.Json;
 using DeviceBattery;
 using Xunit;
 
@@ -167,5 +168,106 @@ public class KeymapTests
     {
         Assert.Empty(EvKM.SelfTest());
         Assert.Empty(RainyKMDriver.BackupSelfTest());
+    }
+
+    // The keymap page's setProfile, enable and hardMode go to the engine, and the plan its hook runs on follows them.
+    [Fact]
+    public void PageProfileReachesTheHookPlanUntilRemappingIsOffOrTheBoardIsOnboard()
+    {
+        var eng = KeymapEngine.Shared;
+        var p = JsonSerializer.Deserialize<KMProfile>("""
+            {"id":"3151:4002","layerKey":57,"base":{"4":{"type":"combo","usage":6,"mods":["ctrl"]}},"fn":{"5":{"type":"media","media":"mute"}}}
+            """, KMConfig.Json)!;
+        eng.Update(c => { c.Enabled = true; c.Profiles.Clear(); });
+        eng.SetProfile(p);
+        var plan = eng.PlanNow.ById["3151:4002"];
+        Assert.Equal((6, 57), (plan.Base[4].Usage!.Value, plan.Layer));
+        Assert.Equal("mute", eng.PlanNow.Fn["3151:4002"][5].Media);
+        eng.SetHardOwned("3151:4002", true);
+        Assert.False(eng.PlanNow.ById.ContainsKey("3151:4002"));
+        eng.SetHardOwned("3151:4002", false);
+        eng.Update(c => c.Enabled = false);
+        Assert.False(eng.PlanNow.Any);
+        eng.Update(c => c.Enabled = true);
+        Assert.True(eng.PlanNow.Any);
+    }
+
+    [Fact]
+    public void ExportedKeymapNamesItsBoardAndImportsBackWhole()
+    {
+        var eng = KeymapEngine.Shared;
+        var mine = Migrated();
+        eng.Update(c => { c.Profiles.Clear(); c.Profiles.Add(mine.Profiles[0]); c.Macros = mine.Macros; });
+        string file = Path.Combine(Path.GetTempPath(), "peldera-km-" + Guid.NewGuid().ToString("N") + ".json");
+        eng.Export(file, "K99", "3151:4002");
+        var f = KeymapEngine.ReadFile(file);
+        Assert.Equal(("K99", "3151:4002"), (f.Model, f.ModelId));
+        eng.Update(c => { c.Profiles.Clear(); c.Macros = null; });
+        eng.ImportAll(f);
+        Assert.Equal(5, eng.Config.Profiles.Single().Base["4"].Usage);
+        Assert.NotNull(eng.Config.Resolve(eng.Config.Profiles[0].Fn["6"]));
+        Assert.Null(eng.Config.ModelId);
+        File.Delete(file);
+    }
+
+    [Fact]
+    public void ComboCaptureTakesHeldModifiersAndDeviceKeyCaptureTakesALoneModifier()
+    {
+        var combo = new KMCapture(KMCapture.Mode.Combo);
+        Assert.Null(combo.Feed(4, true));
+        Assert.Null(combo.Feed(229, true));
+        var d = Assert.IsType<KMCapture.Done>(combo.Feed(4, true));
+        Assert.Equal((4, "shift"), (d.Usage, string.Join("+", d.Mods)));
+        Assert.IsType<KMCapture.Cancel>(new KMCapture(KMCapture.Mode.Combo).Feed(41, true));
+        var dev = new KMCapture(KMCapture.Mode.Single);
+        Assert.Null(dev.Feed(224, true));
+        Assert.Equal(224, Assert.IsType<KMCapture.Done>(dev.Feed(224, false)).Usage);
+    }
+
+    [Fact]
+    public void HotRangeEndBeingSetDragsTheOtherAndTheFullRangeIsTheDefault()
+    {
+        HotRange.Set("k99v3", "bright", 250, null);
+        HotRange.Set("k99v3", "bright", null, 100);
+        Assert.Equal((100.0, 100.0), HotRange.Get("k99v3", "bright"));
+        HotRange.Set("k99v3", "bright", 5, 300);
+        Assert.True(HotRange.IsDefault("k99v3", "bright"));
+    }
+
+    [Fact]
+    public void HintColourOverrideShowsInTheLegendUntilReset()
+    {
+        string Hex(int i) => JsonSerializer.SerializeToNode(KeymapLayerHint.LegendJson())![i + 1]!["hex"]!.GetValue<string>();
+        string was = Hex(2);
+        KeymapLayerHint.SetColor(2, "#12ab34");
+        Assert.Equal("#12AB34", Hex(2));
+        KeymapLayerHint.ResetColors();
+        Assert.Equal(was, Hex(2));
+    }
+
+    [Fact]
+    public void FnLayerImportPlansChangedKeysAndSkipsTheLayerKeyAndSoftwareSettings()
+    {
+        var fn = new[] { MKKey.Key(5), MKKey.Media(0xE2), MKKey.Key(6, 1), MKKey.Key(7), MKKey.Key(8) };
+        var bas = new[] { MKKey.Key(4), MKKey.Key(5), MKKey.Key(6), MKKey.Key(57), MKKey.Key(8) };
+        var soft = new Dictionary<string, KMAction> { ["6"] = new() { Type = "disable" } };
+        var plan = KMFnImport.Plan(new[] { (0, 4, "A"), (1, 5, "B"), (2, 6, "C"), (3, 57, "Caps"), (4, 8, "E") }, fn, bas, soft, 57, KMKeys.IsModifier);
+        Assert.Equal(new[] { "key", "media", null, null }, plan.Select(x => x.Action?.Type));
+        Assert.Equal("mute", plan[1].Action!.Media);
+        Assert.NotNull(plan[2].Skip);
+        Assert.NotNull(plan[3].Skip);
+    }
+
+    [Fact]
+    public void HandFeelPresetsSetActuationWithinTravelAndFactoryGivesTheBackup()
+    {
+        var caps = Z60HE.Caps;
+        var key = new HEKeyParams { Apc = caps.Raw(1.5), TopDz = caps.Raw(1.0), BottomDz = caps.Raw(0.3), RtPress = 10, RtRelease = 10 };
+        var game = HEPresets.Apply(HEPreset.Game, key, caps, caps.Raw(4.0));
+        Assert.Equal((caps.Raw(0.6), true, caps.Raw(0.15)), (game.Apc, game.Rt, game.RtPress));
+        Assert.True(game.TopDz < game.Apc);
+        var typing = HEPresets.Apply(HEPreset.Typing, game, caps, caps.Raw(1.8));
+        Assert.Equal((caps.Raw(1.8), false, 0), (typing.Apc, typing.Rt, typing.BottomDz));
+        Assert.Equal(key.Apc, HEPresets.Apply(HEPreset.Factory, game, caps, caps.Raw(4.0), key).Apc);
     }
 }
