@@ -245,4 +245,24 @@ public class CoreTests
         Assert.Null(p.HeldBy);
         Assert.Null(Box63PresetCtl.Current("coretest-box63"));
     }
+
+    [Fact]
+    public void CalibrationSkipLightsTheNextSlot()
+    {
+        var link = new KeepLink();
+        var l = new Lights(new Board { Id = "coretest-calib", Title = "coretest-calib", P = "lights.coretest-calib.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link });
+        Program.AppIcon ??= System.Drawing.SystemIcons.Application;   // as Program.Main and the tray set them up
+        KeyInput.Start();
+        CalibForm.Open(l, null);
+        var form = Application.OpenForms.OfType<CalibForm>().Single();
+        bool Lit(int slot) { Application.DoEvents(); return link.Count > 0 && link.Last.Skip(slot * 3).Take(3).All(b => b == 255); }
+        try
+        {
+            Until(() => Lit(0));
+            form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == L10n.L("跳过")).PerformClick();
+            Until(() => Lit(1));
+            Assert.Equal(0, link.Last[0]);
+        }
+        finally { form.Close(); }
+    }
 }

@@ -34,10 +34,6 @@ public class DevicesMTests
         Assert.Single(sent);
     }
 
-    // Present probes HidSharp for real; this machine has no such keyboard.
-    [Fact]
-    public void MsiGk600_PresentFindsNoBoardHere() => Assert.False(MsiGk600.Present());
-
     [Fact]
     public void MiscSt63_PacketsPassWhitelistAndRoundTrip() => Assert.Empty(MiscSt63.SelfTest());
 

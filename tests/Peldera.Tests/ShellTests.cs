@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Windows.Forms;
 using DeviceBattery;
 using Xunit;
 
@@ -112,5 +114,79 @@ public class ShellTests
         Assert.Equal(2d, BootAgentCore.Duration("const duration = 300;", 2));
         Assert.Equal("abc", BootAgentCore.Chosen("Agent:abc", ["abc"]));
         Assert.Null(BootAgentCore.Chosen("gone", ["abc"]));
+    }
+
+    [Fact]
+    public void ConfigBackupImportRestoresAnExportedSettingAndRefusesOtherFiles()
+    {
+        try
+        {
+            // Export and Import without their dialogs: the same calls in the same order.
+            Settings.Set("lights.tests.backup", 3);
+            var file = ConfigBackupCore.Encode((CfgBundle)typeof(ConfigBackup).GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [false, false]));
+            Settings.Set("lights.tests.backup", 5);
+            Settings.Merge(ConfigBackupCore.Plan(ConfigBackupCore.Decode(file), "win", Settings.Raw, ConfigBackup.Dirs).Settings);
+            Assert.Equal(3, Settings.Int("lights.tests.backup"));
+            Assert.Throws<CfgException>(() => ConfigBackupCore.Decode(System.Text.Encoding.UTF8.GetBytes("{\"version\":1,\"platform\":\"win\"}")));
+        }
+        finally { Settings.RemoveWhere(k => k.StartsWith("lights.tests.")); }
+    }
+
+    [Fact]
+    public void UpdateCheckFailsWhenTheFeedsCannotBeReachedAndBogusChannelsAreIgnored()
+    {
+        // The feeds are on the placeholder host updates.example, which never resolves; posts run on the pool here.
+        Updater.Shared.Start(new SynchronizationContext());
+        try
+        {
+            Updater.Shared.SetChannel("global");
+            Updater.Shared.SetChannel("bogus");
+            Assert.Equal("global", Updater.Channel);
+            Settings.Set(Updater.ChannelKey, "bogus");
+            Assert.Equal("auto", Updater.Channel);
+            Updater.Shared.SetBeta(true);
+            Assert.True(Updater.BetaOn);
+            var found = new TaskCompletionSource<bool?>();
+            Updater.Shared.Check(f => found.SetResult(f));
+            Assert.True(found.Task.Wait(40000));
+            Assert.Null(found.Task.Result);
+            Assert.Null(Updater.Shared.MenuTitle);
+        }
+        finally { Settings.RemoveWhere(k => k.StartsWith("update.")); }
+    }
+
+    [Fact]
+    public void AnEnglishSettingTranslatesTrayTextsAndLeavesUnknownOnesAsWritten()
+    {
+        Settings.Set(L10n.Key, "en");
+        L10n.Init();
+        try
+        {
+            Assert.Equal("Quit", L10n.L("退出"));
+            Assert.Equal("MIX 87 lighting…", L10n.L("{0} 灯效…", "MIX 87"));
+            Assert.Equal("这条没有词条", L10n.L("这条没有词条"));
+        }
+        finally { typeof(L10n).GetProperty("Lang")!.SetValue(null, "zh"); Settings.RemoveWhere(k => k == L10n.Key); }   // Chinese again for the tests after
+    }
+
+    [Fact]
+    public void TrayMenuGivesEachFoundBoardItsLightingEntry()
+    {
+        // As Program.Main starts the tray; loginWanted set keeps its first start from writing the login Run key.
+        Program.AppIcon ??= System.Drawing.SystemIcons.Application;
+        Settings.Set("loginWanted", false);
+        var app = new TrayApp();
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (app.LastPresent == null && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+        try
+        {
+            Assert.NotEmpty(app.LastPresent);   // the stand-in keyboard's boards (TestHome)
+            var menu = ((NotifyIcon)typeof(TrayApp).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)).ContextMenuStrip;
+            menu.Show();   // Opening builds the menu
+            foreach (var l in app.LastPresent)
+                Assert.Contains(menu.Items.Cast<ToolStripItem>(), i => i.Text.StartsWith(L10n.L("{0} 灯效…", L10n.Device(l.Title))));
+            menu.Close();
+        }
+        finally { foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); }
     }
 }

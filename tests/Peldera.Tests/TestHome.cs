@@ -21,6 +21,9 @@ namespace Peldera.Tests
             var home = Path.Combine(Path.GetTempPath(), "peldera-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+            // HidSharp sees the stand-in keyboard (stubs/hid) as the README's start does; what is sent to it goes to this run's folder.
+            Environment.SetEnvironmentVariable("PELDERA_HID_DEVICES", Path.Combine(AppContext.BaseDirectory, "devices.txt"));
+            Environment.SetEnvironmentVariable("PELDERA_HID_LOG", Path.Combine(home, "hid.log"));
         }
     }
 
