@@ -7,11 +7,20 @@
  *
  * PELDERA_HID_DEVICES names a plain file, one device a line:   VID PID DESCRIPTOR_HEX PRODUCT NAME ...
  *   (VID and PID in hex, the HID report descriptor in hex, the rest of the line is the product name; # starts a comment)
+ * Lines under a device give its answers; every answer comes from this file:
+ *   reply PREFIX_HEX REPORT_HEX  an output or feature report starting with PREFIX queues REPORT (the whole input
+ *                                report) and a feature read of REPORT's first byte (its id) returns REPORT; every
+ *                                matching rule answers, in file order
+ *   echo                         every output report no reply answers comes back as an input report
+ *   interface N                  the node's path carries "&mi_NN#" (N in two digits), as a Windows HID path does
+ *   Reports are the bytes on the node, as the log shows them: a written report starts with its report id (00 on a
+ *   device without report ids), an input report of such a device carries none. Spaces may stand between REPORT's bytes.
  * With the variable unset, every udev call goes on to the real libudev.so.1 and every libc call to libc: the run is
  * an ordinary one.
  * PELDERA_HID_LOG names the log file (default: the devices file + ".log"). Every output and feature report the
  * program sends is appended to it: "<devnode> <vid>:<pid> output|feature <hex bytes>".
- * A feature read returns the last feature report written with that report id, else zeros; input reads get nothing.
+ * A feature read returns the last feature report written (or replied) with that report id, else zeros. The node is
+ * readable while input reports are queued for it (each open node has its own queue, as with hidraw).
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -30,6 +39,9 @@
 
 #define MAX_DEVICES 32
 #define MAX_OPEN 64
+#define MAX_RULES 128
+#define MAX_QUEUE 32
+#define MAX_REPORT 256
 
 typedef struct dev {
     int kind;                     /* 1 = hidraw node, 2 = its usb_device parent */
@@ -40,19 +52,36 @@ typedef struct dev {
     int desclen;
     unsigned char feature[256][256]; /* last feature report written, by report id */
     int featurelen[256];
+    int echo;
 } dev;
+
+typedef struct rule { dev *d; unsigned char when[MAX_REPORT], reply[MAX_REPORT]; int whenlen, replylen; } rule;
 
 typedef struct entry { const char *name; struct entry *next; } entry;
 
 static dev devices[MAX_DEVICES], parents[MAX_DEVICES];
 static entry entries[MAX_DEVICES];
 static int ndevices = -1;         /* -1: not read yet, -2: variable unset (pass through) */
-static struct { int fd; dev *d; } opened[MAX_OPEN];
+static struct { int fd; dev *d; unsigned char q[MAX_QUEUE][MAX_REPORT]; int qlen[MAX_QUEUE], head, count; } opened[MAX_OPEN];
+static rule rules[MAX_RULES];
+static int nrules;
 static char logpath[512];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int fake_udev;             /* handles we give out when standing in */
 
 static int hexval(int c) { return c >= '0' && c <= '9' ? c - '0' : c >= 'a' && c <= 'f' ? c - 'a' + 10 : c >= 'A' && c <= 'F' ? c - 'A' + 10 : -1; }
+
+/* hex bytes, spaces between them allowed; stops at anything else */
+static int unhex(const char *s, unsigned char *out, int max)
+{
+    int n = 0;
+    for (; *s && n < max; s++) {
+        if (*s == ' ' || *s == '\t') continue;
+        if (hexval(s[0]) < 0 || hexval(s[1]) < 0) break;
+        out[n++] = (unsigned char)(hexval(s[0]) * 16 + hexval(s[1])); s++;
+    }
+    return n;
+}
 
 static void load(void)
 {
@@ -70,14 +99,29 @@ static void load(void)
         char *p = line; while (*p == ' ' || *p == '\t') p++;
         if (*p == '#' || *p == '\n' || !*p) continue;
         unsigned vid, pid; int used = 0;
+        char word[16], when[2 * MAX_REPORT + 1];
+        if (sscanf(p, "%15s %n", word, &used) == 1 && (!strcmp(word, "reply") || !strcmp(word, "echo") || !strcmp(word, "interface"))) {
+            if (!ndevices) continue;
+            dev *d = &devices[ndevices - 1]; int n = 0, mi;
+            if (!strcmp(word, "echo")) d->echo = 1;
+            else if (!strcmp(word, "interface") && sscanf(p + used, "%d", &mi) == 1)
+                snprintf(d->syspath, sizeof d->syspath, "/sys/devices/peldera-standin/usb%d/vid_%04x&pid_%04x&mi_%02d#/hidraw/hidraw%d",
+                         d->index, d->vid, d->pid, mi, d->index);
+            else if (!strcmp(word, "reply") && nrules < MAX_RULES && sscanf(p + used, "%512s %n", when, &n) == 1) {
+                rule *r = &rules[nrules++]; r->d = d;
+                r->whenlen = unhex(when, r->when, MAX_REPORT);
+                r->replylen = unhex(p + used + n, r->reply, MAX_REPORT);
+            }
+            continue;
+        }
+        used = 0;
         char hex[2 * HID_MAX_DESCRIPTOR_SIZE + 1];
         if (sscanf(p, "%x %x %8192s %n", &vid, &pid, hex, &used) < 3) continue;
         dev *d = &devices[ndevices], *u = &parents[ndevices];
         memset(d, 0, sizeof *d); memset(u, 0, sizeof *u);
         d->kind = 1; u->kind = 2; d->parent = u; d->index = u->index = ndevices;
         d->vid = u->vid = (int)vid; d->pid = u->pid = (int)pid;
-        for (int i = 0; hex[i] && hex[i + 1] && d->desclen < HID_MAX_DESCRIPTOR_SIZE; i += 2)
-            d->desc[d->desclen++] = (unsigned char)(hexval(hex[i]) * 16 + hexval(hex[i + 1]));
+        d->desclen = unhex(hex, d->desc, HID_MAX_DESCRIPTOR_SIZE);
         char *name = p + used; name[strcspn(name, "\r\n")] = 0;
         snprintf(u->product, sizeof u->product, "%s", *name ? name : "Stand-in keyboard");
         snprintf(u->serial, sizeof u->serial, "STANDIN%04d", ndevices);
@@ -186,6 +230,42 @@ static void logreport(dev *d, const char *type, const unsigned char *b, size_t n
     fclose(f);
 }
 
+/* an input report for every open node of d; the node's eventfd makes it readable (poll) while its queue holds one */
+static void queue(dev *d, const unsigned char *b, size_t n)
+{
+    for (int i = 0; i < MAX_OPEN; i++)
+        if (opened[i].d == d && opened[i].count < MAX_QUEUE) {
+            int k = (opened[i].head + opened[i].count++) % MAX_QUEUE;
+            opened[i].qlen[k] = (int)(n < MAX_REPORT ? n : MAX_REPORT);
+            memcpy(opened[i].q[k], b, (size_t)opened[i].qlen[k]);
+            eventfd_write(opened[i].fd, 1);
+        }
+}
+
+/* whether the descriptor numbers its reports (has a Report ID item); hidraw frames the reports of one that does not
+ * with a 00 byte when written, and without it when read */
+static int numbered(const dev *d)
+{
+    for (int i = 0; i < d->desclen; i += 1 + ((d->desc[i] & 3) == 3 ? 4 : d->desc[i] & 3))
+        if ((d->desc[i] & 0xfc) == 0x84) return 1;
+    return 0;
+}
+
+/* the device's answers to a report it was sent (the lock held): its reply rules, else the echo */
+static void answer(dev *d, const unsigned char *b, size_t n, int output)
+{
+    int answered = 0;
+    for (int i = 0; i < nrules; i++) {
+        rule *r = &rules[i];
+        if (r->d != d || (size_t)r->whenlen > n || memcmp(r->when, b, (size_t)r->whenlen)) continue;
+        answered = 1;
+        if (!r->replylen) continue;
+        queue(d, r->reply, (size_t)r->replylen);
+        memcpy(d->feature[r->reply[0]], r->reply, (size_t)r->replylen); d->featurelen[r->reply[0]] = r->replylen;
+    }
+    if (output && d->echo && !answered) { int skip = n && !numbered(d); queue(d, b + skip, n - skip); }
+}
+
 int phid_open(const char *path, int flags, ...)
 {
     mode_t mode = 0;
@@ -193,11 +273,11 @@ int phid_open(const char *path, int flags, ...)
     if (standing_in())
         for (int i = 0; i < ndevices; i++)
             if (!strcmp(path, devices[i].devnode)) {
-                /* a real descriptor that never becomes readable: poll sees no input, as from an idle keyboard */
+                /* a real descriptor, readable (poll) only while input reports are queued for it */
                 int fd = eventfd(0, EFD_NONBLOCK | EFD_CLOEXEC);
                 if (fd < 0) return -1;
                 pthread_mutex_lock(&lock);
-                for (int k = 0; k < MAX_OPEN; k++) if (!opened[k].d) { opened[k].fd = fd; opened[k].d = &devices[i]; break; }
+                for (int k = 0; k < MAX_OPEN; k++) if (!opened[k].d) { opened[k].fd = fd; opened[k].d = &devices[i]; opened[k].count = 0; break; }
                 pthread_mutex_unlock(&lock);
                 return fd;
             }
@@ -212,10 +292,24 @@ int phid_close(int fd)
     return close(fd);
 }
 
+/* the oldest queued input report, cut to n bytes; EAGAIN when none is queued */
 ssize_t phid_read(int fd, void *buf, size_t n)
 {
-    if (byfd(fd)) { errno = EAGAIN; return -1; }
-    return read(fd, buf, n);
+    if (!byfd(fd)) return read(fd, buf, n);
+    ssize_t got = -1;
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < MAX_OPEN; i++)
+        if (opened[i].d && opened[i].fd == fd && opened[i].count) {
+            int k = opened[i].head;
+            got = (ssize_t)((size_t)opened[i].qlen[k] < n ? (size_t)opened[i].qlen[k] : n);
+            memcpy(buf, opened[i].q[k], (size_t)got);
+            opened[i].head = (k + 1) % MAX_QUEUE;
+            if (!--opened[i].count) { eventfd_t v; eventfd_read(fd, &v); }
+            break;
+        }
+    pthread_mutex_unlock(&lock);
+    if (got < 0) errno = EAGAIN;
+    return got;
 }
 
 ssize_t phid_write(int fd, const void *buf, size_t n)
@@ -223,6 +317,9 @@ ssize_t phid_write(int fd, const void *buf, size_t n)
     dev *d = byfd(fd);
     if (!d) return write(fd, buf, n);
     logreport(d, "output", buf, n);
+    pthread_mutex_lock(&lock);
+    answer(d, buf, n, 1);
+    pthread_mutex_unlock(&lock);
     return (ssize_t)n;
 }
 
@@ -253,6 +350,7 @@ int phid_ioctl(int fd, unsigned long req, void *arg)
         logreport(d, "feature", b, size);
         pthread_mutex_lock(&lock);
         memcpy(d->feature[b[0]], b, size > 256 ? 256 : size); d->featurelen[b[0]] = (int)(size > 256 ? 256 : size);
+        answer(d, b, size, 0);
         pthread_mutex_unlock(&lock);
         return (int)size;
     case 0x07: {                                                                      /* HIDIOCGFEATURE */
