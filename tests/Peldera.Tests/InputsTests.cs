@@ -200,4 +200,21 @@ public class InputsTests
         Assert.Null(cap);
         Assert.False(string.IsNullOrEmpty(why));
     }
+
+    // The Agent FX screen input reads the primary screen through ScreenMeter: with a red window over the whole screen,
+    // its 16×6 colours turn red.
+    [Fact]
+    public void ScreenInput_ReadsThePrimaryScreen()
+    {
+        using var red = new System.Windows.Forms.Form { FormBorderStyle = System.Windows.Forms.FormBorderStyle.None, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds, BackColor = Color.Red };
+        red.Show();
+        double[] colors = [];
+        for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && !(colors.Length > 0 && colors[0] > .9); Thread.Sleep(100))
+        {
+            System.Windows.Forms.Application.DoEvents();
+            colors = AgentFxInputs.Screen()["colors"]!.AsArray().Select(c => (double)c!).ToArray();
+        }
+        Assert.Equal(16 * 6 * 3, colors.Length);
+        for (var i = 0; i < colors.Length; i += 3) Assert.True(colors[i] > .9 && colors[i + 1] < .1 && colors[i + 2] < .1, $"cell {i / 3}: {colors[i]},{colors[i + 1]},{colors[i + 2]}");
+    }
 }
