@@ -28,7 +28,7 @@ sealed partial class Lights
     /// Scans lazily on first use without raising Changed.
     /// </summary>
     public List<GifEffect> Effects { get { if (effects == null) Scan(false); return effects!; } }
-    public ReactiveEffect[] Reactives => ShowStore.With(CustomFxStore.Merged);
+    public ReactiveEffect[] Reactives => AgentFxStore.Merged(ShowStore.With(CustomFxStore.Merged));
     public event Action? Changed;
     public readonly ReactiveEffect[] Overlays = ReactiveEffect.Overlays;
     readonly System.Windows.Forms.Timer autoTimer = new() { Interval = 250 };
