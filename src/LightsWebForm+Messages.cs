@@ -194,7 +194,7 @@ sealed partial class LightsWebForm {
 			case "dropEffects": ImportDroppedEffects(m); break;
 			case "presets": Post(new { t = "presets", list = PresetStore.List(L) }); break;
 			case "agentFxOpen": BeginInvoke(TrayApp.OpenCodexFxFolder); break;
-			case "agentFxAction": BeginInvoke(TrayApp.AgentFxQuick); break;
+			case "agentFxAction": if (m.TryGetProperty("op", out _)) AgentFxAction(m); else BeginInvoke(TrayApp.AgentFxQuick); break;
 			case "cfxOpen": {
 				var editName = m.TryGetProperty("name", out var en) && en.ValueKind == JsonValueKind.String ? en.GetString() : null;
 				// A name with no stored definition opens the editor for a new effect.

@@ -318,7 +318,7 @@ public sealed partial class ReactiveEffect
     private static readonly ReactiveEffect[] AmbientVivid;
     private static readonly RGB[] ZONES;
     public static readonly Dictionary<string, (string, string)> CustomColorKeys;
-    public static readonly (string hex, string name)[] ColorPresets;
+    public static readonly (string name, string hex)[] ColorPresets;
     /// <summary>
     /// Concurrent like the option caches, so lookups from several render threads need no outer
     /// lock.

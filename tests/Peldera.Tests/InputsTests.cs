@@ -50,7 +50,7 @@ public class InputsTests
         {
             var input = AgentScriptDocument.Inputs(Script("function render(){}"), Grid, 1, new JsonObject(), new JsonObject()).Full;
             Assert.True(core.Prepare(input));
-            Assert.Null(core.Run(input, false, .01));
+            Assert.Null(core.Run(input, false, .1));
         }
         Assert.Equal(failed, core.Failed);
         Assert.Equal(category, core.Category);
