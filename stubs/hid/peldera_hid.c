@@ -13,6 +13,8 @@
  *                                matching rule answers, in file order
  *   echo                         every output report no reply answers comes back as an input report
  *   interface N                  the node's path carries "&mi_NN#" (N in two digits), as a Windows HID path does
+ *   keys                         this device is the keyboard that types into the X display: phid_keys gives its VID,
+ *                                PID and interface to libpelderawin.so, which names the raw-input keyboard after it
  *   Reports are the bytes on the node, as the log shows them: a written report starts with its report id (00 on a
  *   device without report ids), an input report of such a device carries none. Spaces may stand between REPORT's bytes.
  * With the variable unset, every udev call goes on to the real libudev.so.1 and every libc call to libc: the run is
@@ -52,7 +54,7 @@ typedef struct dev {
     int desclen;
     unsigned char feature[256][256]; /* last feature report written, by report id */
     int featurelen[256];
-    int echo;
+    int echo, mi;                 /* mi: interface number, -1 when none is given */
 } dev;
 
 typedef struct rule { dev *d; unsigned char when[MAX_REPORT], reply[MAX_REPORT]; int whenlen, replylen; } rule;
@@ -68,6 +70,7 @@ static int nrules;
 static char logpath[512];
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int fake_udev;             /* handles we give out when standing in */
+static dev *keys;                 /* the device with the "keys" line */
 
 static int hexval(int c) { return c >= '0' && c <= '9' ? c - '0' : c >= 'a' && c <= 'f' ? c - 'a' + 10 : c >= 'A' && c <= 'F' ? c - 'A' + 10 : -1; }
 
@@ -100,13 +103,14 @@ static void load(void)
         if (*p == '#' || *p == '\n' || !*p) continue;
         unsigned vid, pid; int used = 0;
         char word[16], when[2 * MAX_REPORT + 1];
-        if (sscanf(p, "%15s %n", word, &used) == 1 && (!strcmp(word, "reply") || !strcmp(word, "echo") || !strcmp(word, "interface"))) {
+        if (sscanf(p, "%15s %n", word, &used) == 1 && (!strcmp(word, "reply") || !strcmp(word, "echo") || !strcmp(word, "interface") || !strcmp(word, "keys"))) {
             if (!ndevices) continue;
-            dev *d = &devices[ndevices - 1]; int n = 0, mi;
+            dev *d = &devices[ndevices - 1]; int n = 0;
             if (!strcmp(word, "echo")) d->echo = 1;
-            else if (!strcmp(word, "interface") && sscanf(p + used, "%d", &mi) == 1)
+            else if (!strcmp(word, "keys")) keys = d;
+            else if (!strcmp(word, "interface") && sscanf(p + used, "%d", &d->mi) == 1)
                 snprintf(d->syspath, sizeof d->syspath, "/sys/devices/peldera-standin/usb%d/vid_%04x&pid_%04x&mi_%02d#/hidraw/hidraw%d",
-                         d->index, d->vid, d->pid, mi, d->index);
+                         d->index, d->vid, d->pid, d->mi, d->index);
             else if (!strcmp(word, "reply") && nrules < MAX_RULES && sscanf(p + used, "%512s %n", when, &n) == 1) {
                 rule *r = &rules[nrules++]; r->d = d;
                 r->whenlen = unhex(when, r->when, MAX_REPORT);
@@ -119,7 +123,7 @@ static void load(void)
         if (sscanf(p, "%x %x %8192s %n", &vid, &pid, hex, &used) < 3) continue;
         dev *d = &devices[ndevices], *u = &parents[ndevices];
         memset(d, 0, sizeof *d); memset(u, 0, sizeof *u);
-        d->kind = 1; u->kind = 2; d->parent = u; d->index = u->index = ndevices;
+        d->kind = 1; u->kind = 2; d->parent = u; d->index = u->index = ndevices; d->mi = -1;
         d->vid = u->vid = (int)vid; d->pid = u->pid = (int)pid;
         d->desclen = unhex(hex, d->desc, HID_MAX_DESCRIPTOR_SIZE);
         char *name = p + used; name[strcspn(name, "\r\n")] = 0;
@@ -137,6 +141,15 @@ static void load(void)
 }
 
 static int standing_in(void) { load(); return ndevices >= 0; }
+
+/* The device whose keyboard types into the X display (its "keys" line): 1 with its VID, PID and interface number (-1
+ * when none is given), 0 when no device has that line. */
+int phid_keys(int *vid, int *pid, int *mi)
+{
+    if (!standing_in() || !keys) return 0;
+    *vid = keys->vid; *pid = keys->pid; *mi = keys->mi;
+    return 1;
+}
 
 /* ---------- the real libudev, for an ordinary run ---------- */
 static void *real(const char *name)

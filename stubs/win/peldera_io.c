@@ -41,14 +41,20 @@ static void *sym(void *lib, const char *name, void *fallback) { void *f = lib ? 
 /* libpelderahid.so lies beside this library (both are copied next to Peldera.exe); HidSharp has loaded it already,
  * and dlopen hands back that same copy, whose devices HidSharp enumerated. Its udev entries, like HidSharp's own,
  * go on to the real libudev when it is not standing in. */
-static void bind(void)
+void *peldera_hid_library(void)
 {
     Dl_info self;
     char path[4096] = "";
-    if (dladdr((void *)bind, &self) && self.dli_fname) snprintf(path, sizeof path, "%s", self.dli_fname);
+    if (dladdr((void *)peldera_hid_library, &self) && self.dli_fname) snprintf(path, sizeof path, "%s", self.dli_fname);
     char *slash = strrchr(path, '/');
-    void *lib = NULL;
-    if (slash) { snprintf(slash + 1, sizeof path - (size_t)(slash + 1 - path), "libpelderahid.so"); lib = dlopen(path, RTLD_NOW); }
+    if (!slash) return NULL;
+    snprintf(slash + 1, sizeof path - (size_t)(slash + 1 - path), "libpelderahid.so");
+    return dlopen(path, RTLD_NOW);
+}
+
+static void bind(void)
+{
+    void *lib = peldera_hid_library();
     h_open = (int (*)(const char *, int, ...))sym(lib, "phid_open", (void *)open);
     h_ioctl = (int (*)(int, unsigned long, void *))sym(lib, "phid_ioctl", (void *)sys_ioctl);
     h_write = (ssize_t (*)(int, const void *, size_t))sym(lib, "phid_write", (void *)write);
