@@ -8,7 +8,7 @@ namespace Peldera.Tests;
 public class CoreTests
 {
     /// <summary>A link of the test's own: keeps every frame it is sent and counts the hand-backs.</summary>
-    sealed class KeepLink : IFrameLink
+    internal sealed class KeepLink : IFrameLink
     {
         public readonly List<byte[]> Frames = new();
         public int Stops, Resets, Releases;
@@ -23,7 +23,7 @@ public class CoreTests
     }
 
     static int n;
-    static (LightPlayer, KeepLink) NewPlayer()
+    internal static (LightPlayer, KeepLink) NewPlayer()
     {
         var id = "coretest" + Interlocked.Increment(ref n);
         var link = new KeepLink();
@@ -35,7 +35,7 @@ public class CoreTests
     static ReactiveEffect Solid(string name, byte r, byte g, byte b) =>
         new(name, (now, ps, held, sp, keys) => KeyMap.Pack(keys, _ => new RGB(r / 255.0, g / 255.0, b / 255.0)));
 
-    static void Until(Func<bool> ok)
+    internal static void Until(Func<bool> ok)
     {
         var end = DateTime.UtcNow.AddSeconds(5);
         while (!ok() && DateTime.UtcNow < end) Thread.Sleep(10);

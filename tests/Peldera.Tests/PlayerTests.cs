@@ -7,34 +7,12 @@ namespace Peldera.Tests;
 /// <summary>Part p20: the music meter, the screen meter and the game layer reach the frames LightPlayer sends.</summary>
 public class PlayerTests
 {
-    sealed class KeepLink : IFrameLink
+    static (LightPlayer, CoreTests.KeepLink) Play(ReactiveEffect fx)
     {
-        readonly List<byte[]> frames = new();
-        public bool Connected => true;
-        public bool Send(byte[] rgb) { lock (frames) frames.Add(rgb); return true; }
-        public void Release() { }
-        public int FrameMs => 5;
-        public int Count { get { lock (frames) return frames.Count; } }
-        public byte[] Last { get { lock (frames) return frames[^1]; } }
-    }
-
-    static int n;
-    static (LightPlayer, KeepLink) Play(ReactiveEffect fx)
-    {
-        var id = "playertest" + Interlocked.Increment(ref n);
-        var link = new KeepLink();
-        var board = new Board { Id = id, Title = id, P = $"lights.{id}.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link };
-        var p = new LightPlayer(board, default);
+        var (p, link) = CoreTests.NewPlayer();
         p.Play(fx);
-        Until(() => link.Count >= 3);
+        CoreTests.Until(() => link.Count >= 3);
         return (p, link);
-    }
-
-    static void Until(Func<bool> ok)
-    {
-        var end = DateTime.UtcNow.AddSeconds(5);
-        while (!ok() && DateTime.UtcNow < end) Thread.Sleep(10);
-        Assert.True(ok());
     }
 
     static int Lit(byte[] f) => f.Sum(b => (int)b);
@@ -47,14 +25,14 @@ public class PlayerTests
         try
         {
             // The player's touch tries to open capture: no WASAPI here, so it fails and the live path, not the demo, stays dark.
-            Until(() => !meter.Running && File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "lights.log")).Contains("采集打不开"));
+            CoreTests.Until(() => !meter.Running && File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "lights.log")).Contains("采集打不开"));
             Thread.Sleep(300);
             Assert.Equal(0, Lit(link.Last));
             // Samples reach the meter as its capture hands them on: a loud 120 Hz tone for one second.
             typeof(AudioMeter).GetField("running", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(meter, true);
             var push = typeof(AudioMeter).GetMethod("Push", BindingFlags.NonPublic | BindingFlags.Instance)!;
             for (int i = 0; i < 48000; i++) push.Invoke(meter, [(float)(0.8 * Math.Sin(2 * Math.PI * 120 * i / 48000))]);
-            Until(() => Lit(link.Last) > 500);
+            CoreTests.Until(() => Lit(link.Last) > 500);
         }
         finally
         {
@@ -69,7 +47,7 @@ public class PlayerTests
         // Untouched, the meter serves its generated 32×18 gradient; touched, its own capture (or an empty frame).
         Assert.Equal(32, ScreenMeter.Read(0).W);
         var (p, _) = Play(ReactiveEffect.All.First(e => e.Name == "屏幕跟随"));
-        try { Until(() => ScreenMeter.Read(0).W != 32); }
+        try { CoreTests.Until(() => ScreenMeter.Read(0).W != 32); }
         finally { p.Stop(); }
     }
 
@@ -80,10 +58,10 @@ public class PlayerTests
         var (p, link) = Play(blue);
         var plain = link.Last;
         GameLink.Simulate("lol");
-        try { Until(() => !link.Last.SequenceEqual(plain)); }
+        try { CoreTests.Until(() => !link.Last.SequenceEqual(plain)); }
         finally { GameLink.StopSim(); }
         // About one second of fade, then the effect beneath comes back as it was.
-        Until(() => !GameLink.Live && link.Last.SequenceEqual(plain));
+        CoreTests.Until(() => !GameLink.Live && link.Last.SequenceEqual(plain));
         p.Stop();
     }
 }

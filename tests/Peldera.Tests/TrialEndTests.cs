@@ -10,17 +10,10 @@ public class TrialEndTests
 {
     public const string Name = "trial end";
 
-    sealed class NoLink : IFrameLink
-    {
-        public bool Connected => true;
-        public bool Send(byte[] rgb) => true;
-        public void Release() { }
-    }
-
     [Fact]
     public void WithNoTrialLeftFreeEffectsPlayAndProOnesFallBack()
     {
-        var board = new Board { Id = "trialend", Title = "trialend", P = "lights.trialend.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => new NoLink() };
+        var board = new Board { Id = "trialend", Title = "trialend", P = "lights.trialend.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => new CoreTests.KeepLink() };
         var l = new Lights(board);
         var pro = l.Reactives.First(x => x.Name == "环绕·极光");
         Assert.True(Pro.Locked(pro));
