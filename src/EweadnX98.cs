@@ -30,11 +30,14 @@ internal static class EweadnX98
 
     public static bool Present() { try { return Find() != null; } catch { return false; } }
 
+    /// <summary>Key input: only a keyboard with the PID of the X98 found at start can be this board; with none found, no keyboard.</summary>
+    static int[] PidAtStart() { try { return Find() is { } d ? [d.ProductID] : []; } catch { return []; } }
+
     public static readonly KeySlot[] Keys = CMK87.Load("eweadn_x98_map.json").Item1;
 
     public static readonly Board Board = new Board
     {
-        Id = Tag, Title = "前行者 X98 8K · 测试", P = "lights.eweadn-x98pro.", DeviceTag = "", InputProduct = NameOk,
+        Id = Tag, Title = "前行者 X98 8K · 测试", P = "lights.eweadn-x98pro.", DeviceTag = "", Pids = PidAtStart(), InputProduct = NameOk,
         Keys = Keys, Leds = 126,
         MakeLink = () => new K98ProLink(Keys, Tag, eweadnX98: true),
         Present = Present,

@@ -261,8 +261,6 @@ namespace System.Numerics
         public static int TrailingZeroCount(uint v) { if (v == 0) return 32; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
         public static int TrailingZeroCount(ulong v) { if (v == 0) return 64; int c = 0; while ((v & 1) == 0) { v >>= 1; c++; } return c; }
         public static int TrailingZeroCount(int v) => TrailingZeroCount((uint)v);   // devices-m
-        public static int LeadingZeroCount(uint v) { int c = 0; for (uint m = 0x80000000; m != 0 && (v & m) == 0; m >>= 1) c++; return c; }
-        public static int Log2(uint v) => 31 - LeadingZeroCount(v | 1);
     }
 }
 

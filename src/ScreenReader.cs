@@ -211,6 +211,7 @@ internal static class ScreenMeter
             }
             finally { shot.UnlockBits(raw); }
             g64.Prepare();
+            g64.Main = ReactiveEffect.ScreenMain(g64.Pixels);
             lock (Gate)
             {
                 // A change in size counts as a difference of 1. Otherwise a mean absolute channel
