@@ -45,7 +45,7 @@
   }
 
   // What the host pushed last: settings.s (also in init), init's own fields, the effect rows of groups, and the rest.
-  let S = null, I = {}, rows = [], game = null, mouse = null, k99, edges, matrixMsg = null, ask = null, gameMsg = null, apps = [], fpsPanel = false;
+  let S = null, I = {}, rows = [], game = null, mouse = null, proOk = false, k99, edges, matrixMsg = null, ask = null, gameMsg = null, apps = [], fpsPanel = false;
   const sub = (...ks) => Object.fromEntries(ks.map(k => [k, S[k]]));
   const effects = pred => [...new Map(rows.filter(pred).map(r => [r.id, r.title])).entries()];
   function render() { if (!S) return; music(); show('screen', 0, () => row(btn('选择屏幕取色区域…', () => post({ t: 'screenPick' })))); gameSec(); board(); wb(); system(); }
@@ -128,7 +128,7 @@
     show('board', { s: sub('boot', 'dk68Display', 'g515Iso', 'logiJis', 'k99Dither', 'ledBlend', 'lampUp', 'lampDn', 'ambientControl', 'ambientNative', 'heroAirLightbox',
       'heroAirLightboxNative', 'sideFollow', 'stripBright', 'strips', 'zoneUi', 'made84SideTest', 'made84SideAvailable', 'made84SideFollow', 'hiveOverallSupported',
       'hiveOverallMode', 'hiveOverallProfile', 'hiveOverallActual', 'hiveOverallNote', 'iteLightbar', 'matrix', 'matrixText', 'matrixTextFollow', 'matrixNow', 'nanoSpare'),
-    side: I.side != null, k99side: I.k99side, k99sideInfo: I.k99sideInfo, k99, edges: !!edges, matrixMsg, mouse: mouse && [mouse.mouse, mouse.follow], ambient }, () => {
+    side: I.side != null, k99side: I.k99side, k99sideInfo: I.k99sideInfo, k99, edges: !!edges, matrixMsg, mouse: mouse && [mouse.mouse, mouse.follow], ambient, proOk }, () => {
       const b = S.boot, flag = (k, t, label) => S[k] != null && check(label, S[k], v => post({ t, v })), st = S.strips, ite = { ...S.iteLightbar };
       return [
         row(check('开机动画', b.on, v => post({ t: 'bootAnim', on: v })), pick('样式', b.style, bootStyles.map((n, i) => [i, T(n)]), v => post({ t: 'bootAnim', style: +v })),
@@ -148,7 +148,7 @@
             range('按键灯亮度', st.keysBright, 0, 1, .05, v => post({ t: 'stripKeysLevel', bright: st.keysBright = v, sat: st.keysSat })),
             range('按键灯饱和度', st.keysSat, 0, 1, .05, v => post({ t: 'stripKeysLevel', bright: st.keysBright, sat: st.keysSat = v }))),
           st.zones.map(z => zone(z, st, S.zoneUi && S.zoneUi.fx ? S.zoneUi.fx.map(n => [n, T(n)]) : ambient))],
-        S.made84SideTest && row(note(T(edges ? '灯位已识别' : '灯位尚未识别')), S.made84SideAvailable && [btn('侧灯测试', () => post({ t: 'made84SideTest' })),
+        S.made84SideTest && row(note(T(edges ? '灯位已识别' : '灯位尚未识别')), S.made84SideAvailable && [btn('侧灯测试', () => post({ t: 'made84SideTest' })), btn('侧灯试亮', () => post({ t: 'made84SideTrial' })),
           check('侧灯跟随灯效', S.made84SideFollow, v => post({ t: 'made84SideFollow', v }))]),
         S.hiveOverallSupported && [row(pick('Hive 配置', S.hiveOverallProfile, [0, 1, 2, 3].map(i => [i, i + 1]), v => post({ t: 'hiveOverallProfile', profile: +v })),
           pick('整体灯', S.hiveOverallMode, [['auto', T('自动')], ['on', T('开')], ['off', T('关')]], v => post({ t: 'hiveOverallMode', v, profile: S.hiveOverallProfile })),
@@ -178,10 +178,17 @@
     if (live.mouse && mouse) live.mouse.textContent = T(mouse.status) + (mouse.kind ? ' · ' + mouse.kind : '');
   }
   // One strip zone: the strip message carries every field of the zone, and osd names the slider just moved.
+  // A locked effect (the zone's own when fxLocked; an Agent effect without Pro or trial, as HiveStrip.FxLocked) posts zoneLocked instead.
   function zone(z, st, fxs) {
     const c = { id: z.id, mode: z.mode, color: z.color, color2: z.color2, bright: z.bright, speed: z.speed, rev: z.rev, rainbow: z.rainbow, soft: z.soft, sat: z.sat, fx: z.fx, fxSpeed: z.fxSpeed };
-    const set = k => v => { c[k] = z[k] = v; post({ t: 'strip', ...c, osd: k }); if (k === 'mode') board(); };
-    if (!fxs.some(([n]) => n === z.fx)) fxs = [[z.fx, z.fxTitle], ...fxs];
+    const locked = n => n === z.fx ? z.fxLocked : n.startsWith('Agent:') && !proOk;
+    const set = k => v => {
+      const fx = k === 'fx' ? v : k === 'mode' && v === 'fx' ? z.fx : null;
+      if (fx != null && locked(fx)) { post({ t: 'zoneLocked', v: (all.find(([n]) => n === fx) || [fx, fx])[1] }); sig.board = null; return board(); }
+      c[k] = z[k] = v; post({ t: 'strip', ...c, osd: k }); if (k === 'mode') board();
+    };
+    const all = fxs.some(([n]) => n === z.fx) ? fxs : [[z.fx, z.fxTitle], ...fxs];
+    fxs = all.map(([n, t]) => [n, locked(n) ? t + ' · Pro' : t]);
     return row(el('b', { textContent: T(z.name) }), pick('模式', z.mode, st.modes.map((m, i) => [m, T(st.titles[i])]), set('mode')), color('颜色', z.color, set('color')),
       z.mode === 'gradient' && color('颜色 2', z.color2, set('color2')), z.mode === 'fx' && [pick('灯效', z.fx, fxs, set('fx')), range('灯效速度', z.fxSpeed, .25, 3, .05, set('fxSpeed'))],
       range('亮度', z.bright, 0, 1, .05, set('bright')), range('速度', z.speed, .25, 3, .05, set('speed')), st.pro && range('饱和度', z.sat, 0, 1, .05, set('sat')),
@@ -234,7 +241,7 @@
   on('trayBattery', m => { if (S) { S.taskbarText = m.text; system(); } });
   on('apps', m => { apps = m.v; if (S) music(); });
   on('state', m => {
-    game = m.game; if (m.st) mouse = m.st.mouse; if (!S) return;
+    game = m.game; if (m.st) { mouse = m.st.mouse; proOk = m.st.pro.unlocked || m.st.pro.trialLeft > 0; } if (!S) return;
     gameSec(); if (m.st) board(); if (m.fps && live.fps) live.fps.textContent = fpsText(m.fps);
   });
   on('gameAsk', m => { ask = m; gameMsg = null; gameSec(); });
