@@ -12,17 +12,22 @@
  *                                report) and a feature read of REPORT's first byte (its id) returns REPORT; every
  *                                matching rule answers, in file order
  *   echo                         every output report no reply answers comes back as an input report
+ *   feature REPORT_HEX           a feature read of REPORT's first byte (its id) returns REPORT until that report
+ *                                is written or replied (the report the device holds before any write)
  *   interface N                  the node's path carries "&mi_NN#" (N in two digits), as a Windows HID path does
- *   keys                         this device is the keyboard that types into the X display: phid_keys gives its VID,
- *                                PID and interface to libpelderawin.so, which names the raw-input keyboard after it
+ *   keys                         this device is the keyboard that types into the X display: phid_keys gives its node's
+ *                                path to libpelderawin.so, which names the raw-input keyboard after it
  *   Reports are the bytes on the node, as the log shows them: a written report starts with its report id (00 on a
  *   device without report ids), an input report of such a device carries none. Spaces may stand between REPORT's bytes.
+ * Lines of one VID and PID are the interfaces of one USB device: their nodes share its usb_device parent (the first
+ * such line's product name and serial). A node's path carries "vid_VVVV&pid_PPPP#" (with "&mi_NN" when its interface
+ * is given), as a Windows HID path does.
  * With the variable unset, every udev call goes on to the real libudev.so.1 and every libc call to libc: the run is
  * an ordinary one.
  * PELDERA_HID_LOG names the log file (default: the devices file + ".log"). Every output and feature report the
  * program sends is appended to it: "<devnode> <vid>:<pid> output|feature <hex bytes>".
- * A feature read returns the last feature report written (or replied) with that report id, else zeros. The node is
- * readable while input reports are queued for it (each open node has its own queue, as with hidraw).
+ * A feature read returns the last feature report written (or replied, or preset) with that report id, else zeros. The
+ * node is readable while input reports are queued for it (each open node has its own queue, as with hidraw).
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -49,7 +54,7 @@ typedef struct dev {
     int kind;                     /* 1 = hidraw node, 2 = its usb_device parent */
     struct dev *parent;
     int index, vid, pid;
-    char product[128], serial[32], syspath[96], devnode[64], vidhex[8], pidhex[8];
+    char product[128], serial[32], syspath[128], devnode[64], vidhex[8], pidhex[8];
     unsigned char desc[HID_MAX_DESCRIPTOR_SIZE];
     int desclen;
     unsigned char feature[256][256]; /* last feature report written, by report id */
@@ -86,6 +91,14 @@ static int unhex(const char *s, unsigned char *out, int max)
     return n;
 }
 
+/* the node's sysfs path, under its USB device, carrying its VID, PID and interface as a Windows HID path does */
+static void place(dev *d)
+{
+    char mi[16] = "";
+    if (d->mi >= 0) snprintf(mi, sizeof mi, "&mi_%02d", d->mi);
+    snprintf(d->syspath, sizeof d->syspath, "%s/vid_%04x&pid_%04x%s#/hidraw/hidraw%d", d->parent->syspath, d->vid, d->pid, mi, d->index);
+}
+
 static void load(void)
 {
     if (ndevices != -1) return;
@@ -103,14 +116,16 @@ static void load(void)
         if (*p == '#' || *p == '\n' || !*p) continue;
         unsigned vid, pid; int used = 0;
         char word[16], when[2 * MAX_REPORT + 1];
-        if (sscanf(p, "%15s %n", word, &used) == 1 && (!strcmp(word, "reply") || !strcmp(word, "echo") || !strcmp(word, "interface") || !strcmp(word, "keys"))) {
+        if (sscanf(p, "%15s %n", word, &used) == 1 && (!strcmp(word, "reply") || !strcmp(word, "echo") || !strcmp(word, "interface") || !strcmp(word, "keys") || !strcmp(word, "feature"))) {
             if (!ndevices) continue;
             dev *d = &devices[ndevices - 1]; int n = 0;
             if (!strcmp(word, "echo")) d->echo = 1;
             else if (!strcmp(word, "keys")) keys = d;
-            else if (!strcmp(word, "interface") && sscanf(p + used, "%d", &d->mi) == 1)
-                snprintf(d->syspath, sizeof d->syspath, "/sys/devices/peldera-standin/usb%d/vid_%04x&pid_%04x&mi_%02d#/hidraw/hidraw%d",
-                         d->index, d->vid, d->pid, d->mi, d->index);
+            else if (!strcmp(word, "interface") && sscanf(p + used, "%d", &d->mi) == 1) place(d);
+            else if (!strcmp(word, "feature")) {
+                unsigned char b[MAX_REPORT]; int len = unhex(p + used, b, MAX_REPORT);
+                if (len) { memcpy(d->feature[b[0]], b, (size_t)len); d->featurelen[b[0]] = len; }
+            }
             else if (!strcmp(word, "reply") && nrules < MAX_RULES && sscanf(p + used, "%512s %n", when, &n) == 1) {
                 rule *r = &rules[nrules++]; r->d = d;
                 r->whenlen = unhex(when, r->when, MAX_REPORT);
@@ -123,15 +138,19 @@ static void load(void)
         if (sscanf(p, "%x %x %8192s %n", &vid, &pid, hex, &used) < 3) continue;
         dev *d = &devices[ndevices], *u = &parents[ndevices];
         memset(d, 0, sizeof *d); memset(u, 0, sizeof *u);
-        d->kind = 1; u->kind = 2; d->parent = u; d->index = u->index = ndevices; d->mi = -1;
-        d->vid = u->vid = (int)vid; d->pid = u->pid = (int)pid;
+        for (int i = 0; i < ndevices; i++) if (devices[i].vid == (int)vid && devices[i].pid == (int)pid) { u = devices[i].parent; break; }
+        d->kind = 1; d->parent = u; d->index = ndevices; d->mi = -1;
+        d->vid = (int)vid; d->pid = (int)pid;
         d->desclen = unhex(hex, d->desc, HID_MAX_DESCRIPTOR_SIZE);
         char *name = p + used; name[strcspn(name, "\r\n")] = 0;
-        snprintf(u->product, sizeof u->product, "%s", *name ? name : "Stand-in keyboard");
-        snprintf(u->serial, sizeof u->serial, "STANDIN%04d", ndevices);
-        snprintf(u->vidhex, sizeof u->vidhex, "%04x", vid); snprintf(u->pidhex, sizeof u->pidhex, "%04x", pid);
-        snprintf(d->syspath, sizeof d->syspath, "/sys/devices/peldera-standin/usb%d/hidraw/hidraw%d", ndevices, ndevices);
-        snprintf(u->syspath, sizeof u->syspath, "/sys/devices/peldera-standin/usb%d", ndevices);
+        if (u == &parents[ndevices]) {
+            u->kind = 2; u->index = ndevices; u->vid = (int)vid; u->pid = (int)pid;
+            snprintf(u->product, sizeof u->product, "%s", *name ? name : "Stand-in keyboard");
+            snprintf(u->serial, sizeof u->serial, "STANDIN%04d", ndevices);
+            snprintf(u->vidhex, sizeof u->vidhex, "%04x", vid); snprintf(u->pidhex, sizeof u->pidhex, "%04x", pid);
+            snprintf(u->syspath, sizeof u->syspath, "/sys/devices/peldera-standin/usb%d", ndevices);
+        }
+        place(d);
         snprintf(d->devnode, sizeof d->devnode, "/dev/peldera-standin-hidraw%d", ndevices);
         entries[ndevices].name = d->syspath;
         if (ndevices > 0) entries[ndevices - 1].next = &entries[ndevices];
@@ -142,14 +161,9 @@ static void load(void)
 
 static int standing_in(void) { load(); return ndevices >= 0; }
 
-/* The device whose keyboard types into the X display (its "keys" line): 1 with its VID, PID and interface number (-1
- * when none is given), 0 when no device has that line. */
-int phid_keys(int *vid, int *pid, int *mi)
-{
-    if (!standing_in() || !keys) return 0;
-    *vid = keys->vid; *pid = keys->pid; *mi = keys->mi;
-    return 1;
-}
+/* The device whose keyboard types into the X display (its "keys" line): its node's path (HidSharp's device path), NULL
+ * when no device has that line. */
+const char *phid_keys(void) { return standing_in() && keys ? keys->syspath : NULL; }
 
 /* ---------- the real libudev, for an ordinary run ---------- */
 static void *real(const char *name)

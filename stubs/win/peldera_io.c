@@ -1,7 +1,8 @@
 /*
  * STAND-IN for the Windows HID I/O that Peldera's drivers reach by P/Invoke and that does not exist under Mono on Linux:
  * kernel32's CreateFile, DeviceIoControl (IOCTL_HID_SET_FEATURE / IOCTL_HID_GET_FEATURE), CancelIoEx and the event
- * calls around them, and hid.dll's HidD_SetFeature, HidD_GetFeature, HidD_SetOutputReport. Built into libpelderawin.so
+ * calls around them, hid.dll's HidD_SetFeature, HidD_GetFeature, HidD_SetOutputReport, and cfgmgr32's
+ * CM_Locate_DevNodeW and CM_Get_DevNode_PropertyW (a device's container id). Built into libpelderawin.so
  * with peldera_win.c; Peldera.exe.config (src/App.config) sends only these entry points here.
  *
  * The work is done through hidraw: the node of the device path HidSharp gives is opened, feature reports go through
@@ -33,6 +34,8 @@ static ssize_t (*h_write)(int, const void *, size_t);
 static int (*h_close)(int);
 static void *(*u_from_syspath)(void *, const char *);
 static const char *(*u_devnode)(void *);
+static void *(*u_usb_parent)(void *, const char *, const char *);
+static const char *(*u_syspath)(void *);
 static void (*u_unref)(void *);
 static void *udev;
 static int sys_ioctl(int fd, unsigned long req, void *arg) { return ioctl(fd, req, arg); }
@@ -64,6 +67,8 @@ static void bind(void)
     u_from_syspath = (void *(*)(void *, const char *))sym(u, "udev_device_new_from_syspath", NULL);
     u_devnode = (const char *(*)(void *))sym(u, "udev_device_get_devnode", NULL);
     u_unref = (void (*)(void *))sym(u, "udev_device_unref", NULL);
+    u_usb_parent = (void *(*)(void *, const char *, const char *))sym(u, "udev_device_get_parent_with_subsystem_devtype", NULL);
+    u_syspath = (const char *(*)(void *))sym(u, "udev_device_get_syspath", NULL);
     udev = u_new && u_from_syspath && u_devnode && u_unref ? u_new() : NULL;
 }
 
@@ -206,4 +211,65 @@ int CloseHandle(void *h)
     if (i >= 0) { close(handles[i].fd); handles[i].used = 0; }
     pthread_mutex_unlock(&lock);
     return i < 0 ? fail(6) : 1;
+}
+
+/* Configuration manager (cfgmgr32). Here a device's instance id is its udev sysfs path (HidSharp's device path);
+ * located devices are numbered from 1 (their DEVINST). Answers are CONFIGRET codes. */
+static char located[64][256];
+static int nlocated;
+
+/* CM_Locate_DevNodeW: the DEVINST of a device present now, CR_NO_SUCH_DEVNODE (0x0D) for one that is not. */
+int CM_Locate_DevNodeW(uint32_t *inst, const uint16_t *id, uint32_t flags)
+{
+    (void)flags;
+    char path[256];
+    size_t n = 0;
+    for (; id && id[n] && n < sizeof path - 1; n++) { if (id[n] > 0x7F) break; path[n] = (char)id[n]; }
+    if (!id || !n || id[n]) return 0x0D;
+    path[n] = 0;
+    pthread_once(&once, bind);
+    void *d = udev ? u_from_syspath(udev, path) : NULL;
+    if (!d) return 0x0D;
+    u_unref(d);
+    pthread_mutex_lock(&lock);
+    int i = 0;
+    while (i < nlocated && strcmp(located[i], path)) i++;
+    if (i == nlocated && nlocated < 64) snprintf(located[nlocated++], sizeof located[0], "%s", path);
+    pthread_mutex_unlock(&lock);
+    if (i == 64) return 0x03;   /* CR_OUT_OF_MEMORY */
+    *inst = (uint32_t)i + 1;
+    return 0;
+}
+
+/* CM_Get_DevNode_PropertyW(DEVPKEY_Device_ContainerId): the container of a device is its USB device (udev's usb_device
+ * parent), so all interfaces of one USB device share it: a GUID made from that parent's path (two 64-bit FNV-1a hashes).
+ * Type DEVPROP_TYPE_GUID (0x0D), 16 bytes; CR_BUFFER_SMALL (0x1A) with the size needed; CR_NO_SUCH_VALUE (0x25) for
+ * another property or a device with no USB device above it; CR_INVALID_DEVNODE (0x05) for an unknown DEVINST,
+ * CR_NO_SUCH_DEVNODE for a device gone. */
+int CM_Get_DevNode_PropertyW(uint32_t inst, const uint8_t *key, uint32_t *type, uint8_t *buffer, uint32_t *size, uint32_t flags)
+{
+    static const uint8_t container[20] = { 0x06, 0xd2, 0x7e, 0x8c, 0x8a, 0x3f, 0x27, 0x48, 0xb3, 0xab, 0xae, 0x9e, 0x1f, 0xae,
+                                           0xfc, 0x6c, 2, 0, 0, 0 };   /* {8c7ed206-3f8a-4827-b3ab-ae9e1faefc6c}, 2 */
+    (void)flags;
+    char path[256];
+    pthread_mutex_lock(&lock);
+    int known = inst >= 1 && (int)inst <= nlocated;
+    if (known) snprintf(path, sizeof path, "%s", located[inst - 1]);
+    pthread_mutex_unlock(&lock);
+    if (!known) return 0x05;
+    if (!key || !size || memcmp(key, container, sizeof container)) return 0x25;
+    pthread_once(&once, bind);
+    void *d = udev ? u_from_syspath(udev, path) : NULL;
+    if (!d) return 0x0D;
+    void *usb = u_usb_parent ? u_usb_parent(d, "usb", "usb_device") : NULL;
+    const char *p = usb && u_syspath ? u_syspath(usb) : NULL;
+    uint64_t id[2] = { 0xcbf29ce484222325ull, 0x84222325cbf29ce4ull };
+    for (int k = 0; p && k < 2; k++) for (const char *c = p; *c; c++) id[k] = (id[k] ^ (uint8_t)*c) * 0x100000001b3ull;
+    u_unref(d);
+    if (!p) return 0x25;
+    if (type) *type = 0x0D;
+    if (!buffer || *size < sizeof id) { *size = sizeof id; return 0x1A; }
+    memcpy(buffer, id, sizeof id);
+    *size = sizeof id;
+    return 0;
 }

@@ -218,22 +218,20 @@ unsigned int GetRawInputData(void *raw, unsigned int command, void *data, unsign
 }
 
 /* GetRawInputDeviceInfo(RIDI_DEVICENAME), size in characters: the X keyboard is named as Windows names a HID keyboard,
- * after the stand-in device whose "keys" line says it types into the display (stubs/hid/peldera_hid.c's phid_keys);
- * with none, as a keyboard no board owns. With no buffer the size needed (0 returned), else the name and its length;
- * (UINT)-1 for another device or command, or a buffer too small. */
+ * by the path of its HID device with the keyboard interface class ({884b96c3-...}) after it; that device is the
+ * stand-in device whose "keys" line says it types into the display (stubs/hid/peldera_hid.c's phid_keys), so the name
+ * less its class is the path HidSharp gives that device, as on Windows. With none, a keyboard no board owns. With no
+ * buffer the size needed (0 returned), else the name and its length; (UINT)-1 for another device or command, or a
+ * buffer too small. */
 void *peldera_hid_library(void);
 unsigned int GetRawInputDeviceInfoW(void *device, unsigned int command, uint16_t *data, unsigned int *size)
 {
     static void *hid;
-    int (*keys)(int *, int *, int *) = (hid || (hid = peldera_hid_library())) ? (int (*)(int *, int *, int *))dlsym(hid, "phid_keys") : NULL;
-    int vid, pid, mi;
-    char name[160], part[16] = "";
+    const char *(*keys)(void) = (hid || (hid = peldera_hid_library())) ? (const char *(*)(void))dlsym(hid, "phid_keys") : NULL;
+    const char *path = keys ? keys() : NULL;
+    char name[192];
     if (device != X_KEYBOARD || command != 0x20000007 || !size) return (unsigned int)-1;
-    if (keys && keys(&vid, &pid, &mi))
-    {
-        if (mi >= 0) snprintf(part, sizeof part, "&MI_%02d", mi);
-        snprintf(name, sizeof name, "\\\\?\\HID#VID_%04X&PID_%04X%s#7&peldera&0&0000#{884b96c3-56ef-11d1-bc8c-00a0c91e6bf6}", vid, pid, part);
-    }
+    if (path) snprintf(name, sizeof name, "%s#{884b96c3-56ef-11d1-bc8c-00a0c91e6bf6}", path);
     else snprintf(name, sizeof name, "\\\\?\\ROOT#KEYBOARD#0000#{884b96c3-56ef-11d1-bc8c-00a0c91e6bf6}");
     unsigned int length = (unsigned int)strlen(name) + 1;
     if (!data) { *size = length; return 0; }
