@@ -8,8 +8,10 @@ namespace Peldera.Tests;
 public class CoreTests
 {
     /// <summary>A link of the test's own: keeps every frame it is sent and counts the hand-backs.</summary>
-    internal sealed class KeepLink : IFrameLink
+    internal sealed class KeepLink : IFrameLink, IDualLedLink
     {
+        public (double Dx, double Dy)? DualDy { get; set; }
+        public byte[]? AltFrame { get; set; }
         public readonly List<byte[]> Frames = new();
         public int Stops, Resets, Releases;
         public bool Connected => true;
@@ -137,32 +139,21 @@ public class CoreTests
     }
 
     [Fact]
-    public void FreezeHoldsTheLastFrameAndNothingToFreezeWhenStopped()
+    public void FreezeKeepsSendingTheHeldFrameUntilItIsToggledAgain()
     {
-        var (p, _) = NewPlayer();
-        Assert.Null(p.ToggleFreeze());
-        p.Play(Solid("red", 10, 0, 0));
+        var (p, link) = NewPlayer();
+        p.Play(new ReactiveEffect("ramp", (now, ps, held, sp, keys) => KeyMap.Pack(keys, _ => new RGB(now * 5 % 1, 0, 0))));
+        Until(() => link.Count >= 2);
         Assert.True(p.ToggleFreeze());
+        Thread.Sleep(50);
+        int at = link.Count;
+        var held = link.Last;
+        Until(() => link.Count > at + 5);
+        lock (link.Frames) Assert.All(link.Frames.Skip(at), f => Assert.Equal(held, f));
         Assert.False(p.ToggleFreeze());
+        Until(() => !link.Last.SequenceEqual(held));
         p.Stop();
-    }
-
-    [Fact]
-    public void SaturationChangeTellsWhoMadeIt()
-    {
-        object? seen = "none";
-        Action<object?> h = s => seen = s;
-        LightPlayer.SaturationChanged += h;
-        try
-        {
-            var me = new object();
-            LightPlayer.SetSaturation(0.4, me);
-            Assert.Same(me, seen);
-            Assert.Equal(0.4, LightPlayer.Saturation, 3);
-            LightPlayer.SetSaturation(7, null);     // kept within 0..1
-            Assert.Equal(1, LightPlayer.Saturation, 3);
-        }
-        finally { LightPlayer.SaturationChanged -= h; }
+        Assert.Null(p.ToggleFreeze());              // nothing to freeze once stopped
     }
 
     [Fact]

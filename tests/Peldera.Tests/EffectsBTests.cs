@@ -84,12 +84,13 @@ public class EffectsBTests
     }
 
     [Fact]
-    public void PaletteFamilyGathersItsVariants()
+    public void FamilyRowShowsTheVariantLastPlayedOnTheBoard()
     {
-        var waves = ReactiveEffect.Variants("波浪");
-        Assert.True(waves.Length > 1);
-        Assert.All(waves, e => Assert.StartsWith("波浪·", e.Name));
-        Assert.Empty(ReactiveEffect.Variants("没有这个家族"));
+        var l = new Lights(new DeviceBattery.Board { Id = "effectsb-family", Title = "effectsb-family", P = "lights.effectsb-family.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => new CoreTests.KeepLink() });
+        var pick = ReactiveEffect.Variants("波浪").Last(v => v.Name != l.ChosenVariant("波浪"));
+        Assert.True(l.Play(l.Reactives.First(r => r.Name == pick.Name)));
+        l.Stop();
+        Assert.Equal(pick.Name, l.ChosenVariant("波浪"));
     }
 
     [Fact]
@@ -100,10 +101,17 @@ public class EffectsBTests
     }
 
     [Fact]
-    public void DualHueTurnsThroughSixSectors()
+    public void DualLedBoardGetsTheLowerLayerInItsOwnColour()
     {
-        Assert.Equal(new DualFx.C(1, 0, 0), DualFx.Hsv(0, 1, 1));
-        Assert.Equal(new DualFx.C(0.5, 1, 0), DualFx.Hsv(0.25, 1, 1));
-        Assert.Equal(new DualFx.C(0, 1, 1), DualFx.Hsv(0.5, 1, 1));
+        // A board with two LEDs a key: the player hands the lower layer (cyan by default) to its link beside the frame.
+        var (p, link) = CoreTests.NewPlayer();
+        link.DualDy = (-0.25, 0.25);
+        p.Play(Fx("上下流光"));
+        CoreTests.Until(() => link.Count >= 3 && link.AltFrame != null);
+        var alt = link.AltFrame!;
+        p.Stop();
+        var lit = KeyMap.K99.Where(k => alt[k.Slot * 3 + 2] > 30).ToArray();
+        Assert.NotEmpty(lit);
+        Assert.All(lit, k => Assert.True(alt[k.Slot * 3 + 2] > alt[k.Slot * 3], k.Name));
     }
 }

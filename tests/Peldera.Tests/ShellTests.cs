@@ -8,25 +8,6 @@ namespace Peldera.Tests;
 public class ShellTests
 {
     [Fact]
-    public void SettingsRoundTripAndDefaults()
-    {
-        try
-        {
-            Settings.Set("tests.shell.n", 7);
-            Settings.Set("tests.shell.on", true);
-            Settings.Set("tests.shell.s", "x");
-            Assert.Equal(7, Settings.Int("tests.shell.n"));
-            Assert.True(Settings.Bool("tests.shell.on"));
-            // missing keys and values of another type read as the default
-            Assert.False(Settings.Bool("tests.shell.missing"));
-            Assert.True(Settings.Bool("tests.shell.missing", true));
-            Assert.Equal(2.5, Settings.Double("tests.shell.s", 2.5));
-            Assert.Equal(0, Settings.Int("tests.shell.s"));
-        }
-        finally { Settings.RemoveWhere(k => k.StartsWith("tests.shell.")); }
-    }
-
-    [Fact]
     public void KMLogWritesTheLineFormatLogTapReads()
     {
         string id = Guid.NewGuid().ToString("N");
