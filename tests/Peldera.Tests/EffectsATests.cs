@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.Windows.Forms;
 using DeviceBattery;
 using Xunit;
 
@@ -83,5 +85,41 @@ public class EffectsATests
         int s = 80 * 3;
         Assert.True(fast[s] + fast[s + 1] + fast[s + 2] > slow[s] + slow[s + 1] + slow[s + 2]);
         Assert.True(fast[s] - fast[s + 2] > slow[s] - slow[s + 2]);
+    }
+
+    [Fact]
+    public void GifPickedInTheLightingWindowPlaysItsPictureOnTheBoard()
+    {
+        // A picture red on its left half and blue on its right, in the board's own GIF folder.
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "giftest");
+        Directory.CreateDirectory(dir);
+        using (var bmp = new Bitmap(64, 24))
+        using (var g = Graphics.FromImage(bmp))
+        {
+            g.FillRectangle(Brushes.Red, 0, 0, 32, 24);
+            g.FillRectangle(Brushes.Blue, 32, 0, 32, 24);
+            bmp.Save(Path.Combine(dir, "halves.gif"), ImageFormat.Gif);
+        }
+        var link = new CoreTests.KeepLink();
+        var board = new Board { Id = "giftest", Title = "giftest", P = "lights.giftest.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link };
+        Settings.Set(board.P + "folder", dir);
+        var l = new Lights(board);
+        Program.AppIcon ??= SystemIcons.Application;   // as Program.Main sets it up
+        using var form = new LightsForm(l);
+        form.Controls.OfType<RadioButton>().Single(b => b.Text == "GIF").PerformClick();
+        var list = form.Controls.OfType<ListBox>().Single();
+        list.SelectedIndex = list.Items.Count - 1;      // the last row: the folder's own picture
+        try
+        {
+            Assert.Equal("halves", l.Player.Current?.Name);
+            var left = KeyMap.K99.OrderBy(k => k.Cx).First().Slot * 3;
+            var right = KeyMap.K99.OrderBy(k => k.Cx).Last().Slot * 3;
+            CoreTests.Until(() => link.Count > 0 && link.Last[left] > 200);
+            var f = link.Last;
+            Assert.True(f[left] > 200 && f[left + 1] < 30 && f[left + 2] < 30, "left key not red");
+            Assert.True(f[right] < 30 && f[right + 1] < 30 && f[right + 2] > 200, "right key not blue");
+            Assert.Equal("halves", l.LastName);
+        }
+        finally { l.Stop(); }
     }
 }

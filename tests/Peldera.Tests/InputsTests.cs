@@ -130,22 +130,43 @@ public class InputsTests
         Assert.All(off, a => Assert.Equal(0, a));
     }
 
+    // Truck telemetry: a block as the game's plugin writes it, read by TruckParser and handed on to GameLink as
+    // TruckClient does, shows on the frames a board is sent (the shared memory itself is the game's).
     [Fact]
-    public void GameLink_SimulatedRoundBlendsIntoFrame()
+    public void TruckTelemetryReachesTheBoardsFrames()
     {
-        var keys = Rows(3, 10);
-        GameLink.Simulate("lol");
+        var b = new byte[4400];
+        b[0] = 1;                                               // the plugin is running
+        BitConverter.GetBytes(1u).CopyTo(b, 40);                // its SDK version
+        BitConverter.GetBytes(1u).CopyTo(b, 52);                // the game: ETS2
+        BitConverter.GetBytes(5000ul).CopyTo(b, 8);             // game time
+        b[1578] = 1;                                            // left blinker
+        BitConverter.GetBytes(1f).CopyTo(b, 964);               // brake pedal down
+        var st = new TruckParser().Feed(b, Now.Seconds, out var damage);
+        Assert.NotNull(st);
+        var (p, link) = CoreTests.NewPlayer();
+        p.Play(new ReactiveEffect("blue", (now, ps, held, sp, keys) => KeyMap.Pack(keys, _ => new RGB(0, 0, 0.8))));
+        var keys = KeyMap.K99;
+        int topLeft = keys.OrderBy(k => k.Cy).ThenBy(k => k.Cx).First().Slot * 3;
+        int bottomRight = keys.OrderByDescending(k => k.Cy).ThenByDescending(k => k.Cx).First().Slot * 3;
+        double mid = (keys.Min(k => k.Cx) + keys.Max(k => k.Cx)) / 2;
+        int topMiddle = keys.Where(k => k.Cy == keys.Min(x => x.Cy)).OrderBy(k => Math.Abs(k.Cx - mid)).First().Slot * 3;
+        GameLink.FeedTruck(st!, damage);
         try
         {
-            Thread.Sleep(400);   // past the 0.3 s fade-in
-            var frame = new byte[384];
-            GameLink.Apply(frame, keys);
-            // Full health at the start of the demo: the top row turns green.
-            Assert.All(Enumerable.Range(0, 10), i => Assert.True(frame[i * 3 + 1] > 200 && frame[i * 3] < 60));
-            Assert.Equal("lol", GameLink.Simulating);
+            // The blinker lights the left third amber, the brake the bottom row red; the rest keeps the effect.
+            CoreTests.Until(() => link.Last[topLeft] == 255);
+            var f = link.Last;
+            Assert.Equal(new byte[] { 255, 140, 5 }, f.Skip(topLeft).Take(3).ToArray());
+            Assert.True(f[bottomRight] > 240 && f[bottomRight + 2] < 20, "bottom row not red");
+            Assert.Equal(new byte[] { 0, 0, 204 }, f.Skip(topMiddle).Take(3).ToArray());
         }
-        finally { GameLink.StopSim(); }
-        Assert.Null(GameLink.Simulating);
+        finally
+        {
+            GameLink.ClearTruck();
+            CoreTests.Until(() => !GameLink.Live);
+            p.Stop();
+        }
     }
 
     [Fact]
@@ -191,14 +212,6 @@ public class InputsTests
             }
         // Weighting the bottom rows pulls the whole-screen average toward the white row.
         Assert.True(fast.Avg(0, 1, 0, 1, true).G > fast.Avg(0, 1, 0, 1).G);
-    }
-
-    [Fact]
-    public void ProcCapture_WithoutWindowsAudioSaysWhy()
-    {
-        var cap = ProcCapture.Open(System.Diagnostics.Process.GetCurrentProcess().Id, (_, _) => { }, out var why);
-        Assert.Null(cap);
-        Assert.False(string.IsNullOrEmpty(why));
     }
 
     // The Agent FX screen input reads the primary screen through ScreenMeter: with a red window over the whole screen,

@@ -27,10 +27,11 @@ namespace Peldera.Tests
         }
     }
 
-    /// <summary>The day's trial, once used up, stays used up for the run: the collection that uses it up runs last.</summary>
+    /// <summary>The day's trial, once used up, stays used up for the run: the collections that use it up run last, the
+    /// tampered trial (which needs time left) before the trial end.</summary>
     public sealed class TrialEndLast : ITestCollectionOrderer
     {
         public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
-            collections.OrderBy(c => c.DisplayName == TrialEndTests.Name);
+            collections.OrderBy(c => c.DisplayName == TrialEndTests.Name ? 2 : c.DisplayName == TrialTamperTests.Name ? 1 : 0);
     }
 }

@@ -34,3 +34,22 @@ public class TrialEndTests
         l.Stop();
     }
 }
+
+/// <summary>A stored trial altered by hand counts as used up. Like the trial end, it cannot come back within a run, and it
+/// must run while the trial still has time left: its collection runs after all others but before the trial end.</summary>
+[Collection(Name)]
+public class TrialTamperTests
+{
+    public const string Name = "trial tampered";
+
+    [Fact]
+    public void AStoredTrialAlteredByHandIsNotTrusted()
+    {
+        Pro.ConsumeTrial(1);
+        Pro.FlushTrial();                                          // today's use, stored signed
+        Assert.True(Pro.TrialLeft > 0);
+        Settings.Set("peldera.trial.used", 0.0);                  // set back by hand, the signature left as it was
+        TrialTests.Restart();
+        Assert.Equal(0, Pro.TrialLeft);
+    }
+}
