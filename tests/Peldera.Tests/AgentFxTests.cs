@@ -7,24 +7,49 @@ namespace Peldera.Tests;
 /// <summary>Agent FX: a user's effect file in the settings folder's fx/ chosen as a board's own effect.</summary>
 public class AgentFxTests
 {
-    [Fact]
-    public void AgentEffectInTheFxFolderIsFoundAndPlayedByLights()
+    /// <summary>An effect that fills everything green, saved as the user saves one; its name in the lists.</summary>
+    static string GreenFx()
     {
         var id = Guid.NewGuid().ToString("D");
         Directory.CreateDirectory(AgentFxStore.DirectoryPath);
         File.WriteAllText(Path.Combine(AgentFxStore.DirectoryPath, id + ".json"),
             """{"peldera":"fx","v":0,"meta":{"name":"green"},"layers":[{"type":"fill","color":"#00FF00"}]}""");
         AgentFxStore.Reload();
+        return "Agent:" + id;
+    }
+
+    [Fact]
+    public void AgentEffectInTheFxFolderIsFoundAndPlayedByLights()
+    {
+        var name = GreenFx();
         var link = new CoreTests.KeepLink();
         var l = new Lights(new Board { Id = "agentfxtest", Title = "agentfxtest", P = "lights.agentfxtest.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link });
-        var r = l.Reactives.First(x => x.Name == "Agent:" + id);
+        var r = l.Reactives.First(x => x.Name == name);
         // Agent effects need Pro: this plays within the daily trial, behind the licence check.
         Assert.True(Pro.Locked(r));
         Assert.True(l.Play(r));
         var slot = KeyMap.K99[0].Slot * 3;
         CoreTests.Until(() => link.Count > 0 && link.Last[slot + 1] != 0);
         Assert.Equal(new byte[] { 0, 255, 0 }, link.Last.Skip(slot).Take(3).ToArray());
-        Assert.Equal("Agent:" + id, l.LastName);
+        Assert.Equal(name, l.LastName);
         l.Stop();
+    }
+
+    [Fact]
+    public void AgentEffectChosenForAStripZoneLightsThatZone()
+    {
+        var name = GreenFx();
+        var zone = new HiveZone { Id = "side", Name = "灯带", Leds = [0, 1, 2], LoopPos = [0, .5, 1], LocalPos = [0, .5, 1], Segs = [[0, 1, 2]] };
+        var board = new Board { Id = "agentzone", Title = "agentzone", P = "lights.agentzone.", DeviceTag = "", Keys = KeyMap.K99, Strips = [zone], Present = () => true, MakeLink = () => new CoreTests.KeepLink() };
+        _ = new Lights(board);
+        // The zone's card: mode "灯效…" with the Agent effect (Pro: within the daily trial).
+        var c = HiveStrip.Get(board.P, "side");
+        c.Mode = "fx"; c.Fx = name;
+        HiveStrip.Set(board.P, "side", c);
+        // The board's link draws its strip zones through HiveStripRender, as the strip boards' links do.
+        var strips = new HiveStripRender(board.Strips, board.P);
+        var col = new byte[9];
+        CoreTests.Until(() => { strips.Apply(col, Now.Seconds); return col[1] != 0; });
+        Assert.Equal(new byte[] { 0, 255, 0, 0, 255, 0, 0, 255, 0 }, col);
     }
 }
