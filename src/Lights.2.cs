@@ -37,7 +37,7 @@ sealed partial class Lights
     public Lights(Board b)
     {
         Board = b; Id = b.Id; Title = b.Title; P = b.P; Keys = b.CalKeys;
-        All.Add(this);
+        All.Add(this); AgentFxRegions.Register(b);
         Transform = Transform.Saved(P);
         // 旧灯效名迁移到新名
         var renamed = new Dictionary<string, string> { ["扩散(渐隐)"] = "扩散", ["扩散(小·渐隐)"] = "扩散(小)", ["镜像频谱(缓动)"] = "镜像频谱" };
