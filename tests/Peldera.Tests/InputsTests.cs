@@ -155,7 +155,7 @@ public class InputsTests
         try
         {
             // The blinker lights the left third amber, the brake the bottom row red; the rest keeps the effect.
-            CoreTests.Until(() => link.Last[topLeft] == 255);
+            CoreTests.Until(() => link.Count > 0 && link.Last[topLeft] == 255);
             var f = link.Last;
             Assert.Equal(new byte[] { 255, 140, 5 }, f.Skip(topLeft).Take(3).ToArray());
             Assert.True(f[bottomRight] > 240 && f[bottomRight + 2] < 20, "bottom row not red");
