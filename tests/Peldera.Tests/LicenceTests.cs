@@ -1,4 +1,6 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Windows.Forms;
 using DeviceBattery;
 using Xunit;
 
@@ -44,53 +46,77 @@ public class LicenceTests
     [Fact]
     public void ClockSetBackIsNotTrusted()
     {
-        // same run: the mark moves on with the monotonic clock
-        Assert.Equal(2_000_000_050d, ProToken.TrustedNow(1_900_000_000, 150, "b", 2_000_000_000, 100, "b", 600));
-        // earlier run: the stored high-water mark is the floor
-        Assert.Equal(2_000_000_000d, ProToken.TrustedNow(1_900_000_000, 150, "b", 2_000_000_000, -1, "", 600));
-        // small drift and a clock moved forward are taken as they are
-        Assert.Equal(1_999_999_800d, ProToken.TrustedNow(1_999_999_800, 150, "b", 2_000_000_000, -1, "", 600));
-        Assert.Equal(2_100_000_000d, ProToken.TrustedNow(2_100_000_000, 150, "b", 2_000_000_000, -1, "", 600));
+        // The trial's day comes from TrustedClock (AccountTrial.Today). A time it has seen, such as a token's signed time,
+        // stands against the wall clock: a wall clock more than 600 s behind it (set back) is not taken.
+        static double Wall() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+        TrustedClock.Observe(Wall() + 300);
+        Assert.InRange(TrustedClock.Now() - Wall(), -2, 2);       // small drift: the wall clock as it is
+        double seen = Wall() + 700;
+        TrustedClock.Observe(seen);
+        Assert.InRange(TrustedClock.Now(), seen, seen + 5);
+        Assert.True(Settings.Double("peldera.clock.hw") >= seen);  // the mark the next start begins from
     }
 
     [Fact]
-    public void ShareCodeMakeAndReadRoundTrip()
+    public void ShareCodeOnTheClipboardIsOfferedAndThePageImportsIt()
     {
-        var fx = new JsonObject { ["peldera"] = "fx", ["name"] = "波浪", ["speed"] = 1.5 };
-        string code = ShareCore.Encode(new ShareCore.Payload { Kind = "fx", Name = "波浪", Ref = "Partner_1", Data = fx });
-        Assert.StartsWith(ShareCore.Prefix, code);
+        var (p, _) = CoreTests.NewPlayer();
+        var l = new Lights(p.Board);
+        // Making a code is Pro's: without a licence ShareHub makes none.
+        Assert.Null(ShareHub.Make(l, JsonDocument.Parse("{\"kind\":\"preset\",\"i\":0}").RootElement, out var locked));
+        Assert.True(locked);
 
-        // found inside chat text and read back
-        var p = ShareCore.Decode("看看这个: " + code + " 好看");
-        Assert.Equal("fx", p.Kind);
-        Assert.Equal("波浪", p.Name);
-        Assert.Equal("partner_1", p.Ref);
-        Assert.Equal(ShareCore.Canonical(fx), ShareCore.Canonical(p.Data));
+        // A friend's code for a preset, encoded as ShareHub.Make encodes one, copied from chat text.
+        var preset = new PelderaPreset { Name = "朋友的组合", Base = new() { Effect = "纯色" } };
+        var data = ShareCore.DataFromFile(PresetCodec.Encode([preset], PresetStore.AppVersion, false));
+        Clipboard.SetText("看看这个: " + ShareCore.Encode(new ShareCore.Payload { Kind = "preset", Name = preset.Name, Data = data }) + " 好看");
+        Assert.Equal(preset.Name, JsonSerializer.SerializeToElement(ShareHub.Check()).GetProperty("name").GetString());
 
-        // the link form carries the same code
-        string link = ShareCore.Link(code, "partner_1");
-        Assert.Equal(code, ShareCore.Find(link));
-        Assert.Equal(ShareCore.Canonical(fx), ShareCore.Canonical(ShareCore.Decode(link).Data));
+        // The page imports what was offered; the code is not offered again.
+        Program.AppIcon ??= System.Drawing.SystemIcons.Application;
+        using var page = new LightsWebForm(l);
+        LightsPageTests.Send(page, "{\"t\":\"shareImport\",\"detected\":true}");
+        Assert.Contains(PresetStore.Items, x => x.Name == preset.Name);
+        Assert.False(JsonSerializer.SerializeToElement(ShareHub.Check()).TryGetProperty("name", out _));
     }
 
     [Fact]
-    public void ShareCodeErrors()
+    public void ShareCodeErrorsAreToldAndImportNothing()
     {
-        ShareCore.Err? Fail(Action make)
+        var (p, _) = CoreTests.NewPlayer();
+        var l = new Lights(p.Board);
+        void Refused(ShareCore.Err why, string text)
         {
-            try { make(); } catch (ShareCore.ShareException e) { return e.Code; }
-            return null;
+            int before = PresetStore.Items.Count;
+            Assert.Equal((ShareHub.ErrText(why), true, false), ShareHub.Import(l, text));
+            Assert.Equal(before, PresetStore.Items.Count);
         }
         string code = ShareCore.Encode(new ShareCore.Payload { Kind = "show", Name = "s", Data = new JsonObject { ["shows"] = new JsonArray() } });
 
-        Assert.Equal(ShareCore.Err.NotCode, Fail(() => ShareCore.Decode("no code here")));
-        Assert.Equal(ShareCore.Err.Damaged, Fail(() => ShareCore.Decode(code[..^3])));
+        Refused(ShareCore.Err.NotCode, "no code here");
+        Refused(ShareCore.Err.Damaged, code[..^3]);
         char last = code[^6] == 'A' ? 'B' : 'A';
-        Assert.Equal(ShareCore.Err.Damaged, Fail(() => ShareCore.Decode(code[..^6] + last + code[^5..])));
-        Assert.Equal(ShareCore.Err.UnknownKind, Fail(() => ShareCore.Decode(ShareCore.Encode(new ShareCore.Payload { Kind = "future", Name = "x", Data = new JsonObject() }))));
-        var rnd = new Random(1);
-        var big = new JsonObject { ["x"] = new string(Enumerable.Range(0, 40000).Select(_ => (char)('a' + rnd.Next(26))).ToArray()) };
-        Assert.Equal(ShareCore.Err.TooBig, Fail(() => ShareCore.Encode(new ShareCore.Payload { Kind = "fx", Name = "b", Data = big })));
-        Assert.Null(ShareCore.CleanRef("NO SPACES"));
+        Refused(ShareCore.Err.Damaged, code[..^6] + last + code[^5..]);
+        Refused(ShareCore.Err.UnknownKind, ShareCore.Encode(new ShareCore.Payload { Kind = "future", Name = "x", Data = new JsonObject() }));
+        Refused(ShareCore.Err.TooBig, ShareCore.Prefix + new string('A', ShareCore.MaxBytes));
+    }
+
+    [Fact]
+    public void AccountPageGetsItsFieldsAndAServerRequestAnswersTheNetworkError()
+    {
+        // The account window's page asks Account.Request; its answer goes back to the page as JSON.
+        static JsonElement Ask(string path, string body) =>
+            JsonSerializer.SerializeToElement(Task.Run(() => Account.Request(path, JsonDocument.Parse(body).RootElement)).Result);
+        var init = Ask("init", "{}");
+        Assert.False(init.GetProperty("loggedIn").GetBoolean());
+        Assert.False(init.GetProperty("localUnlocked").GetBoolean());
+        Assert.True(init.GetProperty("remember").GetBoolean());
+        Assert.Equal(L10n.Lang, init.GetProperty("lang").GetString());
+        Assert.Equal("", init.GetProperty("owner").GetString());
+
+        // The account servers are placeholders (service.example) that never answer: the page is told "network".
+        Assert.Equal("network", Ask("auth/send", "{\"email\":\"a@b.example\"}").GetProperty("error").GetString());
+        // a path outside the account API is not sent at all
+        Assert.Equal("bad_request", Ask("admin/grant", "{}").GetProperty("error").GetString());
     }
 }

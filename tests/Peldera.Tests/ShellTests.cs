@@ -172,21 +172,169 @@ public class ShellTests
     [Fact]
     public void TrayMenuGivesEachFoundBoardItsLightingEntry()
     {
-        // As Program.Main starts the tray; loginWanted set keeps its first start from writing the login Run key.
-        Program.AppIcon ??= System.Drawing.SystemIcons.Application;
-        Settings.Set("loginWanted", false);
-        var app = new TrayApp();
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (app.LastPresent == null && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+        var app = StartTray();
         try
         {
             Assert.NotEmpty(app.LastPresent);   // the stand-in keyboard's boards (TestHome)
-            var menu = ((NotifyIcon)typeof(TrayApp).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app)).ContextMenuStrip;
+            var menu = Tray(app).ContextMenuStrip;
             menu.Show();   // Opening builds the menu
             foreach (var l in app.LastPresent)
                 Assert.Contains(menu.Items.Cast<ToolStripItem>(), i => i.Text.StartsWith(L10n.L("{0} 灯效…", L10n.Device(l.Title))));
             menu.Close();
         }
-        finally { foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); }
+        finally { CloseWindows(); }
+    }
+
+    static TrayApp? tray;
+
+    /// <summary>The tray as Program.Main starts it, once a run as in the program, after its first scan; loginWanted set
+    /// keeps its first start from writing the login Run key.</summary>
+    static TrayApp StartTray()
+    {
+        if (tray == null)
+        {
+            Program.AppIcon ??= System.Drawing.SystemIcons.Application;
+            Settings.Set("loginWanted", false);
+            tray = new TrayApp();
+        }
+        Pump(() => tray.LastPresent != null);
+        return tray;
+    }
+
+    static NotifyIcon Tray(TrayApp app) => (NotifyIcon)typeof(TrayApp).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app);
+
+    /// <summary>Runs the tray's messages until ok holds (20 s at most).</summary>
+    static bool Pump(Func<bool> ok)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (!ok() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(10); }
+        return ok();
+    }
+
+    /// <summary>Clicks the tray menu's item of that text, as the menu builds it when it opens.</summary>
+    static void Click(TrayApp app, string text)
+    {
+        var menu = Tray(app).ContextMenuStrip;
+        menu.Show();
+        var item = menu.Items.Cast<ToolStripItem>().Single(i => i.Text == text);
+        menu.Close();
+        item.PerformClick();
+    }
+
+    static void CloseWindows() { foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) f.Close(); }
+
+    [Fact]
+    public void TheScanPlaysTheLastEffectToAFoundBoardOnTheStandInKeyboard()
+    {
+        var app = StartTray();
+        // MIX 87 of the stand-in keyboard (TestHome) played 纯色 when the program last ran; the tray's refresh scans.
+        var l = app.LastPresent.Single(x => x.Id == "mix87");
+        Settings.Set(l.P + "last", "反应式:纯色");
+        var log = Environment.GetEnvironmentVariable("PELDERA_HID_LOG");
+        int Sent() => File.Exists(log) ? File.ReadLines(log).Count(x => x.Contains(" 3837:300d output ")) : 0;
+        int before = Sent();
+        try
+        {
+            Click(app, L10n.L("立即刷新"));
+            Assert.True(Pump(() => Sent() > before + 10));
+            Assert.Equal("纯色", l.Player.CurrentName);
+        }
+        finally
+        {
+            l.Stop();
+            Settings.RemoveWhere(k => k == l.P + "last" || k == l.P + "stopped");
+            CloseWindows();
+        }
+    }
+
+    [Fact]
+    public void ABatteryReplyShowsAsTheTraysReading()
+    {
+        // The stand-in's Logitech receiver answers the HID++ battery query for its K400 Plus: 85%.
+        var app = StartTray();
+        try
+        {
+            Assert.True(Pump(() => Tray(app).Text.Contains("85%")));
+            Assert.Equal("Peldera · K400 Plus " + L10n.L("电量") + " 85%", Tray(app).Text);
+        }
+        finally { CloseWindows(); }
+    }
+
+    [Fact]
+    public void DiagnosticsItemCopiesATextNamingTheFoundBoards()
+    {
+        var app = StartTray();
+        try
+        {
+            Clipboard.SetText("-");
+            Click(app, L10n.L("复制诊断信息（认不出键盘时发给作者）"));
+            Assert.True(Pump(() => Clipboard.GetText().Contains("── 认出的键盘 ──")));
+            var text = Clipboard.GetText();
+            Assert.All(app.LastPresent, l => Assert.Contains($"  {l.Board.Title} ({l.Id})", text));
+        }
+        finally { CloseWindows(); }
+    }
+
+    [Fact]
+    public void AutostartItemStoresTheChoiceAndTakesItBack()
+    {
+        var app = StartTray();
+        bool was = Autostart.RunKeyExists;   // a Run key of the login start (no scheduled task here)
+        try
+        {
+            Click(app, L10n.L("开机启动"));
+            Assert.Equal((!was, !was), (Settings.Bool("loginWanted"), Autostart.RunKeyExists));
+            Click(app, L10n.L("开机启动"));
+            Assert.Equal((was, was), (Settings.Bool("loginWanted"), Autostart.RunKeyExists));
+        }
+        finally { if (Autostart.RunKeyExists != was) Autostart.Toggle(); CloseWindows(); }
+    }
+
+    /// <summary>Program.Main as the README starts it (--background: no window), with a click on the tray menu's last item,
+    /// 退出, once the first scan is done.</summary>
+    const string QuitStart = """
+        using System; using System.Reflection; using System.Threading; using System.Windows.Forms;
+        static class QuitStart
+        {
+            [STAThread]
+            static void Main(string[] args)
+            {
+                var peldera = Assembly.LoadFrom(args[0]);
+                var tray = peldera.GetType("DeviceBattery.TrayApp");
+                new Thread(() =>
+                {
+                    object app;
+                    while ((app = tray.GetField("Instance").GetValue(null)) == null || tray.GetProperty("LastPresent").GetValue(app, null) == null) Thread.Sleep(50);
+                    var menu = ((NotifyIcon)tray.GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app)).ContextMenuStrip;
+                    tray.GetMethod("Post").Invoke(app, new object[] { (Action)(() => { menu.Show(); menu.Items[menu.Items.Count - 1].PerformClick(); }) });
+                }) { IsBackground = true }.Start();
+                peldera.GetType("DeviceBattery.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+        }
+        """;
+
+    [Fact]
+    public void QuitItemEndsTheProgramInOrder()
+    {
+        // A program of its own: its own settings, logs and report log, beside the stand-in keyboard of the tests.
+        var dir = Path.Combine(Path.GetTempPath(), "peldera-quit-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "QuitStart.cs"), QuitStart);
+        var exe = Path.Combine(dir, "QuitStart.exe");
+        using (var mcs = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mcs", $"-nologo -r:System.Windows.Forms.dll -out:\"{exe}\" \"{Path.Combine(dir, "QuitStart.cs")}\"") { UseShellExecute = false })!)
+            Assert.True(mcs.WaitForExit(60000) && mcs.ExitCode == 0);
+        var peldera = typeof(TrayApp).Assembly.Location;
+        var start = new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" \"{peldera}\" --background") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(peldera) };
+        start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
+        start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+        start.EnvironmentVariables["PELDERA_HID_LOG"] = Path.Combine(dir, "hid.log");
+        using var p = System.Diagnostics.Process.Start(start)!;
+        bool ended = p.WaitForExit(60000);
+        if (!ended) p.Kill();
+        Assert.True(ended);
+        // Quit ran (its log line) and ended the program itself: the deadline, which ends a quit that hangs, did not.
+        var log = File.ReadAllText(Path.Combine(dir, "data", "Peldera", "lights.log"));
+        Assert.Contains("托盘「退出」(用户点的)", log);
+        Assert.DoesNotContain("退出超时", log);
     }
 }
