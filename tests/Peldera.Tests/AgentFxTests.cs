@@ -7,16 +7,18 @@ namespace Peldera.Tests;
 /// <summary>Agent FX: a user's effect file in the settings folder's fx/ chosen as a board's own effect.</summary>
 public class AgentFxTests
 {
-    /// <summary>An effect that fills everything green, saved as the user saves one; its name in the lists.</summary>
-    static string GreenFx()
+    /// <summary>An effect saved as the user saves one; its name in the lists.</summary>
+    static string SaveFx(string json)
     {
         var id = Guid.NewGuid().ToString("D");
         Directory.CreateDirectory(AgentFxStore.DirectoryPath);
-        File.WriteAllText(Path.Combine(AgentFxStore.DirectoryPath, id + ".json"),
-            """{"peldera":"fx","v":0,"meta":{"name":"green"},"layers":[{"type":"fill","color":"#00FF00"}]}""");
+        File.WriteAllText(Path.Combine(AgentFxStore.DirectoryPath, id + ".json"), json);
         AgentFxStore.Reload();
         return "Agent:" + id;
     }
+
+    /// <summary>An effect that fills everything green.</summary>
+    static string GreenFx() => SaveFx("""{"peldera":"fx","v":0,"meta":{"name":"green"},"layers":[{"type":"fill","color":"#00FF00"}]}""");
 
     [Fact]
     public void AgentEffectInTheFxFolderIsFoundAndPlayedByLights()
@@ -39,16 +41,11 @@ public class AgentFxTests
     [Fact]
     public void ScriptEffectPaintsTheScreensMainColour()
     {
-        var id = Guid.NewGuid().ToString("D");
-        Directory.CreateDirectory(AgentFxStore.DirectoryPath);
-        File.WriteAllText(Path.Combine(AgentFxStore.DirectoryPath, id + ".json"),
-            """{"peldera":"fx","v":0,"kind":"script","meta":{"name":"main"},"uses":["screen"],"code":"function render(c,o){var m=c.screen.main;for(var i=0;i<o.length;i++)o.set(i,m[0],m[1],m[2]);}"}""");
-        AgentFxStore.Reload();
-        using var red = new System.Windows.Forms.Form { FormBorderStyle = System.Windows.Forms.FormBorderStyle.None, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds, BackColor = System.Drawing.Color.Red };
-        red.Show();
+        var name = SaveFx("""{"peldera":"fx","v":0,"kind":"script","meta":{"name":"main"},"uses":["screen"],"code":"function render(c,o){var m=c.screen.main;for(var i=0;i<o.length;i++)o.set(i,m[0],m[1],m[2]);}"}""");
+        using var red = InputsTests.RedScreen();
         var link = new CoreTests.KeepLink();
         var l = new Lights(new Board { Id = "agentfxscreen", Title = "agentfxscreen", P = "lights.agentfxscreen.", DeviceTag = "", Keys = KeyMap.K99, Present = () => true, MakeLink = () => link });
-        Assert.True(l.Play(l.Reactives.First(x => x.Name == "Agent:" + id)));
+        Assert.True(l.Play(l.Reactives.First(x => x.Name == name)));
         var slot = KeyMap.K99[0].Slot * 3;
         for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until && !(link.Count > 0 && link.Last[slot] > 240); Thread.Sleep(100))
             System.Windows.Forms.Application.DoEvents();

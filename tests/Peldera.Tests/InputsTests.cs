@@ -216,11 +216,18 @@ public class InputsTests
 
     // The Agent FX screen input reads the primary screen through ScreenMeter: with a red window over the whole screen,
     // its 16×6 colours turn red.
+    /// <summary>A red window over the whole primary screen, shown.</summary>
+    internal static System.Windows.Forms.Form RedScreen()
+    {
+        var red = new System.Windows.Forms.Form { FormBorderStyle = System.Windows.Forms.FormBorderStyle.None, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds, BackColor = Color.Red };
+        red.Show();
+        return red;
+    }
+
     [Fact]
     public void ScreenInput_ReadsThePrimaryScreen()
     {
-        using var red = new System.Windows.Forms.Form { FormBorderStyle = System.Windows.Forms.FormBorderStyle.None, StartPosition = System.Windows.Forms.FormStartPosition.Manual, Bounds = System.Windows.Forms.Screen.PrimaryScreen.Bounds, BackColor = Color.Red };
-        red.Show();
+        using var red = RedScreen();
         double[] colors = [];
         for (var until = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < until && !(colors.Length > 0 && colors[0] > .9); Thread.Sleep(100))
         {
