@@ -276,6 +276,7 @@ internal sealed class LightPlayer
     void Loop()
     {
         AudioMeter.LiveThread = true;             // 这条线程读真的采集,不读演示数据
+        AgentFxRegions.Current = Board;
         Stats.SetMode(FrameStats.Mode.Run);
         while (true)
         {

@@ -70,4 +70,24 @@ public class AgentFxTests
         CoreTests.Until(() => { strips.Apply(col, Now.Seconds); return col[1] != 0; });
         Assert.Equal(new byte[] { 0, 255, 0, 0, 255, 0, 0, 255, 0 }, col);
     }
+
+    // An Agent effect played on a board's keys also renders the board's zones: keys green, the side strip red.
+    [Fact]
+    public void AgentEffectOnTheKeysPaintsTheBoardsZones()
+    {
+        var name = SaveFx("""{"peldera":"fx","v":0,"meta":{"name":"zones"},"layers":[{"type":"fill","color":"#00FF00"}],"zones":{"side":{"mode":"solid","color":"#FF0000"}}}""");
+        var zone = new HiveZone { Id = "side", Name = "灯带", Leds = [0, 1, 2], LoopPos = [0, .5, 1], LocalPos = [0, .5, 1], Segs = [[0, 1, 2]] };
+        var link = new CoreTests.KeepLink();
+        var board = new Board { Id = "agentkeyzone", Title = "agentkeyzone", P = "lights.agentkeyzone.", DeviceTag = "", Keys = KeyMap.K99, Strips = [zone], Present = () => true, MakeLink = () => link };
+        var l = new Lights(board);
+        Assert.True(l.Play(l.Reactives.First(x => x.Name == name)));
+        // The strip zone in follow mode, drawn through HiveStripRender as the strip boards' links draw it.
+        var strips = new HiveStripRender(board.Strips, board.P);
+        var col = new byte[9];
+        CoreTests.Until(() => { strips.Apply(col, Now.Seconds); return col[0] != 0; });
+        l.Stop();
+        Assert.Equal(new byte[] { 255, 0, 0, 255, 0, 0, 255, 0, 0 }, col);
+        var slot = KeyMap.K99[0].Slot * 3;
+        Assert.Equal(new byte[] { 0, 255, 0 }, link.Last.Skip(slot).Take(3).ToArray());
+    }
 }
