@@ -118,6 +118,6 @@ internal static class AgentFxDependencies
             if (n is JsonArray a) return new JsonArray(a.Select(remap).ToArray());
             return n?.DeepClone()!;
         }
-        return Encoding.UTF8.GetBytes(((JsonNode)remap(root)).ToJsonString());
+        return Encoding.UTF8.GetBytes(remap(root).ToJsonString());
     }
 }

@@ -79,7 +79,7 @@ partial class AgentFxDialog {
 		// half, and other boards use -0.25.
 		bool dual=MultiLEDPreview.IsDual(p);
 		double half=p.StartsWith("gts68")?.25:-.25;
-		byte[] a=AgentFxStore.Frame(fx,now,presses,1,sampleKeys,default,device:board,held:held,ledDy:dual?half:(double?)null);
+		byte[] a=AgentFxStore.Frame(fx,now,presses,1,sampleKeys,default,device:board,held:held,ledDy:dual?half:null);
 		byte[] b=dual?AgentFxStore.Frame(fx,now,presses,1,sampleKeys,default,device:board,ledDy:-half,held:held):null;
 		var bytes=MultiLEDPreview.Frame(p,a,b);
 		var status=AgentScripts.Status(fx);

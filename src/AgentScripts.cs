@@ -278,7 +278,7 @@ internal static class AgentScripts
                                    double delta = bytes[i] - session.Smooth[i];
                                    session.Smooth[i] += Math.Clamp(delta, -maxStep, maxStep);
                             }
-                            session.Bytes = ((IEnumerable<double>)session.Smooth).Select(v => (byte)Math.Clamp(Math.Round(v), 0, 255)).ToArray();
+                            session.Bytes = session.Smooth.Select(v => (byte)Math.Clamp(Math.Round(v), 0, 255)).ToArray();
                             double luminance = 0;
                             for (int i = 0; i + 2 < bytes.Length; i += 3) luminance += bytes[i] * .299 + bytes[i + 1] * .587 + bytes[i + 2] * .114;
                             var mean = luminance / Math.Max(1, bytes.Length / 3) / 255;

@@ -241,7 +241,7 @@ internal static class F87Test
         // example, h = 0.25 gives i = 1, f = 0.5, p = 127, so the result is (127, 255, 0).
         h -= Math.Floor(h); var i = (int)(h * 6) % 6; double f = h * 6 - Math.Floor(h * 6);
         byte p = (byte)(255 * (1 - f)), q = (byte)(255 * f);
-        return i switch { 0 => ((byte)255, q, (byte)0), 1 => (p, (byte)255, (byte)0), 2 => ((byte)0, (byte)255, q), 3 => ((byte)0, p, (byte)255), 4 => (q, (byte)0, (byte)255), _ => ((byte)255, (byte)0, p) };
+        return i switch { 0 => (255, q, 0), 1 => (p, 255, 0), 2 => (0, 255, q), 3 => (0, p, 255), 4 => (q, 0, 255), _ => (255, 0, p) };
     }
 
     /// <summary>颜色保持：每 100 毫秒重发同一帧，直到 Dispose。</summary>

@@ -793,7 +793,7 @@ static class FxRuntime
                     // A '#' hit, or a digit with no colour, turns lr into NaN, so the whole point
                     // then takes the colour source. Its value is those hits' column fractions
                     // summed and divided by all hits.
-                    if (ch >= '1' && ch <= '9' && ch - '0' <= A(l, "colors").Count) { var rgbv = Rgb(A(l, "colors")[ch - '1'].ToString()); lr += rgbv[0]; lg += rgbv[1]; ls += rgbv[2]; } else { tcol += (double)gx / (double)bw2; lr = double.NaN; }
+                    if (ch >= '1' && ch <= '9' && ch - '0' <= A(l, "colors").Count) { var rgbv = Rgb(A(l, "colors")[ch - '1'].ToString()); lr += rgbv[0]; lg += rgbv[1]; ls += rgbv[2]; } else { tcol += gx / (double)bw2; lr = double.NaN; }
                 }
                 amount = hits / 9.0; if (hits > 0 && !double.IsNaN(lr)) litColor = new[] { lr / hits, lg / hits, ls / hits }; value = (hits > 0 ? tcol / hits : 0) + mv; break;
         }

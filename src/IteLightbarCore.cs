@@ -57,7 +57,7 @@ internal static class IteLightbarCore
     {
         double h = (turns - Math.Floor(turns)) * 6;
         var x = (byte)Math.Round(255 * (1 - Math.Abs(h % 2 - 1)));
-        return (int)h switch { 0 => ((byte)255, x, (byte)0), 1 => (x, (byte)255, (byte)0),
-            2 => ((byte)0, (byte)255, x), 3 => ((byte)0, x, (byte)255), 4 => (x, (byte)0, (byte)255), _ => ((byte)255, (byte)0, x) };
+        return (int)h switch { 0 => (255, x, 0), 1 => (x, 255, 0),
+            2 => (0, 255, x), 3 => (0, x, 255), 4 => (x, 0, 255), _ => (255, 0, x) };
     }
 }

@@ -102,7 +102,7 @@ sealed partial class Lights
         {
             // If playback stopped or something else replaced the auto effect, auto mode is dropped
             // without restoring the previous effect.
-            if (!p.Playing || (object?)p.CurrentReactive != autoFx) { InAutoMusic = false; return; }
+            if (!p.Playing || p.CurrentReactive != autoFx) { InAutoMusic = false; return; }
             // Return to the previous effect once auto is turned off, the trial is gone, only the
             // overlay plays, or the meter has been quiet for AutoMusicBack seconds.
             if (!AutoMusic || !ProOk || p.OverlayOnly || meter.QuietFor >= AutoMusicBack) AutoBack();
@@ -135,7 +135,7 @@ sealed partial class Lights
         if (!InAutoMusic) return;
         var fx = AutoFxEffect;
         // Compared by reference: the same effect instance is not restarted.
-        if (fx == null || (object)fx == autoFx) return;
+        if (fx == null || fx == autoFx) return;
         autoFx = fx; Player.Play(fx, 0); AutoSwitchedAt = Now.Seconds;
     }
 

@@ -106,7 +106,7 @@ static class WhiteBalance {
         c = Math.Clamp(Settings.Int(p + "wbVivid", 0), 0, 100); vividCache[p] = c; return c; } }
     public static void SetVivid(string p, int x) {
         x = Math.Clamp(x, 0, 100); lock (lk) vividCache[p] = x;
-        if (x == 0) Settings.Set(p + "wbVivid", (string?)null); else Settings.Set(p + "wbVivid", x);
+        if (x == 0) Settings.Set(p + "wbVivid", null); else Settings.Set(p + "wbVivid", x);
     }
     /// <summary>
     /// This is the integer form of the same vividness formula. Adding 50·m rounds to nearest, so

@@ -189,7 +189,7 @@ internal static class LoveFx
         double Y = -(cy - 129.0) / 64.24 + 0.25;
         bool hm = KeyFit.FinalHeartCodes.Contains(k.Code) || k.Code == 230;
         // Only heart keys get a mover, so Movers can be empty; Gather checks its length first.
-        if (!hm) return ((Mover?)null);
+        if (!hm) return null;
         double th = Hash(k.Slot, 6) * 2 * Math.PI;
         return (Mover?)new Mover(1.4 + Hash(k.Slot, 4) * 1.4, Math.Cos(th) * 3.6, 0.1 + Math.Sin(th) * 1.6,
             X, Y, (Hash(k.Slot, 7) - .5) * 1.1, (Hash(k.Slot, 8) - .5) * 1.0, Pal3[(int)(Hash(k.Slot, 1) * 2.999)]);

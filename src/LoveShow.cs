@@ -299,7 +299,7 @@ internal static class LoveShow
             R0 = Math.Max(0, R - 5);
             for (var i = 0; i < N; i++)
             {
-                var v = (int)Code[i];
+                var v = Code[i];
                 // A direct hit needs the code in the table, the key in the picture, and the same
                 // row counted from R0.
                 if (!pos.TryGetValue(v, out var hit) || !InPic(i) || Row[i] - R0 != hit.Row) continue;
@@ -342,7 +342,7 @@ internal static class LoveShow
                 // key span, qualify. Ties within 1e-9 go to the nearer centre. Keys already mapped
                 // directly are skipped so they are not claimed twice.
                 var y = A * mp.Cy + B; var best = -1; var bd = 0.600000001; var bx = 1e9;
-                foreach (var k in Rows[R0 + mp.Row]) { if (!InPic(k) || Direct.ContainsKey((int)Code[k])) continue;
+                foreach (var k in Rows[R0 + mp.Row]) { if (!InPic(k) || Direct.ContainsKey(Code[k])) continue;
                     var x0 = K[k].X; var x1 = K[k].W;
                     var d = y < x0 ? x0 - y : y > x0 + x1 ? y - x0 - x1 : 0;
                     var dx = Math.Abs(Cx[k] - y);

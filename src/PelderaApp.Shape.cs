@@ -208,7 +208,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
         ReactiveEffect.ShapeFn f, bool box = false, double period = 1) =>
         Palettes.Select(p => { var st = HsvStops(p.Colors);
             // The rainbow palette keeps the original function instead of its stops.
-            var g = p.Name == "彩虹" ? orig : (Func<double, double, double, RGB>)((T, x, y) => f(st, T, x, y));
+            var g = p.Name == "彩虹" ? orig : (T, x, y) => f(st, T, x, y);
             // Box shapes use key-box coordinates and time divided by period; the others use canvas
             // coordinates and raw time.
             return box ? Gif(prefix + "·" + p.Name, period, (nx, ny, T) => g(T, nx, ny))
@@ -278,7 +278,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
         // Drops are Gaussian in time around their slot, so slots on both sides count. Any drop
         // more than 4 life away is skipped as negligible.
         for (long j = k - 5; j <= k + 5; j++) {
-            double T = t - (j + ColorMath.Hash(j, 161)) * slot; if (Math.Abs(T) > (double)4 * life) continue;
+            double T = t - (j + ColorMath.Hash(j, 161)) * slot; if (Math.Abs(T) > 4 * life) continue;
             double dx = x - ColorMath.Hash(j, 162) * 3.1, dy = ny - ColorMath.Hash(j, 163), amp = ColorMath.Hash(j, 164) < CcFlashWhite ? -0.45 : CcFlashWhite * (CcMinSpeed + 0.4 * ColorMath.Hash(j, 165));
             w += amp * Math.Exp(-(dx * dx + dy * dy) / (2 * sig * sig)) * Math.Exp(-T * T / (2 * life * life));
         }

@@ -88,7 +88,7 @@ static class AgentFxOptions
         foreach (var (k, v) in pickers) vals[k] = $"#{v.BackColor.R:X2}{v.BackColor.G:X2}{v.BackColor.B:X2}";
         // vals came from fx, so it already has a parent, and re-attaching it would throw. Storing
         // a deep copy avoids that, and an effect with nothing to store gets no empty object.
-        if (vals.Count > 0) fx["x-param-values"] = (JsonNode)vals.DeepClone();
+        if (vals.Count > 0) fx["x-param-values"] = vals.DeepClone();
         if (pal.SelectedIndex >= 0) fx["x-palette"] = pids[pal.SelectedIndex];
         return fx;
     }

@@ -64,7 +64,7 @@ public sealed class ProcPacer
             owe = 0;
             starved = false;
             // Silence per tick is capped at 100 ms of samples.
-            int silence = (int)Math.Min(dt * rate, (double)(rate / 10));
+            int silence = (int)Math.Min(dt * rate, rate / 10);
             Silence += silence;
             return (0, 0, silence);
         }
@@ -97,7 +97,7 @@ public sealed class ProcPacer
         double speed = 1 + Math.Clamp(((double)avail - target) / target * 0.5, MinSpeed - 1, MaxSpeed - 1);
         // owe carries fractional samples over from one tick to the next.
         owe += dt * rate * speed;
-        int take = (int)Math.Min(owe, (double)avail);
+        int take = (int)Math.Min(owe, avail);
         owe -= take;
         Out += take;
         // One underrun per starvation episode. Each adds 10 ms to the target, up to 150 ms.

@@ -16,7 +16,7 @@ namespace DeviceBattery
 				pass.tr = tr;
 				pass.original = (name == "敲出爱心" || name == "心之涟漪" || name == "丘比特之箭");
 				// Time wraps at 100000 before speed is applied, and Reverse negates it.
-				pass.t = TransFx.Fm(now % 100000d * sp * (double)(pass.tr.Reverse ? -1 : 1), period);
+				pass.t = TransFx.Fm(now % 100000d * sp * (pass.tr.Reverse ? -1 : 1), period);
 				double[] source = L.Select(pass.SnapHeight).OrderBy((double h) => h).ToArray<double>();
 				// Unit is the median snapped key height plus 3%, at least 1, and 32 when there are
 				// no keys. Heights 40,40,40,80 give index 2, so 40 and a unit of 41.2.
@@ -170,7 +170,7 @@ namespace DeviceBattery
 				// Halo is a Gaussian of the key's distance from the ellipse rim in radii: on the
 				// rim d=1 gives 1, d=1.22 gives e^-1≈0.37. The text, heart, halo and tail fields
 				// stay null unless the effect supports them.
-				RGB rgb = this.owner.f(this.t, new TransFx.K(num, num2, (double)k.Slot, num3, num4, (this.escAsGrave && k.Code == 41) ? 53 : k.Code, new bool?(this.shape.Item1.Contains(k.Slot)), this.original ? new double?(this.textSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(this.heartSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(Math.Exp(-Math.Pow((Math.Sqrt(Math.Pow((this.Snap(k.Cx) - this.haloX) / this.haloRX, 2.0) + Math.Pow((this.Snap(k.Cy) - this.haloY) / this.haloRY, 2.0)) - 1.0) / 0.22, 2.0))) : null, (this.owner.name == "丘比特之箭") ? new double?(this.tailSlots.Contains(k.Slot) ? 1.0 : 0.0) : null), this.g);
+				RGB rgb = this.owner.f(this.t, new TransFx.K(num, num2, k.Slot, num3, num4, (this.escAsGrave && k.Code == 41) ? 53 : k.Code, new bool?(this.shape.Item1.Contains(k.Slot)), this.original ? new double?(this.textSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(this.heartSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(Math.Exp(-Math.Pow((Math.Sqrt(Math.Pow((this.Snap(k.Cx) - this.haloX) / this.haloRX, 2.0) + Math.Pow((this.Snap(k.Cy) - this.haloY) / this.haloRY, 2.0)) - 1.0) / 0.22, 2.0))) : null, (this.owner.name == "丘比特之箭") ? new double?(this.tailSlots.Contains(k.Slot) ? 1.0 : 0.0) : null), this.g);
 				// Original effects get OriginalTint and gmj per channel; the others are clamped to
 				// 0..1.
 				if (this.original)
@@ -260,7 +260,7 @@ namespace DeviceBattery
 		{
 			internal byte[] Render(double now, double sp, KeySlot[] L, Transform tr)
 			{
-				double a = TransFx.Fm(now % 100000d * sp * (double)(tr.Reverse ? -1 : 1), this.period);
+				double a = TransFx.Fm(now % 100000d * sp * (tr.Reverse ? -1 : 1), this.period);
 				TrendLay trendLay = ReactiveEffect.TrendLayOf(L);
 				RGB[] array = new RGB[L.Length];
 				this.f(a, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, null, array);
@@ -288,7 +288,7 @@ namespace DeviceBattery
 				// 16 evenly spaced samples at 0, 1/15, ..., 1.
 				for (int i = 0; i < 16; i++)
 				{
-					value.b[i] = music.Col((double)i / 15.0);
+					value.b[i] = music.Col(i / 15.0);
 				}
 				value.bass = music.Bass;
 				value.high = music.Treble;
@@ -419,7 +419,7 @@ namespace DeviceBattery
 					A = ReactiveEffect.ToC(ReactiveEffect.OptColor(ReactiveEffect.ODualAmbA[this.kd])),
 					B = ReactiveEffect.ToC(ReactiveEffect.OptColor(ReactiveEffect.ODualAmbB[this.kd]))
 				};
-				double t = now % 100000d * sp * (double)(tr.Reverse ? -1 : 1);
+				double t = now % 100000d * sp * (tr.Reverse ? -1 : 1);
 				return ReactiveEffect.DualPack(L, delegate(int i)
 				{
 					double num;
@@ -460,10 +460,10 @@ namespace DeviceBattery
 				Press result = new Press
 				{
 					Slot = k.Slot,
-					X = (double)k.Cx,
-					Y = (double)k.Cy,
-					T = this.now - KgPressT - (double)i * 0.25,
-					Hue = (double)i / 3.0,
+					X = k.Cx,
+					Y = k.Cy,
+					T = this.now - KgPressT - i * 0.25,
+					Hue = i / 3.0,
 					Up = ((i != 0) ? new double?(this.now - 0.05) : null)
 				};
 				return result;
@@ -473,7 +473,7 @@ namespace DeviceBattery
 			{
 				// Average Rec. 709 luma over the keys, with 3 bytes per slot; slots outside the
 				// frame count as 0. Average throws when ks is empty.
-				return this.ks.Average((KeySlot k) => (double)((k.Slot >= 0 && k.Slot * 3 + 2 < f.Length) ? (f[k.Slot * 3] * 0.2126 + (double)f[k.Slot * 3 + 1] * 0.7152 + (double)f[k.Slot * 3 + 2] * 0.0722) : 0));
+				return this.ks.Average((KeySlot k) => (double)((k.Slot >= 0 && k.Slot * 3 + 2 < f.Length) ? (f[k.Slot * 3] * 0.2126 + f[k.Slot * 3 + 1] * 0.7152 + f[k.Slot * 3 + 2] * 0.0722) : 0));
 			}
 
 			public double now;
@@ -535,8 +535,8 @@ namespace DeviceBattery
 							// weight, the second does not.
 							if (r <= this.half)
 							{
-								double num10 = Math.Max(0.4, 1.0 - CcHaloTaper * (double)r * s) * ((r == 1) ? 1.0 : 0.7) * ((q == 0) ? num9 : 1.0);
-								double holdTime = Math.Max(CcMinStart, CcHaloHold * ((r == 1) ? 1.0 : RainbowSpin) - 0.014 * (double)r * s);
+								double num10 = Math.Max(0.4, 1.0 - CcHaloTaper * r * s) * ((r == 1) ? 1.0 : 0.7) * ((q == 0) ? num9 : 1.0);
+								double holdTime = Math.Max(CcMinStart, CcHaloHold * ((r == 1) ? 1.0 : RainbowSpin) - 0.014 * r * s);
 								num7 = Math.Max(num7, num10 * ReactiveEffect.CrossCurtainLife(item3, holdTime * this.len, 0.12 * this.len));
 							}
 						}
@@ -572,7 +572,7 @@ namespace DeviceBattery
 		{
 			internal byte[] Render(double now, double sp, KeySlot[] L, Transform tr)
 			{
-				double t = now % 100000d * sp * (double)(tr.Reverse ? -1 : 1);
+				double t = now % 100000d * sp * (tr.Reverse ? -1 : 1);
 				double num = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cx) : 0.0;
 				double num2 = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cy) : 0.0;
 				double num3 = Math.Max(1.0, ((L.Length != 0) ? L.Max((KeySlot k) => (double)k.Cx) : 1.0) - num);
@@ -607,7 +607,7 @@ namespace DeviceBattery
 		{
 			internal byte[] Render(double now, double sp, KeySlot[] L, Transform tr)
 			{
-				double t = now % 100000d * sp * (double)(tr.Reverse ? -1 : 1);
+				double t = now % 100000d * sp * (tr.Reverse ? -1 : 1);
 				return ReactiveEffect.Pack(L, delegate(KeySlot k)
 				{
 					// Normalised to the canvas size rather than to the key bounds.

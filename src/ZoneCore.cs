@@ -82,11 +82,11 @@ static class ZoneCore {
 
     /// <summary>不在任何区的键所铺的休息色。</summary>
     public static (byte, byte, byte) RestRgb(CustomDef def) => def.Rest switch {
-        "dim" => ((byte)22, (byte)22, (byte)26),
-        "light" => ((byte)110, (byte)110, (byte)116),
+        "dim" => (22, 22, 26),
+        "light" => (110, 110, 116),
         "color" => int.TryParse(def.RestColor.AsSpan(1), System.Globalization.NumberStyles.HexNumber, null, out int hc)
             ? ((byte)(hc >> 16), (byte)(hc >> 8), (byte)hc) : ((byte)0, (byte)0, (byte)0),
-        _ => ((byte)0, (byte)0, (byte)0)
+        _ => (0, 0, 0)
     };
 
     public static readonly (string V, string Label)[] FitModes = {
@@ -118,7 +118,7 @@ static class ZoneCore {
         double dx = (aX0 + aX1) / 2 - s * (zX0 + zX1) / 2, dy = (aY0 + aY1) / 2 - sy2 * (zY0 + zY1) / 2;
         // A near-identity result returns null, so callers can skip the transform.
         return Math.Abs(s - 1) < 1e-9 && Math.Abs(dx) < 1e-6 && Math.Abs(sy2 - 1) < 1e-9 && Math.Abs(dy) < 1e-6
-            ? null : ((double S, double DX, double SY, double DY)?)(s, dx, sy2, dy);
+            ? null : (s, dx, sy2, dy);
     }
 
     /// <summary>一套布局的合成计划：每个键所在的区、每区取哪一路渲染（同效果同速度的区共用一路，
