@@ -243,7 +243,7 @@ internal sealed class KMHardPelderaKeys : NativeWindow
             // Polled every 15 ms; after 3 seconds the macro runs even if keys are still held.
             if (pressed.Any(vk => (GetAsyncKeyState(vk) & 0x8000) != 0) && DateTime.UtcNow < until) return;
             // Removed from waiting before running, so a later press can queue again.
-            t.Stop(); ((System.ComponentModel.Component)t).Dispose(); waiting.Remove(sl);
+            t.Stop(); t.Dispose(); waiting.Remove(sl);
             FiredMacro(sl);
         };
         t.Start();

@@ -429,7 +429,7 @@ internal static class KeyDebounce {
 		// SendInput returns how many events it inserted. Only the first five shortfalls are
 		// logged, and the log write runs on Task.Run so the hook callback is not kept waiting on
 		// it.
-		if ((uint)n < (uint)input.Length) {
+		if (n < (uint)input.Length) {
 			if (sendFails++ < 5) { var err = Marshal.GetLastWin32Error(); Task.Run(() => KeyDebounce.Log($"补发被系统拦了 {input.Length - n} 个(err={err};前台可能是权限更高的程序)")); }
 		}
 		// 补发的松开通知按键监听,别把这个键当成还按着。

@@ -318,7 +318,7 @@ sealed class KeymapForm : Form
             msg["elevated"] = Admin.IsElevated; // 以管理员身份运行：顶栏加一个「返回普通模式」按钮
             msg["names"] = JsonSerializer.SerializeToNode(KMKeys.Table.Select(k => new { u = k.Usage, n = k.Name }).ToList());
             msg["media"] = JsonSerializer.SerializeToNode(KMMedia.List.Select(m => new { id = m.Item1, title = m.Item3, @short = m.Item4 }).ToList());
-            msg["peldera"] = JsonSerializer.SerializeToNode(KMPeldera.List.Select(m => new { id = m.Item1, title = m.Item2, @short = m.Item3, group = m.Item4, desc = KMPeldera.Descs.GetValueOrDefault(m.Item1), only = KMPeldera.BoardOnly.TryGetValue(m.Item1, out var bs) ? bs : KMPeldera.ZoneActs.Contains(m.Item1) ? KmZones.BoardsFor(m.Item1) : (string[]?)null }).ToList());
+            msg["peldera"] = JsonSerializer.SerializeToNode(KMPeldera.List.Select(m => new { id = m.Item1, title = m.Item2, @short = m.Item3, group = m.Item4, desc = KMPeldera.Descs.GetValueOrDefault(m.Item1), only = KMPeldera.BoardOnly.TryGetValue(m.Item1, out var bs) ? bs : KMPeldera.ZoneActs.Contains(m.Item1) ? KmZones.BoardsFor(m.Item1) : null }).ToList());
             msg["recommended"] = JsonSerializer.SerializeToNode(KMPeldera.Recommended.Select(r => new { u = r.Item1, a = r.Item2 }).ToList());
             msg["hardSupported"] = string.Join(L10n.L("、"), OnboardKeymap.Drivers.Select(d => HardDev(d.Title)));
             msg["hardDir"] = OnboardBackups.Dir;

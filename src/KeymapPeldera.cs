@@ -305,7 +305,7 @@ static class KeymapPeldera
                 var skipped = new System.Collections.Generic.List<string>();
                 // Locked rows stay in the list so the counts and positions match the favourites,
                 // but the step passes over them. Null means no row could play.
-                int? i = FavNav.Step(list.Count, n0 < 0 ? null : (int?)n0, dir, j => { if (list[j].why == null) return true; skipped.Add(list[j].title + "(" + list[j].why + ")"); return false; });   // 跳过的原因写进日志
+                int? i = FavNav.Step(list.Count, n0 < 0 ? null : n0, dir, j => { if (list[j].why == null) return true; skipped.Add(list[j].title + "(" + list[j].why + ")"); return false; });   // 跳过的原因写进日志
                 if (skipped.Count > 0) KMLog.Write(l.Title + " 跳过 " + string.Join("、", skipped), "[收藏切换]");
                 if (i == null) return none(IcStar, "没有可放的灯效");
                 list[i.Value].run();

@@ -274,7 +274,7 @@ internal static class LampArrayKb
             var bounds = KeyMap.K99.Select(k => k.Rect).Aggregate(RectangleF.Union);
 
             var placed = LampArrayProto.Relayout(cal.Select(k => (k.Code, k.Name, k.Rect)).ToArray(),
-                c => refs.TryGetValue(c, out var r) ? r : (RectangleF?)null, KMKeys.Name, bounds, 10);
+                c => refs.TryGetValue(c, out var r) ? r : null, KMKeys.Name, bounds, 10);
             if (placed is null) return cal;
 
             Log($"校准后重排键位:{cal.Count(k => k.Code > 0)} 格换成键名 / K99 位置,其余 {cal.Count(k => k.Code <= 0 || !refs.ContainsKey(k.Code))} 格排在底下");

@@ -849,7 +849,7 @@ sealed partial class LightsWebForm {
 				// Only a 6-character value is stored. Anything else clears the key.
 				var hexText = m.GetProperty("v").GetString() ?? "";
 				if (hexText.Length == 6) Settings.Set("lights.nano68pro-arb.spareTest", hexText);
-				else Settings.Set("lights.nano68pro-arb.spareTest", (string?)null);
+				else Settings.Set("lights.nano68pro-arb.spareTest", null);
 				break;
 			case "lampUp":
 			case "lampDn": {

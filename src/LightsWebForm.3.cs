@@ -216,9 +216,9 @@ internal sealed partial class LightsWebForm : Form
         // A family's keywords are all its variant names, so a search for any variant finds the
         // card.
         var kw = fam != null ? string.Join(" ", ReactiveEffect.Variants(fam.Value.Item1).Select(v => v.Name)) : ReactiveEffect.FxKeywords(r.Name);
-        int? scSegs = show == null ? (int?)null : show.Segs.Count;
+        int? scSegs = show == null ? null : show.Segs.Count;
         // This is rounded to one decimal, so 37.46 seconds shows as 37.5.
-        double? scSec = show == null ? (double?)null : Math.Round(show.Total, 1);
+        double? scSec = show == null ? null : Math.Round(show.Total, 1);
         return new
         {
             id, fk = fav, title, agent = fx, agentPalette = pal, agentPalettes = palettes,

@@ -149,7 +149,7 @@ internal sealed partial class LightsWebForm : Form
             styleVals = MusicStyle.CustomValues,
             styleShow = MusicStyle.Keys.Take(3).ToDictionary(k => k, k => new { f = MusicStyle.ShowFactors(k), note = MusicStyle.BaseNote(k) }),
             strips =
-                Made84StripSettings.Is(L.Board) ? (object)Made84StripSettings.State(L.Board)
+                Made84StripSettings.Is(L.Board) ? Made84StripSettings.State(L.Board)
                 : L.Id == "asus-tx75" ? HiveStrip.State(L.P, Tx75.Zones, MsgAll(Tx75.StripNotes), true)
                 : L.Board.Strips.Length == 0 && !LegacyStrip.Supported(L.Board) && L.Id != "asus-falchion75he"
                   && KmZones.LogoZone(L.Board) is { } logoZone

@@ -325,7 +325,7 @@ internal sealed partial class LightsWebForm : Form {
 		var eng = KeymapEngine.Shared;
 		var p = eng.Profile("1EA7:0907")!;
 		var codes = KeymapEngine.KnobBoardCodes;
-		var act = Enumerable.Range(1, KMKnobs.Count).SelectMany(n => KMKnobs.Edges.Select(e => (n, e))).ToDictionary(k => k, k => KMKnobs.Cell(p, k.n, k.e).Action is { } a && eng.Config.Resolve(a) is { } r ? (custom: r.Title, action: r) : (custom: "", action: (KMAction?)null));
+		var act = Enumerable.Range(1, KMKnobs.Count).SelectMany(n => KMKnobs.Edges.Select(e => (n, e))).ToDictionary(k => k, k => KMKnobs.Cell(p, k.n, k.e).Action is { } a && eng.Config.Resolve(a) is { } r ? (custom: r.Title, action: r) : (custom: "", action: null));
 		var rec = knobRec is (var kn, var ed, var c) ? new {knob = kn, edge = ed, combo = c, macro = knobMac != null, steps = knobSteps?.Count ?? 0} : null;
 		return new {t = "knobs", rec, pro = true, present = eng.KnobPresent, learn = eng.LearnState, acts = KnobActs(),
 			rows = Enumerable.Range(1, 3).Select(n => new {knob = n, edges = new[] {"cw", "ccw"}

@@ -46,10 +46,10 @@ sealed partial class LightsWebForm : Form {
             : p.PlaybackIssue != null ? [(L10n.L("待校准，普通灯效未接管")), (L10n.L("{0}。请在更多中校准全部灯位，保存后重启。", L10n.Msg(p.PlaybackIssue)))]
             : p.Playing && KeyInput.BlockedFgHint is { } blocked ? [(L10n.L("收不到游戏里的按键")),
                   (L10n.L("{0} 以管理员身份运行，按键灯效需要以管理员身份运行 Peldera：右键托盘图标，勾选「以管理员身份运行（游戏里也响应按键）」。", blocked.Length > 0 ? blocked : (L10n.L("前台程序")))), "blockedFg"]
-            : MsgAll(L.Id == "blockboy-fk680prov2" && BlockboyFK680.Issue is { } fkIssue ? (string[])["需要先刷 Peldera 固件", fkIssue]
+            : MsgAll(L.Id == "blockboy-fk680prov2" && BlockboyFK680.Issue is { } fkIssue ? ["需要先刷 Peldera 固件", fkIssue]
             : p.Playing && L.Id == "ikbc-108s" && Ikbc108.Issue is { } ikIssue
-                  ? (string[])[ikIssue == "ikbc 108S:正在自动切到「音乐律动」…" ? "正在切到「音乐律动」" : "键盘不在「音乐律动」灯效", ikIssue]
-            : L.Id == "kuro-k89pro" ? (string[])["K89 Pro 实验接入 · 实测灯位", "默认 15fps；未识别灯位保持熄灭"]
+                  ? [ikIssue == "ikbc 108S:正在自动切到「音乐律动」…" ? "正在切到「音乐律动」" : "键盘不在「音乐律动」灯效", ikIssue]
+            : L.Id == "kuro-k89pro" ? ["K89 Pro 实验接入 · 实测灯位", "默认 15fps；未识别灯位保持熄灭"]
             : p.Playing && !p.OverlayOnly && (L.Id is "royuan" or "dk67pro")
                   ? RoyuanMono.Note
             : p.Playing && !p.OverlayOnly && Ex60.ModelOf(L.Id) is { } model && DateTime.UtcNow < Ex60.NoteUntil
@@ -57,7 +57,7 @@ sealed partial class LightsWebForm : Form {
             : p.Playing && L.Id == "qinglongjt-24g" && Keychron.ReceiverUnconfirmed
                   ? Keychron.ReceiverHint
             : p.Playing && L.Id == "qinglongjt-24g" && DateTime.UtcNow < Keychron.NoteUntil && Keychron.ReceiverName is { } receiver
-                  ? (string[])["配对键盘：" + receiver, Keychron.Note[0]]
+                  ? ["配对键盘：" + receiver, Keychron.Note[0]]
             : p.Playing && !p.OverlayOnly && Keychron.Models.Any(m => m.Tag == L.Id) && DateTime.UtcNow < Keychron.NoteUntil
                   ? Keychron.Note
             : p.Playing && !p.OverlayOnly && L.Id == Eweadn.NoteBoard && DateTime.UtcNow < Eweadn.NoteUntil

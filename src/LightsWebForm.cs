@@ -412,7 +412,7 @@ internal sealed partial class LightsWebForm : Form
                     Clipboard.SetText(AgentFxStore.Share(entry));
                     break;
                 case "edit":
-                    AgentFxDialog.Open(this, L.Keys, () => { SendGroups(); SendSettings(); }, ShareCore.Canonical((JsonNode)entry.Fx), entry.Id, L.Board);
+                    AgentFxDialog.Open(this, L.Keys, () => { SendGroups(); SendSettings(); }, ShareCore.Canonical(entry.Fx), entry.Id, L.Board);
                     break;
                 case "export":
                 {
@@ -422,7 +422,7 @@ internal sealed partial class LightsWebForm : Form
                         Filter = "Peldera FX (*.lumofx)|*.lumofx|JSON (*.json)|*.json",
                     };
                     if (dlg.ShowDialog(this) == DialogResult.OK)
-                        File.WriteAllText(dlg.FileName, ShareCore.Canonical((JsonNode)entry.Fx), new UTF8Encoding(false));
+                        File.WriteAllText(dlg.FileName, ShareCore.Canonical(entry.Fx), new UTF8Encoding(false));
                     break;
                 }
                 case "rename":

@@ -175,7 +175,7 @@ namespace DeviceBattery
         // keymap: Mono's nint is not IntPtr, so it lacks IntPtr's members
         extension(nint p)
         {
-            public long ToInt64() => (long)p;
+            public long ToInt64() => p;
         }
 
         // core: Mono's WinForms has one DPI for every control (96 here), so logical units are device units.

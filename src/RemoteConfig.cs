@@ -298,7 +298,7 @@ static class RemoteConfig
 
         // maxSeq is only ever raised, and it survives restarts, so an older document stays
         // rejected later too.
-        if (doc.Seq > maxSeq) { try { Settings.Set(MaxSeqKey, (double)doc.Seq); } catch { } }
+        if (doc.Seq > maxSeq) { try { Settings.Set(MaxSeqKey, doc.Seq); } catch { } }
         // A document loaded from the cache is not written back to it.
         if (src != "缓存") SaveCache(token);
 
@@ -333,7 +333,7 @@ static class RemoteConfig
         RemoteConfigCore.Doc probe = RemoteConfigCore.Parse(s, UpdaterVerify.Pub);
         // If settings already hold a higher seq than the cache, Accept still rejects the cached
         // document.
-        if (probe != null && probe.Seq > MaxSeq) Settings.Set(MaxSeqKey, (double)probe.Seq);
+        if (probe != null && probe.Seq > MaxSeq) Settings.Set(MaxSeqKey, probe.Seq);
         Accept(s, "缓存");
     }
 
@@ -658,7 +658,7 @@ static class RemoteConfig
                     level = n.Level,
                     title = "",
                     text = n.Text,
-                    go = n.Url != null ? L10n.L("查看详情") : null as string,
+                    go = n.Url != null ? L10n.L("查看详情") : null,
                     x = L10n.L("关闭这条公告"),
                 };
         }

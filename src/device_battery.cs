@@ -68,7 +68,7 @@ internal static class PresetCodec
     /// A non-object element, including default(JsonElement), gives null. That lets "?? default"
     /// chains fall through to field defaults.
     /// </summary>
-    private static System.Text.Json.JsonElement? Prop(System.Text.Json.JsonElement d, string k) => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(k, out var v) ? v : (System.Text.Json.JsonElement?)null;
+    private static System.Text.Json.JsonElement? Prop(System.Text.Json.JsonElement d, string k) => d.ValueKind == JsonValueKind.Object && d.TryGetProperty(k, out var v) ? v : null;
     /// <summary>
     /// Values outside the range are clamped, e.g. speed 5 becomes 3. Missing, non-numeric or
     /// non-finite values take the default, which is not clamped.
