@@ -13,7 +13,7 @@ internal static class Agx60
     /// The product name must contain AGX60 after spaces are removed, in any case.
     /// </summary>
     public static HidDevice Find() =>
-        HidFind.Find(Vid, Pid, 0x10000u, 65, (byte)0,
+        HidFind.Find(Vid, Pid, 0x10000u, 65, 0,
             d => (d.GetProductName() ?? "").Replace(" ", "").Contains("AGX60", StringComparison.OrdinalIgnoreCase));
 
     public static bool Present()

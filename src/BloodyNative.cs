@@ -186,7 +186,7 @@ internal sealed class DotImage
             g.Clear(Color.Transparent);
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
             float iw = img.Width, ih = img.Height;
-            float sx = (float)W / iw, sy = (float)H / ih;
+            float sx = W / iw, sy = H / ih;
             var dst = new RectangleF(0, 0, W, H);
             if (fit != Fit.Stretch)
             {

@@ -538,7 +538,7 @@ internal sealed class Board
             Id = "k99", Title = "K99 V3 · 2.4G", P = "lights.", DeviceTag = "VID_3837&PID_3033",
             Keys = KeyMap.K99,
             MakeLink = () => new K99Link(Gt75Vid, 0x3033, MCHOSE.WiredPresent, null, MCHOSE.NotK99, true),
-            Present = () => MCHOSE.Present((string)null, MCHOSE.NotK99) && !MCHOSE.WiredPresent(),
+            Present = () => MCHOSE.Present(null, MCHOSE.NotK99) && !MCHOSE.WiredPresent(),
             Side = SideBar.K99Fw(KeyMap.K99),
         };
         // Same keyboard over USB cable, PID 0x2020 on the shared Gt75Vid.
@@ -775,7 +775,7 @@ internal sealed class Board
         {
             Id = WeikavRx.Nut75.BoardId, Title = "维咖 NUT75 2.4G · 测试", P = "lights." + WeikavRx.Nut75.BoardId + ".", DeviceTag = "VID_0C45&PID_FEF9",
             Keys = WeikavRx.Nut75.Keys, Leds = 112,
-            MakeLink = () => new Nut75RxLink((WeikavRx)null),
+            MakeLink = () => new Nut75RxLink(null),
             Present = WeikavRx.Nut75.Present,
         };
         Vega108RxBoard = new Board
@@ -1465,7 +1465,7 @@ internal sealed class Board
             Id = "g87v2rx", Title = "G87 V2 · 2.4G", P = "lights.g87v2.", DeviceTag = "VID_3837&PID_3033",
             Keys = G87V2.Keys,
             MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x3033, G87V2.WiredPresent, "G87 V2", null, false), G87V2.SpaceExtra),
-            Present = () => MCHOSE.Present("G87 V2", (string[])null) && !G87V2.WiredPresent(),
+            Present = () => MCHOSE.Present("G87 V2", null) && !G87V2.WiredPresent(),
         };
         MchoseG75V2Board = new Board
         {
@@ -1481,7 +1481,7 @@ internal sealed class Board
             Id = "mchose-g75v2rx", Title = "迈从 G75 V2 · 2.4G · 测试", P = "lights.mchose-g75v2.", DeviceTag = "VID_3837&PID_3033",
             Keys = G75V2.Keys,
             MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x3033, G75V2.WiredPresent, "G75 V2", null, false), G75V2.SpaceExtra),
-            Present = () => MCHOSE.Present("G75 V2", (string[])null) && !G75V2.WiredPresent(),
+            Present = () => MCHOSE.Present("G75 V2", null) && !G75V2.WiredPresent(),
         };
         MchoseG75V2K1Board = new Board
         {

@@ -325,7 +325,7 @@ internal sealed class Centauri80Link : IFrameLink, ISpaceSegmentLink
                 return;
             }
             // Zero or less deletes the key instead of storing 0.
-            Settings.Set(OverallKey, (string)null);
+            Settings.Set(OverallKey, null);
         }
     }
 

@@ -74,8 +74,8 @@ internal static class Corsair {
             // 混色灯：按导出的权重把几颗按键的颜色混成一颗灯
             m.Blend = (from b in (doc["blend"]?.AsArray() ?? new JsonArray())
                        where b![0]!.GetValue<int>() >= 0 && b![0]!.GetValue<int>() < m.HwLeds
-                       select ((int, (int, double)[]))(b![0]!.GetValue<int>(),
-                               b[1]!.AsArray().Select(w => ((int)w![0]!.GetValue<int>(), (double)w![1]!.GetValue<double>()))
+                       select (b![0]!.GetValue<int>(),
+                               b[1]!.AsArray().Select(w => (w![0]!.GetValue<int>(), (double)w![1]!.GetValue<double>()))
                                    .Where(w => w.Item1 < 128).ToArray())).ToArray();
         } catch { }
         return m;

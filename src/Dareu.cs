@@ -157,7 +157,7 @@ internal sealed class DareuLink : IFrameLink
             {
                 Array.Clear(rb); rb[0] = rid; stream!.GetFeature(rb);
                 var r = DareuProto.Strip(rb[1..]);
-                if (r.Length >= 8 && (r[0] & 0x0F) == (byte)0x02 && r[2] == cls && r[3] == cmd) return r;
+                if (r.Length >= 8 && (r[0] & 0x0F) == 0x02 && r[2] == cls && r[3] == cmd) return r;
             }
             catch (TimeoutException) { }
             Delay.Ms(10);

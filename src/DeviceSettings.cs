@@ -51,7 +51,7 @@ internal static class DSCodec
         // same as for a 64-byte report.
         var raw = r.Length == 63 ? new byte[] { rid }.Concat(r).ToArray() : r;
         return raw.Length == 64 && raw[0] == rid && raw[1] == cmd && raw[2] == sub && raw[3] == 0 && raw[4] == 1 && raw[5] == 0
-            && raw.Sum(b => (int)b) % 256 == 255 && raw[6] <= 56 && (count is null || raw[6] == count) ? raw.Skip(7).Take(raw[6]).ToArray() : null;
+            && raw.Sum(b => b) % 256 == 255 && raw[6] <= 56 && (count is null || raw[6] == count) ? raw.Skip(7).Take(raw[6]).ToArray() : null;
     }
 }
 
@@ -62,7 +62,7 @@ internal sealed class DSDevice : IDSBackend, IDisposable
 
     public static HidDevice? Find(DSModel model)
     {
-        var candidates = DeviceList.Local.GetHidDevices((int)model.Vid, (int)model.Pid).Where(d =>
+        var candidates = DeviceList.Local.GetHidDevices(model.Vid, model.Pid).Where(d =>
         {
             try { return !d.DevicePath.ToUpperInvariant().Contains("BTH") && d.GetMaxOutputReportLength() == (model.Nuphy ? 65 : 64) && model.Matches(OnboardHid.Name(d)) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(model.Nuphy ? 0x00010000u : 0xFF600061u)); }
             catch { return false; }

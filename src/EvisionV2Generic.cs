@@ -63,7 +63,7 @@ internal static class EvisionV2Generic
     /// Selects the mi_01 interface, and only if its output reports hold at least 64 bytes.
     /// </summary>
     public static HidDevice Find(Model m)
-        => HidFind.Find(m.Vid, m.Pid, 0xFF1C0092u, null, (byte)4, d => (d.DevicePath ?? "").Contains("mi_01", System.StringComparison.OrdinalIgnoreCase) && d.GetMaxOutputReportLength() >= 64);
+        => HidFind.Find(m.Vid, m.Pid, 0xFF1C0092u, null, 4, d => (d.DevicePath ?? "").Contains("mi_01", System.StringComparison.OrdinalIgnoreCase) && d.GetMaxOutputReportLength() >= 64);
     /// <summary>
     /// Any exception during detection reports the board as absent.
     /// </summary>

@@ -96,7 +96,7 @@ internal static class EweadnUnder
         {
             if (!Settings.Bool(prefix + "sideFollow", true))
                 AmbientControl.SetNative(prefix, true);
-            Settings.Set(prefix + "sideFollow", (string?)null);
+            Settings.Set(prefix + "sideFollow", null);
         }
         return AmbientControl.Native(prefix);
     }

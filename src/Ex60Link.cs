@@ -73,7 +73,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
             // Each read waits up to 100 ms, and timeouts keep looping until the 300 ms window
             // ends.
             var until = DateTime.UtcNow.AddMilliseconds(300);
-            ((Stream)stream).ReadTimeout = 100;
+            stream.ReadTimeout = 100;
             while (DateTime.UtcNow < until)
             {
                 int n;
@@ -99,7 +99,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
         try { dev = Ex60.Find(m); stream = dev?.Open(); }
         catch (Exception e) { Log("打开失败:" + e.Message); stream = null; }
         if (stream == null) return false;
-        ((Stream)stream).WriteTimeout = 200;
+        stream.WriteTimeout = 200;
         saved = null; music = false;
         try { outLen = dev.GetMaxOutputReportLength(); } catch { outLen = 33; }
         // Example: a 33-byte report gives (33 - 1 - 4) / 3 = 9 LEDs per packet, and a 17-byte one

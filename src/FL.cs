@@ -164,11 +164,11 @@ internal static class FlAlpha
     public static int? Code(byte ty, byte c1, byte c2)
     {
         // With code1 zero, code2 is the key code. Both zero means an empty entry.
-        if (c1 == 0) return c2 != 0 ? c2 : (int?)null;
+        if (c1 == 0) return c2 != 0 ? c2 : null;
         if (c1 == 0xFF) { if (ty == 0xF0 || (ty == 0x10 && c2 == 0)) return 0xFF; }
         // A single set bit is a modifier. 0x04 is bit 2, which maps to 0xE2.
         if (ty == 0x10 && c2 == 0 && (c1 & (c1 - 1)) == 0) return 0xE0 + System.Numerics.BitOperations.TrailingZeroCount(c1);
-        return (int?)null;
+        return null;
     }
 
     /// <summary>Key map: 128 entries of (type, code1, code2), grouped by key code into LED indexes in LED order.

@@ -247,8 +247,8 @@ public static class HeParamsSelfTest
             s3.Working.Replace(HEAdvKind.Rs, new[] { new HEAdvEntry { Kind = HEAdvKind.Rs, Keys = new[] { new HEKey(1, 1), new HEKey(1, 3) } } });
             s3.Working.Replace(HEAdvKind.Dks, new[] { new HEAdvEntry {
                 Kind = HEAdvKind.Dks, Keys = new[] { sD }, Codes = new ushort[] { 0x2c, 4, 0, 0 },
-                Masks = new ushort[] { (ushort)HEDks.Encode(new[] { new HEDks.Seg(0, 3) })!.Value,
-                                        (ushort)HEDks.Encode(new[] { new HEDks.Seg(1, 1) })!.Value, 0, 0 },
+                Masks = new ushort[] { HEDks.Encode(new[] { new HEDks.Seg(0, 3) })!.Value,
+                                        HEDks.Encode(new[] { new HEDks.Seg(1, 1) })!.Value, 0, 0 },
                 Tail  = (ushort[])Z60HE.DksTail.Clone() } });
             f.Sent.Clear();
             var sAdv = s3.Save();

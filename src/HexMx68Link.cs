@@ -169,7 +169,7 @@ internal sealed class HexMx68Link : IFrameLink {
         if (info[46] != 0) return ($"ConnectMode {info[46]} 不是 USB 有线,不推", "只支持插线：请用 USB 线连接", 30);
 
         // A missing reply leaves prgb null, which is refused below.
-        var pr = ReadPrgb(1000) ?? (prgb: null, mode: (byte)0xff);
+        var pr = ReadPrgb(1000) ?? (prgb: null, mode: 0xff);
         if (pr.prgb == null) return ("18 读主灯没回包,不发颜色", null, 10);
         prgb = pr.prgb; mode = pr.mode;
         Log($"主灯:模式 {mode}、亮度 {prgb[38]}、开关 {prgb[37]}、睡眠 {prgb[41]};设置 {Hex(prgb, 44)}");

@@ -341,7 +341,7 @@ internal sealed class HpGt06Link : IFrameLink, IFrameGapLink
         // The typing hold-off applies only to KeyIds models.
         if (TypingYieldWindow.Active(profile.Tag) && profile.KeyIds != null && t < busyUntil)
         { busySkips++; throttled = true; Stats();return false; }
-        var frames = HpGt06Protocol.Pack(8, (byte)cmd, data);
+        var frames = HpGt06Protocol.Pack(8, cmd, data);
         if (profile.MaxPackets is { } max && frames.Count > max) throw new InvalidDataException($"{profile.Name} 08 01 {frames.Count} 包超过 {max}");
         waitMs += clock.WriteSlot() * 1000;
         double io = now();

@@ -215,14 +215,14 @@ sealed class HpGt06RxLink : IFrameLink
         for (int start = 1; start <= 104; start += 10)
         {
             var ids = Enumerable.Range(start, Math.Min(10, 105 - start)).ToArray();
-            var response = Request(HpGt06Protocol.Pack((byte)0xA1, (byte)0, ids.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0], true);
+            var response = Request(HpGt06Protocol.Pack(0xA1, 0, ids.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0], true);
             var records = response == null ? null : HpGt06Protocol.BeadRecords(HpGt06Protocol.ReadReply(response, response.Length, 0xA1, 0), ids);
             // One failed batch drops the whole table.
             if (records == null) return null!;
             foreach (var kv in records) table[kv.Key] = kv.Value;
         }
         var extras = HpGt06Protocol.ExtraSlots.Select(e => e.Id).ToArray();
-        var extraResponse = Request(HpGt06Protocol.Pack((byte)0xA1, (byte)0, extras.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0], true);
+        var extraResponse = Request(HpGt06Protocol.Pack(0xA1, 0, extras.SelectMany(id => new[] { (byte)(id >> 8), (byte)id }).ToArray())[0], true);
         var extraRecords = extraResponse == null ? null : HpGt06Protocol.BeadRecords(HpGt06Protocol.ReadReply(extraResponse, extraResponse.Length, 0xA1, 0), extras);
         // Extra slots are optional. A failed read leaves them empty, and BeadTableOK makes the
         // final decision.

@@ -40,7 +40,7 @@ internal static class Ikbc108
     /// reading it counts as no match.
     /// </summary>
     static bool NameOk(HidSharp.HidDevice d) { try { return Names.Contains((d.GetProductName() ?? "").Trim().ToUpperInvariant()); } catch { return false; } }
-    public static HidSharp.HidDevice Find() { try { return HidFind.Find(Vid, Pid, 0xFF020002u, 65, (byte)0, NameOk); } catch { return null; } }
+    public static HidSharp.HidDevice Find() { try { return HidFind.Find(Vid, Pid, 0xFF020002u, 65, 0, NameOk); } catch { return null; } }
     public static bool Allowed(byte[] p)
     {
         if (p.Length != 64) return false;

@@ -20,7 +20,7 @@ public static class K98ProSideProtocol
         var r = raw.Length == 63 ? new[] { rid }.Concat(raw).ToArray() : raw;
         // Same layout and checksum as Packets: one fragment, length at most 56, and all bytes
         // summing to 0xFF mod 256.
-        return rid == 0x09 && r.Length == 64 && r[0] == rid && r[1] == cmd && r[2] == param && r[3] == 0 && r[4] == 1 && r[5] == 0 && r[6] <= 56 && (r.Sum(x => (int)x) & 0xFF) == 0xFF;
+        return rid == 0x09 && r.Length == 64 && r[0] == rid && r[1] == cmd && r[2] == param && r[3] == 0 && r[4] == 1 && r[5] == 0 && r[6] <= 56 && (r.Sum(x => x) & 0xFF) == 0xFF;
     }
 
     public static bool Ready(string? name, ulong uid, byte[]? fw, byte[]? light, byte rid)
@@ -53,7 +53,7 @@ public static class K98ProSideProtocol
             p[5] = (byte)frag;
             p[6] = (byte)n;
             Array.Copy(data, frag * 56, p, 7, n);
-            p[63] = (byte)(255 - (p.Take(63).Sum(x => (int)x) & 0xFF));
+            p[63] = (byte)(255 - (p.Take(63).Sum(x => x) & 0xFF));
             result.Add(p);
         }
         return result;

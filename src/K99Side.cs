@@ -206,7 +206,7 @@ internal static class K99Side
         // The checksum is the low byte of the sum of the header and payload bytes; a read of 8
         // bytes at offset 56 has header {8, 0x38, 0, 0}, so the sum is 64 and the checksum is
         // 0x40.
-        p[3] = (byte)(h.Sum(x => (int)x) & 0xFF); Array.Copy(h, 0, p, 4, h.Length); return p;
+        p[3] = (byte)(h.Sum(x => x) & 0xFF); Array.Copy(h, 0, p, 4, h.Length); return p;
     }
     public static bool Ok(byte cmd) => Allowed.Contains(cmd) && !Forbidden.Contains(cmd);
 

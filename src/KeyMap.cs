@@ -62,7 +62,7 @@ internal static class KeyMap
         var root = JsonNode.Parse(s)!;
         // This centres the board horizontally. A template 455 wide gives dx = (655 - 455) / 2 =
         // 100.
-        float dx = (Canvas.Width - (float)root["template"]![0]!.GetValue<int>()) / 2;
+        float dx = (Canvas.Width - root["template"]![0]!.GetValue<int>()) / 2;
         return root["keys"]!.AsArray().Select(n =>
         {
             var r = n["rect"]!.AsArray().Select(x => (float)x!.GetValue<int>()).ToArray();

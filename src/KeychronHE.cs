@@ -132,7 +132,7 @@ internal static class KeychronHE
     /// bits 0-3 and adv in bits 4-7. Byte 3 is advData. For example, rtRls 13 puts 0x40 into byte 1
     /// and 3 into byte 2.
     /// </summary>
-    public static RawKey DecodeKey(byte[] a, int o) => new(a[o]&3, a[o]>>2, a[o+1]&0x3F, ((a[o+1]>>6)|((a[o+2]&0x0F)<<2)), a[o+2]>>4, (byte)a[o+3]);
+    public static RawKey DecodeKey(byte[] a, int o) => new(a[o]&3, a[o]>>2, a[o+1]&0x3F, ((a[o+1]>>6)|((a[o+2]&0x0F)<<2)), a[o+2]>>4, a[o+3]);
     /// <summary>
     /// Each field is masked to its width, so out-of-range values wrap silently, e.g. act 70 is
     /// stored as 6.
@@ -154,7 +154,7 @@ internal static class KeychronHE
     /// Row uses the low 3 bits (0-7) and column the upper 5 bits (0-31). Row 2, col 5 encodes as
     /// 0x2A.
     /// </summary>
-    public static SocdSlot DecodeSocd(byte[] a, int o) => new(a[o]&7, (a[o]>>3)&31, a[o+1]&7, (a[o+1]>>3)&31, (byte)a[o+2]);
+    public static SocdSlot DecodeSocd(byte[] a, int o) => new(a[o]&7, (a[o]>>3)&31, a[o+1]&7, (a[o+1]>>3)&31, a[o+2]);
     public static byte[] EncodeSocd(SocdSlot s) => new byte[] {(byte)((s.R1&7)|((s.C1&31)<<3)), (byte)((s.R2&7)|((s.C2&31)<<3)), s.Type};
 
     /// <summary>应用层规则表 → 槽数组。cur 是当前槽(空槽 Type=0);稳定放置:与规则相同的既有槽原位保留,新规则补进空槽。

@@ -56,7 +56,7 @@ namespace DeviceBattery
                 // deadline.
                 if (Lio87Proto.IsReply(r, n, req))
                 {
-                    var reply = (byte[])r.AsSpan(0, n).ToArray();
+                    var reply = r.AsSpan(0, n).ToArray();
                     Log($"{what} 发 {Lio87Proto.Hex(req, 8 + req[4])} · 回 {Lio87Proto.Hex(reply, 8 + req[4])}");
                     return reply;
                 }

@@ -148,8 +148,8 @@ internal static class MchoseBy
     {
         // Only types 0x10 and 0x30 are encoded. An all-zero key and every other type return null,
         // so they cannot be written.
-        if ((ushort)k.Type == 0x10) return k.Code1 != 0 || k.Code2 != 0 ? [0x00, k.Code1, 0x00, k.Code2] : null;
-        if ((ushort)k.Type == 0x30)
+        if (k.Type == 0x10) return k.Code1 != 0 || k.Code2 != 0 ? [0x00, k.Code1, 0x00, k.Code2] : null;
+        if (k.Type == 0x30)
         {
             // The key holds the consumer value as Code1 low and Code2 high, while the cell stores
             // it high byte first.

@@ -47,7 +47,7 @@ internal static class MchoseKeymap
         body[0] = (byte)si;
         for (int i = 1; i < body.Length; i++) if (body[i] != bas[i]) return null;   // 再认一遍:只该改 [0]
 
-        var d = Enumerable.Concat<byte>([(byte)56, 0, 0, 0], body).ToArray();
+        var d = Enumerable.Concat<byte>([56, 0, 0, 0], body).ToArray();
         var pkt = new byte[64];
         pkt[0] = 0x55; pkt[1] = CmdSetBase; pkt[2] = 0; pkt[3] = (byte)(d.Sum(x => x) & 0xFF);
         Array.Copy(d, 0, pkt, 4, d.Length);

@@ -51,7 +51,7 @@ internal static class MiscCommonTest
         /// Only key codes of this shape can be encoded. Anything else returns null, which the tests
         /// expect to come back as a failure.
         /// </summary>
-        public byte[]? FromMK(MKKey k, byte[] old) => k.Type == 16 && k.Code1 == 0 ? new byte[] { 1, (byte)k.Code2 } : null;
+        public byte[]? FromMK(MKKey k, byte[] old) => k.Type == 16 && k.Code1 == 0 ? new byte[] { 1, k.Code2 } : null;
         public int SettleMs => 0;
     }
 

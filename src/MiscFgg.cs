@@ -62,7 +62,7 @@ static class MiscFgg
         // command, offset, length and data. Reading 0x17 at offset 0 for 56 bytes gives 0x17 + 56
         // = 79, stored as 79, 0. Writing 0x2A at offset 328 with 56 bytes of FF gives 42 + 72 + 1
         // + 56 + 14280 = 14451 = 0x3873, stored as 0x73, 0x38.
-        var sum = p.Sum(x => (int)x);
+        var sum = p.Sum(x => x);
         p[4] = (byte)(sum & 0xFF); p[5] = (byte)((sum >> 8) & 0xFF);
         return p;
     }

@@ -96,7 +96,7 @@ internal static partial class MiscHive
     /// Key indexes with no expected code hold 01 01 01 00, which decodes as Empty.
     /// </summary>
     static byte[][] FakeLayer0(Layout L, int keys) =>
-        Enumerable.Range(0, keys).Select(kc => L.Expect.TryGetValue(kc, out var code) ? HidCell(code) : (byte[])[1, 1, 1, 0]).ToArray();
+        Enumerable.Range(0, keys).Select(kc => L.Expect.TryGetValue(kc, out var code) ? HidCell(code) : [1, 1, 1, 0]).ToArray();
 
     /// <summary>
     /// Four profiles of two layers each, matching what Probe is expected to count.
@@ -109,7 +109,7 @@ internal static partial class MiscHive
             // Each cell is copied so the profiles never share arrays, and a write to one profile
             // leaves the others unchanged. Profile 2 differs at key 30 so per-profile reads can be
             // told apart.
-            var profile = l0.Select((x, i) => i == 30 && p == 2 ? (byte[])[1, 21, 0, 0] : x.ToArray()).ToArray();
+            var profile = l0.Select((x, i) => i == 30 && p == 2 ? [1, 21, 0, 0] : x.ToArray()).ToArray();
             var l1 = Enumerable.Range(0, keys).Select(_ => (byte[])[1, 1, 1, 0]).ToArray();
             l1[1] = [1, 1, 58, 0];
             // A nonzero modifier nibble makes this cell read-only. The self-test relies on that to

@@ -214,7 +214,7 @@ internal static partial class MiscHive
         // to null.
         if (k.Type == 16 && k.Code1 == 0 && k.Code2 == 0) b = [old[0], 0, 0, 0];
         else if (k.Type == 16 && k.Code1 == 0 && k.Code2 >= 4 && k.Code2 <= 231)
-            b = [old[0], 1, (byte)k.Code2, 0];
+            b = [old[0], 1, k.Code2, 0];
         else if (k.Type == 16 && k.Code2 == 0 && Bits(k.Code1) == 1)
             b = [old[0], 1, (byte)(0xE0 + Tz(k.Code1)), 0];                         // 单个修饰键
         else if (k.Type == 48) b = [old[0], 2, k.Code1, k.Code2];

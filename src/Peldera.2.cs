@@ -87,9 +87,9 @@ namespace DeviceBattery
             public override void Write(System.Text.Json.Utf8JsonWriter w, MKKey v, JsonSerializerOptions o)
             {
                 w.WriteStartObject();
-                w.WriteNumber("code1", (int)v.Code1); w.WriteNumber("code2", (int)v.Code2);
+                w.WriteNumber("code1", v.Code1); w.WriteNumber("code2", v.Code2);
                 if (v.Raw != null) { w.WriteStartArray("raw"); foreach (byte b in v.Raw) w.WriteNumberValue(b); w.WriteEndArray(); }
-                w.WriteNumber("type", (int)v.Type);
+                w.WriteNumber("type", v.Type);
                 w.WriteEndObject();
             }
         }

@@ -21,7 +21,7 @@ namespace DeviceBattery
                 // Entries without a slot or name are skipped. A missing code becomes 0.
                 return System.Text.Json.Nodes.JsonNode.Parse(s)!["keys"]!.AsArray()
                     .Where(n => n?["slot"] != null && n["name"] != null)
-                    .Select(n => ((int)n!["slot"]!.GetValue<int>(), n["code"]?.GetValue<int>() ?? 0)).ToArray();
+                    .Select(n => (n!["slot"]!.GetValue<int>(), n["code"]?.GetValue<int>() ?? 0)).ToArray();
             }
             catch { return Array.Empty<(int, int)>(); }
         }

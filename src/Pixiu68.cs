@@ -115,7 +115,7 @@ static class Pixiu68
             var b = new byte[64]; b[0] = 0x55; b[1] = 0xDD; b[4] = (byte)len; b[5] = (byte)off; b[6] = (byte)(off >> 8);
             Array.Copy(data, off, b, 8, len);
             // The sum covers bytes 4..63, payload included, cut to a byte.
-            b[3] = (byte)b.Skip(4).Sum(x => (int)x);
+            b[3] = (byte)b.Skip(4).Sum(x => x);
             yield return b;
         }
     }
@@ -137,7 +137,7 @@ static class Pixiu68
             int len = Math.Min(56, side.Length - o), off = 249 + o;
             var b = new byte[64]; b[0] = 0x55; b[1] = 0xDF; b[4] = (byte)len; b[5] = (byte)(off & 0xFF); b[6] = (byte)(off >> 8);
             Array.Copy(side, o, b, 8, len);
-            b[3] = (byte)b.Skip(4).Sum(x => (int)x);
+            b[3] = (byte)b.Skip(4).Sum(x => x);
             yield return b;
         }
     }

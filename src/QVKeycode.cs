@@ -46,9 +46,9 @@ internal static class QVKeycode
 
     public static ushort? FromMK(MKKey k) => k.Type switch
     {
-        0 => k == MKKey.Empty ? (ushort)1 : null,
+        0 => k == MKKey.Empty ? 1 : null,
         16 => Mod(k.Code1, k.Code2),
-        48 => MediaBack.TryGetValue(k.Code1 | (k.Code2 << 8), out var b) ? (ushort)b : (ushort?)null,
+        48 => MediaBack.TryGetValue(k.Code1 | (k.Code2 << 8), out var b) ? b : null,
         _ => null,
     };
 
@@ -73,7 +73,7 @@ internal static class QVKeycode
             int rest = bits & ~(1 << keep);
             return rest == 0 ? (ushort)basic : (ushort)(((group | rest) << 8) | basic);
         }
-        return Basic(right) ? (bits == 0 ? (ushort)right : (ushort)(((group | bits) << 8) | right)) : null;
+        return Basic(right) ? (bits == 0 ? right : (ushort)(((group | bits) << 8) | right)) : null;
     }
 
     /// <summary>

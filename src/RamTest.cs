@@ -338,12 +338,12 @@ internal static class RamTest
                 (e.ColorReg, e.Leds) = e.Name switch
                 {
                     "LED-0116" or "DIMM_LED-0102" or "DIMM_LED-0103" or "AUMA0-E8K4-0101"
-                        => (0x8000, (int)cfg[2]),
+                        => (0x8000, cfg[2]),
                     "AUDA0-E6K5-0101" or "AUMA0-E6K5-0106" or "AUMA0-E6K5-0105" or "AUMA0-E6K5-0104"
-                        => (0x8100, (int)cfg[2]),
+                        => (0x8100, cfg[2]),
                     "AUMA0-E6K5-1111" or "AUMA0-E6K5-1114" or "AUMA0-E6K5-0107" or "AUMA0-E6K5-1107"
                           or "AUMA0-E6K5-1110" or "AUMA0-E6K5-0008" or "AUMA0-E6K5-1113"
-                        => (0x8100, (int)cfg[3]),
+                        => (0x8100, cfg[3]),
                     _ => (0, 0),
                 };
                 int colorReg = e.ColorReg, leds = e.Leds;

@@ -929,7 +929,7 @@ internal static class RazerChroma
                 int left = (int)Math.Max(0, until - Environment.TickCount64);
                 // Once the budget runs out, the remaining services fail with the same nonzero code
                 // without the SCM being called.
-                int e = left > 0 ? Stop(n, Math.Min(8000, left)) : unchecked((int)0x41D);
+                int e = left > 0 ? Stop(n, Math.Min(8000, left)) : 0x41D;
                 // Access denied (5) is removed and not retried. Other errors are retried, and only
                 // a third-round failure is recorded. err keeps only the last such failure.
                 if (e == 0) { did.Add(n); todo.Remove(n); Log("已停止服务 " + n); }

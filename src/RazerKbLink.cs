@@ -110,7 +110,7 @@ sealed class RazerKbLink : IFrameLink
     }
     if (model.RequireIdentity && !verified) { Drop(); return false; }
     // 读存储里的灯效(停止时用 NOSTORE 写回)
-    var rb = Ask(RazerKb.Packet(tid, 0x0F, 0x82, 0x0C, new byte[]{0x01, (byte)model.EffectLed}));
+    var rb = Ask(RazerKb.Packet(tid, 0x0F, 0x82, 0x0C, new byte[]{0x01, model.EffectLed}));
     // Falls back to the effect saved before Reinit, so a failed re-read does not lose the
     // write-back. It is cleared once taken so a stale copy is not reused.
     restore = RazerKb.RestorePacket(model, tid, rb) ?? keepRestore; keepRestore = null;

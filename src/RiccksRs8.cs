@@ -49,7 +49,7 @@ internal static class RiccksRs8
         MakeLink = () => new Aurora80Link(
             "riccks-rs8", Find, Map.leds,
             Array.Empty<(int, (int, double)[])>(), null,
-            (int[])null, false, true),
+            null, false, true),
         Present = Present
     };
 }

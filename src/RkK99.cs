@@ -66,11 +66,11 @@ internal static class RkK99 {
     public static byte[] DePkt() {
         // Both bytes 4 and 5 are 56. The checksum is the sum of bytes 5..64, and only byte 5 is
         // non-zero.
-        var p = new byte[65]; p[1] = 0x55; p[2] = 0xDE; p[5] = (byte)RkK99.Chunk; p[4] = (byte)RkK99.Chunk; return p;
+        var p = new byte[65]; p[1] = 0x55; p[2] = 0xDE; p[5] = RkK99.Chunk; p[4] = RkK99.Chunk; return p;
     }
     public static bool DeAllowed(byte[]? p) {
         if (p == null || p.Length != 65 || p[0] != 0 || p[1] != 0x55 || p[2] != 0xDE) return false;
-        if (p[5] != (byte)RkK99.Chunk || p[6] != 0 || p[7] != 0) return false;
+        if (p[5] != RkK99.Chunk || p[6] != 0 || p[7] != 0) return false;
         // The data area of a 0xDE packet must be all zero.
         for (int i = 9; i < 65; i++) if (p[i] != 0) return false;
         return true;

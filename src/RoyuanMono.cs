@@ -292,7 +292,7 @@ internal sealed class RoyuanMonoLink : IFrameLink
                 if (n > 0)
                     rgb = new byte[] { (byte)(sr / n), (byte)(sg / n), (byte)(sb / n) };
             }
-            var cur = ((byte)rgb[0], (byte)rgb[1], (byte)rgb[2]);
+            var cur = (rgb[0], rgb[1], rgb[2]);
             // The same colour is re-sent at most every 0.5 s as a keep-alive.
             if (prev != null && prev == cur && (DateTime.UtcNow - lastSent).TotalSeconds < 0.5) return true;
             var p = new byte[8];

@@ -31,7 +31,7 @@ static class SknQinglong3
         {
             if (!ProductMatches(d.GetProductName())) return false;
             // Name, device path and three 65-byte report-ID-0 reports must all match.
-            if (((Device)d).DevicePath.IndexOf("vid_05ac&pid_024f", System.StringComparison.OrdinalIgnoreCase) < 0) return false;
+            if (d.DevicePath.IndexOf("vid_05ac&pid_024f", System.StringComparison.OrdinalIgnoreCase) < 0) return false;
             ReportDescriptor desc = d.GetReportDescriptor();
             if (d.GetMaxInputReportLength() != 65 || d.GetMaxOutputReportLength() != 65 || d.GetMaxFeatureReportLength() != 65) return false;
             if (!desc.InputReports.Any(r => r.ReportID == 0 && r.Length == 65)) return false;

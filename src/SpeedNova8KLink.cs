@@ -231,7 +231,7 @@ internal sealed class SpeedNova8KLink : IFrameLink
         var slots2 = CMK87.Load("asus_azoth96he_map.json").Item1.Select(k => k.Slot).ToArray();
         var ledOfFile = AsusKb.LoadLeds("asus_azoth96he_map.json");
         var frames = AsusKb.Packets(slots2, rgb, 14, 63, ledOfFile, false);
-        ok(frames.All(x => x.Length == 63 && x[2] <= 14) && frames.Sum(x => (int)x[2]) == 97, "14 LED MTU");
+        ok(frames.All(x => x.Length == 63 && x[2] <= 14) && frames.Sum(x => x[2]) == 97, "14 LED MTU");
         l.Release(); ok(m.Modes == 2 && !m.ModeOn && m.Disposed, "identity recheck and SW0 restore");
         var already = new Mock { ModeOn = true }; var m11 = Link(already);
         ok(m11.Send(rgb) && already.Modes == 0 && already.Colors == 7 && already.ModeOn, "11-27 SW already 1: push without 74, leave mode");

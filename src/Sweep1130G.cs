@@ -33,7 +33,7 @@ static class Sweep1130G
     {
         Id="ajazz-ak039", Title="AJAZZ AK039 · 测试", P="lights.ajazz-ak039.", DeviceTag="VID_0C45&PID_80D5",
         Keys=NUT87.Map.Item1, Leds=126, Present=()=>Ak039Find()!=null,
-        MakeLink=()=>new F87V2Link("ajazz-ak039", Ak039Find, 9, true, 60, (byte)0, null),
+        MakeLink=()=>new F87V2Link("ajazz-ak039", Ak039Find, 9, true, 60, 0, null),
     };
 
     /// <summary>

@@ -16,7 +16,7 @@ static class Sweep1203D
         Id="ec75", Title="神屠 EC75 · 测试", P="lights.ec75.", DeviceTag="VID_0C45&PID_80DC",
         InputProduct=name => HidName.Same(name, "EC75"),
         Keys=Ec75Map.Keys, Leds=126,
-        MakeLink=()=>new F87V2Link("ec75", Ec75Find, 9, true, 60, (byte)0, Calibration.Load("ec75") == null ? Ec75Map.Rows : null),
+        MakeLink=()=>new F87V2Link("ec75", Ec75Find, 9, true, 60, 0, Calibration.Load("ec75") == null ? Ec75Map.Rows : null),
         Present=()=>{ try { return Ec75Find()!=null; } catch { return false; } },
     };
 

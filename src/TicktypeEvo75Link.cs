@@ -234,7 +234,7 @@ internal sealed class TicktypeEvo75Link : IFrameLink
             stream!.Write(wire);
             lastWriteAt = Ts;
             // pkt[5] is the packet's start LED, the value the ack echoes back in rx[6].
-            inflight.Enqueue(((int)pkt[5], t));
+            inflight.Enqueue((pkt[5], t));
         }
         while (inflight.Count > 0) { var e = WaitOldest(probe); if (e != null) return e; }
         return soft < 3 ? null : $"一帧里 {soft} 包回执没按时回(第一次:{softNote})";

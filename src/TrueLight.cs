@@ -320,7 +320,7 @@ static class Cherry20
 	{
 		// Unknown PIDs return null without scanning HID.
 		if (!Array.Exists(Models, m => m.Pid == pid) && !EvisionV2Generic.CherryPids.Contains(pid)) return null;
-		return HidFind.Find(Vid, pid, 0xFF1C0092u, null, (byte)4, null);
+		return HidFind.Find(Vid, pid, 0xFF1C0092u, null, 4, null);
 	}
 	private static bool Present(int pid)
 	{

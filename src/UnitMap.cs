@@ -26,7 +26,7 @@ internal static class UnitMap
         double sx = db.Width / W, sy = db.Height / H;                          // 放进 99 键的坐标系
         const double gap = 0.08;                                               // 抠掉一点缝
         // Shifting by gap/2 splits the 0.08-unit gap evenly between both sides of each key.
-        var keys = raw.Select(k => new KeySlot((int)k.slot, k.name, (int)k.code,
+        var keys = raw.Select(k => new KeySlot(k.slot, k.name, k.code,
             new RectangleF((float)(db.X + (k.x + gap / 2) * sx), (float)(db.Y + (k.y + gap / 2) * sy),
                            (float)((k.w - gap) * sx), (float)((k.h - gap) * sy)))).ToArray();
         var extras = root["extra"]?.AsArray()

@@ -169,10 +169,10 @@ internal static class MiscFlAlphaProto
         // 0xFF here is a marker for "no mapping", not a usage code.
         if (b == 0xFF && (a == 0xF0 || (a == 0x10 && d == 0))) return 0xFF;
         if (a != 0x10) return null;
-        if (b == 0x00) return d != 0 ? d : (int?)null;
+        if (b == 0x00) return d != 0 ? d : null;
         // A lone modifier bit maps to its HID modifier usage. For example, b=0x02 gives 0xE1.
         // Combined modifiers or a modifier with a key give null.
-        return d == 0 && BitOperations.PopCount(b) == 1 ? 0xE0 + BitOperations.TrailingZeroCount(b) : (int?)null;
+        return d == 0 && BitOperations.PopCount(b) == 1 ? 0xE0 + BitOperations.TrailingZeroCount(b) : null;
     }
 
     /// <summary>由 07 表各项的目标码与 flat（键, 目标码 成对）反推 键 → 矩阵索引；

@@ -255,7 +255,7 @@ namespace DeviceBattery {
         // with pitch 16 give 0.75.
         var rh = Math.Min(1, Math.Min(ri > 0 ? (rowY[ri] - rowY[ri - 1]) / pitch : 1,
           ri + 1 < rows.Count ? (rowY[ri + 1] - rowY[ri]) / pitch : 1));
-        var codes = row.Select(g => (int)leds[groups[g].Idx[0]].Keycode).ToArray();
+        var codes = row.Select(g => leds[groups[g].Idx[0]].Keycode).ToArray();
         var uses = codes.Select(c => Usage(c, v6)).ToArray();
         var widths = uses.Select(Width).ToArray();
         var left = centers[row[0]].X / unit - widths[0] / 2;

@@ -18,7 +18,7 @@ internal static class Vk99RearCore
     /// 0xFF minus the low byte of the sum of bytes 0–6. Header 0F 53 00 36 00 4C 33 sums to 0x117,
     /// giving 0xE8.
     /// </summary>
-    public static byte Checksum(byte[] p) => (byte)(0xFF - (p.Take(7).Sum(x => (int)x) & 0xFF));
+    public static byte Checksum(byte[] p) => (byte)(0xFF - (p.Take(7).Sum(x => x) & 0xFF));
 
     public static byte[] Compose(byte[] rgb, bool rear)
     {

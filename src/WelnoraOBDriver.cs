@@ -102,7 +102,7 @@ internal abstract class WelnoraOBDriver : IOnboardKeymapDriver
         var (ok, denom) = map.MatchRatio(slot =>
         {
             var k = s.ToMK(Cell(layer.Data, slot, b.Width), slot, layer.Code, def == null ? null : Cell(def, slot, b.Width));
-            if (k.Type == KeyType.None) return (int?)null;
+            if (k.Type == KeyType.None) return null;
             if (k.Type != KeyType.Keyboard) return -1;
             // A key with only a modifier is checked by that modifier's usage. Empty slots return
             // null and are not counted; anything that is not a plain keyboard key returns -1.

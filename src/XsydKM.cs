@@ -73,8 +73,8 @@ internal static class XsydKM
     public static int? Encode(MKKey k) => k.Type switch
     {
         0x10 when (k.Code1, k.Code2) == (0, 0) => 0,
-        0x10 when k.Code2 == 0 && BitOperations.PopCount((uint)k.Code1) == 1 =>
-            0xE0 + BitOperations.TrailingZeroCount((int)k.Code1),
+        0x10 when k.Code2 == 0 && BitOperations.PopCount(k.Code1) == 1 =>
+            0xE0 + BitOperations.TrailingZeroCount(k.Code1),
         0x10 when !IsKey(k.Code2) =>
             (k.Code1 == 0 && IsMod(k.Code2)) ? k.Code2 : null, // 右 Alt 本身 = 0xE6 可改
         0x10 when k.Code1 == 0 => k.Code2,

@@ -298,7 +298,7 @@ internal static class Z60HE
     /// Counts 0..20 are accepted; anything above MaxEntries gives null.
     /// </summary>
     public static int? ParseNum(byte[] r, HEAdvKind k) =>
-        r is null || r.Length < PktLen || r[0] != AdvCmd[k].GetNum || r[1] > MaxEntries ? null : (int)r[1];
+        r is null || r.Length < PktLen || r[0] != AdvCmd[k].GetNum || r[1] > MaxEntries ? null : r[1];
 
     public static HEAdvEntry? ParseEntry(byte[] r, HEAdvKind k, int index, ISet<HEKey> keys)
     {

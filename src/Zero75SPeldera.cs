@@ -24,7 +24,7 @@ internal static class Zero75SPeldera
         // from byte 8. The checksum is the byte sum of 4..63 mod 256, so it is written last; for
         // Query, 4 plus the ASCII bytes give 278, stored as 0x16.
         var p = new byte[64]; p[0] = 0x55; p[1] = cmd; p[4] = (byte)data.Length; p[5] = (byte)off; p[6] = (byte)(off >> 8);
-        Array.Copy(data, 0, p, 8, data.Length); p[3] = (byte)(p.Skip(4).Sum(x => (int)x) & 255); return p;
+        Array.Copy(data, 0, p, 8, data.Length); p[3] = (byte)(p.Skip(4).Sum(x => x) & 255); return p;
     }
     public static byte[] Query() => Packet(0xF0, Encoding.ASCII.GetBytes("LZ75"));
     /// <summary>
@@ -32,14 +32,14 @@ internal static class Zero75SPeldera
     /// bytes at an offset that is a multiple of 48 up to 192, and zeros past byte 55.
     /// </summary>
     public static bool Allowed(byte[]? p) => p is not null && p.Length == 64 && p[0] == 0x55 && p[2] == 0 && p[7] == 0 &&
-        p[3] == (p.Skip(4).Sum(x => (int)x) & 255) && (Query().SequenceEqual(p) ||
+        p[3] == (p.Skip(4).Sum(x => x) & 255) && (Query().SequenceEqual(p) ||
         p[1] == 0xDD && p[4] == 48 && ((p[5] | p[6] << 8) % 48) == 0 && (p[5] | p[6] << 8) <= 192 && p.Skip(56).All(x => x == 0));
     /// <summary>
     /// Replies start with 0xAA and carry their own checksum. The query reply must hold exactly the
     /// 16 bytes of Cap; a colour reply must echo bytes 4..63 unchanged.
     /// </summary>
     public static bool Ack(byte[]? r, byte[]? p) => r is not null && p is not null && r.Length == 64 && r[0] == 0xAA && r[1] == p[1] &&
-        r[2] == 0 && r[7] == 0 && r[3] == (r.Skip(4).Sum(x => (int)x) & 255) &&
+        r[2] == 0 && r[7] == 0 && r[3] == (r.Skip(4).Sum(x => x) & 255) &&
         (p[1] == 0xF0 ? r[4] == 16 && r[5] == 0 && r[6] == 0 && r.Skip(8).Take(16).SequenceEqual(Cap) && r.Skip(24).All(x => x == 0)
                       : r.Skip(4).SequenceEqual(p.Skip(4)));
     /// <summary>
