@@ -17,36 +17,36 @@ namespace DeviceBattery
 				pass.original = (name == "敲出爱心" || name == "心之涟漪" || name == "丘比特之箭");
 				// Time wraps at 100000 before speed is applied, and Reverse negates it.
 				pass.t = TransFx.Fm(now % 100000d * sp * (pass.tr.Reverse ? -1 : 1), period);
-				double[] source = L.Select(pass.SnapHeight).OrderBy((double h) => h).ToArray<double>();
+				double[] heights = L.Select(pass.SnapHeight).OrderBy((double h) => h).ToArray<double>();
 				// Unit is the median snapped key height plus 3%, at least 1, and 32 when there are
 				// no keys. Heights 40,40,40,80 give index 2, so 40 and a unit of 41.2.
-				pass.unit = Math.Max(1d, ((source.Length == 0) ? 32d : source[source.Length / 2]) * 1.03);
-				double num = double.PositiveInfinity;
-				double num2 = double.NegativeInfinity;
-				double num3 = double.PositiveInfinity;
-				double num4 = double.NegativeInfinity;
-				foreach (KeySlot keySlot in L)
+				pass.unit = Math.Max(1d, ((heights.Length == 0) ? 32d : heights[heights.Length / 2]) * 1.03);
+				double x0 = double.PositiveInfinity;
+				double x1 = double.NegativeInfinity;
+				double y0 = double.PositiveInfinity;
+				double y1 = double.NegativeInfinity;
+				foreach (KeySlot key in L)
 				{
-					num = Math.Min(num, pass.Snap(keySlot.Rect.Left) / pass.unit);
-					num2 = Math.Max(num2, pass.Snap(keySlot.Rect.Right) / pass.unit);
-					num3 = Math.Min(num3, pass.Snap(keySlot.Rect.Top) / pass.unit);
-					num4 = Math.Max(num4, pass.Snap(keySlot.Rect.Bottom) / pass.unit);
+					x0 = Math.Min(x0, pass.Snap(key.Rect.Left) / pass.unit);
+					x1 = Math.Max(x1, pass.Snap(key.Rect.Right) / pass.unit);
+					y0 = Math.Min(y0, pass.Snap(key.Rect.Top) / pass.unit);
+					y1 = Math.Max(y1, pass.Snap(key.Rect.Bottom) / pass.unit);
 				}
 				// Width and height are at least 1 so later divisions stay finite; lineY starts at
 				// 0.5.
-				pass.g = new TransFx.G(num, num2, num3, num4, Math.Max(1d, num2 - num), Math.Max(1d, num4 - num3), (num + num2) / 2d, 0.5);
-				double num5 = double.PositiveInfinity;
-				foreach (KeySlot keySlot2 in L.Where(pass.rowKey ?? (pass.rowKey = new Func<KeySlot, bool>(pass.IsRowKey))))
+				pass.g = new TransFx.G(x0, x1, y0, y1, Math.Max(1d, x1 - x0), Math.Max(1d, y1 - y0), (x0 + x1) / 2d, 0.5);
+				double bestDist = double.PositiveInfinity;
+				foreach (KeySlot rowKey in L.Where(pass.rowKey ?? (pass.rowKey = new Func<KeySlot, bool>(pass.IsRowKey))))
 				{
 					// The row line is the row key whose centre lies nearest mid-height. The 1e-5
 					// margin keeps the earlier key on ties. With no row keys lineY stays 0.5.
-					double num6 = (pass.Snap(keySlot2.Cy) / pass.unit - pass.g.y0) / pass.g.H;
-					double num7 = Math.Abs(num6 - 0.5);
-					if (num7 < num5 - 1E-05)
+					double lineY = (pass.Snap(rowKey.Cy) / pass.unit - pass.g.y0) / pass.g.H;
+					double dist = Math.Abs(lineY - 0.5);
+					if (dist < bestDist - 1E-05)
 					{
-						num5 = num7;
+						bestDist = dist;
 						TransFx.G g = pass.g;
-						g.lineY = num6;
+						g.lineY = lineY;
 						pass.g = g;
 					}
 				}
@@ -58,17 +58,17 @@ namespace DeviceBattery
 				pass.textSlots = new HashSet<int>(from k in L.Where(new Func<KeySlot, int, bool>(pass.InText))
 					select k.Slot);
 				pass.heartSlots = KeyFit.HeartShape(L).Item1;
-				KeySlot[] array2 = L.Where(new Func<KeySlot, bool>(pass.InHeart)).ToArray<KeySlot>();
+				KeySlot[] heartKeys = L.Where(new Func<KeySlot, bool>(pass.InHeart)).ToArray<KeySlot>();
 				// Heart bounds come from key centres. With no heart keys DefaultIfEmpty yields 0,
 				// so the halo sits at the origin with one-unit radii.
-				double num8 = array2.Select(new Func<KeySlot, double>(pass.SnapLeft)).DefaultIfEmpty<double>().Min();
-				double num9 = array2.Select(new Func<KeySlot, double>(pass.SnapRight)).DefaultIfEmpty<double>().Max();
-				double num10 = array2.Select(new Func<KeySlot, double>(pass.SnapTop)).DefaultIfEmpty<double>().Min();
-				double num11 = array2.Select(new Func<KeySlot, double>(pass.SnapBottom)).DefaultIfEmpty<double>().Max();
-				pass.haloX = (num8 + num9) / 2.0;
-				pass.haloY = (num10 + num11) / 2.0;
-				pass.haloRX = Math.Max(pass.unit, (num9 - num8) / 2.0 + pass.unit * RainbowSpin);
-				pass.haloRY = Math.Max(pass.unit, (num11 - num10) / 2.0 + pass.unit * RainbowSpin);
+				double left = heartKeys.Select(new Func<KeySlot, double>(pass.SnapLeft)).DefaultIfEmpty<double>().Min();
+				double right = heartKeys.Select(new Func<KeySlot, double>(pass.SnapRight)).DefaultIfEmpty<double>().Max();
+				double top = heartKeys.Select(new Func<KeySlot, double>(pass.SnapTop)).DefaultIfEmpty<double>().Min();
+				double bottom = heartKeys.Select(new Func<KeySlot, double>(pass.SnapBottom)).DefaultIfEmpty<double>().Max();
+				pass.haloX = (left + right) / 2.0;
+				pass.haloY = (top + bottom) / 2.0;
+				pass.haloRX = Math.Max(pass.unit, (right - left) / 2.0 + pass.unit * RainbowSpin);
+				pass.haloRY = Math.Max(pass.unit, (bottom - top) / 2.0 + pass.unit * RainbowSpin);
 				pass.tailSlots = ((name == "丘比特之箭") ? ReactiveEffect.ArrowTailSlots(L, pass.g, pass.unit) : new HashSet<int>());
 				pass.shape = KeyFit.HeartShape(L);
 				// On layouts with code 41 but no code 53, key 41 is passed to the effect as 53.
@@ -145,32 +145,32 @@ namespace DeviceBattery
 
 			internal RGB Shade(KeySlot k)
 			{
-				double num = this.Snap(k.Cx) / this.unit;
-				double num2 = this.Snap(k.Cy) / this.unit;
+				double u = this.Snap(k.Cx) / this.unit;
+				double v = this.Snap(k.Cy) / this.unit;
 				if (this.tr.FlipH)
 				{
 					// Flips mirror within the layout box: x becomes x0 + x1 - x.
-					num = this.g.x0 + this.g.x1 - num;
+					u = this.g.x0 + this.g.x1 - u;
 				}
 				if (this.tr.FlipV)
 				{
-					num2 = this.g.y0 + this.g.y1 - num2;
+					v = this.g.y0 + this.g.y1 - v;
 				}
-				(double, double)? tuple = this.owner.heart ? ReactiveEffect.HeartXY(k) : null;
+				(double, double)? heartXY = this.owner.heart ? ReactiveEffect.HeartXY(k) : null;
 				// 99 marks a key with no heart position. Horizontal flip negates x; vertical flip
 				// measures y from CcHaloHold.
-				double num3 = (tuple != null) ? (this.tr.FlipH ? (-tuple.Value.Item1) : tuple.Value.Item1) : 99.0;
-				double num4 = (tuple != null) ? (this.tr.FlipV ? (CcHaloHold - tuple.Value.Item2) : tuple.Value.Item2) : 99.0;
+				double hx = (heartXY != null) ? (this.tr.FlipH ? (-heartXY.Value.Item1) : heartXY.Value.Item1) : 99.0;
+				double hy = (heartXY != null) ? (this.tr.FlipV ? (CcHaloHold - heartXY.Value.Item2) : heartXY.Value.Item2) : 99.0;
 				// This shape slot gets fixed heart coordinates whatever HeartXY returns.
 				if (this.owner.heart && k.Slot == this.shape.Item2)
 				{
-					num3 = 0.0;
-					num4 = -0.9;
+					hx = 0.0;
+					hy = -0.9;
 				}
 				// Halo is a Gaussian of the key's distance from the ellipse rim in radii: on the
 				// rim d=1 gives 1, d=1.22 gives e^-1≈0.37. The text, heart, halo and tail fields
 				// stay null unless the effect supports them.
-				RGB rgb = this.owner.f(this.t, new TransFx.K(num, num2, k.Slot, num3, num4, (this.escAsGrave && k.Code == 41) ? 53 : k.Code, new bool?(this.shape.Item1.Contains(k.Slot)), this.original ? new double?(this.textSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(this.heartSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(Math.Exp(-Math.Pow((Math.Sqrt(Math.Pow((this.Snap(k.Cx) - this.haloX) / this.haloRX, 2.0) + Math.Pow((this.Snap(k.Cy) - this.haloY) / this.haloRY, 2.0)) - 1.0) / 0.22, 2.0))) : null, (this.owner.name == "丘比特之箭") ? new double?(this.tailSlots.Contains(k.Slot) ? 1.0 : 0.0) : null), this.g);
+				RGB rgb = this.owner.f(this.t, new TransFx.K(u, v, k.Slot, hx, hy, (this.escAsGrave && k.Code == 41) ? 53 : k.Code, new bool?(this.shape.Item1.Contains(k.Slot)), this.original ? new double?(this.textSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(this.heartSlots.Contains(k.Slot) ? 1.0 : 0.0) : null, this.original ? new double?(Math.Exp(-Math.Pow((Math.Sqrt(Math.Pow((this.Snap(k.Cx) - this.haloX) / this.haloRX, 2.0) + Math.Pow((this.Snap(k.Cy) - this.haloY) / this.haloRY, 2.0)) - 1.0) / 0.22, 2.0))) : null, (this.owner.name == "丘比特之箭") ? new double?(this.tailSlots.Contains(k.Slot) ? 1.0 : 0.0) : null), this.g);
 				// Original effects get OriginalTint and gmj per channel; the others are clamped to
 				// 0..1.
 				if (this.original)
@@ -262,9 +262,9 @@ namespace DeviceBattery
 			{
 				double a = TransFx.Fm(now % 100000d * sp * (tr.Reverse ? -1 : 1), this.period);
 				TrendLay trendLay = ReactiveEffect.TrendLayOf(L);
-				RGB[] array = new RGB[L.Length];
-				this.f(a, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, null, array);
-				return ReactiveEffect.TrendPack(L, array);
+				RGB[] colors = new RGB[L.Length];
+				this.f(a, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, null, colors);
+				return ReactiveEffect.TrendPack(L, colors);
 			}
 
 			internal byte[] RenderKeys(double now, IReadOnlyList<Press> a, ISet<int> b, double sp, KeySlot[] L)
@@ -283,26 +283,26 @@ namespace DeviceBattery
 			{
 				Music music = MusicEase.Apply(AudioMeter.Shared.Read(now), now);
 				// Music-driven time is not scaled by speed and ignores Reverse.
-				double num = TransFx.Fm(now % 100000d, this.period);
-				TrendFx.Aud value = new TrendFx.Aud();
+				double a = TransFx.Fm(now % 100000d, this.period);
+				TrendFx.Aud aud = new TrendFx.Aud();
 				// 16 evenly spaced samples at 0, 1/15, ..., 1.
 				for (int i = 0; i < 16; i++)
 				{
-					value.b[i] = music.Col(i / 15.0);
+					aud.b[i] = music.Col(i / 15.0);
 				}
-				value.bass = music.Bass;
-				value.high = music.Treble;
+				aud.bass = music.Bass;
+				aud.high = music.Treble;
 				// Mid is the mean of the four bands from 5/15 to 8/15.
-				value.mid = (music.Band(0.33333333333333331) + music.Band(0.40000000000000002) + music.Band(0.46666666666666667) + music.Band(0.53333333333333333)) / 4.0;
-				value.kick = music.Pulse(6.666666666666667);
-				value.kick2 = music.Pulse(2.2);
-				value.age = music.BeatAge;
-				value.hit = music.BeatHit;
-				value.lvl = music.Level;
+				aud.mid = (music.Band(0.33333333333333331) + music.Band(0.40000000000000002) + music.Band(0.46666666666666667) + music.Band(0.53333333333333333)) / 4.0;
+				aud.kick = music.Pulse(6.666666666666667);
+				aud.kick2 = music.Pulse(2.2);
+				aud.age = music.BeatAge;
+				aud.hit = music.BeatHit;
+				aud.lvl = music.Level;
 				TrendLay trendLay = ReactiveEffect.TrendLayOf(L);
-				RGB[] array = new RGB[L.Length];
-				this.f(num, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, value, array);
-				return ReactiveEffect.TrendPack(L, array);
+				RGB[] colors = new RGB[L.Length];
+				this.f(a, trendLay, tr.FlipH ? trendLay.UF : trendLay.K.U, tr.FlipV ? trendLay.VF : trendLay.K.V, aud, colors);
+				return ReactiveEffect.TrendPack(L, colors);
 			}
 
 			internal byte[] RenderKeys(double now, IReadOnlyList<Press> a, ISet<int> b, double sp, KeySlot[] L)
@@ -324,10 +324,10 @@ namespace DeviceBattery
 				return ReactiveEffect.Pack(keys, delegate(KeySlot k)
 				{
 					// Width is floored at 0.01 so a single-column layout does not divide by zero.
-					double num = (k.Cx - g.X0) / Math.Max(0.01, g.W);
+					double u = (k.Cx - g.X0) / Math.Max(0.01, g.W);
 					if (tr.FlipH)
 					{
-						num = 1.0 - num;
+						u = 1.0 - u;
 					}
 					double v;
 					switch (mode)
@@ -342,13 +342,13 @@ namespace DeviceBattery
 						break;
 					case 3:
 						// A sweeping band that falls to zero 1/6 of the width from its position.
-						v = Math.Max(0.0, 1.0 - Math.Abs(num - t * CcHaloHold % 1.0) * 6.0);
+						v = Math.Max(0.0, 1.0 - Math.Abs(u - t * CcHaloHold % 1.0) * 6.0);
 						break;
 					default:
 						v = 1.0;
 						break;
 					}
-					return ColorMath.Hsv(Math.Clamp(num, 0.0, 1.0) * RainbowSpin, 1.0, v);
+					return ColorMath.Hsv(Math.Clamp(u, 0.0, 1.0) * RainbowSpin, 1.0, v);
 				});
 			}
 
@@ -422,14 +422,14 @@ namespace DeviceBattery
 				double t = now % 100000d * sp * (tr.Reverse ? -1 : 1);
 				return ReactiveEffect.DualPack(L, delegate(int i)
 				{
-					double num;
+					double dyValue;
 					// Without a vertical direction the single-direction variant is used.
 					if (dy == null)
 					{
 						return DualFx.AmbSingle(kd, t, g, i, o, tr.FlipH, tr.FlipV);
 					}
-					num = dy.GetValueOrDefault();
-					return DualFx.Amb(kd, t, g, i, num, o, tr.FlipH, tr.FlipV);
+					dyValue = dy.GetValueOrDefault();
+					return DualFx.Amb(kd, t, g, i, dyValue, o, tr.FlipH, tr.FlipV);
 				});
 			}
 
@@ -485,48 +485,48 @@ namespace DeviceBattery
 		{
 			internal RGB Paint(KeySlot k)
 			{
-				double num = 0;
-				double num2 = 0;
-				foreach ((double item, double item2, double item3) in this.src)
+				double level = 0;
+				double flash = 0;
+				foreach ((double x, double y, double age) in this.src)
 				{
-					double num3 = Math.Abs((double)k.Cx - item) / this.U;
-					double num4 = Math.Abs((double)k.Cy - item2) / this.U;
-					int num5 = (int)Math.Floor(num4 + 0.5);
+					double colDist = Math.Abs((double)k.Cx - x) / this.U;
+					double rowDist = Math.Abs((double)k.Cy - y) / this.U;
+					int row = (int)Math.Floor(rowDist + 0.5);
 					// Column step rounds up from .55 rather than .5: offset 0.5 gives 0, offset
 					// 0.6 gives 1.
-					int num6 = (int)Math.Floor(num3 + 1.0 - 0.55);
-					double num7 = 0.0;
-					if (num5 == 0 || num6 == 0)
+					int col = (int)Math.Floor(colDist + 1.0 - 0.55);
+					double life = 0.0;
+					if (row == 0 || col == 0)
 					{
-						double num8 = (num5 == 0 && num6 == 0) ? 0.0 : ((num5 == 0) ? num3 : num4);
+						double armDist = (row == 0 && col == 0) ? 0.0 : ((row == 0) ? colDist : rowDist);
 						// On the cross, hold time drops by 0.014 per unit of distance along the
 						// arm but never below CcMinStart; the pressed key itself uses distance 0.
-						num7 = ReactiveEffect.CrossCurtainLife(item3, Math.Max(CcMinStart, CcCoreHold - 0.014 * num8) * this.len, CcFade * this.len);
-						if (item3 < 0.12 * this.len)
+						life = ReactiveEffect.CrossCurtainLife(age, Math.Max(CcMinStart, CcCoreHold - 0.014 * armDist) * this.len, CcFade * this.len);
+						if (age < 0.12 * this.len)
 						{
-							num2 = Math.Max(num2, CcFlashWhite * (1.0 - item3 / (0.12 * this.len)));
+							flash = Math.Max(flash, CcFlashWhite * (1.0 - age / (0.12 * this.len)));
 						}
 					}
 					else
 					{
-						bool below = k.Cy > item2;
-						double num9;
+						bool below = k.Cy > y;
+						double sideWeight;
 						if (this.ledDy.HasValue)
 						{
 							double dy = this.ledDy.GetValueOrDefault();
 							// With a vertical direction, only the half on that side lights: keys
 							// below when dy<0, keys above when dy>0. Without one, both halves get
 							// half weight.
-							num9 = ((below && dy < 0.0) || (!below && dy > 0.0)) ? 1.0 : 0.0;
+							sideWeight = ((below && dy < 0.0) || (!below && dy > 0.0)) ? 1.0 : 0.0;
 						}
 						else
 						{
-							num9 = 0.5;
+							sideWeight = 0.5;
 						}
 						ValueTuple<int, double>[] arms = new ValueTuple<int, double>[]
 						{
-							new ValueTuple<int, double>(num5, num3),
-							new ValueTuple<int, double>(num6, num4)
+							new ValueTuple<int, double>(row, colDist),
+							new ValueTuple<int, double>(col, rowDist)
 						};
 						for (int q = 0; q < arms.Length; q++)
 						{
@@ -535,24 +535,24 @@ namespace DeviceBattery
 							// weight, the second does not.
 							if (r <= this.half)
 							{
-								double num10 = Math.Max(0.4, 1.0 - CcHaloTaper * r * s) * ((r == 1) ? 1.0 : 0.7) * ((q == 0) ? num9 : 1.0);
+								double weight = Math.Max(0.4, 1.0 - CcHaloTaper * r * s) * ((r == 1) ? 1.0 : 0.7) * ((q == 0) ? sideWeight : 1.0);
 								double holdTime = Math.Max(CcMinStart, CcHaloHold * ((r == 1) ? 1.0 : RainbowSpin) - 0.014 * r * s);
-								num7 = Math.Max(num7, num10 * ReactiveEffect.CrossCurtainLife(item3, holdTime * this.len, 0.12 * this.len));
+								life = Math.Max(life, weight * ReactiveEffect.CrossCurtainLife(age, holdTime * this.len, 0.12 * this.len));
 							}
 						}
 					}
-					if (num7 > num)
+					if (life > level)
 					{
-						num = num7;
+						level = life;
 					}
 				}
 				// Sources combine by maximum; near-zero results become pure black.
-				if (num <= 0.002)
+				if (level <= 0.002)
 				{
 					return new RGB(0.0, 0.0, 0.0);
 				}
 				// Blend the colour toward white by the flash amount, then scale by intensity.
-				return new RGB(this.c.R + (1.0 - this.c.R) * num2, this.c.G + (1.0 - this.c.G) * num2, this.c.B + (1.0 - this.c.B) * num2).Scale(num);
+				return new RGB(this.c.R + (1.0 - this.c.R) * flash, this.c.G + (1.0 - this.c.G) * flash, this.c.B + (1.0 - this.c.B) * flash).Scale(level);
 			}
 
 			public List<System.ValueTuple<double, double, double>> src;
@@ -573,25 +573,25 @@ namespace DeviceBattery
 			internal byte[] Render(double now, double sp, KeySlot[] L, Transform tr)
 			{
 				double t = now % 100000d * sp * (tr.Reverse ? -1 : 1);
-				double num = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cx) : 0.0;
-				double num2 = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cy) : 0.0;
-				double num3 = Math.Max(1.0, ((L.Length != 0) ? L.Max((KeySlot k) => (double)k.Cx) : 1.0) - num);
-				double num4 = Math.Max(1.0, ((L.Length != 0) ? L.Max((KeySlot k) => (double)k.Cy) : 1.0) - num2);
+				double x0 = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cx) : 0.0;
+				double y0 = (L.Length != 0) ? L.Min((KeySlot k) => (double)k.Cy) : 0.0;
+				double w = Math.Max(1.0, ((L.Length != 0) ? L.Max((KeySlot k) => (double)k.Cx) : 1.0) - x0);
+				double h = Math.Max(1.0, ((L.Length != 0) ? L.Max((KeySlot k) => (double)k.Cy) : 1.0) - y0);
 				return ReactiveEffect.Pack(L, delegate(KeySlot k)
 				{
 					// Positions are normalised to the bounds of key centres and rounded to 6
 					// decimals; the span is at least 1.
-					double num5 = Math.Floor(((double)k.Cx - num) / num3 * 1000000.0 + 0.5) / 1000000.0;
-					double num6 = Math.Floor(((double)k.Cy - num2) / num4 * 1000000.0 + 0.5) / 1000000.0;
+					double u = Math.Floor(((double)k.Cx - x0) / w * 1000000.0 + 0.5) / 1000000.0;
+					double v = Math.Floor(((double)k.Cy - y0) / h * 1000000.0 + 0.5) / 1000000.0;
 					if (tr.FlipH)
 					{
-						num5 = 1.0 - num5;
+						u = 1.0 - u;
 					}
 					if (tr.FlipV)
 					{
-						num6 = 1.0 - num6;
+						v = 1.0 - v;
 					}
-					return this.f(t, k, num5, num6);
+					return this.f(t, k, u, v);
 				});
 			}
 
@@ -611,17 +611,17 @@ namespace DeviceBattery
 				return ReactiveEffect.Pack(L, delegate(KeySlot k)
 				{
 					// Normalised to the canvas size rather than to the key bounds.
-					double num = (double)k.Cx / (double)KeyMap.Canvas.Width;
-					double num2 = (double)k.Cy / (double)KeyMap.Canvas.Height;
+					double u = (double)k.Cx / (double)KeyMap.Canvas.Width;
+					double v = (double)k.Cy / (double)KeyMap.Canvas.Height;
 					if (tr.FlipH)
 					{
-						num = 1.0 - num;
+						u = 1.0 - u;
 					}
 					if (tr.FlipV)
 					{
-						num2 = 1.0 - num2;
+						v = 1.0 - v;
 					}
-					return this.f(t, k, num, num2);
+					return this.f(t, k, u, v);
 				});
 			}
 
@@ -641,52 +641,52 @@ namespace DeviceBattery
 				double a = TransFx.Fm(now % 100000d, 120.0);
 				Music music = MusicEase.Apply(AudioMeter.Shared.Read(now), now);
 				// Drive level mixes level and pulse, clamped to 0..1.
-				double num = WelnoraMusFx.Clamp(KgRetreat * music.Level + CcFlashWhite * music.Pulse(2.2), 0.0, 1.0);
-				ValueTuple<double, double> valueTuple = ReactiveEffect.WelnoraEnvStep(now, num);
-				double num2 = valueTuple.Item1;
-				double num3 = valueTuple.Item2;
+				double drive = WelnoraMusFx.Clamp(KgRetreat * music.Level + CcFlashWhite * music.Pulse(2.2), 0.0, 1.0);
+				ValueTuple<double, double> envStep = ReactiveEffect.WelnoraEnvStep(now, drive);
+				double env = envStep.Item1;
+				double peak = envStep.Item2;
 				TrendLay trendLay = ReactiveEffect.TrendLayOf(L);
 				TrendFx.G g = trendLay.K.g;
-				double[] array = tr.FlipH ? trendLay.UF : trendLay.K.U;
-				double[] array2 = tr.FlipV ? trendLay.VF : trendLay.K.V;
-				HashSet<int> hashSet = null;
-				double num4 = g.cx;
-				double num5 = g.cy;
+				double[] us = tr.FlipH ? trendLay.UF : trendLay.K.U;
+				double[] vs = tr.FlipV ? trendLay.VF : trendLay.K.V;
+				HashSet<int> hearts = null;
+				double hx = g.cx;
+				double hy = g.cy;
 				if (this.id == 4)
 				{
-					hashSet = ReactiveEffect.welnoraHearts.GetValue(L, (KeySlot[] k) => KeyFit.HeartShape(k).Item1);
-					double num6 = 0.0;
-					double num7 = 0.0;
-					double num8 = 0.0;
+					hearts = ReactiveEffect.welnoraHearts.GetValue(L, (KeySlot[] k) => KeyFit.HeartShape(k).Item1);
+					double sumU = 0.0;
+					double sumV = 0.0;
+					double count = 0.0;
 					for (int i = 0; i < L.Length; i++)
 					{
-						if (hashSet.Contains(L[i].Slot))
+						if (hearts.Contains(L[i].Slot))
 						{
-							num6 += array[i];
-							num7 += array2[i];
-							num8 += 1.0;
+							sumU += us[i];
+							sumV += vs[i];
+							count += 1.0;
 						}
 					}
 					// Without heart keys the centre stays at the layout centre.
-					if (num8 > 0.0)
+					if (count > 0.0)
 					{
-						num4 = num6 / num8;
-						num5 = num7 / num8;
+						hx = sumU / count;
+						hy = sumV / count;
 					}
 				}
 				WelnoraMusFx.In @in = new WelnoraMusFx.In();
-				@in.e = num2;
-				@in.p = num3;
+				@in.e = env;
+				@in.p = peak;
 				@in.k = music.Pulse(2.2);
-				@in.hx = num4;
-				@in.hy = num5;
-				RGB[] array3 = new RGB[L.Length];
+				@in.hx = hx;
+				@in.hy = hy;
+				RGB[] colors = new RGB[L.Length];
 				for (int j = 0; j < L.Length; j++)
 				{
-					RGB rgb = WelnoraMusFx.Px(this.id, a, array[j], array2[j], hashSet != null && hashSet.Contains(L[j].Slot), g, @in, this.st);
-					array3[j] = new RGB(WelnoraMusFx.Clamp(rgb.R, 0.0, 1.0), WelnoraMusFx.Clamp(rgb.G, 0.0, 1.0), WelnoraMusFx.Clamp(rgb.B, 0.0, 1.0));
+					RGB rgb = WelnoraMusFx.Px(this.id, a, us[j], vs[j], hearts != null && hearts.Contains(L[j].Slot), g, @in, this.st);
+					colors[j] = new RGB(WelnoraMusFx.Clamp(rgb.R, 0.0, 1.0), WelnoraMusFx.Clamp(rgb.G, 0.0, 1.0), WelnoraMusFx.Clamp(rgb.B, 0.0, 1.0));
 				}
-				return ReactiveEffect.TrendPack(L, array3);
+				return ReactiveEffect.TrendPack(L, colors);
 			}
 
 			internal byte[] RenderKeys(double now, IReadOnlyList<Press> a, ISet<int> b, double sp, KeySlot[] L)
@@ -709,17 +709,17 @@ namespace DeviceBattery
 				MusGeo.Use(g);
 				return ReactiveEffect.Pack(L, delegate(KeySlot k)
 				{
-					double num = (k.Cx - g.X0) / g.W;
-					double num2 = (k.Cy - g.Y0) / g.H;
+					double u = (k.Cx - g.X0) / g.W;
+					double v = (k.Cy - g.Y0) / g.H;
 					if (tr.FlipH)
 					{
-						num = 1.0 - num;
+						u = 1.0 - u;
 					}
 					if (tr.FlipV)
 					{
-						num2 = 1.0 - num2;
+						v = 1.0 - v;
 					}
-					return f(m, t, num, num2, k);
+					return f(m, t, u, v, k);
 				});
 			}
 
