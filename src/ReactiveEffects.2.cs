@@ -59,54 +59,54 @@ public sealed partial class ReactiveEffect
         dualGeos = new Dictionary<double, DualFx.Geo>();
         ex60KeyedLayouts = new ConditionalWeakTable<KeySlot[], Ex60KeyedLayout>();
         // HashSet initializers call Add, which ignores duplicates without throwing. Entries must
-        // match effect names exactly, such as "涟漪" for e2 and "扩散(小)" for e9.
+        // match effect names exactly, such as "涟漪" for eRipple and "扩散(小)" for eSpark.
         PremulNames = new HashSet<string> { "涟漪", "扩散", "扩散(小)", "光环", "光环(随机色)", "彩虹冲击波", "双环", "菱形扩散", "菱形扩散(四圈)", "指尖涟漪" };
         dimCache = new Dictionary<string, bool>();
         dimLock = new object();
 
-        e0 = new ReactiveEffect("余辉(彩虹)", RenderPressGlow);
-        e1 = new ReactiveEffect("余辉(白色 + 彩虹底)", RenderRainbowWhiteKeys);
-        e2 = new ReactiveEffect("涟漪", RenderRipple);
-        e2m = new ReactiveEffect("单色涟漪", RenderMonoRipple);
+        ePressGlow = new ReactiveEffect("余辉(彩虹)", RenderPressGlow);
+        eRainbowWhiteKeys = new ReactiveEffect("余辉(白色 + 彩虹底)", RenderRainbowWhiteKeys);
+        eRipple = new ReactiveEffect("涟漪", RenderRipple);
+        eMonoRipple = new ReactiveEffect("单色涟漪", RenderMonoRipple);
         Glow15 = new Afterglow(0.35);
-        e3 = new ReactiveEffect("扩散", RenderSplash);
-        e4 = new ReactiveEffect("十字", RenderCross);
-        e5 = new ReactiveEffect("射线", RenderRowWave);
-        e6 = new ReactiveEffect("火焰", RenderFlame);
-        e7 = new ReactiveEffect("星光 + 余辉", RenderStarlight);
-        e8 = new ReactiveEffect("彩虹涟漪 + 流动底", RenderRainbowRipple);
-        e9 = new ReactiveEffect("扩散(小)", RenderSpark);
+        eSplash = new ReactiveEffect("扩散", RenderSplash);
+        eCross = new ReactiveEffect("十字", RenderCross);
+        eRowWave = new ReactiveEffect("射线", RenderRowWave);
+        eFlame = new ReactiveEffect("火焰", RenderFlame);
+        eStarlight = new ReactiveEffect("星光 + 余辉", RenderStarlight);
+        eRainbowRipple = new ReactiveEffect("彩虹涟漪 + 流动底", RenderRainbowRipple);
+        eSpark = new ReactiveEffect("扩散(小)", RenderSpark);
         eHalo = new ReactiveEffect("光环", RenderHalo);
         eHaloR = new ReactiveEffect("光环(随机色)", RenderHaloRandom);
-        e10 = new ReactiveEffect("轨迹", RenderTrail);
-        e11 = new ReactiveEffect("反向余辉", RenderInverseAfterglow);
-        e12 = new ReactiveEffect("彩虹冲击波", RenderRainbowShockwave);
-        e13 = new ReactiveEffect("下落", RenderDrop);
-        e14 = new ReactiveEffect("打字速度", RenderTypingSpeed);
-        e15 = new ReactiveEffect("烟花", RenderFirework);
-        e16 = new ReactiveEffect("光柱", RenderColumn);
-        e17 = new ReactiveEffect("双环", RenderDoubleRing);
-        e18 = new ReactiveEffect("聚光灯", RenderSpotlight);
-        e19 = new ReactiveEffect("像素爆裂", RenderPixelBurst);
-        e20 = new ReactiveEffect("彗星横扫", RenderCometSweep);
-        e21 = new ReactiveEffect("闪电", RenderLightning);
-        e22 = new ReactiveEffect("飘雪", RenderSnowfall);
+        eTrail = new ReactiveEffect("轨迹", RenderTrail);
+        eInverseAfterglow = new ReactiveEffect("反向余辉", RenderInverseAfterglow);
+        eRainbowShockwave = new ReactiveEffect("彩虹冲击波", RenderRainbowShockwave);
+        eDrop = new ReactiveEffect("下落", RenderDrop);
+        eTypingSpeed = new ReactiveEffect("打字速度", RenderTypingSpeed);
+        eFirework = new ReactiveEffect("烟花", RenderFirework);
+        eColumn = new ReactiveEffect("光柱", RenderColumn);
+        eDoubleRing = new ReactiveEffect("双环", RenderDoubleRing);
+        eSpotlight = new ReactiveEffect("聚光灯", RenderSpotlight);
+        ePixelBurst = new ReactiveEffect("像素爆裂", RenderPixelBurst);
+        eCometSweep = new ReactiveEffect("彗星横扫", RenderCometSweep);
+        eLightning = new ReactiveEffect("闪电", RenderLightning);
+        eSnowfall = new ReactiveEffect("飘雪", RenderSnowfall);
         heatMem = new FxMemory();
         paintMem = new FxMemory();
         floodMem = new FxMemory();
-        e23 = new ReactiveEffect("打字热力图", RenderHeatmap);
-        e24 = new ReactiveEffect("涂鸦", RenderPaint);
-        e25 = new ReactiveEffect("染色", RenderFlood);
+        eHeatmap = new ReactiveEffect("打字热力图", RenderHeatmap);
+        ePaint = new ReactiveEffect("涂鸦", RenderPaint);
+        eFlood = new ReactiveEffect("染色", RenderFlood);
         rainbowFloodMem = new FxMemory();
-        e25b = new ReactiveEffect("彩虹染色", RenderRainbowFlood);
-        e26 = new ReactiveEffect("暗涟漪", RenderDarkRipple);
-        e27 = new ReactiveEffect("连线", RenderLink);
-        e28 = new ReactiveEffect("菱形扩散", RenderDiamond);
-        e28b = new ReactiveEffect("菱形扩散(四圈)", RenderDiamondFour);
-        e29 = new ReactiveEffect("双向冲击", RenderDualImpact);
-        e30 = new ReactiveEffect("气泡上浮", RenderBubbles);
-        e31 = new ReactiveEffect("花瓣", RenderPetals);
-        e32 = new ReactiveEffect("爱心", RenderHeart);
+        eRainbowFlood = new ReactiveEffect("彩虹染色", RenderRainbowFlood);
+        eDarkRipple = new ReactiveEffect("暗涟漪", RenderDarkRipple);
+        eLink = new ReactiveEffect("连线", RenderLink);
+        eDiamond = new ReactiveEffect("菱形扩散", RenderDiamond);
+        eDiamondFour = new ReactiveEffect("菱形扩散(四圈)", RenderDiamondFour);
+        eDualImpact = new ReactiveEffect("双向冲击", RenderDualImpact);
+        eBubbles = new ReactiveEffect("气泡上浮", RenderBubbles);
+        ePetals = new ReactiveEffect("花瓣", RenderPetals);
+        eHeart = new ReactiveEffect("爱心", RenderHeart);
         // ThreadLocal gives each thread its own ComboSt, created by NewComboState on that thread's
         // first read of Value. State built on one thread is not seen on another.
         comboSt = new ThreadLocal<ComboSt>(NewComboState);
@@ -127,8 +127,8 @@ public sealed partial class ReactiveEffect
         // All keep this order because Where and Concat preserve it.
         Reactive = new[]
             {
-                e0, e1, e2, e2m, e3, e9, eHalo, eHaloR, e4, e5, e6, e7, e8, e10, e11, e12, e13, e14, e15, e16, e17, e18,
-                e19, e20, e21, e22, e23, e24, e25, e25b, e26, e27, e28, e28b, e29, e30, e31, e32, eCombo, eHole, eHeartBeat,
+                ePressGlow, eRainbowWhiteKeys, eRipple, eMonoRipple, eSplash, eSpark, eHalo, eHaloR, eCross, eRowWave, eFlame, eStarlight, eRainbowRipple, eTrail, eInverseAfterglow, eRainbowShockwave, eDrop, eTypingSpeed, eFirework, eColumn, eDoubleRing, eSpotlight,
+                ePixelBurst, eCometSweep, eLightning, eSnowfall, eHeatmap, ePaint, eFlood, eRainbowFlood, eDarkRipple, eLink, eDiamond, eDiamondFour, eDualImpact, eBubbles, ePetals, eHeart, eCombo, eHole, eHeartBeat,
                 KeyGlow(), KeyGlowRainbow(), CrossCurtain(), K99RippleConst(), K99KeyFirework(), K99KeyBeam(), FingerRipple(),
                 MakeVortex(false), MakeVortex(true), LoveType(),
             }
