@@ -135,12 +135,12 @@ static class Program
         if (RazerChroma.IsHelperArgs(Environment.GetCommandLineArgs())) { RazerChroma.HelperMain(Environment.GetCommandLineArgs()); return; }
         L10n.Init();
         if (Environment.GetCommandLineArgs().Contains("--ram-test")) { ApplicationConfiguration.Initialize(); RamTest.RunElevated(); return; }
-        var _sa = Environment.GetCommandLineArgs();
-        int _k = Array.IndexOf(_sa, "--soak");
+        var args = Environment.GetCommandLineArgs();
+        int soakAt = Array.IndexOf(args, "--soak");
         // The argument after "--soak" is parsed as an int, and it falls back to 60 when missing or
         // not a number: "--soak 5" gives 5. Crash restarts are off, and the process exits with
         // Soak.Run's result.
-        if (_k >= 0) { ApplicationConfiguration.Initialize(); CrashGuard.NoRestart = true; CrashGuard.Install(); Environment.Exit(Soak.Run(_k + 1 < _sa.Length && int.TryParse(_sa[_k + 1], out var _n) ? _n : 60)); }
+        if (soakAt >= 0) { ApplicationConfiguration.Initialize(); CrashGuard.NoRestart = true; CrashGuard.Install(); Environment.Exit(Soak.Run(soakAt + 1 < args.Length && int.TryParse(args[soakAt + 1], out var seconds) ? seconds : 60)); }
         BootTrace.Begin(Environment.GetCommandLineArgs());   // 启动踪迹最先写:以后闪退/僵死/没反应,看 launch.log 就知道停在哪一步
         // --replace-old = AskReplaceElevated 以管理员身份拉起的这一份:先把旧实例结束掉再拿单实例锁。
         if (Environment.GetCommandLineArgs().Contains("--replace-old")) ReplaceOld();

@@ -92,10 +92,10 @@ internal static class Settings
                 data = new JsonObject();
             }
             // Persist once if the key migration actually changed anything.
-            var _dropped = FxRename.Migrate(data);
+            var dropped = FxRename.Migrate(data);
             // Saves only when the key migration reports more than zero changes, so a plain load
             // never rewrites the file.
-            if (_dropped > 0) Save();
+            if (dropped > 0) Save();
             return data;
         }
     }

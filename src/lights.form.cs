@@ -617,7 +617,7 @@ internal sealed class LightsForm : Form
         if (!Pro.Unlocked) UpdatePro();                                  // Pro 可能在别的窗口安装/激活
         UpdatePalette();
         stopB.Text = p.Playing ? L10n.L("停止(回到板载灯效)")
-            : L.LastName is string _ln ? L10n.L("恢复: {0}", L10n.FxTitle(_ln)) : L10n.L("停止(回到板载灯效)");
+            : L.LastName is string lastName ? L10n.L("恢复: {0}", L10n.FxTitle(lastName)) : L10n.L("停止(回到板载灯效)");
         Tip(stopB, stopB.Text);
         stopB.Enabled = p.Playing || L.LastName != null;
 
@@ -648,7 +648,7 @@ internal sealed class LightsForm : Form
         else quietSince = null;                                         // 不在听时归零:下一次开始时重新等满这 2 秒
         // 2.4G 接收器按名字 / 编号识别,断连提示用不同的文字
         bool rx = L.Board.Title.Contains("2.4G") || L.Board.Title.Contains("接收器") || L.Id.EndsWith("-rx") || L.Id.Contains("24g") || L.Id.Contains("-rx-");
-        if (!p.Connected) if (p.Playing || p.OverlayOnly) parts.Add("⚠ " + (p.OfflineNote is { } _n ? L10n.Msg(_n) : L10n.L(rx ? "接收器未连接" : "键盘灯光口没连上：确认拨到有线档、重插数据线、关掉官方驱动")));
+        if (!p.Connected) if (p.Playing || p.OverlayOnly) parts.Add("⚠ " + (p.OfflineNote is { } note ? L10n.Msg(note) : L10n.L(rx ? "接收器未连接" : "键盘灯光口没连上：确认拨到有线档、重插数据线、关掉官方驱动")));
         string[] flip = new[] { L.Transform.FlipH ? "水平翻转" : null, L.Transform.FlipV ? "垂直翻转" : null, L.Transform.Reverse ? "倒放" : null }.Where(x => x != null).Select(x => L10n.L(x!)).ToArray();
         if (flip.Length > 0) parts.Add(string.Join(Lights.ListSep, flip));
         // 只看叠加时叠加本来就是主景,再报一遍“叠加 …”只会重复
