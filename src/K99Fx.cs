@@ -322,7 +322,7 @@ internal static class K99Fx
         /// Only slots 0..111 are drawn.
         /// </summary>
         protected readonly int[] life = new int[256], hue = new int[256], P = new int[23], Dm = new int[23], colHue = new int[23];
-        protected int idx, k494, hueG, k;
+        protected int idx, stepCount, hueG, k;
         protected void SetFade(int slot) { int v = hue[slot], a = Fade[life[slot]]; Set(slot, Sc(Wheel[v * 3], a), Sc(Wheel[v * 3 + 1], a), Sc(Wheel[v * 3 + 2], a)); }
         protected void FadeRender()
         {
@@ -342,8 +342,8 @@ internal static class K99Fx
         public override void Step()
         {
             FadeRender();
-            if (++k494 <= 2) return;
-            k494 = 0;
+            if (++stepCount <= 2) return;
+            stepCount = 0;
             // idx is incremented before it is read, so Seq[1] is used first.
             idx = (idx + 1) % 160; int n = Seq[idx];
             if (n == 255) return;
@@ -359,8 +359,8 @@ internal static class K99Fx
         public override void Step()
         {
             FadeRender();
-            if (++k494 <= 2) return;
-            k494 = 0;
+            if (++stepCount <= 2) return;
+            stepCount = 0;
             int b;
             do
             {
@@ -438,7 +438,7 @@ internal static class K99Fx
     public sealed class Beam : Sim
     {
         private readonly int[] beam = new int[23], act = new int[23];
-        private int k4b0;
+        private int idleCount;
         public override void Step()
         {
             int h = 0;
@@ -457,10 +457,10 @@ internal static class K99Fx
                     else Set(m, 0, 0, 0);
                 }
                 h += 8; if (h >= 224) h -= 224;
-                // k4b0 is shared by all columns and counts inactive columns within a frame, not
+                // idleCount is shared by all columns and counts inactive columns within a frame, not
                 // frames, so idle beams shrink on roughly every third column visited.
                 if (act[c] != 0) beam[c] = ((beam[c] << 1) & 63) | 1;
-                else if (++k4b0 > 2) { k4b0 = 0; beam[c] = (beam[c] >> 1) & 63; }
+                else if (++idleCount > 2) { idleCount = 0; beam[c] = (beam[c] >> 1) & 63; }
             }
         }
         public override void Key(int slot, bool down)
