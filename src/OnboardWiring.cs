@@ -22,12 +22,12 @@ internal static class OnboardWiring
             // keyboard.
             try
             {
-                if (v == 9610 && p == 268)
+                if (v == F87V1.Vid && p == F87V1.Pid)
                 {
                     var h = F87V1.Find();
                     return h == null ? null : F87V1.Cached(h.DevicePath);
                 }
-                if (v == 14391 && p == 12310)
+                if (v == G75V2K1.Vid && p == G75V2K1.Pid)
                 {
                     var h = G75V2K1.Find();
                     return h == null ? null : F87V1.Cached(h.DevicePath);
