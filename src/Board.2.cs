@@ -537,7 +537,7 @@ internal sealed class Board
         {
             Id = "k99", Title = "K99 V3 · 2.4G", P = "lights.", DeviceTag = "VID_3837&PID_3033",
             Keys = KeyMap.K99,
-            MakeLink = () => new K99Link(Gt75Vid, 0x3033, MCHOSE.WiredPresent, null, MCHOSE.NotK99, true),
+            MakeLink = () => new K99Link(Gt75Vid, MCHOSE.Pid, MCHOSE.WiredPresent, null, MCHOSE.NotK99, true),
             Present = () => MCHOSE.Present(null, MCHOSE.NotK99) && !MCHOSE.WiredPresent(),
             Side = SideBar.K99Fw(KeyMap.K99),
         };
@@ -546,7 +546,7 @@ internal sealed class Board
         {
             Id = "k99wired", Title = "K99 V3 · 有线", P = "lights.", DeviceTag = "VID_3837&PID_2020",
             Keys = KeyMap.K99,
-            MakeLink = () => new K99Link(Gt75Vid, 0x2020, null, null, null, true),
+            MakeLink = () => new K99Link(Gt75Vid, MCHOSE.WiredPid, null, null, null, true),
             Present = MCHOSE.WiredPresent,
             Side = SideBar.K99Fw(KeyMap.K99),
         };
@@ -1464,7 +1464,7 @@ internal sealed class Board
         {
             Id = "g87v2rx", Title = "G87 V2 · 2.4G", P = "lights.g87v2.", DeviceTag = "VID_3837&PID_3033",
             Keys = G87V2.Keys,
-            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x3033, G87V2.WiredPresent, "G87 V2", null, false), G87V2.SpaceExtra),
+            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, MCHOSE.Pid, G87V2.WiredPresent, "G87 V2", null, false), G87V2.SpaceExtra),
             Present = () => MCHOSE.Present("G87 V2", null) && !G87V2.WiredPresent(),
         };
         MchoseG75V2Board = new Board
@@ -1480,7 +1480,7 @@ internal sealed class Board
         {
             Id = "mchose-g75v2rx", Title = "迈从 G75 V2 · 2.4G · 测试", P = "lights.mchose-g75v2.", DeviceTag = "VID_3837&PID_3033",
             Keys = G75V2.Keys,
-            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x3033, G75V2.WiredPresent, "G75 V2", null, false), G75V2.SpaceExtra),
+            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, MCHOSE.Pid, G75V2.WiredPresent, "G75 V2", null, false), G75V2.SpaceExtra),
             Present = () => MCHOSE.Present("G75 V2", null) && !G75V2.WiredPresent(),
         };
         MchoseG75V2K1Board = new Board

@@ -14,11 +14,11 @@ internal sealed class K99Link : IFrameLink {
     private readonly Dk108FramePacer fullSpeedPacer = new Dk108FramePacer(null, ms => Delay.Ms(ms));
     public (SideSampler Sampler, Func<bool> Enabled)? Side;
     public bool Throttled => typingSkipped;
-    public int FrameMs => vid == 0x3837 && pid == 0x3033 && like == null ? 30 : 25;
-    public bool SelfPaced => vid == 0x3837 && pid == 0x3033 && like == null;
+    public int FrameMs => vid == MCHOSE.Vid && pid == MCHOSE.Pid && like == null ? 30 : 25;
+    public bool SelfPaced => vid == MCHOSE.Vid && pid == MCHOSE.Pid && like == null;
     private DateTime lastYieldCheck = DateTime.MinValue;
 
-    public K99Link(int vid = 0x3837, int pid = 0x3033, Func<bool> yieldTo = null,
+    public K99Link(int vid = MCHOSE.Vid, int pid = MCHOSE.Pid, Func<bool> yieldTo = null,
                    string like = null, string[] unlike = null, bool dither = false) {
         this.vid = vid; this.pid = pid; this.yieldTo = yieldTo; this.like = like; this.unlike = unlike;
         this.dither = dither ? new K99Dither() : null;
@@ -27,7 +27,7 @@ internal sealed class K99Link : IFrameLink {
     // 先按用途页找控制接口,找不到再按 65 字节报告长度找;给了名字条件就按名字筛。
     private HidDevice FindDev() {
         Func<HidDevice, bool> nf = (like == null && unlike == null) ? null : d => MCHOSE.NameOK(d, like, unlike);
-        return HidFind.Find(vid, pid, 0x00010000u, null, null, nf)
+        return HidFind.Find(vid, pid, MCHOSE.Usage, null, null, nf)
             ?? HidFind.Find(vid, pid, 0xFF000001u, null, null, nf)
             ?? HidFind.Find(vid, pid, null, 65, null, nf);
     }
@@ -46,8 +46,8 @@ internal sealed class K99Link : IFrameLink {
         try {
             var dev = FindDev();
             if (vid == 0x3837 && pid == 0x3007 && dev != null) SideBar.Ace68GtSeen(dev);
-            if (vid == 0x3837 && dev != null &&
-                (pid == 0x2020 || pid == 0x3033 &&
+            if (vid == MCHOSE.Vid && dev != null &&
+                (pid == MCHOSE.WiredPid || pid == MCHOSE.Pid &&
                  dev.GetProductName()?.Trim().ToUpperInvariant() == "MCHOSE K99 V3 2.4G")) {
                 SideBar.K99CapabilitySeen(dev);
             }
@@ -68,7 +68,7 @@ internal sealed class K99Link : IFrameLink {
 
     public void Reset() => Drop();
 
-    private bool IsK99Wired => vid == 0x3837 && pid == 0x2020;
+    private bool IsK99Wired => vid == MCHOSE.Vid && pid == MCHOSE.WiredPid;
     private bool streamOn;            // 侧灯渲染通道开/关的本地状态
     public void Stopped() {
         if (IsK99Wired && streamOn) { streamOn = false; K99SideCtl.Stream(false); }
@@ -153,7 +153,7 @@ internal sealed class K99Link : IFrameLink {
             yielding = claimed;
         }
         if (yielding) return false;
-        if (vid == 0x3837 && pid == 0x3033 && like == null) {
+        if (vid == MCHOSE.Vid && pid == MCHOSE.Pid && like == null) {
             // K99 接收器按 30ms 一拍自己控速。
             fullSpeedPacer.Pace(30);
             double now = Environment.TickCount64 / 1000.0;
@@ -180,13 +180,13 @@ internal sealed class K99Link : IFrameLink {
             // An unchanged main frame still feeds an animated side bar, so the side light keeps
             // moving.
             if (side && LegacyStrip.Animated(SidePrefix ?? "lights."))
-                try { bool wired = vid != 0x3837 || pid != 0x3033; SendSide(sm, rgb, wired, wired ? 54 : 48); }
+                try { bool wired = vid != MCHOSE.Vid || pid != MCHOSE.Pid; SendSide(sm, rgb, wired, wired ? 54 : 48); }
                 catch { Drop(); return false; }
             return true;
         }
         try {
             // 每包 4 字节头 + 载荷,按头里的字节起点定址;有线时每包都等固件应答。
-            bool wired = vid != 0x3837 || pid != 0x3033;
+            bool wired = vid != MCHOSE.Vid || pid != MCHOSE.Pid;
             int chunk = wired ? 54 : 48;
             for (int i = 0; i < rgb.Length; i += chunk) {
                 int n = Math.Min(chunk, rgb.Length - i);

@@ -258,9 +258,9 @@ internal sealed class K99SideLink : IDisposable
 
     /// <summary>先找用途页 0x10000,再找 0xFF000001,最后按用途 0x41 找</summary>
     public static HidSharp.HidDevice? Find() =>
-        OnboardHid.Find(0x3837, 0x2020, 0x10000U)
-            ?? OnboardHid.Find(0x3837, 0x2020, 0xFF000001U)
-            ?? OnboardHid.Find(0x3837, 0x2020, usage: 0x41);
+        OnboardHid.Find(MCHOSE.Vid, MCHOSE.WiredPid, 0x10000U)
+            ?? OnboardHid.Find(MCHOSE.Vid, MCHOSE.WiredPid, 0xFF000001U)
+            ?? OnboardHid.Find(MCHOSE.Vid, MCHOSE.WiredPid, usage: 0x41);
 
     public void Open()
     {

@@ -246,10 +246,10 @@ sealed class SideBar
         lock (k99CapLock)
         try
         {
-            // 12339 is 0x3033. That product ID also has to report this exact product name.
+            // The receiver's product ID also has to report this exact product name.
             if (d is null ||
-                d.VendorID != 0x3837 || (d.ProductID != 0x2020 && d.ProductID != 0x3033) ||
-                (d.ProductID == 12339 && d.GetProductName()?.Trim().ToUpperInvariant() != "MCHOSE K99 V3 2.4G")) return false;
+                d.VendorID != MCHOSE.Vid || (d.ProductID != MCHOSE.WiredPid && d.ProductID != MCHOSE.Pid) ||
+                (d.ProductID == MCHOSE.Pid && d.GetProductName()?.Trim().ToUpperInvariant() != "MCHOSE K99 V3 2.4G")) return false;
             if (!k99CapHooked)
             {
                 k99CapHooked = true;
@@ -258,7 +258,7 @@ sealed class SideBar
                     lock (k99CapLock)
                     try
                     {
-                        var live = HidSharp.DeviceList.Local.GetHidDevices(0x3837)
+                        var live = HidSharp.DeviceList.Local.GetHidDevices(MCHOSE.Vid)
                             .Select(x => x.DevicePath).ToHashSet();
                         foreach (var p in k99CapCache.Keys.Where(x => !live.Contains(x)).ToArray()) k99CapCache.Remove(p);
                     }
@@ -267,7 +267,7 @@ sealed class SideBar
             }
             if (k99CapCache.TryGetValue(d.DevicePath, out var v)) return v;
             // Matching release BCD is an instant no-I/O hit; all other revisions keep the capability query.
-            bool ok = d.ProductID == 0x2020 && IsFwMarker(d.ReleaseNumberBcd);
+            bool ok = d.ProductID == MCHOSE.WiredPid && IsFwMarker(d.ReleaseNumberBcd);
             if (!ok) try
             {
                 using var s = d.Open();
@@ -291,7 +291,7 @@ sealed class SideBar
             k99CapCache[d.DevicePath] = ok;
             // A 0x3033 device only ever stores a positive result, so a failed probe from it never
             // clears a positive stored by 0x2020.
-            if (d.ProductID == 0x2020 || ok) Settings.Set("lights.k99FwSeen", ok);
+            if (d.ProductID == MCHOSE.WiredPid || ok) Settings.Set("lights.k99FwSeen", ok);
             Log($"[k99] version={d.ReleaseNumberBcd:X4} independent capability={ok}");
             return ok;
         }
@@ -308,8 +308,8 @@ sealed class SideBar
             if (DateTime.UtcNow - k99SeenAt < TimeSpan.FromSeconds(3))
                 return Settings.Bool("lights.k99FwSeen", false);
             k99SeenAt = DateTime.UtcNow;
-            var d = HidFind.Find(0x3837, 0x2020, 0x10000u)
-                ?? HidFind.Find(0x3837, 0x2020, 0xff000001);
+            var d = HidFind.Find(MCHOSE.Vid, MCHOSE.WiredPid, 0x10000u)
+                ?? HidFind.Find(MCHOSE.Vid, MCHOSE.WiredPid, 0xff000001);
             // With no device found, this returns the last persisted result.
             return d is not null ? K99CapabilitySeen(d) : Settings.Bool("lights.k99FwSeen", false);
         }
