@@ -554,7 +554,7 @@ internal sealed class Board
         {
             Id = "g813", Title = "G813", P = "lights.g813.", DeviceTag = "VID_046D&PID_C33F",
             Keys = DeviceBattery.G813.Keys,
-            MakeLink = () => new G813Link(0xC33F, null, false, false),
+            MakeLink = () => new G813Link(DeviceBattery.G813.Pid, null, false, false),
             Present = DeviceBattery.G813.Present,
         };
         // Mix87 and Mix87v1 differ only by VID/PID. Both wrap the K99Link with Mix87Extra and take
@@ -1456,7 +1456,7 @@ internal sealed class Board
         {
             Id = "g87v2", Title = "G87 V2 · 有线", P = "lights.g87v2.", DeviceTag = "VID_3837&PID_2015",
             Keys = G87V2.Keys,
-            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x2015, null, null, null, false), G87V2.SpaceExtra),
+            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, G87V2.Pid8k, null, null, null, false), G87V2.SpaceExtra),
             Present = G87V2.WiredPresent,
         };
         // Like K99, the 2.4G board reports present only when the wired G87 V2 is absent.
@@ -1471,7 +1471,7 @@ internal sealed class Board
         {
             Id = "mchose-g75v2", Title = "迈从 G75 V2 · 测试", P = "lights.mchose-g75v2.", DeviceTag = "VID_3837&PID_2021",
             Keys = G75V2.Keys,
-            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, 0x2021, null, null, null, false), G75V2.SpaceExtra),
+            MakeLink = () => new ExtraLink(new K99Link(Gt75Vid, G75V2.Pid, null, null, null, false), G75V2.SpaceExtra),
             Present = G75V2.WiredPresent,
         };
         // Reports present only when the "G75 V2" receiver is found and the wired G75 V2 is not
@@ -1516,8 +1516,8 @@ internal sealed class Board
         {
             Id = "rk-r87s", Title = "RK R87S · 测试", P = "lights.rk-r87s.", DeviceTag = "VID_258A&PID_0129",
             Keys = RK98.R87SKeys, Leds = 126,
-            MakeLink = () => new RK98Link(0x0129, RK98.R87SKeys, "rk-r87s"),
-            Present = () => RK98.Present(0x0129),
+            MakeLink = () => new RK98Link(RK98.R87SPid, RK98.R87SKeys, "rk-r87s"),
+            Present = () => RK98.Present(RK98.R87SPid),
         };
         // Keys is loaded when the board is built. MakeLink loads the same map file again each time
         // a link is made.

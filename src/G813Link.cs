@@ -59,7 +59,7 @@ internal sealed class G813Link : IFrameLink
     private readonly AutoResetEvent wake = new(false);
     private readonly AutoResetEvent released = new(false);
 
-    public G813Link(int pid = 0xc33f, G813.Key[] layout = null, bool g515 = false, bool receiver = false)
+    public G813Link(int pid = G813.Pid, G813.Key[] layout = null, bool g515 = false, bool receiver = false)
     {
         this.g515 = g515;
         this.receiver = receiver;
@@ -120,7 +120,7 @@ internal sealed class G813Link : IFrameLink
         foreach (var l in sessions) l.Release();
         try
         {
-            using var s = FindPid(0xc33f)?.Open();
+            using var s = FindPid(G813.Pid)?.Open();
             if (s == null) return;
             s.ReadTimeout = 300; s.WriteTimeout = 300;
             // Asks the root feature for the index of 0x8100 and sets mode 1 with function 1, on
@@ -182,7 +182,7 @@ internal sealed class G813Link : IFrameLink
             pm = Feature(0x8101); sw = Feature(0x8071); batIdx = Feature(0x1004); batAt = DateTime.MinValue;
         }
         // The 0xc33f keyboard also needs the onboard-mode feature so it can be handed back.
-        if (pk == 0 || (ob == 0 && pid == 0xc33f)) { Drop(); return false; }
+        if (pk == 0 || (ob == 0 && pid == G813.Pid)) { Drop(); return false; }
         if (g515 || probe.Count > 0) ReadZones();
         // A G515 needs at least one reported zone and some way to take over the lighting.
         if (g515 && (allowed.Count == 0 || (pm == 0 && ob == 0 && sw == 0))) { Drop(); return false; }

@@ -11,7 +11,7 @@ internal sealed class G813OnboardDriver : IOnboardKeymapDriver
 {
     public string Id => "g813";
     public string Title => "罗技 G813(实验)";
-    public bool Matches(int vid, int pid, string product) => vid == 0x046D && pid == 0xC33F;
+    public bool Matches(int vid, int pid, string product) => vid == G813Onboard.Vid && pid == G813Onboard.Pid;
     public string[] PauseBoardIds { get; } = { "g813" };
     public string Note => "只支持插线;只有 G1~G5 能改(3 个板载配置各一套);写完按一下 M 键切到别的配置再切回来才生效;先退出 G HUB";
     public bool HasDefaults => false;
