@@ -289,15 +289,15 @@ internal sealed class KeyInput : NativeWindow
     {
         uint sz = 0, hdr = (uint)Marshal.SizeOf<RAWINPUTHEADER>();
         // The first call only asks for the size. A size of 0 means there is nothing to read.
-        GetRawInputData(hRaw, 0x10000003, 0, ref sz, hdr);
+        GetRawInputData(hRaw, RID_INPUT, 0, ref sz, hdr);
         if (sz == 0) return;
         nint p = Marshal.AllocHGlobal((int)sz);
         try
         {
             // A short or failed read is ignored.
-            if (GetRawInputData(hRaw, 0x10000003, p, ref sz, hdr) != sz) return;
+            if (GetRawInputData(hRaw, RID_INPUT, p, ref sz, hdr) != sz) return;
             var header = Marshal.PtrToStructure<RAWINPUTHEADER>(p);
-            if (header.dwType != 1) return; // 只吃键盘
+            if (header.dwType != RIM_TYPEKEYBOARD) return; // 只吃键盘
             // RAWKEYBOARD starts right after the header, whose size was taken with Marshal.SizeOf.
             var kb = Marshal.PtrToStructure<RAWKEYBOARD>(p + (int)hdr);
             Feed(header.hDevice, kb.MakeCode, kb.Flags, kb.VKey, receiver);
@@ -621,12 +621,12 @@ internal sealed class KeyInput : NativeWindow
             }
             uint n = 0;
             // The name size comes back in UTF-16 characters, hence n * 2 bytes.
-            GetRawInputDeviceInfo(dev, 0x20000007, 0, ref n);
+            GetRawInputDeviceInfo(dev, RIDI_DEVICENAME, 0, ref n);
             string name = "";
             if (n > 0)
             {
                 nint p = Marshal.AllocHGlobal((int)n * 2);
-                try { if (GetRawInputDeviceInfo(dev, 0x20000007, p, ref n) > 0) name = Marshal.PtrToStringUni(p) ?? ""; }
+                try { if (GetRawInputDeviceInfo(dev, RIDI_DEVICENAME, p, ref n) > 0) name = Marshal.PtrToStringUni(p) ?? ""; }
                 finally { Marshal.FreeHGlobal(p); }
             }
             sourcePath = name; name = name.ToUpperInvariant();
