@@ -36,8 +36,8 @@ internal sealed class K20Link
     private bool EnsureOpen()
     {
         if (stream != null) return true;
-        var dev = HidFind.Find(0x3837, 0x60C6, reportId: 0xBC, where: d => d.GetMaxInputReportLength() >= 64)              // 64 字节的 0xBC 接口
-               ?? HidFind.Find(0x3837, 0x60C6, where: d => d.GetMaxInputReportLength() >= 64);                      // 宽松回退
+        var dev = HidFind.Find(K20.Vid, K20.Pid, reportId: K20.Rid, where: d => d.GetMaxInputReportLength() >= 64)         // 64 字节的 0xBC 接口
+               ?? HidFind.Find(K20.Vid, K20.Pid, where: d => d.GetMaxInputReportLength() >= 64);                    // 宽松回退
         if (dev == null) return false;
         try { stream = dev.Open(); } catch { return false; }                          // 打开失败就返回 false
         // A write stuck longer than 500 ms throws, and Send then disposes the stream so the next
