@@ -27,10 +27,10 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
     internal Ex60Link(Ex60.Model m, Func<Stream> open)
     {
         this.m = m ?? Ex60.Ex60M;
-        if (this.m.Pid == 43807 && this.m.Id == "ex60")
+        if (this.m.Pid == Ex60.Pid && this.m.Id == "ex60")
             guarded = new Ex60Lighting(open, null, null, null);
     }
-    private bool PreviewOnly => Ex60.ProtectedDevice(43670, m.Pid);
+    private bool PreviewOnly => Ex60.ProtectedDevice(Ex60.Vid, m.Pid);
     public bool Connected => guarded?.Connected ?? stream != null;
     public string OfflineNote => guarded == null ? null : guarded.Note ??
         $"EX60 灯效独占灯光接口。请先结束原厂校准，保存自定义灯色并关闭驱动；停止播放后可重新打开原厂驱动。";

@@ -52,7 +52,7 @@ internal static class Ex60Exclusive
     {
         try
         {
-            var devices = DeviceList.Local.GetHidDevices(0xaa96, 0xab1f).ToArray();
+            var devices = DeviceList.Local.GetHidDevices(Ex60.Vid, Ex60.Pid).ToArray();
             // The paths are sorted ordinally, so a change in enumeration order alone does not
             // count as a device change.
             var listing = string.Join("\n", devices.Select(d => d.DevicePath).OrderBy(p => p, StringComparer.Ordinal));
@@ -79,13 +79,13 @@ internal static class Ex60Exclusive
     /// A matching interface must have a single collection with usage FF60:0061, 33-byte input and
     /// output reports, and report ID 0 only.
     /// </summary>
-    static bool Exact(HidDevice d) => d.VendorID == 0xaa96
-       && d.ProductID == 0xab1f
+    static bool Exact(HidDevice d) => d.VendorID == Ex60.Vid
+       && d.ProductID == Ex60.Pid
        && d.GetMaxInputReportLength() == ReportLength
        && d.GetMaxOutputReportLength() == ReportLength
        && d.GetReportDescriptor() is { } a
        && a.DeviceItems.Count() == 1
-       && a.DeviceItems.First().Usages.GetAllValues().Contains(0xff60_0061U)
+       && a.DeviceItems.First().Usages.GetAllValues().Contains(Ex60.Usage)
        && a.InputReports.Count() == 1 && a.InputReports.Single().ReportID == 0
        && a.OutputReports.Count() == 1 && a.OutputReports.Single().ReportID == 0;
     /// <summary>
@@ -95,7 +95,7 @@ internal static class Ex60Exclusive
     static bool ConfirmHandle(SafeFileHandle h)
     {
         var attrs = new Attributes { Size = Marshal.SizeOf<Attributes>() };
-        if (!HidD_GetAttributes(h, ref attrs) || attrs.Vid != 0xaa96 || attrs.Pid != 0xab1f || !HidD_GetPreparsedData(h, out var data)) return false;
+        if (!HidD_GetAttributes(h, ref attrs) || attrs.Vid != Ex60.Vid || attrs.Pid != Ex60.Pid || !HidD_GetPreparsedData(h, out var data)) return false;
         try
         {
             return HidP_GetCaps(data, out var caps) == 1114112 && caps.Page == 0xff60 && caps.Usage == 0x61
@@ -116,7 +116,7 @@ internal static class Ex60Exclusive
     }
     public static Stream Open()
     {
-        foreach (var d in DeviceList.Local.GetHidDevices(0xaa96, 0xab1f))
+        foreach (var d in DeviceList.Local.GetHidDevices(Ex60.Vid, Ex60.Pid))
         {
             try { if (!Exact(d)) continue; } catch { continue; }
             var h = Acquire(d.DevicePath);
