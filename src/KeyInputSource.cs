@@ -61,7 +61,7 @@ internal static class KeyInputSource
         if (container == Guid.Empty) return null;
         try
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x258A, 0x010C))
+            foreach (var d in DeviceList.Local.GetHidDevices(F87V1.Vid, F87V1.Pid))
             {
                 if (!SameContainer(container, SpeedNova8KContainer.Read(d.DevicePath))) continue;
                 var m = F87V1.Model(d);

@@ -459,7 +459,7 @@ internal sealed class KeymapEngine
     private static KMProfile NewKnobProfile() => new()
     {
         Id = "1EA7:0907", Name = "小呆虫 GK104 PRO",
-        VendorId = 0x1EA7, ProductId = 0x0907,
+        VendorId = KMKnobs.Vid, ProductId = KMKnobs.Pid,
     };
 
     /// <summary>给旋钮的一格设动作,保留已识别的输入。</summary>

@@ -205,7 +205,7 @@ internal static class LampArrayKb
     {
         // The table is applied only when the lamp count equals the table length and the firmware
         // reported no codes at all. If any code is present, the firmware's codes are kept.
-        if (vid != 14502 || pid != 10073 || lamps is null || lamps.Length != Rt60Codes.Length
+        if (vid != LenovoRt60.Vid || pid != LenovoRt60.Pid || lamps is null || lamps.Length != Rt60Codes.Length
             || lamps.Any(l => l.Code != 0))
             return lamps;
         // 灯号 id 在表内且互不相同时才套上
