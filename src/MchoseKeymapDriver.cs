@@ -23,7 +23,7 @@ internal sealed class MchoseKeymapDriver : IOnboardKeymapDriver {
 
     /// <summary>有线直接认;2.4G 接收器要看产品名里有没有 K99。</summary>
     public bool Matches(int vid, int pid, string product) =>
-        vid == 14391 && (pid == 8224 || (pid == 12339 && (product ?? "").Contains("K99", StringComparison.OrdinalIgnoreCase)));
+        vid == MchoseKeymap.Vid && (pid == MchoseKeymap.WiredPid || (pid == MchoseKeymap.RxPid && (product ?? "").Contains("K99", StringComparison.OrdinalIgnoreCase)));
 
     public (string Title, MKKey[][] Keys, MKKey[][] Defaults) ReadAll(int profile, Action<string> log) => MchoseKeymapFlow.ReadAll(profile, log);
     public OnboardResult Save(int profile, Dictionary<int, Dictionary<int, MKKey>> changes, MKKey[][] expected, Action<string> log) => MchoseKeymapFlow.Save(profile, changes, expected, log);

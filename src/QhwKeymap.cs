@@ -35,7 +35,7 @@ internal static class QhwKeymap
     public const int CmdSetProfileInfo = 0x0911; // 2321 切换当前板载配置
 
     /// <summary>普通 Packet 只许发这三条命令。</summary>
-    public static readonly HashSet<int> Allowed = new() { 0x0900, 0x0202, 0x0308 };
+    public static readonly HashSet<int> Allowed = new() { CmdBase, CmdRead, CmdWrite };
     /// <summary>厂商软件的其他命令,不发。</summary>
     public static readonly HashSet<int> Forbidden = new()
     {

@@ -19,7 +19,7 @@ internal sealed class QhwKeymapDriver : IOnboardKeymapDriver {
 	/// <summary>
 	/// Matching uses only VID and PID. The product string is ignored.
 	/// </summary>
-	public bool Matches(int vid, int pid, string product) => vid == 0x3837 && pid == 0x2025;
+	public bool Matches(int vid, int pid, string product) => vid == QhwKeymap.Vid && pid == QhwKeymap.Pid;
 
 	public (int Layers, bool Created) EnsureFactory(System.Action<string>? log) {
 		var (f, made) = QhwKeymapFlow.EnsureFactory(log);

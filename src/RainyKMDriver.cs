@@ -12,7 +12,7 @@ internal sealed class RainyKMDriver : IOnboardKeymapDriver
     public string[] PauseBoardIds { get; } = ["wobkey-rainy75v2"];
     private static readonly string[] Pause = ["wobkey-rainy75v2"];
     public string Title => "WOBKEY 雨75 V2(实验)";
-    public bool Matches(int vid, int pid, string product) => vid == 14000 && pid == 12405;
+    public bool Matches(int vid, int pid, string product) => vid == RainyKMLink.Vid && pid == RainyKMLink.Pid;
     public string Note => "只支持插线,只改键盘当前的板载配置;先关掉 WOBHub 网页驱动";
     public bool HasDefaults => false;
     public bool EmptyWritable => true;

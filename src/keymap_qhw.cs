@@ -85,7 +85,7 @@ internal sealed class MchoseQhwLink : IDisposable
     {
         // Byte 4 of the reply is the onboard profile count. 0 is treated as 1 and anything above 4
         // is refused. The raw reply is returned for backups.
-        var r = Transact(2304, Array.Empty<byte>());
+        var r = Transact(QhwKeymap.CmdBase, Array.Empty<byte>());
         if (r.Length <= 4) throw OnboardException.Refused("2304 应答太短,读不出板载配置个数");
         if (r[4] > 4) throw OnboardException.Refused($"2304 说有 {r[4]} 个板载配置,超出 4,不认");
         return (Math.Max(1, (int)r[4]), r);
@@ -105,7 +105,7 @@ internal sealed class MchoseQhwLink : IDisposable
             while (col < 18)
             {
                 int want = Math.Min(7, 18 - col);
-                var r = Transact(514, new byte[] { li, QhwKeymap.Rc(row * 18 + col), (byte)want });
+                var r = Transact(QhwKeymap.CmdRead, new byte[] { li, QhwKeymap.Rc(row * 18 + col), (byte)want });
                 int at = 0, got = 0;
                 // Cells have variable length, set by their first byte. Parsing stops at an unknown
                 // type or a truncated cell, and the next request resumes at the first unparsed
@@ -139,7 +139,7 @@ internal sealed class MchoseQhwLink : IDisposable
         // cell, 7, and the 3 new bytes.
         if (old == null || old.Length != 3 || !QhwKeymap.Writable.Contains(old[0])) throw OnboardException.Refused($"格 {slot} 现在是特殊键,不写");
         Log($"[改键] {m.Title} 写 配置 {profile + 1} 层 {layer + 1} 格 {slot}:[{string.Join<byte>(", ", old)}] → [{string.Join<byte>(", ", nw)}]");
-        var r = Transact(776, new byte[] { QhwKeymap.LayerIndex(profile, layer), QhwKeymap.Rc(slot), 7 }.Concat(nw).ToArray());
+        var r = Transact(QhwKeymap.CmdWrite, new byte[] { QhwKeymap.LayerIndex(profile, layer), QhwKeymap.Rc(slot), 7 }.Concat(nw).ToArray());
         // Success is a first reply byte of 0. An empty reply counts as an error.
         if (r.Length == 0 || r[0] != 0) throw OnboardException.Refused("键盘回了错误码 " + (r.Length != 0 ? r[0].ToString() : "空"));
     }
