@@ -67,7 +67,7 @@ namespace DeviceBattery
                     // Both the device-wide maximum lengths and one item declaring the vendor usage
                     // with input, output and feature reports of ID 0 and length 65 must hold.
                     return IsDevice(d) && d.GetMaxInputReportLength() == 65 && d.GetMaxOutputReportLength() == 65 && d.GetMaxFeatureReportLength() == 65
-                        && rd.DeviceItems.Any(i => i.Usages.GetAllValues().Contains(0xFF130001u) && i.Reports.Any(r => r.ReportType == ReportType.Input && r.ReportID == 0 && r.Length == 65)
+                        && rd.DeviceItems.Any(i => i.Usages.GetAllValues().Contains(KT68.Usage) && i.Reports.Any(r => r.ReportType == ReportType.Input && r.ReportID == 0 && r.Length == 65)
                             && i.Reports.Any(r => r.ReportType == ReportType.Output && r.ReportID == 0 && r.Length == 65) && i.Reports.Any(r => r.ReportType == ReportType.Feature && r.ReportID == 0 && r.Length == 65));
                 }
                 catch { return false; }

@@ -89,7 +89,7 @@ namespace DeviceBattery
         public static bool IsNova(HidDevice d) { try { return (d.GetProductName() ?? "").ToUpperInvariant().Contains("NOVA75"); } catch { return false; } }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsNova(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
@@ -105,7 +105,7 @@ namespace DeviceBattery
         public static bool IsS87(HidDevice d) { try { return (d.GetProductName() ?? "").ToUpperInvariant().Contains("S87"); } catch { return false; } }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsS87(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
@@ -123,7 +123,7 @@ namespace DeviceBattery
         public static bool IsS75(HidDevice d) { try { return (d.GetProductName() ?? "").ToUpperInvariant().Contains("S75"); } catch { return false; } }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsS75(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
@@ -157,7 +157,7 @@ namespace DeviceBattery
         }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsF108(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
@@ -190,7 +190,7 @@ namespace DeviceBattery
         }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsL99(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
@@ -220,7 +220,7 @@ namespace DeviceBattery
         }
         public static HidDevice Find()
         {
-            foreach (var d in DeviceList.Local.GetHidDevices(0x0C45, 0x800A))
+            foreach (var d in DeviceList.Local.GetHidDevices(F98Wired.Vid, F98Wired.Pid))
                 try { if (IsS98(d) && d.GetReportDescriptor().DeviceItems.Any(i => i.Usages.GetAllValues().Contains(F98Wired.Usage))) return d; } catch { }
             return null;
         }
