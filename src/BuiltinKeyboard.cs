@@ -89,12 +89,12 @@ internal static class BuiltinKeyboard
         if (on.Count == 1)
         {
             lastId = on[0];
-            last = lastId == "ite8291-600b" ? Ite8291.Find() is { } it ? $"{0x048D:X4}:{it.ProductID:X4}" : null
-                 : RogLaptop.IsId(lastId)   ? RogLaptop.Find() is { } ra ? $"{0x0B05:X4}:{ra.ProductID:X4}" : null
+            last = lastId == "ite8291-600b" ? Ite8291.Find() is { } it ? $"{Ite8291.Vid:X4}:{it.ProductID:X4}" : null
+                 : RogLaptop.IsId(lastId)   ? RogLaptop.Find() is { } ra ? $"{RogLaptop.Vid:X4}:{ra.ProductID:X4}" : null
                  : lastId == "legion-spectrum" ? LegionSpectrum.Find() is { } lg ? $"{0x048D:X4}:{lg.ProductID:X4}" : null
                  : lastId == "lenovo-legion7-2021" ? $"{0x048D:X4}:{0xC968:X4}"
                  : LaptopLampArray(lastId) is { } lamp ? lamp
-                 : $"{0x1038:X4}:{0x1122:X4}";
+                 : $"{MsiSseLaptop.Vid:X4}:{MsiSseLaptop.Pid:X4}";
             // One board online but its device not found counts the same as none online.
             if (last == null) lastId = null;    // 找不到设备就按没有算
         }

@@ -89,11 +89,11 @@ static class Diag
         sb.AppendLine("── 笔记本灯光(ITE 048D)和键盘来源 ──");
         try
         {
-            var ites = DeviceList.Local.GetHidDevices(0x048D).OrderBy(d => d.ProductID).ToList();
+            var ites = DeviceList.Local.GetHidDevices(Ite8291.Vid).OrderBy(d => d.ProductID).ToList();
             if (ites.Count == 0) sb.AppendLine("  没有 048D 设备");
             foreach (var d in ites)
             {
-                string kind = Ite8291.Pids.Contains(d.ProductID) ? (d.ProductID == 0x600B ? "逐键键盘(Peldera 已支持)" : "逐键键盘(11-19 新加,测试;只认 FF03 口,FF12 是四区)") : Ite8291.LbPids.Contains(d.ProductID) ? "灯带 / Logo(实验)" : "其它 / 未知";
+                string kind = Ite8291.Pids.Contains(d.ProductID) ? (d.ProductID == Ite8291.Pid ? "逐键键盘(Peldera 已支持)" : "逐键键盘(11-19 新加,测试;只认 FF03 口,FF12 是四区)") : Ite8291.LbPids.Contains(d.ProductID) ? "灯带 / Logo(实验)" : "其它 / 未知";
                 string path = d.DevicePath ?? "";
                 // A device Peldera is driving is listed by path but never opened.
                 if (DevGate.Busy(path)) { sb.AppendLine($"  048D:{d.ProductID:X4} [{kind}] (Peldera 正在推帧,不读) {path}"); continue; }
@@ -137,7 +137,7 @@ static class Diag
                 sb.AppendLine($"  主板名 {RogLaptop.BoardName()} → 灯位表 {RogLaptop.Machine.Id}({RogLaptop.Machine.Note})");
                 sb.AppendLine("  背光探测:" + (RogLaptop.Issue ?? "没有问题记录(逐键可用,或还没探测)"));
             }
-            var rogs = DeviceList.Local.GetHidDevices(0x0B05).Where(d => RogLaptop.Pids.Contains(d.ProductID)).OrderBy(d => d.ProductID);
+            var rogs = DeviceList.Local.GetHidDevices(RogLaptop.Vid).Where(d => RogLaptop.Pids.Contains(d.ProductID)).OrderBy(d => d.ProductID);
             foreach (var d in rogs)
             {
                 string path = d.DevicePath ?? "";
