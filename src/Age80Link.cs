@@ -47,7 +47,7 @@ namespace DeviceBattery
             this.rx = rx; tag = rx ? "age80-rx" : "age80";
             // 0xD001 is the receiver and 0xA001 is the wired keyboard, matching the log text in
             // EnsureOpen.
-            this.port = port ?? new Age80HidPort(rx ? 0xD001 : 0xA001);
+            this.port = port ?? new Age80HidPort(rx ? Age80.RxPid : Age80.WiredPid);
             // Exceptions are swallowed so that handing the lights back can't break process exit.
             if (quitHook) AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Release(); } catch { } };
         }

@@ -57,7 +57,7 @@ internal sealed class FlAlphaLink : IFrameLink
     {
         this.pid = pid;
         tag = $"alpha75he-{pid:x4}";
-        find = () => FlAlpha.Find(pid, 0x19F5);
+        find = () => FlAlpha.Find(pid, FlAlpha.Vid);
     }
 
     public FlAlphaLink(string tag, KeySlot[] keys, Func<HidDevice> find)
@@ -91,7 +91,7 @@ internal sealed class FlAlphaLink : IFrameLink
     }
 
     public static FlAlphaLink R87() =>
-        new FlAlphaLink(0xA021, "rk-r87prov2", RkR87ProV2.Map.Item1, RkR87ProV2.Find);
+        new FlAlphaLink(RkR87ProV2.Pid, "rk-r87prov2", RkR87ProV2.Map.Item1, RkR87ProV2.Find);
 
     public string? OfflineNote
     {
@@ -111,13 +111,13 @@ internal sealed class FlAlphaLink : IFrameLink
         new FlAlphaLink(pid, "nano68pro-arb", Nano68ProArb.Map.Item1, () => Nano68ProArb.Find(pid)) { AlwaysFull = true };
 
     public static FlAlphaLink K75Glw() =>
-        new FlAlphaLink(0xA02D, "kzzi-k75v2-glw", KzziK75V2Glw.Map.Item1, KzziK75V2Glw.Find) { AlwaysFull = true };
+        new FlAlphaLink(KzziK75V2Glw.Pid, "kzzi-k75v2-glw", KzziK75V2Glw.Map.Item1, KzziK75V2Glw.Find) { AlwaysFull = true };
 
     public static FlAlphaLink K75GlwRx() =>
-        new FlAlphaLink(0x8F0A, "kzzi-k75v2-glw-24g", KzziK75V2Glw.Map.Item1, KzziK75V2GlwRx.Find) { AlwaysFull = true };
+        new FlAlphaLink(KzziK75V2GlwRx.Pid, "kzzi-k75v2-glw-24g", KzziK75V2Glw.Map.Item1, KzziK75V2GlwRx.Find) { AlwaysFull = true };
 
     public static FlAlphaLink Kzzi() =>
-        new FlAlphaLink(0xA01B, "kzzi-k98v2-glw", KzziK98V2Glw.Map.Item1, KzziK98V2Glw.Find) { AlwaysFull = true };
+        new FlAlphaLink(KzziK98V2Glw.Pid, "kzzi-k98v2-glw", KzziK98V2Glw.Map.Item1, KzziK98V2Glw.Find) { AlwaysFull = true };
 
     private FlAlphaLink(int pid, string tag, KeySlot[] keys, Func<HidDevice> find)
     {
@@ -361,7 +361,7 @@ internal sealed class FlAlphaLink : IFrameLink
                 perm = Enumerable.Range(0, 128).Select(v => new[] { v }).ToArray();
                 return true;
             }
-            var info = Ask(FlAlpha.Pkt(3, 0, 0, null, 0, 384), Wireless ? 1 : 3, 200);
+            var info = Ask(FlAlpha.Pkt(3, 0, 0, null, 0, FlAlpha.Bytes), Wireless ? 1 : 3, 200);
             if (Wireless && info == null)
             {
                 Drop();
@@ -398,7 +398,7 @@ internal sealed class FlAlphaLink : IFrameLink
             for (int off = 0; off < total; off += 56)
             {
                 int n = Math.Min(56, total - off);
-                var r = Ask(FlAlpha.Pkt(7, n, off, null, 0, 384), Wireless ? 1 : 3, 200);
+                var r = Ask(FlAlpha.Pkt(7, n, off, null, 0, FlAlpha.Bytes), Wireless ? 1 : 3, 200);
                 // Air60 replies must echo the requested length and offset; key data starts at byte
                 // 9.
                 if (r != null && (!air60 || r[5] == n && r[6] == (byte)off && r[7] == off >> 8))
@@ -730,7 +730,7 @@ internal sealed class FlAlphaLink : IFrameLink
         {
             // DF offsets continue after the 336 DD bytes, so the box buffer is indexed from start
             // - 336.
-            var pkt = RkK99.DfPkt(start, box, start - 336, len, end);
+            var pkt = RkK99.DfPkt(start, box, start - RkK99.DdBytes, len, end);
             if (pkt == null || !Put(pkt)) return;
             sent++;
             // A DF packet with no ack within 20 ms is only counted and does not fail the frame.

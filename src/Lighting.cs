@@ -304,7 +304,7 @@ internal static class LangtuT98Rx
     {
         var d = Candidate();
         // Returns null whenever Hola87.Find(0xA047) reports a device.
-        return d is not null && Hola87.Find(0xA047) is null ? d : null;
+        return d is not null && Hola87.Find(Hola87.T98Pid) is null ? d : null;
     }
     public static bool Authorize(HidSharp.HidDevice d)
     {
