@@ -458,8 +458,8 @@ internal static class LampArrayProto
             double cx = (gx0 + gx1) / 2, cy = (gy0 + gy1) / 2;   // 组中心
             // A group spans its lamps' X range plus one pitch. A single bound lamp uses its
             // standard width, so a space bar is 6.25 × 19050 µm.
-            double w = Math.Max(gx1 - gx0 + 19050, code != 0 && lampsNow.Count == 1 ? WidthU(code) * 19050 : 19050);   // 19050 µm = 1U 键距
-            double h = Math.Max(gy1 - gy0 + 19050, code != 0 ? HeightU(code) * 19050 : 19050);
+            double w = Math.Max(gx1 - gx0 + Pitch, code != 0 && lampsNow.Count == 1 ? WidthU(code) * Pitch : Pitch);   // 19050 µm = 1U 键距
+            double h = Math.Max(gy1 - gy0 + Pitch, code != 0 ? HeightU(code) * Pitch : Pitch);
             w -= 1524; h -= 1524;                                                 // 相邻键之间留缝
             var r = new System.Drawing.RectangleF((float)(ox + (cx - w / 2 - pX) * sc), (float)(oy + (cy - h / 2 - pY) * sc), (float)(w * sc), (float)(h * sc));
             string name = code != 0 ? nameOf(code) : LampName(lamps[lampsNow[0]]);
