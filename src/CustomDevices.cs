@@ -330,7 +330,7 @@ namespace DeviceBattery
         public static bool NameOk(string s) => string.Equals((s ?? "").Trim(), Product, StringComparison.OrdinalIgnoreCase);
         public static HidDevice Find()
         {
-            foreach (var x in DeviceList.Local.GetHidDevices(0x3837, 0x3033))
+            foreach (var x in DeviceList.Local.GetHidDevices(MCHOSE.Vid, MCHOSE.Pid))
                 try
                 {
                     // Only interfaces with 65-byte input and output reports (ID + 64) and the

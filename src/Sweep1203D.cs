@@ -8,7 +8,7 @@ namespace DeviceBattery;
 static class Sweep1203D
 {
     private static HidDevice? Ec75Find() => HidFind.Find(0x0C45, 0x80DC, 0xFF680061, null, null, d => HidName.Same(d.GetProductName(), "EC75"));
-    private static HidDevice? X87OldFind() => HidFind.Find(0x0C45, 0x8006, 0xFF130001, null, null, d => HidName.Same(d.GetProductName(), "X87"));
+    private static HidDevice? X87OldFind() => HidFind.Find(X87.Vid, X87.Pid, 0xFF130001, null, null, d => HidName.Same(d.GetProductName(), "X87"));
 
     private static readonly (KeySlot[] Keys, int PerUnit, (int Lo, int Hi)[]? Rows) Ec75Map = UnitMap.Load("ec75_map.json");
     public static readonly Board Ec75 = new()

@@ -307,14 +307,14 @@ internal sealed class WelnoraK916Driver : WelnoraOBDriver
 
     public static readonly WelnoraK916Driver K916 = new WelnoraK916Driver("welnora-k916",
         "狼蛛 F87 Pro 一代 / F108 / F99 Pro / F75 / F99、莱奥伯格 Hi8 / Hi98C Pro / Hi75 等 BYTech K916 键盘(实验)",
-        0x258a, 0x010c, null, null, Shared,
+        F87V1.Vid, F87V1.Pid, null, null, Shared,
         "只支持插线;读的时候先认型号;只改当前板载配置;层数按键盘实际读出");
 
     /// <summary>
     /// Its empty model list means Lookup never returns this entry, and MakeSession does not check
     /// the model reply for it.
     /// </summary>
-    public static readonly WelnoraK916Driver I98 = new WelnoraK916Driver("kzzi-i98", "珂芝 i98(实验)", 0x258a, 0x029b, "Kzzi-i98",
+    public static readonly WelnoraK916Driver I98 = new WelnoraK916Driver("kzzi-i98", "珂芝 i98(实验)", KzziI98.Vid, KzziI98.Pid, "Kzzi-i98",
         new WelnoraK916Model(Array.Empty<int>(), "珂芝 i98", "kzzi_i98_map", "kzzi-i98"), new[] { "kzzi-i98" },
         "只支持插线;写入中别拔线(520 字节包传一半断电可能卡死);只改当前板载配置");
 
