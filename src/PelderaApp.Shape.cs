@@ -168,8 +168,7 @@ public sealed partial class ReactiveEffect // Shape/OrbitMeteor/Gif/Beacon/Beam/
                 if (kw > OrbitPeriod) de = Math.Max(0, de - (kw - 1) / 2); // 宽键按宽度扣除距离
                 im = Math.Max(im, (1 - Smooth(CcFlashWhite, 0.62, de)) * (0.72 + 0.28 * Math.Exp(-fade / CcHaloTaper)) * s.Bright);
             }
-            var rgb = new RGB(col.R * im, col.G * im, col.B * im);
-            return rgb;
+            return new RGB(col.R * im, col.G * im, col.B * im);
         };
     }
     static ReactiveEffect DiagFlash() => TrendAmb(DiagFlashName, 1e6, (t, L, U, V, _, o) => {

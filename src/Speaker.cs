@@ -283,8 +283,7 @@ internal sealed class Speaker
     {
         // Animations 0 and 10 are busy longer for longer text: 20 chars give 2.3 s, never below 1
         // s.
-        double v = a is 0 or 10 ? Math.Max(1.0, text.Length * 0.10 + 0.3) : AnimLead(a) + 0.1;
-        return v;
+        return a is 0 or 10 ? Math.Max(1.0, text.Length * 0.10 + 0.3) : AnimLead(a) + 0.1;
     }
 
     private bool polling;
