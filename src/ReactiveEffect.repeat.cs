@@ -53,7 +53,7 @@ public sealed partial class ReactiveEffect
     /// displayed in full. Under "F1" it would lose its second digit.
     /// </summary>
 
-    // Another form of WelnoraMus (ReactiveEffect.2.cs), on a Music API that stands nowhere; WelnoraMusRun renders it.
+    // Another form of WelnoraMus (ReactiveEffect.BeatGridAndDualFx2.cs), on a Music API that stands nowhere; WelnoraMusRun renders it.
   private static ReactiveEffect WelnoraMus(int id, string name, (double H, double S, double V)[] st) =>
     new(name, (t, presses, held, sp, keys) => {
       var m = Music.Current();
@@ -71,12 +71,12 @@ public sealed partial class ReactiveEffect
       }
     };
 
-    // Another form of Mus (ReactiveEffect.6.cs): a four-argument RenderFn over Music.Load(), which stands nowhere; MusRun renders it.
+    // Another form of Mus (ReactiveEffect.PixelHelpers.cs): a four-argument RenderFn over Music.Load(), which stands nowhere; MusRun renders it.
     static ReactiveEffect Mus(string name, MusFn f) => new(name, (t, nx, ny, k) => f(global::DeviceBattery.Music.Load(), t, nx, ny, k)) {
         Ambient = true, Music = true
     };
 
-    // Another form of the DualAmbAll loop body (ReactiveEffect.5.cs), on DualFx.AmbRender and AmbOn, which stand nowhere; DualAmbRun renders it.
+    // Another form of the DualAmbAll loop body (ReactiveEffect.DualStyle.cs), on DualFx.AmbRender and AmbOn, which stand nowhere; DualAmbRun renders it.
     // static IEnumerable<ReactiveEffect> DualAmbAll() { for (int kind = 0; kind < DualFx.AmbNames.Length; kind++) {
             int k = kind; // 捕获循环变量:下面的 lambda 都用它
             yield return new ReactiveEffect(DualFx.AmbNames[k], (now, ps, _, sp, L) => DualFx.AmbRender(DualFx.AmbNames[k], ps, now, sp, L))
@@ -126,7 +126,7 @@ public sealed partial class ReactiveEffect
             => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); })
             { Ambient = true, Music = true, RenderT = (t, _, keys, _) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(t / period, lay, lay.K.U, lay.K.V, MusicAud(), o); return TrendPack(keys, o); } };
 
-    // Other forms of DualFx3AmbAll, DualFx3MusAll and DualFx3KeyAll (ReactiveEffect.3.cs), on DualFx3.RenderAmb, RenderMus*,
+    // Other forms of DualFx3AmbAll, DualFx3MusAll and DualFx3KeyAll (ReactiveEffect.DualFx3.cs), on DualFx3.RenderAmb, RenderMus*,
     // RenderKey and BindCtrls, which stand nowhere; Dfx3AmbientRenderer, Dfx3MusicRenderer and Dfx3KeyFrame render them.
     private static IEnumerable<ReactiveEffect> DualFx3AmbAll() => Enumerable.Range(0, DualFx3.AmbNames.Length).Select(kind => new ReactiveEffect(DualFx3.AmbNames[kind], (_, hue, _, _) => DualFx3.RenderAmb(kind, hue))
         {
