@@ -182,7 +182,7 @@ public sealed partial class ReactiveEffect
         }
     });
 
-    // Other forms of the bodies of Temporary and FggEffect (ReactiveEffect.8.cs), on OptionWrite, LiftColorText, Opt0 and an
+    // Other forms of the bodies of Temporary and FggEffect (ReactiveEffect.ScenesAndFgg.cs), on OptionWrite, LiftColorText, Opt0 and an
     // FggCore API (HudeMap, KeyNum, Sim.Kd) that stand nowhere; SceneScoped and FggRenderer render them.
         var saved = new Dictionary<string, string>();
         // These values are read before the writes below, so saved holds each option as it stood on
