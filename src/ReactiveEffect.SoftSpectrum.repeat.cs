@@ -234,7 +234,7 @@ public sealed partial class ReactiveEffect
         }
     }
 
-    // Afterglow now stands in ReactiveEffect.SoftSpectrum.cs (its field tau in ReactiveEffect.16.cs).
+    // Afterglow now stands in ReactiveEffect.SoftSpectrum.cs (its field tau in ReactiveEffect.Smoothing.cs).
     public sealed class Afterglow
     {
         readonly double tau;

@@ -117,7 +117,7 @@ public sealed partial class ReactiveEffect
             return col;
         });
 
-    // Other forms of TrendAmb and TrendMus (ReactiveEffect.14.cs), on TrendFx.Aud.Silent and MusicAud, which stand nowhere;
+    // Other forms of TrendAmb and TrendMus (ReactiveEffect.ScreenTransTrend.cs), on TrendFx.Aud.Silent and MusicAud, which stand nowhere;
     // TrendRun and TrendMusicRun render them.
         private static ReactiveEffect TrendAmb(string name, double period, TrendFrame f)
             => new(name, (now, _, _, _, keys) => { var lay = TrendLayOf(keys); var o = new RGB[keys.Length]; f(now / period, lay, lay.K.U, lay.K.V, TrendFx.Aud.Silent, o); return TrendPack(keys, o); })

@@ -2,7 +2,7 @@ using System.Drawing;
 
 namespace DeviceBattery;
 
-// From ReactiveEffect.14.cs. OriginalHeartSlots: nothing calls it, and it reads KeySlot.Material, which stands nowhere.
+// From ReactiveEffect.ScreenTransTrend.cs. OriginalHeartSlots: nothing calls it, and it reads KeySlot.Material, which stands nowhere.
 // TransAmb: another form of its body, on KeyFit.Unit, TransFx.FromLay, SpecialHalo and GmmkPro, which stand nowhere;
 // the closure class TransClip (ReactiveEffect.22.cs) renders it.
 public sealed partial class ReactiveEffect

@@ -3,7 +3,7 @@ using System.Threading;
 namespace DeviceBattery;
 
 // Another generation of the classic (K99) animations, on a ClassicFx class that stands nowhere.
-// K99Det, K99Sim and K99Keys in ReactiveEffect.11.cs run the same effects on K99Fx and K99Run.
+// K99Det, K99Sim and K99Keys in ReactiveEffect.HotAndKeyGlow.cs run the same effects on K99Fx and K99Run.
 public sealed partial class ReactiveEffect
 {
     // === 经典款与 K99 动画（ClassicFx）===============
@@ -98,7 +98,7 @@ public sealed partial class ReactiveEffect
                 return RenderT(now, sp, L, default(Transform));
             }
         }
-    // Other forms of IpiAmbFx, IpiMusFx, IpiAmb and JwAmb (ReactiveEffect.11.cs), on Demos, Fit and Tx, which stand nowhere;
+    // Other forms of IpiAmbFx, IpiMusFx, IpiAmb and JwAmb (ReactiveEffect.HotAndKeyGlow.cs), on Demos, Fit and Tx, which stand nowhere;
     // the closure classes IpiRenderer, IpiMusicRenderer, UvRenderer and UvAltRenderer render them.
     private static ReactiveEffect IpiAmbFx(string name, Func<double, IpiCore.Pts, RGB[]> f)
         => new(name, (now, _, _, _, L) => IpiPack(L, f(now, IpiPts(L, default(Transform))))) { Ambient = true,
