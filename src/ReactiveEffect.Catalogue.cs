@@ -6,7 +6,7 @@ namespace DeviceBattery;
 
 /// <summary>
 /// The names the static constructor registers for the first part of the catalogue: the ambient
-/// adapters, the effects whose bodies stand in the lambda class aft (ReactiveEffect.19.cs), and the
+/// adapters, the effects whose bodies stand in the lambda class aft (ReactiveEffect.Lambdas.cs), and the
 /// press-driven effects of the 点亮余辉 / 波纹扩散 / 线条射线 / 粒子特效 groups.
 /// </summary>
 public sealed partial class ReactiveEffect

@@ -68,7 +68,7 @@ public sealed partial class ReactiveEffect
     private static ReactiveEffect K99RippleConst() => ClassicKey(ClassicFx.Key.Ripple);
     private static ReactiveEffect K99KeyFirework() => ClassicKey(ClassicFx.Key.Burst);
     private static ReactiveEffect K99KeyBeam() => ClassicKey(ClassicFx.Key.Beam);
-    // Its closure class, from ReactiveEffect.23.cs:
+    // Its closure class, from ReactiveEffect.RendererClosures.cs:
         private sealed class ClassicAmbientRenderer
         {
             public ClassicFx.Amb fx;

@@ -4,7 +4,7 @@ namespace DeviceBattery;
 
 // From ReactiveEffect.ScreenTransTrend.cs. OriginalHeartSlots: nothing calls it, and it reads KeySlot.Material, which stands nowhere.
 // TransAmb: another form of its body, on KeyFit.Unit, TransFx.FromLay, SpecialHalo and GmmkPro, which stand nowhere;
-// the closure class TransClip (ReactiveEffect.22.cs) renders it.
+// the closure class TransClip (ReactiveEffect.RunClosures.cs) renders it.
 public sealed partial class ReactiveEffect
 {
         private static HashSet<int> OriginalHeartSlots(KeySlot[] keys, KeySlot[] dots, TransFx.G g, double unit, string name)

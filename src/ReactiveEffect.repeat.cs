@@ -88,7 +88,7 @@ public sealed partial class ReactiveEffect
             };
     // } }
 
-    // Another form of the per-key paint of CrossCurtainFrame (ReactiveEffect.25.cs), on a MatrixFx that stands nowhere;
+    // Another form of the per-key paint of CrossCurtainFrame (ReactiveEffect.CrossCurtain.cs), on a MatrixFx that stands nowhere;
     // CrossCurtainPaint paints it.
         return Pack(L, k =>
         {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 namespace DeviceBattery;
 
-// An older form of the two render delegates; ReactiveEffect.24.cs holds the ones the callers use.
+// An older form of the two render delegates; ReactiveEffect.Delegates.cs holds the ones the callers use.
 public sealed partial class ReactiveEffect
 {
     delegate byte[] RenderFn(double now, IReadOnlyList<Press> ps, ISet<int> held, double sp, KeySlot[] L);
