@@ -1,4 +1,4 @@
-// Canvas.cs — the device canvas: every connected LED board plus the mouse
+// CanvasCore.cs — the device canvas: every connected LED board plus the mouse
 // as one movable, rotatable, resizable block on a shared canvas.
 //
 // Layouts belong to a connection set and are keyed by the set of device ids.

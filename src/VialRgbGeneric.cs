@@ -68,7 +68,7 @@ internal static class VialRgbGeneric
 
     // ---- 探测 ----
 
-    /// <summary>把通用接入的板子并进专用板子数组(Peldera.cs 用)。</summary>
+    /// <summary>把通用接入的板子并进专用板子数组(Board.cs 用)。</summary>
     public static Board[] WithVialRgb(this Board[] dedicated)
     {
         // Dedicated boards come first. Generic ones are appended after them.
