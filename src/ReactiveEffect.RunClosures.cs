@@ -111,11 +111,8 @@ namespace DeviceBattery
 
 			internal bool InText(KeySlot k, int i)
 			{
-				LoveShow.Plan lovePlan = this.lovePlan;
-				double? num = (lovePlan != null) ? new double?(lovePlan.Love[i]) : null;
-				double num2 = 0.0;
 				// True only when a plan exists and its value is zero or more.
-				return num.GetValueOrDefault() >= num2 & num != null;
+				return this.lovePlan?.Love[i] >= 0.0;
 			}
 
 			internal bool InHeart(KeySlot k)
@@ -445,7 +442,7 @@ namespace DeviceBattery
 
 			internal byte[] RenderWithDy(double now, IReadOnlyList<Press> a, ISet<int> b, double sp, KeySlot[] L, Transform tr, double dy)
 			{
-				return this.RenderAt(now, sp, L, tr, new double?(dy));
+				return this.RenderAt(now, sp, L, tr, dy);
 			}
 
 			public int kd;
