@@ -75,7 +75,7 @@ internal static class Corsair {
             m.Blend = (from b in (doc["blend"]?.AsArray() ?? new JsonArray())
                        where b![0]!.GetValue<int>() >= 0 && b![0]!.GetValue<int>() < m.HwLeds
                        select (b![0]!.GetValue<int>(),
-                               b[1]!.AsArray().Select(w => (w![0]!.GetValue<int>(), (double)w![1]!.GetValue<double>()))
+                               b[1]!.AsArray().Select(w => (w![0]!.GetValue<int>(), w![1]!.GetValue<double>()))
                                    .Where(w => w.Item1 < 128).ToArray())).ToArray();
         } catch { }
         return m;
