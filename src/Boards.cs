@@ -40,7 +40,7 @@ internal static class EndorfyOmnis {
         int sum = p[3..].Sum(x => x); p[1] = (byte)sum; p[2] = (byte)(sum >> 8);
         return p;
     }
-    public static bool Ack(byte[] p, byte[] r, int n) => n == 64 && r[0] == 4 && r[1] == p[1] && r[2] == p[2] &&
+    public static bool Ack(byte[] p, byte[] r, int n) => n == 64 && r[0] == 4 &&
         r[3] == p[3] && r[4] == p[4] && r[5] == p[5] && r[6] == p[6] && r[7] == 0;
     public static int MapSize(byte[] reply) =>
         reply.Length == 64 && reply[8] == 170 && reply[9] == 85 && reply[13] > Wire.Max() ? reply[13] : 0;

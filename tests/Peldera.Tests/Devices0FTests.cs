@@ -149,4 +149,16 @@ public class Devices0FTests
         reply[3] = 101;
         Assert.Null(AL98ProRx.Pct(reply, 33));
     }
+
+    [Fact]
+    public void Endorfy_size_reply_with_its_own_checksum_is_taken_and_gives_the_matrix_size()
+    {
+        var ask = EndorfyOmnis.Request(3, 7);
+        var reply = (byte[])ask.Clone();
+        int size = EndorfyOmnis.Wire.Max() + 1;
+        reply[8] = 0xAA; reply[9] = 0x55; reply[13] = (byte)size;       // the matrix size after AA 55
+        int sum = reply.Skip(3).Sum(b => b); reply[1] = (byte)sum; reply[2] = (byte)(sum >> 8);
+        Assert.True(EndorfyOmnis.Ack(ask, reply, 64));
+        Assert.Equal(size, EndorfyOmnis.MapSize(reply));
+    }
 }
