@@ -132,8 +132,9 @@ internal static class Ctrl100Core
                 for (int i = 0; i < Count; i++) rgb.AsSpan(map[i] * 3, 3).CopyTo(grid.AsSpan(i * 3));
                 var now = clock(); foreach (var p in Frames(grid, previous)) wire.Write(p);
                 // When the provider's rate is above the base rate, the next send is timed from
-                // before the write, so write time does not slow the stream.
-                previous = grid; due = ((fpsProvider?.Invoke() ?? fps) > fps ? now : clock()) + Interval; return true;
+                // before the write, so write time does not slow the stream. The failures still
+                // lengthen this interval, then the sent frame clears them.
+                previous = grid; due = ((fpsProvider?.Invoke() ?? fps) > fps ? now : clock()) + Interval; failures = 0; return true;
             }
             catch (Exception ex) { Issue = ex.Message; failures = Math.Min(failures + 1, 8); retry = clock() + Math.Min(30, Math.Pow(2, failures)); owned = false; try { wire?.Dispose(); } catch { } wire = null; previous = null; return false; }
         }
