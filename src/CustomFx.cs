@@ -6,6 +6,7 @@ namespace DeviceBattery;
 internal static class CustomFxStore {
     private static readonly object lk = new();
     private static List<CustomDef>? defs;
+    private static bool unreadable; // customfx.json 在但读不出：不拿空表覆盖它
     private static ReactiveEffect[]? merged;
     public static int Version { get; private set; }
     /// <summary>可用作分区的环境灯效（排除屏幕类）。</summary>
@@ -29,7 +30,7 @@ internal static class CustomFxStore {
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(FilePath));
             if (doc.RootElement.TryGetProperty("presets", out var a) && a.ValueKind == JsonValueKind.Array)
                 foreach (var el in a.EnumerateArray()) if (PresetCodec.Parse(el)?.Custom is CustomDef d) defs.Add(d);
-        } catch { } // 缺失/损坏都已是空库
+        } catch (Exception e) { unreadable = e is not FileNotFoundException; } // 缺失/损坏都已是空库
         // Version rises on first load and on every Save, so readers can detect a change.
         Version++; return defs;
     }}}
@@ -38,7 +39,7 @@ internal static class CustomFxStore {
         // 每条灯效包成一个 kind=custom 的预设写出
         var ps = Defs.Select(c => new PelderaPreset { Name = c.Name, Created = PresetCodec.NowIso(), Base = new() { Kind = "custom", Effect = c.Name }, Custom = c }).ToArray();
         // Write failures are swallowed; the in-memory list stays updated.
-        try { File.WriteAllBytes(FilePath, PresetCodec.Encode(ps, PresetStore.AppVersion, true)); } catch { } // 磁盘失败也只影响下次启动——进程内已更新
+        try { if (!unreadable) File.WriteAllBytes(FilePath, PresetCodec.Encode(ps, PresetStore.AppVersion, true)); } catch { } // 磁盘失败也只影响下次启动——进程内已更新
         // Dropping merged makes Merged compile the effects again from the current defs.
         Version++; merged = null; }}
 

@@ -9,6 +9,7 @@ internal static class CustomFxStore
     public const string Group = "我的灯效";
 
     private static List<CustomDef> defs;
+    private static bool unreadable; // customfx.json 在但读不出：不拿空表覆盖它
     private static ReactiveEffect[] merged;
     public static int Version { get; private set; }
 
@@ -32,7 +33,8 @@ internal static class CustomFxStore
             lock (lk)
             {
                 // The cache is set before parsing. A missing or broken file leaves an empty list
-                // that is never re-read until the process restarts.
+                // that is never re-read until the process restarts; Save does not overwrite a
+                // broken one.
                 if (defs != null) return defs;
                 defs = [];
                 try
@@ -42,7 +44,7 @@ internal static class CustomFxStore
                         foreach (var el in arr.EnumerateArray())
                             if (PresetCodec.Parse(el)?.Custom is { } c) defs.Add(c);
                 }
-                catch { }
+                catch (Exception e) { unreadable = e is not FileNotFoundException; }
                 // Version changes on first load and on every Save, so watchers can tell when the
                 // list changed.
                 Version++;
@@ -61,7 +63,7 @@ internal static class CustomFxStore
             });
             // Save runs under lk and reads Defs, which takes lk again. That works because Monitor
             // locks are reentrant.
-            try { File.WriteAllBytes(FilePath, PresetCodec.Encode(presets, PresetStore.AppVersion, true)); }
+            try { if (!unreadable) File.WriteAllBytes(FilePath, PresetCodec.Encode(presets, PresetStore.AppVersion, true)); }
             catch { /* 写不出就下回再说，内存里照样能用 */ }
             // Clearing merged makes the next Merged call rebuild every custom effect with Make.
             Version++; merged = null;

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using DeviceBattery;
 using Xunit;
 
@@ -113,5 +114,21 @@ public class EffectsBTests
         var lit = KeyMap.K99.Where(k => alt[k.Slot * 3 + 2] > 30).ToArray();
         Assert.NotEmpty(lit);
         Assert.All(lit, k => Assert.True(alt[k.Slot * 3 + 2] > alt[k.Slot * 3], k.Name));
+    }
+
+    [Fact]
+    public void SavingACustomEffectLeavesAnUnreadableStoreFileAsItWas()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "customfx.json");
+        var cache = typeof(CustomFxStore).GetField("defs", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "{\"presets\": [");   // cut off part-way
+        cache.SetValue(null, null);                      // read afresh, as at start
+        CustomFxStore.Put(new CustomDef { Name = "新的" }, null);
+        Assert.Contains("新的", CustomFxStore.Names);
+        Assert.Equal("{\"presets\": [", File.ReadAllText(file));
+        File.Delete(file);
+        cache.SetValue(null, null);
+        typeof(CustomFxStore).GetField("unreadable", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
     }
 }
