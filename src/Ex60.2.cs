@@ -139,7 +139,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink
         try { d = Ex60.Find(m); stream = d?.Open(); } catch (Exception e) { Log("打开失败:" + e.Message); stream = null; }
         if (stream == null) return false;
         stream.WriteTimeout = 200;
-        saved = null; music = false;
+        music = false;
         // If the report length cannot be read, 33 bytes is assumed.
         try { outLen = d!.GetMaxOutputReportLength(); } catch { outLen = 33; }
         // Each packet is the report ID, 4 header bytes, then 3 bytes per LED. With 33 bytes that
@@ -159,6 +159,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink
     bool Start()
     {
         if (DateTime.UtcNow < failUntil) return false;
+        if (saved != null) { Write(0x6A); music = true; return true; }   // 原色已存过，不再重读
         var sv = new List<(int, byte[])>();
         for (var at = 0; at < m.Leds; at += per)
         {
@@ -198,7 +199,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink
                 prevLeds = full; prevAt = DateTime.UtcNow;   // 整帧全写完才算
                 return true;
             }
-            catch (Exception e) { Log("发送失败:" + e.Message); Drop(); return false; }
+            catch (Exception e) { Log("发送失败:" + e.Message); var sv = saved; Drop(); saved = sv; return false; }
         }
     }
 

@@ -100,7 +100,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
         catch (Exception e) { Log("打开失败:" + e.Message); stream = null; }
         if (stream == null) return false;
         stream.WriteTimeout = 200;
-        saved = null; music = false;
+        music = false;
         try { outLen = dev.GetMaxOutputReportLength(); } catch { outLen = 33; }
         // Example: a 33-byte report gives (33 - 1 - 4) / 3 = 9 LEDs per packet, and a 17-byte one
         // gives 4. The result is clamped to between 1 and 9.
@@ -119,14 +119,15 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
     private void Drop()
     {
         try { ((Stream)stream)?.Dispose(); } catch { }
-        // Clearing saved and music makes the next Send re-read the colours and switch the effect
-        // again. A later Release then writes nothing back.
+        // Clearing music makes the next Send switch the effect again. A send failure puts saved
+        // back, so only a drop outside Send makes the next Send re-read the colours.
         stream = null; saved = null; music = false; prevLeds = null;
     }
     // 先读原自定义色(读不全就 10 秒内不再试),再 6A 切到自定义灯效
     private bool Start()
     {
         if (DateTime.UtcNow < failUntil) return false;
+        if (saved != null) { Write(0x6A); music = true; return true; }   // 原色已存过，不再重读
         var got = new List<(int, byte[])>();
         for (int s = 0; s < m.Leds; s += per)
         {
@@ -167,8 +168,8 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                 return guarded.Send(frame);
             }
             if (!EnsureOpen()) return false;
-            // Any failure drops the stream, so the next Send reopens it and starts again from
-            // reading the colours.
+            // Any failure drops the stream, so the next Send reopens it and switches the effect
+            // again; the colours saved before the first switch are kept for Release.
             try
             {
                 if (saved == null || !music) { if (!Start()) return false; prevLeds = null; }
@@ -188,7 +189,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                 prevLeds = leds; prevAt = DateTime.UtcNow;
                 return true;
             }
-            catch (Exception e) { Log("发送失败:" + e.Message); Drop(); return false; }
+            catch (Exception e) { Log("发送失败:" + e.Message); var sv = saved; Drop(); saved = sv; return false; }
         }
     }
 
