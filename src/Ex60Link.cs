@@ -84,7 +84,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                     return buf.Take(n).ToArray();
             }
         }
-        catch (Exception e) { Log("查询 " + Hex(p, 0, p.Length) + " 出错:" + e.Message); }
+        catch (Exception e) { Log("查询 " + Hex(p, 0, p.Length) + " 出错:" + e.Message); Drop(); }
         return null;
     }
 
@@ -114,7 +114,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                 $"输出 {outLen} 字节(含 ID)·输入 {Safe(() => dev.GetMaxInputReportLength().ToString())} 字节,每包 {per} 灯;" +
                 $"版本 {(ver == null ? "没有回包" : Hex(ver, 0, Math.Min(ver.Length, 16)))} / 硬件 {(hw == null ? "没有回包" : Hex(hw, 0, Math.Min(hw.Length, 24)))}");
         }
-        return true;
+        return stream != null;   // 查询出错时已关掉
     }
     private void Drop()
     {
