@@ -259,6 +259,8 @@ static class F87V1
         }
         int Io(uint code, bool output, int timeoutMs)
         {
+            // After an ignored cancel, buf and ov may still belong to the driver, so they are not reused.
+            if (leaked) return 1460;
             // The 64-byte OVERLAPPED block is zeroed before every request, because a stale offset
             // or status from the previous call must not carry over.
             for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(ov, i, 0);

@@ -433,6 +433,8 @@ internal static class F87V1
 
         private int Io(uint code, bool output, int timeoutMs)
         {
+            // After an ignored cancel, buf and ov may still belong to the driver, so they are not reused.
+            if (leaked) return 1460;
             // Zero all 64 bytes on every call so no status or offset from the previous request
             // carries over.
             for (int k = 0; k < 64; k += 8) Marshal.WriteInt64(ov, k, 0);
