@@ -68,7 +68,7 @@ namespace DeviceBattery
             var d = new JsonObject();
             foreach (var kv in Settings.Snapshot()) {
                 var k = kv.Key; var v = kv.Value;
-                if (!k.StartsWith(l.P)) continue;
+                if (l.P == null || !k.StartsWith(l.P)) continue;
                 if (l.P == "lights.") { var rest = k.Substring(l.P.Length); if (rest.Contains('.')) continue; }
                 if (badKey.IsMatch(k)) continue;          // 保险：就算有人把令牌存进了设置
                 if (v is JsonValue jv) {
