@@ -479,7 +479,6 @@ static class FggCore
                 mean[i] = 0.15 * e[i] + 0.85 * mean[i];
                 double dv = e[i] - mean[i];
                 vari[i] = 0.15 * dv * dv + 0.85 * vari[i];
-                lastE[i] = e[i];
             }
             var st = new (double Ratio, double Accel, double Thr)?[3];
             for (int i = 0; i < 3; i++)
@@ -502,6 +501,7 @@ static class FggCore
                 }
                 st[i] = (e[i] / mean[i], accel, thr);
             }
+            for (int i = 0; i < 3; i++) lastE[i] = e[i];
             // When two or more bands exceed 1.1× their mean, every band's score rises 15%.
             int strong = st.Count(m => m.HasValue && m.Value.Ratio > 1.1);
             double multi = strong >= 2 ? 1.15 : 1;
@@ -766,7 +766,7 @@ static class FggCore
                 if (r > w.MaxR) continue;
                 double att = (1 - prog) * (1 - prog);
                 double beatBoost = 1, durBoost = 1;
-                if (inBeat) { double e = (now - transStart) / 100.0; beatBoost = 1 + (1 - e) * 0.5; durBoost = 1 + (1 - e) * 0.3; }
+                if (inBeat) { double e = Math.Min(1, (now - transStart) / 100.0); beatBoost = 1 + (1 - e) * 0.5; durBoost = 1 + (1 - e) * 0.3; }
                 double baseV = w.Inten + att + beatBoost;
                 // In waves, X holds a column and Y a row, as AddWave fills them. So here the loop
                 // variable row walks columns and c walks rows. r0/r1 are clamped to columns and
