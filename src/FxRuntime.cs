@@ -503,8 +503,9 @@ static class FxRuntime
                     // given.
                     foreach (var unused in new[] { "band", "rate", "shape", "offset", "decay" }.Where(x => !required.Contains(x))) { if (ms[unused] != null) Add($"{mp}/{unused}", "unused", $"{source} does not use {unused}", ref st); md.Remove(unused); }
                     if ((new[] { "beat", "level", "bass", "treble", "band" }).Contains(source)) st.uses.Add("music"); if (source == "typing") st.uses.Add("keys");
-                    // Flash limit for lfo opacity mods: rate above 2 with |amount| above 0.5.
-                    if (source == "lfo" && S(md, "target") == "opacity" && N(md, "rate") > 2 && Math.Abs(N(md, "amount")) > .5) Add(mp, "flashy", "Opacity modulation exceeds the flash safety limit (2 Hz, amplitude 0.5)", ref st);
+                    // Flash limit for lfo opacity mods: rate × effect speed above 2 with |amount|
+                    // above 0.5.
+                    if (source == "lfo" && S(md, "target") == "opacity" && N(md, "rate") * N(st.fx, "speed", 1) > 2 && Math.Abs(N(md, "amount")) > .5) Add(mp, "flashy", "Opacity modulation exceeds the flash safety limit (2 Hz, amplitude 0.5)", ref st);
                     mods.Add(md);
                 }
             }

@@ -81,6 +81,13 @@ public class InputsTests
     }
 
     [Fact]
+    public void JsonEffect_FlagsOpacityFlickerThatEffectSpeedPushesPastTwoHertz()
+    {
+        var v = FxRuntime.Validate("""{"peldera":"fx","v":0,"meta":{"name":"f"},"speed":4,"layers":[{"type":"fill","mods":[{"source":"lfo","rate":2,"amount":1}]}]}""");
+        Assert.Contains(v.Errors, e => e.Code == "flashy");
+    }
+
+    [Fact]
     public void Cs2Parser_TurnsPayloadsIntoStateAndEvents()
     {
         var p = new Cs2Parser();
