@@ -334,7 +334,9 @@ internal static class HotFx
             {
                 // Each press adds 1/max(10, a). With a = 25, 25 presses fill the bar; a below 10
                 // acts as 10. Presses during fireworks add nothing.
-                s.Fill = Math.Min(1, s.Fill + 1 / Math.Max(CD_T, o.a));
+                double step = 1 / Math.Max(CD_T, o.a);
+                s.Fill = Math.Min(1, s.Fill + step);
+                if (1 - s.Fill < step * 1e-6) s.Fill = 1;
                 // Reaching full starts the fireworks at this time.
                 if (s.Fill >= 1) s.FireT = t;
             }
