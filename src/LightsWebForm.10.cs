@@ -851,7 +851,7 @@ internal sealed class LightsWebForm : Form
         if (string.IsNullOrEmpty(v)) return true;
         if (v == "disable") { a = new KMAction { Type = "disable" }; return true; }
         if (v.StartsWith("media:")) { a = new KMAction { Type = "media", Media = v[6..] }; return true; }
-        if (v.StartsWith("peldera:")) { a = new KMAction { Type = "peldera", Action = v[5..] }; return true; }
+        if (v.StartsWith("peldera:")) { a = new KMAction { Type = "peldera", Action = v[8..] }; return true; }
         if (v.StartsWith("macro:")) { a = new KMAction { Type = "macro", MacroId = v[6..] }; return true; }
         return false;
     }
