@@ -146,7 +146,7 @@ internal static partial class MiscHive
 
     // 写键的回包:4 个 0 + 层 + 起索引 + 止索引
     public static bool AckOK(byte[]? pl, int layer, int start, int end) =>
-        pl != null && pl.Length >= 8 && pl[0] == 0 && pl[1] == 0 && pl[2] == 0 && pl[3] == 0 &&
+        pl != null && pl.Length >= 7 && pl[0] == 0 && pl[1] == 0 && pl[2] == 0 && pl[3] == 0 &&
         pl[4] == layer && pl[5] == start && pl[6] == end;
 
     // 越界配置号回的内容和配置 1 一模一样 = 固件不认包头里的配置号
