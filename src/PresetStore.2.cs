@@ -8,6 +8,7 @@ internal static class PresetStore
 {
     private static readonly object lk = new object();
     private static List<PelderaPreset> items;
+    private static bool unreadable; // presets.json 在但读不出：不拿空表覆盖它
 
     private static string FilePath
     {
@@ -33,8 +34,9 @@ internal static class PresetStore
             lock (lk)
             {
                 // Loaded once and cached. A missing or unreadable file, or bad JSON, leaves an
-                // empty list cached, and entries that PresetCodec.Parse returns null for are
-                // dropped, so the next Save rewrites the file without them.
+                // empty list cached, and Save does not write over a file that exists but could
+                // not be read. Entries that PresetCodec.Parse returns null for are dropped, so the
+                // next Save rewrites the file without them.
                 if (items != null) return items;
                 items = new List<PelderaPreset>();
                 try
@@ -43,7 +45,7 @@ internal static class PresetStore
                     if (doc.RootElement.TryGetProperty("presets", out JsonElement arr) && arr.ValueKind == JsonValueKind.Array)
                         foreach (JsonElement e in arr.EnumerateArray()) { PelderaPreset p = PresetCodec.Parse(e); if (p != null) items.Add(p); }
                 }
-                catch { }
+                catch (Exception e) { unreadable = !(e is FileNotFoundException); }
                 return items;
             }
         }
@@ -52,8 +54,8 @@ internal static class PresetStore
     public static void Save()
     {
         // Write failures are swallowed; the in-memory list stays changed even when the file is
-        // not.
-        lock (lk) { try { File.WriteAllBytes(FilePath, PresetCodec.Encode(Items, AppVersion, false)); } catch { } }
+        // not. Nothing is written while the existing file cannot be read.
+        lock (lk) { try { List<PelderaPreset> cur = Items; if (!unreadable) File.WriteAllBytes(FilePath, PresetCodec.Encode(cur, AppVersion, false)); } catch { } }
     }
 
     /// <summary>
