@@ -14,6 +14,7 @@ internal static class PresetStore
 {
     static readonly object lk = new();
     static List<PelderaPreset>? items;
+    static bool unreadable; // presets.json 在但读不出：不拿空表覆盖它
     static string FilePath
     {
         get
@@ -39,7 +40,8 @@ internal static class PresetStore
             lock (lk)
             {
                 // items is assigned before the file is read, so a missing or unparsable file
-                // leaves an empty list for the rest of the process and is never read again.
+                // leaves an empty list for the rest of the process; Save does not overwrite a file
+                // that exists but could not be read.
                 // Entries that PresetCodec.Parse rejects are dropped one by one.
                 if (items != null) return items;
                 items = new List<PelderaPreset>();
@@ -50,7 +52,7 @@ internal static class PresetStore
                         foreach (var e in arr.EnumerateArray())
                             if (PresetCodec.Parse(e) is { } p) items.Add(p);
                 }
-                catch { }
+                catch (Exception e) { unreadable = e is not FileNotFoundException; }
                 return items;
             }
         }
@@ -63,8 +65,9 @@ internal static class PresetStore
         lock (lk)
         {
             // Items takes lk again inside this lock. That works because C# lock is re-entrant on
-            // the same thread. A failed write is swallowed.
-            try { File.WriteAllBytes(FilePath, PresetCodec.Encode(Items, AppVersion, false)); } catch { }
+            // the same thread. A failed write is swallowed. Nothing is written while the existing
+            // file cannot be read.
+            try { var list = Items; if (!unreadable) File.WriteAllBytes(FilePath, PresetCodec.Encode(list, AppVersion, false)); } catch { }
         }
     }
 

@@ -26,4 +26,20 @@ public class LightsPageTests
         Assert.Equal(r.Name, l.LastName);
         l.Stop();
     }
+
+    [Fact]
+    public void PresetsFileThatCannotBeReadIsNotWrittenOver()
+    {
+        var items = typeof(PresetStore).GetField("items", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "presets.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllBytes(file, PresetCodec.Encode([new PelderaPreset { Name = "存着的组合", Base = new() { Effect = "纯色" } }], PresetStore.AppVersion, false));
+        items.SetValue(null, null);
+        // Another program holds the file while the store first reads it; the next save comes after.
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None)) Assert.Empty(PresetStore.Items);
+        PresetStore.Save();
+        items.SetValue(null, null);
+        typeof(PresetStore).GetField("unreadable", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
+        Assert.Contains(PresetStore.Items, x => x.Name == "存着的组合");
+    }
 }
