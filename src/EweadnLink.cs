@@ -207,6 +207,8 @@ internal sealed class EweadnLink : IFrameLink
     /// <summary>读原灯光模式与全部颜色表,备份后再切成直驱</summary>
     private bool TakeOver()
     {
+        // Backups kept from before a drop stay; a new stream (prev is null) only switches again.
+        if (baseCfg != null) { Req([0x05, 0x02, 0x00, 0x00, 0x01, 0x14, baseCfg[6], baseCfg[7], baseCfg[8], baseCfg[9]], 300); return true; }
         var cfg = Req([0x05, 0x01, 0x00, 0x00], 300);
         if (cfg.Length < 10) { Log("读不到灯光设置,不接管"); return false; }
         // The colour table is 9 replies. Each keeps bytes 4..63, which is 60 bytes or 15 lamps of
@@ -240,7 +242,7 @@ internal sealed class EweadnLink : IFrameLink
                     if (pid == PidNexus) { Log("Nexus25 测试已启用:25fps上限/40ms，静态去重与150ms保活，待实机按键复测"); }
                 }
             }
-            else if (baseCfg == null && !TakeOver()) { return false; }
+            else if ((baseCfg == null || prev == null) && !TakeOver()) { return false; }
             // 126 keys × 3 bytes RGB. A shorter input leaves the rest black.
             var vals = new byte[126 * 3];
             Array.Copy(rgb, vals, Math.Min(vals.Length, rgb.Length));
@@ -350,7 +352,7 @@ internal sealed class EweadnLink : IFrameLink
             prev = vals; lastSent = DateTime.UtcNow;
             return true;
         }
-        catch (Exception ex) { Log("发送失败:" + ex.Message); Drop(); baseCfg = null; table = null; return false; }
+        catch (Exception ex) { Log("发送失败:" + ex.Message); Drop(); return false; }
     }
     public void Release()
     {
