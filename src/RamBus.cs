@@ -198,16 +198,26 @@ internal sealed class RamBus : IDisposable
         var inp = new ulong[9];
         inp[0] = a; inp[1] = (ulong)(read ? 1 : 0); inp[2] = cmd; inp[3] = (ulong)proto;
         for (int i = 0; i < 5; i++) inp[4 + i] = BitConverter.ToUInt64(union, i * 8);
-        return Locked(() =>
+        long r = -1;
+        try
         {
-            // Port 0 is selected again under the lock on every transfer. If that fails, -1 is
-            // returned and the transfer is not counted.
-            if (Kind == "PIIX4" && !SelectPort0()) return -1;
-            Transfers++;
-            long t0 = Stopwatch.GetTimestamp();
-            try { return XferLocked(a, read, cmd, proto, union, inp); }
-            finally { XferTicks += Stopwatch.GetTimestamp() - t0; }
-        });
+            r = Locked(() =>
+            {
+                // Port 0 is selected again under the lock on every transfer. If that fails, -1 is
+                // returned and the transfer is not counted.
+                if (Kind == "PIIX4" && !SelectPort0()) return -1;
+                Transfers++;
+                long t0 = Stopwatch.GetTimestamp();
+                try { return XferLocked(a, read, cmd, proto, union, inp); }
+                finally { XferTicks += Stopwatch.GetTimestamp() - t0; }
+            });
+        }
+        finally
+        {
+            // 写没成功时芯片上的指针不可信，要求重新设指针
+            if (r < 0 && !read) enePtr.Remove(a);
+        }
+        return r;
     }
 
     private long XferLocked(byte a, bool read, byte cmd, int proto, byte[] union, ulong[] inp)
