@@ -59,7 +59,7 @@ public sealed partial class ReactiveEffect
         KeySlot? left = L.FirstOrDefault(k => k.Code == 10);
         KeySlot? right = L.FirstOrDefault(k => k.Code == EcgAt);
         KeySlot? tailKey = L.FirstOrDefault(k => k.Code == 96);
-        double center = (left != null && right != null ? (left.Cx + right.Cx) / 2 : L.Average(k => k.Cx)) + dx;
+        double center = (left != null && right != null ? (left.Cx + right.Cx) / 2 : L.Length != 0 ? L.Average(k => k.Cx) : 0) + dx;
         double tail = tailKey == null ? double.NaN : tailKey.Cx;
 
         KeySlot? At(int r, double px)
