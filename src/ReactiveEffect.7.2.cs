@@ -76,7 +76,7 @@ public sealed partial class ReactiveEffect
             foreach (var q in src)
             {
                 double r = Math.Sqrt(Math.Pow(k.Cx - q.X, 2) + Math.Pow(k.Cy - q.Y, 2));
-                double out_ = Math.Min(1, Math.Max(0, (q.Age - lag - r / v + edge * 0.7) / edge));
+                double out_ = Math.Min(1, Math.Max(0, (q.Age * v - r + edge * 0.7) / edge));
                 double li = out_ * out_ * (3 - 2 * out_); // smoothstep
                 double alife = li * Retreat(q.Age, r / v, lag: lag);
                 power = Math.Max(power, alife);
@@ -136,7 +136,7 @@ public sealed partial class ReactiveEffect
     {
         var sig = TrendSig(L);
         if (loveShowLays.TryGetValue(L, out var lay) && lay.Sig == sig) return lay.K;
-        var xs = L.Select(k => (double)k.Slot).OrderBy(x => x).ToArray();
+        var xs = L.Select(k => (double)k.Rect.Width).OrderBy(x => x).ToArray();
         double u = Math.Max(1, (xs.Length == 0 ? 32 : xs[xs.Length / 2]) * 1.03);
         var ks = L.Select(k =>
         {
