@@ -81,9 +81,9 @@ static class RoccatDirect
     public static byte[][] Frame(Model m, int[] wire, byte[] rgb, byte version)
     {
         if (rgb.Length < wire.Length * 3) throw new ArgumentException("RGB frame too short");
-        // There is one packet per 64 ring bytes, rounded up: length 436 gives 7 packets and 567
-        // gives 9.
-        var fs = Enumerable.Range(0, (m.Length + 63) / 64).Select(_ => new byte[65]).ToArray();
+        // There is one packet per 64 ring bytes (60 for non-legacy), rounded up: length 436 gives
+        // 7 packets and 567 gives 10.
+        var fs = Enumerable.Range(0, m.Legacy ? (m.Length + 63) / 64 : (m.Length + 59) / 60).Select(_ => new byte[65]).ToArray();
         for (int i = 0; i < fs.Length; i++)
             if (!m.Legacy || i == 0) { fs[i][1] = 0xA1; fs[i][2] = (byte)(i + 1); }
         // The version is split as hundreds.units: 116 gives 1 and 16, so big-endian. 115 or 200

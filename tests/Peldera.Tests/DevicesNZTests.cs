@@ -80,6 +80,15 @@ public class DevicesNZTests
     }
 
     [Fact]
+    public void Roccat_frame_has_a_packet_per_60_ring_bytes_so_the_ring_end_fits()
+    {
+        var max = RoccatDirect.Models.First(m => m.Pid == 0x2EE2);       // 4-colour, ring 567
+        var fs = RoccatDirect.Frame(max, [188], [1, 2, 3], 116);          // ring bytes 564-566
+        Assert.Equal(10, fs.Length);
+        Assert.Equal(new byte[] { 1, 2, 3 }, fs[9].Skip(29).Take(3));
+    }
+
+    [Fact]
     public void NuPhyIo_request_is_summed_and_keyed_and_the_whitelist_refuses_the_rest()
     {
         var data = new byte[] { 8, 0, 0, 0, 3, 0x10, 0x20, 0x30, 4, 1, 2, 3 };   // D8: lights 3 and 4
