@@ -57,8 +57,7 @@ internal static class StripSource
             // A write confirmed before any capture for this device is dropped.
             if (!frames.TryGetValue(p, out var f)) return;
             if (f.Expected.Length != scaled.Length) f.Expected = new byte[scaled.Length];
-            Array.Copy(scaled, f.Expected, scaled.Length);
-            WhiteBalance.Apply(f.Expected, p); // the device shows the WB'd frame; Use only ever compares against that
+            Array.Copy(scaled, f.Expected, scaled.Length); // already the WB'd frame the device shows; Use only ever compares against that
             f.Ready = true;
         }
     }
