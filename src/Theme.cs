@@ -97,7 +97,7 @@ internal static class Theme
                                     && (b.BackColor == SystemColors.Control || b.UseVisualStyleBackColor):
                     b.FlatStyle = FlatStyle.Flat; b.BackColor = Panel2; b.ForeColor = Ink;
                     b.FlatAppearance.BorderColor = LineSolid;
-                    b.FlatAppearance.MouseOverBackColor = Color.FromArgb(32, 34, 44);
+                    b.FlatAppearance.MouseOverBackColor = D(Panel, Color.FromArgb(32, 34, 44));
                     break;
                 case CheckBox ck: ck.ForeColor = Ink; break;
                 // Only gray or default-coloured labels are muted; other explicit colours stay.
