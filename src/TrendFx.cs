@@ -131,7 +131,7 @@ static class TrendFx
             : dist == 0 ? Sc(p.Main, 0.88)
             : Sc(p.Dark, 0.6);
         // The face swaps halfway through the flip: main to mid before 6 s, mid back to main after.
-        RGB color = (pr < 0.5) == on ? main : mid;
+        RGB color = (pr < 0.5) != on ? main : mid;
         // Dims to 0.15 at mid-flip (pr = 0.5) and returns to full at both ends.
         double vis = 0.15 + 0.85 * Math.Abs(Math.Cos(Math.PI * pr));
         double flash = Math.Exp(-Sq((pr - 0.5) / 0.14)) * (col % 2 == 0 ? 0.52 : 0.26);
