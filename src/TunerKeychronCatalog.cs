@@ -46,10 +46,10 @@ internal static class TunerKeychronCatalog {
             // The table is indexed by row, then column, and the cell holds the LED index for that
             // position.
             int led = table[key.Row][key.Col];
-            // Each key must land on a distinct LED in 0..leds-1. A cell that is negative, out of
-            // range or already taken by an earlier key rejects the whole model rather than
-            // skipping that key.
-            if (led < 0 || led >= leds || !lit.Add(led)) return false;
+            // Each key must land on a distinct LED in 0..leds-1 that equals its led in the map. A
+            // cell that is negative, out of range, different from the map or already taken by an
+            // earlier key rejects the whole model rather than skipping that key.
+            if (led < 0 || led >= leds || led != key.Led || !lit.Add(led)) return false;
         }
         // SetEquals compares the LEDs reached through the device matrix with the led values
         // written in the map, treating both as sets. A map that repeats an led value has fewer
