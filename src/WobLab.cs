@@ -252,10 +252,9 @@ sealed class WobLabLink : IFrameLink, ISpaceSegmentLink
             return false;
         }
         stream.WriteTimeout = 300;
-        // A fresh stream clears on, so Start backs up and takes over again.
+        // A fresh stream clears on, so Start takes over again; backups from before a drop are kept.
         on = false;
         prev = null;
-        bakRgb = null;
         loggedFail = false;
         if (!logged)
         {
@@ -270,7 +269,7 @@ sealed class WobLabLink : IFrameLink, ISpaceSegmentLink
         try { stream?.Dispose(); } catch { }
         stream = null;
         on = false;
-        prev = bakRgb = bakSolid = bakEnable = null;
+        prev = null;
     }
     bool Fail(string s) { Log(s); failUntil = DateTime.UtcNow.AddSeconds(10); Drop(); return false; }
     bool Start()
@@ -286,7 +285,7 @@ sealed class WobLabLink : IFrameLink, ISpaceSegmentLink
         }
         // The backups are taken by position, so m.Reads must list RGB, solid, enable, then the
         // config region. bak[3] is only logged.
-        bakRgb = bak[0]; bakSolid = bak[1]; bakEnable = bak[2];
+        if (bakRgb == null) { bakRgb = bak[0]; bakSolid = bak[1]; bakEnable = bak[2]; }
         Log($"备份好:开关 {bak[2][0]}、静态色 {bak[1].Count(v => v == 1)} / {m.Leds} 颗、灯效配置 {Hex(bak[3], 5)}");
         if (!SetRam(m.Enable, [1]) || !SetRam(m.Solid, Enumerable.Repeat((byte)1, m.Solid.Item2).ToArray()))
         {
@@ -344,6 +343,7 @@ sealed class WobLabLink : IFrameLink, ISpaceSegmentLink
             }
             // The stream is dropped even if restoring failed.
             Drop();
+            bakRgb = bakSolid = bakEnable = null;
         }
     }
 }
