@@ -214,8 +214,8 @@ internal sealed partial class LightsWebForm : Form {
 		if (v == "disable") { a = new KMAction { Type = "disable" }; return true; }
 		// Slicing drops the 6-character prefix, so "media:" plus x becomes x.
 		if (v.StartsWith("media:")) { a = new KMAction { Type = "media", Media = v[6..] }; return true; }
-		// Slicing drops the 5-character "peldera:" prefix.
-		if (v.StartsWith("peldera:")) { a = new KMAction { Type = "peldera", Action = v[5..] }; return true; }
+		// Slicing drops the 8-character "peldera:" prefix.
+		if (v.StartsWith("peldera:")) { a = new KMAction { Type = "peldera", Action = v[8..] }; return true; }
 		if (v.StartsWith("macro:")) { a = new KMAction { Type = "macro", MacroId = v[6..] }; return true; }
 		// rec:*, pick:app and unknown values give no action here and return false.
 		return false;

@@ -42,4 +42,15 @@ public class LightsPageTests
         typeof(PresetStore).GetField("unreadable", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
         Assert.Contains(PresetStore.Items, x => x.Name == "存着的组合");
     }
+
+    [Fact]
+    public void KnobMenuBindsAPelderaActionByItsId()
+    {
+        Program.AppIcon ??= System.Drawing.SystemIcons.Application;
+        var (p, _) = CoreTests.NewPlayer();
+        using var page = new LightsWebForm(new Lights(p.Board));
+        var id = KMPeldera.ListFor(null).First().Id;
+        Send(page, JsonSerializer.Serialize(new { t = "knobAct", knob = 1, edge = "cw", v = "peldera:" + id }));
+        Assert.Equal(id, KMKnobs.Cell(KeymapEngine.Shared.Profile("1EA7:0907"), 1, "cw").Action?.Action);
+    }
 }
