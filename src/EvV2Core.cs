@@ -29,8 +29,8 @@ internal static class EvV2Core {
         var req = Req(p[3], len, off, data);
         return req != null && req.SequenceEqual(p);
     }
-    // 回显 byte1/2/3/5/6 须一致；byte4 不检，byte7=0
-    public static bool IsAck(byte[] p, byte[] r, int n) => n >= 8 && r[0] == 4 && r[1] == p[1] && r[2] == p[2] &&
+    // 回显 byte3/5/6 须一致；byte1/2 是回包自己的校验、byte4 不检，byte7=0
+    public static bool IsAck(byte[] p, byte[] r, int n) => n >= 8 && r[0] == 4 &&
         r[3] == p[3] && r[5] == p[5] && r[6] == p[6] && r[7] == 0;
     // 回包 byte8/9 为 0xAA55 时 byte13 即矩阵尺寸。
     public static int MapSize(byte[]? r) => r is { Length: >= 14 } && r[8] == 0xAA && r[9] == 0x55 ? r[13] : 0;
