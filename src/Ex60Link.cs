@@ -119,9 +119,9 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
     private void Drop()
     {
         try { ((Stream)stream)?.Dispose(); } catch { }
-        // Clearing music makes the next Send switch the effect again. A send failure puts saved
-        // back, so only a drop outside Send makes the next Send re-read the colours.
-        stream = null; saved = null; music = false; prevLeds = null;
+        // Clearing music makes the next Send switch the effect again. saved is kept for Release,
+        // which clears it.
+        stream = null; music = false; prevLeds = null;
     }
     // 先读原自定义色(读不全就 10 秒内不再试),再 6A 切到自定义灯效
     private bool Start()
@@ -189,7 +189,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                 prevLeds = leds; prevAt = DateTime.UtcNow;
                 return true;
             }
-            catch (Exception e) { Log("发送失败:" + e.Message); var sv = saved; Drop(); saved = sv; return false; }
+            catch (Exception e) { Log("发送失败:" + e.Message); Drop(); return false; }
         }
     }
 
@@ -198,7 +198,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
         lock (lk)
         {
             if (guarded != null) { guarded.Release(); return; }
-            if (PreviewOnly) { Drop(); return; }
+            if (PreviewOnly) { Drop(); saved = null; return; }
             Ex60.NoteUntil = DateTime.MinValue;
             if (stream != null)
             {
@@ -213,7 +213,7 @@ internal sealed class Ex60Link : IFrameLink, IDualLedLink, ISpaceSegmentLink, IM
                     catch (Exception e) { Log("写回原自定义色失败:" + e.Message); }
                 if (music) try { Write(0x6B); Log("已切回原灯效(6B)"); } catch (Exception e) { Log("6B 失败:" + e.Message); }
             }
-            Drop();
+            Drop(); saved = null;
         }
     }
 }
