@@ -429,10 +429,10 @@ internal sealed class Board
         // setup, and the calibration wrapper.
         if (Id == "kuro-k89pro") return KuroK89.PlaybackLink();
         IFrameLink link = MakeLink();
-        // For ace68gt with a non-empty extra map, MakeLink wraps the K99Link in an ExtraLink. The
-        // side sampler must attach to the inner K99Link, or the check below would fail and the
-        // side bar would get nothing.
-        IFrameLink sideHost = Id == "ace68gt" && link is ExtraLink extra ? extra.Inner : link;
+        // For ace68gt, ace75 and mchose-gt75 with a non-empty extra map, MakeLink wraps the
+        // K99Link in an ExtraLink. The side sampler must attach to the inner K99Link, or the check
+        // below would fail and the side bar would get nothing.
+        IFrameLink sideHost = link is ExtraLink extra ? extra.Inner : link;
         // A side bar is attached only when the host link is a K99Link. A Side set on a board with
         // any other link type is ignored here.
         if (Side != null && sideHost is K99Link k99)

@@ -35,6 +35,16 @@ public class DevicesMTests
     }
 
     [Fact]
+    public void Ace75_whose_map_has_extra_entries_still_hands_its_side_bar_to_the_K99_link()
+    {
+        var k99 = new K99Link(Board.Gt75Vid, 0x303C, null, null, null, false);
+        var board = new Board { Id = "ace75", Title = "ACE 75", P = "lights.ace75.", DeviceTag = "VID_3837&PID_303C", Keys = Board.Ace75.Keys,
+                                Present = () => true, Side = Board.Ace75.Side, MakeLink = () => new ExtraLink(k99, [(100, 1)]) };
+        board.CalLink();
+        Assert.NotNull(k99.Side);
+    }
+
+    [Fact]
     public void MiscSt63_PacketsPassWhitelistAndRoundTrip() => Assert.Empty(MiscSt63.SelfTest());
 
     [Fact]
