@@ -140,7 +140,7 @@ public sealed partial class ReactiveEffect
                 var fs = e.Sample(t, k, false); if (fs.Count > 0) frames = fs;
                 layout = k; sampled = t; elapsed = 0; first = true;
             }
-            if (frames!.Count == 0) return new byte[384];
+            if (frames == null || frames.Count == 0) return new byte[384];
             // Each step is clamped to 0..0.1 and scaled by speed, so a stall or a clock going
             // backwards cannot jump frames. The first call after a reset adds nothing.
             if (!first) elapsed += Math.Clamp(n - last, 0, 0.1) * s;

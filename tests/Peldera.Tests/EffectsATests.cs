@@ -119,6 +119,16 @@ public class EffectsATests
             Assert.True(f[left] > 200 && f[left + 1] < 30 && f[left + 2] < 30, "left key not red");
             Assert.True(f[right] < 30 && f[right + 1] < 30 && f[right + 2] > 200, "right key not blue");
             Assert.Equal("halves", l.LastName);
+
+            // A picture whose file is gone by the time it plays gives a dark board, not a render error a frame.
+            var gone = GifEffect.Load(Path.Combine(dir, "halves.gif"))!;
+            File.Delete(gone.Path);
+            var log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Peldera", "lights.log");
+            var logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
+            var sent = link.Count;
+            l.Player.Play(gone, default, 0);
+            CoreTests.Until(() => link.Count > sent + 20 && link.Last[left] == 0);
+            Assert.DoesNotContain("渲染出错", File.ReadAllText(log).Substring(logged));
         }
         finally { l.Stop(); }
     }
